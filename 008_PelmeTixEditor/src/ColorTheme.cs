@@ -1,0 +1,10 @@
+namespace PelmeTix.Editor;
+
+/// <summary>
+/// Colour scheme of the user interface.
+/// </summary>
+public enum ColorTheme
+{
+    Dark,
+    Light,
+}

@@ -1,0 +1,10 @@
+namespace PelmeTix.Editor;
+
+/// <summary>
+/// Units used for display and input.
+/// </summary>
+public enum UnitSystem
+{
+    Millimeters,
+    Inches,
+}

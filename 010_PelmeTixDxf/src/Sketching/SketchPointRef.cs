@@ -1,0 +1,10 @@
+using System;
+using PelmeTix.Geometry;
+
+namespace PelmeTix.Dxf.Sketching;
+
+/// <summary>
+/// Reference to one endpoint/centre of one sketch entity — what constraints
+/// and dimensions attach to.
+/// </summary>
+public readonly record struct SketchPointRef(Guid Entity, PointRole Role);
