@@ -1,5 +1,6 @@
 using Clipper2Lib;
 using PelmeTix.Geometry;
+using PelmeTix.Domain;
 using System.Numerics;
 
 namespace PelmeTix.Nesting {
@@ -449,7 +450,7 @@ namespace PelmeTix.Nesting {
         private static void AddFlat(List<(Vector3, Vector3, Vector3)> tris, PathsD rings, float z, Matrix4x4 m) {
             Vector3 P(double x, double y) => Vector3.Transform(new Vector3((float)x, (float)y, z), m);
             var res = Clipper.Triangulate(rings, 4, out var solution, true);
-            if (res != TriangulateResult.Success) return;
+            if (res != TriangulateResult.success) return;
             foreach (var region in solution) {
                 // Only triangles are used; any other polygon returned by the triangulator is
                 // skipped.
@@ -512,7 +513,7 @@ namespace PelmeTix.Nesting {
                 // The bottom (-z) is always the whole face, wound the opposite way so that it
                 // faces outward. The top comes from this triangulation only when the face has no
                 // engraving.
-                if (Clipper.Triangulate(faces[i].Rings, 4, out var solution, true) == TriangulateResult.Success)
+                if (Clipper.Triangulate(faces[i].Rings, 4, out var solution, true) == TriangulateResult.success)
                 foreach (var region in solution) {
                     if (region.Count != 3) continue;
                     bool ccw = Clipper.IsPositive(region);
@@ -604,7 +605,7 @@ namespace PelmeTix.Nesting {
                     var piece = new PathD { At(lo, inner), At(hi, inner), At(hi, outer), At(lo, outer) };
                     var part = Clipper.Intersect(strip, new PathsD { piece }, FillRule.NonZero, 4);
                     if (part.Count == 0) continue;
-                    if (Clipper.Triangulate(part, 4, out var solution, true) == TriangulateResult.Success)
+                    if (Clipper.Triangulate(part, 4, out var solution, true) == TriangulateResult.success)
                         foreach (var ring in solution) {
                             if (ring.Count != 3) continue;
                             bool ccw = Clipper.IsPositive(ring);

@@ -110,11 +110,11 @@ public static class LayoutAnalysis
                 SheetIndex: i,
                 SheetStockId: sheet.SheetStockId,
                 PartCount: sheet.Placements.Count,
-                PartsAreaMm2: partsArea,
-                StockAreaMm2: stockArea,
+                PartAreaMm2: partsArea,
+                SheetAreaMm2: stockArea,
                 UsedLengthMm: materialUsed,
-                MaterialCutMm: cutLength,
-                MaterialMm2: materialUsed * sheetCross)
+                CutLengthMm: cutLength,
+                UsedAreaMm2: materialUsed * sheetCross)
             { PierceCount = pierceCount, Gravity = effectiveGravity });
             totalTravel += TravelEstimate.Estimate(centroids);
         }

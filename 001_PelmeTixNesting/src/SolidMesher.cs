@@ -196,7 +196,7 @@ public static class SolidMesher
     /// Curves are flattened at a 0.05 tolerance; a smaller value gives more ring points and more
     /// triangles.
     /// </summary>
-    private static List<Point2D> Ring(Contour c) => c.Flatten(0.05, closed: true);
+    private static List<Point2D> Ring(Contour c) => c.Flatten(0.05, materialOnLeft: true);
 
     private static PathD ToPath(List<Point2D> ring) => new(ring.Select(p => new PointD(p.X, p.Y)));
 

@@ -52,9 +52,9 @@ public sealed class NestingFrame
     /// A frame with both flags set is a 180° turn, so rotation angles are kept; only a single flip
     /// reverses rotation sense.
     /// </summary>
-    private bool FlipX => (Axes & MirrorMode.X) != 0;
-    private bool FlipY => (Axes & MirrorMode.Y) != 0;
-    private bool Single => Axes is MirrorMode.X or MirrorMode.Y;
+    private bool FlipX => (Axes & MirrorMode.Horizontal) != 0;
+    private bool FlipY => (Axes & MirrorMode.Vertical) != 0;
+    private bool Single => Axes is MirrorMode.Horizontal or MirrorMode.Vertical;
 
     /// <summary>
     /// The axes to mirror that orient the canonical fill onto the selected
@@ -72,8 +72,8 @@ public sealed class NestingFrame
         // Example: Left with StartAtFarSide gives Y only; Top without a far start also gives Y
         // only.
         var atFarY = g == NestingGravity.Top || (g.IsHorizontal() && settings.StartAtFarSide);
-        return (atFarX ? MirrorMode.X : MirrorMode.None)
-            | (atFarY ? MirrorMode.Y : MirrorMode.None);
+        return (atFarX ? MirrorMode.Horizontal : MirrorMode.None)
+            | (atFarY ? MirrorMode.Vertical : MirrorMode.None);
     }
 
     /// <summary>

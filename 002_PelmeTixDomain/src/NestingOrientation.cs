@@ -58,8 +58,8 @@ public static class NestingGravityExtensions
         ArgumentNullException.ThrowIfNull(settings);
         var mirror = NestingFrame.AxesFor(settings);
         // Example: Right gravity with a far start gives X|Y, so mirrorX and mirrorY are both true.
-        var mirrorX = (mirror & MirrorMode.X) != 0;
-        var mirrorY = (mirror & MirrorMode.Y) != 0;
+        var mirrorX = (mirror & MirrorMode.Horizontal) != 0;
+        var mirrorY = (mirror & MirrorMode.Vertical) != 0;
 
         // Lane advance = run direction rotated 90° in the visual plane.
         if (!settings.Gravity.IsHorizontal())

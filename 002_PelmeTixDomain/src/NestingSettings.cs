@@ -11,8 +11,8 @@ public sealed record NestingSettings
     /// <summary>Sentinel for <see cref="TimeLimitSeconds"/>: auto-size the limit from the problem.</summary>
     public const int AutoTimeLimit = -1;
 
-    public NestingStrategy Strategy { get; init; } = NestingStrategy.Best;
-    public NestingGravity Gravity { get; init; } = NestingGravity.BottomLeft;
+    public NestingStrategy Strategy { get; init; } = NestingStrategy.Optimize;
+    public NestingGravity Gravity { get; init; } = NestingGravity.Left;
 
     /// <summary>Start nesting from the far side of the sheet.</summary>
     public bool StartAtFarSide { get; init; }
@@ -25,11 +25,11 @@ public sealed record NestingSettings
 
     /// <summary>Ordered optimization criteria.</summary>
     public ImmutableArray<NestingCriterion> Criteria { get; init; }
-        = [NestingCriterion.MaterialUsage, NestingCriterion.CutLength];
+        = [NestingCriterion.Utilization, NestingCriterion.CutLength];
 
     /// <summary>Weight per criterion, parallel to <see cref="Criteria"/>.</summary>
     public ImmutableArray<double> CriterionWeights { get; init; }
-        = NestingCriterion.DefaultWeights([NestingCriterion.MaterialUsage, NestingCriterion.CutLength]);
+        = NestingCriterion.DefaultWeights([NestingCriterion.Utilization, NestingCriterion.CutLength]);
 
     /// <summary>Stop after this many generations without improvement (0 = run until the time limit).</summary>
     public int StagnationGenerations { get; init; } = 500;

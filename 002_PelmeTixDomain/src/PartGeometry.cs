@@ -1,7 +1,7 @@
 using System.Collections.Immutable;
 using System.Runtime.CompilerServices;
 using PelmeTix.Geometry;
-using L = PelmeTix.Localization.PelmeTixLocalizer;
+using L = PelmeTix.Localization.L;
 
 namespace PelmeTix.Domain;
 
@@ -103,11 +103,11 @@ public sealed class PartGeometry
         if (!(toleranceMm > 0)) throw new ArgumentOutOfRangeException(nameof(toleranceMm));
         // An outer contour that collapses to fewer than three distinct points is an error, but a
         // degenerate hole is only skipped below.
-        var outerPolygon = outer.ToPolygon(toleranceMm, ensureCounterClockwise: true) ?? throw new GeometryException(L.T("Vnější obrys dílu je degenerovaný (méně než 3 různé body)."));
+        var outerPolygon = outer.ToPolygon(toleranceMm, isOuter: true) ?? throw new GeometryException(L.T("Vnější obrys dílu je degenerovaný (méně než 3 různé body)."));
         var holePolygons = new List<Polygon>();
         foreach (var h in holes)
         {
-            var p = h.ToPolygon(toleranceMm, ensureCounterClockwise: false);
+            var p = h.ToPolygon(toleranceMm, isOuter: false);
             // Holes with zero area are left out of the shape but stay in Holes, so they still
             // count toward the net area and cut length.
             if (p is not null && p.SignedArea2 != 0) holePolygons.Add(p);

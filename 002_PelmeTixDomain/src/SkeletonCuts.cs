@@ -83,8 +83,8 @@ public static class SkeletonCuts
     {
         var used = SheetGeometry.UsedExtent(state, sheet, gravity);
         if (used is not > 1) return Array.Empty<IReadOnlyList<Point2D>>();
-        bool vertical = gravity is NestingGravity.Up or NestingGravity.Right;
-        bool reversed = gravity is NestingGravity.Right or NestingGravity.Down;
+        bool vertical = gravity is NestingGravity.Left or NestingGravity.Right;
+        bool reversed = gravity is NestingGravity.Right or NestingGravity.Top;
         var sheetBox = SheetGeometry.SheetShape(stock).Bounds;
         // A part's near edge sits exactly "spacing" from its neighbour; clearing must respect spacing with
         // a little margin, never more, or on a full-length tilted part the target step degenerates to nothing.

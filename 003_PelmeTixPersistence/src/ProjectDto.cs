@@ -156,3 +156,44 @@ internal sealed class WarehouseItemDto
     public string Note { get; set; } = "";
     public System.DateTime AddedUtc { get; set; }
 }
+
+internal sealed class ContourDto
+{
+    public bool Closed { get; set; } = true;
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public int? Layer { get; set; }
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
+    public bool Fill { get; set; }
+    public List<SegmentDto> Segments { get; set; } = new();
+}
+
+internal sealed class SheetStockDto
+{
+    public System.Guid Id { get; set; }
+    public string Name { get; set; } = "";
+    public double WidthMm { get; set; }
+    public double HeightMm { get; set; }
+    public double ThicknessMm { get; set; }
+    public string Material { get; set; } = "";
+    public int AvailableCount { get; set; }
+    public bool Enabled { get; set; } = true;
+    public int Priority { get; set; }
+    public double PricePerKg { get; set; }
+    public double EdgeLeftMm { get; set; }
+    public double EdgeRightMm { get; set; }
+    public double EdgeBottomMm { get; set; }
+    public double EdgeTopMm { get; set; }
+    public List<double[]>? Defects { get; set; }
+    public OutlineDto? Outline { get; set; }
+}
+
+internal sealed class PlacementDto
+{
+    public System.Guid Id { get; set; }
+    public System.Guid PartId { get; set; }
+    public double X { get; set; }
+    public double Y { get; set; }
+    public double AngleDegrees { get; set; }
+    public string Mirror { get; set; } = "None";
+    public bool Locked { get; set; }
+}

@@ -4,7 +4,7 @@ using System.IO.Compression;
 using System.Text.Json;
 using PelmeTix.Domain;
 using PelmeTix.Geometry;
-using L = PelmeTix.Localization.Loc;
+using L = PelmeTix.Localization.L;
 
 namespace PelmeTix.Persistence;
 

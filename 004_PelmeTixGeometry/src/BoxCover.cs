@@ -290,6 +290,64 @@ internal static partial class BoxCover
     }
 
     /// <summary>
+    /// The winding that is the same over the whole <paramref name="box"/>, or
+    /// <see cref="int.MinValue"/> when it differs inside the box or the depth or edge budget ends
+    /// first. <paramref name="above"/> is the summed winding of the rings that touch no edge here.
+    /// </summary>
+    private static int Node(Work w, Box2L box, int depth, long above, List<int> edges, List<int> rings)
+    {
+        if (edges.Count == 0)
+            return (int)above;
+        w.Budget -= edges.Count;
+        if (depth >= MaxDepth || w.Budget < 0 || box.Width < 2 || box.Height < 2)
+            return int.MinValue;
+
+        // Four quadrants sharing the middle lines; child lists of this level start at baseSlot.
+        long mx = box.MinX + box.Width / 2, my = box.MinY + box.Height / 2;
+        Span<Box2L> quads = [new(box.MinX, box.MinY, mx, my), new(mx, box.MinY, box.MaxX, my),
+                             new(box.MinX, my, mx, box.MaxY), new(mx, my, box.MaxX, box.MaxY)];
+        int baseSlot = 4 * (depth + 1);
+        int s = ++w.Stamp;
+        for (int j = 0; j < 4; j++)
+        {
+            var childEdges = w.Edges[baseSlot + j];
+            var childRings = w.Rings[baseSlot + j];
+            var marks = w.Marks[j];
+            childEdges.Clear();
+            childRings.Clear();
+            foreach (int e in edges)
+            {
+                if (!Touches(w.Ax[e], w.Ay[e], w.Bx[e], w.By[e], quads[j]))
+                    continue;
+                childEdges.Add(e);
+                int r = w.EdgeRing[e];
+                if (marks[r] != s)
+                {
+                    marks[r] = s;
+                    childRings.Add(r);
+                }
+            }
+        }
+
+        int result = int.MinValue;
+        for (int j = 0; j < 4; j++)
+        {
+            // The recursion into earlier quadrants restamps the marks, so they are restored first.
+            if (j > 0)
+                s = RestoreMarks(w, baseSlot, j);
+            long sum = above;
+            foreach (int r in rings)
+                if (w.Marks[j][r] != s)
+                    sum += WindingAt(w, r, quads[j].MinX, quads[j].MinY);
+            int v = Node(w, quads[j], depth + 1, sum, w.Edges[baseSlot + j], w.Rings[baseSlot + j]);
+            if (v == int.MinValue || (j > 0 && v != result))
+                return int.MinValue;
+            result = v;
+        }
+        return result;
+    }
+
+    /// <summary>
     /// Stamps the rings of the child lists <paramref name="from"/>..3 at
     /// <paramref name="baseSlot"/> with a fresh stamp in their quadrant marks and returns it.
     /// </summary>

@@ -88,7 +88,7 @@ public sealed class Contour
     /// </summary>
     /// <param name="materialOnLeft">Which side the material is on along the travel direction: left for an exterior
     /// loop, right for a hole.</param>
-    public List<Point2D> Flatten(double tolerance, bool materialOnLeft)
+    public List<Point2D> Flatten(double tolerance, bool materialOnLeft = true)
     {
         // Each segment appends everything except its own start, so the first start is seeded here
         // once.

@@ -47,7 +47,7 @@ public static partial class ConvexDecomposition
         subject.Add(ClipperAdapter.ToPath64(ccw));
         // Clipper2 reports failure through its result code; an empty solution is treated as a
         // failure too.
-        if (Clipper2Lib.Clipper.Triangulate(subject, out Clipper2Lib.Paths64 solution, true) != Clipper2Lib.TriangulateResult.Success || solution.Count == 0)
+        if (Clipper2Lib.Clipper.Triangulate(subject, out Clipper2Lib.Paths64 solution, true) != Clipper2Lib.TriangulateResult.success || solution.Count == 0)
         {
             return null;
         }
@@ -171,6 +171,21 @@ public static partial class ConvexDecomposition
         }
 
         return ConvexHull.Compute(sums);
+    }
+
+    /// <summary>Index of the lowest vertex (smallest Y, then smallest X).</summary>
+    private static int Lowest(ReadOnlySpan<Point2L> p)
+    {
+        int best = 0;
+        for (int i = 1; i < p.Length; i++)
+        {
+            if (p[i].Y < p[best].Y || (p[i].Y == p[best].Y && p[i].X < p[best].X))
+            {
+                best = i;
+            }
+        }
+
+        return best;
     }
 
     // With A's edges sorted by direction, the direction-sorted edges of aⱼ⊕B are just A's sorted

@@ -42,11 +42,6 @@ public static class PolygonOps
     [ThreadStatic]
     private static Clipper64? _threadClipper;
 
-    // Stejný důvod jako pool clipperu: RectClip64 se pro každé okolí jen
-    // resetuje na nový obdélník.
-    [ThreadStatic]
-    private static RectClip64? _threadRectClip;
-
     [ThreadStatic]
     private static Path64? _threadPathBuffer;
 
@@ -499,12 +494,8 @@ public static class PolygonOps
             return result;
         }
 
-        // The RectClip64 is per-thread and reset to the current rectangle before use; the
-        // constructor's rectangle only matters on first creation.
-        var rc = _threadRectClip ??= new RectClip64(rect);
-        rc.Reset(rect);
         // The scratch path is reused for every ring that needs clipping; it is cleared before each
-        // fill, and ExecutePath writes into result, so buffer contents never leak into the output.
+        // fill, and RectClip's output is added to result, so buffer contents never leak into the output.
         var buffer = _threadPathBuffer ??= new Path64();
 
         void AddRing(Polygon ring, long dx, long dy)
@@ -544,7 +535,7 @@ public static class PolygonOps
                 buffer.Add(new Point64(p.X + dx, p.Y + dy));
             }
 
-            rc.ExecutePath(buffer, result);
+            result.AddRange(Clipper.RectClip(rect, buffer));
         }
 
         foreach (int i in indices)

@@ -3,7 +3,7 @@ using PelmeTix.Localization;
 namespace PelmeTix.Geometry;
 
 /// <summary>Rotace a zrcadlení spolu s posunem v Long koordinátách mřížky.</summary>
-public readonly record struct Transform2D(double AngleDegrees, MirrorMode Mirror, long OffsetX, long OffsetY)
+public readonly record struct Transform2D(double AngleDegrees, MirrorMode Mirror = MirrorMode.None, long OffsetX = 0, long OffsetY = 0)
 {
     public static Transform2D Identity => default;
 

@@ -9,7 +9,7 @@ using PelmeTix.Geometry;
 using PelmeTix.Localization;
 using PelmeTix.Licensing;
 using PelmeTix.Nesting;
-using L = PelmeTix.Localization.Loc;
+using L = PelmeTix.Localization.L;
 using PelmeTix.Persistence;
 
 namespace PelmeTix.App;
