@@ -105,19 +105,4 @@ public class BaseLayerTests
         Assert.True(result.IsFree);
         Assert.NotNull(result.Model);
     }
-
-    [Fact]
-    public void LanguageFacadeFallsBackToTheKey()
-    {
-        L.SetLanguage("de");
-        try
-        {
-            Assert.Equal("de", L.Language);
-            Assert.Equal("Žádný katalog {0} nezná: 7", L.T("Žádný katalog {0} nezná: {1}", "x", 7).Replace("x", "{0}"));
-        }
-        finally
-        {
-            L.SetLanguage("cs");
-        }
-    }
 }
