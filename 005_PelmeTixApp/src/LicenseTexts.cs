@@ -13,11 +13,11 @@ public static class LicenseTexts
     /// </summary>
     public static string Headline(LicenseStatus s) => s.Mode switch
     {
-        LicenseMode.Valid => L.T("Licence je aktivní."),
+        LicenseMode.Licensed => L.T("Licence je aktivní."),
         LicenseMode.Trial => L.T("Zkušební verze – zbývá dní: {0}.", s.TrialDaysLeft),
         LicenseMode.TrialExpired => L.T("Zkušební doba skončila."),
         LicenseMode.Expired => L.T("Platnost licence skončila."),
-        LicenseMode.Disabled => L.T("Licence je pozastavená nebo zrušená. Kontaktujte prosím podporu."),
+        LicenseMode.Suspended => L.T("Licence je pozastavená nebo zrušená. Kontaktujte prosím podporu."),
         _ => L.T("Licenci je potřeba ověřit online – připojte počítač k internetu a klikněte na Ověřit online."),
     };
 
@@ -26,7 +26,7 @@ public static class LicenseTexts
     /// </summary>
     public static string Explanation(LicenseStatus s) => s.Mode switch
     {
-        LicenseMode.Valid => "",
+        LicenseMode.Licensed => "",
         LicenseMode.Trial => L.T("Všechny funkce včetně exportu jsou dostupné. Pro další používání aktivujte licenční klíč."),
         _ => L.T("Program funguje dál, ale export DXF, protokoly a CSV vyžadují platnou licenci."),
     };
@@ -37,7 +37,7 @@ public static class LicenseTexts
     /// </summary>
     public static string TitleSuffix(LicenseStatus s) => s.Mode switch
     {
-        LicenseMode.Valid => "",
+        LicenseMode.Licensed => "",
         LicenseMode.Trial => " " + L.T("[zkušební verze, zbývá dní: {0}]", s.TrialDaysLeft),
         _ => " " + L.T("[bez platné licence]"),
     };

@@ -389,7 +389,7 @@ public sealed partial class MainViewModel : ObservableObject
     public async Task CheckForUpdateAsync(bool manual)
     {
         if (_updateBusy) return;
-        var active = License.Status.Mode == LicenseMode.Active;
+        var active = License.Status.Mode == LicenseMode.Licensed;
         // Automatic checks are skipped when disabled, without an active license, during nesting,
         // or before the next allowed time. Manual checks always go on.
         if (!manual && (!_settings.AutoUpdates || !active || IsNesting || DateTimeOffset.UtcNow < _nextAutoUpdateCheck))

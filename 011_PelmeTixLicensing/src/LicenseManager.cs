@@ -156,11 +156,11 @@ public sealed class LicenseManager
             return new UpdateCheckResult(UpdateState.Error, null, "invalid_offer");
         if (!UpdateVersion.IsNewer(offer.Version, _appVersion))
             return new UpdateCheckResult(UpdateState.UpToDate, offer);
-        // A newer version is still Blocked when updates are not allowed, the URL is missing or the
+        // A newer version is still NotEntitled when updates are not allowed, the URL is missing or the
         // hash is not a valid SHA-256 string.
         var usable = offer.UpdateAllowed && !string.IsNullOrWhiteSpace(offer.DownloadUrl) &&
                      UpdateDownloader.IsSha256(offer.Sha256);
-        return new UpdateCheckResult(usable ? UpdateState.Available : UpdateState.Blocked, offer);
+        return new UpdateCheckResult(usable ? UpdateState.Available : UpdateState.NotEntitled, offer);
     }
 
     /// <summary>

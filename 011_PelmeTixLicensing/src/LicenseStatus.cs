@@ -1,6 +1,6 @@
 namespace PelmeTix.Licensing;
 
-public enum LicenseMode { Licensed, Trial, Expired, Suspended, VerificationRequired }
+public enum LicenseMode { Licensed, Trial, TrialExpired, Expired, Suspended, VerificationRequired }
 
 /// <summary>
 /// Trial days left are zero whenever a token is present; the count only matters in trial or expired
