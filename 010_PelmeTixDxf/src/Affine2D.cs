@@ -87,19 +87,19 @@ internal readonly record struct Affine2D(double M11, double M12, double M21, dou
         else
         {
             // With a negative determinant, both components are negated before Atan2, and the
-            // result is reported with XYMirror.
+            // result is reported as a mirror of the X axis, applied before the rotation.
             angleRad = Math.Atan2(-M21, -M11);
-            mirror = MirrorMode.XYMirror;
+            mirror = MirrorMode.Horizontal;
         }
 
-        // Atan2 keeps AngleDeg within [-180, 180]. Tx and Ty pass through unchanged because
+        // Atan2 keeps AngleDegrees within [-180, 180]. Tx and Ty pass through unchanged because
         // translation is applied after the linear part.
         similarity = new Similarity2D(
-            AngleDeg: angleRad * 180.0 / Math.PI,
+            AngleDegrees: angleRad * 180.0 / Math.PI,
             Mirror: mirror,
             Scale: absDet,
-            Tx: Tx,
-            Ty: Ty);
+            OffsetX: Tx,
+            OffsetY: Ty);
         return true;
     }
 }

@@ -125,7 +125,7 @@ public static class CommonLines
         {
             lines[i] = [];
             var bb = ccw[i].Bounds;
-            bounds[i] = (bb.minX, bb.minY, bb.maxX, bb.maxY);
+            bounds[i] = (bb.MinX, bb.MinY, bb.MaxX, bb.MaxY);
             if (!ccw[i].IsClosed) continue;
             var segs = ccw[i].Segments;
             for (int s = 0; s < segs.Count; s++)

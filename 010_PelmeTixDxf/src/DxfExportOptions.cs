@@ -24,7 +24,7 @@ public sealed record DxfExportOptions
     public static DxfExportOptions CypCut { get; } = new()
     {
         Version = DxfVersion.AutoCad2000,
-        Mode = DxfSheetLayoutMode.OneFilePerSheet,
+        Mode = DxfSheetLayoutMode.Block,
         IncludeSheetBoundary = false,
         IncludeMargin = false,
         IncludeLabels = false,
@@ -173,4 +173,42 @@ public sealed record DxfExportOptions
     /// Font used for engrave text when <see cref="EngraveAsText"/> is on.
     /// </summary>
     public string TextFont { get; init; } = "romans.shx";
+}
+
+/// <summary>AutoCAD release whose DXF format the export writes.</summary>
+public enum DxfVersion
+{
+    AutoCad2000,
+    R12,
+    R14,
+    R2004,
+    R2007,
+    R2010,
+    R2013,
+    R2018,
+}
+
+/// <summary>Unit of the exported coordinates (and of $INSUNITS).</summary>
+public enum DxfUnits
+{
+    Millimeters,
+    /// <summary>Micrometres: coordinates are written 1000 times larger.</summary>
+    Microns,
+}
+
+/// <summary>How the selected sheets are split into files. Stored by name in the settings.</summary>
+public enum DxfSheetLayoutMode
+{
+    /// <summary>One file per sheet, each sheet in its own frame from the origin.</summary>
+    Block,
+    /// <summary>One file with the sheets side by side, <see cref="DxfExportOptions.SheetSpacingMm"/> apart.</summary>
+    AllSheetsInOneFile,
+}
+
+/// <summary>Text engraved on each part (in the order of the app's choice list).</summary>
+public enum EngraveLabelContent
+{
+    Name,
+    NameAndNumber,
+    NumberOnly,
 }

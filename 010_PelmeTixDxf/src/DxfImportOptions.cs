@@ -13,7 +13,7 @@ namespace PelmeTix.Dxf
         public DrawingUnits Units { get; init; }
 
         /// <summary>Unit used when the file records none ($INSUNITS = 0). Millimetres by default.</summary>
-        public DrawingUnits FallbackUnits { get; init; } = DrawingUnits.Millimeters;
+        public DrawingUnits FallbackUnits { get; init; } = DrawingUnits.Millimetres;
 
         /// <summary>Chordal deviation of a polygonalized arc.</summary>
         public double ArcToleranceMm { get; init; } = 0.01;
@@ -77,5 +77,20 @@ namespace PelmeTix.Dxf
         /// variants with "with" instead of changing it.
         /// </summary>
         public static DxfImportOptions Default { get; } = new();
+    }
+}
+
+namespace PelmeTix.Dxf
+{
+    /// <summary>Unit of drawing coordinates. Stored by name in the settings.</summary>
+    public enum DrawingUnits
+    {
+        /// <summary>Taken from the drawing itself ($INSUNITS), else <see cref="DxfImportOptions.FallbackUnits"/>.</summary>
+        Auto,
+        Millimetres,
+        Centimeters,
+        Meters,
+        Inches,
+        Feet,
     }
 }

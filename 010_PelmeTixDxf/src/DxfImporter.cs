@@ -268,7 +268,7 @@ public static class DxfImporter
     {
         // An explicit unit choice overrides the header completely, including a header that does
         // declare units.
-        if (options.Units != DrawingUnits.FromDrawing)
+        if (options.Units != DrawingUnits.Auto)
             return (ScaleOf(options.Units), Describe(options.Units) + L.T(" (zadáno)"));
 
         switch (doc.Header.InsUnits)

@@ -115,3 +115,49 @@ public sealed record GCodeExportOptions
             _ => Marking,
         };
 }
+
+/// <summary>Kind of cut, each with its own technology (<see cref="GCodeExportOptions.For"/>).</summary>
+public enum GCodeCutKind
+{
+    Outer,
+    Hole,
+    SmallHole,
+    Line,
+    CommonLine,
+    Marking,
+}
+
+/// <summary>Who applies the kerf: the program (off in the controller) or the controller (G41/G42).</summary>
+public enum GCodeCompensation
+{
+    Off,
+    Controller,
+}
+
+/// <summary>Shape of the lead-in.</summary>
+public enum GCodeLeadType
+{
+    /// <summary>A straight line perpendicular to the contour.</summary>
+    Linear,
+    /// <summary>An arc tangent to the contour.</summary>
+    Arc,
+}
+
+/// <summary>Order of the parts in the program (in the order of the app's choice list).</summary>
+public enum GCodeCutOrder
+{
+    /// <summary>Zig-zag strips along the gravity.</summary>
+    Strips,
+    /// <summary>Always the nearest part next.</summary>
+    Classical,
+    AsNested,
+}
+
+/// <summary>Sheet corner of the program origin (in the order of the app's choice list).</summary>
+public enum GCodeOrigin
+{
+    LowerLeft,
+    TopLeft,
+    BottomRight,
+    TopRight,
+}

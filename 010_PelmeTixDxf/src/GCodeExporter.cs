@@ -60,7 +60,7 @@ public static class GCodeExporter
             (IEnumerable<Contour>)[Contour.Circle(new Point2D(40, 40), 20), Contour.Circle(new Point2D(95, 40), 3)],
             0.01);
         var part = Part.Create(L.T("Příruba"), geometry, quantity: 2, colorArgb: 0xFF4A90D9);
-        var stock = SheetStock.Create(300, 200, 3, "S235", ordinal: 0);
+        var stock = SheetStock.Create(300, 200, 3, "S235");
         var sheet = SheetLayout.Create(stock.Id) with
         {
             Placements =
@@ -484,7 +484,7 @@ public static class GCodeExporter
                 var text = options.EngraveLabelContent switch
                 {
                     EngraveLabelContent.NameAndNumber => $"{part.Name} {number}",
-                    EngraveLabelContent.Number => number.ToString(CultureInfo.InvariantCulture),
+                    EngraveLabelContent.NumberOnly => number.ToString(CultureInfo.InvariantCulture),
                     _ => part.Name,
                 };
                 foreach (var contour in DxfExporter.EngravedLabel(part.Geometry, placement, text, labels))

@@ -222,7 +222,7 @@ internal static class GCodeGeometry
     /// </summary>
     static bool KeepsDistance(IReadOnlyList<CurveSegment> original, List<CurveSegment> path, double distance)
     {
-        var inner = new Contour(original);
+        var inner = new Contour(original, isClosed: true);
         var (xMin, yMin, xMax, yMax) = inner.Bounds;
         double probeDistance = distance - 2e-3;
         foreach (var segment in path)
@@ -398,7 +398,7 @@ internal static class GCodeGeometry
     /// </summary>
     public static List<CurveSegment> OffsetByPolygon(IReadOnlyList<CurveSegment> segs, double left, Point2D near)
     {
-        var contour = new Contour(segs);
+        var contour = new Contour(segs, isClosed: true);
         bool counterClockwise = contour.IsCounterClockwise;
         // The outward direction depends on winding: on a counterclockwise contour, left of travel
         // is inside.
@@ -413,7 +413,7 @@ internal static class GCodeGeometry
         long distance = GeoUnits.ToInternal(double.Abs(left)) * (outward ? 1 : -1);
         // Only the outer ring of the largest resulting shape is kept; if an inward offset split
         // the shape, the smaller pieces are dropped.
-        var grown = PolygonOps.Offset(new Shape(polygon.WithCounterClockwiseOrientation()), distance, tolerance: 10)
+        var grown = PolygonOps.Offset(new Shape(polygon.WithCounterClockwiseOrientation()), distance, arcTolerance: 10)
             .Select(s => s.Rings.First()).OrderByDescending(r => r.Area).FirstOrDefault();
         if (grown is null || grown.Count < 3)
         {

@@ -215,6 +215,8 @@ public sealed record GCodePost
 
     internal string Length(double mm) => Number(Inches ? mm / 25.4 : mm, Decimals);
 
+    internal string Number(double value) => Number(value, Decimals);
+
     internal string Number(double value, int decimals)
     {
         var v = Math.Round(value, Math.Clamp(decimals, 0, 8), MidpointRounding.AwayFromZero);
@@ -250,4 +252,26 @@ public sealed record GCodePost
 
         return sb.ToString();
     }
+}
+
+/// <summary>How comments are written (in the order of the post editor's list).</summary>
+public enum GCodeCommentStyle
+{
+    Parentheses,
+    Semicolon,
+    /// <summary>No comments.</summary>
+    None,
+}
+
+/// <summary>How arcs are written (in the order of the post editor's list).</summary>
+public enum GCodeArcFormat
+{
+    /// <summary>G2/G3 with I J relative to the start.</summary>
+    Center,
+    /// <summary>G2/G3 with I J absolute.</summary>
+    CenterAbsolute,
+    /// <summary>G2/G3 with R.</summary>
+    Radius,
+    /// <summary>Only G1 lines.</summary>
+    Lines,
 }

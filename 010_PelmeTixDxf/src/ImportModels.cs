@@ -83,3 +83,11 @@ public sealed record DxfImportResult(
     /// </summary>
     public IEnumerable<ImportIssue> AllIssues => Issues.Concat(Parts.SelectMany(p => p.Issues));
 }
+
+/// <summary>How serious an import issue is; only <see cref="Error"/> fails a part.</summary>
+public enum ImportSeverity
+{
+    Info,
+    Warning,
+    Error,
+}

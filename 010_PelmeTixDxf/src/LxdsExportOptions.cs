@@ -124,3 +124,27 @@ public sealed record LxdsExportOptions {
     /// <summary>Lead-in/out placement mode.</summary>
     public LeadPlacement LeadPlacement { get; init; }
 }
+
+/// <summary>Order in which the parts of a sheet are cut; holes always before their outline.</summary>
+public enum CutOrder
+{
+    /// <summary>Inner parts first, otherwise as nested.</summary>
+    HolesBeforeOuter,
+    BottomToTop,
+    TopToBottom,
+    LeftToRight,
+    RightToLeft,
+    CenterOut,
+    EdgesIn,
+}
+
+/// <summary>Where on a contour the lead-in starts.</summary>
+public enum LeadPlacement
+{
+    /// <summary>On the longest segment.</summary>
+    Auto,
+    /// <summary>Preferably on a straight segment.</summary>
+    Flat,
+    /// <summary>Preferably on an arc.</summary>
+    Radius,
+}

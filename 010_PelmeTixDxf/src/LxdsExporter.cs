@@ -143,7 +143,7 @@ public static class LxdsExporter
         // The inside-out order is depth first, then original index, which keeps the output stable
         // across runs.
         units = units.OrderByDescending(u => u.depth).ThenBy(u => u.key).ToList();
-        if (options.CutOrder != CutOrder.InsideOut && units.Count > 1)
+        if (options.CutOrder != CutOrder.HolesBeforeOuter && units.Count > 1)
         {
             // Cutting order: the depth stays the major criterion (inner first), the chosen
             // direction sorts inside it; the centre is the bounding-box centre of the unit.
@@ -1147,11 +1147,9 @@ public static class LxdsExporter
                     var sheetArc = (ArcSegment)cut.Contour.Segments[0];
                     var localArc = (ArcSegment)local.Segments[0];
                     var p = Apply(inverse, sheetArc.PointAt(l.Position));
-                    var moved = l;
                     // The lead angle is measured again on the local circle, because rotation and
                     // mirroring change the angle of the same point.
-                    moved.Position = Math.Atan2(p.Y - localArc.Center.Y, p.X - localArc.Center.X);
-                    lead = moved;
+                    lead = l with { Position = Math.Atan2(p.Y - localArc.Center.Y, p.X - localArc.Center.X) };
                 }
                 var joints = cut.ManualJoints?.Select(j => Apply(inverse, j)).ToList();
                 items.Add((cut with { ManualJoints = joints }, local, lead));

@@ -123,10 +123,10 @@ public static class NfbImporter
                     // Solid Edge udává natočení v radiánech; zaokrouhlení po převodu na stupně potlačí šum převodu.
                     double rot = Math.Round(Attr(p, "angle") * 180 / Math.PI, 6);
                     var m = string.Equals((string?)p.Attribute("IsMirrored"), "True", StringComparison.OrdinalIgnoreCase)
-                        ? MirrorMode.Mirrored : MirrorMode.Identity;
+                        ? MirrorMode.Horizontal : MirrorMode.None;
                     // Referenční bod dílu (levý dolní roh vnějšího obrysu) se natočí a zrcadlí spolu s dílem
                     // a připočte se k poloze udané relativně k plechu.
-                    var refPoint = Similarity2D.FromPlacement(rot, m).Apply(src.Ref);
+                    var refPoint = Similarity2D.FromPlacement(rot, m, 0, 0).Apply(src.Ref);
                     placements.Add(Placement.Create(src.Part.Id,
                         Attr(p, "refX") - rx + refPoint.X, Attr(p, "refY") - ry + refPoint.Y, rot, m));
                 }
@@ -175,11 +175,11 @@ public static class NfbImporter
     /// </summary>
     private static RotationPolicy RotationFrom(List<double> angles)
     {
-        if (angles.Count == 0 || angles.Any(a => a < 0)) return RotationPolicy.Default with { Mode = RotationMode.FreeAndExplicit };
+        if (angles.Count == 0 || angles.Any(a => a < 0)) return RotationPolicy.Default with { Mode = RotationMode.Free };
         var normalised = angles.Select(RotationPolicy.Normalize).Distinct().Order().ToList();
         if (normalised.Count == 1 && normalised[0] == 0) return RotationPolicy.Fixed;
         if (!normalised.Contains(0)) normalised.Insert(0, 0);
-        return RotationPolicy.Default with { Mode = RotationMode.Discrete, Angles = [.. normalised] };
+        return RotationPolicy.Default with { Mode = RotationMode.List, Angles = [.. normalised] };
     }
 
     private static IEnumerable<Contour> ShapeContours(XElement shape)
@@ -255,7 +255,7 @@ public static class NfbImporter
             }
             else segments.Add(new LineSegment(a, b));
         }
-        return new Contour(segments, isSimple: true);
+        return new Contour(segments, isClosed: true);
     }
 
     private static bool IsTrue(XElement m, string name)

@@ -232,7 +232,7 @@ internal static class PartBuilder
                 foreach (var g in ShapeValidation.Validate(geometry.Shape, 0))
                 {
                     partIssues.Add(new ImportIssue(
-                        g.Kind <= GeometryIssueKind.Degenerate ? ImportSeverity.Error : ImportSeverity.Warning,
+                        g.Kind <= GeometryIssueKind.SelfIntersection ? ImportSeverity.Error : ImportSeverity.Warning,
                         g.Message,
                         name));
                 }

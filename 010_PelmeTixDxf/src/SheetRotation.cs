@@ -21,25 +21,25 @@ public static class SheetRotation
         return orientation switch
         {
             SheetOrientation.Landscape => stock.WidthMm < stock.HeightMm,
-            SheetOrientation.Portrait => stock.WidthMm > stock.HeightMm,
+            SheetOrientation.Vertical => stock.WidthMm > stock.HeightMm,
             _ => false
         };
     }
 
     /// <summary>
-    /// Direzione di impaccamento dopo la rotazione del foglio di 90°: BottomLeft diventa TopLeft,
-    /// TopLeft diventa TopRight, TopRight diventa BottomRight, le altre diventano BottomLeft.
+    /// Direzione di impaccamento dopo la rotazione del foglio di 90° (antioraria, come in
+    /// <see cref="Rotate"/>): Left diventa Bottom, Bottom diventa Right, Right diventa Top, Top
+    /// diventa Left.
     /// </summary>
     public static NestingGravity Rotated(NestingGravity gravity)
     {
-        // Applying this four times from BottomLeft returns to BottomLeft; any gravity not listed,
-        // including BottomRight, maps to BottomLeft.
+        // Applying this four times returns to the start.
         return gravity switch
         {
-            NestingGravity.BottomLeft => NestingGravity.TopLeft,
-            NestingGravity.TopLeft => NestingGravity.TopRight,
-            NestingGravity.TopRight => NestingGravity.BottomRight,
-            _ => NestingGravity.BottomLeft,
+            NestingGravity.Left => NestingGravity.Bottom,
+            NestingGravity.Bottom => NestingGravity.Right,
+            NestingGravity.Right => NestingGravity.Top,
+            _ => NestingGravity.Left,
         };
     }
 
@@ -246,13 +246,13 @@ public static ProjectState Rotate(ProjectState state, SheetOrientation orientati
         {
             // Fogli con linee comuni: export foglio per foglio, orientato in portrait.
             options = options with { AsNest = false };
-            orientation = SheetOrientation.Portrait;
+            orientation = SheetOrientation.Vertical;
         }
 
         if (options.AsNest)
         {
             // Nest unico in portrait: se più della metà dei fogli va ruotata si usa la gravità ruotata.
-            orientation = SheetOrientation.Portrait;
+            orientation = SheetOrientation.Vertical;
             var nestIndices = options.SheetIndices ?? [.. Enumerable.Range(0, state.Layout.Sheets.Count)];
             var rotatedCount = nestIndices.Count(i => i >= 0 && i < state.Layout.Sheets.Count
                 && state.FindSheetStock(state.Layout.Sheets[i].SheetStockId) is { } s
@@ -339,4 +339,14 @@ public static ProjectState Rotate(ProjectState state, SheetOrientation orientati
 
         return a;
     }
+}
+
+/// <summary>Orientation the exported sheets are turned to (in the order of the app's choice list). Stored by name in the settings.</summary>
+public enum SheetOrientation
+{
+    Unchanged,
+    /// <summary>Longer side along X.</summary>
+    Landscape,
+    /// <summary>Longer side along Y (portrait).</summary>
+    Vertical,
 }

@@ -26,7 +26,7 @@ public static class SvgExporter
     /// vytvoří dokument daného formátu, vykreslí plechy [create] a uloží je
     /// [filePath] s přidanou příponou [extension]. Používá jej i export do LightBurnu.
     /// </summary>
-    private static IReadOnlyList<string> ExportLayout(
+    internal static IReadOnlyList<string> ExportLayout(
         ProjectState state, string filePath, DxfExportOptions options,
         Func<double, double, DxfExportOptions, ILayoutWriter> create, string extension)
     {
@@ -100,6 +100,13 @@ public static class SvgExporter
         // border on every side.
         var shift = new Similarity2D(0, MirrorMode.None, 1, 1 - bounds.MinX, 1 - bounds.MinY);
         var doc = new SvgDocument(bounds.MaxX - bounds.MinX + 2, bounds.MaxY - bounds.MinY + 2, options);
+        WritePart(doc, geometry, shift, options);
+        Save(doc, filePath);
+    }
+
+    /// <summary>One part's contours, moved by <paramref name="shift"/>, into a document (SVG, DXF).</summary>
+    internal static void WritePart(ILayoutWriter doc, PartGeometry geometry, Similarity2D shift, DxfExportOptions options)
+    {
         // When HolesClockwise is not set, holes run opposite to the outer contour.
         bool outerCw = options.OuterClockwise, holeCw = options.HolesClockwise ?? !outerCw;
         // Cut lines and holes are written before the outer contour, so they are cut while the part
@@ -109,7 +116,6 @@ public static class SvgExporter
         doc.Contour("parts", Directed(geometry.Outer.Transformed(shift), outerCw));
         if (options.IncludeMarking)
             foreach (var c in geometry.Marking) doc.Contour("marking", c.Transformed(shift));
-        Save(doc, filePath);
     }
 
     /// <summary>
@@ -256,7 +262,7 @@ public static class SvgExporter
                 var text = options.EngraveLabelContent switch
                 {
                     EngraveLabelContent.NameAndNumber => $"{part.Name} {engraveIndex}",
-                    EngraveLabelContent.Number => engraveIndex.ToString(Inv),
+                    EngraveLabelContent.NumberOnly => engraveIndex.ToString(Inv),
                     _ => part.Name,
                 };
                 if (options.EngraveAsText)
@@ -296,7 +302,7 @@ public static class SvgExporter
     private static Contour Directed(Contour c, bool clockwise)
         => c.IsClosed && c.IsCounterClockwise == clockwise ? c.Reversed() : c;
 
-    private static void Save(ILayoutWriter doc, string path)
+    internal static void Save(ILayoutWriter doc, string path)
     {
         var full = Path.GetFullPath(path);
         var dir = Path.GetDirectoryName(full);
@@ -307,8 +313,7 @@ public static class SvgExporter
         var temp = full + ".tmp";
         try
         {
-            // The file is written as UTF-8 without a byte-order mark.
-            File.WriteAllText(temp, doc.ToString(), new UTF8Encoding(false));
+            File.WriteAllBytes(temp, doc.ToBytes());
             File.Move(temp, full, overwrite: true);
         }
         catch
@@ -493,11 +498,14 @@ public static class SvgExporter
         }
     }
 
-    private interface ILayoutWriter
+    internal interface ILayoutWriter
     {
         void Contour(string layer, Contour c);
         void Polyline(string layer, IReadOnlyList<Point2D> points, double offsetX);
         void Text(string layer, string text, Point2D position, double height, bool centered = false);
+
+        /// <summary>The file content; text documents are written as UTF-8 without a byte-order mark.</summary>
+        byte[] ToBytes() => new UTF8Encoding(false).GetBytes(ToString()!);
     }
 
     internal static IReadOnlyList<string> ExportLightBurn(ProjectState state, string filePath, DxfExportOptions options)

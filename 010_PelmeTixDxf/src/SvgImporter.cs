@@ -220,14 +220,14 @@ public static partial class SvgImporter
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
             issues.Add(new(ImportSeverity.Error, L.T("Neočekávaná chyba při zpracování výkresu: {0}", ex.Message)));
-            return new DxfImportResult(filePath, Array.Empty<ImportedPart>(), issues, SourceUnits: "?", UnitsPerPixel: 1);
+            return new DxfImportResult(filePath, Array.Empty<ImportedPart>(), issues, UnitsDescription: "?", ScaleToMillimeters: 1);
         }
 
         static double PolyArea(Contour c)
         {
             // The area comes from the shoelace formula over the flattened outline, with chords of
             // at least 0.1 mm.
-            var poly = c.Flatten(minChordLength: 0.1, closed: true);
+            var poly = c.Flatten(tolerance: 0.1);
             double area = 0;
             for (int i = 0, j = poly.Count - 1; i < poly.Count; j = i++)
                 area += poly[j].X * poly[i].Y - poly[i].X * poly[j].Y;
@@ -236,7 +236,7 @@ public static partial class SvgImporter
     }
 
     private static DxfImportResult Failed(string path, string message) =>
-        new(path, Array.Empty<ImportedPart>(), [new ImportIssue(ImportSeverity.Error, message)], SourceUnits: "?", UnitsPerPixel: 1);
+        new(path, Array.Empty<ImportedPart>(), [new ImportIssue(ImportSeverity.Error, message)], UnitsDescription: "?", ScaleToMillimeters: 1);
 
     /// <summary>
     /// Rozhodne, které plochy se nebudou řezat, ale gravírovat: obrys uvnitř jiného obrysu té samé vrstvy, která je zase
@@ -252,7 +252,7 @@ public static partial class SvgImporter
         var layers = closed.Select(c => c.Layer).Distinct().ToList();
         if (layers.Count >= 2 && closed.Count <= MaxLayerAnalysis)
         {
-            var polys = closed.Select(c => c.Flatten(minChordLength: 0.1, closed: true)).ToList();
+            var polys = closed.Select(c => c.Flatten(tolerance: 0.1)).ToList();
             var boxes = closed.Select(c => c.Bounds).ToList();
             var area = boxes.Select(b => (b.MaxX - b.MinX) * (b.MaxY - b.MinY)).ToList();
             var order = Enumerable.Range(0, closed.Count).OrderByDescending(k => area[k]).ToList();
@@ -432,7 +432,7 @@ public static partial class SvgImporter
 
         double toMmX, toMmY;
         string source;
-        if (options.Units != DrawingUnits.Millimeters)
+        if (options.Units != DrawingUnits.Auto)
         {
             // These are millimetres per drawing unit. A unit set by the user overrides whatever
             // the file states.
@@ -737,7 +737,7 @@ public static partial class SvgImporter
         if (segs.Count == 0)
             return;
         if (closed && segs.Count >= 1)
-            ctx.ClosedContours.Add(new Contour(segs, closed: true));
+            ctx.ClosedContours.Add(new Contour(segs, isClosed: true));
         else
             ctx.OpenSegments.AddRange(segs);
     }
@@ -784,7 +784,7 @@ public static partial class SvgImporter
         if (Math.Abs(rx - ry) <= 1e-12 * Math.Max(rx, ry) && m.TryGetSimilarity(out var sim))
         {
             var arc = new ArcSegment(new Point2D(cx, cy), rx, 0, 2 * Math.PI).Transformed(sim);
-            ctx.ClosedContours.Add(new Contour([arc], closed: true));
+            ctx.ClosedContours.Add(new Contour([arc], isClosed: true));
             return;
         }
         double tol = LocalTolerance(m, ctx);
@@ -1041,6 +1041,9 @@ public static partial class SvgImporter
 
         public Dictionary<string, int> Ignored { get; } = new(StringComparer.Ordinal);
 
+        /// <summary>Declarations of the <c>.class</c> rules in the document's <c>&lt;style&gt;</c> elements.</summary>
+        public Dictionary<string, string> ClassStyles { get; } = new(StringComparer.Ordinal);
+
         public Context(DxfImportOptions options, List<ImportIssue> issues, XDocument doc)
         {
             Options = options;
@@ -1052,6 +1055,8 @@ public static partial class SvgImporter
                 string? id = Attr(e, "id");
                 if (id is { Length: > 0 })
                     Ids.TryAdd(id, e);
+                if (e.Name.LocalName == "style")
+                    AddClassStyles(e.Value, ClassStyles);
             }
         }
         public DxfImportOptions Options { get; }

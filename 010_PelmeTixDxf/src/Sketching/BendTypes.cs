@@ -185,3 +185,18 @@ public sealed record BendSimulationResult(BendCollision? Collision)
     /// <summary>True when no collision was found.</summary>
     public bool IsFree => Collision is null;
 }
+
+/// <summary>Side a bend folds to.</summary>
+public enum BendDirection
+{
+    Up,
+    Down,
+}
+
+/// <summary>Problem found when unfolding a bent part.</summary>
+public enum BendIssue
+{
+    CountMismatch,
+    AngleOutOfRange,
+    LegTooShort,
+}

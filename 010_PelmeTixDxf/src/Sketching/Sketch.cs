@@ -19,6 +19,8 @@ public sealed record Sketch
 
     public Sketch AddRange(IEnumerable<SketchEntity> e) => this with { Entities = Entities.AddRange(e) };
 
+    public Sketch Remove(Guid id) => Remove([id]);
+
     public Sketch Remove(IEnumerable<Guid> ids)
     {
         // Duplicate ids collapse in the set, and ids not present are ignored.

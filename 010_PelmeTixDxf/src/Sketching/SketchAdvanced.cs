@@ -558,7 +558,7 @@ public static class SketchAdvanced
                 _ => new Point2D(0, (lo.Y + hi.Y - glo.Y - ghi.Y) / 2)
             };
             if (d.Length > 1e-12)
-                s = SketchOps.Move(s, group, d, detach: false);
+                s = SketchOps.Move(s, group, d, copy: false);
         }
         return s;
     }
@@ -652,4 +652,23 @@ public static class SketchAdvanced
     }
 
     #endregion
+}
+
+/// <summary>Boolean operation on closed shapes.</summary>
+public enum SketchBoolean
+{
+    Union,
+    Difference,
+    Intersection,
+}
+
+/// <summary>Edge or centre line selected items are aligned to.</summary>
+public enum SketchAlign
+{
+    Left,
+    CenterHorizontal,
+    Right,
+    Top,
+    CenterVertical,
+    Bottom,
 }

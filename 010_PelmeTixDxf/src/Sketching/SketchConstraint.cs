@@ -65,3 +65,21 @@ public sealed record SketchConstraint(ConstraintKind Kind)
         _ => "?"
     };
 }
+
+/// <summary>Kind of a <see cref="SketchConstraint"/>. Names are stored in DXF XDATA (<see cref="SketchDxf"/>).</summary>
+public enum ConstraintKind
+{
+    Coincident,
+    PointOnCurve,
+    Horizontal,
+    Vertical,
+    Parallel,
+    Perpendicular,
+    Collinear,
+    Tangent,
+    Equal,
+    Concentric,
+    Midpoint,
+    Symmetric,
+    Fix,
+}

@@ -195,3 +195,14 @@ public sealed record SketchDimension(
         Extend(Location, ref minX, ref minY, ref maxX, ref maxY);
     }
 }
+
+/// <summary>What a <see cref="SketchDimension"/> measures.</summary>
+public enum DimensionKind
+{
+    Horizontal,
+    Vertical,
+    Aligned,
+    Radius,
+    Diameter,
+    Angle,
+}

@@ -619,7 +619,7 @@ public static class SketchDxf
         using var stream = new MemoryStream(ToBytes(cad));
         // The sketch is always in millimetres, and open cut lines are allowed so unclosed cuts are
         // not lost.
-        var result = DxfImporter.Import(stream, name, (options ?? DxfImportOptions.Default) with { Units = DrawingUnits.Millimeters, OpenCutLines = true });
+        var result = DxfImporter.Import(stream, name, (options ?? DxfImportOptions.Default) with { Units = DrawingUnits.Millimetres, OpenCutLines = true });
         if (engraved) result = result with { Issues = [.. result.Issues, new ImportIssue(ImportSeverity.Info, L.T("Výkres neměl řezný obrys (jen gravírování) – tvary se použily jako obrys dílu."))] };
         return WithColors(result, cad);
     }

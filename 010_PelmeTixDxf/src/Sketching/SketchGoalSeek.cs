@@ -121,3 +121,14 @@ public static class SketchGoalSeek
         return best;
     }
 }
+
+/// <summary>Quantity a goal seek drives to its target.</summary>
+public enum GoalQuantity
+{
+    /// <summary>Area of the closed cut outline.</summary>
+    Area,
+    /// <summary>Bounding rectangle of the cut outline.</summary>
+    Rectangle,
+    /// <summary>Value of a chosen dimension.</summary>
+    Value,
+}

@@ -372,3 +372,11 @@ public sealed record SketchArc(Point2D Center, double Radius, double StartAngle,
         return new SketchArc(center.Value, radius, newStart, 2 * Math.PI - endSweep);
     }
 }
+
+/// <summary>Role of a sketch entity: cut, engraved (marking), or a construction aid that is never exported.</summary>
+public enum SketchLayer
+{
+    Cut,
+    Construction,
+    Marking,
+}

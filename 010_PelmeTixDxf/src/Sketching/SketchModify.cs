@@ -30,7 +30,7 @@ public static class SketchModify
             return null;
         }
         // po ořezu se pročistí vazby a upravené úsečky se znovu provážou s okolím
-        return SketchRelations.AutoRelate(SketchSolver.Prune(sketch.Replace(k1).Replace(k2)), first, second);
+        return SketchRelations.AutoRelate(SketchSolver.Prune(sketch.Replace(k1).Replace(k2)), [first, second]);
     }
 
     // část úsečky na straně výběru od průsečíku
@@ -120,7 +120,7 @@ public static class SketchModify
                     var first = new SketchArc(c.Center, c.Radius, ang, Math.PI) { Id = c.Id, Layer = c.Layer };
                     var second = new SketchArc(c.Center, c.Radius, ang + Math.PI, Math.PI) { Layer = c.Layer };
                     return SketchRelations.AutoRelate(sketch.Replace(first).Add(second)
-                        .AddConstraint(new SketchConstraint(ConstraintKind.Equal) { E1 = c.Id, E2 = second.Id }), c.Id, second.Id);
+                        .AddConstraint(new SketchConstraint(ConstraintKind.Equal) { E1 = c.Id, E2 = second.Id }), [c.Id, second.Id]);
                 }
 
             default:

@@ -89,7 +89,7 @@ public static class SketchOps
             if (entity is not SketchLine line) continue;
             // Only lines on the part layer, or filled ones, count as corner sides. Other lines can
             // meet at the same point without blocking a fillet or chamfer.
-            if (line.Layer != PartLayer.Part && !line.Fill) continue;
+            if (line.Layer != SketchLayer.Cut && !line.Fill) continue;
             if (within is not null && !within.Contains(line.Id)) continue;
             // A line that has both ends at the corner is listed once, by its A end.
             if ((line.A - corner).Length <= tolerance) lines.Add((line, line.B));
@@ -884,7 +884,7 @@ public static class SketchOps
                 driven.Add(c2.Id);
             }
         // The copied size dimension would fight the equal constraint, so it only reports the size.
-        foreach (SketchDimension dim in [.. after.Entities.OfType<SketchDimension>().Where(d => !known.Contains(d.Id))])
+        foreach (SketchDimension dim in after.Entities.OfType<SketchDimension>().Where(d => !known.Contains(d.Id)).ToList())
             if (dim.Driving && dim.Kind is DimensionKind.Radius or DimensionKind.Diameter && dim.Target is { } t && driven.Contains(t))
                 after = after.Replace(dim with { Driving = false });
         return after;

@@ -26,3 +26,10 @@ public sealed record InferOptions
 
 /// <summary>One pick a user made on canvas — an entity, or a point within it.</summary>
 public readonly record struct RelatePick(Guid Entity, SketchPointRef? Point, Point2D At);
+
+/// <summary>Numeric precision of sketch geometry.</summary>
+public static class Precision
+{
+    /// <summary>Smallest difference treated as real: 1e-9 (mm, or radians for angles).</summary>
+    public const double Epsilon = 1e-9;
+}

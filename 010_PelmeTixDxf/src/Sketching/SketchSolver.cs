@@ -15,6 +15,27 @@ public static partial class SketchSolver
 
     private static bool Has(Layout lay, Guid id) => lay.Map.ContainsKey(id);
 
+    /// <summary>The reference names a point the entity in the layout has (a line has no centre).</summary>
+    private static bool ValidRef(Layout lay, SketchPointRef? r) =>
+        r is { } p && lay.Map.TryGetValue(p.Entity, out var e) && SketchRefs.Point(e.Entity, p.Role) is not null;
+
+    /// <summary>
+    /// True when the dimension is tied to geometry the solver can drive: its point references (or a
+    /// point and a line), its circle or arc, or the two lines of an angle.
+    /// </summary>
+    public static bool IsBound(Sketch sketch, SketchDimension d)
+    {
+        bool Ok(SketchPointRef? r) => r is { } p && SketchRefs.Point(sketch, p) is not null;
+        bool Is<T>(Guid? id) => id is { } i && sketch.Find(i) is T;
+        return d.Kind switch
+        {
+            DimensionKind.Radius or DimensionKind.Diameter => Is<SketchCircle>(d.Target) || Is<SketchArc>(d.Target),
+            DimensionKind.Angle => Is<SketchLine>(d.Target) && Is<SketchLine>(d.Target2),
+            DimensionKind.Aligned when d.Ref2 is null => Ok(d.Ref1) && Is<SketchLine>(d.Target),
+            _ => Ok(d.Ref1) && Ok(d.Ref2),
+        };
+    }
+
     /// <summary>
     /// Maps a point reference to the variable indices its position depends on. An arc end depends
     /// on the centre, the radius and one angle; a mid point depends on both angles; a line's mid

@@ -30,3 +30,20 @@ public readonly record struct SnapResult(Point2D Point, SnapKind Kind, Guid? Ent
     /// </summary>
     public Point2D? AlignY { get; init; }
 }
+
+/// <summary>Kind of point a <see cref="SnapResult"/> snapped to.</summary>
+public enum SnapKind
+{
+    None,
+    Endpoint,
+    Midpoint,
+    Center,
+    Quadrant,
+    Intersection,
+    Nearest,
+    Tangent,
+    Perpendicular,
+    /// <summary>Aligned in X and/or Y with other (tracked) points.</summary>
+    Alignment,
+    Grid,
+}
