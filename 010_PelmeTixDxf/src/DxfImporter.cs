@@ -208,7 +208,7 @@ public static class DxfImporter
             return (new[] { parts[0] with { Info = info } }, info);
 
         // obálky dílů; text patří nejbližšímu dílu, je-li od něj nejvýš max(20 mm, polovina jeho velikosti)
-        var boxes = parts.Select(p => { var b = p.Geometry.Outer.Bounds; return (minX: p.Origin.X + b.minX, minY: p.Origin.Y + b.minY, maxX: p.Origin.X + b.maxX, maxY: p.Origin.Y + b.maxY); }).ToList();
+        var boxes = parts.Select(p => { var b = p.Geometry.Outer.Bounds; return (minX: p.Origin.X + b.MinX, minY: p.Origin.Y + b.MinY, maxX: p.Origin.X + b.MaxX, maxY: p.Origin.Y + b.MaxY); }).ToList();
         var own = parts.Select(_ => new System.Collections.Generic.List<string>()).ToList();
         foreach (var (value, at) in texts)
         {
@@ -710,7 +710,7 @@ public static class DxfImporter
         // CurveToleranceMm.
         double tol = ctx.Options.CurveToleranceMm / Math.Max(1e-9, mag);
         var pts = CurveFlattening.Arc(local.Center, local.Radius, local.StartAngle, local.SweepAngle,
-                                      Math.Max(1e-6, tol), ArcApproximation.Circumscribed);
+                                      Math.Max(1e-6, tol), ArcApproximation.Outside);
         var segs = new List<CurveSegment>();
         for (int i = 1; i < pts.Count; i++)
         {
@@ -765,7 +765,7 @@ public static class DxfImporter
                     double mag = Math.Sqrt(Math.Abs(m.Determinant));
                     double tol = ctx.Options.CurveToleranceMm / Math.Max(1e-9, mag);
                     var pts = CurveFlattening.Arc(lowerArc.Center, lowerArc.Radius, lowerArc.StartAngle,
-                                                  lowerArc.SweepAngle, Math.Max(1e-6, tol), ArcApproximation.Circumscribed);
+                                                  lowerArc.SweepAngle, Math.Max(1e-6, tol), ArcApproximation.Outside);
                     for (int k = 1; k < pts.Count; k++)
                         segs.Add(new LineSegment(m.Apply(pts[k - 1]), m.Apply(pts[k])));
                 }

@@ -55,6 +55,7 @@ namespace ACadSharp
         public Table<LineType> LineTypes { get; } = new();
         public Table<AppId> AppIds { get; } = new();
         public Table<DimensionStyle> DimensionStyles { get; } = new();
+        public Table<TextStyle> TextStyles { get; } = new();
         public Table<BlockRecord> BlockRecords { get; } = new();
         /// <summary>The model space entities.</summary>
         public List<Entity> Entities => ModelSpace.Entities;

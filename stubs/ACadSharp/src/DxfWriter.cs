@@ -106,10 +106,11 @@ internal sealed class DxfOut(CadDocument doc)
             W(6, l.LineType?.Name ?? "Continuous"); W(370, -3);
         });
         ulong standard = 0;
-        Table("STYLE", "AcDbTextStyleTableRecord", new[] { "Standard" }, s => s, (_, h) =>
+        var styles = With(doc.TextStyles, all.OfType<TextEntity>().Select(t => t.Style)).Where(s => s.Name != "Standard").ToList();
+        Table("STYLE", "AcDbTextStyleTableRecord", styles.Select(s => (s.Name, s.Filename)).Prepend(("Standard", "txt")).ToList(), s => s.Item1, (s, h) =>
         {
-            standard = h;
-            W(40, 0.0); W(41, 1.0); W(50, 0.0); W(71, 0); W(42, 2.5); W(3, "txt"); W(4, "");
+            if (s.Item1 == "Standard") standard = h;
+            W(40, 0.0); W(41, 1.0); W(50, 0.0); W(71, 0); W(42, 2.5); W(3, s.Item2); W(4, "");
         });
         Table("VIEW", "", Array.Empty<string>(), s => s);
         Table("UCS", "", Array.Empty<string>(), s => s);
@@ -212,6 +213,7 @@ internal sealed class DxfOut(CadDocument doc)
                 break;
             case TextEntity t:
                 W(100, "AcDbText"); P(10, t.InsertPoint); W(40, t.Height); W(1, t.Value);
+                if (t.Style != null) W(7, t.Style.Name);
                 if (t.Rotation != 0) W(50, Deg(t.Rotation));
                 if (t.HorizontalAlignment != 0) W(72, (int)t.HorizontalAlignment);
                 if (t.HorizontalAlignment != 0 || t.VerticalAlignment != 0) P(11, t.AlignmentPoint);

@@ -147,6 +147,7 @@ public class TextEntity : Entity
     public double Rotation { get; set; }
     public TextHorizontalAlignment HorizontalAlignment { get; set; }
     public TextVerticalAlignmentType VerticalAlignment { get; set; }
+    public Tables.TextStyle? Style { get; set; }
 }
 
 public class AttributeEntity : TextEntity

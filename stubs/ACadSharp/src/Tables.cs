@@ -56,6 +56,12 @@ namespace ACadSharp.Tables
 
     public class AppId(string name) : TableEntry(name);
 
+    /// <summary>A text style; its font file (e.g. an SHX) is written as the STYLE entry's primary font.</summary>
+    public class TextStyle(string name) : TableEntry(name)
+    {
+        public string Filename { get; set; } = "";
+    }
+
     /// <summary>DIMZIN values.</summary>
     public enum ZeroHandling
     {
