@@ -269,7 +269,10 @@ public static class LightBurnImporter
                 double u = 1 - t;
                 return p0 * (u * u * u) + p1 * (3 * u * u * t) + p2 * (3 * u * t * t) + p3 * (t * t * t);
             }
-            if (ArcOf(p0, p1, p2, p3) is { } arc && new[] { 0.25, 0.5, 0.75 }.All(t => Math.Abs((Bez(t) - arc.Center).Length - arc.Radius) <= tol))
+            // A cubic quarter circle is off the circle by up to 2.7e-4 r: that much is still the arc it stands for.
+            if (ArcOf(p0, p1, p2, p3) is { } arc
+                && (Math.Abs(arc.SweepAngle) <= Math.PI / 2 + 1e-6 ? Math.Max(tol, 3e-4 * arc.Radius) : tol) is var allowed
+                && new[] { 0.25, 0.5, 0.75 }.All(t => Math.Abs((Bez(t) - arc.Center).Length - arc.Radius) <= allowed))
                 return [arc];
             double hull = (p1 - p0).Length + (p2 - p1).Length + (p3 - p2).Length;
             int n = Math.Clamp((int)Math.Ceiling(Math.Sqrt(hull / tol) / 2), 1, 512);
