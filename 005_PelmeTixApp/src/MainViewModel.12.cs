@@ -408,16 +408,16 @@ public sealed partial class MainViewModel : ObservableObject
 
     public bool ExportOneFilePerSheet
     {
-        get => _settings.ExportMode == DxfSheetLayoutMode.PerSheetLocalFrame;
+        get => _settings.ExportMode == DxfSheetLayoutMode.Block;
         // Both radio-button properties accept only true; setting false is ignored so the pair
         // never ends with neither selected.
-        set { if (value) SetExportMode(DxfSheetLayoutMode.PerSheetLocalFrame); }
+        set { if (value) SetExportMode(DxfSheetLayoutMode.Block); }
     }
 
     public bool ExportAllInOne
     {
-        get => _settings.ExportMode == DxfSheetLayoutMode.AllSheetsInGlobalFrame;
-        set { if (value) SetExportMode(DxfSheetLayoutMode.AllSheetsInGlobalFrame); }
+        get => _settings.ExportMode == DxfSheetLayoutMode.AllSheetsInOneFile;
+        set { if (value) SetExportMode(DxfSheetLayoutMode.AllSheetsInOneFile); }
     }
 
     private void SetExportMode(DxfSheetLayoutMode mode)

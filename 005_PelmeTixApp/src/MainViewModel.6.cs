@@ -46,7 +46,7 @@ public sealed partial class MainViewModel : ObservableObject
     public int GCodeOrderIndex { get => (int)_settings.GCodeOrder; set { var v = (GCodeCutOrder)Math.Clamp(value, 0, 2); if (v != _settings.GCodeOrder) UpdateSettings(s => s with { GCodeOrder = v }, settingsOnly: false); OnPropertyChanged(nameof(GCodeOrderIndex)); OnPropertyChanged(nameof(GCodeStrips)); } }
 
     /// <summary>Viditelnost vlastních parametrů páskování.</summary>
-    public bool GCodeStrips => _settings.GCodeOrder == GCodeCutOrder.ByStrips;
+    public bool GCodeStrips => _settings.GCodeOrder == GCodeCutOrder.Strips;
     public int GCodeOriginIndex { get => (int)_settings.GCodeOrigin; set { var v = (GCodeOrigin)Math.Clamp(value, 0, 3); if (v != _settings.GCodeOrigin) UpdateSettings(s => s with { GCodeOrigin = v }, settingsOnly: false); OnPropertyChanged(nameof(GCodeOriginIndex)); } }
 
     public string GCodeSmallHoleText { get => _units.FormatValue(_settings.GCodeSmallHoleDiameterMm); set => SetLength(value, 0, 1000, _settings.GCodeSmallHoleDiameterMm, mm => _settings with { GCodeSmallHoleDiameterMm = mm }); }
@@ -262,7 +262,7 @@ public sealed partial class MainViewModel : ObservableObject
     internal SheetOrientation ExportOrientation =>
         _settings.ExportTarget switch
         {
-            ExportTarget.Lantek3 => SheetOrientation.Horizontal,
+            ExportTarget.Lantek3 => SheetOrientation.Landscape,
             ExportTarget.OpenNest => SheetOrientation.Vertical,
             _ => _settings.ExportSheetOrientation,
         };

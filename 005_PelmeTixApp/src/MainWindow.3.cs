@@ -132,16 +132,16 @@ public sealed partial class MainWindow
         lineNumbers.Children.Add(TextField(current.LineNumberStep.ToString(CultureInfo.CurrentCulture), value =>
         { if (int.TryParse(value, out var number)) current = current with { LineNumberStep = number }; }, 50));
         Ui.AddRow(form, "", lineNumbers);
-        // The picker index is cast straight to `GCodePostComments`, so this item order must match
+        // The picker index is cast straight to `GCodeCommentStyle`, so this item order must match
         // that enum's order.
         Ui.AddRow(form, L.T("Komentáře:"), NumberPicker(
             new[] { L.T("(komentář) – ISO, Fanuc, LinuxCNC"), L.T("; komentář – Siemens, GRBL"), L.T("bez komentářů") },
-            (int)current.Comments, value => current = current with { Comments = (GCodePostComments)value }));
-        // The item order here must also match the order of `GCodeArcStyle`, because the index is
+            (int)current.Comments, value => current = current with { Comments = (GCodeCommentStyle)value }));
+        // The item order here must also match the order of `GCodeArcFormat`, because the index is
         // cast directly.
         Ui.AddRow(form, L.T("Oblouky:"), NumberPicker(
             new[] { L.T("G2/G3 se středem I J (relativně)"), L.T("G2/G3 se středem I J (absolutně)"), L.T("G2/G3 s poloměrem R"), L.T("jen úsečky G1") },
-            (int)current.Arcs, value => current = current with { Arcs = (GCodeArcStyle)value }, L.T("Nejčastěji I J relativně. Úsečky jen pro řízení, která oblouky neumí.")));
+            (int)current.Arcs, value => current = current with { Arcs = (GCodeArcFormat)value }, L.T("Nejčastěji I J relativně. Úsečky jen pro řízení, která oblouky neumí.")));
         Ui.AddRow(form, "", CheckBox(L.T("Kružnice jako dva půloblouky"), current.SplitCircles, value => current = current with { SplitCircles = value }, L.T("Některá řízení neumí celou kružnici jedním G2/G3")));
         // This parses with the current culture and the same number style the field was formatted
         // with, so a local decimal comma round-trips. Unparsable text keeps the previous

@@ -182,7 +182,7 @@ namespace PelmeTix.App
             {
                 // Profile entities are skipped unless they are perforations, so the outline's own
                 // lines never act as magnets.
-                if (e.Layer == SketchLayer.Profile && !e.IsPerforation) continue;
+                if (e.Layer == SketchLayer.Cut && !e.IsPerforation) continue;
                 if (e is SketchLine ln) { Try(ln.A); Try(ln.B); }
                 else if (e is SketchArc arc) { Try(arc.Start); Try(arc.End); Try(arc.Center); }
                 else if (e is SketchCircle circle) Try(circle.Center);

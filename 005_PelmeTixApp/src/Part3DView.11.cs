@@ -273,7 +273,7 @@ public sealed partial class Part3DView : UserControl
         var entities = _editor.Sketch.Entities
             .Where(e => e is PelmeTix.Dxf.Sketching.SketchLine or PelmeTix.Dxf.Sketching.SketchArc
                         && !e.IsPerforation
-                        && e.Layer is not (PelmeTix.Dxf.Sketching.SketchLayer.Bend or PelmeTix.Dxf.Sketching.SketchLayer.Construction))
+                        && e.Layer != PelmeTix.Dxf.Sketching.SketchLayer.Construction)
             .ToList();
 
         List<Point2D> Samples(PelmeTix.Dxf.Sketching.SketchEntity e, Point2D from)

@@ -94,7 +94,7 @@ namespace PelmeTix.App
                 var before = sk;
                 foreach (var e in sk.Entities.Where(Recolorable).ToList())
                     sk = sk.Replace(color >= 0 ? WithColorMode(e with { ColorLayer = color }, mode)
-                                               : e with { ColorLayer = -1, Layer = SketchLayer.Outline, Fill = false });
+                                               : e with { ColorLayer = -1, Layer = SketchLayer.Cut, Fill = false });
                 // A zero paint value means the body's colour comes from the sketch entities
                 // instead of a body-wide paint.
                 _solids[t - 1].Paint = 0; // přebarvení kreslí skica
@@ -126,14 +126,14 @@ namespace PelmeTix.App
 
         private static SketchEntity WithColorMode(SketchEntity e, ColorMode mode) => mode switch
         {
-            ColorMode.Fill => e with { Layer = SketchLayer.Surface, Fill = true },
-            ColorMode.Line => e with { Layer = SketchLayer.Surface, Fill = false },
-            _ => e with { Layer = SketchLayer.Outline, Fill = false },
+            ColorMode.Fill => e with { Layer = SketchLayer.Marking, Fill = true },
+            ColorMode.Line => e with { Layer = SketchLayer.Marking, Fill = false },
+            _ => e with { Layer = SketchLayer.Cut, Fill = false },
         };
 
         /// <summary>Čáry, oblouky a kružnice mimo kalibrační vrstvu; perforace se nepřebarvují.</summary>
         private static bool Recolorable(SketchEntity e)
-            => e is SketchLine or SketchArc or SketchCircle && e.Layer != SketchLayer.Calibration && !e.IsPerforation;
+            => e is SketchLine or SketchArc or SketchCircle && e.Layer != SketchLayer.Construction && !e.IsPerforation;
 
         /// <summary>Aktivní vrstva se mění přes _editor, ostatní vrstvy dostanou novou skicu přímo.</summary>
         private void SetLayerSketch(int index, Sketch next)
@@ -279,7 +279,7 @@ namespace PelmeTix.App
                     if (s.Sketch.Entities.Count > 6000) continue;
                     foreach (var e in s.Sketch.Entities)
                     {
-                        if ((e is SketchLine or SketchArc or SketchCircle or SketchText) && e.Layer != SketchLayer.Calibration)
+                        if ((e is SketchLine or SketchArc or SketchCircle or SketchText) && e.Layer != SketchLayer.Construction)
                             AddEntity(_sinkOther, e, s.Z0, false);
                     }
                 }

@@ -195,7 +195,7 @@ public sealed partial class Part3DView : UserControl
             return;
         }
         Point2D s, e;
-        if (d.Kind is not (DimensionKind.DistanceX or DimensionKind.DistanceY))
+        if (d.Kind is not (DimensionKind.Horizontal or DimensionKind.Vertical))
         {
             // Along the two end-points: the measured length, and the side of
             // them the dimension reads on is the one the sketch put its line on.
@@ -212,7 +212,7 @@ public sealed partial class Part3DView : UserControl
             s = new Point2D(d.P1.X + nx * s0, d.P1.Y + ny * s0);
             e = new Point2D(d.P2.X + nx * s0, d.P2.Y + ny * s0);
         }
-        else if (d.Kind == DimensionKind.DistanceX)
+        else if (d.Kind == DimensionKind.Horizontal)
         {
             s = new Point2D(d.P1.X, d.Location.Y);
             e = new Point2D(d.P2.X, d.Location.Y);
@@ -288,7 +288,7 @@ public sealed partial class Part3DView : UserControl
             // length and width.
             bool single = i + 1 == _active && _editor != null
                 && _editor.Sketch.Entities.OfType<SketchDimension>()
-                    .Any(d => !d.Ordinate && d.Kind is DimensionKind.DistanceX or DimensionKind.DistanceY or DimensionKind.Aligned);
+                    .Any(d => !d.Ordinate && d.Kind is DimensionKind.Horizontal or DimensionKind.Vertical or DimensionKind.Aligned);
             // A profile made of circles only gets no length and width either.
             if (_solids[i].Sketch.Entities.Any(e => e is SketchCircle)
                 && !_solids[i].Sketch.Entities.Any(e => (e is SketchLine or SketchArc) && e.Layer != SketchLayer.Construction))

@@ -29,7 +29,7 @@ public sealed partial class Part3DView : UserControl
         // Collect ids, not entities. Each ChangeArcRadius call returns a new sketch, so an arc is
         // looked up again by id in the latest sketch. Only arcs within 1e-6 of the old radius are
         // changed, which is how all fillets sharing one R are changed together.
-        var arcIds = sk.Entities.OfType<SketchArc>().Where(a => Math.Abs(a.Radius - oldRadius) < 1e-6 && a.Layer != SketchLayer.BaseMaterial).Select(a => a.Id).ToList();
+        var arcIds = sk.Entities.OfType<SketchArc>().Where(a => Math.Abs(a.Radius - oldRadius) < 1e-6 && a.Layer != SketchLayer.Construction).Select(a => a.Id).ToList();
         var ns = sk;
         int failed = 0;
         foreach (var id in arcIds)
@@ -253,7 +253,7 @@ public sealed partial class Part3DView : UserControl
             else at = p => aps(p.X, p.Y, l.Cut ? l.Z0 : l.Z0 + l.Height);
             foreach (var e in sk.Entities)
             {
-                if (e.Layer == SketchLayer.BaseMaterial) continue;
+                if (e.Layer == SketchLayer.Construction) continue;
                 if (e is PelmeTix.Dxf.Sketching.SketchCircle ci)
                 {
                     // One label is drawn per radius (rounded to 0.##) per layer. Equal holes are
@@ -290,11 +290,11 @@ public sealed partial class Part3DView : UserControl
     private static PelmeTix.Dxf.Sketching.Sketch AsProfile(PelmeTix.Dxf.Sketching.Sketch s)
     {
         // When there is no boundary geometry, the same sketch instance is returned unchanged.
-        if (!s.Entities.Any(e => e.Layer == SketchLayer.NestBoundary && e is PelmeTix.Dxf.Sketching.SketchLine or
+        if (!s.Entities.Any(e => e.Layer == SketchLayer.Cut && e is PelmeTix.Dxf.Sketching.SketchLine or
                                                           PelmeTix.Dxf.Sketching.SketchArc or PelmeTix.Dxf.Sketching.SketchCircle))
             return s;
         var r = s;
-        foreach (var e in s.Entities.Where(e => e.Layer == SketchLayer.NestBoundary &&
+        foreach (var e in s.Entities.Where(e => e.Layer == SketchLayer.Cut &&
                                                 e is PelmeTix.Dxf.Sketching.SketchLine or PelmeTix.Dxf.Sketching.SketchArc or PelmeTix.Dxf.Sketching.SketchCircle).ToList())
             r = r.Replace(e with { Layer = SketchLayer.Cut, Fill = false });
         return r;
@@ -316,7 +316,7 @@ public sealed partial class Part3DView : UserControl
         if ((l.Cut || l.Wall is not null) && l.Base > 0 && l.Base - 1 != index && !ownColored)
             return LayerLook(l.Base - 1, depth + 1);              // no colours of its own → base
         var shapes = sk.Entities.Where(e => e is PelmeTix.Dxf.Sketching.SketchLine or PelmeTix.Dxf.Sketching.SketchArc or PelmeTix.Dxf.Sketching.SketchCircle
-                                            && e.Layer != SketchLayer.BaseMaterial && !e.IsPerforation
+                                            && e.Layer != SketchLayer.Construction && !e.IsPerforation
                                             && e.ColorLayer >= 0 && e.ColorLayer < LightBurnPalette.Colors.Count).ToList();
         if (shapes.Count == 0) return (false, null);
         // Ties keep the colour that appears first, because GroupBy keeps first-appearance order

@@ -219,7 +219,7 @@ public sealed partial class Part3DView : UserControl
         if (_editor is null || !_hasPart || _lines.Count == 0) return drawing;
         Sketch plate = _active == 0 ? _editor.Sketch : _plateSketch ?? Sketch.Empty;
         List<SketchEntity> part = plate.Entities
-            .Where(e => (e is SketchLine or SketchArc or SketchCircle) && e.Layer != SketchLayer.Operation)
+            .Where(e => (e is SketchLine or SketchArc or SketchCircle) && e.Layer != SketchLayer.Construction)
             .ToList();
         if (part.Count == 0) return drawing;
 
@@ -243,7 +243,7 @@ public sealed partial class Part3DView : UserControl
         // Text height is a sixtieth of the plate width, kept between 3.5 and 10.
         double text = Math.Max(3.5, Math.Min(10, (partPoints.Max(p => p.X) - minX) / 60));
         extra.Add(new SketchText(new Point2D(top2, bottom2 - height / 2), text,
-            L.T("Rozvin")) { Layer = SketchLayer.Text });
+            L.T("Rozvin")) { Layer = SketchLayer.Marking });
         foreach (SketchEntity e in part)
             extra.Add(e.Moved(offset));
         for (int i = 0; i < _lines.Count; i++)
@@ -253,14 +253,14 @@ public sealed partial class Part3DView : UserControl
             var midpoint = new Point2D((_lines[i].From.X + _lines[i].To.X) / 2 + _origin.X + offset.X,
                 (_lines[i].From.Y + _lines[i].To.Y) / 2 + _origin.Y + offset.Y);
             extra.Add(new SketchText(new Point2D(midpoint.X + text * 0.4, midpoint.Y + text * 0.4),
-                text, $"O{i + 1}") { Layer = SketchLayer.Text });
+                text, $"O{i + 1}") { Layer = SketchLayer.Marking });
         }
 
         double y = minY + offset.Y - text * 3;
         static string F(double v) => v.ToString("0.##", System.Globalization.CultureInfo.CurrentCulture);
         extra.Add(new SketchText(new Point2D(top2, y), text,
             L.T("Tabulka ohybů – síla {0} mm, R {1} mm, K {2}",
-                F(Thickness), F(Radius), KFactor.ToString("0.###", System.Globalization.CultureInfo.CurrentCulture))) { Layer = SketchLayer.Text });
+                F(Thickness), F(Radius), KFactor.ToString("0.###", System.Globalization.CultureInfo.CurrentCulture))) { Layer = SketchLayer.Marking });
         for (int i = 0; i < _lines.Count; i++)
         {
             y -= text * 1.8;
@@ -275,7 +275,7 @@ public sealed partial class Part3DView : UserControl
                 ? _bendOrder[i].Text.Trim() : "1";
             extra.Add(new SketchText(new Point2D(top2, y), text,
                 L.T("O{0}: {1} {2}°, R {3} mm, rameno {4} mm, pořadí {5}",
-                    i + 1, direction, angleText, F(BendRadiusOf(i)), leg, order)) { Layer = SketchLayer.Text });
+                    i + 1, direction, angleText, F(BendRadiusOf(i)), leg, order)) { Layer = SketchLayer.Marking });
         }
 
         return drawing.AddRange(extra);

@@ -171,11 +171,11 @@ public sealed partial class Part3DView : UserControl
                 if (ToScreen(pos, vp, w, h) is not { } sp) continue;
                 var c = kind switch
                 {
-                    SnapKind.EndPoint => Color.FromRgb(208, 43, 43),
-                    SnapKind.MidPoint => Color.FromRgb(30, 158, 60),
-                    SnapKind.Extension or SnapKind.Intersection => Color.FromRgb(138, 63, 192),
+                    SnapKind.Endpoint => Color.FromRgb(208, 43, 43),
+                    SnapKind.Midpoint => Color.FromRgb(30, 158, 60),
+                    SnapKind.Alignment or SnapKind.Intersection => Color.FromRgb(138, 63, 192),
                     SnapKind.Tangent => Color.FromRgb(224, 122, 16),
-                    SnapKind.Center or SnapKind.Nearest or SnapKind.Quadrant or SnapKind.PerpendicularFoot => Color.FromRgb(31, 111, 208),
+                    SnapKind.Center or SnapKind.Nearest or SnapKind.Quadrant or SnapKind.Perpendicular => Color.FromRgb(31, 111, 208),
                     _ => Color.FromRgb(48, 52, 64),
                 };
                 // The brush and pens are created per dot and per frame because the colour depends
@@ -184,7 +184,7 @@ public sealed partial class Part3DView : UserControl
                 var pen = MakeFrozenPen(Colors.White, 1.2);
                 // Line-based snap kinds get an extra outlined square around the dot, in the same
                 // colour, so they stand apart from centre and nearest kinds.
-                if (kind is SnapKind.EndPoint or SnapKind.MidPoint or SnapKind.Extension
+                if (kind is SnapKind.Endpoint or SnapKind.Midpoint or SnapKind.Alignment
                     or SnapKind.Intersection or SnapKind.Tangent)
                     dc.DrawRectangle(null, MakeFrozenPen(c, 1.6), new Rect(sp.X - 6, sp.Y - 6, 12, 12));
                 dc.DrawEllipse(fill, pen, sp, 3.4, 3.4);

@@ -22,7 +22,6 @@ public sealed partial class Part3DView : UserControl
         internal bool IsCutEdge(SketchEntity e) =>
             e is SketchLine or SketchArc
             && !e.IsPerforation
-            && e.Layer != SketchLayer.Bend
             && e.Layer != SketchLayer.Construction;
 
         internal Point2L ToInternal(Point2D v) =>

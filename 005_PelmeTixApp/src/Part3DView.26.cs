@@ -710,7 +710,7 @@ namespace PelmeTix.App
                 // the distance.
                 var line = new SketchLine(start - dir * ext + shift, end + dir * ext + shift)
                 {
-                    Layer = SketchLayer.Guide
+                    Layer = SketchLayer.Construction
                 };
                 owner._editor.Apply(before.AddRange(new SketchEntity[] { line }));
                 owner._sketchChanged?.Invoke();

@@ -67,7 +67,7 @@ public sealed partial class Part3DView : UserControl
         }
 
         internal bool IsSelectedOutline(SketchLine x)
-            => owner._editor.Selection.Contains(x.Id) && !x.IsPerforation && x.Layer != SketchLayer.Transformation;
+            => owner._editor.Selection.Contains(x.Id) && !x.IsPerforation && x.Layer != SketchLayer.Construction;
     }
 
     private sealed class StepButtonFactory
@@ -538,7 +538,7 @@ public sealed partial class Part3DView : UserControl
         /// The arc radius must equal the old radius within 1e-6. Transformation-layer arcs are
         /// never matched.
         /// </summary>
-        internal bool Matches(SketchArc a) => Math.Abs(a.Radius - oldRadius) < 1e-6 && a.Layer != SketchLayer.Transformation;
+        internal bool Matches(SketchArc a) => Math.Abs(a.Radius - oldRadius) < 1e-6 && a.Layer != SketchLayer.Construction;
     }
 
     private sealed class IdMatch

@@ -235,7 +235,7 @@ public sealed partial class Part3DView : UserControl
         double br = radius;
         foreach (var l in _editor.Sketch.Entities.OfType<Dxf.Sketching.SketchLine>())
         {
-            if (l.IsPerforation || l.Layer == SketchLayer.Construction || l.Layer == SketchLayer.Operation)
+            if (l.IsPerforation || l.Layer == SketchLayer.Construction)
             {
                 continue;
             }
@@ -273,7 +273,7 @@ public sealed partial class Part3DView : UserControl
     }
     private Dxf.Sketching.SketchLine BentEdgeAt(Point at)
     {
-        var id = LineNearScreen(at, 10, l => !l.IsPerforation && l.Layer != SketchLayer.Construction && l.Layer != SketchLayer.Operation);
+        var id = LineNearScreen(at, 10, l => !l.IsPerforation && l.Layer != SketchLayer.Construction);
         return id is Guid g ? _editor.Sketch.Find(g) as Dxf.Sketching.SketchLine : null;
     }
     private void FlangeDown(MouseButtonEventArgs e)

@@ -127,9 +127,8 @@ public static class RenderCache
         using (var context = geometry.Open())
             foreach (var contour in contours)
             {
-                // Flattening tolerance is 0.02 in contour units; closeIfRequested appends the
-                // closing point where the contour asks for it.
-                var pts = contour.Flatten(0.02, closeIfRequested: true);
+                // Flattening tolerance is 0.02 in contour units; the figure closes the outline.
+                var pts = contour.Flatten(0.02);
                 if (pts.Count < 3) continue;
                 context.BeginFigure(new System.Windows.Point(pts[0].X, pts[0].Y),
                     isFilled: true, isClosed: true);
@@ -209,7 +208,7 @@ public static class RenderCache
         {
             foreach (var contour in contours)
             {
-                var pts = contour.Flatten(0.02, closeIfRequested: true);
+                var pts = contour.Flatten(0.02);
                 if (pts.Count < 2) continue;
                 // Fill is off for every figure; closed contours still close so the stroke joins at
                 // the start.

@@ -238,7 +238,7 @@ public sealed partial class SettingsWindow : Window
         // These indexes must follow the combo's item order; the same mapping in reverse is in
         // Accept. Any other value shows as the first item.
         _importUnits.SelectedIndex = s.ImportUnits switch
-        { DrawingUnits.Millimeters => 1, DrawingUnits.Centimeters => 2, DrawingUnits.Meters => 3,
+        { DrawingUnits.Millimetres => 1, DrawingUnits.Centimeters => 2, DrawingUnits.Meters => 3,
           DrawingUnits.Inches => 4, DrawingUnits.Feet => 5, _ => 0 };
         // The fallback list has no automatic entry, so its indexes are one lower than the import
         // list. Unlisted values show as index 0, read back as millimetres.
@@ -336,11 +336,11 @@ public sealed partial class SettingsWindow : Window
         s = s with
         {
             ImportUnits = _importUnits.SelectedIndex switch
-            { 1 => DrawingUnits.Millimeters, 2 => DrawingUnits.Centimeters, 3 => DrawingUnits.Meters,
+            { 1 => DrawingUnits.Millimetres, 2 => DrawingUnits.Centimeters, 3 => DrawingUnits.Meters,
               4 => DrawingUnits.Inches, 5 => DrawingUnits.Feet, _ => DrawingUnits.Auto },
             FallbackUnits = _fallbackUnits.SelectedIndex switch
             { 1 => DrawingUnits.Centimeters, 2 => DrawingUnits.Meters, 3 => DrawingUnits.Inches,
-              4 => DrawingUnits.Feet, _ => DrawingUnits.Millimeters },
+              4 => DrawingUnits.Feet, _ => DrawingUnits.Millimetres },
         };
         s.CloseToleranceMm = D(_closeTol, L.T("Uzavření mezer"), 0, 100);
         s.IncludeLayers = _includeLayers.Text.Trim();
@@ -742,7 +742,7 @@ public sealed partial class SettingsWindow : Window
         return presets.Values.OrderBy(p => p.ThicknessMm).ToList();
     }
 
-    static readonly DxfVersion[] ExportVersions = { DxfVersion.R14, DxfVersion.R2000,
+    static readonly DxfVersion[] ExportVersions = { DxfVersion.R14, DxfVersion.AutoCad2000,
         DxfVersion.R2004, DxfVersion.R2007, DxfVersion.R2010, DxfVersion.R2013, DxfVersion.R2018, DxfVersion.R12 };
 
     /// <summary>Choices for <see cref="PresetRow.OuterSide"/>; the first one is the default.</summary>

@@ -595,8 +595,8 @@ internal sealed class SketchCanvas : FrameworkElement
                 Draw(dc, e, selectedPen, SelectionBrush);
             Pen p = e is SketchDimension dim ? (dim.Driving ? driving : driven)
                 : e.Layer == SketchLayer.Construction ? constructPen
-                : e.ColorLayer >= 0 ? ColorPen(e.ColorLayer, e.Layer == SketchLayer.FaceMarking ? lw * 0.8 : lw)
-                : e.Layer == SketchLayer.FaceMarking ? gravurFacePen : pen;
+                : e.ColorLayer >= 0 ? ColorPen(e.ColorLayer, e.Layer == SketchLayer.Marking ? lw * 0.8 : lw)
+                : e.Layer == SketchLayer.Marking ? gravurFacePen : pen;
             if (Batchable(e))
             {
                 // Batchable entities are drawn later by DrawWorld. Nothing is added unless
@@ -1220,7 +1220,7 @@ internal sealed class SketchCanvas : FrameworkElement
             }
             return;
         }
-        if (_editor.Cursor.Kind != SnapKind.MidPoint && _editor.Cursor.Entity is Guid mv)
+        if (_editor.Cursor.Kind != SnapKind.Midpoint && _editor.Cursor.Entity is Guid mv)
         {
             var hit = _editor.Sketch.Find(mv);
             if (hit is SketchLine or SketchArc)
@@ -1246,7 +1246,7 @@ internal sealed class SketchCanvas : FrameworkElement
             case SnapKind.Endpoint:
                 dc.DrawRectangle(null, bright, new Rect(p.X - 6, p.Y - 6, 12, 12));
                 break;
-            case SnapKind.MidPoint:
+            case SnapKind.Midpoint:
                 dc.DrawEllipse(null, new Pen(_palette.Background, 4), p, 6, 6);
                 dc.DrawEllipse(_palette.Spacing, new Pen(_palette.Text, 1.2), p, 5, 5);
                 break;
@@ -1276,7 +1276,7 @@ internal sealed class SketchCanvas : FrameworkElement
                 dc.DrawLine(bright, new Point(p.X - 7, p.Y + 6), new Point(p.X + 7, p.Y + 6));
                 dc.DrawLine(bright, new Point(p.X, p.Y + 6), new Point(p.X, p.Y - 8));
                 break;
-            case SnapKind.Align:
+            case SnapKind.Alignment:
                 var ap = new Pen(_palette.Spacing, 1.4) { DashStyle = DashStyles.Dash };
                 if (_editor.Cursor.AlignX is { } ax)
                     dc.DrawLine(ap, Screen(ax), p);

@@ -205,16 +205,16 @@ namespace PelmeTix.App {
     private UIElement BooleanOptions() => Rows(
       Row(
         SmallButton(L.T("Sloučit"), L.T("Sloučit (svařit) vybrané uzavřené tvary do jednoho obrysu"), () => Do(() => _editor.BooleanSelection(SketchBoolean.Union))),
-        SmallButton(L.T("Odečíst"), L.T("Od největšího vybraného tvaru odečíst ostatní"), () => Do(() => _editor.BooleanSelection(SketchBoolean.Subtract))),
-        SmallButton(L.T("Průnik"), L.T("Ponechat jen společnou část vybraných tvarů"), () => Do(() => _editor.BooleanSelection(SketchBoolean.Intersect))))
+        SmallButton(L.T("Odečíst"), L.T("Od největšího vybraného tvaru odečíst ostatní"), () => Do(() => _editor.BooleanSelection(SketchBoolean.Difference))),
+        SmallButton(L.T("Průnik"), L.T("Ponechat jen společnou část vybraných tvarů"), () => Do(() => _editor.BooleanSelection(SketchBoolean.Intersection))))
     );
     private UIElement AlignOptions() => Rows(
       Row(
         SmallButton("⇤", L.T("Zarovnat vlevo"), () => Do(() => _editor.AlignSelection(SketchAlign.Left))),
-        SmallButton("↔", L.T("Zarovnat na střed vodorovně"), () => Do(() => _editor.AlignSelection(SketchAlign.CenterH))),
+        SmallButton("↔", L.T("Zarovnat na střed vodorovně"), () => Do(() => _editor.AlignSelection(SketchAlign.CenterHorizontal))),
         SmallButton("⇥", L.T("Zarovnat vpravo"), () => Do(() => _editor.AlignSelection(SketchAlign.Right))),
         SmallButton("⤒", L.T("Zarovnat nahoru"), () => Do(() => _editor.AlignSelection(SketchAlign.Top))),
-        SmallButton("↕", L.T("Zarovnat na střed svisle"), () => Do(() => _editor.AlignSelection(SketchAlign.CenterV))),
+        SmallButton("↕", L.T("Zarovnat na střed svisle"), () => Do(() => _editor.AlignSelection(SketchAlign.CenterVertical))),
         SmallButton("⤓", L.T("Zarovnat dolů"), () => Do(() => _editor.AlignSelection(SketchAlign.Bottom))))
     );
     // Vazby výkresu v mřížce ikon: vyberte vazbu a klikněte na prvky – první
@@ -232,10 +232,10 @@ namespace PelmeTix.App {
       Rel(ConstraintKind.Parallel, L.T("Rovnoběžně: druhá úsečka se natočí rovnoběžně s první"));
       Rel(ConstraintKind.Perpendicular, L.T("Kolmo: druhá úsečka se natočí kolmo k první"));
       Rel(ConstraintKind.Tangent, L.T("Tečně: úsečka a kruh / oblouk, nebo dva kruhy / oblouky"));
-      Rel(ConstraintKind.EqualLength, L.T("Shodně: stejná délka úseček nebo stejný poloměr"));
+      Rel(ConstraintKind.Equal, L.T("Shodně: stejná délka úseček nebo stejný poloměr"));
       Rel(ConstraintKind.Symmetric, L.T("Symetricky: dva body souměrně podle osy (úsečka, třeba konstrukční)"));
-      Rel(ConstraintKind.FixedPosition, L.T("Zámek: prvek se nepohne"));
-      Rel(ConstraintKind.MidpointOfCurve, L.T("Střed: bod do středu úsečky nebo oblouku (bod, pak úsečka)"));
+      Rel(ConstraintKind.Fix, L.T("Zámek: prvek se nepohne"));
+      Rel(ConstraintKind.Midpoint, L.T("Střed: bod do středu úsečky nebo oblouku (bod, pak úsečka)"));
       var show = new CheckBox { Content = L.T("Zobrazit vazby"), IsChecked = _editor.ShowRelations,
         Margin = new Thickness(0, 4, 0, 2), ToolTip = L.T("Značky vazeb u prvků (H, V, ∥, ⊥, T, =…) – vybraná značka jde smazat") };
       // The canvas is invalidated so relation marks appear or disappear at once instead of at the

@@ -35,7 +35,7 @@ public sealed class ImportService
         {
             _log.Info($"Import {r.FilePath}: dílů {r.Parts.Count}, jednotky {r.UnitsDescription}");
             // Info-level issues are left out; only warnings and worse reach the log.
-            foreach (var issue in r.AllIssues.Where(i => i.Severity != IssueSeverity.Info))
+            foreach (var issue in r.AllIssues.Where(i => i.Severity != ImportSeverity.Info))
             {
                 _log.Warning($"Import {Path.GetFileName(r.FilePath)}: [{issue.Severity}] {issue.Message}");
             }

@@ -44,7 +44,7 @@ public static class OrderExport
     public static IReadOnlyList<OrderExportResult> Export(ProjectState state, string rootFolder,
                                                           DxfExportOptions dxfOptions, JobReportOptions reportOptions,
                                                           LxdsExportOptions? lxdsOptions = null,
-                                                          SheetOrientation orientation = SheetOrientation.AsIs,
+                                                          SheetOrientation orientation = SheetOrientation.Unchanged,
                                                           bool svg = false,
                                                           GCodeExportOptions? gcodeOptions = null,
                                                           bool lightBurn = false)

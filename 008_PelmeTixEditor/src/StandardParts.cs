@@ -385,7 +385,7 @@ public static class StandardParts
                     // 3π/2, keeping the outline counter-clockwise.
                     segs.Add(new ArcSegment(new Point2D(r, r), r, Math.PI, Math.PI / 2));
                 }
-                outer = new Contour(segs, closed: true);
+                outer = new Contour(segs, isClosed: true);
                 if (d > 0)
                 {
                     holes.Add(Contour.Circle(new Point2D(radius, holeCenterY), d / 2));
@@ -449,7 +449,7 @@ public static class StandardParts
                 segs.Add(new ArcSegment(c1c, r, Math.PI / 2, aStart - Math.PI / 2));
                 Add(ArcPoint(c1c, aStart), b1);
                 Add(b1, new Point2D(0, 0));
-                outer = new Contour(segs, closed: true);
+                outer = new Contour(segs, isClosed: true);
                 if (holeDiameter > 0)
                 {
                     // Holes must sit between the base top at t and the lug tops at c + R.
@@ -585,7 +585,7 @@ public static class StandardParts
                     segs.Add(new ArcSegment(new Point2D(r, height - r), r, Math.PI / 2, Math.PI / 2));
                 }
                 Add(new Point2D(0, height - r), new Point2D(0, 0));
-                outer = new Contour(segs, closed: true);
+                outer = new Contour(segs, isClosed: true);
                 if (boltDiameter > 0 && count > 0)
                 {
                     if (count > 1 && spacing <= 0)
@@ -699,7 +699,7 @@ public static class StandardParts
         segs.Add(new ArcSegment(new Point2D(x + r, top - r), r, Math.PI / 2, Math.PI / 2));
         Line(new Point2D(x, top - r), new Point2D(x, y + r));
         segs.Add(new ArcSegment(new Point2D(x + r, y + r), r, Math.PI, Math.PI / 2));
-        return new Contour(segs, closed: true);
+        return new Contour(segs, isClosed: true);
     }
 
     /// <summary>Angle of the tangent point on the arc seen from the corner; NaN when the corner lies inside the arc.</summary>

@@ -83,7 +83,7 @@ public sealed partial class SketchEditor
         // endpoint, midpoint and point snaps keep their exact position. Circles are left out
         // because the second point there sets a radius, not a direction.
         if (Ortho && _pending.Count > 0
-            && snap.Kind is SnapKind.None or SnapKind.Nearest or SnapKind.Intersection or SnapKind.Tracking
+            && snap.Kind is SnapKind.None or SnapKind.Nearest or SnapKind.Intersection or SnapKind.Alignment
             && _tool != SketchTool.Circle)
         {
             // |Δx| ≥ |Δy| → vodorovně, jinak svisle; při rovnosti vyhrává vodorovná.
@@ -94,7 +94,7 @@ public sealed partial class SketchEditor
                 : new SnapResult(new(p.X, c.Y), SnapKind.None);  // svisle
         }
         else if (PolarStep > 0 && _pending.Count > 0
-            && snap.Kind is SnapKind.None or SnapKind.Nearest or SnapKind.Intersection or SnapKind.Tracking
+            && snap.Kind is SnapKind.None or SnapKind.Nearest or SnapKind.Intersection or SnapKind.Alignment
             && _tool != SketchTool.Circle)
         {
             var p = _pending[^1]; var d = snap.Point - p; var len = d.Length;
@@ -352,7 +352,7 @@ public sealed partial class SketchEditor
     /// polovina), jinak celá entita v dosahu.</summary>
     private RelatePick? PickAtCursor(double pickRadius, bool midpoints = true)
     {
-        if (Cursor.Kind is SnapKind.Point or SnapKind.Endpoint
+        if (Cursor.Kind is SnapKind.Center or SnapKind.Endpoint
             || (midpoints && Cursor.Kind is SnapKind.Midpoint))
             if (SketchRefs.Find(Sketch, Cursor.Point, 1e-6) is { } snapped)
                 return new RelatePick(snapped.Entity, snapped, Cursor.Point);
@@ -371,7 +371,7 @@ public sealed partial class SketchEditor
         {
             case ConstraintKind.Horizontal or ConstraintKind.Vertical when count == 0:
                 // Bez bodu nebo se středem se vodorovnost/svislost týká celé entity.
-                if (picked.Point is not { } pp || pp.Role == PointRole.Extra)
+                if (picked.Point is not { } pp || pp.Role == PointRole.Center)
                     picked = picked with { Point = null };
                 break;
             // For a two-point horizontal or vertical relation, the second pick must be a point; an

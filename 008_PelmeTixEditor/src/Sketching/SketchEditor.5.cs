@@ -63,7 +63,7 @@ public sealed partial class SketchEditor
                                 },
                                 Sk.SnapKind.Nearest => new[]
                                 {
-                                    new Sk.SketchConstraint(Sk.ConstraintKind.PointOnEntity) { E1 = on, E2 = line.Id },
+                                    new Sk.SketchConstraint(Sk.ConstraintKind.PointOnCurve) { E1 = on, E2 = line.Id },
                                 },
                                 _ => null,
                             }
@@ -302,7 +302,7 @@ public sealed partial class SketchEditor
         else
         {
             // Without outlines the text becomes a single annotation entity.
-            Apply(Sketch.Add(new Sk.SketchText(at, TextHeight, text, 0.0) { Layer = Sk.SketchLayer.Annotation }));
+            Apply(Sketch.Add(new Sk.SketchText(at, TextHeight, text, 0.0) { Layer = Sk.SketchLayer.Marking }));
         }
         PendingText = null;
     }

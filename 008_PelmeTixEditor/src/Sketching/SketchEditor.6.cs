@@ -79,7 +79,7 @@ public sealed partial class SketchEditor
             var hgap = Math.Min(Math.Max(0.1, PerforationGap), Math.Max(1.0, hdash / 4.0));
             // The with-copy keeps the edge's Id, so Replace swaps the original edge for the bend
             // line instead of adding a second one.
-            var groove = line with { A = ci, B = cj, Dash = hdash, Gap = hgap, GapAtEnds = true, Layer = SketchLayer.Feature };
+            var groove = line with { A = ci, B = cj, Dash = hdash, Gap = hgap, GapAtEnds = true, Layer = SketchLayer.Cut };
 
             var a1 = Pt(ci, -relief, 0);
             var f1 = Pt(ci, -relief, cutDepth);
@@ -123,7 +123,7 @@ public sealed partial class SketchEditor
         var spine = line with
         {
             A = startFlange, B = endFlange,
-            Dash = dash, Gap = gap, GapAtEnds = true, Layer = SketchLayer.Feature
+            Dash = dash, Gap = gap, GapAtEnds = true, Layer = SketchLayer.Cut
         };
         var rest = new List<SketchEntity>
         {
@@ -158,7 +158,7 @@ public sealed partial class SketchEditor
         Apply(Sketch.Replace(line with
         {
             Dash = Math.Max(0, dash), Gap = dash > 0 ? gap : 0, GapAtEnds = gapAtEnds,
-            Layer = dash > 0 ? SketchLayer.Feature : line.Layer
+            Layer = dash > 0 ? SketchLayer.Cut : line.Layer
         }));
         return null;
     }
@@ -204,11 +204,11 @@ public sealed partial class SketchEditor
                 // A reversed entity starts its phase at its far end and runs backward. For
                 // example, after 40 units, a flipped 10-unit line gets phase 50.
                 next = next.Replace(chain.Count == 1
-                    ? ent with { Dash = dash, Gap = gap, GapAtEnds = PerforationGapAtEnds, DashPhase = null, DashBackward = false, Layer = SketchLayer.Feature }
+                    ? ent with { Dash = dash, Gap = gap, GapAtEnds = PerforationGapAtEnds, DashPhase = null, DashBackward = false, Layer = SketchLayer.Cut }
                     : ent with
                     {
                         Dash = dash, Gap = gap, DashPhase = flipped ? total + len : total, DashBackward = flipped,
-                        Layer = SketchLayer.Feature
+                        Layer = SketchLayer.Cut
                     });
                 // The total grows even for flipped entities, so the next entity continues from the
                 // chain's far point.
@@ -219,7 +219,7 @@ public sealed partial class SketchEditor
 
         foreach (var c in items.OfType<SketchCircle>())
         {
-            next = next.Replace(c with { Dash = dash, Gap = gap, GapAtEnds = PerforationGapAtEnds, Layer = SketchLayer.Feature });
+            next = next.Replace(c with { Dash = dash, Gap = gap, GapAtEnds = PerforationGapAtEnds, Layer = SketchLayer.Cut });
             changed++;
         }
 

@@ -63,7 +63,7 @@ public sealed partial class SketchEditor
         {
             sketch = sketch.Replace(e with
             {
-                Layer = makeConstruction ? SketchLayer.Construction : SketchLayer.Normal
+                Layer = makeConstruction ? SketchLayer.Construction : SketchLayer.Cut
             });
         }
         LastError = null;
@@ -299,7 +299,7 @@ public sealed partial class SketchEditor
         bool IsArcEnd(PelmeTix.Geometry.Point2D p) => arcEnds.Any(a => (a - p).Length < 1e-6);
         foreach (var l in scope.OfType<SketchLine>())
         {
-            foreach (var (p, role) in new[] { (l.A, PointRole.A), (l.B, PointRole.B) })
+            foreach (var (p, role) in new[] { (l.A, PointRole.Start), (l.B, PointRole.End) })
             {
                 if (!IsArcEnd(p))
                 {

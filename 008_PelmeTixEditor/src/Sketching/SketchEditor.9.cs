@@ -33,7 +33,7 @@ public sealed partial class SketchEditor
                 var text = alongX
                     ? new Point2D(p.X, start ? bMinY - gap : bMaxY + gap)
                     : new Point2D(start ? bMinX - gap : bMaxX + gap, p.Y);
-                var dim = new SketchDimension(alongX ? DimensionKind.LinearX : DimensionKind.LinearY, origin.Item1, p, text) {
+                var dim = new SketchDimension(alongX ? DimensionKind.Horizontal : DimensionKind.Vertical, origin.Item1, p, text) {
                     Ordinate = true, Ref1 = origin.Item2, Ref2 = kind
                 };
                 // Skips the dimension when an ordinate of the same kind and reference already

@@ -34,7 +34,7 @@ public sealed partial class SketchEditor
             // Missing works on the whole sketch. Only the new ids are passed, and anything that is
             // not EqualRadius between two circles is filtered out here in addition to the options.
             var constraints = SketchRelations.Missing(next, ids, none)
-                .Where(c => c.Kind is ConstraintKind.EqualRadius
+                .Where(c => c.Kind is ConstraintKind.Equal
                     && next.Find(c.E1.Value) is SketchCircle && next.Find(c.E2.Value) is SketchCircle);
             next = next.AddConstraints(constraints);
         }

@@ -106,7 +106,7 @@ public sealed partial class SketchEditor
         {
             var text = old with
             {
-                Layer = cut ? SketchLayer.Cut : SketchLayer.Score,
+                Layer = cut ? SketchLayer.Cut : SketchLayer.Marking,
                 Fill = !cut && fill,
             };
             next = next.Replace(text);
@@ -195,7 +195,7 @@ public sealed partial class SketchEditor
             Italic = TextItalic,
             Spacing = TextSpacing,
             Weld = TextWeld,
-            Layer = TextCut && GetColorMode(CurrentColor) == ColorMode.Cut ? SketchLayer.Cut : SketchLayer.Score,
+            Layer = TextCut && GetColorMode(CurrentColor) == ColorMode.Cut ? SketchLayer.Cut : SketchLayer.Marking,
             ColorLayer = CurrentColor,
             Fill = !TextCut && TextFill || GetColorMode(CurrentColor) == ColorMode.Fill,
         };
@@ -352,7 +352,7 @@ public sealed partial class SketchEditor
         {
             return ColorMode.Fill;
         }
-        if (group.Count > 0 && group.All(e => e.Layer == SketchLayer.Score))
+        if (group.Count > 0 && group.All(e => e.Layer == SketchLayer.Marking))
         {
             return ColorMode.Line;
         }
@@ -361,15 +361,15 @@ public sealed partial class SketchEditor
 
     private static SketchEntity WithMode(SketchEntity e, ColorMode mode) => mode switch
     {
-        ColorMode.Line => e with { Layer = SketchLayer.Score, Fill = false },
-        ColorMode.Fill => e with { Layer = SketchLayer.Score, Fill = true },
+        ColorMode.Line => e with { Layer = SketchLayer.Marking, Fill = false },
+        ColorMode.Fill => e with { Layer = SketchLayer.Marking, Fill = true },
         _ => e with { Layer = SketchLayer.Cut, Fill = false },
     };
 
     private static bool HasMode(SketchEntity e, ColorMode mode) => mode switch
     {
-        ColorMode.Line => e.Layer == SketchLayer.Score && !e.Fill,
-        ColorMode.Fill => e.Layer == SketchLayer.Score && e.Fill,
+        ColorMode.Line => e.Layer == SketchLayer.Marking && !e.Fill,
+        ColorMode.Fill => e.Layer == SketchLayer.Marking && e.Fill,
         _ => e.Layer == SketchLayer.Cut && !e.Fill,
     };
 
