@@ -2,7 +2,6 @@ using System.IO;
 using System.Collections.Immutable;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using PelmeTix.Analysis;
 using PelmeTix.Domain;
 using PelmeTix.Geometry;
 using PelmeTix.Nesting;
@@ -224,7 +223,7 @@ public static class EngineCodec
     public static NestingAttempt FromDto(AttemptDto a) => a is null ? null! : new NestingAttempt
     {
         Number = a.Number,
-        Strategy = Parse(a.Strategy, OptimizationStrategy.Balanced),
+        Strategy = Parse(a.Strategy, OptimizationStrategy.Hybrid),
         Seed = a.Seed,
         Utilization = a.Utilization,
         Sheets = a.Sheets,
@@ -261,12 +260,12 @@ public static class EngineCodec
     };
 
     /// <summary>
-    /// Enum fields fall back to defaults such as Idle and Balanced instead of throwing on unknown
+    /// Enum fields fall back to defaults such as Preparing and Hybrid instead of throwing on unknown
     /// names.
     /// </summary>
     public static NestingProgress FromDto(ProgressDto p) => new()
     {
-        Phase = Parse(p.Phase, NestingPhase.Idle),
+        Phase = Parse(p.Phase, NestingPhase.Preparing),
         Percent = p.Percent,
         Generation = p.Generation,
         SheetsUsed = p.SheetsUsed,
@@ -278,7 +277,7 @@ public static class EngineCodec
         BestLayout = FromDto(p.BestLayout),
         Attempt = p.Attempt,
         MaxAttempts = p.MaxAttempts,
-        Strategy = p.Strategy is null ? null : Parse(p.Strategy, OptimizationStrategy.Balanced),
+        Strategy = p.Strategy is null ? null : Parse(p.Strategy, OptimizationStrategy.Hybrid),
         Elapsed = Ms(p.ElapsedMs),
         IsNewBest = p.IsNewBest,
         Improvement = p.Improvement,
@@ -348,7 +347,7 @@ public static class EngineCodec
             r.Metrics.Sheets.Select(s => new SheetMetrics(
                     s.SheetIndex, s.SheetStockId, s.PartCount, s.PartAreaMm2, s.SheetAreaMm2,
                     s.UsedLengthMm, s.CutLengthMm, s.UsedAreaMm2)
-                { PierceCount = s.PierceCount, Gravity = Parse(s.Gravity, NestingGravity.CenterOfMass) }).ToList(),
+                { PierceCount = s.PierceCount, Gravity = Parse(s.Gravity, NestingGravity.Left) }).ToList(),
             r.Metrics.Placed, r.Metrics.Required, r.Metrics.TravelMm),
         Unplaced = r.Unplaced,
         Violations = r.Violations.Select(v => new LayoutViolation(
@@ -358,7 +357,7 @@ public static class EngineCodec
         Generations = r.Generations,
         Evaluations = r.Evaluations,
         History = r.History.Select(a => FromDto(a)).ToList(),
-        BestStrategy = r.BestStrategy is null ? null : Parse(r.BestStrategy, OptimizationStrategy.Balanced),
+        BestStrategy = r.BestStrategy is null ? null : Parse(r.BestStrategy, OptimizationStrategy.Hybrid),
         Seed = r.Seed,
         Elapsed = Ms(r.ElapsedMs),
         Messages = r.Messages,
