@@ -116,7 +116,11 @@ public class EngineTests
         var part = Part.Create("A", PartGeometry.Rectangle(100, 50), 3);
         var state = Project(500, 300, part);
         var locked = Placement.Create(part.Id, 300, 200) with { Locked = true };
-        state = TestData.WithSheet(state, locked) with { Nesting = state.Nesting with { KeepLockedPlacements = true } };
+        // Right gravity: the engine works in a mirrored frame, and the locked placement comes back exactly.
+        state = TestData.WithSheet(state, locked) with
+        {
+            Nesting = state.Nesting with { KeepLockedPlacements = true, Gravity = NestingGravity.Right },
+        };
 
         var result = EngineCodec.FromDto(Run(state).Last.Result!);
 
