@@ -381,7 +381,7 @@ public sealed record AppSettings
     /// technology (kerf, leads, micro-joints, order, origin, cooling) reused for the motion
     /// model, plus the per-type technology and post-processor; the LXDS-file-only AsNest flag
     /// is switched off.</summary>
-    public GCodeExportOptions ToGCodeOptions(NestingGravity gravity = NestingGravity.LowerLeft,
+    public GCodeExportOptions ToGCodeOptions(NestingGravity gravity = NestingGravity.Left,
                                              IReadOnlyList<int>? sheetIndices = null) => new()
     {
         Technology = ToLxdsOptions(gravity, sheetIndices) with { AsNest = false },
@@ -551,7 +551,7 @@ public sealed record AppSettings
     /// <summary>Lead-in/kerf/micro-joint settings as LXDS export options; <paramref name="sheetIndices"/>
     /// restricts the export to sheets of the currently displayed panel.</summary>
     public LxdsExportOptions ToLxdsOptions(
-        NestingGravity gravity = NestingGravity.LowerLeft,
+        NestingGravity gravity = NestingGravity.Left,
         IReadOnlyList<int>? sheetIndices = null) => new()
         {
             OuterClockwise = LxdsOuterClockwise,
@@ -588,7 +588,7 @@ public sealed record AppSettings
 
     /// <summary>Builds the DXF export options from these settings (units, colours, versions, etc.).</summary>
     public DxfExportOptions ToExportOptions(
-        NestingGravity gravity = NestingGravity.LowerLeft,
+        NestingGravity gravity = NestingGravity.Left,
         IReadOnlyList<int>? sheetIndices = null)
     {
         // The user's drawing options are built first and target overrides are applied after, so

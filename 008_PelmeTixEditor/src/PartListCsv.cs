@@ -4,6 +4,8 @@ using System.Text;
 
 namespace PelmeTix.Editor;
 
+// Repeat, out of the build: PartListEntry and PartListResult are built from PartListReader.cs.
+#if PARTLIST_CSV_RECORDS
 /// <summary>One row of a part list = one DXF drawing (the engine's whole unit of work).</summary>
 public sealed record PartListEntry(int Line, string File, int Quantity, string? Material = null, double? ThicknessMm = null, string? Order = null, string? Name = null)
 {
@@ -12,6 +14,7 @@ public sealed record PartListEntry(int Line, string File, int Quantity, string? 
 
 /// <summary>Parsing result — the valid entries plus the broken lines with a reason (the placing page shows both).</summary>
 public sealed record PartListResult(IReadOnlyList<PartListEntry> Entries, IReadOnlyList<(int Line, string Message)> Problems);
+#endif
 
 /// <summary>
 /// Part-list I/O (FILE → DXF, QUANTITY, optional material/thickness/order/name/priority/due date) as a tab-,

@@ -1,4 +1,3 @@
-using PelmeTix.Analysis;
 using PelmeTix.Dxf.Sketching;
 using PelmeTix.Geometry;
 

@@ -1,6 +1,5 @@
 using System.Globalization;
 using PelmeTix.Dxf.Sketching;
-using PelmeTix.Editor.IO;
 using PelmeTix.Geometry;
 
 namespace PelmeTix.Editor.Sketching;

@@ -1,4 +1,3 @@
-using PelmeTix.Editor.Windows;
 using PelmeTix.Dxf.Sketching;
 using PelmeTix.Geometry;
 using PelmeTix.Localization;
