@@ -23,7 +23,8 @@ public sealed record AppSettings
     /// <summary>Autosave interval in minutes.</summary>
     public int AutosaveMinutes { get; init; } = 5;
 
-    /// <summary>Whether the application checks for updates on its own.</summary> public bool AutoUpdates { get; init; } = true;
+    /// <summary>Whether the application checks for updates on its own.</summary>
+    public bool AutoUpdates { get; init; } = true;
     /// <summary>Whether a confirmation is shown before closing the app.</summary>
     public bool ConfirmOnExit { get; init; } = true;
     /// <summary>Maximum number of history steps kept for undo/redo.</summary>
@@ -44,10 +45,11 @@ public sealed record AppSettings
         new SheetSizePreset(6000, 2000)
     };
 
-    /// <summary>Folder of the last import dialog.</summary> public string LastImportFolder { get; init; }
+    /// <summary>Folder of the last import dialog.</summary>
+    public string LastImportFolder { get; init; }
 
     /// <summary>Unit system used for sizes/coordinates on screen.</summary>
-    public UnitSystem Units { get; init; } = UnitSystem.Metric;
+    public UnitSystem Units { get; init; } = UnitSystem.Millimeters;
     /// <summary>Decimal places shown for dimensions.</summary>
     public int DecimalPlaces { get; init; } = 2;
 
@@ -131,7 +133,8 @@ public sealed record AppSettings
             DefaultAllowMirror);
     }
 
-    /// <summary>Colour theme.</summary> public ColorTheme Theme { get; init; } = ColorTheme.Light;
+    /// <summary>Colour theme.</summary>
+    public ColorTheme Theme { get; init; } = ColorTheme.Light;
 
     /// <summary>Theme the sketch canvas follows: null mirrors
     /// the main theme, a value keeps it independent.</summary>
@@ -140,11 +143,14 @@ public sealed record AppSettings
     /// <summary>Sketch drawing defaults — enabled tools, grid, strokes and node styles.</summary>
     public SketchPreferences SketchPrefs { get; init; }
 
-    /// <summary>How placed parts are coloured.</summary> public PartFillStyle PartFill { get; init; } = PartFillStyle.Solid;
+    /// <summary>How placed parts are coloured.</summary>
+    public PartFillStyle PartFill { get; init; } = PartFillStyle.Filled;
 
-    /// <summary>Active sheet presentation.</summary> public SheetViewMode SheetView { get; init; } = SheetViewMode.Plane;
+    /// <summary>Active sheet presentation.</summary>
+    public SheetViewMode SheetView { get; init; } = SheetViewMode.AsNested;
 
-    /// <summary>Whether the drawing grid is shown on the sheets.</summary> public bool ShowGrid { get; init; } = true;
+    /// <summary>Whether the drawing grid is shown on the sheets.</summary>
+    public bool ShowGrid { get; init; } = true;
     /// <summary>Spacing between grid lines in millimetres.</summary>
     public double GridStepMm { get; init; } = 50;
     /// <summary>Whether parts snap to the grid while being dragged.</summary>
@@ -152,16 +158,23 @@ public sealed record AppSettings
     /// <summary>Distance one arrow-key nudge moves a part, in millimetres.</summary>
     public double NudgeStepMm { get; init; } = 1;
 
-    /// <summary>Whether part names/quantities are labelled on the sheets.</summary> public bool ShowLabels { get; init; } = true;
-    /// <summary>Whether width/height dimension lines are drawn on the sheets.</summary> public bool ShowDimensions { get; init; } = true;
+    /// <summary>Whether part names/quantities are labelled on the sheets.</summary>
+    public bool ShowLabels { get; init; } = true;
+    /// <summary>Whether width/height dimension lines are drawn on the sheets.</summary>
+    public bool ShowDimensions { get; init; } = true;
     /// <summary>Whether the edge margin is shown on the sheets.</summary>
     public bool ShowMargin { get; init; } = true;
-    /// <summary>Whether parts animate into place when a nest completes.</summary> public bool FlyInAnimation { get; init; }
-    /// <summary>Whether an encouraging sound plays when a nest step improves the layout.</summary> public bool ImprovementSound { get; init; } = true;
-    /// <summary>Speed of the fly-in animation, 0 (slowest) to 2 (fastest).</summary> public int FlyInSpeed { get; init; } = 1;
-    /// <summary>Whether running the nest animates candidate moves as they are explored, rather than jumping straight to the result.</summary> public bool AnimateNesting { get; init; }
+    /// <summary>Whether parts animate into place when a nest completes.</summary>
+    public bool FlyInAnimation { get; init; }
+    /// <summary>Whether an encouraging sound plays when a nest step improves the layout.</summary>
+    public bool ImprovementSound { get; init; } = true;
+    /// <summary>Speed of the fly-in animation, 0 (slowest) to 2 (fastest).</summary>
+    public int FlyInSpeed { get; init; } = 1;
+    /// <summary>Whether running the nest animates candidate moves as they are explored, rather than jumping straight to the result.</summary>
+    public bool AnimateNesting { get; init; }
     /// <summary>Whether the nest runs itself again after each pass, so the layout keeps
-    /// improving (off by default).</summary> public bool AutoRenestAfterNesting { get; init; }
+    /// improving (off by default).</summary>
+    public bool AutoRenestAfterNesting { get; init; }
     /// <summary>Whether sheets and remnants show a line where material was cut away (on by default).</summary>
     public bool ShowRemnantLine { get; init; } = true;
 
@@ -172,38 +185,60 @@ public sealed record AppSettings
     /// <summary>Worker-thread cap copied into the nesting settings of a new project.</summary>
     public int MaxThreads { get; init; } = 0;
 
-    /// <summary>AutoCAD DXF version written on export.</summary> public DxfVersion ExportVersion { get; init; }
+    /// <summary>AutoCAD DXF version written on export.</summary>
+    public DxfVersion ExportVersion { get; init; }
     /// <summary>How sheets and parts are laid out in exported DXF files — each job on its own
-    /// block, or all jobs flattened into plain model space (export toolbar option).</summary> public DxfSheetLayoutMode ExportMode { get; init; } = DxfSheetLayoutMode.Block;
-    /// <summary>Drawing units declared in exported DXF files.</summary> public DxfUnits ExportUnits { get; init; }
-    /// <summary>Whether exported outer contours are wound clockwise.</summary> public bool ExportOuterClockwise { get; init; }
-    /// <summary>Whether exported hole contours are wound clockwise.</summary> public bool ExportHolesClockwise { get; init; } = true;
-    /// <summary>Whether curved contours are split into straight segments (lines and arcs).</summary> public bool ExportLinesAndArcs { get; init; }
-    /// <summary>Whether hole geometry is written to its own DXF layer.</summary> public bool ExportSeparateHolesLayer { get; init; } = true;
+    /// block, or all jobs flattened into plain model space (export toolbar option).</summary>
+    public DxfSheetLayoutMode ExportMode { get; init; } = DxfSheetLayoutMode.Block;
+    /// <summary>Drawing units declared in exported DXF files.</summary>
+    public DxfUnits ExportUnits { get; init; }
+    /// <summary>Whether exported outer contours are wound clockwise.</summary>
+    public bool ExportOuterClockwise { get; init; }
+    /// <summary>Whether exported hole contours are wound clockwise.</summary>
+    public bool ExportHolesClockwise { get; init; } = true;
+    /// <summary>Whether curved contours are split into straight segments (lines and arcs).</summary>
+    public bool ExportLinesAndArcs { get; init; }
+    /// <summary>Whether hole geometry is written to its own DXF layer.</summary>
+    public bool ExportSeparateHolesLayer { get; init; } = true;
     /// <summary>DXF layer used for part outlines.</summary>
     public string ExportPartsLayer { get; init; } = "PARTS";
     /// <summary>DXF layer used for hole contours.</summary>
     public string ExportHolesLayer { get; init; } = "HOLES";
     /// <summary>DXF layer used for the sheet boundary.</summary>
     public string ExportSheetLayer { get; init; } = "SHEET";
-    /// <summary>Whether material and utilisation statistics are embedded in the exported drawing.</summary> public bool ExportStatistics { get; init; }
-    /// <summary>Whether each part is exported as a DXF block.</summary> public bool ExportPartsAsBlocks { get; init; }
-    /// <summary>Whether part labels are exported onto the sheets.</summary> public bool ExportLabels { get; init; } = true;
-    /// <summary>Whether the sheet boundary rectangle is exported.</summary> public bool ExportSheetBoundary { get; init; } = true;
-    /// <summary>Whether the edge margin is exported.</summary> public bool ExportMargin { get; init; }
-    /// <summary>Controller the shared DXF drawing is laid out and stamped for.</summary> public ExportTarget ExportTarget { get; init; }
-    /// <summary>Whether remnant parking lines are exported.</summary> public bool ExportRemnantLine { get; init; }
-    /// <summary>Whether unused surfaces are filled solid in exported drawings.</summary> public bool EngraveRemnant { get; init; }
-    /// <summary>Whether skeleton (first) cuts are exported alongside the profiles.</summary> public bool ExportSkeletonCuts { get; init; }
-    /// <summary>How many skeleton cut lines to lay across each sheet, 1-9.</summary> public int SkeletonCutCount { get; init; } = 3;
-    /// <summary>Direction the skeleton cuts run across the sheet.</summary> public SkeletonCutDirection SkeletonCutDirection { get; init; } = SkeletonCutDirection.Grid;
+    /// <summary>Whether material and utilisation statistics are embedded in the exported drawing.</summary>
+    public bool ExportStatistics { get; init; }
+    /// <summary>Whether each part is exported as a DXF block.</summary>
+    public bool ExportPartsAsBlocks { get; init; }
+    /// <summary>Whether part labels are exported onto the sheets.</summary>
+    public bool ExportLabels { get; init; } = true;
+    /// <summary>Whether the sheet boundary rectangle is exported.</summary>
+    public bool ExportSheetBoundary { get; init; } = true;
+    /// <summary>Whether the edge margin is exported.</summary>
+    public bool ExportMargin { get; init; }
+    /// <summary>Controller the shared DXF drawing is laid out and stamped for.</summary>
+    public ExportTarget ExportTarget { get; init; }
+    /// <summary>Whether remnant parking lines are exported.</summary>
+    public bool ExportRemnantLine { get; init; }
+    /// <summary>Whether unused surfaces are filled solid in exported drawings.</summary>
+    public bool EngraveRemnant { get; init; }
+    /// <summary>Whether skeleton (first) cuts are exported alongside the profiles.</summary>
+    public bool ExportSkeletonCuts { get; init; }
+    /// <summary>How many skeleton cut lines to lay across each sheet, 1-9.</summary>
+    public int SkeletonCutCount { get; init; } = 3;
+    /// <summary>Direction the skeleton cuts run across the sheet.</summary>
+    public SkeletonCutDirection SkeletonCutDirection { get; init; } = SkeletonCutDirection.Both;
 
-    /// <summary>X/Y orientation the exported sheets are laid out in.</summary> public SheetOrientation ExportSheetOrientation { get; init; } = SheetOrientation.Vertical;
+    /// <summary>X/Y orientation the exported sheets are laid out in.</summary>
+    public SheetOrientation ExportSheetOrientation { get; init; } = SheetOrientation.Vertical;
 
-    /// <summary>Whether the export form-toggle also writes an LXDS nested-cut file.</summary> public bool ExportLxds { get; init; } = true;
-    /// <summary>Ask for file types/folder every time LXDS export is triggered.</summary> public bool LxdsAskBeforeExport { get; init; } = true;
+    /// <summary>Whether the export form-toggle also writes an LXDS nested-cut file.</summary>
+    public bool ExportLxds { get; init; } = true;
+    /// <summary>Ask for file types/folder every time LXDS export is triggered.</summary>
+    public bool LxdsAskBeforeExport { get; init; } = true;
     /// <summary>Write multi-sheet projects as ONE continuous nest program instead of a
-    /// .LXDS per sheet.</summary> public bool LxdsAsNest { get; init; } = true;
+    /// .LXDS per sheet.</summary>
+    public bool LxdsAsNest { get; init; } = true;
 
     /// <summary>Lead-in/lead-out length in millimetres — a short straight move that approaches the
     /// part from outside the outline. 3mm by default; 0 disables leads entirely.</summary>

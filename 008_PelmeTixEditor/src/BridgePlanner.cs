@@ -32,7 +32,7 @@ public static class BridgePlanner
 			var support = TableSupport.Analyze(state, sheet, grate);
 			foreach (var placement in sheet.Placements)
 			{
-				if (!support.TryGetValue(placement.Id, out var ps) || ps.State == SupportState.OK) continue;
+				if (!support.TryGetValue(placement.Id, out var ps) || ps.State == SupportState.Stable) continue;
 				var part = state.FindPart(placement.PartId);
 				// Parts that already carry microjoints are skipped, so Plan never proposes over
 				// existing bridges.

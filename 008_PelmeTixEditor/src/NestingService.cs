@@ -33,7 +33,7 @@ public sealed class NestingService
         try
         {
             var enginePath = EngineProcessClient.FindEngine()
-                ?? throw new InvalidOperationException(L.T("Chybí výpočetní část programu ({0}) – přeinstalujte program.", "srsanest-engine.exe"));
+                ?? throw new InvalidOperationException(L.T("Chybí výpočetní část programu ({0}) – přeinstalujte program.", EngineProcessClient.EngineFileName));
 
             var sw = Stopwatch.StartNew();
             NestingResult result;
@@ -55,7 +55,7 @@ public sealed class NestingService
                 // The lookup can still find nothing, which becomes the same missing-engine error
                 // as the first lookup.
                 enginePath = EngineProcessClient.FindEngine()
-                    ?? throw new InvalidOperationException(L.T("Chybí výpočetní část programu ({0}) – přeinstalujte program.", "srsanest-engine.exe"));
+                    ?? throw new InvalidOperationException(L.T("Chybí výpočetní část programu ({0}) – přeinstalujte program.", EngineProcessClient.EngineFileName));
                 // The retry runs with the same state, carry and token; if it fails too, the outer
                 // handler logs and rethrows.
                 result = await EngineProcessClient.RunAsync(enginePath, "run", state, progress, livePreviewInterval, cancellationToken, carry).ConfigureAwait(false);

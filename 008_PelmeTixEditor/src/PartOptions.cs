@@ -29,7 +29,7 @@ public static class PartOptions
     public static int RotationIndex(RotationPolicy rotation)
     {
         ArgumentNullException.ThrowIfNull(rotation);
-        if (rotation.Mode == RotationMode.AnglesList) return CustomIndex;        // shown as a list, not a single step
+        if (rotation.Mode == RotationMode.List) return CustomIndex;        // shown as a list, not a single step
         // Mode None is compared as a 0° step, so it maps to "Bez otáčení" whatever StepDegrees
         // holds.
         var step = rotation.Mode == RotationMode.None ? 0d : rotation.StepDegrees;
@@ -46,7 +46,7 @@ public static class PartOptions
         // Out-of-range indices, including CustomIndex, are clamped onto the last named step,
         // "Libovolně".
         var step = Steps[Math.Clamp(index, 0, Steps.Length - 1)].Step;
-        var mode = step switch { 0 => RotationMode.None, 90 => RotationMode.FixedStep, 45 => RotationMode.EighthSteps, 15 => RotationMode.Angular15, 5 => RotationMode.Angular5, 1 => RotationMode.AnyAngle, _ => RotationMode.CustomStep };
+        var mode = step switch { 0 => RotationMode.None, 90 => RotationMode.Step90, 45 => RotationMode.Step45, 15 => RotationMode.Step15, 5 => RotationMode.Step5, 1 => RotationMode.Free, _ => RotationMode.CustomStep };
         // A zero step keeps 90 as the stored step, so switching back to a stepped mode later does
         // not start from 0°.
         return new RotationPolicy(mode, step > 0 ? step : 90d, ImmutableArray<double>.Empty, current.PreferredAngle);
@@ -66,7 +66,7 @@ public static class PartOptions
             var angles = trimmed.Split([';', ' '], StringSplitOptions.RemoveEmptyEntries)
                                 .Select(s => UnitFormatter.TryParseNumber(s, out var a) ? (double?)a : null).ToList();
             if (angles.Count == 0 || angles.Any(a => a is null)) return false;
-            policy = new RotationPolicy(RotationMode.AnglesList, current.CustomStepDegrees,
+            policy = new RotationPolicy(RotationMode.List, current.CustomStepDegrees,
                 [.. angles.Select(a => RotationPolicy.Normalize(a!.Value)).Distinct()], current.PreferredAngle);
             return true;
         }
@@ -81,7 +81,7 @@ public static class PartOptions
     public static string CustomText(RotationPolicy rotation)
     {
         ArgumentNullException.ThrowIfNull(rotation);
-        return rotation.Mode == RotationMode.AnglesList
+        return rotation.Mode == RotationMode.List
             ? string.Join("; ", rotation.Angles.Select(a => a.ToString("0.##", CultureInfo.CurrentCulture)))
             : (rotation.Mode == RotationMode.None ? 90d : rotation.StepDegrees).ToString("0.##", CultureInfo.CurrentCulture);
     }

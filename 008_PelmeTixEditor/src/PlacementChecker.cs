@@ -95,8 +95,8 @@ public sealed class PlacementChecker
         {
             var status = v.Kind switch
             {
-                ViolationKind.Collision => PlacementStatus.Collision,
-                ViolationKind.Spacing => PlacementStatus.SpacingViolation,
+                ViolationKind.Overlap => PlacementStatus.Collision,
+                ViolationKind.SpacingTooSmall => PlacementStatus.SpacingViolation,
                 _ => PlacementStatus.OutsideSheet,
             };
             Upgrade(result, v.PlacementId, status);

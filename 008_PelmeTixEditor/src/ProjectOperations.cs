@@ -335,9 +335,9 @@ public static class ProjectOperations
         if (!alongParts && stock.Outline is null)
         {
             var rect = SheetGeometry.StraightRemnantRect(stock, gravity, cut.StraightPosition);
-            if (rect.W <= 0 || rect.H <= 0)
+            if (rect.Width <= 0 || rect.Height <= 0)
                 return null;
-            return SheetStock.Create(rect.W, rect.H, stock.ThicknessMm, stock.Material) with { Name = name };
+            return SheetStock.Create(rect.Width, rect.Height, stock.ThicknessMm, stock.Material) with { Name = name };
         }
         var remnant = cut.LargestRemnant;
         if (remnant is null || remnant.Area <= 0)

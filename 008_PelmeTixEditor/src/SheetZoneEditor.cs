@@ -44,7 +44,7 @@ public sealed class SheetZoneEditor
 	/// <summary>Updates the active drag and returns true if a moved zone changed.</summary>
 	public bool Drag(double x, double y)
 	{
-		if (_start is not var start) return false;
+		if (_start is not { } start) return false;
 		if (_moving is { } moving)
 		{
 			// Offsets are measured from the press point against the zone as captured at press, so

@@ -509,7 +509,7 @@ public static class StandardParts
                     new LineSegment(p2, t1),
                     new ArcSegment(o, r, tangentAngle, Math.PI - tangentAngle),
                     new LineSegment(new Point2D(0, leftHeight), new Point2D(0, 0)),
-                }, closed: true);
+                }, isClosed: true);
                 if (boltDiameter > 0)
                 {
                     if (boltDiameter >= 2 * r)
@@ -645,7 +645,7 @@ public static class StandardParts
                     new LineSegment(bottomRight, ArcPoint(aE)),
                     new ArcSegment(center, r, aE, a0 - aE),
                     new LineSegment(ArcPoint(a0), bottomLeft),
-                }, closed: true);
+                }, isClosed: true);
 
                 if (boltDiameter > 0)
                 {

@@ -156,7 +156,7 @@ public static class TableSupport
             return Array.Empty<MicroJoint>();
         }
 
-        var outer = contours[0].Flatten(FlattenToleranceMm, closeLoop: true);
+        var outer = contours[0].Flatten(FlattenToleranceMm);
         if (outer.Count < 3)
         {
             return Array.Empty<MicroJoint>();
@@ -215,7 +215,7 @@ public static class TableSupport
         var result = new List<List<(double U, double V)>>();
         foreach (var contour in part.Geometry.TransformedContours(placement))
         {
-            var pts = contour.Flatten(FlattenToleranceMm, closeLoop: true);
+            var pts = contour.Flatten(FlattenToleranceMm);
             if (pts.Count < 3)
             {
                 continue;

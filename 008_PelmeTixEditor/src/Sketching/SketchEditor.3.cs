@@ -260,8 +260,8 @@ public sealed partial class SketchEditor
                 // Zaoblení/sražení rohu u kurzoru.
                 string? error = null;
                 var next = _tool == SketchTool.Fillet
-                    ? SketchOps.Fillet(Sketch, Cursor.Point, FilletRadius, pickRadius, ref error)
-                    : SketchOps.Chamfer(Sketch, Cursor.Point, ChamferSize, pickRadius, ref error);
+                    ? SketchOps.Fillet(Sketch, Cursor.Point, FilletRadius, pickRadius, out error)
+                    : SketchOps.Chamfer(Sketch, Cursor.Point, ChamferSize, pickRadius, out error);
                 if (next == null) LastError = error;
                 else { LastError = null; ApplyModified(next); }
                 Changed?.Invoke();
@@ -285,8 +285,8 @@ public sealed partial class SketchEditor
                 Changed?.Invoke();
                 return;
 
-            case SketchTool.Diameter:
-            case SketchTool.Radius:
+            case SketchTool.DimensionDiameter:
+            case SketchTool.DimensionRadius:
                 if (_dimCircle == null)
                 {
                     // První klik vybere kružnici nebo oblouk; další body jdou do AddPoint.
@@ -401,6 +401,6 @@ public sealed partial class SketchEditor
         // from an empty list.
         _relatePicks.Clear();
         string? error = null;
-        Result(SketchRelations.Create(Sketch, RelateKind, picks, ref error), error);
+        Result(SketchRelations.Create(Sketch, RelateKind, picks, out error), error);
     }
 }

@@ -22,7 +22,7 @@ namespace PelmeTix.Editor.Sketching
             // completes it.
             if (_smart1 == null)
             {
-                _smart1 = PickAtCursor(pickRadius, allowPoints: false);
+                _smart1 = PickAtCursor(pickRadius, midpoints: false);
                 return;
             }
             var first = _smart1.Value;
@@ -31,7 +31,7 @@ namespace PelmeTix.Editor.Sketching
             // or a line the point is projected onto.
             if (first.Point != null && _smartPoint2 == null && _smartLine2 == null)
             {
-                var second = PickAtCursor(pickRadius, allowPoints: false);
+                var second = PickAtCursor(pickRadius, midpoints: false);
                 // A second point only counts when it differs from the first, so a repeated click
                 // on the same point does nothing.
                 if (second != null && second.Value.Point != null &&
@@ -328,7 +328,7 @@ namespace PelmeTix.Editor.Sketching
         public SketchEntity Pick(Point2D p, double radius, Func<SketchEntity, bool> filter = null) =>
             Sketch.Entities
                 .Where(e => (filter == null || filter(e)) && !IsHiddenEntity(e)
-                            && !(_tool == SketchTool.None && IsLockedEntity(e)))
+                            && !(_tool == SketchTool.Select && IsLockedEntity(e)))
                 .Select(e => (e, d: e.DistanceTo(p)))
                 .Where(x => x.d <= radius)
                 .OrderBy(x => x.d)   // nearest wins; ties keep Add order (stable sort)

@@ -516,11 +516,13 @@ public sealed partial class SketchEditor
 
     private Sk.SketchLine NewPerforation(Point2D a, Point2D b)
     {
-        var line = new Sk.SketchLine(a, b);
         // Dash and gap are held at 0.1 or more so the pattern never collapses to zero length.
-        line.Dash = Math.Max(0.1, PerforationDash);
-        line.Gap = Math.Max(0.1, PerforationGap);
-        line.GapAtEnds = PerforationGapAtEnds;
+        var line = new Sk.SketchLine(a, b)
+        {
+            Dash = Math.Max(0.1, PerforationDash),
+            Gap = Math.Max(0.1, PerforationGap),
+            GapAtEnds = PerforationGapAtEnds,
+        };
         return line;
     }
 }

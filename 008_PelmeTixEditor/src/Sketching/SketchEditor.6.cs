@@ -68,6 +68,9 @@ public sealed partial class SketchEditor
         {
             // odsazená příruba: děrovaný ohyb mezi body odsazení, u obou konců výřez do hrany
             var paraOut = new Point2D(normal.X * sign, normal.Y * sign);
+            // A point `along` the edge from o and `depth` into the part (away from the flange).
+            Point2D Pt(Point2D o, double along, double depth) =>
+                new(o.X + u.X * along - paraOut.X * depth, o.Y + u.Y * along - paraOut.Y * depth);
             var ci = new Point2D(line.A.X + u.X * inset, line.A.Y + u.Y * inset);
             var cj = new Point2D(line.B.X - u.X * inset, line.B.Y - u.Y * inset);
             var chordLen = (cj - ci).Length;

@@ -252,7 +252,7 @@ public sealed partial class SketchEditor
                     break;
                 case SketchTool.DimensionRadius:
                 case SketchTool.DimensionDiameter:
-                    if (_dimCircle is { } dc) g.Add(CircleDimension(dc.Center, dc.Radius, p));
+                    if (_dimCircle is { } dc) g.Add(CircleDimension(dc.center, dc.radius, p));
                     break;
                 case SketchTool.Text:
                     if (PendingText is { Length: > 0 } pt)

@@ -93,7 +93,7 @@ public sealed partial class SketchEditor
     /// </summary>
     public int AutoDimension()
     {
-        var scope = Sketch.Entities.Where(e => !e.Construction).ToList();
+        var scope = Sketch.Entities.Where(e => e.Layer != SketchLayer.Construction).ToList();
         if (scope.Count == 0)
         {
             LastError = L.T("Ve výkresu nejsou žádné obrysy.");
@@ -277,7 +277,7 @@ public sealed partial class SketchEditor
     /// <param name="gap">Odsazení kót od obrysu.</param>
     public int AutoOrdinateDimensions(double gap = 12)
     {
-        var scope = Sketch.Entities.Where(e => !e.Construction).ToList();
+        var scope = Sketch.Entities.Where(e => e.Layer != SketchLayer.Construction).ToList();
         if (scope.Count == 0)
         {
             LastError = L.T("Ve výkresu nejsou žádné obrysy.");
@@ -319,9 +319,11 @@ public sealed partial class SketchEditor
         var origin = points.OrderBy(p => p.P.X).ThenBy(p => p.P.X).First();
         Sketch next = Sketch;
         int added = 0;
-        void Dim(SketchDimensionKind kind, double value, SketchPointRef? r1, SketchPointRef? r2, double along)
+        void Dim(DimensionKind kind, PelmeTix.Geometry.Point2D p, SketchPointRef? r1, SketchPointRef? r2, double along)
         {
-            var cand = new SketchDimension(kind, value, r1, r2) { Off = along, V0 = origin.P, V0Ref = origin.Ref };
+            // An ordinate from the origin to p; its line runs from p out to the offset.
+            var at = kind == DimensionKind.Horizontal ? new PelmeTix.Geometry.Point2D(p.X, along) : new PelmeTix.Geometry.Point2D(along, p.Y);
+            var cand = new SketchDimension(kind, origin.P, p, at) { Ordinate = true, Ref1 = r1, Ref2 = r2 };
             var bound = SketchSolver.IsBound(next, cand) ? cand : SketchSolver.Bind(next, cand, 1e-6);
             if (bound is null || SketchSolver.IsRedundant(next, bound) ||
                 next.Entities.OfType<SketchDimension>().Any(d =>
@@ -355,7 +357,7 @@ public sealed partial class SketchEditor
                 {
                     continue;
                 }
-                Dim(onX ? SketchDimensionKind.HDist : SketchDimensionKind.VDist, value, origin.Ref, first.Ref, offset);
+                Dim(onX ? DimensionKind.Horizontal : DimensionKind.Vertical, first.P, origin.Ref, first.Ref, offset);
             }
         }
         // Horizontal dimensions are added first, so the redundancy and duplicate checks for

@@ -77,7 +77,7 @@ public sealed partial class SketchEditor
     {
         var done = 0;
         var skipped = 0;
-        EditSelection((sketch, ids) => SketchOps.Corners(sketch, ids, size, chamfer, out done, out skipped));
+        EditSelection((sketch, ids) => SketchOps.CornersOfSelection(sketch, ids, size, chamfer, out done, out skipped));
         // Both counters are filled inside the lambda through out parameters. Zero done with
         // skipped corners means the size was too large for every corner; zero of both means the
         // selection had no corners.
@@ -483,7 +483,7 @@ public sealed partial class SketchEditor
             return null;
         }
         Sketch? Adopt(Sketch candidate) =>
-            SketchDriving.SetValue(candidate.Replace(driving), dimensionId, value, out _) is { } solved && Dimension(solved, dimensionId) is { } satisfied
+            SketchDriving.SetValue(candidate.Replace(driving), dimensionId, value, out _) is { } solved && solved.Find(dimensionId) is SketchDimension satisfied
             && Math.Abs(satisfied.Value - value) <= 1e-6 ? solved : null;
 
         if (Adopt(sketch) is { } first)

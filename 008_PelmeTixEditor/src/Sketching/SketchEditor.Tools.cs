@@ -274,13 +274,13 @@ public sealed partial class SketchEditor
                     return null;
                 }
 
-                case SketchTool.LinearDimension or SketchTool.BaselineDimension when _pending.Count == 2 && TryNumber(s, out var offset):
+                case SketchTool.DimensionLinear when _pending.Count == 2 && TryNumber(s, out var offset):
                 {
                     var (a, b) = (_pending[0], _pending[1]);
                     var line = LinearDimension(a, b, Cursor.Point).DimensionLine;
                     // The dimension line's midpoint shows which side the cursor picked. Only its
                     // direction is used; the typed value sets the distance.
-                    var picked = new Point2D((line.Start.X + line.End.X) / 2, (line.Start.Y + line.End.Y) / 2);
+                    var picked = new Point2D((line.A.X + line.B.X) / 2, (line.A.Y + line.B.Y) / 2);
                     var mid = new Point2D((_pending[0].X + _pending[1].X) / 2, (_pending[0].Y + _pending[1].Y) / 2);
                     var normal = picked - mid;
                     var offsetLength = normal.Length;

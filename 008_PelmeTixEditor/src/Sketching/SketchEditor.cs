@@ -222,8 +222,8 @@ public sealed partial class SketchEditor
             var shapes = t.IsOutlineFont
                 ? SketchFonts.Paths(t)
                 : StrokeFont.Render(t.Text, TextCenterOf(t), t.Height, t.RotationDegrees)
-                    .SelectMany(c => c)
-                    .Select(s => (SketchEntity)new SketchGeometry(s.Start, s.End, s.Bulge))
+                    .SelectMany(c => c.Segments)
+                    .Select(s => CurveText(t, s))
                     .ToList();
             // Each text's paths are grouped separately, so one text never merges with another
             // text's group.
@@ -470,7 +470,7 @@ public sealed partial class SketchEditor
 
     public Point2D? DragOffset { get; private set; }
 
-    public SnapResult? Cursor { get; private set; }
+    public SnapResult Cursor { get; private set; }
 
     public IReadOnlyList<Point2D> Pending => _pending;
 
