@@ -32,7 +32,8 @@ internal sealed class Nester
     private readonly List<(string Phase, TimeSpan Duration)> _phases = [];
     private readonly List<double> _phaseCpu = [];
     private TimeSpan _cpu = CpuTime();
-    private long _lastProgress = long.MinValue, _lastLive = long.MinValue;
+    /// <summary>Far enough back that the first report is due, without the overflow of now - long.MinValue.</summary>
+    private long _lastProgress = int.MinValue, _lastLive = int.MinValue;
     private int _reportedPlaced;
     private double _reportedUtilization;
 

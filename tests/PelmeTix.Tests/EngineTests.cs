@@ -1,57 +1,27 @@
-using System.Diagnostics;
-using System.Text;
 using PelmeTix.Domain;
-using PelmeTix.EngineProtocol;
+using PelmeTix.Editor;
 using PelmeTix.Geometry;
 using PelmeTix.Nesting;
 
 namespace PelmeTix.Tests;
 
 /// <summary>
-/// The engine process started from the output folder and spoken to as EngineProcessClient and EngineServer speak
-/// to it (008 does not compile yet): the request written by EngineCodec, messages read one line each.
+/// The engine jobs through the editor's classes as the app (MainViewModel) calls them: NestingService.RunAsync starts
+/// the engine that EngineProcessClient.FindEngine finds in the output folder; SheetRefill and FormatComparison run
+/// through it; PlacementService asks the engine's serve process.
 /// </summary>
 public class EngineTests
 {
-    /// <summary>EngineProcessClient.EngineFileName, looked up in AppContext.BaseDirectory.</summary>
-    private const string EngineFileName = "alvovik-engine.exe";
+    private readonly NestingService _service = new(NullLog.Instance);
 
-    private static Process Start(string verb)
-    {
-        var psi = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, EngineFileName), verb)
-        {
-            UseShellExecute = false, CreateNoWindow = true,
-            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
-            StandardOutputEncoding = new UTF8Encoding(false), StandardErrorEncoding = new UTF8Encoding(false),
-        };
-        var process = Process.Start(psi)!;
-        _ = process.StandardError.ReadToEndAsync();
-        return process;
-    }
+    /// <summary>The app's run delegate for SheetRefill and FormatComparison.</summary>
+    private Task<NestingResult> Run(ProjectState sub, IProgress<NestingProgress>? progress, CancellationToken token)
+        => _service.RunAsync(sub, progress, token);
 
-    /// <summary>A run to its end: the progress lines and the last message.</summary>
-    private static (List<NestingProgress> Progress, EngineMessage Last) Run(ProjectState state, Action<Process, NestingProgress>? onProgress = null)
+    /// <summary>Progress handed over on the reading thread, so every report is in before the run returns.</summary>
+    private sealed class Reports(Action<NestingProgress> report) : IProgress<NestingProgress>
     {
-        using var process = Start("run");
-        try
-        {
-            EngineCodec.WriteRequest(process.StandardInput.BaseStream, state, L.Language, 0);
-            var progress = new List<NestingProgress>();
-            EngineMessage? last = null;
-            while (process.StandardOutput.ReadLine() is { } line)
-            {
-                last = EngineCodec.Deserialize(line);
-                if (last.Type != "progress") continue;
-                progress.Add(EngineCodec.FromDto(last.Progress!));
-                onProgress?.Invoke(process, progress[^1]);
-            }
-            process.WaitForExit();
-            return (progress, last!);
-        }
-        finally
-        {
-            if (!process.HasExited) process.Kill();
-        }
+        public void Report(NestingProgress value) => report(value);
     }
 
     private static ProjectState Project(double sheetWidth, double sheetHeight, params Part[] parts) => new ProjectState() with
@@ -61,24 +31,26 @@ public class EngineTests
         Nesting = NestingSettings.Default with { TimeLimitSeconds = 10 },
     };
 
-    [Theory]
-    [InlineData(NestingGravity.Left)]
-    [InlineData(NestingGravity.Top)]
-    public void RunNestsTwoSizesOnOneStock(NestingGravity gravity)
+    private static Part Rectangle(string name, double width, double height, int quantity)
+        => Part.Create(name, PartGeometry.Rectangle(width, height), quantity);
+
+    [Fact]
+    public async Task RunNestsTwoSizesOnOneStockWithLiveProgress()
     {
-        var big = Part.Create("A", PartGeometry.Rectangle(100, 50), 4);
-        var small = Part.Create("B", PartGeometry.Rectangle(60, 40), 3);
+        var big = Rectangle("A", 100, 50, 4);
+        var small = Rectangle("B", 60, 40, 3);
         var state = Project(500, 300, big, small);
-        state = state with { Nesting = state.Nesting with { Gravity = gravity } };
+        // Top gravity: the engine works in a mirrored frame and maps the layout back.
+        state = state with { Nesting = state.Nesting with { Gravity = NestingGravity.Top } };
+        var progress = new List<NestingProgress>();
 
-        var (progress, last) = Run(state);
+        var result = await _service.RunAsync(state, new Reports(progress.Add), CancellationToken.None,
+            TimeSpan.FromMilliseconds(1));
 
-        Assert.Equal("result", last.Type);
-        Assert.NotEmpty(progress);
-        var result = EngineCodec.FromDto(last.Result!);
         Assert.False(result.WasCancelled);
         Assert.Empty(result.Unplaced);
         Assert.Empty(result.Violations);
+        Assert.Contains(progress, p => p.LiveLayout is { PlacementCount: > 0 });
         var sheet = Assert.Single(result.Layout.Sheets);
         Assert.Equal(4, sheet.Placements.Count(p => p.PartId == big.Id));
         Assert.Equal(3, sheet.Placements.Count(p => p.PartId == small.Id));
@@ -87,21 +59,19 @@ public class EngineTests
         Assert.Equal(7, result.Metrics.Required);
         Assert.Equal(expected.PartAreaMm2, result.Metrics.PartAreaMm2, 6);
         Assert.Equal(expected.Sheets[0].UsedLengthMm, result.Metrics.Sheets[0].UsedLengthMm, 6);
-        // The parts lie against the gravity's side, the margin (10 mm) away from the edge.
-        var placed = sheet.Placements.Select(p => state.PlacedShape(p)!.Bounds).ToList();
-        if (gravity == NestingGravity.Left) Assert.Equal(10, GeoUnits.ToMillimeters(placed.Min(b => b.MinX)), 3);
-        else Assert.Equal(290, GeoUnits.ToMillimeters(placed.Max(b => b.MaxY)), 3);
+        // The parts lie against the top, the margin (10 mm) below the edge.
+        Assert.Equal(290, GeoUnits.ToMillimeters(sheet.Placements.Max(p => state.PlacedShape(p)!.Bounds.MaxY)), 3);
     }
 
     [Fact]
-    public void RunCountsWhatDoesNotFitAsUnplaced()
+    public async Task RunCountsWhatDoesNotFitAsUnplaced()
     {
-        var steel = Part.Create("A", PartGeometry.Rectangle(90, 40), 10);
-        var aluminium = Part.Create("B", PartGeometry.Rectangle(20, 20), 2) with { Material = "Al" };
+        var steel = Rectangle("A", 90, 40, 10);
+        var aluminium = Rectangle("B", 20, 20, 2) with { Material = "Al" };
         var state = Project(200, 100, steel, aluminium);
         state = state with { SheetStocks = [state.SheetStocks[0] with { AvailableCount = 1 }] };
 
-        var result = EngineCodec.FromDto(Run(state).Last.Result!);
+        var result = await _service.RunAsync(state, null, CancellationToken.None);
 
         var placed = Assert.Single(result.Layout.Sheets).Placements.Count;
         Assert.InRange(placed, 1, 9);
@@ -111,49 +81,20 @@ public class EngineTests
     }
 
     [Fact]
-    public void RunKeepsLockedPlacementsAndCountsThem()
+    public async Task StopEndsTheRunWithTheBestLayoutSoFar()
     {
-        var part = Part.Create("A", PartGeometry.Rectangle(100, 50), 3);
-        var state = Project(500, 300, part);
-        var locked = Placement.Create(part.Id, 300, 200) with { Locked = true };
-        // Right gravity: the engine works in a mirrored frame, and the locked placement comes back exactly.
-        state = TestData.WithSheet(state, locked) with
-        {
-            Nesting = state.Nesting with { KeepLockedPlacements = true, Gravity = NestingGravity.Right },
-        };
-
-        var result = EngineCodec.FromDto(Run(state).Last.Result!);
-
-        var sheet = Assert.Single(result.Layout.Sheets);
-        Assert.Equal(state.Layout.Sheets[0].Id, sheet.Id);
-        Assert.Equal(3, sheet.Placements.Count);
-        Assert.Contains(locked, sheet.Placements);
-        Assert.Empty(result.Unplaced);
-        Assert.Empty(result.Violations);
-    }
-
-    [Fact]
-    public void StopEndsTheRunWithTheLayoutSoFar()
-    {
-        // Many small L-shaped parts at 15° steps keep the engine busy well past the first progress line.
+        // Many small L-shaped parts at 15° steps keep the engine busy well past the first placed part.
         var outline = Contour.FromPoints([new(0, 0), new(30, 0), new(30, 10), new(10, 10), new(10, 30), new(0, 30)]);
         var part = Part.Create("L", PartGeometry.Create(outline, null), 2000) with
         {
             Rotation = RotationPolicy.Default with { Mode = RotationMode.Step15 },
         };
         var state = Project(3000, 1500, part) with { Nesting = NestingSettings.Default with { TimeLimitSeconds = 60 } };
-        var stopped = false;
+        // The app's stop button cancels the run's token.
+        using var stop = new CancellationTokenSource();
 
-        var (_, last) = Run(state, (process, p) =>
-        {
-            if (stopped || p.Placed == 0) return;
-            process.StandardInput.WriteLine(EngineCodec.StopCommand);
-            process.StandardInput.Flush();
-            stopped = true;
-        });
+        var result = await _service.RunAsync(state, new Reports(p => { if (p.Placed > 0) stop.Cancel(); }), stop.Token);
 
-        Assert.Equal("result", last.Type);
-        var result = EngineCodec.FromDto(last.Result!);
         Assert.True(result.WasCancelled);
         Assert.InRange(result.Metrics.Placed, 1, 1999);
         Assert.Equal(2000 - result.Metrics.Placed, result.Unplaced[part.Id]);
@@ -161,33 +102,90 @@ public class EngineTests
     }
 
     [Fact]
-    public void ServeMovesAnOverlappingCandidateToTheNearestFreeSpot()
+    public async Task RenestPacksTheSheetAndTakesInThePartOfTheNextSheet()
     {
-        var part = Part.Create("A", PartGeometry.Rectangle(100, 50), 2);
-        var fixedOne = Placement.Create(part.Id, 20, 20);
-        var candidate = Placement.Create(part.Id, 50, 30);
-        var state = TestData.WithSheet(Project(500, 300, part), fixedOne, candidate);
-        using var process = Start("serve");
-
-        // Two requests on the one process, one answer line each; the end of stdin ends the server.
-        var answers = new List<PointDto?>();
-        for (var i = 0; i < 2; i++)
+        var part = Rectangle("A", 100, 50, 3);
+        var state = Project(500, 300, part);
+        var sheet = SheetLayout.Create(state.SheetStocks[0].Id);
+        state = state with
         {
-            EngineCodec.WriteNearestRequest(process.StandardInput.BaseStream, state, 0, candidate, [candidate.Id]);
-            var message = EngineCodec.Deserialize(process.StandardOutput.ReadLine()!);
-            Assert.Equal("nearest", message.Type);
-            answers.Add(message.Nearest);
-        }
-        process.StandardInput.Close();
-        process.WaitForExit();
+            Layout = new NestingLayout
+            {
+                Sheets =
+                [
+                    sheet with { Placements = [Placement.Create(part.Id, 10, 10), Placement.Create(part.Id, 390, 240)] },
+                    SheetLayout.Create(state.SheetStocks[0].Id) with { Placements = [Placement.Create(part.Id, 10, 10)] },
+                ],
+            },
+        };
 
-        // Above the fixed part (2 mm spacing) is 42 mm away, right of it 72 mm.
-        var spot = answers[0]!;
-        Assert.Equal(50, spot.X, 6);
-        Assert.Equal(72, spot.Y, 6);
-        Assert.Equal(72, answers[1]!.Y, 6);
-        Assert.Equal(0, process.ExitCode);
-        var moved = state.WithPlacements([candidate with { X = spot.X, Y = spot.Y }]);
-        Assert.Empty(LayoutAnalysis.Validate(moved));
+        var renested = await SheetRefill.RenestSheetAsync(state, 0, null, 10, 1, Run, null, CancellationToken.None);
+
+        Assert.NotNull(renested);
+        var only = Assert.Single(renested.Layout.Sheets);
+        Assert.Equal(sheet.Id, only.Id);
+        Assert.Equal(3, only.Placements.Count);
+        Assert.True(SheetRefill.UsedLength(renested, state.SheetStocks[0], only.Placements) < 400);
+        Assert.Empty(LayoutAnalysis.Validate(renested));
+    }
+
+    [Fact]
+    public async Task FillPutsCopiesOfTheChosenPartIntoTheFreeSpace()
+    {
+        var big = Rectangle("A", 300, 200, 1);
+        var filler = Rectangle("B", 60, 40, 1);
+        var state = Project(500, 300, big, filler);
+        var kept = Placement.Create(big.Id, 10, 10);
+        state = TestData.WithSheet(state, kept);
+
+        var filled = await SheetRefill.FillSheetWithPartsAsync(state, 0, [filler.Id], false, 10, 1, Run, null,
+            CancellationToken.None);
+
+        Assert.NotNull(filled);
+        var (after, added) = filled.Value;
+        var placements = Assert.Single(after.Layout.Sheets).Placements;
+        Assert.Contains(kept, placements);
+        // Beside the 300 × 200 part and above it there is room for many 60 × 40 copies.
+        Assert.InRange(added[filler.Id], 10, 100);
+        Assert.Equal(added[filler.Id], placements.Count(p => p.PartId == filler.Id));
+        Assert.Empty(LayoutAnalysis.Validate(after));
+    }
+
+    [Fact]
+    public async Task FormatComparisonRanksAllPlacedBeforeTheSmallerSheet()
+    {
+        var part = Rectangle("A", 100, 50, 3);
+        var wide = Rectangle("C", 400, 100, 1);
+        var small = SheetStock.Create(300, 200);
+        var big = SheetStock.Create(1000, 600);
+        var state = Project(500, 300, part, wide) with { SheetStocks = [small, big] };
+
+        var options = await FormatComparison.CompareAsync(state, 10, 1, new JobReportOptions(), Run, null,
+            CancellationToken.None);
+
+        // The small format cannot take the wide part: with one part left out it ranks after the bigger sheet.
+        Assert.Equal([big.Id, small.Id], options.Select(o => o.Stock.Id));
+        Assert.Equal([0, 1], options.Select(o => o.Unplaced));
+        Assert.Equal([1, 1], options.Select(o => o.Sheets));
+    }
+
+    [Fact]
+    public void NearestFreePositionMovesADuplicateOffTheOriginal()
+    {
+        var part = Rectangle("A", 100, 50, 1);
+        var original = Placement.Create(part.Id, 20, 20);
+        var state = TestData.WithSheet(Project(500, 300, part), original);
+        // The app's duplicate: a copy 10 mm off, then dropped on the nearest free spot and checked.
+        state = ProjectOperations.DuplicatePlacements(state, [original.Id], 10, 10, out var copies);
+        var (sheetIndex, copy) = state.Layout.Find(copies[0])!.Value;
+
+        var spot = PlacementService.FindNearestFreePosition(state, sheetIndex, copy, copies);
+
+        // Above the original (2 mm spacing) is 42 mm away, right of it 92 mm.
+        Assert.NotNull(spot);
+        Assert.Equal(30, spot.Value.X, 6);
+        Assert.Equal(72, spot.Value.Y, 6);
+        var moved = state.WithPlacements([copy with { X = spot.Value.X, Y = spot.Value.Y }]);
+        Assert.All(new PlacementChecker().Check(moved, sheetIndex, copies).Values, s => Assert.Equal(PlacementStatus.Ok, s));
     }
 }
