@@ -483,13 +483,13 @@ public sealed partial class SketchEditor
         double minX = Math.Min(p1.X, p2.X), maxX = Math.Max(p1.X, p2.X);
         double minY = Math.Min(p1.Y, p2.Y), maxY = Math.Max(p1.Y, p2.Y);
         // A location beyond the points' box in Y only places the dimension above or below, so it
-        // measures horizontal distance as the Vertical kind; inside or diagonal falls back to the
+        // measures the horizontal distance (Horizontal kind); inside or diagonal falls back to the
         // longer extent.
         bool outsideY = location.Y > maxY || location.Y < minY;
         bool outsideX = location.X > maxX || location.X < minX;
-        var kind = outsideY && !outsideX ? Sk.DimensionKind.Vertical
-                 : outsideX && !outsideY ? Sk.DimensionKind.Horizontal
-                 : (maxX - minX >= maxY - minY ? Sk.DimensionKind.Vertical : Sk.DimensionKind.Horizontal);
+        var kind = outsideY && !outsideX ? Sk.DimensionKind.Horizontal
+                 : outsideX && !outsideY ? Sk.DimensionKind.Vertical
+                 : (maxX - minX >= maxY - minY ? Sk.DimensionKind.Horizontal : Sk.DimensionKind.Vertical);
         return new Sk.SketchDimension(kind, p1, p2, location);
     }
 
