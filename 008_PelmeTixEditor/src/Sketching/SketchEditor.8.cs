@@ -316,7 +316,7 @@ public sealed partial class SketchEditor
             Changed?.Invoke();
             return 0;
         }
-        var origin = points.OrderBy(p => p.P.X).ThenBy(p => p.P.X).First();
+        var origin = points.OrderBy(p => p.P.X).ThenBy(p => p.P.Y).First();
         Sketch next = Sketch;
         int added = 0;
         void Dim(DimensionKind kind, PelmeTix.Geometry.Point2D p, SketchPointRef? r1, SketchPointRef? r2, double along)
