@@ -495,11 +495,11 @@ public sealed partial class SketchEditor
 
     private static Sk.SketchDimension OrdinateDimension(Point2D origin, Point2D point, Point2D location)
     {
-        // The axis along which the location is pulled furthest from the point decides the ordinate
-        // direction.
+        // A location pulled up or down from the point draws a vertical leader, which measures X
+        // (Horizontal kind); pulled sideways, it measures Y.
         var kind = Math.Abs(location.Y - point.Y) >= Math.Abs(location.X - point.X)
-            ? Sk.DimensionKind.Vertical
-            : Sk.DimensionKind.Horizontal;
+            ? Sk.DimensionKind.Horizontal
+            : Sk.DimensionKind.Vertical;
         return new Sk.SketchDimension(kind, origin, point, location) { Ordinate = true };
     }
 
