@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Globalization;
+using System.IO;
 using Microsoft.Win32;
 using PelmeTix.Dxf;
 using PelmeTix.Domain;

@@ -114,7 +114,7 @@ public static class Icons
     /// Parsed geometries keyed by the exact path string; the lock in GeometryOf guards it, and
     /// frozen entries can be shared across elements.
     /// </summary>
-    private static readonly Dictionary<string, Geometry> Geometries = new(StringComparer.Ordinal);
+    private static readonly Dictionary<string, System.Windows.Media.Geometry> Geometries = new(StringComparer.Ordinal);
 
     /// <summary>
     /// Installs the global handlers that brand existing text buttons and menu
@@ -140,7 +140,7 @@ public static class Icons
 
     private static bool _registered;
 
-    private static Geometry GeometryOf(string icon)
+    private static System.Windows.Media.Geometry GeometryOf(string icon)
     {
         lock (Geometries)
         {
@@ -151,7 +151,7 @@ public static class Icons
 
             // Freezing makes the cached geometry read-only and usable from any thread; without it
             // sharing one instance across paths would not be possible.
-            geometry = Geometry.Parse(icon);
+            geometry = System.Windows.Media.Geometry.Parse(icon);
             geometry.Freeze();
             Geometries[icon] = geometry;
             return geometry;

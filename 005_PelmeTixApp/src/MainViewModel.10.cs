@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using PelmeTix.Analysis;
 using PelmeTix.Nesting;
 using PelmeTix.Domain;
 using PelmeTix.Editor;

@@ -1,10 +1,8 @@
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
-using PelmeTix.Analysis.Gpu;
 using System.IO;
+using System.Net.Http;
 using System.Windows.Input;
-using PelmeTix.Analysis;
-using PelmeTix.Analysis.Polygons;
 using PelmeTix.Domain;
 using PelmeTix.Dxf;
 using PelmeTix.Editor;

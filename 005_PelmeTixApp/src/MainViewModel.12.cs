@@ -7,7 +7,6 @@ using System.Numerics;
 using System.Text;
 using System.Windows;
 using System.Windows.Input;
-using PelmeTix.Analysis;
 using PelmeTix.Domain;
 using PelmeTix.Dxf;
 using PelmeTix.Editor;

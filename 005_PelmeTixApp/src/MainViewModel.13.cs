@@ -1,4 +1,3 @@
-using PelmeTix.Analysis;
 using PelmeTix.Domain;
 using PelmeTix.Dxf;
 using PelmeTix.Editor;

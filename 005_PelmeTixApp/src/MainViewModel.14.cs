@@ -2,7 +2,6 @@ using System.Globalization;
 using System.IO;
 using System.Windows;
 using System.Windows.Threading;
-using PelmeTix.Analysis;
 using PelmeTix.Domain;
 using PelmeTix.Editor;
 using PelmeTix.Licensing;

@@ -9,7 +9,6 @@ using PelmeTix.Persistence;
 using PelmeTix.Geometry;
 using PelmeTix.Nesting;
 using PelmeTix.Infrastructure;
-using PelmeTix.Analysis;
 
 namespace PelmeTix.App;
 

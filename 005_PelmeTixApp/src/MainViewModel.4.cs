@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows.Input;
 using PelmeTix.Dxf;
 using PelmeTix.Domain;

@@ -4,7 +4,7 @@ using System.Windows.Threading;
 using PelmeTix.Domain;
 using PelmeTix.Editor;
 using PelmeTix.Nesting;
-using NestingService = PelmeTix.Nesting.NestingService;
+using NestingService = PelmeTix.Editor.NestingService;
 using Point = System.Windows.Point;
 using Size = System.Windows.Size;
 

@@ -5,7 +5,6 @@ using System.IO;
 using System.Windows;
 using System.Windows.Input;
 using Microsoft.Win32;
-using PelmeTix.Analysis;
 using PelmeTix.Editor;
 using PelmeTix.Domain;
 using PelmeTix.Dxf;

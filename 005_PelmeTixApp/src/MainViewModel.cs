@@ -10,7 +10,6 @@ using PelmeTix.Geometry;
 using PelmeTix.Infrastructure;
 using PelmeTix.Nesting;
 using PelmeTix.Persistence;
-using PelmeTix.Analysis;
 using D = PelmeTix.Domain;
 
 namespace PelmeTix.App;

@@ -9,9 +9,7 @@ using System.Windows.Threading;
 
 using Microsoft.Win32;
 
-using PelmeTix.Desktop;
 using PelmeTix.Editor;
-using PelmeTix.Prompts;
 
 namespace PelmeTix.App;
 

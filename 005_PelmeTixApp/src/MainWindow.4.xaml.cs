@@ -10,7 +10,6 @@ using System.Windows.Input;
 using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Threading;
-using PelmeTix.Analysis;
 using PelmeTix.Editor;
 using PelmeTix.Domain;
 using PelmeTix.Dxf;

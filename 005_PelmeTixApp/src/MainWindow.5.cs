@@ -3,17 +3,12 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Input;
-using PelmeTix.Collections;
-using PelmeTix.Compatibility;
-using PelmeTix.Docs;
-using PelmeTix.DxfParts;
 using PelmeTix.Editor;
 using PelmeTix.Geometry;
 using PelmeTix.Infrastructure;
 using PelmeTix.Localization;
 using PelmeTix.Licensing;
 using PelmeTix.Persistence;
-using PelmeTix.Splash;
 
 namespace PelmeTix.App;
 

@@ -10,7 +10,6 @@ using System.Windows.Media;
 using Threading = System.Windows.Threading;
 using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
 using Wpf = System.Windows;
-using PelmeTix.Analysis;
 using PelmeTix.Dxf;
 using Domain = PelmeTix.Domain;
 using PelmeTix.Editor;

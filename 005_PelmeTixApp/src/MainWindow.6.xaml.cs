@@ -1,4 +1,3 @@
-using PelmeTix.Analysis;
 using PelmeTix.Editor;
 using PelmeTix.Persistence;
 using System;

@@ -5,8 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Media;
-using PelmeTix.App.Localization;
-using PelmeTix.App.Resources;
 using WBrushes = System.Windows.Media.Brushes;
 
 namespace PelmeTix.App;

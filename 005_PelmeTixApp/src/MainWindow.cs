@@ -6,7 +6,6 @@ using System.Windows.Media.Animation;
 using PelmeTix.Domain;
 using PelmeTix.Infrastructure;
 using PelmeTix.Persistence;
-using PelmeTix.Analysis;
 using PelmeTix.Editor;
 using PelmeTix.Geometry;
 using PelmeTix.Licensing;

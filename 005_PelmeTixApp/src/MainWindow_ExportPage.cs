@@ -3,9 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Media;
-using PelmeTix.App.Controllers;
-using PelmeTix.Domain.Technology;
-using PelmeTix.App.Models;
 using PelmeTix;
 
 namespace PelmeTix.App;

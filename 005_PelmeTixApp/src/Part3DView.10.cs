@@ -7,7 +7,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using System.Windows.Shapes;
-using PelmeTix.Analysis;
 using PelmeTix.Dxf;
 using PelmeTix.Dxf.Sketching;
 using PelmeTix.Editor.Sketching;

@@ -8,7 +8,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using System.Windows.Threading;
-using PelmeTix.Analysis;
 using PelmeTix.Domain;
 using PelmeTix.Dxf.Sketching;
 using PelmeTix.Editor.Sketching;

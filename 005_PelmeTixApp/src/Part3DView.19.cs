@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using PelmeTix.Analysis;
 using PelmeTix.Dxf;
 using PelmeTix.Dxf.Sketching;
 using PelmeTix.Editor.Sketching;

@@ -478,7 +478,7 @@ public sealed partial class Part3DView : UserControl
 
     private static Sketch SketchFromBase64(string b64)
     {
-        using var stream = new MemoryStream(Convert.FromBase64String(b64));
+        using var stream = new System.IO.MemoryStream(Convert.FromBase64String(b64));
         return SketchDxf.Load(stream, out _);
     }
 

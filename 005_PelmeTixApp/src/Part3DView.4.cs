@@ -8,7 +8,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using PelmeTix.Dxf.Sketching;
 using PelmeTix.Editor.Sketching;
-using PelmeTix.Editor.Sketching.Tools;
 using PelmeTix.Geometry;
 using WpfMedia3D = System.Windows.Media.Media3D;
 

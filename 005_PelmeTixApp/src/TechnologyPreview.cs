@@ -326,7 +326,7 @@ public sealed class TechnologyPreview : FrameworkElement
 
     private static string F(double v) => v.ToString("0.##", CultureInfo.CurrentCulture);
 
-    private static Geometry Polygon(IReadOnlyList<Point> pts, Func<Point, Point> map)
+    private static System.Windows.Media.Geometry Polygon(IReadOnlyList<Point> pts, Func<Point, Point> map)
     {
         var g = new StreamGeometry();
         using (var gc = g.Open())

@@ -8,7 +8,6 @@ using PelmeTix.Domain;
 using PelmeTix.Nesting;
 using PelmeTix.Dxf;
 using PelmeTix.Editor;
-using PelmeTix.Analysis;
 using PelmeTix.Geometry;
 
 namespace PelmeTix.App;
