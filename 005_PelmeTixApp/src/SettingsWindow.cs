@@ -110,6 +110,160 @@ public sealed partial class SettingsWindow : Window
     public AppSettings ResultSettings { get; private set; } = null!;
     public NestingSettings ResultNesting { get; private set; } = null!;
 
+    /// <summary>
+    /// Builds the tabs over copies of <paramref name="settings"/> and <paramref name="nesting"/>;
+    /// <paramref name="steps"/> lists the panels of each step for the Steps page.
+    /// </summary>
+    public SettingsWindow(AppSettings settings, NestingSettings nesting, IReadOnlyList<StepPanels> steps)
+    {
+        _input = settings;
+        _nestingInput = nesting;
+        _steps = steps;
+
+        Title = L.T("Nastavení");
+        Width = Math.Min(1100, SystemParameters.WorkArea.Width - 40);
+        Height = Math.Min(760, SystemParameters.WorkArea.Height - 40);
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        ShowInTaskbar = false;
+        FontFamily = Theme.UiFont;
+        FontSize = 14.5;
+        SetResourceReference(BackgroundProperty, "SN.Background");
+        SetResourceReference(ForegroundProperty, "SN.Text");
+
+        _language = Combo(L.Languages.Select(l => l.Name).ToArray());
+        _autosave = Check(L.T("Průběžně zálohovat rozpracovaný projekt"));
+        _autosaveMinutes = Box();
+        _confirmExit = Check(L.T("Před ukončením programu se zeptat"));
+        _autoUpdates = Check(L.T("Automaticky hledat aktualizace"));
+        _units = Combo(L.T("palce (in)"), L.T("milimetry (mm)"));
+        _decimals = Box();
+
+        _gravity = Combo(NestingDirections.Choices.ToArray());
+        _timeLimit = Box();
+        _keepLocked = Check(L.T("Zamčené díly při nestingu ponechat na místě"));
+        _nestingAsDefault = Check(L.T("Uložit nastavení nestingu jako výchozí pro nové projekty"));
+        _defaultSpacing = Box(); _defaultMargin = Box();
+        _defaultSheetW = Box(); _defaultSheetH = Box(); _defaultThickness = Box();
+        _defaultMaterial = Box(220);
+
+        _snapOnDrop = Check(L.T("Po přetažení přichytit díl na nejbližší volné místo"));
+        _importUnits = Combo(L.T("automaticky podle výkresu"), "mm", "cm", "m", L.T("palce"), L.T("stopy"));
+        _fallbackUnits = Combo("mm", "cm", "m", L.T("palce"), L.T("stopy"));
+        _closeTol = Box();
+        _includeLayers = Box(300); _excludeLayers = Box(300);
+        _defaultQty = Box();
+        _defaultRotation = Combo(PartOptions.RotationChoices.Take(PartOptions.CustomIndex).ToArray());
+        _defaultMirror = Check(L.T("Povolit zrcadlení"));
+        _defaultPriority = Combo(PartOptions.PriorityChoices.ToArray());
+
+        _cutSpeed = Box(); _pierceTime = Box();
+        _hourlyRate = Box(); _materialPrice = Box(); _markup = Box(); _smallPart = Box();
+        _gratePitch = Box(); _grateThickness = Box(); _grateOffset = Box();
+        _grateBeamOffset = Box(); _grateBeamThickness = Box();
+        _grateAlong = Check(L.T("Lamely roštu vedou podél delší strany plechu"));
+        _currency = Box(90);
+
+        _theme = Combo(L.T("Tmavý"), L.T("Světlý"));
+        _partFill = Combo(L.T("Plná výplň"), L.T("Světlá výplň"), L.T("Jen obrys"));
+        _grid = Check(L.T("Zobrazit mřížku"));
+        _gridStep = Box();
+        _snapGrid = Check(L.T("Přichytávat k mřížce"));
+        _nudge = Box();
+        _labels = Check(L.T("Popisky dílů"));
+        _dims = Check(L.T("Rozměry plechu"));
+        _margin = Check(L.T("Okraj plechu"));
+
+        _exportVersion = Combo(ExportVersions.Select(v => v.ToString()).ToArray());
+        _exportUnits = Combo(L.T("mikrometry"), L.T("milimetry"));
+        _exportUsing = Combo(L.T("křivky (polyline)"), L.T("úsečky a oblouky"));
+        _exportOuterDir = Combo(L.T("proti směru hodin"), L.T("po směru hodin"));
+        _exportHolesDir = Combo(L.T("po směru hodin"), L.T("proti směru hodin"));
+        _exportSingleLayer = Check(L.T("Obrysy i otvory v jedné vrstvě"));
+        _exportPartsLayer = Box(); _exportHolesLayer = Box(); _exportSheetLayer = Box();
+        _exportStatistics = Check(L.T("Přidat statistiku rozmístění"));
+        _exportBlocks = Check(L.T("Díly jako bloky"));
+
+        var tabs = new TabControl { Margin = new Thickness(8, 8, 8, 0) };
+        tabs.Items.Add(Tab(L.T("Obecné"), Scroll(Form(
+            (L.T("Jazyk:"), _language),
+            ("", _autosave),
+            (L.T("Interval zálohy [min]:"), N(_autosaveMinutes, 1, 1, 240)),
+            ("", _confirmExit),
+            ("", _autoUpdates),
+            (L.T("Jednotky:"), _units),
+            (L.T("Desetinná místa:"), N(_decimals, 1, 0, 6))))));
+        tabs.Items.Add(Tab(L.T("Vzhled"), Scroll(Form(
+            (L.T("Barevný motiv:"), _theme),
+            (L.T("Výplň dílů:"), _partFill),
+            ("", _grid),
+            (L.T("Krok mřížky [mm]:"), N(_gridStep, 10, 0.1, 10_000)),
+            ("", _snapGrid),
+            (L.T("Krok posunu šipkou [mm]:"), N(_nudge, 1, 0.001, 1_000)),
+            ("", _labels),
+            ("", _dims),
+            ("", _margin)))));
+        tabs.Items.Add(Tab(L.T("Nesting"), BuildNestingTab()));
+        tabs.Items.Add(Tab(L.T("Import a díly"), Scroll(Form(
+            ("", _snapOnDrop),
+            (L.T("Jednotky výkresů:"), _importUnits),
+            (L.T("Bez jednotek ve výkresu:"), _fallbackUnits),
+            (L.T("Uzavření mezer [mm]:"), N(_closeTol, 0.01, 0, 100)),
+            (L.T("Jen vrstvy:"), _includeLayers),
+            (L.T("Vynechat vrstvy:"), _excludeLayers),
+            ("", Note(L.T("Názvy vrstev oddělené čárkou; prázdné = všechny vrstvy."))),
+            ("", Note(L.T("Výchozí hodnoty nových dílů:"))),
+            (L.T("Počet kusů:"), N(_defaultQty, 1, 1, 1_000_000)),
+            (L.T("Otáčení:"), _defaultRotation),
+            ("", _defaultMirror),
+            (L.T("Priorita:"), _defaultPriority)))));
+        tabs.Items.Add(Tab(L.T("Výroba"), Scroll(Form(
+            (L.T("Řezná rychlost [mm/min]:"), N(_cutSpeed, 100, 10, 200_000)),
+            (L.T("Čas propalu [s]:"), N(_pierceTime, 0.1, 0, 60)),
+            (L.T("Cena za hodinu pálení:"), N(_hourlyRate, 100, 0, 1_000_000)),
+            (L.T("Cena materiálu za kg:"), N(_materialPrice, 1, 0, 1_000_000)),
+            (L.T("Přirážka v nabídce [%]:"), N(_markup, 5, 0, 1_000)),
+            (L.T("Malý díl do [mm]:"), N(_smallPart, 5, 0, 1_000)),
+            (L.T("Měna:"), _currency),
+            ("", Note(L.T("Rošt stolu:"))),
+            (L.T("Rozteč lamel [mm]:"), N(_gratePitch, 5, 2, 500)),
+            (L.T("Tloušťka lamely [mm]:"), N(_grateThickness, 0.5, 0, 50)),
+            (L.T("Poloha první lamely [mm]:"), N(_grateOffset, 5, 0, 500)),
+            (L.T("Příčný nosník od okraje [mm]:"), N(_grateBeamOffset, 10, 0, 5_000)),
+            (L.T("Tloušťka příčného nosníku [mm]:"), N(_grateBeamThickness, 1, 0, 100)),
+            ("", _grateAlong)))));
+        tabs.Items.Add(Tab(L.T("Technologie"), BuildPresetsTab()));
+        tabs.Items.Add(Tab(L.T("Ceny a rychlosti"), BuildRatesTab()));
+        tabs.Items.Add(Tab(L.T("Export DXF"), Scroll(Form(
+            (L.T("Verze DXF:"), _exportVersion),
+            (L.T("Jednotky:"), _exportUnits),
+            (L.T("Obrysy zapsat jako:"), _exportUsing),
+            (L.T("Směr vnějších obrysů:"), _exportOuterDir),
+            (L.T("Směr otvorů:"), _exportHolesDir),
+            ("", _exportSingleLayer),
+            (L.T("Vrstva dílů:"), _exportPartsLayer),
+            (L.T("Vrstva otvorů:"), _exportHolesLayer),
+            (L.T("Vrstva plechu:"), _exportSheetLayer),
+            ("", _exportStatistics),
+            ("", _exportBlocks)))));
+        if (_steps.Count > 0) tabs.Items.Add(Tab(L.T("Kroky"), BuildStepsTab()));
+
+        var ok = Theme.Accented(new Button { Content = L.T("OK"), IsDefault = true, MinWidth = 100, Margin = new Thickness(4) });
+        ok.Click += OnAcceptClick;
+        var cancel = new Button { Content = L.T("Zrušit"), IsCancel = true, MinWidth = 100, Margin = new Thickness(4) };
+        var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(8) };
+        buttons.Children.Add(ok);
+        buttons.Children.Add(cancel);
+        var root = new DockPanel();
+        DockPanel.SetDock(buttons, Dock.Bottom);
+        root.Children.Add(buttons);
+        root.Children.Add(tabs);
+        Content = root;
+
+        LoadPresets();
+        LoadRates();
+        Load();
+    }
+
     UIElement BuildStepsTab()
     {
         var stack = new StackPanel { Margin = new Thickness(10) };
@@ -220,8 +374,8 @@ public sealed partial class SettingsWindow : Window
         _confirmExit.IsChecked = s.ConfirmOnExit;
         _autoUpdates.IsChecked = s.AutoUpdates;
 
-        // Index 1 is milli; anything else shows as index 0, which Accept reads back as micro.
-        _units.SelectedIndex = s.Units == UnitSystem.Milli ? 1 : 0;
+        // Index 1 is millimetres; anything else shows as index 0, which Accept reads back as inches.
+        _units.SelectedIndex = s.Units == UnitSystem.Millimeters ? 1 : 0;
         _decimals.Text = s.DecimalPlaces.ToString(inv);
 
         _gravity.SelectedIndex = NestingDirections.IndexOf(n);
@@ -266,7 +420,7 @@ public sealed partial class SettingsWindow : Window
         _grateAlong.IsChecked = s.GrateAlongLength;
         _currency.Text = s.Currency;
 
-        _theme.SelectedIndex = s.Theme == ColorTheme.White ? 1 : 0;
+        _theme.SelectedIndex = s.Theme == ColorTheme.Light ? 1 : 0;
         _partFill.SelectedIndex = (int)s.PartFill;
         _grid.IsChecked = s.ShowGrid;
         _gridStep.Text = s.GridStepMm.ToString(inv);
@@ -284,7 +438,7 @@ public sealed partial class SettingsWindow : Window
         // The order of the choices is inverted here: clockwise is index 0, matching the != 1 test
         // in Accept.
         _exportHolesDir.SelectedIndex = s.ExportHolesClockwise ? 0 : 1;
-        // The check box means "one layer", the inverse of the stored flag; line 356 inverts it
+        // The check box means "one layer", the inverse of the stored flag; Accept inverts it
         // back.
         _exportSingleLayer.IsChecked = !s.ExportSeparateHolesLayer;
         _exportPartsLayer.Text = s.ExportPartsLayer;
@@ -313,26 +467,28 @@ public sealed partial class SettingsWindow : Window
         int I(TextBox tb, string name, int min, int max) => (int)Math.Round(D(tb, name, min, max));
 
         // Edits a copy, so the caller's settings object is not written to by this method.
-        AppSettings s = _input with { };
-        // A combo with no selection (-1) falls back to the first language.
-        s.Language = L.Languages[Math.Max(0, _language.SelectedIndex)].Code;
+        AppSettings s = _input with
+        {
+            // A combo with no selection (-1) falls back to the first language.
+            Language = L.Languages[Math.Max(0, _language.SelectedIndex)].Code,
 
-        s.AutosaveEnabled = _autosave.IsChecked == true;
-        s.AutosaveMinutes = I(_autosaveMinutes, L.T("Interval zálohy"), 1, 240);
+            AutosaveEnabled = _autosave.IsChecked == true,
+            AutosaveMinutes = I(_autosaveMinutes, L.T("Interval zálohy"), 1, 240),
 
-        s.ConfirmOnExit = _confirmExit.IsChecked == true;
-        s.AutoUpdates = _autoUpdates.IsChecked == true;
+            ConfirmOnExit = _confirmExit.IsChecked == true,
+            AutoUpdates = _autoUpdates.IsChecked == true,
 
-        s.Units = _units.SelectedIndex == 1 ? UnitSystem.Milli : UnitSystem.Micro;
-        s.DecimalPlaces = I(_decimals, L.T("Desetinná místa"), 0, 6);
-        s.DefaultSpacingMm = D(_defaultSpacing, L.T("Výchozí mezera"), 0, 1_000);
-        s.DefaultMarginMm = D(_defaultMargin, L.T("Výchozí okraj"), 0, 1_000);
-        s.DefaultSheetWidthMm = D(_defaultSheetW, L.T("Šířka plechu"), 1, 100_000);
-        s.DefaultSheetHeightMm = D(_defaultSheetH, L.T("Výška plechu"), 1, 100_000);
-        s.DefaultSheetThicknessMm = D(_defaultThickness, L.T("Tloušťka"), 0, 1_000);
-        s.DefaultMaterial = _defaultMaterial.Text.Trim();
+            Units = _units.SelectedIndex == 1 ? UnitSystem.Millimeters : UnitSystem.Inches,
+            DecimalPlaces = I(_decimals, L.T("Desetinná místa"), 0, 6),
+            DefaultSpacingMm = D(_defaultSpacing, L.T("Výchozí mezera"), 0, 1_000),
+            DefaultMarginMm = D(_defaultMargin, L.T("Výchozí okraj"), 0, 1_000),
+            DefaultSheetWidthMm = D(_defaultSheetW, L.T("Šířka plechu"), 1, 100_000),
+            DefaultSheetHeightMm = D(_defaultSheetH, L.T("Výška plechu"), 1, 100_000),
+            DefaultSheetThicknessMm = D(_defaultThickness, L.T("Tloušťka"), 0, 1_000),
+            DefaultMaterial = _defaultMaterial.Text.Trim(),
 
-        s.SnapToFreePositionOnDrop = _snapOnDrop.IsChecked == true;
+            SnapToFreePositionOnDrop = _snapOnDrop.IsChecked == true,
+        };
         s = s with
         {
             ImportUnits = _importUnits.SelectedIndex switch
@@ -342,54 +498,57 @@ public sealed partial class SettingsWindow : Window
             { 1 => DrawingUnits.Centimeters, 2 => DrawingUnits.Meters, 3 => DrawingUnits.Inches,
               4 => DrawingUnits.Feet, _ => DrawingUnits.Millimetres },
         };
-        s.CloseToleranceMm = D(_closeTol, L.T("Uzavření mezer"), 0, 100);
-        s.IncludeLayers = _includeLayers.Text.Trim();
-        s.ExcludeLayers = _excludeLayers.Text.Trim();
+        s = s with
+        {
+            CloseToleranceMm = D(_closeTol, L.T("Uzavření mezer"), 0, 100),
+            IncludeLayers = _includeLayers.Text.Trim(),
+            ExcludeLayers = _excludeLayers.Text.Trim(),
 
-        s.DefaultQuantity = I(_defaultQty, L.T("Výchozí počet kusů"), 1, 1_000_000);
-        s.DefaultRotationStepDegrees = PartOptions.RotationStep(Math.Max(0, _defaultRotation.SelectedIndex));
-        s.DefaultAllowMirror = _defaultMirror.IsChecked == true;
-        s.DefaultPartPriority = PartOptions.PriorityValue(Math.Max(0, _defaultPriority.SelectedIndex));
-        s.CutSpeedMmPerMin = D(_cutSpeed, L.T("Řezná rychlost"), 10, 200_000);
-        s.PierceTimeSeconds = D(_pierceTime, L.T("Čas propalu"), 0, 60);
-        s.HourlyRate = D(_hourlyRate, L.T("Cena za hodinu"), 0, 1_000_000);
-        s.MaterialPricePerKg = D(_materialPrice, L.T("Cena materiálu za kg"), 0, 1_000_000);
-        s.QuoteMarkupPercent = D(_markup, L.T("Přirážka v nabídce"), 0, 1_000);
-        s.SmallPartMm = D(_smallPart, L.T("Malý díl"), 0, 1_000);
-        s.GratePitchMm = D(_gratePitch, L.T("Rozteč lamel"), 2, 500);
-        s.GrateThicknessMm = D(_grateThickness, L.T("Tloušťka lamely"), 0, 50);
-        s.GrateOffsetMm = D(_grateOffset, L.T("Poloha první lamely"), 0, 500);
-        s.GrateBeamOffsetMm = D(_grateBeamOffset, L.T("Příčný nosník od okraje"), 0, 5_000);
-        s.GrateBeamThicknessMm = D(_grateBeamThickness, L.T("Tloušťka příčného nosníku"), 0, 100);
-        s.GrateAlongLength = _grateAlong.IsChecked == true;
-        s.Currency = _currency.Text.Trim();
+            DefaultQuantity = I(_defaultQty, L.T("Výchozí počet kusů"), 1, 1_000_000),
+            DefaultRotationStepDegrees = PartOptions.RotationStep(Math.Max(0, _defaultRotation.SelectedIndex)),
+            DefaultAllowMirror = _defaultMirror.IsChecked == true,
+            DefaultPartPriority = PartOptions.PriorityValue(Math.Max(0, _defaultPriority.SelectedIndex)),
+            CutSpeedMmPerMin = D(_cutSpeed, L.T("Řezná rychlost"), 10, 200_000),
+            PierceTimeSeconds = D(_pierceTime, L.T("Čas propalu"), 0, 60),
+            HourlyRate = D(_hourlyRate, L.T("Cena za hodinu"), 0, 1_000_000),
+            MaterialPricePerKg = D(_materialPrice, L.T("Cena materiálu za kg"), 0, 1_000_000),
+            QuoteMarkupPercent = D(_markup, L.T("Přirážka v nabídce"), 0, 1_000),
+            SmallPartMm = D(_smallPart, L.T("Malý díl"), 0, 1_000),
+            GratePitchMm = D(_gratePitch, L.T("Rozteč lamel"), 2, 500),
+            GrateThicknessMm = D(_grateThickness, L.T("Tloušťka lamely"), 0, 50),
+            GrateOffsetMm = D(_grateOffset, L.T("Poloha první lamely"), 0, 500),
+            GrateBeamOffsetMm = D(_grateBeamOffset, L.T("Příčný nosník od okraje"), 0, 5_000),
+            GrateBeamThicknessMm = D(_grateBeamThickness, L.T("Tloušťka příčného nosníku"), 0, 100),
+            GrateAlongLength = _grateAlong.IsChecked == true,
+            Currency = _currency.Text.Trim(),
 
-        s.Theme = _theme.SelectedIndex == 1 ? ColorTheme.White : ColorTheme.Blue;
-        // Clamped to the three fill styles, so no selection (-1) becomes the first style.
-        s.PartFill = (PartFillStyle)Math.Clamp(_partFill.SelectedIndex, 0, 2);
-        s.ShowGrid = _grid.IsChecked == true;
-        s.GridStepMm = D(_gridStep, L.T("Krok mřížky"), 0.1, 10_000);
-        s.SnapToGrid = _snapGrid.IsChecked == true;
-        s.NudgeStepMm = D(_nudge, L.T("Krok posunu"), 0.001, 1_000);
-        s.ShowLabels = _labels.IsChecked == true;
-        s.ShowDimensions = _dims.IsChecked == true;
-        s.ShowMargin = _margin.IsChecked == true;
+            Theme = _theme.SelectedIndex == 1 ? ColorTheme.Light : ColorTheme.Dark,
+            // Clamped to the three fill styles, so no selection (-1) becomes the first style.
+            PartFill = (PartFillStyle)Math.Clamp(_partFill.SelectedIndex, 0, 2),
+            ShowGrid = _grid.IsChecked == true,
+            GridStepMm = D(_gridStep, L.T("Krok mřížky"), 0.1, 10_000),
+            SnapToGrid = _snapGrid.IsChecked == true,
+            NudgeStepMm = D(_nudge, L.T("Krok posunu"), 0.001, 1_000),
+            ShowLabels = _labels.IsChecked == true,
+            ShowDimensions = _dims.IsChecked == true,
+            ShowMargin = _margin.IsChecked == true,
 
-        // Clamped so that no selection (-1) maps to the first version instead of indexing out of
-        // range.
-        s.ExportVersion = ExportVersions[Math.Clamp(_exportVersion.SelectedIndex, 0, ExportVersions.Length - 1)];
-        s.ExportUnits = _exportUnits.SelectedIndex == 1 ? DxfUnits.Millimeters : DxfUnits.Microns;
-        s.ExportLinesAndArcs = _exportUsing.SelectedIndex == 1;
-        s.ExportOuterClockwise = _exportOuterDir.SelectedIndex == 1;
-        s.ExportHolesClockwise = _exportHolesDir.SelectedIndex != 1;
-        s.ExportSeparateHolesLayer = _exportSingleLayer.IsChecked != true;
-        // Blank layer names fall back to fixed names, so the export never gets an empty layer
-        // name.
-        s.ExportPartsLayer = string.IsNullOrWhiteSpace(_exportPartsLayer.Text) ? "PARTS" : _exportPartsLayer.Text.Trim();
-        s.ExportHolesLayer = string.IsNullOrWhiteSpace(_exportHolesLayer.Text) ? "HOLES" : _exportHolesLayer.Text.Trim();
-        s.ExportSheetLayer = string.IsNullOrWhiteSpace(_exportSheetLayer.Text) ? "SHEET" : _exportSheetLayer.Text.Trim();
-        s.ExportStatistics = _exportStatistics.IsChecked == true;
-        s.ExportPartsAsBlocks = _exportBlocks.IsChecked == true;
+            // Clamped so that no selection (-1) maps to the first version instead of indexing out of
+            // range.
+            ExportVersion = ExportVersions[Math.Clamp(_exportVersion.SelectedIndex, 0, ExportVersions.Length - 1)],
+            ExportUnits = _exportUnits.SelectedIndex == 1 ? DxfUnits.Millimeters : DxfUnits.Microns,
+            ExportLinesAndArcs = _exportUsing.SelectedIndex == 1,
+            ExportOuterClockwise = _exportOuterDir.SelectedIndex == 1,
+            ExportHolesClockwise = _exportHolesDir.SelectedIndex != 1,
+            ExportSeparateHolesLayer = _exportSingleLayer.IsChecked != true,
+            // Blank layer names fall back to fixed names, so the export never gets an empty layer
+            // name.
+            ExportPartsLayer = string.IsNullOrWhiteSpace(_exportPartsLayer.Text) ? "PARTS" : _exportPartsLayer.Text.Trim(),
+            ExportHolesLayer = string.IsNullOrWhiteSpace(_exportHolesLayer.Text) ? "HOLES" : _exportHolesLayer.Text.Trim(),
+            ExportSheetLayer = string.IsNullOrWhiteSpace(_exportSheetLayer.Text) ? "SHEET" : _exportSheetLayer.Text.Trim(),
+            ExportStatistics = _exportStatistics.IsChecked == true,
+            ExportPartsAsBlocks = _exportBlocks.IsChecked == true,
+        };
 
         // The Steps page edits the stored layout; the visibility lives only in the
         // window until here so a cancelled dialog leaks nothing.
@@ -453,6 +612,10 @@ public sealed partial class SettingsWindow : Window
         HorizontalAlignment = HorizontalAlignment.Left,
         Margin = new Thickness(0, 2, 0, 2),
     };
+
+    static CheckBox Check(string text) => new() { Content = text, Margin = new Thickness(0, 4, 0, 4) };
+
+    static ScrollViewer Scroll(UIElement content) => new() { Content = content, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
 
     static TextBlock Note(string text) => new()
     {
@@ -797,6 +960,29 @@ public sealed partial class SettingsWindow : Window
         public bool EndBridge { get => _endBridge; set => Set(ref _endBridge, value); }
         public bool Cooling { get => _cooling; set => Set(ref _cooling, value); }
         public string CoolingAngle { get => _coolingAngle; set => Set(ref _coolingAngle, value); }
+
+        /// <summary>The stored preset as texts for the grid; the inverse of <see cref="ToPreset"/>.</summary>
+        public static PresetRow From(ThicknessPreset p) => new()
+        {
+            Thickness = F(p.ThicknessMm),
+            Margin = F(p.MarginMm),
+            Spacing = F(p.SpacingMm),
+            Lead = F(p.LeadLengthMm),
+            LeadClearance = F(p.LeadClearanceMm),
+            Compensation = F(p.CompensationMm),
+            CompensationHoles = F(p.HolesCompensation),
+            OuterSide = p.CompensationOuterOutward ? OuterSides[0] : OuterSides[1],
+            HoleSide = p.CompensationHolesInward ? HoleSides[0] : HoleSides[1],
+            BridgeCount = p.MicroJointCount.ToString(CultureInfo.CurrentCulture),
+            BridgeInterval = F(p.MicroJointIntervalMm),
+            BridgeSize = F(p.MicroJointSizeMm),
+            EndBridge = p.EndMicroJoint,
+            Cooling = p.CoolingPoints,
+            CoolingAngle = F(p.CoolingMaxCornerDegrees),
+            GCodeOuter = p.GCodeOuter!,
+            GCodeHole = p.GCodeHole!,
+            GCodeSmallHole = p.GCodeSmallHole!,
+        };
 
         public GCodeTechnology GCodeOuter { get; init; }
         public GCodeTechnology GCodeHole { get; init; }
