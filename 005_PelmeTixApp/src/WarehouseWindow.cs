@@ -14,7 +14,7 @@ public sealed class WarehouseRowViewModel : ObservableObject
     private WarehouseItem _item;
     private bool _take;
 
-    public WarehouseRowViewModel(WarehouseItem item, UnitFormatter units, bool inProject)
+    public WarehouseRowViewModel(WarehouseItem item, UnitFormatter units, bool inProject = false)
     {
         _item = item;
         Units = units;
