@@ -36,6 +36,102 @@ public sealed class DxfBrowserDialog : Window
     public IReadOnlyList<string> Files { get; private set; } = [];
     public string Folder { get; private set; } = "";
 
+    /// <summary>
+    /// Okno začne ve složce <paramref name="folder"/> (neexistující = Dokumenty); náhledy čte
+    /// s volbami importu <paramref name="options"/>.
+    /// </summary>
+    public DxfBrowserDialog(string title, string folder, DxfImportOptions options, UnitFormatter units)
+    {
+        _options = options;
+        _units = units;
+        Title = title;
+        Width = Math.Min(1400, SystemParameters.WorkArea.Width - 40);
+        Height = Math.Min(860, SystemParameters.WorkArea.Height - 40);
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        ShowInTaskbar = false;
+        FontFamily = Theme.UiFont;
+        FontSize = 14.5;
+        SetResourceReference(BackgroundProperty, "SN.Background");
+        SetResourceReference(ForegroundProperty, "SN.Text");
+
+        // Horní lišta: o složku výš, cesta, procházet, obnovit, podsložky.
+        var up = new Button { Content = "⬆", MinWidth = 36, Margin = new Thickness(0, 0, 6, 0), ToolTip = L.T("O složku výš (Backspace)") };
+        up.Click += UpButton_Click;
+        _folder = new TextBox { VerticalContentAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0) };
+        _folder.KeyDown += File_KeyDown;
+        var browse = new Button { Content = L.T("Složka…"), Margin = new Thickness(0, 0, 6, 0) };
+        browse.Click += BrowseFolder_Click;
+        var refresh = new Button { Content = "⟳", MinWidth = 36, Margin = new Thickness(0, 0, 6, 0), ToolTip = L.T("Načíst složku znovu") };
+        refresh.Click += Refresh_Click;
+        _subfolders = new CheckBox { Content = L.T("Včetně podsložek"), VerticalAlignment = VerticalAlignment.Center };
+        _subfolders.Click += (_, _) => { if (!_atComputer) Load(_folder.Text); };
+        var top = new DockPanel { Margin = new Thickness(8) };
+        DockPanel.SetDock(up, Dock.Left);
+        top.Children.Add(up);
+        foreach (UIElement e in new UIElement[] { _subfolders, refresh, browse })
+        {
+            DockPanel.SetDock(e, Dock.Right);
+            top.Children.Add(e);
+        }
+        top.Children.Add(_folder);
+
+        // Vlevo místa, uprostřed složky a výkresy, vpravo náhled dílů.
+        _places = new ListBox { Width = 210, Margin = new Thickness(8, 0, 4, 0) };
+        _places.PreviewMouseLeftButtonDown += Place_MouseDown;
+        _places.KeyDown += Place_KeyDown;
+        _list = new ListBox { SelectionMode = SelectionMode.Extended, Margin = new Thickness(4, 0, 4, 0) };
+        _list.IsTextSearchEnabled = false;
+        _list.SelectionChanged += File_SelectionChanged;
+        _list.MouseDoubleClick += File_MouseDoubleClick;
+        _list.KeyDown += File_KeyDown_Folder;
+        _list.PreviewTextInput += List_PreviewTextInput;
+        _info = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(4, 0, 4, 8) };
+        _previews = new WrapPanel();
+        var preview = new StackPanel();
+        preview.Children.Add(_info);
+        preview.Children.Add(_previews);
+
+        var body = new Grid();
+        body.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1.4, GridUnitType.Star) });
+        var scroll = new ScrollViewer { Content = preview, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Margin = new Thickness(4, 0, 8, 0) };
+        Grid.SetColumn(_list, 1);
+        Grid.SetColumn(scroll, 2);
+        body.Children.Add(_places);
+        body.Children.Add(_list);
+        body.Children.Add(scroll);
+
+        // Dole výběr všech výkresů, klasický výběr souborů, import a zrušení.
+        _selectAll = new Button { Margin = new Thickness(0, 0, 6, 0), MinWidth = 150 };
+        _selectAll.Click += SelectAll_Click;
+        var files = new Button { Content = L.T("Vybrat soubory…"), Margin = new Thickness(0, 0, 6, 0) };
+        files.Click += (_, _) => BrowseFiles(title);
+        _ok = Theme.Accented(new Button { IsDefault = true, MinWidth = 150, Margin = new Thickness(0, 0, 6, 0) });
+        _ok.Click += Ok_Click;
+        var cancel = new Button { Content = L.T("Zrušit"), IsCancel = true, MinWidth = 100 };
+        var bottom = new DockPanel { Margin = new Thickness(8), LastChildFill = false };
+        bottom.Children.Add(_selectAll);
+        bottom.Children.Add(files);
+        DockPanel.SetDock(cancel, Dock.Right);
+        DockPanel.SetDock(_ok, Dock.Right);
+        bottom.Children.Add(cancel);
+        bottom.Children.Add(_ok);
+
+        var root = new DockPanel();
+        DockPanel.SetDock(top, Dock.Top);
+        DockPanel.SetDock(bottom, Dock.Bottom);
+        root.Children.Add(top);
+        root.Children.Add(bottom);
+        root.Children.Add(body);
+        Content = root;
+
+        FillPlaces();
+        UpdateOk();
+        string start = Directory.Exists(folder) ? folder : Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+        Loaded += (_, _) => ShowStart(start);
+    }
+
     private void FillPlaces()
     {
         _places.Items.Clear();
