@@ -1,0 +1,25 @@
+using System.Windows;
+using PelmeTix.Domain;
+
+namespace PelmeTix.App;
+
+/// <summary>
+/// Díl ve 3D s ručním ohýbáním: okno s <see cref="Part3DView"/> nad geometrií dílu a tloušťkou
+/// plechu. Ohyby a rozvin počítá sám pohled (<c>HandBendSimulation</c>); nic se nevrací.
+/// </summary>
+public sealed class BendSimulationDialog : Window
+{
+    public BendSimulationDialog(PartGeometry geometry, double thicknessMm)
+    {
+        Title = L.T("Díl ve 3D – simulace ohýbání");
+        Width = Math.Min(1280, SystemParameters.WorkArea.Width - 40);
+        Height = Math.Min(860, SystemParameters.WorkArea.Height - 40);
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        ShowInTaskbar = false;
+        FontFamily = Theme.UiFont;
+        FontSize = 14.5;
+        SetResourceReference(BackgroundProperty, "SN.Background");
+        SetResourceReference(ForegroundProperty, "SN.Text");
+        Content = new Part3DView(geometry, thicknessMm);
+    }
+}
