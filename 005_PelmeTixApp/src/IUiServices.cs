@@ -14,13 +14,13 @@ public interface IUiServices
     /// <summary>
     /// Returns an empty list, not null, when the user cancels.
     /// </summary>
-    IReadOnlyList<string> OpenFiles(string title, string filter, bool multiselect);
+    IReadOnlyList<string> OpenFiles(string title, string filter, bool multiselect = false);
     (IReadOnlyList<string> Files, string Folder) BrowseDxf(string title, string folder, DxfImportOptions options, UnitFormatter units);
     /// <summary>
     /// Null means the user cancelled.
     /// </summary>
     string? SaveFile(string title, string filter, string defaultName);
-    IReadOnlyList<string> OpenFolders(string title, bool multiselect);
+    IReadOnlyList<string> OpenFolders(string title, bool multiselect = false);
     SaveChoice AskSaveChanges(string projectName);
     bool Confirm(string title, string message);
     string? AskText(string title, string prompt, string initial);
@@ -48,7 +48,7 @@ public interface IUiServices
         Func<Task<IReadOnlyList<SheetStock>>> importRemnants, bool allowTake, double projectThicknessMm = 0);
     void ShowText(string title, string text);
     LxdsDialogChoice AskExportOptions(bool cypCut, int manualBridgeParts, bool settingsOnly);
-    (GCodePost Post, bool Saved)? EditGCodePost(GCodePost post, GCodeExportOptions options, IReadOnlyList<GCodePost> customPosts);
+    (GCodePost Post, bool Deleted)? EditGCodePost(GCodePost post, GCodeExportOptions options, IReadOnlyList<GCodePost> customPosts);
     void OpenFolder(string path);
     void ShowLicense();
     void Restart(string? reopenPath);

@@ -79,9 +79,9 @@ public sealed partial class MainWindow
     /// <summary>
     /// Úpravy postprocesoru G-kódu – formát a šablony rozsekané do polí s živým náhledem ukázkového programu.
     /// </summary>
-    /// <returns>Vybraný postprocesor a příznak, že se má uložit jako vlastní profil,
-    /// nebo <c>null</c> při zrušení.</returns>
-    public (GCodePost Post, bool SavePattern)? EditGCodePost(GCodePost post, GCodeExportOptions options,
+    /// <returns>Upravený postprocesor k uložení jako vlastní profil (Deleted = false), nebo původní profil ke smazání
+    /// (Deleted = true), nebo <c>null</c> při zrušení.</returns>
+    public (GCodePost Post, bool Deleted)? EditGCodePost(GCodePost post, GCodeExportOptions options,
         IReadOnlyList<GCodePost> customPosts)
     {
         ArgumentNullException.ThrowIfNull(post);
@@ -99,7 +99,7 @@ public sealed partial class MainWindow
         var current = currentIsBuiltIn && !currentIsCustom
             ? post with { Name = post.Name + " – " + L.T("vlastní") }
             : post;
-        (GCodePost Post, bool SavePattern)? result = null;
+        (GCodePost Post, bool Deleted)? result = null;
 
         var mono = new FontFamily("Consolas");
 
@@ -221,7 +221,7 @@ public sealed partial class MainWindow
         {
             // `result` stays null unless Save or Delete sets it. Closing the window or pressing
             // Cancel returns null.
-            result = (current, true);
+            result = (current, false);
             window.Close();
         };
         // Delete is enabled only when the profile passed in matched a custom profile by name when
@@ -229,10 +229,8 @@ public sealed partial class MainWindow
         var delete = new Button { Content = L.T("🗑 Smazat vlastní profil"), MinWidth = 110, Margin = new Thickness(4), Padding = new Thickness(10, 4, 10, 4), IsEnabled = currentIsCustom };
         delete.Click += (_, _) =>
         {
-            PostCatalog.DeleteCustom(current.Name);
-            // After a delete, the caller gets the first catalog entry with SavePattern false, so
-            // nothing new is saved.
-            result = (PostCatalog.All[0], false);
+            // The caller removes the custom profile by the name it had when the dialog opened.
+            result = (post, true);
             window.Close();
         };
         var cancel = new Button { Content = L.T("Zrušit"), IsCancel = true, MinWidth = 90, Margin = new Thickness(4), Padding = new Thickness(10, 4, 10, 4) };
