@@ -273,7 +273,7 @@ public sealed partial class MainWindow : Window, IUiServices
             // The step index is clamped to the PageIds range, so an out-of-range CurrentStep falls
             // back to the first or last page instead of throwing.
             var pageId = PageIds[Math.Clamp(_vm.CurrentStep, 0, PageIds.Length - 1)];
-            foreach (var entry in _panels.MenuItems(pageId))
+            foreach (var entry in _panels.MenuItems(pageId, null))
                 item.Items.Add(entry);
         };
         return item;

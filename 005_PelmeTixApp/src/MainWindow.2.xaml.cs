@@ -445,7 +445,9 @@ public sealed partial class MainWindow : Window, IUiServices
             {
                 // Setting ThemeMode can throw on some systems; the listed exceptions are ignored
                 // so the application palette and canvas palette below are still applied.
+#pragma warning disable WPF0001 // ThemeMode is marked experimental in WPF.
                 Application.Current.ThemeMode = dark ? ThemeMode.Dark : ThemeMode.Light;
+#pragma warning restore WPF0001
             }
         }
         catch (Exception exception) when (exception is InvalidOperationException or NotSupportedException or System.IO.IOException)

@@ -31,7 +31,7 @@ public sealed partial class MainWindow : Window, IUiServices
         col.Children.Add (PageHeader (L.T ("3. Nesting"), L.T ("Automatické rozmístění a ruční doladění.")));
 
         TextBlock summary = Ui.BoundText ("SelectedStocksSummary");
-        Button editStocks = Ui.Button (L.T ("Upravit plechy (krok 2)"), _vm.SelectStocksCommand, width: 0);
+        Button editStocks = Ui.Button (L.T ("Upravit plechy (krok 2)"), new RelayCommand (StepAction (1)), minWidth: 0);
         editStocks.HorizontalAlignment = HorizontalAlignment.Left;
         StackPanel stocksBody = new StackPanel (); stocksBody.Children.Add (summary); stocksBody.Children.Add (editStocks);
         Border stocksGroup = Ui.Group (L.T ("Plechy k dispozici"), stocksBody);
@@ -113,7 +113,7 @@ public sealed partial class MainWindow : Window, IUiServices
         Ui.AddFull (stats, resultSummary);
         Border statsGroup = Ui.Group (L.T ("Výsledek"), stats);
 
-        Border remnantGroup = Ui.Group (L.T ("Zbytek plechu"), BuildRemnantOptions (stacked: false));
+        Border remnantGroup = Ui.Group (L.T ("Zbytek plechu"), BuildRemnantOptions (includeExport: false));
 
         DockPanel unplaced = new ();
         DataGrid unplacedGrid = CreatePartsGrid ();
@@ -145,16 +145,16 @@ public sealed partial class MainWindow : Window, IUiServices
         _panels.SetupPage ("nesting", page, 0);
         DockPanel center = new ();
         _tools = new WrapPanel { Margin = new Thickness (2, 0, 2, 6) };
-        _ = Icon ("⟲", _vm.RotateCcwCommand, L.T ("Otočit vybrané díly proti směru hodin (R)")).Also (b => b.FontSize = 17);
-        _ = Icon ("⟳", _vm.RotateCwCommand, L.T ("Otočit vybrané díly po směru hodin (Shift+R)")).Also (b => b.FontSize = 17);
-        _ = Icon (L.T ("⇋ Zrcadlit"), _vm.MirrorCommand, L.T ("Zrcadlit vybrané díly zleva doprava (M)"));
-        _ = Icon (L.T ("✕ Odebrat"), _vm.DeleteCommand, L.T ("Odebrat vybrané díly z plechu (Delete)"));
+        AddTool (_tools, "⟲", _vm.RotateCcwCommand, L.T ("Otočit vybrané díly proti směru hodin (R)"), 17);
+        AddTool (_tools, "⟳", _vm.RotateCwCommand, L.T ("Otočit vybrané díly po směru hodin (Shift+R)"), 17);
+        AddTool (_tools, L.T ("⇋ Zrcadlit"), _vm.MirrorCommand, L.T ("Zrcadlit vybrané díly zleva doprava (M)"));
+        AddTool (_tools, L.T ("✕ Odebrat"), _vm.DeleteCommand, L.T ("Odebrat vybrané díly z plechu (Delete)"));
         _tools.Children.Add (new Border { Width = 1, Margin = new Thickness (6, 6, 6, 6) }.Also (x => x.SetResourceReference (Border.BackgroundProperty, "SN.Border")));
-        _ = Icon (L.T ("♻ Doladit plech"), _vm.RenestSheetCommand,
+        AddTool (_tools, L.T ("♻ Doladit plech"), _vm.RenestSheetCommand,
             L.T ("Doladit tento plech: díly se zhustí a volné místo se doplní kusy z dalších plechů (od posledního). Když tažením myší vyberete kusy, doladí se jen ty (ostatní zůstanou na místě)."));
-        _ = Icon (L.T ("⤢ Celý plech"), _vm.FitCommand, L.T ("Zobrazit celý plech (F)"));
-        _ = Icon (L.T ("⛶ Celá obrazovka"), new RelayCommand (ToggleViewFullscreen), L.T ("Plech přes celou obrazovku (F11, dvojklik na plech v seznamu; Esc = zpět)"));
-        _ = Icon (L.T ("Historie pokusů…"), _vm.ShowHistoryCommand, L.T ("Všechny pokusy optimalizace se strategií a výsledkem; vybraný lze zobrazit a použít"));
+        AddTool (_tools, L.T ("⤢ Celý plech"), _vm.FitCommand, L.T ("Zobrazit celý plech (F)"));
+        AddTool (_tools, L.T ("⛶ Celá obrazovka"), new RelayCommand (ToggleFullScreen), L.T ("Plech přes celou obrazovku (F11, dvojklik na plech v seznamu; Esc = zpět)"));
+        AddTool (_tools, L.T ("Historie pokusů…"), _vm.ShowHistoryCommand, L.T ("Všechny pokusy optimalizace se strategií a výsledkem; vybraný lze zobrazit a použít"));
         // Méně používané úpravy plechu se schovají do menu „⋯ Další“.
         _moreMenu = new ContextMenu ();
         _moreMenu.Items.Add (Ui.Item (L.T ("⇵ Zrcadlit shora dolů"), _vm.MirrorVerticalCommand, "Shift+M"));
@@ -170,10 +170,10 @@ public sealed partial class MainWindow : Window, IUiServices
         // Ruční můstky: klik na obrys dílu přidá nebo odebere můstek; exportují se do .lxds.
         MenuItem bridgeMode = new () { Header = L.T ("◆ Ruční můstky (klik na obrys dílu)"), IsCheckable = true, ToolTip = L.T ("Ruční můstky: klik na obrys dílu přidá můstek na stejné místo všem kusům tohoto dílu, klik na můstek ho odebere (Esc = konec). Exportují se do výkresu CypCut (.lxds); díl s ručními můstky nedostane automatické.") };
         bridgeMode.SetBinding (MenuItem.IsCheckedProperty, new Binding (nameof (MainViewModel.BridgeEditMode)) { Mode = BindingMode.TwoWay });
-        _moreMenu.Items.Add (bridgeMode.Decorate ());
+        _moreMenu.Items.Add (Icons.Decorate (bridgeMode));
         _moreMenu.Items.Add (Ui.Item (L.T ("Navrhnout můstky (rošt)"), _vm.SuggestBridgesCommand));
         _moreMenu.Items.Add (Ui.Item (L.T ("✓ Zkontrolovat kolize a mezery"), _vm.ValidateCommand));
-        _more = Icon (L.T ("⋯ Další ▾"), new RelayCommand (() => { }), L.T ("Další úpravy plechu: zrcadlit svisle, zamknout, přidat plech, doladit vše, vyčistit, ruční můstky, kontrola"));
+        _more = AddTool (_tools, L.T ("⋯ Další ▾"), new RelayCommand (() => { }), L.T ("Další úpravy plechu: zrcadlit svisle, zamknout, přidat plech, doladit vše, vyčistit, ruční můstky, kontrola"));
         _more.Click += (_, _) =>
         {
             _moreMenu.PlacementTarget = _more;

@@ -142,7 +142,7 @@ public sealed partial class MainWindow : Window, IUiServices
             if (narrow) { fillLabel.Text = ""; viewLabel.Text = L.T("Plech"); }
             else { fillLabel.Text = L.T("Díly:"); viewLabel.Text = L.T("Plech:"); }
         };
-        var sheetName = Ui.BoundText("SheetNavText", large: true, fontSize: 17); // jméno plechu
+        var sheetName = Ui.BoundText("SheetNavText", bold: true, size: 17); // jméno plechu
         sheetName.Margin = new Thickness(10, 0, 0, 0);
         sheetName.TextWrapping = TextWrapping.NoWrap;
         sheetName.TextTrimming = TextTrimming.CharacterEllipsis;

@@ -129,6 +129,12 @@ public sealed partial class MainWindow : Window, IUiServices
         partMenu.Items.Add(Ui.Item(L.T("Zobrazit ve 3D…"), _vm.ShowPartIn3DCommand));
         partMenu.Items.Add(Ui.Item(L.T("Exportovat díl do DXF…"), _vm.ExportPartDxfCommand));
         partMenu.Items.Add(Ui.Item(L.T("Vyplnit tímto dílem volné místo plechů…"), _vm.FillWithPartsCommand));
+        // Hodnoty dílu ve vlastnostech se přenesou na zaškrtnuté díly.
+        var checkedIds = () => _vm.Parts.Where(p => p.IsChecked).Select(p => p.Id).ToList();
+        partMenu.Items.Add(Ui.Also(new MenuItem { Header = L.T("Otáčení a zrcadlení tohoto dílu zaškrtnutým dílům") },
+            m => m.Click += (_, _) => ExecuteForParts(_vm.ApplyOrientationToPartsCommand, checkedIds())));
+        partMenu.Items.Add(Ui.Also(new MenuItem { Header = L.T("Počet kusů tohoto dílu zaškrtnutým dílům") },
+            m => m.Click += (_, _) => ExecuteForParts(_vm.ApplyQuantityToPartsCommand, checkedIds())));
         _partsGrid.ContextMenu = partMenu;
 
         var empty = new Border
@@ -160,7 +166,7 @@ public sealed partial class MainWindow : Window, IUiServices
         AddSplitter(g, 1);
 
         // --- pravý sloupec: rychlý náhled, vlastnosti a problémy importu ---
-        var preview = CreatePartPreview(interactive: true, placeholder: L.T("Vyberte díl v seznamu."));
+        var preview = CreatePartPreview(showDimensions: true, emptyText: L.T("Vyberte díl v seznamu."));
         Ui.Bind(preview, PartPreview.AngleProperty, nameof(MainViewModel.PreviewAngle));
         // The preview starts at 170 high; with MinHeight 0 it can be made smaller without a lower
         // limit.
@@ -218,7 +224,7 @@ public sealed partial class MainWindow : Window, IUiServices
         var fp = Ui.FormGrid(130);
         Ui.AddRow(fp, L.T("Název:"), Ui.Field(nameof(MainViewModel.PropName)));
         Ui.AddRow(fp, L.T("Počet kusů:"), Stepper(nameof(MainViewModel.PropQuantity), _vm.PropQuantityDownCommand, _vm.PropQuantityUpCommand,
-            L.T("Počet kusů (0 = díl se nenestuje). Šipky ↑ ↓ přidají / uberou kus."), max: 60));
+            L.T("Počet kusů (0 = díl se nenestuje). Šipky ↑ ↓ přidají / uberou kus."), width: 60));
         var prioCombo = new ComboBox { ItemsSource = PartOptions.PriorityChoices, Margin = new Thickness(0, 2, 0, 2), ToolTip = L.T("Vysoká = díl se skládá dříve a na první plechy; nízká = až nakonec.") };
         // Priority, rotation and color are bound by index, so the order of the choice lists has to
         // match the indexes the view model expects.
@@ -229,7 +235,7 @@ public sealed partial class MainWindow : Window, IUiServices
         Ui.AddRow(fp, L.T("Otáčení:"), rotCombo);
         // vlastní úhly – krok (např. 7.5) nebo konkrétní úhly oddělené středníkem (např. 0; 90; 180; 270);
         // viditelné jen když je zvoleno „Vlastní…“
-        var custom = Ui.Field(nameof(MainViewModel.PropRotationCustom), placeholder: L.T("Krok ve stupních (např. 7,5), nebo úhly oddělené středníkem (např. 0; 90; 180; 270). Enter = potvrdit."));
+        var custom = Ui.Field(nameof(MainViewModel.PropRotationCustom), tooltip: L.T("Krok ve stupních (např. 7,5), nebo úhly oddělené středníkem (např. 0; 90; 180; 270). Enter = potvrdit."));
         // The left margin of 130 matches the form's label column width, so the custom-angle field
         // lines up under the other input fields.
         var customPanel = new DockPanel { Margin = new Thickness(130, 0, 0, 0) };
@@ -246,7 +252,7 @@ public sealed partial class MainWindow : Window, IUiServices
         Ui.AddRow(fp, L.T("Materiál:"), Ui.Field(nameof(MainViewModel.PropMaterial)));
         // Thickness steps by 0.5 within 0–1000; per the tooltip, an empty value means any
         // thickness.
-        Ui.AddRow(fp, L.T("Tloušťka:"), Ui.Spin(nameof(MainViewModel.PropThickness), increment: 0.5, min: 0, max: 1000, width: 80,
+        Ui.AddRow(fp, L.T("Tloušťka:"), Ui.Spin(nameof(MainViewModel.PropThickness), step: 0.5, min: 0, max: 1000, boxWidth: 80,
             tooltip: L.T("Tloušťka materiálu dílu v mm (prázdné = libovolná)")));
         var colorCombo = new ComboBox { ItemsSource = MainViewModel.ColorChoices, Margin = new Thickness(0, 2, 0, 2),
             ItemTemplate = ColorChoiceTemplate() };

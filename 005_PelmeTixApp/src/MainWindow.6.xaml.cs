@@ -51,7 +51,7 @@ namespace PelmeTix.App
                 return;
             // SelectedItem may be null or a different item type, and the command can refuse the
             // row, so both are checked before running it.
-            if (list.SelectedItem is SheetStockRowViewModel row && _vm.EditSheetStockCommand.CanExecute(row))
+            if (_stocksList.SelectedItem is SheetStockRowViewModel row && _vm.EditSheetStockCommand.CanExecute(row))
                 _vm.EditSheetStockCommand.Execute(row);
         }
 
@@ -155,7 +155,7 @@ namespace PelmeTix.App
 
         // ---------- nástroje ----------
 
-        private static void AddTool(WrapPanel tools, string text, ICommand command, string tip, double size = 0)
+        private static Button AddTool(WrapPanel tools, string text, ICommand command, string tip, double size = 0)
         {
             var button = Ui.Button(text, command, tip);
             // Tool buttons cannot take focus, so clicking one leaves keyboard focus and key
@@ -165,6 +165,7 @@ namespace PelmeTix.App
             // A size of 0 or less keeps the default font size.
             if (size > 0) button.FontSize = size;
             tools.Children.Add(button);
+            return button;
         }
     }
 }

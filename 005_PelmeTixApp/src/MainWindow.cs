@@ -21,9 +21,9 @@ public sealed partial class MainWindow : Window, IUiServices
     const int StepperDelayMs = 400;
     readonly MainViewModel _vm;
     readonly NestCanvas _canvas;
-    readonly ContentControl _stepHost;
-    readonly ContentControl _canvasSlotNesting;
-    readonly ContentControl _canvasSlotExport;
+    readonly ContentControl _stepHost = new();
+    readonly ContentControl _canvasSlotNesting = new();
+    readonly ContentControl _canvasSlotExport = new();
     readonly List<FrameworkElement> _pages = new();
     readonly PanelManager _panels;
     readonly List<DataGrid> _partGrids = new();
@@ -50,7 +50,7 @@ public sealed partial class MainWindow : Window, IUiServices
     WindowStyle _normalStyle;
     WindowState _normalState;
     DockPanel? _fullScreenRoot;
-    readonly ContentControl _fullScreenHost;
+    readonly ContentControl _fullScreenHost = new();
     Grid? _nestingGrid;
     GridLength[]? _savedColumns;
     double[]? _savedMinWidths;
@@ -134,7 +134,7 @@ public sealed partial class MainWindow : Window, IUiServices
         Theme.Muted(new TextBlock { Text = text, FontSize = 12, TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 6, 0, 2) });
     static TextBlock Big(string path) =>
-        Ui.BoundText(path, fontSize: 15);
+        Ui.BoundText(path, size: 15);
     PartPreview CreatePartPreview(bool showDimensions, string emptyText)
     {
         var preview = new PartPreview { ShowDimensions = showDimensions, EmptyText = emptyText, MinHeight = 120 };

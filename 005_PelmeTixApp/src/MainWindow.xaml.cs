@@ -118,10 +118,12 @@ public sealed partial class MainWindow : Window, IUiServices
             Ui.Item(L.T("Uložit _jako…"), vm.SaveAsCommand, "Ctrl+Shift+S"),
             new Separator(),
             Ui.Item(L.T("_Vybrat soubory k importu…"), vm.ImportDxfCommand, "Ctrl+I"),
+            Ui.Item(L.T("Importovat _složky zakázek…"), vm.ImportFoldersCommand),
             Ui.Item(L.T("Importovat seznam _dílů (CSV)…"), vm.ImportPartListCommand),
             Ui.Item(L.T("Exportovat seznam dílů (CSV)…"), vm.ExportPartListCommand),
             Ui.Item(L.T("_Exportovat rozmístění do DXF…"), vm.ExportDxfCommand, "Ctrl+E"),
             Ui.Item(L.T("Exportovat vybraný _díl do DXF…"), vm.ExportPartDxfCommand),
+            Ui.Item(L.T("Exportovat po _zakázkách…"), vm.ExportByOrdersCommand),
             new Separator(),
             Ui.Item(L.T("_Konec"), new RelayCommand(Close), "Alt+F4")));
 
@@ -218,7 +220,7 @@ public sealed partial class MainWindow : Window, IUiServices
     // Vzhled dílů v pohledu.
     internal static (PartFillStyle Style, string Name)[] PartFillNames =>
     [
-        (PartFillStyle.Solid, L.T("Plné barvy")),
+        (PartFillStyle.Filled, L.T("Plné barvy")),
         (PartFillStyle.Light, L.T("Světlé barvy")),
         (PartFillStyle.Outline, L.T("Jen barevný obrys"))
     ];
@@ -227,7 +229,7 @@ public sealed partial class MainWindow : Window, IUiServices
     internal static (SheetViewMode Mode, string Name)[] SheetViewNames =>
     [
         (SheetViewMode.Auto, L.T("Automaticky")),
-        (SheetViewMode.Landscape, L.T("Na šířku")),
+        (SheetViewMode.AsNested, L.T("Na šířku")),
         (SheetViewMode.Portrait, L.T("Na výšku"))
     ];
 

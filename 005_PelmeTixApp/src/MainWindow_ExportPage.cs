@@ -187,7 +187,7 @@ public partial class MainWindow
         // text would no longer fill the row.
         DockPanel.SetDock(productionButton, Dock.Right);
         estimateRow.Children.Add(productionButton);
-        estimateRow.Children.Add(Ui.BoundText("JobEstimateText", fillWidth: true));
+        estimateRow.Children.Add(Ui.BoundText("JobEstimateText"));
         save.Children.Add(estimateRow);
         // LastExportText is shown in muted style and only reports the last export.
         var lastExport = Theme.Muted(Ui.BoundText("LastExportText"));
@@ -210,7 +210,7 @@ public partial class MainWindow
             ("sheets", Ui.Group(L.T("Plechy k exportu"), sheetsToExport), 0),
             ("target", Ui.Group(L.T("Export"), formats), 0),
             ("save", Ui.Group(L.T("Uložit a protokoly"), save), 0),
-            ("remnant", Ui.Group(L.T("Zbytek plechu"), BuildRemnantOptions(compact: true),
+            ("remnant", Ui.Group(L.T("Zbytek plechu"), BuildRemnantOptions(includeExport: true),
                 L.T("Řez zbytku do exportu: „Čára oddělení zbytku plechu“ ve volbách formátu exportu (okno při exportu).")), 0),
             ("store", Ui.Group(L.T("Sklad plechů"), warehouse), 0)));
         // The tools go into column 0 and the canvas into column 2. Column 1 of the three-column
@@ -218,7 +218,7 @@ public partial class MainWindow
         Place(layout, new ScrollViewer { Content = left, VerticalScrollBarVisibility = ScrollBarVisibility.Auto }, 0);
 
         // --- pravý sloupec: plátno s výsledkem ---
-        Place(layout, Theme.Card(content: _canvasSlotExport, margin: new Thickness(2, 6, 6, 6)), 2);
+        Place(layout, Theme.Card(null, _canvasSlotExport, new Thickness(2, 6, 6, 6)), 2);
 
         // SetupPage runs after both columns are placed, so it sees the finished layout.
         _panels.SetupPage("export", layout, 0);
@@ -282,7 +282,7 @@ public partial class MainWindow
         // The height is bound as text (EngraveLabelHeightText), not as a number. The value set
         // here is a maximum: on small parts the lettering is made smaller so it fits inside the
         // material.
-        Ui.AddRow(labelGrid, L.T("Max. výška písma:"), WithUnit(Ui.Spin(nameof(MainViewModel.EngraveLabelHeightText), 0.5, 0.5, 200, minWidth: 72, tooltip: L.T("U malých dílů se písmo zmenší, aby se vešlo do materiálu"))));
+        Ui.AddRow(labelGrid, L.T("Max. výška písma:"), WithUnit(Ui.Spin(nameof(MainViewModel.EngraveLabelHeightText), 0.5, 0.5, 200, boxWidth: 72, tooltip: L.T("U malých dílů se písmo zmenší, aby se vešlo do materiálu"))));
         // When EngraveLabels is off, the label text and height controls are disabled but keep
         // their values, so switching it back on restores the earlier settings.
         Ui.Bind(labelGrid, UIElement.IsEnabledProperty, nameof(MainViewModel.EngraveLabels));

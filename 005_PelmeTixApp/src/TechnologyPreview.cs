@@ -49,6 +49,17 @@ public sealed class TechnologyPreview : FrameworkElement
         }
     }
 
+    /// <summary>Načte technologii projektu a směr řezu z modelu okna (DataContext) a překreslí náhled.</summary>
+    public void Refresh()
+    {
+        if (DataContext is MainViewModel vm)
+        {
+            _preset = vm.CurrentTechnology();
+            _outerClockwise = vm.CutDirectionIndex == 0;
+        }
+        InvalidateVisual();
+    }
+
     /// <summary>
     /// Inside an unbounded container the control takes 360 × 300, and its height is never more than
     /// 560.
