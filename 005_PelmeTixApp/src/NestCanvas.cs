@@ -135,7 +135,7 @@ public sealed partial class NestCanvas : FrameworkElement
         get
         {
             var m = _view.WorldMatrix;
-            return new Matrix(m.A, m.B, m.C, m.D, m.E, m.F);
+            return new Matrix(m.a, m.b, m.c, m.d, m.offsetX, m.offsetY);
         }
     }
 
@@ -150,7 +150,7 @@ public sealed partial class NestCanvas : FrameworkElement
         return _vm.Settings.SheetView switch
         {
             SheetViewMode.Portrait => 1,
-            SheetViewMode.Landscape => 0,
+            SheetViewMode.AsNested => 0,
             _ => ActualHeight > ActualWidth * 1.05
                  && Window.GetWindow(this) is { ActualHeight: > 0 } w
                  && w.ActualHeight > w.ActualWidth
@@ -202,7 +202,7 @@ public sealed partial class NestCanvas : FrameworkElement
 
         // The quarter must be set before Fit, because the fit uses the rotated extents.
         _view.Quarter = WantedQuarter(stock);
-        _view.Fit(minX, minY, maxX, maxY, ActualWidth, ActualHeight, marginPixels: 30);
+        _view.Fit(minX, minY, maxX, maxY, ActualWidth, ActualHeight, paddingPixels: 30);
         // Stored as the reference for the refit-on-resize rule and the zoom-out-beyond-fit rule.
         _fitScale = _view.Scale;
         RecordContent();
@@ -293,10 +293,10 @@ public sealed partial class NestCanvas : FrameworkElement
         return status switch
         {
             PlacementStatus.Collision => (_palette.Collision, _palette.CollisionStroke),
-            PlacementStatus.Outside => (_palette.Outside, _palette.CollisionStroke),
-            PlacementStatus.Spacing => (RenderCache.BrushesOf(part.ColorArgb).Fill, _palette.Spacing),
+            PlacementStatus.OutsideSheet => (_palette.Outside, _palette.CollisionStroke),
+            PlacementStatus.SpacingViolation => (RenderCache.BrushesOf(part.ColorArgb).Fill, _palette.Spacing),
             _ when p.Locked || part.Locked => (_palette.LockedFill, _palette.LockedStroke),
-            _ => (RenderCache.BrushesOf(part.ColorArgb).Fill, RenderCache.BrushesOf(part.ColorArgb).Stroke),
+            _ => (RenderCache.BrushesOf(part.ColorArgb).Fill, RenderCache.BrushesOf(part.ColorArgb).Outline),
         };
     }
 
@@ -419,9 +419,9 @@ public sealed partial class NestCanvas : FrameworkElement
                     var p = drag.Preview.Layout.Find(id)?.Placement;
                     var part = p == null ? null : state.FindPart(p.PartId);
                     if (p == null || part == null) continue;
-                    var status = drag.Statuses.TryGetValue(id, out var s) ? s : PlacementStatus.OK;
+                    var status = drag.Statuses.TryGetValue(id, out var s) ? s : PlacementStatus.Ok;
                     var (fill, stroke) = BrushesFor(part, p, status);
-                    var pen = new Pen(status == PlacementStatus.OK ? _palette.Selection : stroke, hair);
+                    var pen = new Pen(status == PlacementStatus.Ok ? _palette.Selection : stroke, hair);
                     pen.Freeze();
                     dc.PushTransform(new MatrixTransform(RenderCache.PlacementMatrix(p) * matrix));
                     dc.DrawGeometry(fill, pen, RenderCache.GeometryOf(part.Geometry));
@@ -492,7 +492,7 @@ public sealed partial class NestCanvas : FrameworkElement
             instanceOf[p.PartId] = instanceOf.TryGetValue(p.PartId, out var n) ? n + 1 : 1;
 
             var (minx, miny, maxx, maxy) = ProjectOperations.BoundsOf(part, p);
-            if (maxx < visible.MinX || minx > visible.MaxX || maxy < visible.MinY || miny > visible.MaxY) continue;
+            if (maxx < visible.minX || minx > visible.maxX || maxy < visible.minY || miny > visible.maxY) continue;
             double width = (maxx - minx) * _view.Scale, height = (maxy - miny) * _view.Scale;
             if (ViewRotated) (width, height) = (height, width);
             // Pieces smaller than 14 px on either side get no label.
@@ -659,7 +659,7 @@ public sealed partial class NestCanvas : FrameworkElement
             var hit = HitTesting.PlacementAt(_vm.State, _vm.CurrentSheetIndex, _mouseDownWorld, _vm.Checker, 2 / _view.Scale);
             if (hit is { } mid && !_vm.Selection.Contains(mid))
             {
-                _vm.SetSelection([mid]);
+                _vm.SetSelection([mid], false);
             }
             return;
         }
@@ -704,7 +704,7 @@ public sealed partial class NestCanvas : FrameworkElement
         if (hitPlacement is Guid id)
         {
             if (additive) _vm.ToggleSelection(id);
-            else if (!_vm.Selection.Contains(id)) _vm.SetSelection([id]);
+            else if (!_vm.Selection.Contains(id)) _vm.SetSelection([id], false);
             _mode = Mode.PendingSelect;
         }
         else
@@ -806,7 +806,7 @@ public sealed partial class NestCanvas : FrameworkElement
                     var a = ToWorld(_mouseDownScreen);
                     var b = ToWorld(p);
                     _view.Fit(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), Math.Max(a.X, b.X), Math.Max(a.Y, b.Y),
-                        ActualWidth, ActualHeight, marginPixels: 10);
+                        ActualWidth, ActualHeight, paddingPixels: 10);
                     RecordContent();
                 }
                 break;

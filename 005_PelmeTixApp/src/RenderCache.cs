@@ -20,13 +20,13 @@ public static class RenderCache
         return brush;
     }
 
-    public static PartFillStyle FillStyle { get; set; } = PartFillStyle.Flat;
+    public static PartFillStyle FillStyle { get; set; } = PartFillStyle.Filled;
     public static readonly Brush KeepoutFill = Frozen(
         new SolidColorBrush(Color.FromArgb(96, 0xd9, 0x4a, 0x4a)));
 
     /// <summary>Part outline width in pixels for the current style.</summary>
     public static double PartOutlinePixels =>
-        FillStyle == PartFillStyle.Edge ? 1.7 : 1.0;
+        FillStyle == PartFillStyle.Outline ? 1.7 : 1.0;
     /// <summary>
     /// Weak tables key on the geometry instance, so a cached StreamGeometry lives only as long as
     /// its PartGeometry and needs no explicit eviction.
@@ -229,7 +229,7 @@ public static class RenderCache
         if (byColor.TryGetValue(argb, out var cached)) return cached;
         // Thumbnails always use the Flat style so a cached image does not depend on the current
         // FillStyle.
-        var (fill, outline) = BrushesOf(argb, PartFillStyle.Flat);
+        var (fill, outline) = BrushesOf(argb, PartFillStyle.Filled);
         var linePen = new Pen(outline,
             Math.Max(geometry.WidthMm, geometry.HeightMm) / 40);
         linePen.Freeze();
@@ -257,8 +257,8 @@ public static class RenderCache
             byte r = (byte)(argb >> 16), g = (byte)(argb >> 8), b = (byte)argb;
             // Edge gives a fully transparent fill so only the outline shows; Tinted is a light
             // wash and Flat is mostly opaque.
-            byte fillAlpha = style == PartFillStyle.Tinted ? (byte)56
-                : style == PartFillStyle.Edge ? (byte)0
+            byte fillAlpha = style == PartFillStyle.Light ? (byte)56
+                : style == PartFillStyle.Outline ? (byte)0
                 : (byte)140;
             var fill = new SolidColorBrush(Color.FromArgb(fillAlpha, r, g, b));
             var line = new SolidColorBrush(Color.FromRgb(r, g, b));
@@ -308,7 +308,7 @@ public static class RenderCache
                 new RectangleGeometry(new Rect(zone.X, zone.Y, zone.WidthMm, zone.HeightMm))));
         // Flat thumbnails get thinner lines, at 1/700 of the larger side, than Tinted or Edge at
         // 1/450.
-        double linePixels = FillStyle == PartFillStyle.Flat ? 700d : 450d;
+        double linePixels = FillStyle == PartFillStyle.Filled ? 700d : 450d;
         double lineWidth = Math.Max(stock.WidthMm, stock.HeightMm) / linePixels;
         foreach (var placement in sheet.Placements)
         {
@@ -361,13 +361,13 @@ public static class RenderCache
         byte r = (byte)(argb >> 16), g = (byte)(argb >> 8), b = (byte)argb;
         Brush fill = FillStyle switch
         {
-            PartFillStyle.Tinted => Frozen(new SolidColorBrush(Color.FromArgb(72, r, g, b))),
-            PartFillStyle.Edge => null!,
+            PartFillStyle.Light => Frozen(new SolidColorBrush(Color.FromArgb(72, r, g, b))),
+            PartFillStyle.Outline => null!,
             _ => Frozen(new SolidColorBrush(Color.FromArgb(216, r, g, b))),
         };
         var lineColor = FillStyle switch
         {
-            PartFillStyle.Flat => Color.FromRgb((byte)(r * 0.55), (byte)(g * 0.55), (byte)(b * 0.55)),
+            PartFillStyle.Filled => Color.FromRgb((byte)(r * 0.55), (byte)(g * 0.55), (byte)(b * 0.55)),
             _ => Color.FromRgb(r, g, b),
         };
         var pen = new Pen(Frozen(new SolidColorBrush(lineColor)), width) { LineJoin = PenLineJoin.Round };
