@@ -215,9 +215,11 @@ public sealed partial class NestCanvas
         }
         if (ReferenceEquals(_skeletonPending, sheet)) return;
         _skeletonPending = sheet;
-        Task.Run(() => SkeletonCuts.Compute(state, sheet, stock, gravity, count, direction)).ContinueWith(_ =>
+        // A failed computation keeps the sheet marked, so it is not started again for the same layout.
+        Task.Run(() => SkeletonCuts.Compute(state, sheet, stock, gravity, count, direction)).ContinueWith(task =>
             Dispatcher.BeginInvoke(() =>
             {
+                if (task.Exception is not null) return;
                 if (ReferenceEquals(_skeletonPending, sheet)) _skeletonPending = null;
                 RecordContent();
             }));
