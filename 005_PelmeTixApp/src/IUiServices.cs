@@ -48,7 +48,7 @@ public interface IUiServices
         Func<Task<IReadOnlyList<SheetStock>>> importRemnants, bool allowTake, double projectThicknessMm = 0);
     void ShowText(string title, string text);
     LxdsDialogChoice AskExportOptions(bool cypCut, int manualBridgeParts, bool settingsOnly);
-    (GCodePost Post, bool Deleted)? EditGCodePost(GCodePost post, GCodeExportOptions options, IReadOnlyList<GCodePost> customPosts);
+    (GCodePost Post, bool Saved)? EditGCodePost(GCodePost post, GCodeExportOptions options, IReadOnlyList<GCodePost> customPosts);
     void OpenFolder(string path);
     void ShowLicense();
     void Restart(string? reopenPath);

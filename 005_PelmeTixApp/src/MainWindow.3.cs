@@ -79,12 +79,13 @@ public sealed partial class MainWindow
     /// <summary>
     /// Úpravy postprocesoru G-kódu – formát a šablony rozsekané do polí s živým náhledem ukázkového programu.
     /// </summary>
-    /// <returns>Upravený postprocesor k uložení jako vlastní profil (Deleted = false), nebo původní profil ke smazání
-    /// (Deleted = true), nebo <c>null</c> při zrušení.</returns>
-    public (GCodePost Post, bool Deleted)? EditGCodePost(GCodePost post, GCodeExportOptions options,
+    /// <returns>Vybraný postprocesor a příznak, že se má uložit jako vlastní profil,
+    /// nebo <c>null</c> při zrušení.</returns>
+    public (GCodePost Post, bool Saved)? EditGCodePost(GCodePost post, GCodeExportOptions options,
         IReadOnlyList<GCodePost> customPosts)
     {
         ArgumentNullException.ThrowIfNull(post);
+        PostCatalog.Custom = customPosts;
 
         // Profiles are matched by name only, so a custom profile with a built-in's name counts as
         // custom here.
@@ -99,7 +100,7 @@ public sealed partial class MainWindow
         var current = currentIsBuiltIn && !currentIsCustom
             ? post with { Name = post.Name + " – " + L.T("vlastní") }
             : post;
-        (GCodePost Post, bool Deleted)? result = null;
+        (GCodePost Post, bool Saved)? result = null;
 
         var mono = new FontFamily("Consolas");
 
@@ -221,7 +222,7 @@ public sealed partial class MainWindow
         {
             // `result` stays null unless Save or Delete sets it. Closing the window or pressing
             // Cancel returns null.
-            result = (current, false);
+            result = (current, true);
             window.Close();
         };
         // Delete is enabled only when the profile passed in matched a custom profile by name when
@@ -229,8 +230,10 @@ public sealed partial class MainWindow
         var delete = new Button { Content = L.T("🗑 Smazat vlastní profil"), MinWidth = 110, Margin = new Thickness(4), Padding = new Thickness(10, 4, 10, 4), IsEnabled = currentIsCustom };
         delete.Click += (_, _) =>
         {
-            // The caller removes the custom profile by the name it had when the dialog opened.
-            result = (post, true);
+            PostCatalog.DeleteCustom(current.Name);
+            // After a delete, the caller gets the first catalog entry with Saved false, so
+            // nothing new is saved.
+            result = (PostCatalog.All[0], false);
             window.Close();
         };
         var cancel = new Button { Content = L.T("Zrušit"), IsCancel = true, MinWidth = 90, Margin = new Thickness(4), Padding = new Thickness(10, 4, 10, 4) };
