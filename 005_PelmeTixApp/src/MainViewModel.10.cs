@@ -104,20 +104,17 @@ public sealed partial class MainViewModel : ObservableObject
         var unlinked = 0;
         // The counter is filled while ToList enumerates inside the lambda, so it reads correctly
         // only after Execute has run the lambda.
-        Session.Execute(L.T("Tloušťka plechu {0}", preset.Label), s => new ProjectState(
-            s.Parts,
-            s.SheetStocks.Select(st =>
+        Session.Execute(L.T("Tloušťka plechu {0}", preset.Label), s => s with
+        {
+            SheetStocks = [.. s.SheetStocks.Select(st =>
             {
                 // Sheets already at the target thickness (within 1e-6 mm) are kept as they are and
                 // are not counted.
                 if (Math.Abs(st.ThicknessMm - t) < 1e-6) return st;
                 unlinked++;
                 return st with { ThicknessMm = t };
-            }).ToList(),
-            s.Technology,
-            s.Nesting,
-            s.PurchaseNumbering,
-            s.Layout));
+            })],
+        });
 
         // Settings change in memory only here; save: false does not persist them.
         UpdateSettings(preset.ApplyTo, save: false);
@@ -385,7 +382,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     public ICommand CheckUpdateCommand => _checkUpdateCommand ??= new RelayCommand(() => CheckForUpdateAsync(manual: true));
 
-    public async Task CheckForUpdateAsync(bool manual)
+    public async Task CheckForUpdateAsync(bool manual = false)
     {
         if (_updateBusy) return;
         var active = License.Status.Mode == LicenseMode.Licensed;

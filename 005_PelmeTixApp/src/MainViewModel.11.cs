@@ -182,10 +182,10 @@ public sealed partial class MainViewModel : ObservableObject
         get => (int)_settings.RemnantTarget;
         set
         {
-            // Out-of-range values are clamped to the Project–Dxf range, e.g. 7 becomes Dxf.
-            RemnantTarget target = (RemnantTarget)Math.Clamp(value, (int)RemnantTarget.Project, (int)RemnantTarget.Dxf);
+            // Out-of-range values are clamped to the Project–DxfFolder range, e.g. 7 becomes DxfFolder.
+            RemnantTarget target = (RemnantTarget)Math.Clamp(value, (int)RemnantTarget.Project, (int)RemnantTarget.DxfFolder);
             if (target == _settings.RemnantTarget) return;
-            UpdateSettings(s => s with { RemnantTarget = target }, repackLayout: false);
+            UpdateSettings(s => s with { RemnantTarget = target }, redraw: false);
             OnPropertyChanged();
         }
     }
@@ -364,13 +364,10 @@ public sealed partial class MainViewModel : ObservableObject
                     ? L.T("Zbytek {0} × {1} {2} uložen do skladu plechů.", _units.FormatValue(created[0].WidthMm), _units.FormatValue(created[0].HeightMm), _units.Symbol)
                     : L.T("Do skladu plechů uloženo {0} zbytků.", created.Count);
                 break;
-            case RemnantTarget.Dxf:
+            case RemnantTarget.DxfFolder:
                 if (!EnsureExportAllowed()) break;
-                string? folder = Ui.OpenFolders(L.T("Složka pro DXF zbytků plechu")).FirstOrDefault();
+                string? folder = Ui.OpenFolders(L.T("Složka pro DXF zbytků plechu"), false).FirstOrDefault();
                 if (folder is null) break;
-                // The export unit is switched to the unit configured for nesting before writing
-                // the files.
-                UpdateSettings(s => s with { ExportDxfUnit = _settings.ExportUnitDuringNesting }, repackLayout: false);
                 var files = new List<string>();
                 try
                 {

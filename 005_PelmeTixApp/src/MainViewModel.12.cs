@@ -198,7 +198,7 @@ public sealed partial class MainViewModel : ObservableObject
         double current = RotationPolicy.Normalize(part.Rotation.PreferredAngle);
         double next;
         // In free-angle mode the step is always 90° regardless of the allowed-angle list.
-        if (part.Rotation.Mode == RotationMode.FreeAngle)
+        if (part.Rotation.Mode == RotationMode.Free)
         {
             next = RotationPolicy.Normalize(current + Math.Sign(direction) * 90);
         }

@@ -182,7 +182,7 @@ public sealed partial class MainViewModel : ObservableObject
         {
             if (_previewPart is not null)
             {
-                if (_previewPart.Rotation.Mode == RotationMode.AnyAngle) { return L.T("Povolené orientace (libovolný úhel – ukázka)"); }
+                if (_previewPart.Rotation.Mode == RotationMode.Free) { return L.T("Povolené orientace (libovolný úhel – ukázka)"); }
                 // The count uses the full allowed-angle list, not the list thinned for preview, so
                 // it can exceed the number of tiles shown. For example, 4 angles with both mirror
                 // axes allowed give 4 × (1 + 1 + 1) = 12.
@@ -242,7 +242,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// The comparison with false also drops placements whose part cannot be found, since null is
     /// not equal to false. Hidden parts are excluded as well.
     /// </summary>
-    private void OnSelectAll() => SetSelection(CurrentSheet?.Placements.Where(p => State.FindPart(p.PartId)?.Hidden == false).Select(p => p.Id) ?? Enumerable.Empty<Guid>(), editFocus: false);
+    private void OnSelectAll() => SetSelection(CurrentSheet?.Placements.Where(p => State.FindPart(p.PartId)?.Hidden == false).Select(p => p.Id) ?? Enumerable.Empty<Guid>(), additive: false);
     /// <summary>
     /// Uses the same null-excluding rule as select-all.
     /// </summary>
@@ -268,14 +268,8 @@ public sealed partial class MainViewModel : ObservableObject
     {
         if (ids == null || ids.Count == 0 || !IsEditable) { return; }
         IReadOnlyList<Guid> created = Array.Empty<Guid>();
-        Session.Execute(L.T("Zrcadlová kopie {0} dílů", ids.Count), s =>
-        {
-            var copy = ProjectOperations.CloneParts(s, ids, s.CurrentSheetIndex);
-            // The new placement ids are the difference between the cloned state and the state
-            // before cloning. Only these are mirrored, so the originals keep their shape.
-            created = copy.State.Placements.Select(p => p.Id).Except(s.Placements.Select(p => p.Id)).ToArray();
-            return ProjectOperations.MirrorPartGeometry(copy.State, created);
-        });
+        // The copies are new parts with mirrored geometry, so the originals keep their shape.
+        Session.Execute(L.T("Zrcadlová kopie {0} dílů", ids.Count), s => ProjectOperations.AddMirroredCopies(s, ids, out created));
         // The created ids are assigned inside the Execute callback and read here after Execute
         // returns. If the callback has not run, the count is 0.
         StatusText = L.T("Přidáno zrcadlových dílů: {0} (název „… (zrcadlo)“).", created.Count);

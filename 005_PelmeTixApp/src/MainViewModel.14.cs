@@ -50,7 +50,7 @@ public sealed partial class MainViewModel : ObservableObject
         // Refining only applies to the permutation search, and only when the previous run left a
         // seed for this same fingerprint.
         bool refine = _nestingCarry is { Signature: var sig } && sig == carrySignature &&
-            working.Nesting.Strategy == NestingStrategy.PermutationSearch;
+            working.Nesting.Strategy == NestingStrategy.Optimize;
         NestingLayout? seed = refine ? _nestingCarry!.Value.Seed : null;
 
         StopAnimation();
@@ -91,7 +91,7 @@ public sealed partial class MainViewModel : ObservableObject
 
             // A single pass gets a zero limit for the watchdog, while the other strategies get the
             // resolved time in seconds.
-            BeginWatchdog(working.Nesting.Strategy == NestingStrategy.SinglePass ? 0 : automatic.Nesting.TimeLimitSeconds);
+            BeginWatchdog(working.Nesting.Strategy == NestingStrategy.Fast ? 0 : automatic.Nesting.TimeLimitSeconds);
             // Abandoning does not wait for the search task; the task is only observed afterwards
             // so its eventual result or fault is dropped.
             Task finished = await Task.WhenAny(task, _abandon.Task);

@@ -55,7 +55,8 @@ public sealed partial class MainViewModel : ObservableObject
                 // that failed completely do not affect it.
                 string name = ProjectNameFromImport(results.Where(r => r.Parts.Count > 0).Select(r => r.FilePath));
                 Session.Execute(totalParts == 1 ? L.T("Import výkresů") : L.T("Import výkresů ({0} dílů)", totalParts),
-                                s => results.Aggregate(s, (cur, r) => ProjectOperations.AddImportedParts(cur, r.Parts, qty, r.FilePath,
+                                s => results.Aggregate(name is null ? s : s with { Name = name }, (cur, r) => ProjectOperations.AddImportedParts(cur, r.Parts, qty, r.FilePath,
+                                    orders?.GetValueOrDefault(r.FilePath) ?? OrderForFile(r.FilePath),
                                     defaults: p => _settings.ApplyPartDefaults(p))));
             }
 
@@ -116,7 +117,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// </remarks>
     public async Task ImportPartListAsync(string? listFile = null)
     {
-        listFile ??= Ui.OpenFiles(L.T("Importovat seznam dílů (CSV)"), L.T("Seznam dílů (*.csv;*.txt)|*.csv;*.txt|Všechny soubory (*.*)|*.*"))
+        listFile ??= Ui.OpenFiles(L.T("Importovat seznam dílů (CSV)"), L.T("Seznam dílů (*.csv;*.txt)|*.csv;*.txt|Všechny soubory (*.*)|*.*"), false)
             .FirstOrDefault();
         if (listFile is null) return;
 

@@ -19,7 +19,7 @@ public sealed partial class MainViewModel : ObservableObject
         if (!ConfirmExportOptions()) return;
         // The G-code export uses its own dialog and flow, so none of the save-path logic below
         // applies to it.
-        if (_settings.ExportTarget == ExportTarget.GCodeEdge)
+        if (_settings.ExportTarget == ExportTarget.GCode)
         {
             await ExportGCodeAsync(indices);
             return;
@@ -53,7 +53,7 @@ public sealed partial class MainViewModel : ObservableObject
             IReadOnlyList<string> exported;
             try
             {
-                var lxdsOptions = _settings.ExportTarget == ExportTarget.Dxf && _settings.ExportLxds
+                var lxdsOptions = _settings.ExportTarget == ExportTarget.CypCut && _settings.ExportLxds
                     ? _settings.ToLxdsOptions(snapshot.Nesting.Gravity, indices) : null;
                 // The file writing runs on the thread pool, and the lambda uses only locals
                 // captured before it. The exported-file list is read only after it finishes, in
@@ -123,9 +123,9 @@ public sealed partial class MainViewModel : ObservableObject
             // The format is chosen by the extension of the chosen path, not by the setting. A
             // LightBurn target therefore writes a part as SVG.
             if (SvgImporter.IsSvg(path))
-                SvgExporter.ExportPart(part.Geometry, path, _settings.ToExportOptions(NestingGravity.None));
+                SvgExporter.ExportPart(part.Geometry, path, _settings.ToExportOptions());
             else
-                DxfExporter.ExportPart(part.Geometry, path, _settings.ToExportOptions(NestingGravity.None));
+                DxfExporter.ExportPart(part.Geometry, path, _settings.ToExportOptions());
             StatusText = L.T("Díl exportován: {0}", path);
         }
         catch (Exception ex)
@@ -215,7 +215,7 @@ public sealed partial class MainViewModel : ObservableObject
         if (ReferenceEquals(next, state)) return;
         var label = axis == MirrorMode.Vertical ? L.T("Zrcadlit svisle")
             : L.T("Zrcadlit");
-        ApplyChecked(label, _ => next, ids, caution: true);
+        ApplyChecked(label, _ => next, ids, allowSnap: true);
     }
 
     /// <summary>Zamkne vybrané díly, je-li některý odemčený, jinak je odemkne.</summary>
@@ -425,7 +425,7 @@ public sealed partial class MainViewModel : ObservableObject
             Session.Execute(L.T("Upravit plech"), s => ProjectOperations.UpdateSheetStock(s, edited));
             // Shrinking a sheet can leave placements sticking past its edge, which is only
             // reported here and not corrected.
-            if (LayoutAnalysis.Validate(Session.Current).Any(v => v.Kind == ViolationKind.OutsideSheet))
+            if (LayoutAnalysis.Validate(Session.Current).Any(v => v.Kind == ViolationKind.OutsideWorkingArea))
                 StatusText = L.T("Po změně rozměru některé díly přesahují plech – spusťte nesting znovu nebo je přesuňte.");
         }
         catch (ArgumentException ex)

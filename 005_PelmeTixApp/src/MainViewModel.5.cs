@@ -119,7 +119,7 @@ public sealed partial class MainViewModel : ObservableObject
             var maxed = _maxedSheets.Contains(state.Layout.Sheets[i]);
             Sheets[i].IsDimmed = _jobDoneSheets.Contains(state.Layout.Sheets[i].Id);
             if (maxed) Sheets[i].Subtitle += " · " + L.T("hotovo");
-            if (updateThumbnails) Sheets[i].UpdateThumbnail(state, state.Layout.Sheets[i], stock, _settings.Theme == ColorTheme.ByProblems);
+            if (updateThumbnails) Sheets[i].UpdateThumbnail(state, state.Layout.Sheets[i], stock, _settings.Theme == ColorTheme.Dark);
         }
         // Runs after the title loop because it overwrites titles of grouped sheets with their
         // range.
@@ -241,7 +241,7 @@ public sealed partial class MainViewModel : ObservableObject
     public Point2D LastCursorWorld { get; private set; }
     public bool HasCursorPosition { get; private set; }
 
-    public void SetSelection(IEnumerable<Guid> ids, bool additive)
+    public void SetSelection(IEnumerable<Guid> ids, bool additive = false)
     {
         if (!additive) Selection.Clear();
         foreach (var id in ids) Selection.Add(id);
@@ -303,7 +303,7 @@ public sealed partial class MainViewModel : ObservableObject
         // one sheet; when it is not found the current sheet index is kept.
         var found = movedIds.Count > 0 ? after.Layout.Find(movedIds.First()) : null;
         if (found is { } hit)
-            sheetIndex = hit.Index;
+            sheetIndex = hit.SheetIndex;
         // With no current sheet (index -1) the check is skipped and the empty result counts as all
         // Ok, so the change is accepted unchecked.
         var statuses = sheetIndex < 0
@@ -350,9 +350,9 @@ public sealed partial class MainViewModel : ObservableObject
     private static string DescribeRejection(IEnumerable<PlacementStatus> statuses)
     {
         var set = statuses.ToHashSet();
-        return set.Contains(PlacementStatus.Overlap)
+        return set.Contains(PlacementStatus.Collision)
             ? L.T("Změna odmítnuta: díl by překryl jiný díl.")
-            : set.Contains(PlacementStatus.OutOfBounds)
+            : set.Contains(PlacementStatus.OutsideSheet)
                 ? L.T("Změna odmítnuta: díl by zasahoval do okraje nebo mimo plech.")
                 : L.T("Změna odmítnuta: nedodržená minimální mezera mezi díly.");
     }
@@ -400,9 +400,9 @@ public sealed partial class MainViewModel : ObservableObject
     private static string StatusWord(IEnumerable<PlacementStatus> statuses)
     {
         var set = statuses.ToHashSet();
-        return set.Contains(PlacementStatus.Overlap) ? "KOLIZE"
-            : set.Contains(PlacementStatus.OutOfBounds) ? L.T("mimo pracovní oblast")
-            : set.Contains(PlacementStatus.TooClose) ? L.T("malá mezera")
+        return set.Contains(PlacementStatus.Collision) ? "KOLIZE"
+            : set.Contains(PlacementStatus.OutsideSheet) ? L.T("mimo pracovní oblast")
+            : set.Contains(PlacementStatus.SpacingViolation) ? L.T("malá mezera")
             : "OK";
     }
 
@@ -454,7 +454,7 @@ public sealed partial class MainViewModel : ObservableObject
         get
         {
             var target = _settings.ExportTarget;
-            return target == ExportTarget.DxfWithTechnology || target == ExportTarget.GCode;
+            return target == ExportTarget.CypCut || target == ExportTarget.GCode;
         }
     }
 

@@ -37,17 +37,17 @@ public sealed partial class MainViewModel : ObservableObject
     };
 
     /// <summary>Indexy odpovídají enumům GCodeCompensation a GCodeLeadType.</summary>
-    public int GCodeCompensationIndex { get => (int)_settings.GCodeCompensation; set { var v = (GCodeCompensation)Math.Clamp(value, 0, 1); if (v != _settings.GCodeCompensation) UpdateSettings(s => s with { GCodeCompensation = v }, settingsOnly: false); OnPropertyChanged(nameof(GCodeCompensationIndex)); } }
-    public int GCodeLeadTypeIndex { get => (int)_settings.GCodeLeadType; set { var v = (GCodeLeadType)Math.Clamp(value, 0, 1); if (v != _settings.GCodeLeadType) UpdateSettings(s => s with { GCodeLeadType = v }, settingsOnly: false); OnPropertyChanged(nameof(GCodeLeadTypeIndex)); } }
+    public int GCodeCompensationIndex { get => (int)_settings.GCodeCompensation; set { var v = (GCodeCompensation)Math.Clamp(value, 0, 1); if (v != _settings.GCodeCompensation) UpdateSettings(s => s with { GCodeCompensation = v }, redraw: false); OnPropertyChanged(nameof(GCodeCompensationIndex)); } }
+    public int GCodeLeadTypeIndex { get => (int)_settings.GCodeLeadType; set { var v = (GCodeLeadType)Math.Clamp(value, 0, 1); if (v != _settings.GCodeLeadType) UpdateSettings(s => s with { GCodeLeadType = v }, redraw: false); OnPropertyChanged(nameof(GCodeLeadTypeIndex)); } }
 
     /// <summary>
     /// GCodeStrips depends on the cut order, so its visibility binding is notified here too.
     /// </summary>
-    public int GCodeOrderIndex { get => (int)_settings.GCodeOrder; set { var v = (GCodeCutOrder)Math.Clamp(value, 0, 2); if (v != _settings.GCodeOrder) UpdateSettings(s => s with { GCodeOrder = v }, settingsOnly: false); OnPropertyChanged(nameof(GCodeOrderIndex)); OnPropertyChanged(nameof(GCodeStrips)); } }
+    public int GCodeOrderIndex { get => (int)_settings.GCodeOrder; set { var v = (GCodeCutOrder)Math.Clamp(value, 0, 2); if (v != _settings.GCodeOrder) UpdateSettings(s => s with { GCodeOrder = v }, redraw: false); OnPropertyChanged(nameof(GCodeOrderIndex)); OnPropertyChanged(nameof(GCodeStrips)); } }
 
     /// <summary>Viditelnost vlastních parametrů páskování.</summary>
     public bool GCodeStrips => _settings.GCodeOrder == GCodeCutOrder.Strips;
-    public int GCodeOriginIndex { get => (int)_settings.GCodeOrigin; set { var v = (GCodeOrigin)Math.Clamp(value, 0, 3); if (v != _settings.GCodeOrigin) UpdateSettings(s => s with { GCodeOrigin = v }, settingsOnly: false); OnPropertyChanged(nameof(GCodeOriginIndex)); } }
+    public int GCodeOriginIndex { get => (int)_settings.GCodeOrigin; set { var v = (GCodeOrigin)Math.Clamp(value, 0, 3); if (v != _settings.GCodeOrigin) UpdateSettings(s => s with { GCodeOrigin = v }, redraw: false); OnPropertyChanged(nameof(GCodeOriginIndex)); } }
 
     public string GCodeSmallHoleText { get => _units.FormatValue(_settings.GCodeSmallHoleDiameterMm); set => SetLength(value, 0, 1000, _settings.GCodeSmallHoleDiameterMm, mm => _settings with { GCodeSmallHoleDiameterMm = mm }); }
     public string GCodeOvercutText { get => _units.FormatValue(_settings.GCodeOvercutMm); set => SetLength(value, 0, 50, _settings.GCodeOvercutMm, mm => _settings with { GCodeOvercutMm = mm }); }
@@ -67,20 +67,20 @@ public sealed partial class MainViewModel : ObservableObject
     /// the text box shows the stored value again. The 1e-9 tolerance skips updates that would not
     /// change the value.
     /// </summary>
-    public string GCodeCoolingSecondsText { get => _settings.GCodeCoolingSeconds.ToString("0.###", CultureInfo.CurrentCulture); set { if (UnitFormatter.TryParseNumber(value, out var v) && v is >= 0 and <= 60 && Math.Abs(v - _settings.GCodeCoolingSeconds) > 1e-9) UpdateSettings(s => s with { GCodeCoolingSeconds = v }, settingsOnly: false); OnPropertyChanged(nameof(GCodeCoolingSecondsText)); } }
+    public string GCodeCoolingSecondsText { get => _settings.GCodeCoolingSeconds.ToString("0.###", CultureInfo.CurrentCulture); set { if (UnitFormatter.TryParseNumber(value, out var v) && v is >= 0 and <= 60 && Math.Abs(v - _settings.GCodeCoolingSeconds) > 1e-9) UpdateSettings(s => s with { GCodeCoolingSeconds = v }, redraw: false); OnPropertyChanged(nameof(GCodeCoolingSecondsText)); } }
     /// <summary>
     /// Accepts 100 to 1,000,000 mm/min. It is displayed as a whole number.
     /// </summary>
-    public string GCodeRapidText { get => _settings.GCodeRapidMmPerMin.ToString("0", CultureInfo.CurrentCulture); set { if (UnitFormatter.TryParseNumber(value, out var v) && v is >= 100 and <= 1_000_000 && Math.Abs(v - _settings.GCodeRapidMmPerMin) > 1e-9) UpdateSettings(s => s with { GCodeRapidMmPerMin = v }, settingsOnly: false); OnPropertyChanged(nameof(GCodeRapidText)); } }
+    public string GCodeRapidText { get => _settings.GCodeRapidMmPerMin.ToString("0", CultureInfo.CurrentCulture); set { if (UnitFormatter.TryParseNumber(value, out var v) && v is >= 100 and <= 1_000_000 && Math.Abs(v - _settings.GCodeRapidMmPerMin) > 1e-9) UpdateSettings(s => s with { GCodeRapidMmPerMin = v }, redraw: false); OnPropertyChanged(nameof(GCodeRapidText)); } }
 
     /// <summary>Propal v těžišti obrysového kruhu místo okraje.</summary>
-    public bool GCodeCenterPierce { get => _settings.GCodeCenterPierceCircles; set { if (value != _settings.GCodeCenterPierceCircles) { UpdateSettings(s => s with { GCodeCenterPierceCircles = value }, settingsOnly: false); OnPropertyChanged(nameof(GCodeCenterPierce)); } } }
+    public bool GCodeCenterPierce { get => _settings.GCodeCenterPierceCircles; set { if (value != _settings.GCodeCenterPierceCircles) { UpdateSettings(s => s with { GCodeCenterPierceCircles = value }, redraw: false); OnPropertyChanged(nameof(GCodeCenterPierce)); } } }
 
     /// <summary>Propal až za mikrospojem.</summary>
-    public bool GCodePierceAfterJoint { get => _settings.GCodePierceAfterJoint; set { if (value != _settings.GCodePierceAfterJoint) { UpdateSettings(s => s with { GCodePierceAfterJoint = value }, settingsOnly: false); OnPropertyChanged(nameof(GCodePierceAfterJoint)); } } }
+    public bool GCodePierceAfterJoint { get => _settings.GCodePierceAfterJoint; set { if (value != _settings.GCodePierceAfterJoint) { UpdateSettings(s => s with { GCodePierceAfterJoint = value }, redraw: false); OnPropertyChanged(nameof(GCodePierceAfterJoint)); } } }
 
     /// <summary>Slučovat shodné obrysy.</summary>
-    public bool GCodeMergeIdentical { get => _settings.GCodeMergeIdentical; set { if (value != _settings.GCodeMergeIdentical) { UpdateSettings(s => s with { GCodeMergeIdentical = value }, settingsOnly: false); OnPropertyChanged(nameof(GCodeMergeIdentical)); } } }
+    public bool GCodeMergeIdentical { get => _settings.GCodeMergeIdentical; set { if (value != _settings.GCodeMergeIdentical) { UpdateSettings(s => s with { GCodeMergeIdentical = value }, redraw: false); OnPropertyChanged(nameof(GCodeMergeIdentical)); } } }
 
     private void RefreshGCodeProperties()
     {
@@ -106,7 +106,7 @@ public sealed partial class MainViewModel : ObservableObject
             // Names are compared ignoring case, so every case variant of the name is removed. The
             // selection then falls back to the default post.
             customs.RemoveAll(c => string.Equals(c.Name, current.Name, StringComparison.OrdinalIgnoreCase));
-            UpdateSettings(s => s with { GCodeCustomPosts = customs, GCodePostName = GCodePost.Default.Name }, settingsOnly: false);
+            UpdateSettings(s => s with { GCodeCustomPosts = customs, GCodePostName = GCodePost.Default.Name }, redraw: false);
         }
         else
         {
@@ -114,7 +114,7 @@ public sealed partial class MainViewModel : ObservableObject
             // post names unique.
             customs.RemoveAll(c => string.Equals(c.Name, post.Name, StringComparison.OrdinalIgnoreCase));
             customs.Add(post);
-            UpdateSettings(s => s with { GCodeCustomPosts = customs, GCodePostName = post.Name }, settingsOnly: false);
+            UpdateSettings(s => s with { GCodeCustomPosts = customs, GCodePostName = post.Name }, redraw: false);
         }
         // Changing the post can affect all G-code fields, so they are all refreshed.
         RefreshGCodeProperties();
@@ -200,7 +200,7 @@ public sealed partial class MainViewModel : ObservableObject
             // Every placement of a part that already has any micro-joints is treated as handled
             // and left out of both counts. The counts are per placement, not per part.
             if (part is null || !part.MicroJoints.IsEmpty) continue;
-            if (ps.State == SupportState.Falls) falls++;
+            if (ps.State == SupportState.FallsThrough) falls++;
             else tips++;
         }
         HasGrateRisk = falls + tips > 0;
@@ -213,7 +213,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         // ShowGrate only affects the view, so it is saved as a settings-only change and the risk
         // is recomputed right after.
-        UpdateSettings(s => s with { ShowGrate = !s.ShowGrate }, settingsOnly: true);
+        UpdateSettings(s => s with { ShowGrate = !s.ShowGrate }, redraw: true);
         RefreshGrateRisk();
     });
 
@@ -232,8 +232,8 @@ public sealed partial class MainViewModel : ObservableObject
         }
         // The counts are kept for the confirmation and status text in AcceptBridges. Any state
         // other than Falls counts as a tip.
-        _bridgeFalls = plan.Where(p => p.State == SupportState.Falls).Sum(p => p.PlacementIds.Count);
-        _bridgeTips = plan.Where(p => p.State != SupportState.Falls).Sum(p => p.PlacementIds.Count);
+        _bridgeFalls = plan.Where(p => p.State == SupportState.FallsThrough).Sum(p => p.PlacementIds.Count);
+        _bridgeTips = plan.Where(p => p.State != SupportState.FallsThrough).Sum(p => p.PlacementIds.Count);
         SetBridgePlan(plan);
         StatusText = L.T("Návrh můstků: {0} dílů ({1} propadlo, {2} se převracelo) – zkontrolujte žluté body na plechu a potvrďte „Přijmout můstky“ (nebo „Zrušit návrh“).", _bridgeFalls + _bridgeTips, _bridgeFalls, _bridgeTips);
     }
@@ -254,45 +254,39 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Clamped to 0–2. Lantek3 and OpenNest ignore this choice, as ExportOrientation shows.
+    /// Clamped to 0–2.
     /// </summary>
-    public int SheetOrientationIndex { get => (int)_settings.ExportSheetOrientation; set { var o = (SheetOrientation)Math.Clamp(value, 0, 2); if (o != _settings.ExportSheetOrientation) UpdateSettings(s => s with { ExportSheetOrientation = o }, settingsOnly: false); OnPropertyChanged(nameof(SheetOrientationIndex)); } }
+    public int SheetOrientationIndex { get => (int)_settings.ExportSheetOrientation; set { var o = (SheetOrientation)Math.Clamp(value, 0, 2); if (o != _settings.ExportSheetOrientation) UpdateSettings(s => s with { ExportSheetOrientation = o }, redraw: false); OnPropertyChanged(nameof(SheetOrientationIndex)); } }
 
-    /// <summary>Orientace plechu do exportů – rozhoduje nastavení, nebo vlastní format výstupu (Lantek3 chce na šířku, OpenNest na výšku).</summary>
-    internal SheetOrientation ExportOrientation =>
-        _settings.ExportTarget switch
-        {
-            ExportTarget.Lantek3 => SheetOrientation.Landscape,
-            ExportTarget.OpenNest => SheetOrientation.Vertical,
-            _ => _settings.ExportSheetOrientation,
-        };
+    /// <summary>Orientace plechu do exportů – rozhoduje nastavení.</summary>
+    internal SheetOrientation ExportOrientation => _settings.ExportSheetOrientation;
 
     /// <summary>Export rozvržení do LXDS jako nest.</summary>
     public bool LxdsAsNest
     {
         get => _settings.LxdsAsNest;
-        set { if (value != _settings.LxdsAsNest) { UpdateSettings(s => s with { LxdsAsNest = value }, settingsOnly: false); OnPropertyChanged(nameof(LxdsAsNest)); } }
+        set { if (value != _settings.LxdsAsNest) { UpdateSettings(s => s with { LxdsAsNest = value }, redraw: false); OnPropertyChanged(nameof(LxdsAsNest)); } }
     }
 
     /// <summary>Ptát se před exportem na volby exportu.</summary>
     public bool LxdsAskBeforeExport
     {
         get => _settings.LxdsAskBeforeExport;
-        set { if (value != _settings.LxdsAskBeforeExport) { UpdateSettings(s => s with { LxdsAskBeforeExport = value }, settingsOnly: false); OnPropertyChanged(nameof(LxdsAskBeforeExport)); } }
+        set { if (value != _settings.LxdsAskBeforeExport) { UpdateSettings(s => s with { LxdsAskBeforeExport = value }, redraw: false); OnPropertyChanged(nameof(LxdsAskBeforeExport)); } }
     }
 
     /// <summary>Dialog voleb před exportem – true = exportovat.</summary>
     internal bool ConfirmExportOptions(bool settingsOnly = false)
     {
         var before = _settings;
-        if (_settings.ExportTarget is ExportTarget.Lantek3 or ExportTarget.Lantek4)
+        if (_settings.ExportTarget == ExportTarget.CypCut)
             ApplyExportPresetForProject();
         // An explicit settings-only call always shows the dialog. An export only shows it when
         // asking before export is enabled.
         if (settingsOnly == false && !_settings.LxdsAskBeforeExport)
             return true;
         var bridged = State.Parts.Count(p => !p.MicroJoints.IsEmpty);
-        var choice = Ui.AskExportOptions(_settings.ExportTarget is ExportTarget.Lantek3 or ExportTarget.Lantek4, bridged, settingsOnly);
+        var choice = Ui.AskExportOptions(_settings.ExportTarget == ExportTarget.CypCut, bridged, settingsOnly);
         switch (choice)
         {
             case LxdsDialogChoice.Export: return true;
@@ -301,13 +295,13 @@ public sealed partial class MainViewModel : ObservableObject
             // Cancelling restores the whole settings snapshot taken on entry, including any preset
             // applied just above. The empty property name tells WPF that every binding on this
             // view model must re-read.
-            default: UpdateSettings(_ => before, settingsOnly: false); OnPropertyChanged(string.Empty); return false;
+            default: UpdateSettings(_ => before, redraw: false); OnPropertyChanged(string.Empty); return false;
         }
     }
 
     public ICommand ExportOptionsCommand => _exportOptions ??= new RelayCommand(() => ConfirmExportOptions(settingsOnly: true));
 
-    public bool ExportLxds { get => _settings.ExportLxds; set { if (value != _settings.ExportLxds) { UpdateSettings(s => s with { ExportLxds = value }, settingsOnly: false); OnPropertyChanged(nameof(ExportLxds)); } } }
+    public bool ExportLxds { get => _settings.ExportLxds; set { if (value != _settings.ExportLxds) { UpdateSettings(s => s with { ExportLxds = value }, redraw: false); OnPropertyChanged(nameof(ExportLxds)); } } }
 
     #endregion
 

@@ -310,7 +310,7 @@ public sealed partial class MainViewModel : ObservableObject
             }
 
             Session.Execute(value ? L.T("Strategie: optimalizace") : L.T("Strategie: rychlá"), s => ProjectOperations.SetNesting(
-                s, s.Nesting with { Strategy = value ? NestingStrategy.Optimization : NestingStrategy.Fast }));
+                s, s.Nesting with { Strategy = value ? NestingStrategy.Optimize : NestingStrategy.Fast }));
         }
     }
 
@@ -394,7 +394,7 @@ public sealed partial class MainViewModel : ObservableObject
             MarginText = _units.FormatValue(state.Technology.SheetMarginMm);
             // These writes go through the setters above, which return early because of the flag.
             TimeLimitText = OptimizationChoices.FormatTime(state.Nesting.TimeLimitSeconds);
-            IsOptimize = state.Nesting.Strategy == NestingStrategy.Optimization;
+            IsOptimize = state.Nesting.Strategy == NestingStrategy.Optimize;
             DirectionIndex = NestingDirections.IndexOf(state.Nesting);
             PartInPart = state.Nesting.PartInPart;
             AutoMirror = state.Nesting.AutoMirror;
@@ -441,7 +441,7 @@ public sealed partial class MainViewModel : ObservableObject
         _discardNestingResult = false;
         _sheetJob = true;
         IsNesting = true;
-        ResetOptimizationProgress(indeterminate: true);
+        ResetOptimizationProgress(keepHistory: true);
         StartRunClock();
         // A zero limit turns off the auto-stop, but a stop still triggers abandon after a cancel
         // request.
@@ -540,7 +540,7 @@ public sealed partial class MainViewModel : ObservableObject
         _discardNestingResult = false;
         _sheetJob = true;
         IsNesting = true;
-        ResetOptimizationProgress(indeterminate: true);
+        ResetOptimizationProgress(keepHistory: true);
         StartRunClock();
         BeginWatchdog(0);
         Selection.Clear();
@@ -643,7 +643,7 @@ public sealed partial class MainViewModel : ObservableObject
         _discardNestingResult = false;
         _sheetJob = true;
         IsNesting = true;
-        ResetOptimizationProgress(indeterminate: true);
+        ResetOptimizationProgress(keepHistory: true);
         StartRunClock();
         LayoutMetrics baseline = LayoutAnalysis.ComputeMetrics(start);
         int placedAtStart = baseline.Placed;
@@ -692,7 +692,7 @@ public sealed partial class MainViewModel : ObservableObject
                     perSheet, _settings.MaxThreads,
                     (sub, pr, t) => _nestingService.RunAsync(sub, pr, t), onProgress, _nestingCts.Token,
                     msg => { ProgressText = msg; _progressTextAt = _runClock.Elapsed; },
-                    advanceUntilImproved: true);
+                    fill: true);
 
                 if (renested is not null)
                 {
@@ -759,7 +759,7 @@ public sealed partial class MainViewModel : ObservableObject
                 : (all && skippedMaxed == working.Layout.Sheets.Count - first)
                     ? L.T("Všechny plechy jsou hotové, doladění už nic lepšího nenašlo. Znovu lze spustit doladění jednoho plechu.")
                     : L.T("Rozmístění je už doladěné – nic lepšího se nenašlo.");
-            SyncSheets(setCurrent: false); // i v nezměněném rozmístění sladí zobrazené plechy
+            SyncSheets(); // i v nezměněném rozmístění sladí zobrazené plechy
             return;
         }
 

@@ -338,10 +338,10 @@ public sealed partial class MainViewModel : ObservableObject
         ImportRemnantCommand = new RelayCommand(() => Fire(() => ImportRemnantsAsync()), () => IsEditable);
         SaveRemnantToStockCommand = new RelayCommand(
             () => SaveRemnants(new[] { _currentSheetIndex }),
-            () => (IsEditable || _settings.RemnantTarget != RemnantTarget.SandboxOnly) && CurrentSheet is not null);
+            () => (IsEditable || _settings.RemnantTarget != RemnantTarget.Project) && CurrentSheet is not null);
         SaveAllRemnantsToStockCommand = new RelayCommand(
             () => SaveRemnants(Enumerable.Range(0, State.Layout.Sheets.Count).ToList()),
-            () => (IsEditable || _settings.RemnantTarget != RemnantTarget.SandboxOnly) && State.Layout.Sheets.Count > 0);
+            () => (IsEditable || _settings.RemnantTarget != RemnantTarget.Project) && State.Layout.Sheets.Count > 0);
         ExportSelectedSheetsCommand = new RelayCommand(ExportSelectedSheets, () => !IsBusy && Sheets.Any(s => s.IsSelectedForExport));
         SelectAllSheetsForExportCommand = new RelayCommand(() => SetExportSelection(true), () => Sheets.Count > 0);
         SelectNoSheetsForExportCommand = new RelayCommand(() => SetExportSelection(false), () => Sheets.Count > 0);
@@ -380,7 +380,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         // With no files passed in, the user picks them; cancelling the dialog yields an empty list
         // and nothing happens.
-        files ??= Ui.OpenFiles(L.T("Importovat zbytek plechu (obrys v DXF)"), DrawingFiles.OpenFilter, multiSelect: true);
+        files ??= Ui.OpenFiles(L.T("Importovat zbytek plechu (obrys v DXF)"), DrawingFiles.OpenFilter, multiselect: true);
         if (files.Count == 0)
             return;
 
@@ -436,7 +436,7 @@ public sealed partial class MainViewModel : ObservableObject
     private void SaveRemnants(IReadOnlyList<int> sheetIndices)
     {
         // Tlačítko se v tomto stavu nemá nabídnout (zbytek by stejně nebyl uložen) — dvojitá pojistka.
-        if (!IsEditable && _settings.RemnantTarget == RemnantTarget.SandboxOnly)
+        if (!IsEditable && _settings.RemnantTarget == RemnantTarget.Project)
             return;
 
         ProjectState source = State;

@@ -183,7 +183,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         UpdateSettings(s => s with
         {
-            RotationStep = parameter is int step && (step == 1 || step == 5 || step == 15) ? step : s.RotationStep
+            DefaultRotationStepDegrees = parameter is int step && (step == 1 || step == 5 || step == 15) ? step : s.DefaultRotationStepDegrees
         }, true);
     }
 
@@ -193,11 +193,13 @@ public sealed partial class MainViewModel : ObservableObject
     /// </summary>
     private void ChangeSheetView(object? parameter)
     {
-        var mode = parameter is SheetViewMode value
-            ? value
-            : _settings.SheetView == SheetViewMode.OnePerTab
-                ? SheetViewMode.AllOnSheet
-                : SheetViewMode.OnePerTab;
+        if (parameter is not SheetViewMode mode)
+        {
+            // The overview of all sheets is opened or closed by the window on this notification.
+            _overviewUnfitted = !OverviewVisible;
+            OnPropertyChanged(nameof(OverviewUnfitted));
+            return;
+        }
         UpdateSettings(s => s with { SheetView = mode }, true);
         // The fit request is raised after the setting is stored, so the refit works with the new
         // view mode.

@@ -48,13 +48,13 @@ public sealed partial class MainViewModel
         {
             // LXDS output needs both the export target and its separate enable flag. The other
             // formats are chosen by the target alone.
-            LxdsExportOptions lxds = _settings.ExportTarget == ExportTarget.Lxds && _settings.ExportLxds
+            LxdsExportOptions lxds = _settings.ExportTarget == ExportTarget.CypCut && _settings.ExportLxds
                 ? _settings.ToLxdsOptions(snapshot.Nesting.Gravity, null)
                 : null;
             IReadOnlyList<OrderExportResult> results = await Task.Run(() => OrderExport.Export(snapshot, root, dxf, report, lxds,
-                ExportOrientation, _settings.ExportTarget == ExportTarget.Dwg,
+                ExportOrientation, _settings.ExportTarget == ExportTarget.Svg,
                 _settings.ExportTarget == ExportTarget.GCode ? _settings.ToGCodeOptions(snapshot.Nesting.Gravity, null) : null,
-                _settings.ExportTarget == ExportTarget.Svg));
+                _settings.ExportTarget == ExportTarget.LightBurn));
 
             // The shared-sheets folder is part of the results but is not counted as an order.
             int orders = results.Count(r => r.Order != OrderExport.SharedFolderName);
@@ -513,7 +513,7 @@ public sealed partial class MainViewModel
                                 AllowVertical = p.Mirror.AllowVertical || (mirror & MirrorMode.Vertical) != 0,
                             } }),
                     id, x, y, angle, mirror),
-            [id], persist: false))
+            [id], allowSnap: false))
         {
             RefreshProperties();
         }

@@ -43,7 +43,7 @@ public sealed partial class MainViewModel : ObservableObject
     private ICommand _flySpeed;
     private ICommand _toggleFlyIn;
     private bool _pendingAnimation;
-    private (string, D.NestingLayout)? _nestingCarry;
+    private (string Signature, D.NestingLayout Seed)? _nestingCarry;
     private bool _liveFrame;
     private long _liveNextTicks;
     private int _shownPlaced;
@@ -104,7 +104,9 @@ public sealed partial class MainViewModel : ObservableObject
     public const double ImprovementFlashSeconds = 3.0;
     private const double ImprovementSoundMinPoints = 0.005;
     private TimeSpan _lastDingAt;
+#if DUPLICATE_MEMBERS // built once, in MainViewModel.8.cs beside RunDotOpacity
     private double _runDotOpacity;
+#endif
     private TimeSpan _progressTextAt;         // kdy naposled dolétla průběžná zpráva
     private TaskCompletionSource<bool>? _abandon;
     /// <summary>Nejlepší rozpracovaný stav zastaveného běhu.</summary>
@@ -127,7 +129,7 @@ public sealed partial class MainViewModel : ObservableObject
     private D.SheetWarehouse _warehouse;
     private bool _warehouseBroken;
     private D.NestingLayout _deductedLayout;
-    private (D.ProjectState, IReadOnlyList<UnplacedPart>)? _unplacedCache;
+    private (D.ProjectState State, IReadOnlyList<UnplacedPart> Parts)? _unplacedCache;
     private ICommand _openWarehouse;
     private ICommand _deductWarehouse;
     private ICommand _saveUnplaced;
@@ -148,7 +150,7 @@ public sealed partial class MainViewModel : ObservableObject
     private double _marginMm;
     private string _stepHintDetail;
     private string _sheetEstimateDetail;
-    private (D.NestingLayout, AppSettings, D.ProjectState) _jobEstimateKey;
+    private (D.NestingLayout Layout, AppSettings Settings, D.ProjectState State) _jobEstimateKey;
     public ICommand CheckAllPartsCommand { get; private set; }
     public ICommand UncheckAllPartsCommand { get; private set; }
     public ICommand BulkQuantityUpCommand { get; private set; }
@@ -376,7 +378,7 @@ public sealed partial class MainViewModel : ObservableObject
         }
     }
     public bool ExportForCypCut { get => _settings.ExportTarget == ExportTarget.CypCut; set { if (value) SetExportTarget(ExportTarget.CypCut); } }
-    public bool ExportGeneric { get => _settings.ExportTarget == ExportTarget.Generic; set { if (value) SetExportTarget(ExportTarget.Generic); } }
+    public bool ExportGeneric { get => _settings.ExportTarget == ExportTarget.Standard; set { if (value) SetExportTarget(ExportTarget.Standard); } }
 
     public bool ExportSvg { get => _settings.ExportTarget == ExportTarget.Svg; set { if (value) SetExportTarget(ExportTarget.Svg); } }
 

@@ -143,12 +143,12 @@ public sealed class PartRowViewModel : ObservableObject
     {
         get => _rotationEnabled;
         set { if (!Set(ref _rotationEnabled, value, nameof(RotationEnabled)) || _updating) return;
-            // Turning rotation back on keeps any mode other than DoNotRotate and changes
-            // DoNotRotate to Rotate90, so a custom step is not lost by toggling.
+            // Turning rotation back on keeps any mode other than None and changes
+            // None to Step90, so a custom step is not lost by toggling.
             _owner.UpdatePart(Id, value ? L.T("Povolit rotaci") : L.T("Zakázat rotaci"), p => p with
             {
-                Rotation = value ? (p.Rotation.Mode == RotationMode.DoNotRotate ? p.Rotation with { Mode = RotationMode.Rotate90 } : p.Rotation)
-                                 : p.Rotation with { Mode = RotationMode.DoNotRotate }
+                Rotation = value ? (p.Rotation.Mode == RotationMode.None ? p.Rotation with { Mode = RotationMode.Step90 } : p.Rotation)
+                                 : p.Rotation with { Mode = RotationMode.None }
             }); }
     }
     public string? IssueText { get => _issueText; private set => Set(ref _issueText, value, nameof(IssueText)); }
@@ -198,7 +198,7 @@ public sealed class PartRowViewModel : ObservableObject
                 ? L.T("libovolný")
                 : (part.Material + " " + (part.ThicknessMm > 0 ? units.Format(part.ThicknessMm) : "")).Trim();
             Thumbnail = RenderCache.ThumbnailOf(part.Geometry, part.ColorArgb);
-            ColorBrush = RenderCache.BrushesOf(part.ColorArgb).stroke;
+            ColorBrush = RenderCache.BrushesOf(part.ColorArgb).Outline;
             IsVisible = !part.Hidden;
             IsLocked = part.Locked;
             RotationEnabled = part.Rotation.IsRotationAllowed;
@@ -224,14 +224,14 @@ public sealed class PartRowViewModel : ObservableObject
     /// </summary>
     public static string DescribeRotation(RotationPolicy r) => r.Mode switch
     {
-        RotationMode.DoNotRotate => "0°",
-        RotationMode.Rotate90 => "90°",
-        RotationMode.Rotate45 => "45°",
-        RotationMode.Rotate15 => "15°",
-        RotationMode.Rotate5 => "5°",
-        RotationMode.Custom => r.CustomStepDegrees.ToString("0.##", CultureInfo.CurrentCulture) + "°",
-        RotationMode.Specified => L.T("seznam"),
-        RotationMode.AnyRotation => L.T("libovolná"),
+        RotationMode.None => "0°",
+        RotationMode.Step90 => "90°",
+        RotationMode.Step45 => "45°",
+        RotationMode.Step15 => "15°",
+        RotationMode.Step5 => "5°",
+        RotationMode.CustomStep => r.CustomStepDegrees.ToString("0.##", CultureInfo.CurrentCulture) + "°",
+        RotationMode.List => L.T("seznam"),
+        RotationMode.Free => L.T("libovolná"),
         _ => "?"
     };
 }
