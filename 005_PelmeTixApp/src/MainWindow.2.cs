@@ -115,8 +115,8 @@ public sealed partial class MainWindow : Window, IUiServices
         stack.SetValue(FrameworkElement.MarginProperty, new Thickness(4, 2, 4, 2));
 
         var thumb = new FrameworkElementFactory(typeof(Image));
-        thumb.SetBinding(Image.SourceProperty, new Binding(nameof(SheetRowViewModel.Thumbnail)));
-        thumb.SetBinding(UIElement.OpacityProperty, new Binding(nameof(SheetRowViewModel.ThumbnailOpacity)));
+        thumb.SetBinding(Image.SourceProperty, new Binding(nameof(SheetTabViewModel.Thumbnail)));
+        thumb.SetBinding(UIElement.OpacityProperty, new Binding(nameof(SheetTabViewModel.ThumbnailOpacity)));
         thumb.SetValue(FrameworkElement.HeightProperty, 140d);
         thumb.SetValue(FrameworkElement.MaxWidthProperty, 240d);
         thumb.SetValue(Image.StretchProperty, Stretch.Uniform);
@@ -124,14 +124,14 @@ public sealed partial class MainWindow : Window, IUiServices
         stack.AppendChild(thumb);
 
         var name = new FrameworkElementFactory(typeof(TextBlock));
-        name.SetBinding(TextBlock.TextProperty, new Binding(nameof(SheetRowViewModel.Title)));
+        name.SetBinding(TextBlock.TextProperty, new Binding(nameof(SheetTabViewModel.Title)));
         name.SetValue(TextBlock.FontWeightProperty, FontWeights.SemiBold);
         name.SetValue(TextBlock.FontSizeProperty, 14d);
         name.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
         stack.AppendChild(name);
 
         var size = new FrameworkElementFactory(typeof(TextBlock));
-        size.SetBinding(TextBlock.TextProperty, new Binding(nameof(SheetRowViewModel.Subtitle)));
+        size.SetBinding(TextBlock.TextProperty, new Binding(nameof(SheetTabViewModel.Subtitle)));
         size.SetValue(TextBlock.FontSizeProperty, 12d);
         size.SetValue(UIElement.OpacityProperty, 0.8);
         size.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
@@ -142,7 +142,7 @@ public sealed partial class MainWindow : Window, IUiServices
         card.SetValue(Border.CornerRadiusProperty, new CornerRadius(6));
         card.SetValue(Border.PaddingProperty, new Thickness(2));
         card.SetBinding(Border.BorderBrushProperty,
-            new Binding(nameof(SheetRowViewModel.HasProblem)) { Converter = Ui.BoolToBrush.ErrorRed });
+            new Binding(nameof(SheetTabViewModel.HasProblem)) { Converter = Ui.BoolToBrush.ErrorRed });
         card.AppendChild(stack);
 
         return new DataTemplate { VisualTree = card };
@@ -162,14 +162,14 @@ public sealed partial class MainWindow : Window, IUiServices
         var head = new FrameworkElementFactory(typeof(DockPanel));
         head.SetValue(FrameworkElement.MarginProperty, new Thickness(2, 0, 2, 6));
         var name = new FrameworkElementFactory(typeof(TextBlock));
-        name.SetBinding(TextBlock.TextProperty, new Binding(nameof(SheetRowViewModel.Title)));
+        name.SetBinding(TextBlock.TextProperty, new Binding(nameof(SheetTabViewModel.Title)));
         name.SetValue(TextBlock.FontWeightProperty, FontWeights.SemiBold);
         name.SetValue(TextBlock.FontSizeProperty, 15d);
         name.SetValue(DockPanel.DockProperty, Dock.Left);
         name.SetValue(TextBlock.TextTrimmingProperty, TextTrimming.CharacterEllipsis);
         head.AppendChild(name);
         var size = new FrameworkElementFactory(typeof(TextBlock));
-        size.SetBinding(TextBlock.TextProperty, new Binding(nameof(SheetRowViewModel.Subtitle)));
+        size.SetBinding(TextBlock.TextProperty, new Binding(nameof(SheetTabViewModel.Subtitle)));
         size.SetValue(TextBlock.FontSizeProperty, 12.5);
         size.SetValue(UIElement.OpacityProperty, 0.8);
         size.SetValue(TextBlock.TextAlignmentProperty, TextAlignment.Right);
@@ -180,8 +180,8 @@ public sealed partial class MainWindow : Window, IUiServices
         card.AppendChild(head);
 
         var thumb = new FrameworkElementFactory(typeof(Image));
-        thumb.SetBinding(Image.SourceProperty, new Binding(nameof(SheetRowViewModel.Thumbnail)));
-        thumb.SetBinding(UIElement.OpacityProperty, new Binding(nameof(SheetRowViewModel.ThumbnailOpacity)));
+        thumb.SetBinding(Image.SourceProperty, new Binding(nameof(SheetTabViewModel.Thumbnail)));
+        thumb.SetBinding(UIElement.OpacityProperty, new Binding(nameof(SheetTabViewModel.ThumbnailOpacity)));
         thumb.SetValue(Image.StretchProperty, Stretch.Uniform);
         thumb.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
         card.AppendChild(thumb);
@@ -189,7 +189,7 @@ public sealed partial class MainWindow : Window, IUiServices
         var foot = new FrameworkElementFactory(typeof(DockPanel));
         foot.SetValue(FrameworkElement.MarginProperty, new Thickness(2, 5, 2, 0));
         var usage = new FrameworkElementFactory(typeof(TextBlock));
-        usage.SetBinding(TextBlock.TextProperty, new Binding(nameof(SheetRowViewModel.BurnText)));
+        usage.SetBinding(TextBlock.TextProperty, new Binding(nameof(SheetTabViewModel.BurnText)));
         usage.SetValue(TextBlock.FontSizeProperty, 15d);
         usage.SetValue(TextBlock.FontWeightProperty, FontWeights.Bold);
         usage.SetValue(DockPanel.DockProperty, Dock.Right);
@@ -197,7 +197,7 @@ public sealed partial class MainWindow : Window, IUiServices
         usage.SetResourceReference(TextBlock.ForegroundProperty, "SN.Accent");
         foot.AppendChild(usage);
         var fmt = new FrameworkElementFactory(typeof(TextBlock));
-        fmt.SetBinding(TextBlock.TextProperty, new Binding(nameof(SheetRowViewModel.FormatText)));
+        fmt.SetBinding(TextBlock.TextProperty, new Binding(nameof(SheetTabViewModel.FormatText)));
         fmt.SetValue(TextBlock.FontSizeProperty, 12d);
         fmt.SetValue(UIElement.OpacityProperty, 0.7);
         fmt.SetValue(TextBlock.TextTrimmingProperty, TextTrimming.CharacterEllipsis);
@@ -212,7 +212,7 @@ public sealed partial class MainWindow : Window, IUiServices
         border.SetValue(Border.BorderThicknessProperty, new Thickness(1, 1, 1, 4));
         border.SetResourceReference(Border.BackgroundProperty, "SN.Surface");
         border.SetBinding(Border.BorderBrushProperty,
-            new Binding(nameof(SheetRowViewModel.HasProblem)) { Converter = Ui.BoolToBrush.ErrorRed });
+            new Binding(nameof(SheetTabViewModel.HasProblem)) { Converter = Ui.BoolToBrush.ErrorRed });
         border.SetValue(FrameworkElement.CursorProperty, System.Windows.Input.Cursors.Hand);
         border.SetValue(FrameworkElement.ToolTipProperty, L.T("Klik = otevřít plech k úpravám · kolečko myši = přiblížit / oddálit · tažení = posun"));
         border.AppendChild(card);

@@ -120,8 +120,8 @@ public sealed partial class MainWindow : Window, IUiServices
         unplacedGrid.Height = 230;
         unplacedGrid.RowHeight = 46;
         unplacedGrid.Columns.Add (TemplateColumn ("", 60, ImageTemplate ("Thumbnail")));
-        unplacedGrid.Columns.Add (new DataGridTextColumn { Header = L.T ("Název"), Binding = new Binding (nameof (PartItemViewModel.Name)), IsReadOnly = true, Width = new DataGridLength (1, DataGridLengthUnitType.Star) });
-        unplacedGrid.Columns.Add (new DataGridTextColumn { Header = L.T ("Umístěno"), Binding = new Binding (nameof (PartItemViewModel.PlacedText)), IsReadOnly = true, Width = 74 });
+        unplacedGrid.Columns.Add (new DataGridTextColumn { Header = L.T ("Název"), Binding = new Binding (nameof (PartRowViewModel.Name)), IsReadOnly = true, Width = new DataGridLength (1, DataGridLengthUnitType.Star) });
+        unplacedGrid.Columns.Add (new DataGridTextColumn { Header = L.T ("Umístěno"), Binding = new Binding (nameof (PartRowViewModel.PlacedText)), IsReadOnly = true, Width = 74 });
         EnablePartDrag (unplacedGrid);
         TextBlock unplacedHint = Note (L.T ("Díl ze seznamu přetáhněte myší na plech. Na plechu: tažení = posun, R = otočit, M = převrátit, Delete = odebrat."));
         DockPanel.SetDock (unplacedHint, Dock.Top);

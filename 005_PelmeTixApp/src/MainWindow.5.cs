@@ -57,20 +57,20 @@ public sealed partial class MainWindow : Window, IUiServices
         _partsGrid = CreatePartsGrid();
         // A fixed row height of 48 leaves room for the 52-wide thumbnail column.
         _partsGrid.RowHeight = 48;                                             // větší miniatury, aby díly šly poznat
-        _partsGrid.Columns.Add(CheckColumn("✓", nameof(PartViewModel.IsChecked),
+        _partsGrid.Columns.Add(CheckColumn("✓", nameof(PartRowViewModel.IsChecked),
             L.T("Zaškrtnout – nad seznamem se objeví lišta pro nastavení více dílů najednou"), 38));
-        _partsGrid.Columns.Add(TemplateColumn("", 52, ImageTemplate(nameof(PartViewModel.Thumbnail)))); // miniatura
+        _partsGrid.Columns.Add(TemplateColumn("", 52, ImageTemplate(nameof(PartRowViewModel.Thumbnail)))); // miniatura
         _partsGrid.Columns.Add(TemplateColumn("", 14, ColorTemplate()));        // barva dílu
         _partsGrid.Columns.Add(new DataGridTextColumn
         {
-            Header = L.T("Název"), Binding = new Binding(nameof(PartViewModel.Name)), IsReadOnly = true,
+            Header = L.T("Název"), Binding = new Binding(nameof(PartRowViewModel.Name)), IsReadOnly = true,
             Width = new DataGridLength(1, DataGridLengthUnitType.Star), MinWidth = 140,
             // výchozí text sloupce je srovnaný vlevo; názvy i zakázky jsou vystředěné
             ElementStyle = CenteredText
         });
         _partsGrid.Columns.Add(new DataGridTextColumn
         {
-            Header = L.T("Zakázka"), Binding = new Binding(nameof(PartViewModel.Order))
+            Header = L.T("Zakázka"), Binding = new Binding(nameof(PartRowViewModel.Order))
             { UpdateSourceTrigger = UpdateSourceTrigger.LostFocus }, Width = 120, MinWidth = 100,
             ElementStyle = CenteredText
         });
@@ -79,22 +79,22 @@ public sealed partial class MainWindow : Window, IUiServices
         foreach (var c in PartOptionColumns(L.T("Počet kusů")))             // sdílený rozpis sloupců
             _partsGrid.Columns.Add(c);
         _partsGrid.Columns.Add(TemplateColumn(L.T("Priorita"), 124,
-            PriorityTemplate(nameof(PartViewModel.PriorityIndex), L.T("Vysoká = díl se skládá dříve a na první plechy (např. naléhavá zakázka); nízká = až nakonec."))));
+            PriorityTemplate(nameof(PartRowViewModel.PriorityIndex), L.T("Vysoká = díl se skládá dříve a na první plechy (např. naléhavá zakázka); nízká = až nakonec."))));
         _partsGrid.Columns.Add(new DataGridTextColumn
         {
-            Header = L.T("Materiál"), Binding = new Binding(nameof(PartViewModel.MaterialText)), IsReadOnly = true,
+            Header = L.T("Materiál"), Binding = new Binding(nameof(PartRowViewModel.MaterialText)), IsReadOnly = true,
             Width = 120, MinWidth = 100, ElementStyle = CenteredText
         });
         _partsGrid.Columns.Add(new DataGridTextColumn
         {
-            Header = L.T("Rozměr"), Binding = new Binding(nameof(PartViewModel.SizeText)), IsReadOnly = true,
+            Header = L.T("Rozměr"), Binding = new Binding(nameof(PartRowViewModel.SizeText)), IsReadOnly = true,
             Width = 130, MinWidth = 110, ElementStyle = CenteredText
         });
-        _partsGrid.Columns.Add(CheckColumn(L.T("Nestovat"), nameof(PartViewModel.IsVisible),
+        _partsGrid.Columns.Add(CheckColumn(L.T("Nestovat"), nameof(PartRowViewModel.IsVisible),
             L.T("Zahrnout díl do nestingu"), 80));
         _partsGrid.Columns.Add(new DataGridTextColumn
         {
-            Header = L.T("Stav"), Binding = new Binding(nameof(PartViewModel.IssueMark)), IsReadOnly = true,
+            Header = L.T("Stav"), Binding = new Binding(nameof(PartRowViewModel.IssueMark)), IsReadOnly = true,
             Width = 90, MinWidth = 90, ElementStyle = CenteredText
         });
         _partsGrid.PreviewKeyDown += (_, e) =>
