@@ -99,9 +99,9 @@ public sealed partial class MainViewModel : ObservableObject
         var current = _settings.ResolveGCodePost();
         var result = Ui.EditGCodePost(current, _settings.ToGCodeOptions(), _settings.GCodeCustomPosts);
         if (result is null) return;
-        var (post, deleted) = result.Value;
+        var (post, saved) = result.Value;
         var customs = _settings.GCodeCustomPosts.ToList();
-        if (deleted)
+        if (!saved)
         {
             // Names are compared ignoring case, so every case variant of the name is removed. The
             // selection then falls back to the default post.
