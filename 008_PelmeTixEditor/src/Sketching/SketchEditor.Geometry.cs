@@ -196,6 +196,54 @@ public sealed partial class SketchEditor
         return (removed, completed);
     }
 
+    /// <summary>Targets above this many lines and arcs are counted by <see cref="LineSimplifyVertexCount"/> on a second call.</summary>
+    private const int WandQuickCount = 500;
+    private readonly object _wandCountLock = new();
+    private (Sketch Sketch, double Tolerance, int Count)? _wandCount;
+    private (Sketch Sketch, double Tolerance, Sketch Base, List<Guid> Ids)? _wandCountPending;
+
+    /// <summary>
+    /// How many lines and arcs the shapes <see cref="MagicWand"/> works on would have after it ran
+    /// at <paramref name="toleranceMm"/>; the drawing is not changed. A large target answers -1 at
+    /// once and is counted by the next call with the same tolerance, which may run on another thread.
+    /// </summary>
+    public int LineSimplifyVertexCount(double toleranceMm)
+    {
+        Sketch key = Sketch, source;
+        List<Guid> ids;
+        lock (_wandCountLock)
+        {
+            if (_wandCount is { } known && ReferenceEquals(known.Sketch, key) && known.Tolerance == toleranceMm)
+                return known.Count;
+            if (_wandCountPending is { } pending && ReferenceEquals(pending.Sketch, key) && pending.Tolerance == toleranceMm)
+            {
+                (source, ids) = (pending.Base, pending.Ids);
+                _wandCountPending = null;
+            }
+            else
+            {
+                // Within a wand run every degree starts from the run's first state, as MagicWand does.
+                if (_wandBase is not null && ReferenceEquals(key, _wandLast))
+                    (source, ids) = (_wandBase, _wandIds);
+                else
+                {
+                    source = key;
+                    ids = Selection.Where(id => key.Find(id) is { } entity && SketchRefs.IsGeometry(entity)).ToList();
+                    if (ids.Count == 0) ids = key.Entities.Where(SketchRefs.IsGeometry).Select(e => e.Id).ToList();
+                }
+                if (ids.Count(id => source.Find(id) is SketchLine or SketchArc) > WandQuickCount)
+                {
+                    _wandCountPending = (key, toleranceMm, source, ids);
+                    return -1;
+                }
+            }
+        }
+        int pieces = ids.Count(id => source.Find(id) is SketchLine or SketchArc);
+        int count = SketchSimplify.Simplify(source, ids, toleranceMm) is { } pass ? pieces - pass.Removed + pass.Added : pieces;
+        lock (_wandCountLock) _wandCount = (key, toleranceMm, count);
+        return count;
+    }
+
     /// <summary>Spojí prvky výběru sjednocením, průnikem nebo rozdílem.</summary>
     public bool BooleanSelection(SketchBoolean op)
     {
@@ -231,7 +279,7 @@ public sealed partial class SketchEditor
     {
         // With an empty selection, everything in the drawing is measured.
         var ids = Selection.Count > 0 ? Selection.ToList() : Sketch.Entities.Select(e => e.Id).ToList();
-        var (lengthMm, areaMm2, closed, open) = SketchAdvanced.Measure(Sketch, ids);
+        var (areaMm2, lengthMm, closed, open) = SketchAdvanced.Measure(Sketch, ids);
         // Area is converted from mm² to cm² by dividing by 100. For example, 25 000 mm² is shown
         // as 250 cm².
         MeasureText = closed == 0
