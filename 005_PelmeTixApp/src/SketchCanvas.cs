@@ -495,7 +495,7 @@ internal sealed class SketchCanvas : FrameworkElement
         // Anything that changes how the static layer looks must be in this tuple, or the cached
         // drawing will be shown stale. The nested tuple keeps the key within the element limit of
         // ValueTuple.
-        return (sketch, ActualWidth, ActualHeight, _palette, selHash, _editor.ShowRelations, ShowDimensionNames, (CutLineEnds, GridStep, _drag == Drag.Scale, _editor.LineWidth, _editor.DimensionWidth));
+        return (sketch, ActualWidth, ActualHeight, _palette, selHash, _editor.ShowRelations, ShowDimensionNames, (CutLineEnds, GridStep, GridStrength, _drag == Drag.Scale, _editor.LineWidth, _editor.DimensionWidth));
     }
 
     // Tijekom pan/zoom-a statični sloj se samo transformira; 200 ms nakon zadnje promjene ponovno se renderira.

@@ -55,10 +55,10 @@ namespace PelmeTix.App {
         Field(L.T("Velikost"), LiveValue(_editor.ChamferSize, v => _editor.ChamferSize = System.Math.Max(0.01, v), 0.01)),
         Hint(L.T("Klikněte na roh mezi dvěma úsečkami.")),
         SmallButton(L.T("Srazit všechny rohy výběru"), L.T("Srazit všechny rohy mezi vybranými úsečkami"), () => Corners(_editor.ChamferSize, true))),
-      PelmeTix.Editor.Sketching.SketchTool.Dimension => Rows(
+      PelmeTix.Editor.Sketching.SketchTool.SmartDimension => Rows(
         Field(L.T("Orientace"), _orientation),
         Hint(L.T("Po umístění kóty rovnou napište rozměr a Enter – tvar se změní."))),
-      PelmeTix.Editor.Sketching.SketchTool.AutoOrdinate => Rows(
+      PelmeTix.Editor.Sketching.SketchTool.DimensionOrdinate => Rows(
         SmallButton(L.T("Souřadnice auto"), L.T("Souřadnicové kóty X a Y od levého dolního rohu pro rohy obrysu a středy otvorů – výběr, nebo celý výkres"),
           () => Note(L.T("Přidáno kót: {0}.", _editor.AutoOrdinateDimensions(12))))),
       PelmeTix.Editor.Sketching.SketchTool.Measure => Rows(
@@ -72,7 +72,7 @@ namespace PelmeTix.App {
     private UIElement MoveOptions() => Rows(
       Field("X", _dx), Field("Y", _dy),
       Row(
-        SmallButton(L.T("Posunout"), L.T("Posunout výběr o X, Y"), () => Do(() => _editor.MoveSelection(new PelmeTix.Geometry.Point2D(N(_dx), N(_dy))))),
+        SmallButton(L.T("Posunout"), L.T("Posunout výběr o X, Y"), () => Do(() => _editor.MoveSelection(new PelmeTix.Geometry.Point2D(N(_dx), N(_dy)), copy: false))),
         SmallButton(L.T("Kopírovat"), L.T("Kopie výběru posunutá o X, Y"), () => Do(() => _editor.MoveSelection(new PelmeTix.Geometry.Point2D(N(_dx), N(_dy)), copy: true)))),
       Row(
         SmallButton(L.T("Kopírovat (Ctrl+C)"), L.T("Kopírovat výběr do schránky kreslení"), CopySelection),
@@ -88,11 +88,11 @@ namespace PelmeTix.App {
     /// </summary>
     private UIElement MirrorOptions() => Rows(
       Row(
-        SmallButton(L.T("Vlevo ↔ vpravo"), L.T("Zrcadlit vlevo ↔ vpravo"), () => Do(() => _editor.MirrorSelection(horizontal: true))),
-        SmallButton(L.T("Nahoru ↕ dolů"), L.T("Zrcadlit nahoru ↕ dolů"), () => Do(() => _editor.MirrorSelection(horizontal: false)))),
+        SmallButton(L.T("Vlevo ↔ vpravo"), L.T("Zrcadlit vlevo ↔ vpravo"), () => Do(() => _editor.MirrorSelection(vertical: true))),
+        SmallButton(L.T("Nahoru ↕ dolů"), L.T("Zrcadlit nahoru ↕ dolů"), () => Do(() => _editor.MirrorSelection(vertical: false)))),
       Row(
-        SmallButton(L.T("Podle čáry"), L.T("Zrcadlit výběr podle úsečky (pak klikněte na osu)"), () => Do(() => _editor.BeginMirrorAxis(linked: false))),
-        SmallButton(L.T("Kopie s vazbou"), L.T("Zrcadlená kopie podle úsečky svázaná vazbou Symetricky – změna originálu změní i kopii (pak klikněte na osu)"), () => Do(() => _editor.BeginMirrorAxis(linked: true))))
+        SmallButton(L.T("Podle čáry"), L.T("Zrcadlit výběr podle úsečky (pak klikněte na osu)"), () => Do(() => _editor.BeginMirrorAxis(copy: false))),
+        SmallButton(L.T("Kopie s vazbou"), L.T("Zrcadlená kopie podle úsečky svázaná vazbou Symetricky – změna originálu změní i kopii (pak klikněte na osu)"), () => Do(() => _editor.BeginMirrorAxis(copy: true))))
     );
     /// <summary>
     /// The field is a percentage and the editor takes a factor, so 150 becomes 1.5.
@@ -182,8 +182,9 @@ namespace PelmeTix.App {
       return Rows(label, slider, SmallButton(L.T("Zjednodušit"), L.T("Kostrbatý tvar překreslí co nejmenším počtem úseček a oblouků (bez výběru celý výkres)"), () => {
         // The button takes the tolerance from the stored level, not from any label text. It
         // therefore applies even while a background count is still pending. A result of 0 clears
-        // the message instead of reporting zero lines.
-        int n = _editor.OutlineSimplifySelection(WandTolerance(_wandLevel));
+        // the message instead of reporting zero lines. The wand leaves the outline it drew selected,
+        // so the selection counts its lines.
+        int n = _editor.MagicWand(WandTolerance(_wandLevel)) is null ? 0 : _editor.Selection.Count;
         result.Text = n == 0 ? "" : L.T("Čar na obrysu je teď {0}.", n);
       }), result);
     }
@@ -224,6 +225,16 @@ namespace PelmeTix.App {
       // The button list is cleared before the Rel calls refill it. Rebuilding the panel would
       // otherwise keep buttons from the previous build.
       _relateButtons.Clear();
+      // One glyph button per relation: a click picks the relation and switches to the Relate tool.
+      void Rel(ConstraintKind kind, string tip) {
+        var button = new System.Windows.Controls.Primitives.ToggleButton {
+          Content = new SketchConstraint(kind).Glyph, Width = 34, Height = 30, FontWeight = FontWeights.SemiBold,
+          Style = _iconToggleStyle, ToolTip = tip,
+          IsChecked = _editor.Tool == PelmeTix.Editor.Sketching.SketchTool.Relate && _editor.RelateKind == kind };
+        button.Click += (_, _) => { _editor.RelateKind = kind; SetTool(PelmeTix.Editor.Sketching.SketchTool.Relate); };
+        _relateButtons[kind] = button;
+        glyphs.Children.Add(button);
+      }
       Rel(ConstraintKind.Coincident, L.T("Spojit: bod a bod (konce se spojí), bod a čára (bod na čáře), bod a střed úsečky"));
       Rel(ConstraintKind.Concentric, L.T("Soustředně: dva kruhy / oblouky se společným středem"));
       Rel(ConstraintKind.Horizontal, L.T("Vodorovně: úsečka, nebo dva body ve vodorovné přímce"));
@@ -243,8 +254,8 @@ namespace PelmeTix.App {
       show.Click += (_, _) => { _editor.ShowRelations = show.IsChecked == true; _canvas.InvalidateVisual(); };
       return Rows(glyphs,
         Hint(L.T("Vyberte vazbu a klikněte na prvky – první zůstane, přizpůsobí se další.")),
-        Row(SmallButton(L.T("Asistent vazeb"), L.T("Doplní vazby, které v geometrii platí (spojení, vodorovně / svisle, tečně, bod na čáře) – výběr, nebo celý výkres"), () => Do(() => _editor.AutoRelateSelection())),
-            SmallButton(L.T("Smazat vazby"), L.T("Smaže vazby vybraných prvků (bez výběru všechny)"), () => Do(() => _editor.DeleteRelationsOfSelection()))),
+        Row(SmallButton(L.T("Asistent vazeb"), L.T("Doplní vazby, které v geometrii platí (spojení, vodorovně / svisle, tečně, bod na čáře) – výběr, nebo celý výkres"), () => Do(() => _editor.AssistRelations() > 0)),
+            SmallButton(L.T("Smazat vazby"), L.T("Smaže vazby vybraných prvků (bez výběru všechny)"), () => Do(() => _editor.RemoveRelations() > 0))),
         show);
     }
 
@@ -293,7 +304,7 @@ namespace PelmeTix.App {
       // same instances used elsewhere in the window. Slot, perforation, fillet and chamfer fields
       // repeat the tool panels' clamps so both places store the same limits.
       return Rows(_snap, _ortho, _intelli, construction, names, Field(L.T("Úhly:"), _polar),
-        SmallButton(L.T("Konstrukční ↔ řezná"), L.T("Vybrané čáry přepne na konstrukční (neřežou se) nebo zpět"), () => Do(() => _editor.ToggleSelectionConstruction())),
+        SmallButton(L.T("Konstrukční ↔ řezná"), L.T("Vybrané čáry přepne na konstrukční (neřežou se) nebo zpět"), () => Do(() => _editor.ToggleConstruction())),
         barvyTit,
         Field(L.T("Šířka čáry (px)"), LiveValue(_editor.LineWidth, v => _editor.LineWidth = v, 0.25)),
         Field(L.T("Šířka kót (px)"), LiveValue(_editor.DimensionWidth, v => _editor.DimensionWidth = v, 0.25)),

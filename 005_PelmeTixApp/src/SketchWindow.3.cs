@@ -48,7 +48,9 @@ public sealed partial class SketchWindow : Window
     {
         // Setting the Fluent theme can fail on some systems; the window then keeps its own colours
         // from Theme.Apply below.
+#pragma warning disable WPF0001 // ThemeMode is marked for evaluation in WPF.
         try { ThemeMode = dark ? ThemeMode.Dark : ThemeMode.Light; }
+#pragma warning restore WPF0001
         catch (Exception ex) when (ex is InvalidOperationException or NotSupportedException or System.IO.IOException) { }
     }
 
@@ -91,9 +93,9 @@ public sealed partial class SketchWindow : Window
         _inlineQueue.Clear();
         _inlineQueue.AddRange(ids);
         _inlineIndex = 0;
-        if (_editor.Tool is not (SketchTool.None or SketchTool.SmartDimension or SketchTool.Distance
-            or SketchTool.Radius or SketchTool.Angle or SketchTool.Diameter))
-            SetTool(SketchTool.None);
+        if (_editor.Tool is not (SketchTool.Select or SketchTool.SmartDimension or SketchTool.DimensionLinear
+            or SketchTool.DimensionAligned or SketchTool.DimensionRadius or SketchTool.DimensionDiameter))
+            SetTool(SketchTool.Select);
         ShowInline();
     }
 
@@ -158,7 +160,7 @@ public sealed partial class SketchWindow : Window
         _inlineQueue.Clear();
         // With no tool active, the last edited dimension stays selected; with a dimension tool
         // active, the selection is cleared so the tool starts fresh.
-        if (_editor.Tool != SketchTool.None) _editor.Selection.Clear();
+        if (_editor.Tool != SketchTool.Select) _editor.Selection.Clear();
         _canvas.Focus();
         Refresh();
     }
@@ -330,7 +332,7 @@ public sealed partial class SketchWindow : Window
         _hideColor = new System.Windows.Controls.Primitives.ToggleButton
         {
             Style = _iconToggleStyle,
-            Content = Icons.Image("M3 3l18 18M10.6 6.1A9.6 9.6 0 0 1 12 6c6 0 9 6 9 6a15 15 0 0 1-2.8 3.5M6.4 7.7C4.2 9.3 3 12 3 12s3 6 9 6a9 9 0 0 0 3.4-.7", 18, iconScale: 2.2),
+            Content = Icons.Image("M3 3l18 18M10.6 6.1A9.6 9.6 0 0 1 12 6c6 0 9 6 9 6a15 15 0 0 1-2.8 3.5M6.4 7.7C4.2 9.3 3 12 3 12s3 6 9 6a9 9 0 0 0 3.4-.7", 18, stroke: 2.2),
             Width = 32, Height = 26, Margin = new Thickness(10, 0, 2, 0),
             Focusable = false, VerticalAlignment = VerticalAlignment.Center,
             ToolTip = Tip(L.T("Skrýt barvu"), L.T("Skryje všechny čáry vybrané barvy – nekreslí se, nevybírají se a nepřichytávají; do výkresu a exportu to nic nemění.")),
@@ -338,7 +340,7 @@ public sealed partial class SketchWindow : Window
         _lockColor = new System.Windows.Controls.Primitives.ToggleButton
         {
             Style = _iconToggleStyle,
-            Content = Icons.Image("M6 11h12v9H6zM8 11V8a4 4 0 0 1 8 0v3", 18, iconScale: 2.2),
+            Content = Icons.Image("M6 11h12v9H6zM8 11V8a4 4 0 0 1 8 0v3", 18, stroke: 2.2),
             Width = 32, Height = 26, Margin = new Thickness(2, 0, 2, 0),
             Focusable = false, VerticalAlignment = VerticalAlignment.Center,
             ToolTip = Tip(L.T("Zamknout barvu"), L.T("Čáry vybrané barvy zůstanou vidět, ale nedají se vybrat, posunout ani smazat – při úpravě ostatních se nehýbou.")),

@@ -286,7 +286,7 @@ public sealed partial class SketchWindow : Window
         var r = _editor.CornersOfSelection(size, chamfer);
         // An editor error takes precedence; otherwise a message appears only when some corners
         // were skipped, so a fully successful run clears it.
-        _message.Text = _editor.LastError ?? (r.skipped > 0 ? L.T("Upraveno rohů: {0}, přeskočeno {1} (poloměr je pro ně příliš velký).", r.applied, r.skipped) : "");
+        _message.Text = _editor.LastError ?? (r.Skipped > 0 ? L.T("Upraveno rohů: {0}, přeskočeno {1} (poloměr je pro ně příliš velký).", r.Done, r.Skipped) : "");
     }
 
     private void ApplyDimensionValue()
@@ -304,7 +304,7 @@ public sealed partial class SketchWindow : Window
         var dialog = new StandardPartDialog(_units, 1, L.T("Vložit do výkresu")) { Owner = this };
         if (dialog.ShowDialog() != true || dialog.Result is not { } part) return;
         // nový tvar se vloží za pravý okraj stávajícího s 30mm mezerou
-        var at = _editor.Sketch.Bounds is { } b ? new Point2D(b.max.X + 30, b.min.Y) : new Point2D(0, 0);
+        var at = _editor.Sketch.Bounds is { } b ? new Point2D(b.Max.X + 30, b.Min.Y) : new Point2D(0, 0);
         var raw = SketchDriving.FromGeometry(part.Geometry, at, true);
         var (vars, links) = SketchDriving.PitchCircles(raw, 15);
         var dims = SketchDriving.OverallDimensions(raw, 15).Concat(vars).ToList();

@@ -33,12 +33,12 @@ namespace PelmeTix.App
             }
 
             bool hasSel = _editor.Selection.Count > 0;
-            if (_editor.Tool != SketchTool.None)
+            if (_editor.Tool != SketchTool.Select)
             {
-                // Closing the outline is offered only while a polyline has a pending step. The
-                // tool drops back to the pointer only when PolyStep reports success.
-                if (_editor.Tool == SketchTool.Poly && _editor.HasPendingStep)
-                    Item(L.T("Uzavřít obrys"), "U", () => { if (_editor.PolyStep()) SetTool(SketchTool.None); });
+                // Closing the outline is offered only while a line chain has a pending point. The
+                // tool drops back to the pointer only when closing with U succeeds.
+                if (_editor.Tool == SketchTool.Line && _editor.Pending.Count > 0)
+                    Item(L.T("Uzavřít obrys"), "U", () => { if (_editor.Input("U") is null) SetTool(SketchTool.Select); });
                 Item(L.T("Ukončit kreslení – šipka"), "Esc", EscapeTool);
                 menu.Items.Add(new Separator());
             }
@@ -48,7 +48,7 @@ namespace PelmeTix.App
             if (hasSel)
             {
                 // 3D: with bodies selected offer body lock/unlock; otherwise lock the 2D selection as a shape.
-                Item(L.T("Smazat"), "Delete", DeleteSelection);
+                Item(L.T("Smazat"), "Delete", _editor.DeleteSelection);
                 // With 3D bodies selected, the body lock replaces the 2D shape lock. The click
                 // reads the current lock state again instead of using the value captured when the
                 // menu was built.
@@ -58,20 +58,20 @@ namespace PelmeTix.App
                     Item(locked ? L.T("Odemknout těleso") : L.T("Zamknout těleso"), null, () => v3l.ApplyBodyLock(!v3l.SelectedBodiesLocked));
                 }
                 else if (_editor.Selection.Count > 0)
-                    Item(L.T("Zamknout tvar"), null, () => LockSelectionAsBackground());
+                    Item(L.T("Zamknout tvar"), null, () => _editor.LockSelection());
                 if (_editor.LockedEntities.Count > 0)
-                    Item(L.T("Odemknout zamknuté tvary"), null, () => UnlockAll());
+                    Item(L.T("Odemknout zamknuté tvary"), null, () => _editor.UnlockAll());
                 Item(L.T("Kopírovat"), "Ctrl+C", CopySelection);
             }
             Item(L.T("Vložit"), "Ctrl+V", Paste);
             if (hasSel)
             {
                 menu.Items.Add(new Separator());
-                Item(L.T("Otočit o 90°"), null, () => TransformSelection(SketchEditor.Rotate90), enabled: true);
-                Item(L.T("Zrcadlit vlevo ↔ vpravo"), null, () => TransformSelection(SketchEditor.MirrorH), enabled: true);
-                Item(L.T("Zrcadlit nahoru ↕ dolů"), null, () => TransformSelection(SketchEditor.MirrorV), enabled: true);
-                Item(L.T("Kopie vedle (+10 mm)"), null, () => DuplicateSelection(), enabled: true);
-                Item(L.T("Zaoblit všechny rohy"), null, () => FilletSelection(), enabled: true);
+                Item(L.T("Otočit o 90°"), null, () => Do(() => _editor.RotateSelection(90)), enabled: true);
+                Item(L.T("Zrcadlit vlevo ↔ vpravo"), null, () => Do(() => _editor.MirrorSelection(vertical: true)), enabled: true);
+                Item(L.T("Zrcadlit nahoru ↕ dolů"), null, () => Do(() => _editor.MirrorSelection(vertical: false)), enabled: true);
+                Item(L.T("Kopie vedle (+10 mm)"), null, () => Do(() => _editor.MoveSelection(new Point2D(10, 0), copy: true)), enabled: true);
+                Item(L.T("Zaoblit všechny rohy"), null, () => Corners(_editor.FilletRadius, false), enabled: true);
                 var perforation = _editor.SelectionPerforationState();
                 // Item1 means the selection contains at least one line that can become a
                 // perforation; Item2 means every line is already dashed. Both items can appear at
@@ -84,9 +84,9 @@ namespace PelmeTix.App
                 if (_editor.CanGroupSelection)
                     Item(L.T("Sloučit do jednoho kusu"), "Ctrl+G", () => { if (_editor.GroupSelection()) Refresh(); });
                 if (_editor.SelectionHasGroup)
-                    Item(_editor.ExplodeGivesShapes() ? L.T("Rozložit na tvary") : L.T("Rozložit na jednotlivé čáry"), "Ctrl+U", () => { if (_editor.UngroupSelection()) Refresh(); });
+                    Item(_editor.ExplodeGivesShapes() ? L.T("Rozložit na tvary") : L.T("Rozložit na jednotlivé čáry"), "Ctrl+U", () => { if (_editor.ExplodeSelection()) Refresh(); });
                 if (_editor.Sketch.Entities.OfType<SketchText>().Any(t => _editor.Selection.Contains(t.Id)))
-                    Item(L.T("Převést text na cestu"), null, () => ConvertSelectedTextToPaths());
+                    Item(L.T("Převést text na cestu"), null, () => _editor.ConvertSelectedTextToPaths());
                 Item(L.T("Okótovat výběr"), null, AutoDimensions);
                 Item(L.T("Zrušit výběr"), "Esc", () => { _editor.Selection.Clear(); _message.Text = ""; Refresh(); });
             }
@@ -101,7 +101,7 @@ namespace PelmeTix.App
             Item(L.T("Celý výkres"), "Home", () => _canvas.ZoomExtents());
             Item(_editor.ShowRelations ? L.T("Skrýt značky vazeb") : L.T("Zobrazit značky vazeb"), null, () =>
             {
-                _ = _editor.SetShowRelations(!_editor.ShowRelations);
+                SetShowRelations(!_editor.ShowRelations);
                 Refresh();
             });
             menu.IsOpen = true;
@@ -115,7 +115,7 @@ namespace PelmeTix.App
 
         private void Paste()
         {
-            SetTool(SketchTool.None);
+            SetTool(SketchTool.Select);
             // The paste offset (10, -10) moves pasted entities away from their source so they do
             // not sit on top of it.
             int n = _editor.Paste(new Point2D(10, -10));
@@ -231,7 +231,7 @@ namespace PelmeTix.App
                 .AddConstraints(other.Constraints);
             // Leaving the active tool before merging keeps an in-progress chain from mixing with
             // the inserted entities.
-            SetTool(SketchTool.None);
+            SetTool(SketchTool.Select);
             _editor.Merge(other, offset);
             _editor.Selection.Clear();
             if (nameFrom != null) _name.Text = Path.GetFileNameWithoutExtension(nameFrom);
@@ -290,7 +290,7 @@ namespace PelmeTix.App
                 perf.Click += (_, _) => { bool on = perf.IsChecked == true; dash.IsEnabled = on; gap.IsEnabled = on; ends.IsEnabled = on; };
                 // The panel is rebuilt after the change. With exactly one entity selected it shows
                 // that entity; otherwise it shows the preselect hit.
-                ends.Click += (_, _) => { foreach (var s in _editor.Selection) _editor.SetSelectionGapAtEnds(ends.IsChecked == true); Refresh(); BuildProperties(_editor.Selection.Count == 1 ? _editor.FindById(_editor.Selection.First()) : _editor.PreselectHit); };
+                ends.Click += (_, _) => { foreach (var s in _editor.Selection.ToList()) if (_editor.Sketch.Find(s) is { IsPerforation: true } p) _editor.SetPerforation(s, p.Dash, p.Gap, ends.IsChecked == true); Refresh(); BuildProperties(_editor.Selection.Count == 1 ? _editor.Sketch.Find(_editor.Selection.First()) : _editor.Cursor.Entity is { } hit ? _editor.Sketch.Find(hit) : null); };
                 // a profile edited as a 3D body gets its dimensions in the right dock — don't re-add them here
                 if (_view3d is { Visibility: Visibility.Visible } v3p && v3p.ActiveIsBody) { fields.RemoveAll(f => ReferenceEquals(f.Box, perf) || (ReferenceEquals(f.Box, dash) || ReferenceEquals(f.Box, gap))); }
                 else
@@ -303,16 +303,15 @@ namespace PelmeTix.App
                     // The line is looked up again by id because the entity captured when the panel
                     // was built may be out of date. A zero-length line has no direction, so it is
                     // rejected.
-                    var l2 = _editor.FindById(l.Id) as SketchLine; if (l2 == null || l2.Start.Equals(l2.End)) return L.T("Neplatná hodnota.");
+                    var l2 = _editor.Sketch.Find(l.Id) as SketchLine; if (l2 == null || l2.A.Equals(l2.B)) return L.T("Neplatná hodnota.");
                     if (!double.IsFinite(N(len)) || !double.IsFinite(N(ang)) || !double.IsFinite(N(dash)) || !double.IsFinite(N(gap))) return L.T("Neplatná hodnota.");
                     // The new end is measured from the current start point, so editing length or
                     // angle keeps the start fixed. The length is floored at 1e-6 so a non-positive
                     // input still gives a valid line.
-                    var end = PointAt(l2.Start, Math.Max(N(len), 1e-6), N(ang));
                     // Dash and gap are floored at 0.001 so that a perforation pattern never has a
-                    // zero or negative step.
-                    return _editor.SetLine(l.Id, l2.Start, end, perf.IsChecked == true, Math.Max(N(dash), 0.001), Math.Max(N(gap), 0.001), ends.IsChecked == true)
-                        ? null : L.T("Čára nelze upravit.");
+                    // zero or negative step; a dash of 0 makes the line solid again.
+                    return _editor.SetLine(l.Id, Math.Max(N(len), 1e-6), N(ang))
+                        ?? _editor.SetPerforation(l.Id, perf.IsChecked == true ? Math.Max(N(dash), 0.001) : 0, Math.Max(N(gap), 0.001), ends.IsChecked == true);
                 };
             }
             else if (e is SketchCircle c)
@@ -322,14 +321,14 @@ namespace PelmeTix.App
                 var y = Num(L.T("Střed Y"), c.Center.Y);
                 // The field shows the diameter but the editor stores the radius, so the value is
                 // halved. Example: an input of 20 gives a radius of 10.
-                apply = () => _editor.SetCircle(c.Id, Math.Max(N(d), 1e-6) / 2, new Point2D(N(x), N(y))) ? null : L.T("Kružnici nelze upravit.");
+                apply = () => _editor.Sketch.Find(c.Id) is SketchCircle c2 ? _editor.ReplaceEntity(c2 with { Radius = Math.Max(N(d), 1e-6) / 2, Center = new Point2D(N(x), N(y)) }) : L.T("Kružnici nelze upravit.");
             }
             else if (e is SketchArc a)
             {
                 var r = Num(L.T("Poloměr"), a.Radius);
                 var x = Num(L.T("Střed X"), a.Center.X);
                 var y = Num(L.T("Střed Y"), a.Center.Y);
-                apply = () => _editor.SetArc(a.Id, Math.Max(N(r), 1e-6), new Point2D(N(x), N(y))) ? null : L.T("Oblouk nelze upravit.");
+                apply = () => _editor.Sketch.Find(a.Id) is SketchArc a2 ? _editor.ReplaceEntity(a2 with { Radius = Math.Max(N(r), 1e-6), Center = new Point2D(N(x), N(y)) }) : L.T("Oblouk nelze upravit.");
             }
             else if (e is SketchText t)
             {
@@ -343,7 +342,7 @@ namespace PelmeTix.App
                     // 0.1.
                     if (string.IsNullOrWhiteSpace(text.Text) || text.Text.Length > 500) return L.T("Neplatný text.");
                     if (!double.IsFinite(N(h)) || !double.IsFinite(N(rot))) return L.T("Neplatná hodnota.");
-                    return _editor.SetText(t.Id, text.Text, Math.Max(N(h), 0.1), N(rot)) ? null : L.T("Text nelze upravit.");
+                    return _editor.Sketch.Find(t.Id) is SketchText t2 ? _editor.ReplaceEntity(t2 with { Text = text.Text, Height = Math.Max(N(h), 0.1), RotationDegrees = N(rot) }) : L.T("Text nelze upravit.");
                 };
             }
             else return;
@@ -365,7 +364,7 @@ namespace PelmeTix.App
         {
             // The editor decides whether Escape only closed a chain. The tool resets to the
             // pointer only when Escape returns true.
-            if (_editor.Escape()) SetTool(SketchTool.None);
+            if (_editor.Escape()) SetTool(SketchTool.Select);
         }
         private void SetTool(SketchTool tool)
         {
@@ -374,10 +373,12 @@ namespace PelmeTix.App
             // The tool buttons act as a radio group: only the button for the active tool stays
             // checked.
             foreach (var (t, b) in _toolButtons) b.IsChecked = t == tool;
-            foreach (var (k, b) in _relateButtons) b.IsChecked = tool == SketchTool.Relate && k == _editor.RelateKind;
+            // The relation buttons exist only once the relations panel has been opened; until then
+            // their entries hold null.
+            foreach (var (k, b) in _relateButtons) if (b is not null) b.IsChecked = tool == SketchTool.Relate && k == _editor.RelateKind;
             _message.Text = "";
             _note.Text = "";
-            _canvas.Cursor = tool == SketchTool.None ? Cursors.Arrow : Cursors.Cross;
+            _canvas.Cursor = tool == SketchTool.Select ? Cursors.Arrow : Cursors.Cross;
             Refresh();
             _canvas.Focus();
         }

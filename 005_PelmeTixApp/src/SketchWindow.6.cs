@@ -27,8 +27,6 @@ public sealed partial class SketchWindow : Window
         [SketchTool.Rectangle] = (Key.R, "R, Ctrl+R"),
         [SketchTool.Circle] = (Key.D, "C, Ctrl+D"),
         [SketchTool.Ellipse] = (Key.E, "E, Ctrl+E"),
-        [SketchTool.Polyline] = (Key.P, "G, Ctrl+P"),
-        [SketchTool.Spline] = (Key.W, "W, Ctrl+W"),
         [SketchTool.Text] = (Key.T, "X, Ctrl+T"),
     };
 
@@ -38,13 +36,11 @@ public sealed partial class SketchWindow : Window
         [Key.A] = SketchTool.Arc,
         [Key.R] = SketchTool.Rectangle,
         [Key.C] = SketchTool.Circle,
-        [Key.G] = SketchTool.Polyline,
         [Key.E] = SketchTool.Ellipse,
-        [Key.W] = SketchTool.Spline,
         [Key.T] = SketchTool.Trim,
         [Key.F] = SketchTool.Fillet,
         [Key.H] = SketchTool.Chamfer,
-        [Key.D] = SketchTool.Dimension,
+        [Key.D] = SketchTool.SmartDimension,
         [Key.M] = SketchTool.Measure,
         [Key.X] = SketchTool.Text,
         [Key.V] = SketchTool.Select,

@@ -41,7 +41,7 @@ public sealed partial class SketchWindow
             L.T("Výkres"), L.T("Uložit a otevřít DXF, vložit DXF / SVG, nový výkres"), FileOptions);
         AddAction("M9 14 4 9l5-5M4 9h11a5 5 0 0 1 0 10h-4", L.T("Zpět"), L.T("Zpět (Ctrl+Z)"), () => _editor.Undo());
         AddAction("M15 14l5-5-5-5M20 9H9a5 5 0 0 0 0 10h4", L.T("Znovu"), L.T("Znovu (Ctrl+Y)"), () => _editor.Redo());
-        AddAction("M3 8V3h5M21 8V3h-5M3 16v5h5M21 16v5h-5M7.5 8.5h9v7h-9z", L.T("Celý výkres"), L.T("Zobrazit celý výkres (Home)"), () => ZoomAll());
+        AddAction("M3 8V3h5M21 8V3h-5M3 16v5h5M21 16v5h-5M7.5 8.5h9v7h-9z", L.T("Celý výkres"), L.T("Zobrazit celý výkres (Home)"), () => _canvas.ZoomExtents());
         // The top-bar group is kept here so it can be restored once the drawing panel is filled.
         var fileGroup = group;
 
@@ -71,7 +71,7 @@ public sealed partial class SketchWindow
             L.T("Hvězda"), L.T("Hvězda: střed a vnější cíp (N5 = 5 cípů)"));
         AddTool(SketchTool.Text, "M5 7V4h14v3M12 4v16M9 20h6",
             L.T("Text"), L.T("Text gravírování – napište text, Enter, pak klikněte na místo (H5 = výška 5 mm)"));
-        AddTool(SketchTool.ScoreLine, "M3 21l4-4M10 14l4-4M17 7l4-4",
+        AddTool(SketchTool.Perforation, "M3 21l4-4M10 14l4-4M17 7l4-4",
             L.T("Perforace (ohyb)"), L.T("Přerušovaná řezaná čára pro ruční ohyb plechu: čárky se vyřežou naskrz, mezery (můstky) drží díl pohromadě – po vypálení jde plech ohnout v ruce"));
         // Standardní tvary se vloží i s kótami.
         AddAction("M4 4h9v6h7v10H4zM9 14.5a2 2 0 1 1 0 .1",
@@ -86,13 +86,13 @@ public sealed partial class SketchWindow
             L.T("Zaoblení"), L.T("Zaoblit roh mezi dvěma úsečkami – klik na roh (poloměr číslem)"));
         AddTool(SketchTool.Chamfer, "M5 20v-9l6-6h9",
             L.T("Sražení"), L.T("Srazit roh mezi dvěma úsečkami – klik na roh (velikost číslem)"));
-        AddTool(SketchTool.TrimCurve, "M6 3.5a2.5 2.5 0 1 1 0 5a2.5 2.5 0 1 1 0-5zM6 15.5a2.5 2.5 0 1 1 0 5a2.5 2.5 0 1 1 0-5zM8.2 7.4 20 16M8.2 16.6 20 8",
+        AddTool(SketchTool.Trim, "M6 3.5a2.5 2.5 0 1 1 0 5a2.5 2.5 0 1 1 0-5zM6 15.5a2.5 2.5 0 1 1 0 5a2.5 2.5 0 1 1 0-5zM8.2 7.4 20 16M8.2 16.6 20 8",
             L.T("Oříznout"), L.T("Odstřihnout úsek čáry mezi průsečíky – klik na úsek"));
-        AddTool(SketchTool.CornerTrim, "M4 8h10v12M17.5 8H20M14 4.5V3",
+        AddTool(SketchTool.TrimCorner, "M4 8h10v12M17.5 8H20M14 4.5V3",
             L.T("Oříznout roh"), L.T("Dvě úsečky se zkrátí / prodlouží do společného rohu – klik na části, které zůstanou"));
         AddTool(SketchTool.Extend, "M3 12h11M11 9l3 3-3 3M19 4v16",
             L.T("Prodloužit"), L.T("Prodloužit úsečku k nejbližší čáře – klik u konce úsečky"));
-        AddTool(SketchTool.Break, "M3 12h6M15 12h6M10 17l4-10",
+        AddTool(SketchTool.Split, "M3 12h6M15 12h6M10 17l4-10",
             L.T("Rozdělit"), L.T("Rozdělit úsečku, oblouk nebo kruh v místě kliknutí"));
         AddTool(SketchTool.Stretch, "M3 8h7v8H3zM13 12h8M18 9l3 3-3 3",
             L.T("Protáhnout"), L.T("Okno přes body, které se posunou; napojené čáry se protáhnou (vazby platí)"));
@@ -140,7 +140,7 @@ public sealed partial class SketchWindow
         // This button stays hidden, like _sep3d and the 3D tools, until the 3D view is switched
         // on.
         _primButton.Visibility = Visibility.Collapsed;
-        _primButton.Click += (_, _) => OpenPrimitivesFlyout(_primButton);
+        _primButton.Click += (_, _) => ShowPrimitiveMenu(_primButton);
         _drawBar.Children.Add(_primButton);
 
         // Tlačítka v kreslicím panelu mají jednotnou velikost.
@@ -170,11 +170,11 @@ public sealed partial class SketchWindow
 
         // Kóty a vazby
         AddGroupHeading(L.T("Kóty a vazby"));
-        AddTool(SketchTool.Dimension, "M4 13v7M20 13v7M4 16.5h16M7.5 14.5 4 16.5l3.5 2M16.5 14.5l3.5 2-3.5 2M8 4h8v6H8z",
+        AddTool(SketchTool.SmartDimension, "M4 13v7M20 13v7M4 16.5h16M7.5 14.5 4 16.5l3.5 2M16.5 14.5l3.5 2-3.5 2M8 4h8v6H8z",
             L.T("Inteligentní kóta"), L.T("Úsečka = délka, kruh = průměr, oblouk = poloměr, dvě úsečky = úhel, dva body = vzdálenost; kóta řídí tvar"));
         AddAction("M4 13v7M20 13v7M4 16.5h16M7.5 14.5 4 16.5l3.5 2M16.5 14.5l3.5 2-3.5 2M12 3v7M8.5 6.5h7",
             L.T("Automatické kóty"), L.T("Doplní celkovou šířku a výšku (u kruhového obrysu průměr), průměry a polohu otvorů – hned je můžete přepsat"), AutoDimensions);
-        AddTool(SketchTool.OrdinateDim, "M4 4v16h16M8 20v-3M12 20v-3M16 20v-3M4 16h3M4 12h3M4 8h3",
+        AddTool(SketchTool.DimensionOrdinate, "M4 4v16h16M8 20v-3M12 20v-3M16 20v-3M4 16h3M4 12h3M4 8h3",
             L.T("Souřadnicová"), L.T("Souřadnicová kóta: počátek, pak body – text nad / pod bodem = X, vedle = Y"));
         AddTool(SketchTool.Measure, "M3 16 16 3l5 5L8 21zM7 12l2 2M10 9l2 2M13 6l2 2",
             L.T("Měřit"), L.T("Změřit vzdálenost dvou bodů (s přichytáváním)"));
@@ -192,7 +192,7 @@ public sealed partial class SketchWindow
         AddGroupHeading(L.T("Pohled"));
         _toggle3d = IconToggle("M12 3l8 4.5v9L12 21l-8-4.5v-9zM12 12l8-4.5M12 12v9M12 12L4 7.5",
             L.T("2D / 3D"), L.T("Přepnout díl mezi 2D plátnem a 3D pohledem (stejný výkres): ve 3D jde kreslit na rovinu plechu, ohýbat přes čárkované čáry, měnit kóty a uložit model do STL nebo JPEG"));
-        _toggle3d.Click += (_, _) => Toggle3D();
+        _toggle3d.Click += (_, _) => Set3D(_toggle3d.IsChecked == true);
         group.Children.Add(_toggle3d);
 
         // Mřížka a přichytávání
@@ -201,13 +201,13 @@ public sealed partial class SketchWindow
             L.T("Mřížka"), L.T("Zobrazit / skrýt mřížku na plátně"));
         // The grid is shown by default, while grid snap starts unchecked.
         _gridVisible.IsChecked = true;
-        // These toggles only change how the canvas looks or how it snaps, so a redraw is all they
-        // need. The state is read from IsChecked when the canvas is drawn.
-        _gridVisible.Click += (_, _) => Redraw();
+        // These toggles only change how the canvas looks or how it snaps; ApplySnap reads their
+        // IsChecked into the snap settings and the canvas grid and redraws.
+        _gridVisible.Click += (_, _) => ApplySnap();
         group.Children.Add(_gridVisible);
         _gridSnapOn = IconToggle("M3 3h18v18H3zM3 12h18M12 3v18M10 12a2 2 0 1 0 4 0a2 2 0 1 0-4 0",
             L.T("Přichytit k mřížce"), L.T("Kurzor se přichytává na body mřížky (velikost mřížky je vedle)"));
-        _gridSnapOn.Click += (_, _) => Redraw();
+        _gridSnapOn.Click += (_, _) => ApplySnap();
         group.Children.Add(_gridSnapOn);
         _objectSnapOn = IconToggle("M5 3v9a7 7 0 0 0 14 0V3h-4v9a3 3 0 0 1-6 0V3z",
             L.T("Přichytit k objektům"), L.T("Kurzor se přichytává ke koncům, středům, průsečíkům a dalším bodům čar (F3)"));
@@ -221,9 +221,9 @@ public sealed partial class SketchWindow
         _snap.Checked += (_, _) => _objectSnapOn.IsChecked = true;
         _snap.Unchecked += (_, _) => _objectSnapOn.IsChecked = false;
         group.Children.Add(_objectSnapOn);
-        // Any change in the spinner is read back through ReadGridSize before it is applied, so
-        // what gets stored is the value as parsed, not raw text.
-        var grid = Spin(_gridSize, _ => SetGridSize(ReadGridSize().size));
+        // An arrow steps the value as read back through ReadGridSize, so what gets stored is the
+        // value as parsed, not raw text.
+        var grid = Spin(_gridSize, dir => SetGridSize(ReadGridSize().size + dir * StepOf(_gridSize)));
         grid.ToolTip = Tip(L.T("Velikost mřížky"), L.T("Rozteč mřížky v mm – napište číslo nebo použijte šipky (Shift = po 10, Ctrl = po 0,1)"));
         group.Children.Add(new StackPanel { Margin = new Thickness(6, 8, 2, 0), Children =
         {
@@ -236,9 +236,9 @@ public sealed partial class SketchWindow
         // The 0–100 range matches the description in this tooltip, 0 being barely visible and 100
         // strong.
         strength.ToolTip = Tip(L.T("Síla mřížky"), L.T("Jak výrazná je mřížka na plátně (0 = skoro nevidět, 100 = výrazná). Mřížka má tři úrovně: každý krok, každý 5. a každý 25."));
-        // The slider's value is not copied anywhere here; only a redraw is requested when it
-        // changes.
-        strength.ValueChanged += (_, _) => Redraw();
+        // The canvas reads the strength when it draws the grid, so a change is copied there and
+        // redrawn.
+        strength.ValueChanged += (_, _) => { SketchCanvas.GridStrength = strength.Value; ApplySnap(); };
         group.Children.Add(new StackPanel { Children =
         {
             strength,
@@ -255,7 +255,7 @@ public sealed partial class SketchWindow
             ? "M12 8a4 4 0 1 1 0 8a4 4 0 1 1 0-8zM12 2v2M12 20v2M2 12h2M20 12h2M4.9 4.9l1.4 1.4M17.7 17.7l1.4 1.4M4.9 19.1l1.4-1.4M17.7 6.3l1.4-1.4"
             : "M20 14.5A8 8 0 1 1 9.5 4a6.5 6.5 0 0 0 10.5 10.5z",
             L.T("Světlý / tmavý režim"), L.T("Přepnout světlý nebo tmavý vzhled kreslení"),
-            () => _dark = !_dark);
+            () => SetDark(!_dark));
         group.Children.Add(_themeButton);
 
         // _flyout is placed in the bar's tree so it has a parent while ShowFlyout positions it

@@ -57,7 +57,7 @@ public sealed partial class SketchWindow : Window
         foreach (var (text, side) in planes)
         {
             var item = new MenuItem { Header = text };
-            item.Click += (_, _) => StartPlaneSketch(side);
+            item.Click += (_, _) => _view3d?.AddPlaneSketch(side);
             menu.Items.Add(item);
         }
 
@@ -130,9 +130,9 @@ public sealed partial class SketchWindow : Window
 
         insert.Click += (_, _) =>
         {
-            // ParseValue runs once per box in label order, so values[i] lines up with labels[i]
+            // DecimalValue runs once per box in label order, so values[i] lines up with labels[i]
             // and defaults[i].
-            double[] values = boxes.Select(ParseValue).ToArray();
+            double[] values = boxes.Select(DecimalValue).ToArray();
             // Any zero or negative size leaves the dialog open with nothing inserted; DialogResult
             // is set only after every value passed.
             if (values.Any(x => x <= 0)) return;
@@ -315,7 +315,7 @@ public sealed partial class SketchWindow : Window
             // Power is shown checked only for the duration of OperatePower and is released
             // straight after.
             _power.IsChecked = true;
-            _editor.OperatePower();
+            OperatePower();
             _power.IsChecked = false;
             Refresh();
             // Focus goes back to the box so further edits or another Enter do not require a click.
@@ -360,7 +360,7 @@ public sealed partial class SketchWindow : Window
             }
             _suppressRevert = e.Key == Key.Enter;
             _power.IsChecked = true;
-            _editor.OperatePower();
+            OperatePower();
             _power.IsChecked = false;
             Refresh();
             box.Focus();
@@ -468,7 +468,7 @@ public sealed partial class SketchWindow : Window
         var button = new ToggleButton
         {
             // Touch-sized action button: 39×40, glyph 25.
-            Content = Icons.Image(icon, 25, strokeThickness: 2.5),
+            Content = Icons.Image(icon, 25, stroke: 2.5),
             ToolTip = Tip(name, tip),
             Width = 39,
             Height = 40,

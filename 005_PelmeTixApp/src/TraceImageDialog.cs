@@ -414,6 +414,18 @@ public sealed partial class TraceImageDialog : Window
         (int)_threshold.Value, _invert.IsChecked == true, (int)_ignore.Value,
         (int)_smooth.Value, _centerline.IsChecked == true);
 
+    /// <summary>Shows the drawing size the width gives (the height follows the image's aspect) and
+    /// enables Insert once the width is valid and the last trace found a contour.</summary>
+    private void UpdateSize()
+    {
+        var mm = WidthMm();
+        _size.Text = mm is double w
+            ? L.T("Velikost ve výkresu: {0} × {1} mm", w.ToString("0.##", CultureInfo.CurrentCulture),
+                (w * _image.Height / _image.Width).ToString("0.##", CultureInfo.CurrentCulture))
+            : L.T("Zadejte kladnou šířku v mm.");
+        _ok.IsEnabled = mm is not null && _result is { Count: > 0 };
+    }
+
     private double? WidthMm()
     {
         if (!double.TryParse(_widthMm.Text, NumberStyles.Float, CultureInfo.CurrentCulture, out double mm)

@@ -62,7 +62,7 @@ internal static class WindowsFonts
                 {
                     var ring = new List<Point2D> { Flip(fig.StartPoint) };
                     foreach (var seg in fig.Segments)
-                        if (seg is LineSegment ls) ring.Add(Flip(ls.Point));
+                        if (seg is System.Windows.Media.LineSegment ls) ring.Add(Flip(ls.Point));
                         else if (seg is PolyLineSegment pl) foreach (var p in pl.Points) ring.Add(Flip(p));
                     // Figures with fewer than three points enclose no area and are dropped.
                     if (ring.Count >= 3) glyphContours.Add(ring);
