@@ -14,13 +14,13 @@ public interface IUiServices
     /// <summary>
     /// Returns an empty list, not null, when the user cancels.
     /// </summary>
-    IReadOnlyList<string> OpenFiles(string title, string filter, bool multiselect);
+    IReadOnlyList<string> OpenFiles(string title, string filter, bool multiselect = false);
     (IReadOnlyList<string> Files, string Folder) BrowseDxf(string title, string folder, DxfImportOptions options, UnitFormatter units);
     /// <summary>
     /// Null means the user cancelled.
     /// </summary>
     string? SaveFile(string title, string filter, string defaultName);
-    IReadOnlyList<string> OpenFolders(string title, bool multiselect);
+    IReadOnlyList<string> OpenFolders(string title, bool multiselect = false);
     SaveChoice AskSaveChanges(string projectName);
     bool Confirm(string title, string message);
     string? AskText(string title, string prompt, string initial);

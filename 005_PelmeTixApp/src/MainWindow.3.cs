@@ -81,10 +81,11 @@ public sealed partial class MainWindow
     /// </summary>
     /// <returns>Vybraný postprocesor a příznak, že se má uložit jako vlastní profil,
     /// nebo <c>null</c> při zrušení.</returns>
-    public (GCodePost Post, bool SavePattern)? EditGCodePost(GCodePost post, GCodeExportOptions options,
+    public (GCodePost Post, bool Saved)? EditGCodePost(GCodePost post, GCodeExportOptions options,
         IReadOnlyList<GCodePost> customPosts)
     {
         ArgumentNullException.ThrowIfNull(post);
+        PostCatalog.Custom = customPosts;
 
         // Profiles are matched by name only, so a custom profile with a built-in's name counts as
         // custom here.
@@ -99,7 +100,7 @@ public sealed partial class MainWindow
         var current = currentIsBuiltIn && !currentIsCustom
             ? post with { Name = post.Name + " – " + L.T("vlastní") }
             : post;
-        (GCodePost Post, bool SavePattern)? result = null;
+        (GCodePost Post, bool Saved)? result = null;
 
         var mono = new FontFamily("Consolas");
 
@@ -230,7 +231,7 @@ public sealed partial class MainWindow
         delete.Click += (_, _) =>
         {
             PostCatalog.DeleteCustom(current.Name);
-            // After a delete, the caller gets the first catalog entry with SavePattern false, so
+            // After a delete, the caller gets the first catalog entry with Saved false, so
             // nothing new is saved.
             result = (PostCatalog.All[0], false);
             window.Close();

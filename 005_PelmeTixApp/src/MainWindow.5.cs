@@ -3,17 +3,12 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Input;
-using PelmeTix.Collections;
-using PelmeTix.Compatibility;
-using PelmeTix.Docs;
-using PelmeTix.DxfParts;
 using PelmeTix.Editor;
 using PelmeTix.Geometry;
 using PelmeTix.Infrastructure;
 using PelmeTix.Localization;
 using PelmeTix.Licensing;
 using PelmeTix.Persistence;
-using PelmeTix.Splash;
 
 namespace PelmeTix.App;
 
@@ -62,20 +57,20 @@ public sealed partial class MainWindow : Window, IUiServices
         _partsGrid = CreatePartsGrid();
         // A fixed row height of 48 leaves room for the 52-wide thumbnail column.
         _partsGrid.RowHeight = 48;                                             // větší miniatury, aby díly šly poznat
-        _partsGrid.Columns.Add(CheckColumn("✓", nameof(PartViewModel.IsChecked),
+        _partsGrid.Columns.Add(CheckColumn("✓", nameof(PartRowViewModel.IsChecked),
             L.T("Zaškrtnout – nad seznamem se objeví lišta pro nastavení více dílů najednou"), 38));
-        _partsGrid.Columns.Add(TemplateColumn("", 52, ImageTemplate(nameof(PartViewModel.Thumbnail)))); // miniatura
+        _partsGrid.Columns.Add(TemplateColumn("", 52, ImageTemplate(nameof(PartRowViewModel.Thumbnail)))); // miniatura
         _partsGrid.Columns.Add(TemplateColumn("", 14, ColorTemplate()));        // barva dílu
         _partsGrid.Columns.Add(new DataGridTextColumn
         {
-            Header = L.T("Název"), Binding = new Binding(nameof(PartViewModel.Name)), IsReadOnly = true,
+            Header = L.T("Název"), Binding = new Binding(nameof(PartRowViewModel.Name)), IsReadOnly = true,
             Width = new DataGridLength(1, DataGridLengthUnitType.Star), MinWidth = 140,
             // výchozí text sloupce je srovnaný vlevo; názvy i zakázky jsou vystředěné
             ElementStyle = CenteredText
         });
         _partsGrid.Columns.Add(new DataGridTextColumn
         {
-            Header = L.T("Zakázka"), Binding = new Binding(nameof(PartViewModel.Order))
+            Header = L.T("Zakázka"), Binding = new Binding(nameof(PartRowViewModel.Order))
             { UpdateSourceTrigger = UpdateSourceTrigger.LostFocus }, Width = 120, MinWidth = 100,
             ElementStyle = CenteredText
         });
@@ -84,22 +79,22 @@ public sealed partial class MainWindow : Window, IUiServices
         foreach (var c in PartOptionColumns(L.T("Počet kusů")))             // sdílený rozpis sloupců
             _partsGrid.Columns.Add(c);
         _partsGrid.Columns.Add(TemplateColumn(L.T("Priorita"), 124,
-            PriorityTemplate(nameof(PartViewModel.PriorityIndex), L.T("Vysoká = díl se skládá dříve a na první plechy (např. naléhavá zakázka); nízká = až nakonec."))));
+            PriorityTemplate(nameof(PartRowViewModel.PriorityIndex), L.T("Vysoká = díl se skládá dříve a na první plechy (např. naléhavá zakázka); nízká = až nakonec."))));
         _partsGrid.Columns.Add(new DataGridTextColumn
         {
-            Header = L.T("Materiál"), Binding = new Binding(nameof(PartViewModel.MaterialText)), IsReadOnly = true,
+            Header = L.T("Materiál"), Binding = new Binding(nameof(PartRowViewModel.MaterialText)), IsReadOnly = true,
             Width = 120, MinWidth = 100, ElementStyle = CenteredText
         });
         _partsGrid.Columns.Add(new DataGridTextColumn
         {
-            Header = L.T("Rozměr"), Binding = new Binding(nameof(PartViewModel.SizeText)), IsReadOnly = true,
+            Header = L.T("Rozměr"), Binding = new Binding(nameof(PartRowViewModel.SizeText)), IsReadOnly = true,
             Width = 130, MinWidth = 110, ElementStyle = CenteredText
         });
-        _partsGrid.Columns.Add(CheckColumn(L.T("Nestovat"), nameof(PartViewModel.IsVisible),
+        _partsGrid.Columns.Add(CheckColumn(L.T("Nestovat"), nameof(PartRowViewModel.IsVisible),
             L.T("Zahrnout díl do nestingu"), 80));
         _partsGrid.Columns.Add(new DataGridTextColumn
         {
-            Header = L.T("Stav"), Binding = new Binding(nameof(PartViewModel.IssueMark)), IsReadOnly = true,
+            Header = L.T("Stav"), Binding = new Binding(nameof(PartRowViewModel.IssueMark)), IsReadOnly = true,
             Width = 90, MinWidth = 90, ElementStyle = CenteredText
         });
         _partsGrid.PreviewKeyDown += (_, e) =>
@@ -134,6 +129,12 @@ public sealed partial class MainWindow : Window, IUiServices
         partMenu.Items.Add(Ui.Item(L.T("Zobrazit ve 3D…"), _vm.ShowPartIn3DCommand));
         partMenu.Items.Add(Ui.Item(L.T("Exportovat díl do DXF…"), _vm.ExportPartDxfCommand));
         partMenu.Items.Add(Ui.Item(L.T("Vyplnit tímto dílem volné místo plechů…"), _vm.FillWithPartsCommand));
+        // Hodnoty dílu ve vlastnostech se přenesou na zaškrtnuté díly.
+        var checkedIds = () => _vm.Parts.Where(p => p.IsChecked).Select(p => p.Id).ToList();
+        partMenu.Items.Add(Ui.Also(new MenuItem { Header = L.T("Otáčení a zrcadlení tohoto dílu zaškrtnutým dílům") },
+            m => m.Click += (_, _) => ExecuteForParts(_vm.ApplyOrientationToPartsCommand, checkedIds())));
+        partMenu.Items.Add(Ui.Also(new MenuItem { Header = L.T("Počet kusů tohoto dílu zaškrtnutým dílům") },
+            m => m.Click += (_, _) => ExecuteForParts(_vm.ApplyQuantityToPartsCommand, checkedIds())));
         _partsGrid.ContextMenu = partMenu;
 
         var empty = new Border
@@ -165,7 +166,7 @@ public sealed partial class MainWindow : Window, IUiServices
         AddSplitter(g, 1);
 
         // --- pravý sloupec: rychlý náhled, vlastnosti a problémy importu ---
-        var preview = CreatePartPreview(interactive: true, placeholder: L.T("Vyberte díl v seznamu."));
+        var preview = CreatePartPreview(showDimensions: true, emptyText: L.T("Vyberte díl v seznamu."));
         Ui.Bind(preview, PartPreview.AngleProperty, nameof(MainViewModel.PreviewAngle));
         // The preview starts at 170 high; with MinHeight 0 it can be made smaller without a lower
         // limit.
@@ -223,7 +224,7 @@ public sealed partial class MainWindow : Window, IUiServices
         var fp = Ui.FormGrid(130);
         Ui.AddRow(fp, L.T("Název:"), Ui.Field(nameof(MainViewModel.PropName)));
         Ui.AddRow(fp, L.T("Počet kusů:"), Stepper(nameof(MainViewModel.PropQuantity), _vm.PropQuantityDownCommand, _vm.PropQuantityUpCommand,
-            L.T("Počet kusů (0 = díl se nenestuje). Šipky ↑ ↓ přidají / uberou kus."), max: 60));
+            L.T("Počet kusů (0 = díl se nenestuje). Šipky ↑ ↓ přidají / uberou kus."), width: 60));
         var prioCombo = new ComboBox { ItemsSource = PartOptions.PriorityChoices, Margin = new Thickness(0, 2, 0, 2), ToolTip = L.T("Vysoká = díl se skládá dříve a na první plechy; nízká = až nakonec.") };
         // Priority, rotation and color are bound by index, so the order of the choice lists has to
         // match the indexes the view model expects.
@@ -234,7 +235,7 @@ public sealed partial class MainWindow : Window, IUiServices
         Ui.AddRow(fp, L.T("Otáčení:"), rotCombo);
         // vlastní úhly – krok (např. 7.5) nebo konkrétní úhly oddělené středníkem (např. 0; 90; 180; 270);
         // viditelné jen když je zvoleno „Vlastní…“
-        var custom = Ui.Field(nameof(MainViewModel.PropRotationCustom), placeholder: L.T("Krok ve stupních (např. 7,5), nebo úhly oddělené středníkem (např. 0; 90; 180; 270). Enter = potvrdit."));
+        var custom = Ui.Field(nameof(MainViewModel.PropRotationCustom), tooltip: L.T("Krok ve stupních (např. 7,5), nebo úhly oddělené středníkem (např. 0; 90; 180; 270). Enter = potvrdit."));
         // The left margin of 130 matches the form's label column width, so the custom-angle field
         // lines up under the other input fields.
         var customPanel = new DockPanel { Margin = new Thickness(130, 0, 0, 0) };
@@ -251,7 +252,7 @@ public sealed partial class MainWindow : Window, IUiServices
         Ui.AddRow(fp, L.T("Materiál:"), Ui.Field(nameof(MainViewModel.PropMaterial)));
         // Thickness steps by 0.5 within 0–1000; per the tooltip, an empty value means any
         // thickness.
-        Ui.AddRow(fp, L.T("Tloušťka:"), Ui.Spin(nameof(MainViewModel.PropThickness), increment: 0.5, min: 0, max: 1000, width: 80,
+        Ui.AddRow(fp, L.T("Tloušťka:"), Ui.Spin(nameof(MainViewModel.PropThickness), step: 0.5, min: 0, max: 1000, boxWidth: 80,
             tooltip: L.T("Tloušťka materiálu dílu v mm (prázdné = libovolná)")));
         var colorCombo = new ComboBox { ItemsSource = MainViewModel.ColorChoices, Margin = new Thickness(0, 2, 0, 2),
             ItemTemplate = ColorChoiceTemplate() };

@@ -43,4 +43,19 @@ public class SketchEditorTests
         Assert.Equal(40, part.Geometry.HeightMm, 3);
         Assert.Equal(4800, part.Geometry.AreaMm2, 1);
     }
+
+    private static SketchLine[] Polygon(params Point2D[] p) =>
+        Enumerable.Range(0, p.Length).Select(i => new SketchLine(p[i], p[(i + 1) % p.Length])).ToArray();
+
+    [Fact]
+    public void MeasureSelection_ReportsAreaAndCutLengthOfTheOutline()
+    {
+        var editor = new SketchEditor(Sketch.Empty.AddRange(Polygon(new(0, 0), new(100, 0), new(100, 50), new(0, 50))));
+
+        var text = editor.MeasureSelection();
+
+        // 5000 mm² = 50 cm², perimeter 300 mm.
+        Assert.Contains("Plocha 50 cm²", text);
+        Assert.Contains("(délka řezu) 300 mm", text);
+    }
 }
