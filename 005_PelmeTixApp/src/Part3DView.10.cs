@@ -162,7 +162,7 @@ namespace PelmeTix.App
 
         /// <summary>The sketch endpoint or centre whose screen-projected position is nearest
         /// the cursor within <paramref name="pixels"/> (the same pick tolerance at any zoom).</summary>
-        private Point2D? VertexNearScreen(WPoint at, double pixels, Func<Point2D, bool> filter = null)
+        private Point2D? VertexNearScreen(WPoint at, double pixels = 12, Func<Point2D, bool> filter = null)
         {
             if (_editor == null) return null;
             Point2D? best = null;
@@ -200,7 +200,7 @@ namespace PelmeTix.App
 
             bool snapped = false;
             Point2D pos = default;
-            if (_editor.Tool is SketchTool.Polyline or SketchTool.Rectangle)
+            if (_editor.Tool is SketchTool.Fillet or SketchTool.Chamfer)
             {
                 if (FindCornerNear(at) is { } corner)
                 { if (corner.Item1 != _active) ActivateLayer(corner.Item1); pos = corner.Item2; snapped = true; }
@@ -385,12 +385,12 @@ namespace PelmeTix.App
             }
 
             // The corner pill appears only when the click actually produced a new sketch. A
-            // polyline or rectangle click that changed nothing reports the editor's last error in
+            // fillet or chamfer click that changed nothing reports the editor's last error in
             // red.
-            if ((_editor.Tool is SketchTool.Polyline or SketchTool.Rectangle)
+            if ((_editor.Tool is SketchTool.Fillet or SketchTool.Chamfer)
                 && !ReferenceEquals(before, _editor.Sketch))
-                ShowCornerPill(pos, pixels, at, _editor.Tool == SketchTool.Rectangle, before);
-            else if ((_editor.Tool is SketchTool.Polyline or SketchTool.Rectangle)
+                ShowCornerPill(pos, pixels, at, _editor.Tool == SketchTool.Chamfer, before);
+            else if ((_editor.Tool is SketchTool.Fillet or SketchTool.Chamfer)
                      && _editor.LastError is { } explain)
             { _status.Text = explain; _status.Foreground = new SolidColorBrush(Color.FromRgb(0xC0, 0x2B, 0x2B)); }
         }

@@ -26,16 +26,16 @@ public sealed partial class Part3DView : UserControl
         if (_hasPart && _plateRing is not null && HandBendSimulation.FindLines(_geometry!).Count == 0)
         {
             double hz = Thickness / 2, r = hw * 0.6;
-            Outline(_plateRing, +hz + r, hw, mesh);
-            Outline(_plateRing, -hz - r, hw, mesh);
+            AddRingRibbon(mesh, _plateRing, +hz + r, hw);
+            AddRingRibbon(mesh, _plateRing, -hz - r, hw);
         }
         for (int i = 1; i <= _solids.Count; i++)
         {
             var s = _solids[i - 1];
             if (s.Hidden || s.Cut || !s.HasProfile) continue;
             // Layer rings are pushed just below the base and above the top for the same reason.
-            Outline(s.BaseRing, s.Z0 - hw * 0.6, hw, mesh);
-            Outline(s.TopRing, s.Z0 + s.Height + hw * 0.6, hw, mesh);
+            AddRingRibbon(mesh, s.BaseRing, s.Z0 - hw * 0.6, hw);
+            AddRingRibbon(mesh, s.TopRing, s.Z0 + s.Height + hw * 0.6, hw);
         }
         // An empty mesh leaves no content rather than an empty model.
         _edgeVisual.Content = mesh.Positions.Count == 0 ? null : Unlit(mesh, Color.FromRgb(32, 36, 48));
@@ -105,7 +105,7 @@ public sealed partial class Part3DView : UserControl
         for (int i = 0; i < tri.Count; i++)
             foreach (var p in new[] { tri[i].A, tri[i].B, tri[i].C })
             {
-                var k = VKey(p);
+                var k = VertexKey(p);
                 if (!adj.TryGetValue(k, out var l)) adj[k] = l = new(6);
                 // A triangle is listed once per vertex key. The last-entry check skips a repeat
                 // only when two corners of the same triangle quantize to the same key.
@@ -161,7 +161,7 @@ public sealed partial class Part3DView : UserControl
                 // Only neighbours whose face normal is within creaseDeg of this face contribute,
                 // so normals are not blended across sharp edges. The unnormalized cross product
                 // weights each neighbour by twice its area.
-                foreach (int o in adj[VKey(p)])
+                foreach (int o in adj[VertexKey(p)])
                     if (System.Numerics.Vector3.Dot(tri[o].Face, t.Face) >= cos) s += tri[o].AreaN;   // plocha = vaha
                 // If the weighted sum cancels to near zero, the face's own normal is used instead
                 // of normalizing a zero vector.
@@ -278,7 +278,7 @@ public sealed partial class Part3DView : UserControl
 
         List<Point2D> Samples(PelmeTix.Dxf.Sketching.SketchEntity e, Point2D from)
         {
-            var (s, t) = EntityEnds(e);
+            var (s, t) = Endpoints(e);
             // Samples omit the starting point, since the caller already holds it. Lines get
             // roughly one sample per unit of length, between 1 and 400.
             bool forward = (s - from).Length <= (t - from).Length;
@@ -308,7 +308,7 @@ public sealed partial class Part3DView : UserControl
                     ? (l.A - pt).Length < 0.001 || (l.B - pt).Length < 0.001
                     : (((PelmeTix.Dxf.Sketching.SketchArc)e).Start - pt).Length < 0.001 || (((PelmeTix.Dxf.Sketching.SketchArc)e).End - pt).Length < 0.001))
                 continue;
-            var hit = entities.OfType<PelmeTix.Dxf.Sketching.SketchLine>().FirstOrDefault(l => OnSegment(l, pt, 0.05));
+            var hit = entities.OfType<PelmeTix.Dxf.Sketching.SketchLine>().FirstOrDefault(l => DistanceToLine(l, pt) < 0.05);
             if (hit is null) continue;
             entities.Remove(hit);
             entities.Add(new PelmeTix.Dxf.Sketching.SketchLine(hit.A, pt) { Layer = hit.Layer });
@@ -317,18 +317,18 @@ public sealed partial class Part3DView : UserControl
 
         var graph = new Dictionary<(long, long), List<PelmeTix.Dxf.Sketching.SketchEntity>>();
         foreach (var ent in entities)
-            foreach (var k in new[] { EntityEnds(ent).Item1, EntityEnds(ent).Item2 })
+            foreach (var k in new[] { Endpoints(ent).Item1, Endpoints(ent).Item2 })
             {
-                if (!graph.TryGetValue(PointKey(k), out var list)) graph[PointKey(k)] = list = new();
+                if (!graph.TryGetValue(SnapKey(k), out var list)) graph[SnapKey(k)] = list = new();
                 list.Add(ent);
             }
         // With no entity ending at p or q after splitting, no path can connect them and null is
         // returned.
-        if (!graph.ContainsKey(PointKey(p)) || !graph.ContainsKey(PointKey(q)))
+        if (!graph.ContainsKey(SnapKey(p)) || !graph.ContainsKey(SnapKey(q)))
             return null;
 
         var paths = new List<List<Point2D>>();
-        foreach (var first in graph[PointKey(p)])
+        foreach (var first in graph[SnapKey(p)])
         {
             var path = new List<Point2D> { p };
             var at = p;
@@ -341,14 +341,14 @@ public sealed partial class Part3DView : UserControl
             for (int step = 0; step < entities.Count + 2; step++)
             {
                 used.Add(cur.Id);
-                var (u, v) = EntityEnds(cur);
+                var (u, v) = Endpoints(cur);
                 // The next point is the entity's end farther from the current point; Samples
                 // orders points the same way, so the path stays continuous.
                 var next = (u - at).Length <= (v - at).Length ? v : u;
                 path.AddRange(Samples(cur, at));
                 at = next;
-                if (PointKey(at) == PointKey(q)) { reached = true; break; }
-                var rest = graph.GetValueOrDefault(PointKey(at))?.Where(x => !used.Contains(x.Id)).ToList();
+                if (SnapKey(at) == SnapKey(q)) { reached = true; break; }
+                var rest = graph.GetValueOrDefault(SnapKey(at))?.Where(x => !used.Contains(x.Id)).ToList();
                 if (rest is null || rest.Count != 1) break;
                 cur = rest[0];
             }

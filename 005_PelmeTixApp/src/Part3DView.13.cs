@@ -31,7 +31,7 @@ public sealed partial class Part3DView : UserControl
         // moved origin still lets the same line be matched afterwards.
         var chosen = new List<(Point2D A, Point2D B, int Dir, string Deg, string R, string Order)>();
         for (int i = 0; i < _settings.Count && i < _lines.Count; i++)
-            chosen.Add((_lines[i].From + _linesOrigin, _lines[i].To + _linesOrigin, _settings[i].Dir.SelectedIndex, _settings[i].Deg.Text,
+            chosen.Add((_lines[i].From + _linesOrigin, _lines[i].To + _linesOrigin, _settings[i].Dir.SelectedIndex, _settings[i].Angle.Text,
                 i < _bendR.Count ? _bendR[i].Text : "", i < _bendOrder.Count ? _bendOrder[i].Text : ""));
         // The old lines and origin must be read into the snapshot above before they are replaced
         // here.
@@ -126,7 +126,7 @@ public sealed partial class Part3DView : UserControl
             {
                 Point2D a0 = ln.From + _origin, b0 = ln.To + _origin;
                 int match = chosen.FindIndex(o =>
-                    (SamePoint(o.A, a0) && SamePoint(o.B, b0)) || (SamePoint(o.A, b0) && SamePoint(o.B, a0)));
+                    (Near(o.A, a0) && Near(o.B, b0)) || (Near(o.A, b0) && Near(o.B, a0)));
                 if (match >= 0)
                 {
                     dir.SelectedIndex = chosen[match].Dir;
@@ -206,7 +206,7 @@ public sealed partial class Part3DView : UserControl
         bool up = _settings[i].Dir.SelectedIndex == 0;
         // Accepts a decimal comma and the typographic minus that the tooltip shows, and parses
         // with the invariant culture.
-        if (double.TryParse(_settings[i].Deg.Text.Replace(',', '.').Replace('−', '-'), NumberStyles.Float, CultureInfo.InvariantCulture, out double d) && d < 0)
+        if (double.TryParse(_settings[i].Angle.Text.Replace(',', '.').Replace('−', '-'), NumberStyles.Float, CultureInfo.InvariantCulture, out double d) && d < 0)
             up = !up;
         return up;
     }
@@ -281,18 +281,19 @@ public sealed partial class Part3DView : UserControl
         double len = d.Length;
         Point2D u = new(d.X / len, d.Y / len);
         Point2D n = new(-leg.Item1.X, -leg.Item1.Y); // opačně než normála ramene
+        var span = new BendLineSpan { bl = bl, n = n, u = u, len = len };
         var pts = _geometry.Outer.Flatten(0.1, true).Select(pt => new Point2D(pt.X, pt.Y)).ToList();
         double outer = double.MaxValue;
         int far = -1;
         for (int i = 0; i < pts.Count; i++)
         {
             Point2D a = pts[i], b = pts[(i + 1) % pts.Count];
-            if (!BendsFlat(a, b) || !OnBendLine(a, b))
+            if (!span.IsParallel(a, b) || !span.Overlaps(a, b))
                 continue;
             // Only outline edges and other bend lines that run parallel and sit across from this
             // line count; the nearest one more than 0.05 mm away wins, and a bend line beats an
             // edge only if it is nearer.
-            double proj = Proj(a);
+            double proj = span.Across(a);
             if (proj > 0.05 && proj < outer)
             {
                 outer = proj;
@@ -301,9 +302,9 @@ public sealed partial class Part3DView : UserControl
         }
         for (int k = 0; k < _lines.Count; k++)
         {
-            if (k == line || !BendsFlat(_lines[k].From, _lines[k].To) || !OnBendLine(_lines[k].From, _lines[k].To))
+            if (k == line || !span.IsParallel(_lines[k].From, _lines[k].To) || !span.Overlaps(_lines[k].From, _lines[k].To))
                 continue;
-            double proj = Proj(_lines[k].From);
+            double proj = span.Across(_lines[k].From);
             if (proj > 0.05 && proj < outer)
             {
                 outer = proj;
@@ -311,7 +312,7 @@ public sealed partial class Part3DView : UserControl
             }
         }
         if (outer == double.MaxValue)
-            outer = pts.Max(Proj); // žádná hrana ani ohyb: celé rozpětí dílu
+            outer = pts.Max(span.Across); // žádná hrana ani ohyb: celé rozpětí dílu
         // Inner is the flat distance. Outer adds each bend's extra on both ends, for example inner
         // 50 plus 1.5 and 1.5 gives an outer of 53.
         return outer <= 0 ? null : (n, outer, outer + BendExtra(line) + (far >= 0 ? BendExtra(far) : 0), far);

@@ -370,7 +370,7 @@ public sealed partial class Part3DView : UserControl
             {
                 case SketchLine line:
                     {
-                        List<double> ts = xs.Select(x => line.ParameterAt(x))
+                        List<double> ts = xs.Select(new EntityParam { line = line }.LineParam)
                             .Where(t => t > 1e-6 && t < 1 - 1e-6).OrderBy(t => t).ToList();
                         List<Point2D> pts = new() { line.A };
                         foreach (double t in ts)
@@ -396,7 +396,7 @@ public sealed partial class Part3DView : UserControl
                     }
                 case SketchArc arc:
                     {
-                        List<double> ts = xs.Select(x => arc.ParameterOf(x)).Where(t => t > 1e-6 && t < arc.SweepAngle - 1e-6).OrderBy(t => t).ToList();
+                        List<double> ts = xs.Select(new EntityParam { arc = arc }.ArcParam).Where(t => t > 1e-6 && t < arc.SweepAngle - 1e-6).OrderBy(t => t).ToList();
                         List<double> an = new() { 0 };
                         an.AddRange(ts);
                         an.Add(arc.SweepAngle);
@@ -422,7 +422,7 @@ public sealed partial class Part3DView : UserControl
                         // Arcs run between consecutive crossing angles. The last arc wraps to the
                         // first crossing plus 2π, so two crossings give two arcs that cover the
                         // whole circle.
-                        List<double> th = xs.Select(x => circle.ParameterOf(x)).OrderBy(t => t).ToList();
+                        List<double> th = xs.Select(new EntityParam { circle = circle }.CircleParam).OrderBy(t => t).ToList();
                         for (int i = 0; i < th.Count; i++)
                         {
                             double s = th[i], e2 = i + 1 < th.Count ? th[i + 1] : th[0] + 2 * Math.PI;

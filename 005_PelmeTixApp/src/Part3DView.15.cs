@@ -335,13 +335,14 @@ public sealed partial class Part3DView : UserControl
             // thickness, at least 1, and at most half the leg. For radius 2, thickness 1 and leg
             // 40, it is min(20, 5) = 5.
             var clear = Math.Min(leg.Item2 * 0.5, Math.Max(1.0, BendRadiusOf(i) * 2 + Thickness));
+            var label = new BendLegLabel { leg = leg, nn = leg.Item1, li = i, owner = this };
 
             // Points sampled along the leg and just across the bend give the screen-independent
             // directions "along" and "side" after mapping to 3D.
-            if (_mapPoint(LegPoint(leg, leg.Item2)) is not { } tip
-                || _mapPoint(LegPoint(leg, Math.Min(leg.Item2 * 0.9, clear + 1))) is not { } inner
-                || _mapPoint(LegPoint(leg, -Math.Max(5.0, clear + 5))) is not { } across
-                || _mapPoint(LegPoint(leg, -clear - 1)) is not { } acrossInner) continue;
+            if (_mapPoint(label.OffsetPoint(leg.Item2)) is not { } tip
+                || _mapPoint(label.OffsetPoint(Math.Min(leg.Item2 * 0.9, clear + 1))) is not { } inner
+                || _mapPoint(label.OffsetPoint(-Math.Max(5.0, clear + 5))) is not { } across
+                || _mapPoint(label.OffsetPoint(-clear - 1)) is not { } acrossInner) continue;
 
             var along = tip - inner;
             if (along.LengthSquared() < 1e-9) continue;
@@ -424,10 +425,10 @@ public sealed partial class Part3DView : UserControl
             };
             Canvas.SetLeft(tag, (pDimStart.X + pDimEnd.X) / 2 - 18);
             Canvas.SetTop(tag, (pDimStart.Y + pDimEnd.Y) / 2 - 10);
-            // The index and leg are captured per iteration so that the edit handler targets this
-            // bend.
-            var index = i;
-            tag.MouseDown += (_, e) => OnBendLegLabelMouseDown(e, tag, index, text, leg);
+            // The label keeps this bend's index and leg, so the edit handler targets this bend.
+            label.text = text;
+            label.tag = tag;
+            tag.MouseDown += label.OnMouseDown;
             _labels.Children.Add(tag);
         }
     }

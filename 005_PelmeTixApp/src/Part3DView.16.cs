@@ -57,7 +57,7 @@ public sealed partial class Part3DView : UserControl
                         // Arrowheads are at most 8 px long but never longer than a third of the
                         // line, so both heads fit on short dimensions.
                         var tip2 = from + dir * Math.Min(8, len / 3);
-                        var head = new Polygon { Fill = blue, IsHitTestVisible = false };
+                        var head = new System.Windows.Shapes.Polygon { Fill = blue, IsHitTestVisible = false };
                         head.Points.Add(from);
                         head.Points.Add(tip2 + perp * 3);
                         head.Points.Add(tip2 - perp * 3);
@@ -108,7 +108,7 @@ public sealed partial class Part3DView : UserControl
                         box.SelectAll();
                         bool committed = false;
                         SketchEditor undoEditor = _editor;
-                        int? initialRevision = undoEditor.Revision;
+                        Sketch initialSketch = undoEditor.Sketch;
                         void Restore()
                         {
                             label.Child = new TextBlock
@@ -125,11 +125,10 @@ public sealed partial class Part3DView : UserControl
                                 return;
                             committed = true;
 
-                            // A commit applies only if the sketch revision is still the one seen
-                            // when the box opened; any edit in between makes the typed value
-                            // stale, so nothing is applied and the label is left as is.
-                            bool finished = initialRevision is int expected
-                                && undoEditor.Revision == expected;
+                            // A commit applies only if the sketch is still the one seen when the
+                            // box opened; any edit in between makes the typed value stale, so
+                            // nothing is applied and the label is left as is.
+                            bool finished = ReferenceEquals(undoEditor.Sketch, initialSketch);
                             bool numeric = double.TryParse(
                                 box.Text,
                                 NumberStyles.Float,
@@ -144,11 +143,9 @@ public sealed partial class Part3DView : UserControl
                         }
                         bool Undo()
                         {
-                            // Undo succeeds only after a commit that actually moved the sketch
-                            // revision; it reopens the widget for another commit and restores the
-                            // label.
-                            if (!committed || initialRevision is not int expected
-                                || undoEditor.Revision == expected)
+                            // Undo succeeds only after a commit that actually changed the sketch;
+                            // it reopens the widget for another commit and restores the label.
+                            if (!committed || ReferenceEquals(undoEditor.Sketch, initialSketch))
                                 return false;
                             committed = false;
                             Restore();
@@ -166,7 +163,7 @@ public sealed partial class Part3DView : UserControl
                         }
                         // Any sketch change while the box is open cancels the edit; the handler is
                         // detached on LostFocus so it fires for at most one edit session.
-                        EventHandler onSketchChange = (_, _) => Cancel();
+                        Action onSketchChange = Cancel;
                         undoEditor.Changed += onSketchChange;
                         box.KeyDown += (_, k) =>
                         {

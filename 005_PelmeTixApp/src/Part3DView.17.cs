@@ -54,7 +54,7 @@ public sealed partial class Part3DView : UserControl
         if (!_hasPart)
         {
             _bendModel = null; _mapPoint = null; _rayToFlat = null;
-            ShowModel(null, keepView: false);
+            ShowModel(null, resetView: true);
             DrawPlan();
             UpdateLabels();
             _status.Text = ((IEnumerable<SolidLayer>)_solids).Any(l => l.HasProfile || l.Sketch.Entities.Count > 0) ? ""
@@ -68,7 +68,7 @@ public sealed partial class Part3DView : UserControl
         // compared with the one saved after the last normal pass. A difference means the
         // parameters changed since the outer legs were recorded.
         string stamp = string.Join('|', Thickness, Radius, KFactor,
-            string.Join(';', _settings.Select(x => x.Text.Text)), string.Join(';', _bendR.Select(x => x.Text)));
+            string.Join(';', _settings.Select(x => x.Angle.Text)), string.Join(';', _bendR.Select(x => x.Text)));
         // Nová síla / jiný ohyb: rozvin se přepočítá pro novou sílu a ohyby se posunou tak,
         // aby vnější rozměry zůstaly stejné.
         if (!_legAdjusting && _keepOuter.IsChecked == true && _unfold.IsChecked != true
@@ -82,7 +82,7 @@ public sealed partial class Part3DView : UserControl
             _legAdjusting = true;
             // Angles are refreshed before repositioning the legs. A bend whose angle text does not
             // parse counts as 90°, the same default used below.
-            _bendAngles = _settings.Select(x => { double a; return double.TryParse(x.Text.Text.Replace(',', '.').Replace('−', '-'), NumberStyles.Float, CultureInfo.InvariantCulture, out a) ? a : 90d; }).ToList();
+            _bendAngles = _settings.Select(x => { double a; return double.TryParse(x.Angle.Text.Replace(',', '.').Replace('−', '-'), NumberStyles.Float, CultureInfo.InvariantCulture, out a) ? a : 90d; }).ToList();
             try
             {
                 // A recorded leg of 0 or less means the bend gave no leg value, so that line is
@@ -101,7 +101,7 @@ public sealed partial class Part3DView : UserControl
         var settings = new List<HandBendSetting>();
         for (int i = 0; i < _settings.Count; i++)
         {
-            double a = double.TryParse(_settings[i].Text.Text.Replace(',', '.').Replace('−', '-'), NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : 90;
+            double a = double.TryParse(_settings[i].Angle.Text.Replace(',', '.').Replace('−', '-'), NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : 90;
             // Zadané pořadí ohybu (0 = bez pořadí).
             int order = i < _bendOrder.Count && int.TryParse(_bendOrder[i].Text.Trim(), out var ord) && ord > 0 ? ord : 0;
             bool up = _settings[i].Dir.SelectedIndex == 0;
@@ -116,7 +116,7 @@ public sealed partial class Part3DView : UserControl
         // Unlike the settings, these angles ignore the unfold switch and keep the magnitude the
         // user typed, capped at 180.
         _bendAngles = settings.Select((x, i) => Math.Min(180d, Math.Abs(
-            double.TryParse(_settings[i].Text.Text.Replace(',', '.').Replace('−', '-'), NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : 90))).ToList();
+            double.TryParse(_settings[i].Angle.Text.Replace(',', '.').Replace('−', '-'), NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : 90))).ToList();
         HandBendResult result;
         // Only these two exception types are turned into a status message. On them the method
         // returns early and keeps the previous model and plan.
@@ -134,7 +134,7 @@ public sealed partial class Part3DView : UserControl
         }
         // A box the user is typing in is not overwritten.
         for (int i = 0; i < _legBoxes.Count; i++)
-            if (!_legBoxes[i].IsKeyboardFocusWithin && BendLeg(i) is { } lg) _legBoxes[i].Text = lg.Leg.ToString("0.##", CultureInfo.CurrentCulture);
+            if (!_legBoxes[i].IsKeyboardFocusWithin && BendLeg(i) is { } lg) _legBoxes[i].Text = lg.Outer.ToString("0.##", CultureInfo.CurrentCulture);
         foreach (var (box, stroke, whole) in _baseBoxes)
         {
             if (box.IsKeyboardFocusWithin) continue;
@@ -145,13 +145,13 @@ public sealed partial class Part3DView : UserControl
         // pass or an adjustment pass would otherwise replace them with values that the keep-outer
         // step must not restore.
         if (!_legAdjusting && _unfold.IsChecked != true)
-            _legOuter = Enumerable.Range(0, _lines.Count).Select(i => BendLeg(i) is { } ll ? ll.Leg : 0d).ToList();
+            _legOuter = Enumerable.Range(0, _lines.Count).Select(i => BendLeg(i) is { } ll ? ll.Outer : 0d).ToList();
         if (!_legAdjusting && _unfold.IsChecked != true)
             _legParams = string.Join('|', Thickness, Radius, KFactor,
-                string.Join(';', _settings.Select(x => x.Text.Text)), string.Join(';', _bendR.Select(x => x.Text)));
+                string.Join(';', _settings.Select(x => x.Angle.Text)), string.Join(';', _bendR.Select(x => x.Text)));
         bool firstModel = _bendModel == null;
         _bendModel = result.Model;
-        UpdateGrid(keepBounds: false);
+        UpdateGrid(force: true);
         RebuildEdges();
         _mapPoint = result.MapPoint;
         _rayToFlat = result.RayToFlat;
@@ -171,8 +171,8 @@ public sealed partial class Part3DView : UserControl
             string who = L.T("ohyb {0}", BendNo(issue.BendIndex));
             msgs.Add(issue.Kind switch
             {
-                HandBendIssueKind.Collision => L.T("Srážka: ohnuté části plechu se dostanou do sebe ({0}, asi při {1} % ohybu, u bodu {2} × {3} mm).", who, issue.ProgressPercent.ToString("0", CultureInfo.CurrentCulture), issue.Where.X.ToString("0", CultureInfo.CurrentCulture), issue.Where.Y.ToString("0", CultureInfo.CurrentCulture)),
-                HandBendIssueKind.WallCorner => L.T("Roh bez odlehčení: část u bodu {0} × {1} mm leží mezi dvěma ohyby a nejde ohnout oběma najednou – vyřízněte roh.", issue.Where.X.ToString("0", CultureInfo.CurrentCulture), issue.Where.Y.ToString("0", CultureInfo.CurrentCulture)),
+                HandBendIssueKind.Overlap => L.T("Srážka: ohnuté části plechu se dostanou do sebe ({0}, asi při {1} % ohybu, u bodu {2} × {3} mm).", who, issue.ProgressPercent.ToString("0", CultureInfo.CurrentCulture), issue.Where.X.ToString("0", CultureInfo.CurrentCulture), issue.Where.Y.ToString("0", CultureInfo.CurrentCulture)),
+                HandBendIssueKind.ClosedLoop => L.T("Roh bez odlehčení: část u bodu {0} × {1} mm leží mezi dvěma ohyby a nejde ohnout oběma najednou – vyřízněte roh.", issue.Where.X.ToString("0", CultureInfo.CurrentCulture), issue.Where.Y.ToString("0", CultureInfo.CurrentCulture)),
                 _ => L.T("Čárkovaná čára ({0}) díl nerozdělí – musí vést z hrany na hranu.", who),
             });
         }
@@ -228,8 +228,8 @@ public sealed partial class Part3DView : UserControl
 
         void Poly(Contour c, Brush stroke, Brush back)
         {
-            var poly = new Polygon { Stroke = stroke, StrokeThickness = 1.2, Fill = back };
-            foreach (var p in c.Points) poly.Points.Add(ToPlan(p.X, p.Y));
+            var poly = new System.Windows.Shapes.Polygon { Stroke = stroke, StrokeThickness = 1.2, Fill = back };
+            foreach (var p in c.Flatten(Math.Max(0.05, Math.Max(w, h) / 400), true)) poly.Points.Add(ToPlan(p.X, p.Y));
             _plan.Children.Add(poly);
         }
         Poly(_geometry.Outer, grey, new SolidColorBrush(Color.FromArgb(28, 128, 160, 220)));
@@ -358,7 +358,7 @@ public sealed partial class Part3DView : UserControl
         // to hold.
         var perp = new System.Windows.Vector(-dir.Y, dir.X);
         var back = tip + dir * 9;
-        var arrow = new Polygon { Fill = DimBrush, IsHitTestVisible = false };
+        var arrow = new System.Windows.Shapes.Polygon { Fill = DimBrush, IsHitTestVisible = false };
         arrow.Points.Add(tip);
         arrow.Points.Add(back + perp * 2.6);
         arrow.Points.Add(back - perp * 2.6);

@@ -294,16 +294,20 @@ public sealed partial class Part3DView : UserControl
                 && !_solids[i].Sketch.Entities.Any(e => (e is SketchLine or SketchArc) && e.Layer != SketchLayer.Construction))
                 single = true;
             bool stretch = Stretchable(l);
-            // idx copies the loop variable for the lambdas below.
-            int idx = i;
+            // The body's extent, kept for the edits of its length and width.
+            var dims = new LayerDims
+            {
+                minX = minX, maxX = maxX, minY = minY, maxY = maxY, li = i, l = l, z1 = top,
+                lookup = new LayerLookup { owner = this, ground = ground },
+            };
             // The keys round to two decimals, so bodies with the same X or Y extent share one
             // dimension instead of drawing it over and over.
             if (!single && sketched.Add($"x{minX:0.##}|{maxX:0.##}"))
                 DrawDimLine(V(minX, yv, bottom), V(maxX, yv, bottom), V(minX, yv + syv * scale, bottom), V(maxX, yv + syv * scale, bottom),
-                    F(maxX - minX), stretch ? tipD : tip, stretch ? b => EditDatumDim(idx, 0, b) : null);
+                    F(maxX - minX), stretch ? tipD : tip, stretch ? dims.EditWidth : null);
             if (!single && sketched.Add($"y{minY:0.##}|{maxY:0.##}"))
                 DrawDimLine(V(xv, minY, bottom), V(xv, maxY, bottom), V(xv + sxv * scale, minY, bottom), V(xv + sxv * scale, maxY, bottom),
-                    F(maxY - minY), stretch ? tipD : tip, stretch ? b => EditDatumDim(idx, 1, b) : null);
+                    F(maxY - minY), stretch ? tipD : tip, stretch ? dims.EditDepth : null);
 
             // Height above ground, once per distinct value: several bodies of the
             // same height draw one bracket.
@@ -367,11 +371,10 @@ public sealed partial class Part3DView : UserControl
                 if (!sketched.Add($"e{i}|{cut.Radius:0.##}|{cut.Chamfer}")) continue;
                 // A radius already labelled on this body is not repeated.
                 if (!cut.Chamfer && !_drawnRadii.Add($"r{cut.Radius:0.##}|{i}")) continue;
-                // The loop variables are copied so each edit lambda holds its own cut and layer.
-                var cut0 = cut;
-                var layer0 = l;
+                // Each edit holds its own cut and layer.
+                var cutDims = new EdgeCutDims { cut0 = cut, layer0 = l, dims = dims };
                 DrawLeader(at, away, cut.Chamfer ? F(cut.Radius) + " × 45°" : "R" + F(cut.Radius),
-                    tipR, l.Locked ? null : b => EditCutRadius(layer0, cut0, b));
+                    tipR, l.Locked ? null : cutDims.EditRadius);
             }
         }
         AddCircleArcDims(F);
@@ -394,7 +397,7 @@ public sealed partial class Part3DView : UserControl
             if (e.Key == System.Windows.Input.Key.Enter && double.TryParse(box.Text, NumberStyles.Float, CultureInfo.CurrentCulture, out double v))
             { _editingLabel = false; Commit(() => apply(v)); }
             else if (e.Key == System.Windows.Input.Key.Escape)
-            { _editingLabel = false; Refresh(); }
+            { _editingLabel = false; UpdateLabels(); }
         };
         box.LostKeyboardFocus += (_, _) =>
         {
@@ -403,7 +406,7 @@ public sealed partial class Part3DView : UserControl
             if (!_editingLabel) return;
             _editingLabel = false;
             if (double.TryParse(box.Text, NumberStyles.Float, CultureInfo.CurrentCulture, out double v)) Commit(() => apply(v));
-            else Refresh();
+            else UpdateLabels();
         };
         // Focus is deferred to Input priority, so it lands after the box is in the tree and after
         // the mouse click that opened it.

@@ -59,7 +59,7 @@ public sealed partial class Part3DView : UserControl
         var l = _solids[index - 1]; if (l.Locked) return;
         var sk = (index == _active && _editor is not null) ? _editor.Sketch : l.Sketch;
         var ext = ProfileExtent(sk); if (ext is null) return;
-        double lo = alongX ? ext.Value.x0 : ext.Value.y0, hi = alongX ? ext.Value.x1 : ext.Value.y1;
+        double lo = alongX ? ext.Value.u0 : ext.Value.v0, hi = alongX ? ext.Value.u1 : ext.Value.v1;
         double mid = (lo + hi) / 2;
         // Example: a profile spanning 10..50 is 40 wide. With wanted = 60, mid is 30 and delta is
         // 20, so points beyond 30 move +20 and the profile spans 10..70. A negative delta shrinks
@@ -249,7 +249,7 @@ public sealed partial class Part3DView : UserControl
                 var shift = new Vector3((float)(wr.Inward.X * off), (float)(wr.Inward.Y * off), 0);
                 at = p => WallPoint(wr, p) + shift;
             }
-            else at = p => aps(p.X, p.Y, l.Cut ? l.Z0 : l.Z0 + l.Height);
+            else at = p => V3(p.X, p.Y, l.Cut ? l.Z0 : l.Z0 + l.Height);
             foreach (var e in sk.Entities)
             {
                 if (e.Layer == SketchLayer.Construction) continue;
@@ -285,15 +285,15 @@ public sealed partial class Part3DView : UserControl
         }
     }
 
-    /// <summary>Čáry, oblouky a kružnice obrysu (NestBoundary) převede na řezné čáry bez výplně, aby se náčrt bral jako profil.</summary>
+    /// <summary>Čáry, oblouky a kružnice obrysu ve vrstvě značení (přebarvené na čáru nebo výplň) převede na řezné čáry bez výplně, aby se náčrt bral jako profil.</summary>
     private static PelmeTix.Dxf.Sketching.Sketch AsProfile(PelmeTix.Dxf.Sketching.Sketch s)
     {
         // When there is no boundary geometry, the same sketch instance is returned unchanged.
-        if (!s.Entities.Any(e => e.Layer == SketchLayer.Cut && e is PelmeTix.Dxf.Sketching.SketchLine or
+        if (!s.Entities.Any(e => e.Layer == SketchLayer.Marking && e is PelmeTix.Dxf.Sketching.SketchLine or
                                                           PelmeTix.Dxf.Sketching.SketchArc or PelmeTix.Dxf.Sketching.SketchCircle))
             return s;
         var r = s;
-        foreach (var e in s.Entities.Where(e => e.Layer == SketchLayer.Cut &&
+        foreach (var e in s.Entities.Where(e => e.Layer == SketchLayer.Marking &&
                                                 e is PelmeTix.Dxf.Sketching.SketchLine or PelmeTix.Dxf.Sketching.SketchArc or PelmeTix.Dxf.Sketching.SketchCircle).ToList())
             r = r.Replace(e with { Layer = SketchLayer.Cut, Fill = false });
         return r;

@@ -368,6 +368,9 @@ public sealed partial class Part3DView : UserControl
 
         BuildScene();
 
+        // Handlers of the toolbar and the view host; both reach back to this view.
+        var parts = new ContentParts { owner = this };
+        var handlers = new ViewHandlers { djm = this };
         var views = new WrapPanel { Margin = new Thickness(0d, 0d, 0d, 6d) };
 
         void AddViewButton(string label, double azimuth, double elevation)
@@ -430,7 +433,8 @@ public sealed partial class Part3DView : UserControl
             Margin = new Thickness(0d, 0d, 3d, 3d),
             ToolTip = L.T("Režimy zobrazení: stínované / rentgen, hrany, mřížka"),
         };
-        displayButton.Click += (_, _) => ShowDisplayMenu(displayButton);
+        parts.displayButton = displayButton;
+        displayButton.Click += parts.OnDisplayClick;
         views.Children.Add(displayButton);
 
         var sketchButton = new ToggleButton
@@ -442,7 +446,7 @@ public sealed partial class Part3DView : UserControl
         };
         sketchButton.Click += (_, _) =>
         {
-            _showAllSketch = sketchButton.IsChecked == true;
+            _showSketch = sketchButton.IsChecked == true;
             RedrawSketch();
         };
         views.Children.Add(sketchButton);
@@ -499,7 +503,8 @@ public sealed partial class Part3DView : UserControl
             Margin = new Thickness(10d, 0d, 4d, 4d),
             ToolTip = L.T("3D pohled přes celé okno (F11): okno se zvětší a postranní panel se schová"),
         };
-        fullButton.Click += (_, _) => ToggleFullScreen(fullButton.IsChecked == true);
+        parts.fullButton = fullButton;
+        fullButton.Click += parts.OnFullClick;
         views.Children.Add(fullButton);
         FullScreenButton = fullButton;
 
@@ -535,14 +540,11 @@ public sealed partial class Part3DView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
         };
         tpSlider.ToolTip = L.T("Průhlednost těles a plechu (0 = plné) – uvidíte díry a tvary uvnitř; dvojklik = zpět na plné");
-        tpSlider.ValueChanged += (_, e) =>
-        {
-            tpValue.Text = e.NewValue.ToString("0", CultureInfo.CurrentCulture) + " %";
-            SetTransparency(e.NewValue / 100d);
-        };
+        var transparency = new TransparencyHandler { tpValue = tpValue, tpSlider = tpSlider, scope = handlers };
+        tpSlider.ValueChanged += transparency.OnTransparencyChanged;
         // Double-click resets to opaque. ValueChanged then updates both the label and the
         // materials.
-        tpSlider.MouseDoubleClick += (_, _) => tpSlider.Value = 0d;
+        tpSlider.MouseDoubleClick += transparency.OnTransparencyReset;
         transparencyRow.Children.Add(transparencyLabel);
         transparencyRow.Children.Add(tpSlider);
         transparencyRow.Children.Add(tpValue);
@@ -647,9 +649,11 @@ public sealed partial class Part3DView : UserControl
         // Labels are projected into screen space, so they must be re-placed whenever the host size
         // changes.
         viewHost.SizeChanged += (_, _) => UpdateLabels();
-        viewHost.MouseDown += (_, e) => OnViewMouseDown(e);
-        viewHost.MouseUp += (_, e) => OnViewMouseUp(e);
-        viewHost.MouseMove += (_, e) => OnViewMouseMove(e);
+        parts.viewHost = viewHost;
+        handlers.viewHost = viewHost;
+        viewHost.MouseDown += parts.OnViewHostMouseDown;
+        viewHost.MouseUp += handlers.OnViewMouseUp;
+        viewHost.MouseMove += handlers.OnViewMouseMove;
         viewHost.MouseWheel += (_, e) =>
         {
             // Ctrl+wheel edits the height of a pending region or the selected body instead of

@@ -134,7 +134,7 @@ public sealed partial class Part3DView : UserControl
             // Values are parsed with the invariant culture, so the decimal point is always '.',
             // whatever the system locale.
             if (e.Key is Key.Enter or Key.Tab && System.Double.TryParse(box.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var valueFromBox))
-            { _editor.SetRowValue(id, valueFromBox); e.Handled = true; box.Focus(); }
+            { _editor.SetDimensionValue(id, valueFromBox); e.Handled = true; box.Focus(); }
             else if (e.Key == Key.Enter) { e.Handled = true; box.Focus(); }
             else if (e.Key == Key.Escape) { _editingLabel = false; RebuildFromSketch(); e.Handled = true; Keyboard.ClearFocus(); }
         };

@@ -270,7 +270,7 @@ public sealed partial class Part3DView : UserControl
                 ? _bendAngles[i].ToString("0.##", System.Globalization.CultureInfo.CurrentCulture)
                 : "90";
             string leg = BendLeg(i) is { } geometry
-                ? F(geometry.Leg) : "–";
+                ? F(geometry.Outer) : "–";
             string order = i < _bendOrder.Count && _bendOrder[i].Text.Trim().Length > 0
                 ? _bendOrder[i].Text.Trim() : "1";
             extra.Add(new SketchText(new Point2D(top2, y), text,

@@ -68,7 +68,7 @@ public sealed partial class Part3DView : UserControl
             dto.Bends.Add(new BendDto
             {
                 // Podle pozice komboboxu, ne podle textu položky – ten se překládá.
-                Up = _settings[i].Up.SelectedIndex == 0,
+                Up = _settings[i].Dir.SelectedIndex == 0,
                 Angle = _settings[i].Angle.Text,
                 R = i < _bendR.Count && _bendR[i].Text.Length > 0 ? _bendR[i].Text : null,
                 Order = i < _bendOrder.Count && _bendOrder[i].Text.Length > 0 ? _bendOrder[i].Text : null,
@@ -158,7 +158,7 @@ public sealed partial class Part3DView : UserControl
         s.Rest = string.Join('|',
             Thickness, Radius, EngraveDepth,
             _kfactor.Text,
-            string.Join(';', _settings.Select(x => x.Up.SelectedIndex + ":" + x.Angle.Text)),
+            string.Join(';', _settings.Select(x => x.Dir.SelectedIndex + ":" + x.Angle.Text)),
             string.Join(';', _bendR.Select(x => x.Text)),
             string.Join(';', _bendOrder.Select(x => x.Text)),
             string.Join(';', _dims3d.Select(d => $"{d.A}{d.B}")));
@@ -374,7 +374,7 @@ public sealed partial class Part3DView : UserControl
         for (var i = 0; i < _settings.Count && i < bends.Count; i++)
         {
             // Podle pozice komboboxu, ne podle textu položky – ten se překládá.
-            _settings[i].Up.SelectedIndex = bends[i].Up ? 0 : 1;
+            _settings[i].Dir.SelectedIndex = bends[i].Up ? 0 : 1;
             _settings[i].Angle.Text = bends[i].Angle;
             if (bendR is not null && i < bendR.Count && i < _bendR.Count)
                 _bendR[i].Text = bendR[i];
@@ -453,7 +453,7 @@ public sealed partial class Part3DView : UserControl
         {
             // Move mode switches off the sketch tool and the flange and face modes so that a click
             // is not taken by two modes at once.
-            _editor.Tool = SketchTool.None;
+            _editor.Tool = SketchTool.Select;
             _flangeMode = false;
             _faceMode = false;
             if (_flangeButton is not null)

@@ -221,6 +221,7 @@ public sealed partial class Part3DView : UserControl
     /// <summary>One row of the layer panel: selector, height, top size, delete, visibility, lock and options.</summary>
     private void AddLayerRow(int index, string name)
     {
+        var handler = new LayerRow { index = index, owner = this };
         var radio = new RadioButton
         {
             Content = name,
@@ -229,12 +230,13 @@ public sealed partial class Part3DView : UserControl
             Margin = new System.Windows.Thickness(0, 3, 0, 1),
             FontWeight = FontWeights.SemiBold
         };
-        radio.Checked += (_, _) => SelectLayer(index);
+        radio.Checked += handler.OnSelect;
         _layerPanel.Children.Add(radio);
         // Layer 0 is the base sketch and gets only a selector, with no body controls.
         if (index == 0) return;
 
         SolidLayer layer = _solids[index - 1];
+        handler.layer = layer;
         var eye = new ToggleButton
         {
             Content = layer.Hidden ? "◌" : "👁",
@@ -243,17 +245,20 @@ public sealed partial class Part3DView : UserControl
             Margin = new System.Windows.Thickness(4, 2, 0, 2),
             ToolTip = L.T("Zobrazit / skrýt vrstvu")
         };
-        eye.Click += (_, _) => ToggleLayerHidden(layer, eye);
+        handler.eye = eye;
+        eye.Click += handler.OnEyeClick;
 
         TextBox height = PlainBox(60);
         height.Text = layer.Height.ToString("0.##", CultureInfo.CurrentCulture);
         height.ToolTip = L.T("Výška vysunutí v mm");
-        CommitBox(height, () => CommitLayerHeight(layer, height));
+        handler.heightBox = height;
+        CommitBox(height, handler.CommitHeight);
 
         TextBox scale = PlainBox(52);
         scale.Text = layer.TopScale.ToString("0.##", CultureInfo.CurrentCulture);
         scale.ToolTip = L.T("Velikost horní plochy v % dolní: 100 = hranol / válec, 0 = kužel / jehlan, mezi tím komolé těleso");
-        CommitBox(scale, () => CommitLayerTopScale(layer, scale));
+        handler.scaleBox = scale;
+        CommitBox(scale, handler.CommitScale);
 
         bool cut = layer.Cut;
         var delete = new Button
@@ -263,7 +268,7 @@ public sealed partial class Part3DView : UserControl
             Margin = new System.Windows.Thickness(6, 2, 0, 2),
             ToolTip = L.T("Smazat vrstvu")
         };
-        delete.Click += (_, _) => DeleteLayer(index);
+        delete.Click += handler.OnRemove;
 
         var lockButton = new ToggleButton
         {
@@ -273,7 +278,8 @@ public sealed partial class Part3DView : UserControl
             Margin = new System.Windows.Thickness(4, 2, 0, 2),
             ToolTip = L.T("Zamknout těleso na místě: nejde táhnout, přesunout, měnit ani smazat (znovu klik = odemknout)")
         };
-        lockButton.Click += (_, _) => ToggleLayerLock(layer, lockButton);
+        handler.lockBtn = lockButton;
+        lockButton.Click += handler.OnLockClick;
 
         // A locked layer keeps its row but its editing controls are disabled; the lock button
         // itself stays active so it can be unlocked.

@@ -89,7 +89,7 @@ public sealed partial class Part3DView : UserControl
 
     private sealed record WallRef(Point2D A, Point2D Dir, Point2D Inward, double Length, double ZBase = 0);
 
-    private sealed class PolySink { public readonly List<Vector3[]> Lines = []; public Pen Pen { get; init; } = new(Brushes.White, 1); }
+    private sealed partial class PolySink { public readonly List<Vector3[]> Lines = []; public Pen Pen { get; init; } = new(Brushes.White, 1); }
 
     /// <summary>3D 뷰 위에 화면 좌표로 그리는 폴리라인·표식 오버레이.</summary>
     private sealed class PolyOverlay : FrameworkElement

@@ -111,16 +111,16 @@ public sealed partial class Part3DView : UserControl
         internal void OnDisplayClick(object sender, RoutedEventArgs e)
         {
             var menu = new ContextMenu { PlacementTarget = displayButton, Placement = PlacementMode.Bottom };
-            menu.Items.Add(CheckItem(L.T("Stínované"), !owner._xray, owner.SetShaded));
-            menu.Items.Add(CheckItem(L.T("Rentgen (průhledné)"), owner._xray, owner.SetXray));
+            menu.Items.Add(MakeCheckItem(L.T("Stínované"), !owner._xray, owner.SetSolidDisplay));
+            menu.Items.Add(MakeCheckItem(L.T("Rentgen (průhledné)"), owner._xray, owner.SetXrayDisplay));
             menu.Items.Add(new Separator());
-            menu.Items.Add(CheckItem(L.T("Zobrazit hrany"), owner._showEdges, owner.ToggleEdges));
-            menu.Items.Add(CheckItem(L.T("Mřížka"), _gridOn, owner.ToggleGrid));
+            menu.Items.Add(MakeCheckItem(L.T("Zobrazit hrany"), owner._showEdges, owner.ToggleEdges));
+            menu.Items.Add(MakeCheckItem(L.T("Mřížka"), _gridOn, owner.ToggleGrid));
             menu.Items.Add(new Separator());
-            menu.Items.Add(CheckItem(L.T("Řez: vypnuto"), owner._section == 0, owner.SectionOff));
-            menu.Items.Add(CheckItem(L.T("Řez rovinou X (zleva / zprava)"), owner._section == 1, owner.SectionX));
-            menu.Items.Add(CheckItem(L.T("Řez rovinou Y (zepředu / zezadu)"), owner._section == 2, owner.SectionY));
-            menu.Items.Add(CheckItem(L.T("Řez rovinou Z (shora)"), owner._section == 3, owner.SectionZ));
+            menu.Items.Add(MakeCheckItem(L.T("Řez: vypnuto"), owner._section == 0, owner.SelectSection0));
+            menu.Items.Add(MakeCheckItem(L.T("Řez rovinou X (zleva / zprava)"), owner._section == 1, owner.SelectSection1));
+            menu.Items.Add(MakeCheckItem(L.T("Řez rovinou Y (zepředu / zezadu)"), owner._section == 2, owner.SelectSection2));
+            menu.Items.Add(MakeCheckItem(L.T("Řez rovinou Z (shora)"), owner._section == 3, owner.SelectSection3));
             menu.IsOpen = true;
         }
 

@@ -21,14 +21,14 @@ public sealed partial class Part3DView : UserControl
 
     public enum Tool3D { None, Extrude, MoveBody, Face, Flange, EdgeRound, EdgeChamfer, Shell, Hem, Measure, Split, Offset, Tape }
 
-    private enum Gesture { None, Move, Point, BodyMove, BodyScale }
+    private enum Gesture { None, Move, Point, BodyMove, BodyScale, Orbit, Pan }
 
     // ---------------------------------------------------------------- sketch editor
 
     private sealed partial class EdgeLineStyler
     {
         internal SketchLine StyledSegment(Point2D a, Point2D b)
-        { var x = new SketchLine(a, b); x.Layer = edgeLine.Layer; x.ColorLayer = edgeLine.ColorLayer; return x; }
+        => new SketchLine(a, b) { Layer = edgeLine.Layer, ColorLayer = edgeLine.ColorLayer };
     }
 
     private sealed class EndpointMatch
@@ -37,7 +37,7 @@ public sealed partial class Part3DView : UserControl
         internal bool TouchesEndpoint(SketchEntity e)
             => e is SketchLine L ? (L.A - pt).Length < 1e-3 || (L.B - pt).Length < 1e-3
                                  : (((SketchArc)e).Start - pt).Length < 1e-3 || (((SketchArc)e).End - pt).Length < 1e-3;
-        internal bool LiesOnLine(SketchLine l) => OnSegment(l, pt, 0.05);
+        internal bool LiesOnLine(SketchLine l) => DistanceToLine(l, pt) < 0.05;
     }
 
     private struct EntityList

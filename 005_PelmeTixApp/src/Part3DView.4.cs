@@ -551,8 +551,8 @@ public sealed partial class Part3DView : UserControl
         double tol = PixelsToMm(sp, 8);
 
         _editor.MoveCursor(p, tol);
-        _editor.Click(tol, addToSelection: (Keyboard.Modifiers & (ModifierKeys.Shift | ModifierKeys.Control)) != 0,
-            windowing: (Keyboard.Modifiers & ModifierKeys.Alt) != 0);
+        _editor.Click(tol, (Keyboard.Modifiers & (ModifierKeys.Shift | ModifierKeys.Control)) != 0,
+            (Keyboard.Modifiers & ModifierKeys.Alt) != 0);
         if (_editor.Selection.Count == 0)
         {
             // Click on empty space closes the stack-body element selection.

@@ -130,15 +130,16 @@ public sealed partial class Part3DView : UserControl
     {
         var group = new Model3DGroup();
         group.Children.Add(new AmbientLight(Colors.White));
+        var cube = new ViewCubeHandler { group = group, owner = this };
 
         // Each face gets the two view angles it snaps to and its four corners on the unit cube,
         // wound so the labelled side faces out.
-        this.AddCubeFace(group, L.T("Zprava"), 90, 0, (1, -1, -1), (1, 1, -1), (1, 1, 1), (1, -1, 1));
-        this.AddCubeFace(group, L.T("Zleva"), -90, 0, (-1, 1, -1), (-1, -1, -1), (-1, -1, 1), (-1, 1, 1));
-        this.AddCubeFace(group, L.T("Zepředu"), 0, 0, (-1, -1, -1), (1, -1, -1), (1, -1, 1), (-1, -1, 1));
-        this.AddCubeFace(group, L.T("Zezadu"), 180, 0, (1, 1, -1), (-1, 1, -1), (-1, 1, 1), (1, 1, 1));
-        this.AddCubeFace(group, L.T("Shora"), 0, 90, (-1, -1, 1), (1, -1, 1), (1, 1, 1), (-1, 1, 1));
-        this.AddCubeFace(group, L.T("Zdola"), 0, -90, (1, -1, -1), (-1, -1, -1), (-1, 1, -1), (1, 1, -1));
+        cube.AddCubeFace(L.T("Zprava"), 90, 0, (1, -1, -1), (1, 1, -1), (1, 1, 1), (1, -1, 1));
+        cube.AddCubeFace(L.T("Zleva"), -90, 0, (-1, 1, -1), (-1, -1, -1), (-1, -1, 1), (-1, 1, 1));
+        cube.AddCubeFace(L.T("Zepředu"), 0, 0, (-1, -1, -1), (1, -1, -1), (1, -1, 1), (-1, -1, 1));
+        cube.AddCubeFace(L.T("Zezadu"), 180, 0, (1, 1, -1), (-1, 1, -1), (-1, 1, 1), (1, 1, 1));
+        cube.AddCubeFace(L.T("Shora"), 0, 90, (-1, -1, 1), (1, -1, 1), (1, 1, 1), (-1, 1, 1));
+        cube.AddCubeFace(L.T("Zdola"), 0, -90, (1, -1, -1), (-1, -1, -1), (-1, 1, -1), (1, 1, -1));
 
         var view = new Viewport3D
         {
@@ -155,9 +156,10 @@ public sealed partial class Part3DView : UserControl
         view.ToolTip = L.T("Kostka pohledu: klik na stěnu = pohled, tažení = otočení");
 
         view.Children.Add(new ModelVisual3D { Content = group });
-        view.MouseLeftButtonDown += this.OnCubeMouseDown;
-        view.MouseMove += this.OnCubeMouseMove;
-        view.MouseLeftButtonUp += this.OnCubeMouseUp;
+        cube.view = view;
+        view.MouseLeftButtonDown += cube.OnCubeDown;
+        view.MouseMove += cube.OnCubeMove;
+        view.MouseLeftButtonUp += cube.OnCubeUp;
 
         this._cubeView = view;
         return view;
@@ -223,15 +225,15 @@ public sealed partial class Part3DView : UserControl
         // when strictly nearer.
         var bestD = 16.0;
 
-        this.ConsiderCorners(0, this._plateRing, this.PlateTop(), at, ref best, ref bestD);
+        this.NearestCorner(0, this._plateRing, this.PlateTop(), at, ref bestD, ref best);
         for (var i = 1; i <= this._solids.Count; i++)
         {
             var ls = this._solids[i - 1];
             // Cuts, hidden solids and solids without a profile give no corners.
             if (!ls.Hidden && ls.HasProfile && !ls.Cut)
             {
-                this.ConsiderCorners(i, ls.BaseRing, ls.Z0, at, ref best, ref bestD);
-                this.ConsiderCorners(i, ls.TopRing, ls.Z0 + ls.Height, at, ref best, ref bestD);
+                this.NearestCorner(i, ls.BaseRing, ls.Z0, at, ref bestD, ref best);
+                this.NearestCorner(i, ls.TopRing, ls.Z0 + ls.Height, at, ref bestD, ref best);
             }
         }
 
@@ -281,7 +283,7 @@ public sealed partial class Part3DView : UserControl
                     break;
                 case SketchCircle circle:
                     // A circle becomes a closed ring of 48 points, one every 7.5°.
-                    yield return (Enumerable.Range(0, 48).Select(k => CirclePoint(circle, k)).ToList(), true);
+                    yield return (Enumerable.Range(0, 48).Select(new CircleSampler { circle = circle }.CirclePoint).ToList(), true);
                     break;
                 case SketchArc arc:
                     if (arc.Radius > 1e-6)
@@ -289,7 +291,7 @@ public sealed partial class Part3DView : UserControl
                         // One segment every 7.5° (π/24), with at least 6. A 90° arc gives 12
                         // segments, 13 points.
                         var n = Math.Max(6, (int)Math.Ceiling(Math.Abs(arc.SweepAngle) / (Math.PI / 24)));
-                        yield return (Enumerable.Range(0, n + 1).Select(k => ArcPoint(arc, k, n)).ToList(), false);
+                        yield return (Enumerable.Range(0, n + 1).Select(new ArcSampler { n = n, outer = new CircleSampler { arc = arc } }.ArcPoint).ToList(), false);
                     }
 
                     break;
@@ -338,7 +340,7 @@ public sealed partial class Part3DView : UserControl
     /// is a top edge, and its layer. A vertical corner edge of a filletable solid wins when it is
     /// clearly nearer; it comes back as a single corner point. Records what was found in the
     /// last-edge fields.</summary>
-    private (List<Point2D>, bool, bool, int)? EdgeUnder(Point at)
+    private (List<Point2D> Path, bool Closed, bool Top, int Layer)? EdgeUnder(Point at)
     {
         // The core search fills bestPx with the distance to the best outline edge, or 11 when none
         // is found. The corner search then has to beat it.

@@ -126,7 +126,7 @@ public sealed partial class Part3DView : UserControl
         var ring = l.BaseRing;
         // If the corner is not found on the base ring, 8 is used as the room, so the limit becomes
         // 2.
-        int idx = ring.FindIndex(p => p.IsNear(corner));
+        int idx = ring.FindIndex(new CornerHandler { corner = corner }.IsCorner);
         double room = idx < 0 ? 8
             : Math.Min((ring[(idx + ring.Count - 1) % ring.Count] - corner).Length,
                        (ring[(idx + 1) % ring.Count] - corner).Length);
@@ -176,7 +176,7 @@ public sealed partial class Part3DView : UserControl
         bool chamfer = _edgeMode == 2;
         // A bottom edge of a boss layer that is not on the ground counts as a weld joining it to
         // the layer below.
-        bool weld = !hit.Top && !rim && !wall && !layer.Ground && layer.Op == Nesting.SolidOp.Boss;
+        bool weld = !hit.Top && !rim && !wall && !layer.Ground && layer.Op == Nesting.SolidOp.Add;
         // Welds may be sized up to twice the layer height, and the pill limits them to half this
         // cap.
         double cap = wall ? (layer.Height > 0 ? layer.Height : 1000) : weld ? layer.Height * 2 : layer.Height;
@@ -352,7 +352,7 @@ public sealed partial class Part3DView : UserControl
         if (_editor == null || _active != 0 || !_hasPart) return;
         if (BentPlate) return;
         if (_editor.Tool is not (SketchTool.Rectangle or SketchTool.Ellipse or SketchTool.Polygon
-            or SketchTool.CutCorner or SketchTool.NewSketch or SketchTool.Slot)) return;
+            or SketchTool.Slot)) return;
         // The first shape drawn on the base part with one of these tools gets its own sketch-only
         // layer on top of layer 0.
         AddSolidLayer(0, false, true);

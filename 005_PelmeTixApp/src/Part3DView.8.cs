@@ -109,7 +109,7 @@ public sealed partial class Part3DView : UserControl
             case SketchLine line:
                 dim = _editor.Sketch.Entities.OfType<SketchDimension>()
                     .FirstOrDefault(d => d.Kind is DimensionKind.Aligned or DimensionKind.Horizontal or DimensionKind.Vertical
-                        && d.Ref1 is { Id: var i1 } && d.Ref2 is { Id: var i2 }
+                        && d.Ref1 is { Entity: var i1 } && d.Ref2 is { Entity: var i2 }
                         && i1 == line.Id && i2 == line.Id);
                 if (dim is null)
                 {
@@ -217,10 +217,11 @@ public sealed partial class Part3DView : UserControl
         _dimPillId = id;
         box.KeyDown += (_, ke) =>
         {
-            // Enter closes the pill.
+            // Enter applies the typed value and closes the pill.
             if (ke.Key == Key.Return)
             {
                 ke.Handled = true;
+                ApplyDimensionPill(id, box.Text);
                 _pillLayer.Children.Clear();
             }
         };
@@ -279,8 +280,8 @@ public sealed partial class Part3DView : UserControl
                 // Each Enter recomputes from the captured `before` sketch. Repeated edits
                 // therefore replace the corner instead of filleting an already filleted corner.
                 Sketch? fixedS = chamfer
-                    ? SketchOps.Chamfer(before, pt, v, pickR, out _, null)
-                    : SketchOps.Fillet(before, pt, v, pickR, out _, null);
+                    ? SketchOps.Chamfer(before, pt, v, pickR, out string? _, null)
+                    : SketchOps.Fillet(before, pt, v, pickR, out string? _, null);
                 // If the operation returns null, the sketch is left as it is, but the new size has
                 // already been stored on the editor.
                 if (fixedS is not null) _editor.Apply(fixedS);

@@ -194,8 +194,8 @@ public sealed partial class Part3DView : UserControl
         return list.Count == 0 ? null : Sketch.Empty.AddRange(list);
     }
 
-    private bool Drawing => _editor != null && _editor.Tool != SketchTool.None;
-    private bool Flanging => _flangeMode && _active == 0 && _editor != null && _editor.Tool == SketchTool.None;
+    private bool Drawing => _editor != null && _editor.Tool != SketchTool.Select;
+    private bool Flanging => _flangeMode && _active == 0 && _editor != null && _editor.Tool == SketchTool.Select;
     private Sketch PlateSketch
     {
         get

@@ -93,7 +93,7 @@ namespace PelmeTix.App
         readonly Canvas _pillLayer;
         bool _bodySelected;
         Sketch _lastSketchForUndo;
-        (List<Guid> copies, Point2D drag)? _pending;
+        (List<Guid> Entities, Point2D Anchor)? _pending;
         bool _extrudeFromRegion;
         bool _prevDrawing;
         int _autoTopFor;
@@ -127,7 +127,7 @@ namespace PelmeTix.App
         readonly Canvas _labels;
 
         Func<Point2D, Vector3?> _mapPoint;
-        Func<Vector3, Vector3, (Point2D at, float t)?> _rayToFlat;
+        Func<Vector3, Vector3, (Point2D P, float Fwd)?> _rayToFlat;
         bool _editingLabel;
 
         readonly System.Windows.Controls.TextBox _thickness;
@@ -146,7 +146,7 @@ namespace PelmeTix.App
         readonly List<System.Windows.Controls.TextBox> _bendOrder;
 
         Point2D _linesOrigin;
-        readonly List<(Point2D center, string radius, string angle)> _pendingBends = new();
+        readonly List<(Point2D Mid, string Deg, string Radius)> _pendingBends = new();
 
         bool _hemMode;
 
@@ -182,7 +182,7 @@ namespace PelmeTix.App
         readonly ModelVisual3D _model;
         readonly ModelVisual3D _grid;
         readonly PerspectiveCamera _camera;
-        readonly List<(ComboBox box, TextBox value)> _settings;
+        readonly List<(ComboBox Dir, TextBox Angle)> _settings;
         readonly List<TextBlock> _hints;
         Border _viewHost;
         BendModel _bendModel;
@@ -298,7 +298,7 @@ namespace PelmeTix.App
         readonly List<TextBox> _legBoxes = new();
         readonly List<(TextBox box, int bend, bool inner)> _baseBoxes = new();
         List<double> _bendAngles;
-        readonly List<(System.Numerics.Vector3 a, System.Numerics.Vector3 b)> _dims3d = new();
+        readonly List<(System.Numerics.Vector3 A, System.Numerics.Vector3 B)> _dims3d = new();
         double _dimsThickness;
 
         readonly HashSet<string> _drawnRadii = new();
@@ -624,7 +624,7 @@ namespace PelmeTix.App
 
             // Any 3D tool puts the 2D drawing tool away.
             if (tool != Tool3D.None)
-                _editor.Tool = SketchTool.None;
+                _editor.Tool = SketchTool.Select;
 
             if (tool == Tool3D.Extrude) _status.Text = "";
             RedrawSketch();

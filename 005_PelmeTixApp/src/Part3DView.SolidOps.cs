@@ -73,12 +73,12 @@ public sealed partial class Part3DView : System.Windows.Controls.UserControl
                     copy.Sketch, copy.Sketch.Entities.Select(e => e.Id).ToList(), delta, false);
                 // Osu otočení posun skici míjí, a kopie by se otáčela kolem cizí osy.
                 copy.RevolveAxisX += dx;
+                // Edge cuts lie in sketch coordinates, so they follow the shifted sketch.
+                copy.EdgeCuts = copy.EdgeCuts.Select(new CutMover { delta = delta }.MoveCut).ToList();
             }
             // Pivot moves with the copy on both axes, whatever branch moved the geometry.
             copy.PivotX += dx;
             copy.PivotY += delta.Y;
-            // Only edge cuts flagged During follow the horizontal shift; the others keep their X.
-            copy.EdgeCuts = copy.EdgeCuts.Select(c => c with { X = c.X + (c.During ? dx : 0) }).ToList();
             _solids.Add(copy);
         }
         // Must run before activation so the new copies get their Z0 from their bases.
@@ -134,18 +134,11 @@ public sealed partial class Part3DView : System.Windows.Controls.UserControl
         if (System.Math.Abs(snapped) < 1) snapped = ofs0 >= 0 ? 1 : -1;
         // Čára přesahuje hranu na obou koncích.
         double ext = System.Math.Max(length * 0.25, 20);
-        Place(snapped);
+        var guide = new GuideLineHandler { nrm = nrm, start = a, dir = dir, ext = ext, end = b, owner = this, before = before };
+        guide.PlaceLine(snapped);
         distance = snapped;
-        remake = Place;
+        remake = guide.Remake;
         return null;
-
-        void Place(double k)
-        {
-            var pts = new[] { a - dir * ext + nrm * k, b + dir * ext + nrm * k };
-            // Stroke width is divided by zoom and scale so the line keeps a constant on-screen
-            // thickness.
-            GuideLines.Render(Canvas, pts[0], pts[1], 1 / (Camera.Zoom * _profile.Scale));
-        }
     }
 
     /// <summary>
@@ -376,7 +369,7 @@ public sealed partial class Part3DView : System.Windows.Controls.UserControl
     {
         _layerPanel.Children.Clear();
         if (_editor is null) return;
-        AddLayerButton(0, L.T("Plech ({0} mm)", Thickness.ToString("0.##", System.Globalization.CultureInfo.CurrentCulture)));
-        for (int i = 1; i <= _solids.Count; i++) AddLayerButton(i, _solids[i - 1].Name);
+        AddLayerRow(0, L.T("Plech ({0} mm)", Thickness.ToString("0.##", System.Globalization.CultureInfo.CurrentCulture)));
+        for (int i = 1; i <= _solids.Count; i++) AddLayerRow(i, _solids[i - 1].Name);
     }
 }
