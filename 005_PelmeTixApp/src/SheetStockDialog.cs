@@ -86,10 +86,7 @@ public sealed class SheetStockDialog : Window
 
         var ok = Theme.Accented(new Button { Content = L.T("OK"), IsDefault = true, MinWidth = 100, Margin = new Thickness(4) });
         ok.Click += (_, _) => Accept();
-        var cancel = new Button { Content = L.T("Zrušit"), IsCancel = true, MinWidth = 100, Margin = new Thickness(4) };
-        var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(8) };
-        buttons.Children.Add(ok);
-        buttons.Children.Add(cancel);
+        var buttons = Ui.OkCancel(ok);
 
         var root = new DockPanel();
         DockPanel.SetDock(buttons, Dock.Bottom);
