@@ -113,6 +113,13 @@ public sealed class PhaseDto
     public double CpuPercent { get; set; }
 }
 
+/// <summary>A part that a run could not place, with the count it stopped at (EngineResult.UnplacedParts).</summary>
+public sealed class UnplacedPartDto
+{
+    public System.Guid PartId { get; set; }
+    public int Count { get; set; }
+}
+
 public sealed class ResultDto
 {
     public LayoutDto Layout { get; set; } = new();

@@ -17,6 +17,8 @@ public static class LicenseErrors
     public const string Server = "server";
 }
 
+// LicenseMode is built from LicenseStatus.cs; this is a repeat of it.
+#if LICENSE_CONSTANTS_MODE
 public enum LicenseMode
 {
     Licensed,
@@ -29,3 +31,4 @@ public enum LicenseMode
     /// </summary>
     VerificationRequired,
 }
+#endif
