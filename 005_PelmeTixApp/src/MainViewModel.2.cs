@@ -392,9 +392,9 @@ public sealed partial class MainViewModel : ObservableObject
         MirrorPartGeometryCommand = new RelayCommand<List<Guid>>(OnMirrorPartShape, ids => IsNotNesting && ids is { Count: > 0 });
         AddMirroredCopyCommand = new RelayCommand<List<Guid>>(OnMirrorCopy, ids => IsNotNesting && ids is { Count: > 0 });
         ToggleLockCommand = new RelayCommand(ToggleLockSelection, () => IsNotNesting && Selection.Count > 0);
-        // The parameter is a 1-based sheet number and is converted to an index. The command is
-        // disabled for the current sheet and for numbers outside 1..sheet count.
-        MoveToSheetCommand = new RelayCommand<object>(p => MoveSelectionToSheet((p as int? ?? 0) - 1), p => IsEditable && Selection.Count > 0 && p is not null && (p as int? ?? 0) >= 1 && (p as int? ?? 1) - 1 != CurrentSheetIndex && (p as int? ?? 0) <= State.Layout.Sheets.Count);
+        // The parameter is a 0-based sheet index. The current sheet and indexes outside the sheet
+        // list move nothing.
+        MoveToSheetCommand = new RelayCommand<object>(OnMoveToSheet, CanMoveToSheet);
         FitCommand = new RelayCommand(() => FitRequested?.Invoke(this, EventArgs.Empty));
         StartNestingCommand = new RelayCommand(OnRunNesting, () => IsNotNesting && Session.Current.Parts.Count > 0);
         StopNestingCommand = new RelayCommand(StopNestingCore, () => IsNesting);
