@@ -38,6 +38,10 @@ public interface IUiServices
     /// addParts returns a message or null; importFile starts the drawing by importing a file.
     /// </summary>
     void OpenDrawing(UnitFormatter units, int defaultQuantity, Func<IReadOnlyList<StandardPartResult>, string?> addParts, bool importFile = false);
+    /// <summary>
+    /// Opens a drawing made elsewhere (the 3D view) under its title; addParts as above.
+    /// </summary>
+    void OpenDrawing(UnitFormatter units, int defaultQuantity, Func<IReadOnlyList<StandardPartResult>, string?> addParts, Dxf.Sketching.Sketch drawing, string title);
     void EditPartInDrawing(UnitFormatter units, PartGeometry geometry, string name, int quantity, Func<IReadOnlyList<StandardPartResult>, string?> save);
     (AppSettings Settings, NestingSettings ProjectNesting)? EditSettings(AppSettings settings, NestingSettings projectNesting);
     /// <summary>

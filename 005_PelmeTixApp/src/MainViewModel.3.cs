@@ -262,7 +262,10 @@ public sealed partial class MainViewModel : ObservableObject
         if (p is null) return;
         // A zero or negative thickness is passed to the simulation as 0.
         double thickness = p.ThicknessMm > 0d ? p.ThicknessMm : 0d;
-        new BendSimulationDialog(p.Geometry, thickness) { Owner = System.Windows.Application.Current?.MainWindow }.ShowDialog();
+        // Drawings made in the 3D view open in the drawing window; parts sent from there are added as
+        // drawn parts.
+        new BendSimulationDialog(p.Geometry, thickness, (drawing, title) =>
+            Ui.OpenDrawing(_units, Math.Max(1, _settings.DefaultQuantity), AddDrawnParts, drawing, title)) { Owner = System.Windows.Application.Current?.MainWindow }.ShowDialog();
     }
 
     /// <summary>

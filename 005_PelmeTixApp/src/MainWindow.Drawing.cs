@@ -26,6 +26,12 @@ public sealed partial class MainWindow
         if (importFile) window.InsertFile();
     }
 
+    /// <summary>Opens a drawing made elsewhere (the 3D view) under its title; sent parts go through <paramref name="addParts"/>.</summary>
+    public void OpenDrawing(UnitFormatter units, int defaultQuantity, Func<IReadOnlyList<StandardPartResult>, string?> addParts, Sketch drawing, string title)
+    {
+        if (CloseDrawing()) ShowDrawing(units, defaultQuantity, addParts, drawing, title, editsPart: false);
+    }
+
     /// <summary>Opens the part's shape in the drawing window; sending saves it back through <paramref name="save"/>.</summary>
     public void EditPartInDrawing(UnitFormatter units, PartGeometry geometry, string name, int quantity, Func<IReadOnlyList<StandardPartResult>, string?> save)
     {
