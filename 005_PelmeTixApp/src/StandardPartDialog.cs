@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using PelmeTix.Domain;
 using PelmeTix.Editor;
+using PelmeTix.Geometry;
 
 namespace PelmeTix.App;
 
@@ -137,7 +138,7 @@ public sealed class StandardPartDialog : Window
             _preview.Part = Part.Create(name, geometry);
             _message.Text = "";
         }
-        catch (ArgumentException ex)
+        catch (Exception ex) when (ex is ArgumentException or GeometryException)
         {
             _preview.Part = null;
             _message.Text = ex.Message;
@@ -160,7 +161,7 @@ public sealed class StandardPartDialog : Window
         {
             geometry = StandardParts.Create(Shape, values);
         }
-        catch (ArgumentException ex)
+        catch (Exception ex) when (ex is ArgumentException or GeometryException)
         {
             MessageBox.Show(this, ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
