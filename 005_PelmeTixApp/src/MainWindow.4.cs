@@ -31,7 +31,7 @@ public sealed partial class MainWindow : Window, IUiServices
         col.Children.Add (PageHeader (L.T ("3. Nesting"), L.T ("Automatické rozmístění a ruční doladění.")));
 
         TextBlock summary = Ui.BoundText ("SelectedStocksSummary");
-        Button editStocks = Ui.Button (L.T ("Upravit plechy (krok 2)"), new RelayCommand (StepAction (1)), minWidth: 0);
+        Button editStocks = Ui.Button (L.T ("Upravit plechy (krok 2)"), _vm.SelectStocksCommand, minWidth: 0);
         editStocks.HorizontalAlignment = HorizontalAlignment.Left;
         StackPanel stocksBody = new StackPanel (); stocksBody.Children.Add (summary); stocksBody.Children.Add (editStocks);
         Border stocksGroup = Ui.Group (L.T ("Plechy k dispozici"), stocksBody);

@@ -11,9 +11,9 @@ namespace PelmeTix.App;
 /// </summary>
 public sealed class ProgressGraph : FrameworkElement
 {
-    private static readonly Brush LineBrush = Frozen(new SolidColorBrush(Color.FromRgb(0x2E, 0xA0, 0x43)));
-    private static readonly Brush CpuBrush = Frozen(new SolidColorBrush(Color.FromArgb(0x40, 0x80, 0x90, 0xA0)));
-    private static readonly Pen LinePen = Frozen(new Pen(LineBrush, 2));
+    private static readonly Brush LineBrush = RenderCache.Frozen(new SolidColorBrush(Color.FromRgb(0x2E, 0xA0, 0x43)));
+    private static readonly Brush CpuBrush = RenderCache.Frozen(new SolidColorBrush(Color.FromArgb(0x40, 0x80, 0x90, 0xA0)));
+    private static readonly Pen LinePen = RenderCache.Frozen(new Pen(LineBrush, 2));
     private readonly MainViewModel _vm;
 
     public ProgressGraph(MainViewModel vm)
@@ -93,11 +93,5 @@ public sealed class ProgressGraph : FrameworkElement
             new Typeface(Theme.UiFont, FontStyles.Normal, FontWeights.SemiBold, FontStretches.Normal), 12, brush,
             VisualTreeHelper.GetDpi(this).PixelsPerDip);
         dc.DrawText(formatted, at);
-    }
-
-    private static T Frozen<T>(T freezable) where T : Freezable
-    {
-        freezable.Freeze();
-        return freezable;
     }
 }

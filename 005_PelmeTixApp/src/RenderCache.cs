@@ -14,10 +14,10 @@ namespace PelmeTix.App;
 /// <summary>Frozen, shared render resources.</summary>
 public static class RenderCache
 {
-    private static Brush Frozen(Brush brush)
+    internal static T Frozen<T>(T freezable) where T : Freezable
     {
-        brush.Freeze();
-        return brush;
+        freezable.Freeze();
+        return freezable;
     }
 
     public static PartFillStyle FillStyle { get; set; } = PartFillStyle.Filled;

@@ -595,7 +595,7 @@ public sealed partial class SettingsWindow : Window
 
     static StackPanel N(TextBox box, double step, double min, double max) => Ui.Spin(box, step, min, max, 96);
 
-    static TextBox Box(double width = 120) => new()
+    internal static TextBox Box(double width = 120) => new()
     {
         Width = width,
         HorizontalAlignment = HorizontalAlignment.Left,

@@ -14,15 +14,15 @@ public sealed class SheetStockDialog : Window
 {
     private readonly SheetStock _stock;
     private readonly UnitFormatter _units;
-    private readonly TextBox _name = Box(220);
-    private readonly TextBox _width = Box();
-    private readonly TextBox _height = Box();
-    private readonly TextBox _thickness = Box();
-    private readonly TextBox _material = Box(220);
-    private readonly TextBox _count = Box();
+    private readonly TextBox _name = SettingsWindow.Box(220);
+    private readonly TextBox _width = SettingsWindow.Box();
+    private readonly TextBox _height = SettingsWindow.Box();
+    private readonly TextBox _thickness = SettingsWindow.Box();
+    private readonly TextBox _material = SettingsWindow.Box(220);
+    private readonly TextBox _count = SettingsWindow.Box();
     private readonly ComboBox _priority = new() { ItemsSource = PartOptions.PriorityChoices, MinWidth = 160, HorizontalAlignment = HorizontalAlignment.Left };
-    private readonly TextBox _price = Box();
-    private readonly TextBox _edgeLeft = Box(), _edgeRight = Box(), _edgeBottom = Box(), _edgeTop = Box();
+    private readonly TextBox _price = SettingsWindow.Box();
+    private readonly TextBox _edgeLeft = SettingsWindow.Box(), _edgeRight = SettingsWindow.Box(), _edgeBottom = SettingsWindow.Box(), _edgeTop = SettingsWindow.Box();
     private readonly CheckBox _enabled = new() { Content = L.T("Použít při nestingu"), Margin = new Thickness(0, 4, 0, 4) };
 
     /// <summary>Upravený plech; platí po <c>ShowDialog() == true</c>.</summary>
@@ -139,12 +139,4 @@ public sealed class SheetStockDialog : Window
         Result = stock;
         DialogResult = true;
     }
-
-    private static TextBox Box(double width = 100) => new()
-    {
-        Width = width,
-        HorizontalAlignment = HorizontalAlignment.Left,
-        VerticalContentAlignment = VerticalAlignment.Center,
-        Margin = new Thickness(0, 2, 0, 2),
-    };
 }
