@@ -54,6 +54,17 @@ public class SketchTests
     }
 
     [Fact]
+    public void SketchDxf_AnUnreadableFileThrowsWhatTheDrawingWindowCatches()
+    {
+        var dir = TestData.TempDir();
+        string Write(string name, string text) { var p = Path.Combine(dir, name); File.WriteAllText(p, text); return p; }
+
+        // SketchWindow.5.cs and .6.cs catch FormatException among others.
+        Assert.Throws<FormatException>(() => SketchDxf.Load(Write("text.dxf", "Dear customer,\nthe drawing follows.\n"), out _));
+        Assert.Throws<FormatException>(() => SketchDxf.Load(Write("cut.dxf", "0\nSECTION\n2\nENTITIES\n"), out _));
+    }
+
+    [Fact]
     public void ImageTracer_TracesADarkRectangleToItsOutline()
     {
         // 60 × 40 px white image with a dark 30 × 20 px block, at 0.5 mm per pixel.

@@ -21,7 +21,7 @@ public class NotificationEventArgs(string message, NotificationType type) : Even
 
 public delegate void NotificationEventHandler(object sender, NotificationEventArgs e);
 
-/// <summary>Reads ASCII DXF (R12 to current). Malformed data throws; warnings go to the handler.</summary>
+/// <summary>Reads ASCII DXF (R12 to current). An unreadable file throws <see cref="FormatException"/>, which the callers catch; warnings go to the handler.</summary>
 public sealed class DxfReader
 {
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
@@ -51,7 +51,7 @@ public sealed class DxfReader
 
     private CadDocument Run(byte[] bytes)
     {
-        if (bytes.AsSpan().StartsWith("AutoCAD Binary DXF"u8)) throw new NotSupportedException("Binary DXF is not supported.");
+        if (bytes.AsSpan().StartsWith("AutoCAD Binary DXF"u8)) throw new FormatException("Binary DXF is not supported.");
         bool ascii = Ascii.IsValid(bytes);
         var enc = ascii || Utf8.IsValid(bytes) ? Encoding.UTF8 : Encoding.GetEncoding(1252);
         Tokenize(enc.GetString(bytes));
@@ -60,12 +60,12 @@ public sealed class DxfReader
         {
             if (Next() is not var (type, p))
             {
-                if (!any) throw new InvalidDataException("No DXF sections found.");
+                if (!any) throw new FormatException("No DXF sections found.");
                 Warn("The DXF data ends without EOF.");
                 break;
             }
             if (type == "EOF") break;
-            if (type != "SECTION") throw new InvalidDataException($"Expected SECTION, found '{type}'.");
+            if (type != "SECTION") throw new FormatException($"Expected SECTION, found '{type}'.");
             any = true;
             switch (Str(p, 2))
             {
@@ -103,7 +103,7 @@ public sealed class DxfReader
             string c = lines[i].Trim().TrimStart('\uFEFF');
             if (c.Length == 0 && lines.Skip(i).All(string.IsNullOrWhiteSpace)) break;
             if (!int.TryParse(c, NumberStyles.Integer, Inv, out int code))
-                throw new InvalidDataException($"Invalid DXF group code '{(c.Length > 20 ? c[..20] : c)}' at line {i + 1}.");
+                throw new FormatException($"Invalid DXF group code '{(c.Length > 20 ? c[..20] : c)}' at line {i + 1}.");
             if (code == 999) continue;
             string v = lines[i + 1].TrimEnd('\r');
             if (code is not (1 or 3 or 1000)) v = v.Trim();
@@ -128,14 +128,14 @@ public sealed class DxfReader
     private (string Type, Pairs P)? Next()
     {
         if (_i >= _p.Count) return null;
-        if (_p[_i].Code != 0) throw new InvalidDataException($"Expected group code 0, found {_p[_i].Code}.");
+        if (_p[_i].Code != 0) throw new FormatException($"Expected group code 0, found {_p[_i].Code}.");
         string type = _p[_i++].Value;
         int s = _i;
         while (_i < _p.Count && _p[_i].Code != 0) _i++;
         return (type, _p.GetRange(s, _i - s));
     }
 
-    private (string Type, Pairs P) Must() => Next() ?? throw new InvalidDataException("Unexpected end of DXF data.");
+    private (string Type, Pairs P) Must() => Next() ?? throw new FormatException("Unexpected end of DXF data.");
     private string Peek => _i < _p.Count ? _p[_i].Value : "";
     private void Skip() { while (Must().Type != "ENDSEC") { } }
 
@@ -230,7 +230,7 @@ public sealed class DxfReader
     {
         for (var (type, p) = Must(); type != end; (type, p) = Must())
         {
-            if (type == "ENDSEC") throw new InvalidDataException($"{end} is missing.");
+            if (type == "ENDSEC") throw new FormatException($"{end} is missing.");
             if (type is "VERTEX" or "SEQEND" or "ATTRIB") continue;
             var e = Build(type, p);
             while (type == "POLYLINE" && Peek is "VERTEX" or "SEQEND" || e is Insert && Peek is "ATTRIB" or "SEQEND")
