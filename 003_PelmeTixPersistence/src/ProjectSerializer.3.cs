@@ -9,7 +9,7 @@ using L = PelmeTix.Localization.L;
 namespace PelmeTix.Persistence;
 
 /// <summary>
-/// Uložení/načtení projektu rozložení plechů — komprimovaný ZIP obal (<c>.srsa</c>) s
+/// Uložení/načtení projektu rozložení plechů — komprimovaný ZIP obal (<see cref="Extension"/>) s
 /// JSON obsahem (geometrie, plechy, nastavení nestingu, rozložení).
 /// </summary>
 public static class ProjectSerializer
@@ -18,7 +18,7 @@ public static class ProjectSerializer
     public const int CurrentSchemaVersion = 1;
 
     /// <summary>Přípona souboru projektu rozložení plechů.</summary>
-    public const string Extension = ".srsa";
+    public const string Extension = ".telrovik";
 
     /// <summary>Legacy přípona projektu.</summary>
     public const string LegacyExtension = ".nest";
@@ -37,7 +37,7 @@ public static class ProjectSerializer
         path.EndsWith(LegacyExtension, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
-    /// Uloží projekt do souboru <c>.srsa</c>.
+    /// Uloží projekt do souboru <see cref="Extension"/>.
     /// Uložení je <b>atomické</b>: nejprve se uloží do dočasného souboru, ten se teprve po
     /// úspěchu <i>přesune</i> (replace) na místo cíle. Pokud zápis selže,
     /// existující soubor se nepoškodí a dočasný soubor se smaže.

@@ -438,7 +438,7 @@ public sealed partial class MainViewModel : ObservableObject
         // The command can fire after the state changed, so emptiness is rechecked.
         if (unplaced.Count == 0) return;
         string name = L.T("{0} – neumístěné díly", State.Name);
-        string? path = Ui.SaveFile(L.T("Uložit neumístěné díly jako nový projekt"), ProjectFilter, SafeFileName(name) + ".srsa");
+        string? path = Ui.SaveFile(L.T("Uložit neumístěné díly jako nový projekt"), ProjectFilter, SafeFileName(name) + ProjectSerializer.Extension);
         if (path is null) return;
         try
         {

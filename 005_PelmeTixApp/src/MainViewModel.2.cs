@@ -522,7 +522,7 @@ public sealed partial class MainViewModel : ObservableObject
         var path = SavePathOf(Session.FilePath);
         if (saveAs || path is null)
         {
-            path = Ui.SaveFile(L.T("Uložit projekt"), ProjectFilter, SuggestedFileName() + ".srsa");
+            path = Ui.SaveFile(L.T("Uložit projekt"), ProjectFilter, SuggestedFileName() + ProjectSerializer.Extension);
             if (path is null) return false;
         }
         IsBusy = true;
@@ -545,15 +545,15 @@ public sealed partial class MainViewModel : ObservableObject
         finally { IsBusy = false; }
     }
 
-    // formát .srsp je jen čtecí — ukládá se do nového .srsa; existuje-li už, cesta se nechá vybrat znovu
+    // starší formát (.nest) je jen čtecí — ukládá se do nového projektu (ProjectSerializer.Extension); existuje-li už, cesta se nechá vybrat znovu
     private static string? SavePathOf(string? path) =>
         path is null || !ProjectSerializer.IsLegacyFile(path) ? path
-        : !File.Exists(Path.ChangeExtension(path, ".srsa")) ? Path.ChangeExtension(path, ".srsa") : null;
+        : !File.Exists(Path.ChangeExtension(path, ProjectSerializer.Extension)) ? Path.ChangeExtension(path, ProjectSerializer.Extension) : null;
 
     private bool SaveSync()
     {
         // Synchronous save for the discard prompt, which must return its answer immediately.
-        var path = SavePathOf(Session.FilePath) ?? Ui.SaveFile(L.T("Uložit projekt"), ProjectFilter, SuggestedFileName() + ".srsa");
+        var path = SavePathOf(Session.FilePath) ?? Ui.SaveFile(L.T("Uložit projekt"), ProjectFilter, SuggestedFileName() + ProjectSerializer.Extension);
         if (path is null) return false;
         try
         {

@@ -143,7 +143,7 @@ public sealed partial class MainViewModel : ObservableObject
         try
         {
             Directory.CreateDirectory(_paths.AutosaveDirectory);
-            var autosavePath = Path.Combine(_paths.AutosaveDirectory, "autosave.telrovik");
+            var autosavePath = Path.Combine(_paths.AutosaveDirectory, "autosave" + ProjectSerializer.Extension);
             ProjectSerializer.Save(Session.Current, autosavePath, true);
             _log.Info("Automatická záloha: " + autosavePath);
         }

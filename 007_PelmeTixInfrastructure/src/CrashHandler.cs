@@ -27,7 +27,7 @@ public static class CrashHandler
             Directory.CreateDirectory(directory);
             // The name has one-second resolution, so two rescues within the same second write to
             // the same path.
-            var path = Path.Combine(directory, $"zachrana-{DateTime.Now:yyyyMMdd-HHmmss}.telrovik");
+            var path = Path.Combine(directory, $"zachrana-{DateTime.Now:yyyyMMdd-HHmmss}{ProjectSerializer.Extension}");
             ProjectSerializer.Save(state, path, false);
             log.Info("Záchranná kopie projektu: " + path);
             return path;

@@ -15,15 +15,19 @@ public class InfrastructureTests
         state = TestData.WithSheet(state, Placement.Create(part.Id, 20, 20));
         var files = new ProjectFileService(NullLog.Instance);
 
-        // The autosave as MainViewModel.Autosave writes it.
+        // A project saved under the name the Save dialog offers, and the autosave as MainViewModel.Autosave writes it.
+        var saved = Path.Combine(TestData.TempDir(), "zakazka" + ProjectSerializer.Extension);
+        await files.SaveAsync(state, saved);
         Directory.CreateDirectory(paths.AutosaveDirectory);
-        var autosave = Path.Combine(paths.AutosaveDirectory, "autosave.telrovik");
+        var autosave = Path.Combine(paths.AutosaveDirectory, "autosave" + ProjectSerializer.Extension);
         ProjectSerializer.Save(state, autosave, true);
         var rescue = CrashHandler.WriteRescueCopy(state, paths.CrashDirectory, NullLog.Instance);
 
         Assert.StartsWith(paths.CrashDirectory, rescue);
-        foreach (var path in new[] { autosave, rescue! })
+        foreach (var path in new[] { saved, autosave, rescue! })
         {
+            // OpenFilesAsync opens only what IsProjectFile knows.
+            Assert.True(ProjectSerializer.IsProjectFile(path), path);
             var loaded = await files.LoadAsync(path);
             Assert.Equal(part.Id, Assert.Single(loaded.Parts).Id);
             Assert.Equal(20, Assert.Single(loaded.Layout.Sheets[0].Placements).X);
