@@ -461,7 +461,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     // ---- soubory (argv, příkaz, recent) ----
 
-    /// <summary>Otevře / importuje soubory: projekt (mezi nimi první), ostatní jako DXF výkresy.</summary>
+    /// <summary>Otevře / importuje soubory: projekt nebo zakázku NFB (mezi nimi první), ostatní jako DXF výkresy.</summary>
     public async Task OpenFilesAsync(IEnumerable<string> paths)
     {
         var files = new List<string>();
@@ -478,7 +478,7 @@ public sealed partial class MainViewModel : ObservableObject
         // Nothing is opened or imported while editing is disabled, even if files were found.
         if (files.Count == 0 || !IsEditable) return;
         // první projekt otevřít, ostatní soubory i složky jako díly
-        var project = files.FirstOrDefault(ProjectSerializer.IsProjectFile);
+        var project = files.FirstOrDefault(f => ProjectSerializer.IsProjectFile(f) || NfbImporter.IsNfb(f));
         if (project is not null) await OpenProjectAsync(project);
         var dxfs = files.Where(DrawingFiles.IsImportable).ToList();
         if (dxfs.Count > 0) await ImportDxfAsync(dxfs);
@@ -493,15 +493,18 @@ public sealed partial class MainViewModel : ObservableObject
         IsBusy = true;
         try
         {
-            var loaded = await _fileService.LoadAsync(path);
+            // Zakázka NFB se otevře jako nový projekt bez cesty (uloží se jako projekt) a s hláškami importu.
+            bool nfb = NfbImporter.IsNfb(path);
+            var (loaded, issues) = nfb ? await _fileService.LoadNfbAsync(path) : (await _fileService.LoadAsync(path), []);
             _partIssues.Clear();
             Issues.Clear();
             Selection.Clear();
             // The backing field is reset directly before loading, bypassing the property.
             // Selecting sheet 0 afterwards then goes through the setter.
             _currentSheetIndex = -1;
-            Session.Reset(loaded, path);
+            Session.Reset(loaded, nfb ? null : path);
             AddRecent(path);
+            foreach (var i in issues) Issues.Add(new IssueRowViewModel(i.Severity, i.Message, i.PartName, Path.GetFileName(path)));
             StatusText = L.T("Otevřen projekt {0}.", Path.GetFileName(path));
             FitRequested?.Invoke(this, EventArgs.Empty);
             // animace rozmístění proběhne už při otevření — "vidět rozmístění"

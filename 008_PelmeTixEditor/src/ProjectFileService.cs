@@ -1,4 +1,6 @@
+using System.Xml;
 using PelmeTix.Domain;
+using PelmeTix.Dxf;
 using PelmeTix.Persistence;
 
 namespace PelmeTix.Editor;
@@ -39,6 +41,21 @@ public sealed class ProjectFileService
             }
 
             return state;
+        });
+    }
+
+    /// <summary>Otevře zakázku NFB jako projekt s jejím nejlepším úplným rozmístěním; vrací i hlášky importu.
+    /// Nečitelný soubor hlásí jako projekt (<see cref="ProjectFormatException"/>).</summary>
+    public Task<(ProjectState State, IReadOnlyList<ImportIssue> Issues)> LoadNfbAsync(string path)
+    {
+        return Task.Run(() =>
+        {
+            NfbJob job;
+            try { job = NfbImporter.Import(path); }
+            catch (Exception ex) when (ex is FormatException or XmlException or InvalidDataException)
+            { throw new ProjectFormatException(ex.Message, ex); }
+            _log.Info($"Zakázka NFB otevřena: {path} (dílů {job.State.Parts.Count}, rozmístění {job.Results.Count}, hlášek {job.Issues.Count})");
+            return (job.Best is { } best ? job.State with { Layout = best.Layout } : job.State, job.Issues);
         });
     }
 }

@@ -27,6 +27,8 @@ public static class NfbImporter
 {
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
+    public static bool IsNfb(string path) => path.EndsWith(".nfb", StringComparison.OrdinalIgnoreCase);
+
     public static NfbJob Import(string path, double arcToleranceMm = 0.01)
     {
         XElement root;

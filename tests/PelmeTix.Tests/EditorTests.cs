@@ -7,6 +7,7 @@ using PelmeTix.Domain;
 using PelmeTix.Dxf;
 using PelmeTix.Editor;
 using PelmeTix.Geometry;
+using PelmeTix.Persistence;
 
 namespace PelmeTix.Tests;
 
@@ -30,6 +31,41 @@ public class EditorTests
         Assert.Equal((part.Id, 3), (loaded.Parts[0].Id, loaded.Parts[0].Quantity));
         var placement = Assert.Single(loaded.Layout.Sheets[0].Placements);
         Assert.Equal((20.0, 30.0, 90.0), (placement.X, placement.Y, placement.AngleDegrees));
+    }
+
+    [Fact]
+    public async Task NfbJobOpensIntoTheSessionWithItsBestLayoutAndIssues()
+    {
+        var dir = TestData.TempDir();
+        var path = Path.Combine(dir, "job.nfb");
+        static string Rect(double w, double h) =>
+            $"""<Members><AtlasManaged.ManagedLine StartX="0" StartY="0" EndX="{w}" EndY="0"/><AtlasManaged.ManagedLine StartX="{w}" StartY="0" EndX="{w}" EndY="{h}"/><AtlasManaged.ManagedLine StartX="{w}" StartY="{h}" EndX="0" EndY="{h}"/><AtlasManaged.ManagedLine StartX="0" StartY="{h}" EndX="0" EndY="0"/></Members>""";
+        static string Result(double evaluation, double x) =>
+            $"""<Result><Evaluation>{evaluation}</Evaluation><Sheet id="9" refX="0" refY="0"><Placement id="1" refX="{x}" refY="10" angle="0"/></Sheet></Result>""";
+        File.WriteAllText(path, $"""
+            <NestJob><NestProblem PartSpacing="5"/>
+              <Parts>
+                <ImportedGeometryInfo><Name>Plate</Name><NestingGeometry><AtlasManaged.ManagedPolygon GeomID="1" Quantity="1">{Rect(80, 40)}</AtlasManaged.ManagedPolygon></NestingGeometry></ImportedGeometryInfo>
+                <ImportedGeometryInfo><Name>Empty</Name><NestingGeometry><AtlasManaged.ManagedShape GeomID="2" Quantity="1"><Members/></AtlasManaged.ManagedShape></NestingGeometry></ImportedGeometryInfo>
+              </Parts>
+              <Sheets><ImportedGeometryInfo><Name>Sheet</Name><AtlasManaged.ManagedPolygon GeomID="9" Quantity="1">{Rect(500, 300)}</AtlasManaged.ManagedPolygon></ImportedGeometryInfo></Sheets>
+              <Results>{Result(0.9, 300)}{Result(0.4, 10)}</Results>
+            </NestJob>
+            """);
+        var files = new ProjectFileService(NullLog.Instance);
+        var session = new EditorSession(new ProjectState());
+
+        // As MainViewModel.OpenProjectAsync takes a job (OpenFilesAsync passes it the .nfb of the command line).
+        Assert.True(NfbImporter.IsNfb(path));
+        var (state, issues) = await files.LoadNfbAsync(path);
+        session.Reset(state, null);
+
+        Assert.Equal(("job", "Plate"), (session.Current.Name, Assert.Single(session.Current.Parts).Name));
+        Assert.Equal(10, Assert.Single(Assert.Single(session.Current.Layout.Sheets).Placements).X);
+        Assert.Equal((ImportSeverity.Warning, "Empty"), (Assert.Single(issues).Severity, issues[0].PartName));
+        Assert.Null(session.FilePath);
+        File.WriteAllText(path, "not a job");
+        await Assert.ThrowsAsync<ProjectFormatException>(() => files.LoadNfbAsync(path));
     }
 
     [Fact]
