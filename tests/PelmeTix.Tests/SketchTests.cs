@@ -65,6 +65,30 @@ public class SketchTests
     }
 
     [Fact]
+    public void ImageTracer_TwoGreyPictureTracesToItsSizeWithTheDialogsSettings()
+    {
+        // Black disc of 60 px and black square of 50 px on white, at 0.5 mm per pixel.
+        const int w = 200, h = 100;
+        var gray = new byte[w * h];
+        for (int y = 0; y < h; y++)
+            for (int x = 0; x < w; x++)
+                gray[y * w + x] = (byte)((x - 50 + 0.5) * (x - 50 + 0.5) + (y - 50 + 0.5) * (y - 50 + 0.5) <= 30 * 30
+                                         || x is >= 120 and < 170 && y is >= 25 and < 75 ? 0 : 255);
+
+        // As TraceImageDialog starts: the automatic threshold, its inversion, 8 px specks, smoothing 2
+        // (tolerance 0.35 + 0.15 × 2 px).
+        int auto = ImageTracer.AutoThreshold(gray);
+        var options = new ImageTraceOptions(auto, ImageTracer.LooksInverted(gray, w, h, auto), 8, 2);
+        var traced = ImageTracer.Trace(gray, w, h, options);
+        var widths = traced.Select(c => Sketch.Empty.AddRange(ImageTracer.ToEntities([c], h, 0.5, 0.5 * 0.65)).Bounds!.Value)
+                           .OrderBy(b => b.Min.X).Select(b => b.Max.X - b.Min.X).ToList();
+
+        Assert.Equal(2, widths.Count);
+        Assert.Equal(30, widths[0], 0.5);
+        Assert.Equal(25, widths[1], 0.5);
+    }
+
+    [Fact]
     public void ImageTracer_TracesADarkRectangleToItsOutline()
     {
         // 60 × 40 px white image with a dark 30 × 20 px block, at 0.5 mm per pixel.

@@ -1143,9 +1143,11 @@ public static class ImageTracer
         // Otsův práh: rozdělí pixely na dvě skupiny s největším rozptylem mezi nimi.
         long weight = backgroundWeight;
         double best = -1;
-        var result = 128;
+        int first = 128, last = 128;
         // Threshold t+1 puts values 0..t in the dark class, matching the comparison gray <
         // threshold. The loop stops before 255, so the top value never forms a class alone.
+        // Equal scores in a row (every threshold between the two values of a two-grey picture)
+        // give the middle of their run.
         for (var t = 0; t < 255; t++)
         {
             weight += histogram[t];
@@ -1160,12 +1162,13 @@ public static class ImageTracer
 
             if (between > best)
             {
-                result = t + 1;
+                first = last = t + 1;
                 best = between;
             }
+            else if (between == best && last == t) last = t + 1;
         }
 
-        return Math.Clamp(result, 1, 254);
+        return Math.Clamp((first + last) / 2, 1, 254);
     }
 
     /// <summary>Odhadne, zda je obraz světlý na tmavém pozadí, podle pixelů na okraji.</summary>
