@@ -55,7 +55,9 @@ public sealed class ProjectFileService
             catch (Exception ex) when (ex is FormatException or XmlException or InvalidDataException)
             { throw new ProjectFormatException(ex.Message, ex); }
             _log.Info($"Zakázka NFB otevřena: {path} (dílů {job.State.Parts.Count}, rozmístění {job.Results.Count}, hlášek {job.Issues.Count})");
-            return (job.Best is { } best ? job.State with { Layout = best.Layout } : job.State, job.Issues);
+            // The job's layouts were made with or without common-line cutting: the state keeps that.
+            var state = job.State with { Technology = job.State.Technology with { CommonLineCutting = job.CommonLines } };
+            return (job.Best is { } best ? state with { Layout = best.Layout } : state, job.Issues);
         });
     }
 }

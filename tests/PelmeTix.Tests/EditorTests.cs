@@ -43,7 +43,7 @@ public class EditorTests
         static string Result(double evaluation, double x) =>
             $"""<Result><Evaluation>{evaluation}</Evaluation><Sheet id="9" refX="0" refY="0"><Placement id="1" refX="{x}" refY="10" angle="0"/></Sheet></Result>""";
         File.WriteAllText(path, $"""
-            <NestJob><NestProblem PartSpacing="5"/>
+            <NestJob><NestProblem PartSpacing="5" UsingCommonLines="True"/>
               <Parts>
                 <ImportedGeometryInfo><Name>Plate</Name><NestingGeometry><AtlasManaged.ManagedPolygon GeomID="1" Quantity="1">{Rect(80, 40)}</AtlasManaged.ManagedPolygon></NestingGeometry></ImportedGeometryInfo>
                 <ImportedGeometryInfo><Name>Empty</Name><NestingGeometry><AtlasManaged.ManagedShape GeomID="2" Quantity="1"><Members/></AtlasManaged.ManagedShape></NestingGeometry></ImportedGeometryInfo>
@@ -64,6 +64,7 @@ public class EditorTests
         Assert.Equal(10, Assert.Single(Assert.Single(session.Current.Layout.Sheets).Placements).X);
         Assert.Equal((ImportSeverity.Warning, "Empty"), (Assert.Single(issues).Severity, issues[0].PartName));
         Assert.Null(session.FilePath);
+        Assert.True(session.Current.Technology.CommonLineCutting);
         File.WriteAllText(path, "not a job");
         await Assert.ThrowsAsync<ProjectFormatException>(() => files.LoadNfbAsync(path));
     }
