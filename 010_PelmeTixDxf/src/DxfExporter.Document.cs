@@ -4,6 +4,7 @@ using ACadSharp.IO;
 using ACadSharp.Tables;
 using ACadSharp.Types.Units;
 using CSMath;
+using PelmeTix.Domain;
 using PelmeTix.Geometry;
 
 namespace PelmeTix.Dxf;
@@ -13,7 +14,8 @@ public static partial class DxfExporter
     /// <summary>
     /// Zapisovač rozmístění do DXF přes knihovnu DXF: vrstvy s barvami podle druhu, obrysy jako LWPOLYLINE s bulge
     /// (nebo jednotlivé LINE/ARC při <see cref="DxfExportOptions.ExplodeContours"/>), kružnice jako CIRCLE, texty jako TEXT;
-    /// verze a jednotky podle voleb.
+    /// verze a jednotky podle voleb. S <see cref="DxfExportOptions.PartsAsBlocks"/> je každý díl blokem a každé umístění
+    /// jeho vložením (INSERT).
     /// </summary>
     private sealed class DxfDocument : SvgExporter.ILayoutWriter
     {
@@ -21,6 +23,8 @@ public static partial class DxfExporter
         private readonly DxfExportOptions _options;
         private readonly double _scale;
         private readonly Dictionary<string, Layer> _layers = new(StringComparer.Ordinal);
+        private readonly Dictionary<Guid, BlockRecord> _blocks = new();
+        private List<Entity> _into;
         private TextStyle? _font;
 
         public DxfDocument(DxfExportOptions options)
@@ -40,6 +44,7 @@ public static partial class DxfExporter
             // Mikrometry: souřadnice i výšky textů 1000× větší.
             _scale = options.Units == DxfUnits.Microns ? 1000 : 1;
             _doc.Header.InsUnits = options.Units == DxfUnits.Microns ? UnitsType.Microns : UnitsType.Millimeters;
+            _into = _doc.Entities;
         }
 
         /// <summary>Layer of a drawing role, made on first use; colours follow the SVG export (ACI).</summary>
@@ -76,7 +81,7 @@ public static partial class DxfExporter
             {
                 e.Layer = target;
                 if (color is { } col) e.Color = col;
-                _doc.Entities.Add(e);
+                _into.Add(e);
             }
 
             if (c.Segments.Count == 1 && c.Segments[0] is ArcSegment { IsFullCircle: true } circle)
@@ -139,6 +144,38 @@ public static partial class DxfExporter
                 entity.Style = _font;
             }
             _doc.Entities.Add(entity);
+        }
+
+        /// <summary>
+        /// With <see cref="DxfExportOptions.PartsAsBlocks"/>: the part's block (made on first use, its contours in part
+        /// coordinates as <see cref="SvgExporter.WritePart"/> draws them) and an INSERT of it. The INSERT mirrors by a
+        /// negative scale, then rotates, then moves, the order of <see cref="Similarity2D"/>.
+        /// </summary>
+        public bool Place(Part part, Placement placement, double offsetX)
+        {
+            if (!_options.PartsAsBlocks) return false;
+            if (!_blocks.TryGetValue(part.Id, out var block))
+            {
+                // Block names are not empty, may not hold the characters below and are unique regardless of case.
+                string name = string.Concat(part.Name.Select(ch => "<>/\\\":;?*|,=`".Contains(ch) ? '_' : ch));
+                if (name.Length == 0) name = "PART";
+                string unique = name;
+                for (int n = 2; _doc.BlockRecords.TryGetValue(unique, out _); n++) unique = $"{name}_{n}";
+                _doc.BlockRecords.Add(_blocks[part.Id] = block = new BlockRecord(unique));
+                _into = block.Entities;
+                SvgExporter.WritePart(this, part.Geometry, Similarity2D.Identity, _options);
+                _into = _doc.Entities;
+            }
+            _doc.Entities.Add(new Insert
+            {
+                Block = block,
+                Layer = Layer("parts"),
+                InsertPoint = Xyz(new Point2D(placement.X + offsetX, placement.Y)),
+                XScale = (placement.Mirror & MirrorMode.Horizontal) != 0 ? -1 : 1,
+                YScale = (placement.Mirror & MirrorMode.Vertical) != 0 ? -1 : 1,
+                Rotation = placement.AngleDegrees * Math.PI / 180,
+            });
+            return true;
         }
 
         public byte[] ToBytes()

@@ -233,14 +233,18 @@ public static class SvgExporter
             var part = state.FindPart(placement.PartId);
             if (part is null) continue;
             var pg = part.Geometry;
-            var contours = pg.TransformedContours(placement).Select(c => c.Transformed(shift)).ToList();
-            foreach (var c in pg.TransformedCutLines(placement))
-                doc.Contour(options.SeparateHolesLayer ? "holes" : "parts", c.Transformed(shift));
+            int gi = commonOf[i];
+            // A part cut on its own may go in as one reference to the part's drawing (DXF blocks); a
+            // common-cut member is drawn here, since its outline belongs to the group.
+            bool asBlock = gi < 0 && doc.Place(part, placement, offsetX);
+            var contours = asBlock ? [] : pg.TransformedContours(placement).Select(c => c.Transformed(shift)).ToList();
+            if (!asBlock)
+                foreach (var c in pg.TransformedCutLines(placement))
+                    doc.Contour(options.SeparateHolesLayer ? "holes" : "parts", c.Transformed(shift));
             // Index 0 is the outer contour. Holes and each part's own cut lines are written for
             // every placement, including common-cut members.
             for (int hi = 1; hi < contours.Count; hi++)
                 doc.Contour(options.SeparateHolesLayer ? "holes" : "parts", Directed(contours[hi], holeCw));
-            int gi = commonOf[i];
             if (gi < 0)
             {
                 if (contours.Count > 0) doc.Contour("parts", Directed(contours[0], outerCw));
@@ -251,7 +255,7 @@ public static class SvgExporter
                 foreach (var c in commonLines[gi].InnerLoops) doc.Contour(options.SeparateHolesLayer ? "holes" : "parts", Directed(c.Transformed(shift), holeCw));
                 doc.Contour("parts", Directed(commonLines[gi].Outline.Transformed(shift), outerCw));
             }
-            if (options.IncludeMarking)
+            if (options.IncludeMarking && !asBlock)
                 foreach (var c in pg.TransformedMarking(placement))
                     doc.Contour("marking", c.Transformed(shift));
             if (options.EngraveLabels)
@@ -503,6 +507,12 @@ public static class SvgExporter
         void Contour(string layer, Contour c);
         void Polyline(string layer, IReadOnlyList<Point2D> points, double offsetX);
         void Text(string layer, string text, Point2D position, double height, bool centered = false);
+
+        /// <summary>
+        /// Writes a placement as a reference to its part's drawing (shifted by <paramref name="offsetX"/>);
+        /// false when the document draws the contours of each placement instead.
+        /// </summary>
+        bool Place(Part part, Placement placement, double offsetX) => false;
 
         /// <summary>The file content; text documents are written as UTF-8 without a byte-order mark.</summary>
         byte[] ToBytes() => new UTF8Encoding(false).GetBytes(ToString()!);

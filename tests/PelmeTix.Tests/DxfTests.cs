@@ -162,6 +162,38 @@ public class DxfTests
         Assert.InRange(cuts.Max(m => m.To.X), 299, 301);
     }
 
+    /// <summary>The outlines and holes of the parts a drawing imports to, by their bounds on the sheet.</summary>
+    private static List<string> Shapes(string path) => DxfImporter.Import(path).Parts
+        .Select(p => string.Join(" ", p.Geometry.Holes.Prepend(p.Geometry.Outer).Select(c => c.Bounds)
+            .Select(b => $"{b.MinX:0.###},{b.MinY:0.###},{b.MaxX:0.###},{b.MaxY:0.###}")))
+        .Order(StringComparer.Ordinal).ToList();
+
+    [Fact]
+    public void LayoutExport_PartsAsBlocks_InsertsOneBlockPerPartAndImportsToTheSameParts()
+    {
+        // The plate of Layout() (its hole off centre) and a smaller one, each also turned and mirrored.
+        var plate = Layout().Parts[0];
+        var tab = Part.Create("Q/1", PartGeometry.Create(Contour.Rectangle(0, 0, 40, 20), [Contour.Circle(new Point2D(10, 10), 5)]), 2);
+        var state = TestData.WithSheet(new ProjectState() with { Parts = [plate, tab] },
+            Placement.Create(plate.Id, 10, 10), Placement.Create(plate.Id, 200, 10),
+            Placement.Create(plate.Id, 500, 100) with { AngleDegrees = 90, Mirror = MirrorMode.Horizontal },
+            Placement.Create(tab.Id, 700, 50), Placement.Create(tab.Id, 800, 300) with { AngleDegrees = 30, Mirror = MirrorMode.Vertical });
+        var dir = TestData.TempDir();
+        var options = DxfExportOptions.Default with { IncludeSheetBoundary = false, IncludeLabels = false };
+        var loose = Assert.Single(DxfExporter.ExportLayout(state, Path.Combine(dir, "loose.dxf"), options));
+        var blocks = Assert.Single(DxfExporter.ExportLayout(state, Path.Combine(dir, "blocks.dxf"), options with { PartsAsBlocks = true }));
+
+        var doc = DxfReader.Read(blocks);
+        var inserts = doc.Entities.Select(e => Assert.IsType<Insert>(e)).ToList();
+        Assert.Equal(5, inserts.Count);
+        Assert.Equal(["P", "Q_1"], inserts.Select(i => i.Block!.Name).Distinct());
+        Assert.Equal(2, inserts[0].Block!.Entities.Count);   // its hole and its outline
+        Assert.Equal((-1, 1, 90), (inserts[2].XScale, inserts[2].YScale, Math.Round(inserts[2].Rotation * 180 / Math.PI, 9)));
+        Assert.Equal((1, -1), (inserts[4].XScale, inserts[4].YScale));
+        Assert.Equal(Shapes(loose), Shapes(blocks));
+        Assert.Equal(5, Shapes(blocks).Count);
+    }
+
     [Fact]
     public void SampleDrawings_ImportAsOnePartOfTheirSizeEach()
     {
