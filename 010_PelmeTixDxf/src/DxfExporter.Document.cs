@@ -15,7 +15,7 @@ public static partial class DxfExporter
     /// Zapisovač rozmístění do DXF přes knihovnu DXF: vrstvy s barvami podle druhu, obrysy jako LWPOLYLINE s bulge
     /// (nebo jednotlivé LINE/ARC při <see cref="DxfExportOptions.ExplodeContours"/>), kružnice jako CIRCLE, texty jako TEXT;
     /// verze a jednotky podle voleb. S <see cref="DxfExportOptions.PartsAsBlocks"/> je každý díl blokem a každé umístění
-    /// jeho vložením (INSERT).
+    /// jeho vložením (INSERT); s <see cref="DxfExportOptions.MinimalDxf"/> zapíše jen to, co entity potřebují.
     /// </summary>
     private sealed class DxfDocument : SvgExporter.ILayoutWriter
     {
@@ -181,7 +181,7 @@ public static partial class DxfExporter
         public byte[] ToBytes()
         {
             using var stream = new MemoryStream();
-            DxfWriter.Write(stream, _doc, false);
+            DxfWriter.Write(stream, _doc, false, _options.MinimalDxf);
             return stream.ToArray();
         }
 

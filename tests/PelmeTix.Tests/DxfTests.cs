@@ -195,6 +195,31 @@ public class DxfTests
     }
 
     [Fact]
+    public void LayoutExport_MinimalDxf_LeavesOutWhatOnlyCadUsesAndImportsToTheSameParts()
+    {
+        var state = Layout();
+        var dir = TestData.TempDir();
+        // The controller preset, engraving the part names as text in the machine's font.
+        var options = DxfExportOptions.CypCut with { EngraveLabels = true };
+        var full = Assert.Single(DxfExporter.ExportLayout(state, Path.Combine(dir, "full.dxf"), options with { MinimalDxf = false }));
+        var minimal = Assert.Single(DxfExporter.ExportLayout(state, Path.Combine(dir, "minimal.dxf"), options));
+
+        string fullText = File.ReadAllText(full), text = File.ReadAllText(minimal);
+        foreach (var cadOnly in new[] { "$HANDSEED", "VPORT", "APPID", "DIMSTYLE", "BLOCK_RECORD", "BLOCKS", "*Model_Space", "Standard", "ByLayer", "OBJECTS" })
+        {
+            Assert.Contains(cadOnly, fullText);
+            Assert.DoesNotContain(cadOnly, text);
+        }
+        var doc = DxfReader.Read(minimal);
+        Assert.Equal(UnitsType.Millimeters, doc.Header.InsUnits);
+        Assert.Equal(3, doc.Layers["CUTTING"].Color.Index);
+        Assert.Equal(2, doc.Entities.OfType<TextEntity>().Count());
+        Assert.Contains("romans.shx", text);   // the text style the engraved names use
+        Assert.Equal(Shapes(full), Shapes(minimal));
+        Assert.Equal(2, Shapes(minimal).Count);
+    }
+
+    [Fact]
     public void SampleDrawings_ImportAsOnePartOfTheirSizeEach()
     {
         var files = DxfSamples.WriteAll(TestData.TempDir());

@@ -7,7 +7,11 @@ using CSMath;
 
 namespace ACadSharp.IO;
 
-/// <summary>Writes ASCII DXF in the R2000 (AC1015) layout; UTF-8 from AC1021, else ANSI_1252 and <c>\U+XXXX</c>.</summary>
+/// <summary>
+/// Writes ASCII DXF in the R2000 (AC1015) layout; UTF-8 from AC1021, else ANSI_1252 and <c>\U+XXXX</c>. A minimal file
+/// holds the model space entities and only what they need: the header variables that say how to read them
+/// (version, code page, units), the table entries they use, the blocks they insert; no objects.
+/// </summary>
 public static class DxfWriter
 {
     public static void Write(string path, CadDocument document, bool binary = false)
@@ -16,14 +20,14 @@ public static class DxfWriter
         Write(s, document, binary);
     }
 
-    public static void Write(Stream stream, CadDocument document, bool binary = false)
+    public static void Write(Stream stream, CadDocument document, bool binary = false, bool minimal = false)
     {
         if (binary) throw new NotSupportedException("Binary DXF is not supported.");
-        stream.Write(new DxfOut(document).Build());
+        stream.Write(new DxfOut(document, minimal).Build());
     }
 }
 
-internal sealed class DxfOut(CadDocument doc)
+internal sealed class DxfOut(CadDocument doc, bool minimal)
 {
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     private static readonly Encoding Cp1252 = CodePagesEncodingProvider.Instance.GetEncoding(1252)!;
@@ -55,10 +59,10 @@ internal sealed class DxfOut(CadDocument doc)
         e is Line or Circle or LwPolyline or Spline or Insert { Block: not null } or (TextEntity and not AttributeEntity)
             or (Dimension and not DimensionOther);
 
-    /// <summary>The table entries plus those the entities use but the tables lack.</summary>
-    private static List<T> With<T>(Table<T> table, IEnumerable<T?> used) where T : TableEntry
+    /// <summary>The table entries (none in a minimal file) plus those the entities use but the tables lack.</summary>
+    private List<T> With<T>(Table<T> table, IEnumerable<T?> used) where T : TableEntry
     {
-        var list = table.ToList();
+        var list = minimal ? new List<T>() : table.ToList();
         foreach (var t in used)
             if (t != null && !list.Exists(x => string.Equals(x.Name, t.Name, StringComparison.OrdinalIgnoreCase))) list.Add(t);
         return list;
@@ -66,15 +70,16 @@ internal sealed class DxfOut(CadDocument doc)
 
     public byte[] Build()
     {
-        var blocks = doc.BlockRecords.ToList();
+        var blocks = minimal ? new List<BlockRecord> { doc.ModelSpace } : doc.BlockRecords.ToList();
         for (int k = 0; k < blocks.Count; k++)
             foreach (var e in blocks[k].Entities)
                 if (((e as Insert)?.Block ?? (e as Dimension)?.Block) is { } b && !blocks.Contains(b)) blocks.Add(b);
         var all = blocks.SelectMany(b => b.Entities).Where(Writable).ToList();
-        var layers = With(doc.Layers, all.Select(e => e.Layer));
-        var lineTypes = With(doc.LineTypes, layers.Select(l => l.LineType));
+        // BLOCK and ENDBLK lie on layer 0.
+        var layers = With(doc.Layers, all.Select(e => e.Layer).Concat(blocks.Count > 1 ? [doc.Layers["0"]] : []));
+        var lineTypes = With(doc.LineTypes, layers.Select(l => l.LineType ?? doc.LineTypes["Continuous"]));
         var apps = With(doc.AppIds, all.SelectMany(e => e.ExtendedData.Select(x => x.Key)));
-        var dimStyles = With(doc.DimensionStyles, all.OfType<Dimension>().Select(d => d.Style));
+        var dimStyles = With(doc.DimensionStyles, all.OfType<Dimension>().Select(d => d.Style ?? doc.DimensionStyles["Standard"]));
         var names = new HashSet<string>(doc.BlockRecords.Select(b => b.Name), StringComparer.OrdinalIgnoreCase);
         int anonymous = 0;
         var blockNames = blocks.Select(b =>
@@ -87,9 +92,11 @@ internal sealed class DxfOut(CadDocument doc)
             }
             return name;
         }).ToList();
+        // A minimal file writes the model space entities in ENTITIES only, without an owner.
+        if (minimal) { blocks.RemoveAt(0); blockNames.RemoveAt(0); }
 
         W(0, "SECTION"); W(2, "TABLES");
-        Table("VPORT", "AcDbViewportTableRecord", new[] { "*Active" }, s => s, (_, _) =>
+        if (!minimal) Table("VPORT", "AcDbViewportTableRecord", new[] { "*Active" }, s => s, (_, _) =>
         {
             W(10, 0.0); W(20, 0.0); W(11, 1.0); W(21, 1.0); W(12, 0.0); W(22, 0.0); W(40, 1000.0); W(41, 1.5);
         });
@@ -107,7 +114,9 @@ internal sealed class DxfOut(CadDocument doc)
         });
         ulong standard = 0;
         var styles = With(doc.TextStyles, all.OfType<TextEntity>().Select(t => t.Style)).Where(s => s.Name != "Standard").ToList();
-        Table("STYLE", "AcDbTextStyleTableRecord", styles.Select(s => (s.Name, s.Filename)).Prepend(("Standard", "txt")).ToList(), s => s.Item1, (s, h) =>
+        var texts = styles.Select(s => (s.Name, s.Filename));
+        if (!minimal || all.OfType<TextEntity>().Any(t => t.Style is null || t.Style.Name == "Standard")) texts = texts.Prepend(("Standard", "txt"));
+        Table("STYLE", "AcDbTextStyleTableRecord", texts.ToList(), s => s.Item1, (s, h) =>
         {
             if (s.Item1 == "Standard") standard = h;
             W(40, 0.0); W(41, 1.0); W(50, 0.0); W(71, 0); W(42, 2.5); W(3, s.Item2); W(4, "");
@@ -124,7 +133,8 @@ internal sealed class DxfOut(CadDocument doc)
             (i, h) => _blocks[blocks[i]] = (blockNames[i], h));
         W(0, "ENDSEC");
 
-        W(0, "SECTION"); W(2, "BLOCKS");
+        // Empty only in a minimal file without inserts.
+        if (blocks.Count > 0) { W(0, "SECTION"); W(2, "BLOCKS"); }
         foreach (var b in blocks)
         {
             var (name, owner) = _blocks[b];
@@ -135,17 +145,20 @@ internal sealed class DxfOut(CadDocument doc)
                 foreach (var e in b.Entities) Entity(e, owner);
             W(0, "ENDBLK"); W(5, H()); W(330, owner); W(100, "AcDbEntity"); W(8, "0"); W(100, "AcDbBlockEnd");
         }
-        W(0, "ENDSEC");
+        if (blocks.Count > 0) W(0, "ENDSEC");
 
         W(0, "SECTION"); W(2, "ENTITIES");
-        foreach (var e in doc.Entities) Entity(e, _blocks[doc.ModelSpace].Handle);
+        foreach (var e in doc.Entities) Entity(e, _blocks.TryGetValue(doc.ModelSpace, out var space) ? space.Handle : 0);
         W(0, "ENDSEC");
 
-        ulong root = H(), groups = H();
-        W(0, "SECTION"); W(2, "OBJECTS");
-        W(0, "DICTIONARY"); W(5, root); W(330, "0"); W(100, "AcDbDictionary"); W(281, 1); W(3, "ACAD_GROUP"); W(350, groups);
-        W(0, "DICTIONARY"); W(5, groups); W(330, root); W(100, "AcDbDictionary"); W(281, 1);
-        W(0, "ENDSEC");
+        if (!minimal)
+        {
+            ulong root = H(), groups = H();
+            W(0, "SECTION"); W(2, "OBJECTS");
+            W(0, "DICTIONARY"); W(5, root); W(330, "0"); W(100, "AcDbDictionary"); W(281, 1); W(3, "ACAD_GROUP"); W(350, groups);
+            W(0, "DICTIONARY"); W(5, groups); W(330, root); W(100, "AcDbDictionary"); W(281, 1);
+            W(0, "ENDSEC");
+        }
         W(0, "EOF");
 
         string body = _sb.ToString();
@@ -154,7 +167,7 @@ internal sealed class DxfOut(CadDocument doc)
         W(9, "$ACADVER"); W(1, _ver.ToString());
         W(9, "$DWGCODEPAGE"); W(3, "ANSI_1252");
         W(9, "$INSUNITS"); W(70, (int)doc.Header.InsUnits);
-        W(9, "$HANDSEED"); W(5, _next);
+        if (!minimal) { W(9, "$HANDSEED"); W(5, _next); }
         W(0, "ENDSEC");
         _sb.Append(body);
         return (_ver >= ACadVersion.AC1021 ? new UTF8Encoding(false) : Cp1252).GetBytes(_sb.ToString());
@@ -162,6 +175,7 @@ internal sealed class DxfOut(CadDocument doc)
 
     private void Table<T>(string name, string subclass, IReadOnlyList<T> entries, Func<T, string> nameOf, Action<T, ulong>? body = null)
     {
+        if (minimal && entries.Count == 0) return;
         ulong table = H();
         W(0, "TABLE"); W(2, name); W(5, table); W(330, "0"); W(100, "AcDbSymbolTable"); W(70, entries.Count);
         if (name == "DIMSTYLE") W(100, "AcDbDimStyleTable");
@@ -178,7 +192,9 @@ internal sealed class DxfOut(CadDocument doc)
     private void Entity(Entity e, ulong owner)
     {
         if (!Writable(e)) return;
-        W(0, e.ObjectName); W(5, H()); W(330, owner); W(100, "AcDbEntity"); W(8, e.Layer.Name);
+        W(0, e.ObjectName); W(5, H());
+        if (owner != 0) W(330, owner);
+        W(100, "AcDbEntity"); W(8, e.Layer.Name);
         if (e.Color.IsTrueColor) W(420, e.Color.Rgb);
         else if (!e.Color.IsByLayer) W(62, e.Color.Index);
         if (e.IsInvisible) W(60, 1);
