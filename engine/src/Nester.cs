@@ -119,12 +119,15 @@ internal sealed class Nester
     private bool Interrupted() => _stop.IsCancellationRequested
         || _state.Nesting.TimeLimitSeconds > 0 && _clock.Elapsed.TotalSeconds >= _state.Nesting.TimeLimitSeconds;
 
-    /// <summary>Locked placements stay where they are, on their sheets, and count toward the quantities.</summary>
+    /// <summary>
+    /// Locked placements, and those of a locked part (as ProjectOperations.ClearSheet takes them), stay where they
+    /// are, on their sheets, and count toward the quantities.
+    /// </summary>
     private void StartFromLocked()
     {
         foreach (var layout in _work.Layout.Sheets)
         {
-            var locked = layout.Placements.Where(p => p.Locked).ToList();
+            var locked = layout.Placements.Where(p => p.Locked || _work.FindPart(p.PartId) is { Locked: true }).ToList();
             if (locked.Count == 0 || _work.FindSheetStock(layout.SheetStockId) is not { } stock) continue;
             var sheet = NewSheet(layout, stock);
             foreach (var p in locked) Keep(sheet, p, _work.PlacedShape(p));

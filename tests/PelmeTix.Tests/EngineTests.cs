@@ -81,6 +81,23 @@ public class EngineTests
     }
 
     [Fact]
+    public async Task KeepLockedPlacementsKeepsThePlacementsOfALockedPart()
+    {
+        var locked = Rectangle("A", 100, 50, 1) with { Locked = true };
+        var free = Rectangle("B", 60, 40, 3);
+        var kept = Placement.Create(locked.Id, 300, 200);
+        var state = TestData.WithSheet(Project(500, 300, locked, free), kept);
+        state = state with { Nesting = state.Nesting with { KeepLockedPlacements = true } };
+
+        var result = await _service.RunAsync(state, null, CancellationToken.None);
+
+        var sheet = Assert.Single(result.Layout.Sheets);
+        Assert.Contains(kept, sheet.Placements);
+        Assert.Equal(4, sheet.Placements.Count);
+        Assert.Empty(result.Violations);
+    }
+
+    [Fact]
     public async Task StopEndsTheRunWithTheBestLayoutSoFar()
     {
         // Many small L-shaped parts at 15° steps keep the engine busy well past the first placed part.
