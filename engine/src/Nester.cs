@@ -90,6 +90,7 @@ internal sealed class Nester
         Phase("Heuristic");
 
         var stopped = _stop.IsCancellationRequested;
+        var cutShort = Interrupted();
         var layout = Layout();
         if (stopped && layout.PlacementCount == 0) return null;
         Report(NestingPhase.Validating, force: true);
@@ -111,8 +112,36 @@ internal sealed class Nester
             Layout = layout, Metrics = metrics, Unplaced = unplaced, Violations = violations,
             WasCancelled = stopped, Evaluations = 1, History = [attempt],
             BestStrategy = OptimizationStrategy.LargestFirst, Seed = _state.Nesting.Seed, Elapsed = _clock.Elapsed,
-            PhaseTimes = _phases, PhaseCpuPercent = _phaseCpu,
+            Messages = Messages(unplaced, layout, cutShort), PhaseTimes = _phases, PhaseCpuPercent = _phaseCpu,
         };
+    }
+
+    /// <summary>One line per unplaced part: its name, the count and, where the engine knows it, why.</summary>
+    private List<string> Messages(IReadOnlyDictionary<Guid, int> unplaced, NestingLayout layout, bool cutShort)
+    {
+        var messages = new List<string>();
+        foreach (var (id, count) in unplaced)
+        {
+            var part = _work.FindPart(id)!;
+            var stocks = _work.SheetStocks.Where(s => s.Enabled && FitsStock(part, s)).ToList();
+            messages.Add(stocks.Count == 0
+                ? L.T("Díl {0}: {1} ks neumístěno – žádný povolený plech nemá jeho materiál a tloušťku.", part.Name, count)
+                : !stocks.Any(s => FitsEmpty(s, part))
+                    ? L.T("Díl {0}: {1} ks neumístěno – nevejde se na žádný povolený plech.", part.Name, count)
+                : cutShort
+                    ? L.T("Díl {0}: {1} ks neumístěno – výpočet skončil dřív (zastaven nebo časový limit).", part.Name, count)
+                : stocks.All(s => !s.IsUnlimited && layout.Sheets.Count(l => l.SheetStockId == s.Id) >= s.AvailableCount)
+                    ? L.T("Díl {0}: {1} ks neumístěno – došly plechy, které ho berou.", part.Name, count)
+                : L.T("Díl {0}: {1} ks neumístěno.", part.Name, count));
+        }
+        return messages;
+    }
+
+    /// <summary>Whether the part fits on an empty sheet of the stock in one of its orientations.</summary>
+    private bool FitsEmpty(SheetStock stock, Part part)
+    {
+        var space = NewSheet(SheetLayout.Create(stock.Id), stock).Space;
+        return OrientationsOf(part).Any(o => space.FindPosition(o.Shape, _horizontal, long.MaxValue) is not null);
     }
 
     /// <summary>Stopped by the client, or past the time limit (0 = none).</summary>

@@ -64,11 +64,12 @@ public class EngineTests
     }
 
     [Fact]
-    public async Task RunCountsWhatDoesNotFitAsUnplaced()
+    public async Task RunCountsWhatDoesNotFitAsUnplacedAndSaysWhy()
     {
-        var steel = Rectangle("A", 90, 40, 10);
-        var aluminium = Rectangle("B", 20, 20, 2) with { Material = "Al" };
-        var state = Project(200, 100, steel, aluminium);
+        var steel = Rectangle("Plate", 90, 40, 10);
+        var aluminium = Rectangle("Washer", 20, 20, 2) with { Material = "Al" };
+        var beam = Rectangle("Beam", 300, 50, 1);
+        var state = Project(200, 100, steel, aluminium, beam);
         state = state with { SheetStocks = [state.SheetStocks[0] with { AvailableCount = 1 }] };
 
         var result = await _service.RunAsync(state, null, CancellationToken.None);
@@ -77,7 +78,16 @@ public class EngineTests
         Assert.InRange(placed, 1, 9);
         Assert.Equal(10 - placed, result.Unplaced[steel.Id]);
         Assert.Equal(2, result.Unplaced[aluminium.Id]);
+        Assert.Equal(1, result.Unplaced[beam.Id]);
         Assert.Empty(result.Violations);
+        // The app shows these lines in the "Nesting" box: the only sheet is used up, no sheet is of aluminium,
+        // the beam is longer than the sheet.
+        Assert.Equal(
+        [
+            L.T("Díl {0}: {1} ks neumístěno – došly plechy, které ho berou.", "Plate", 10 - placed),
+            L.T("Díl {0}: {1} ks neumístěno – žádný povolený plech nemá jeho materiál a tloušťku.", "Washer", 2),
+            L.T("Díl {0}: {1} ks neumístěno – nevejde se na žádný povolený plech.", "Beam", 1),
+        ], result.Messages);
     }
 
     [Fact]
