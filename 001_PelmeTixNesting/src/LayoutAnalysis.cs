@@ -127,6 +127,39 @@ public static class LayoutAnalysis
         return new LayoutMetrics(perSheet, totalCommitted, Math.Max(totalConfigured, totalCommitted), totalTravel);
     }
 
+    /// <summary>
+    /// Whether <paramref name="candidate"/> beats <paramref name="best"/> by the nesting criteria: more parts placed
+    /// first, then the sum of each criterion's relative gain times its weight (<see cref="NestingSettings.CriterionWeights"/>,
+    /// indexed by criterion; <c>NestingCriterion.DefaultWeights</c> of the criteria when none are set). Utilization
+    /// and waste are the effective ones (the remnant's free area left out); CuttingGroups has no measure here.
+    /// </summary>
+    public static bool IsBetter(LayoutMetrics candidate, LayoutMetrics best, NestingSettings settings)
+    {
+        if (candidate.Placed != best.Placed) return candidate.Placed > best.Placed;
+        var weights = settings.CriterionWeights.IsDefaultOrEmpty
+            ? NestingCriterion.DefaultWeights(settings.Criteria) : settings.CriterionWeights;
+        double gain = 0;
+        foreach (var criterion in settings.Criteria)
+        {
+            // Each measure is lower-is-better; the gain is the fall from best to candidate over the larger of the two.
+            if (Measure(candidate, criterion) is not { } a || Measure(best, criterion) is not { } b) continue;
+            var scale = Math.Max(Math.Abs(a), Math.Abs(b));
+            if (scale > 0 && (int)criterion < weights.Length) gain += weights[(int)criterion] * (b - a) / scale;
+        }
+        return gain > 1e-9;
+    }
+
+    private static double? Measure(LayoutMetrics m, NestingCriterion criterion) => criterion switch
+    {
+        NestingCriterion.SheetCount => m.SheetCount,
+        NestingCriterion.Utilization => -m.EffectiveUtilization,
+        NestingCriterion.Waste => 1 - m.EffectiveUtilization,
+        NestingCriterion.CutLength => m.CutLengthMm,
+        NestingCriterion.Travel => m.TravelMm,
+        NestingCriterion.PierceCount => m.PierceCount,
+        _ => null,
+    };
+
     public static IReadOnlyList<LayoutViolation> Validate(
         ProjectState state,
         CancellationToken cancellationToken = default)

@@ -508,7 +508,8 @@ public sealed partial class MainViewModel
         StatusText = L.T("Umisťuji zbývající kusy…");
         try
         {
-            var input = start with { Nesting = start.Nesting with { KeepLockedPlacements = true, MaxThreads = _settings.MaxThreads } };
+            // One pass (Fast) from the current layout: an Optimize search would also try layouts without it.
+            var input = start with { Nesting = start.Nesting with { KeepLockedPlacements = true, MaxThreads = _settings.MaxThreads, Strategy = NestingStrategy.Fast } };
             NestingResult result = await _nestingService.RunAsync(input, new Progress<NestingProgress>(OnNestingProgress),
                 _nestingCts.Token, TimeSpan.Zero, start.Layout);
             if (_discardNestingResult)

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using PelmeTix.Domain;
 using PelmeTix.EngineProtocol;
@@ -8,12 +9,15 @@ namespace PelmeTix.Engine;
 
 /// <summary>
 /// One <c>run</c>: places the parts' required quantities on the sheet stocks, largest first, each at the position
-/// the nesting gravity prefers, and reports progress on the way. Works in the canonical frame of
+/// the nesting gravity prefers, and reports progress on the way; the Optimize strategy then repeats that placement
+/// with the part order and start angles varied (<see cref="Optimize"/>). Works in the canonical frame of
 /// <see cref="NestingFrame"/> (gravity Left or Bottom from the near corner) and maps the layout back.
 /// </summary>
 internal sealed class Nester
 {
     private const int ProgressIntervalMs = 100;
+    /// <summary>The attempts of an Optimize run when MaxAttempts is 0.</summary>
+    private const int DefaultMaxAttempts = 1000;
 
     private readonly ProjectState _state;
     private readonly ProjectState _work;
@@ -23,6 +27,10 @@ internal sealed class Nester
     private readonly CancellationToken _stop;
     private readonly Stopwatch _clock = Stopwatch.StartNew();
     private readonly bool _horizontal;
+    /// <summary>Null on the first attempt; a further attempt draws its part order and start angles from it.</summary>
+    private readonly Random? _random;
+    /// <summary>Each part's shape per angle and mirror, shared by the attempts.</summary>
+    private readonly ConcurrentDictionary<(Guid Part, double Angle, MirrorMode Mirror), Orientation> _shapes = new();
     private readonly List<Sheet> _sheets = [];
     /// <summary>Part id → copies still to place.</summary>
     private readonly Dictionary<Guid, int> _missing = [];
@@ -36,6 +44,9 @@ internal sealed class Nester
     private long _lastProgress = int.MinValue, _lastLive = int.MinValue;
     private int _reportedPlaced;
     private double _reportedUtilization;
+    /// <summary>Optimize: the best layout (null until the first attempt is in), attempts judged, rounds of them, the cap.</summary>
+    private NestingLayout? _best;
+    private int _evaluations = 1, _generations, _maxAttempts = 1;
 
     private sealed record Orientation(Shape Shape, double Angle, MirrorMode Mirror, long MinX, long MinY);
 
@@ -62,19 +73,74 @@ internal sealed class Nester
         _stop = stop;
     }
 
+    /// <summary>A further attempt of the same job, its part order and start angles drawn from <paramref name="random"/>.</summary>
+    private Nester(Nester job, Random random)
+    {
+        (_state, _frame, _work, _horizontal, _header, _send, _stop, _clock, _shapes) =
+            (job._state, job._frame, job._work, job._horizontal, job._header, job._send, job._stop, job._clock, job._shapes);
+        _random = random;
+    }
+
     /// <summary>The result, or null when stopped before anything was placed.</summary>
     public NestingResult? Run()
     {
         Report(NestingPhase.Preparing, force: true);
+        Start();
+        Phase("Preparing");
+        PlaceAll();
+        Phase("Heuristic");
+
+        var layout = Layout();
+        if (_stop.IsCancellationRequested && layout.PlacementCount == 0) return null;
+        var cutShort = Interrupted();
+        var settings = _state.Nesting;
+        var optimize = settings.Strategy == NestingStrategy.Optimize && !cutShort;
+        // Seed 0: a new one for this run, reported so the run can be repeated.
+        var seed = optimize && settings.Seed == 0 ? Random.Shared.Next(1, int.MaxValue) : settings.Seed;
+        List<NestingAttempt> history = [Record(1, OptimizationStrategy.LargestFirst, seed, layout)];
+        if (optimize)
+        {
+            Optimize(history, seed);
+            Phase("Optimizing");
+        }
+        var stopped = _stop.IsCancellationRequested;
+        var best = history[^1];
+        layout = best.Layout!;
+        Report(NestingPhase.Validating, force: true);
+        var final = _state with { Layout = layout };
+        var metrics = LayoutAnalysis.ComputeMetrics(final);
+        var violations = LayoutAnalysis.Validate(final);
+        Phase("Validating");
+        var unplaced = _state.Parts.Where(p => !p.Hidden && p.Quantity > layout.CountPlaced(p.Id))
+            .ToDictionary(p => p.Id, p => p.Quantity - layout.CountPlaced(p.Id));
+        return new NestingResult
+        {
+            Layout = layout, Metrics = metrics, Unplaced = unplaced, Violations = violations,
+            WasCancelled = stopped, Evaluations = _evaluations, Generations = _generations,
+            History = history, BestStrategy = best.Strategy, Seed = seed, Elapsed = _clock.Elapsed,
+            Messages = Messages(unplaced, layout, cutShort), PhaseTimes = _phases, PhaseCpuPercent = _phaseCpu,
+            Pool = optimize ? [.. layout.Sheets] : [],
+        };
+    }
+
+    /// <summary>The copies to place; the locked placements and, on the first attempt, the carry layout kept.</summary>
+    private void Start()
+    {
         foreach (var part in _work.Parts.Where(p => !p.Hidden && p.Quantity > 0))
             _missing[part.Id] = part.Quantity;
         if (_work.Nesting.KeepLockedPlacements) StartFromLocked();
-        StartFromCarry();
-        Phase("Preparing");
+        if (_random is null) StartFromCarry();
+    }
 
+    /// <summary>
+    /// Places the missing copies by priority, then largest first; a further attempt weighs each part's size by a
+    /// random factor of 1 to 2, so parts of like size change places.
+    /// </summary>
+    private void PlaceAll()
+    {
         var parts = _work.Parts.Where(p => _missing.GetValueOrDefault(p.Id) > 0)
             .OrderByDescending(p => p.Priority)
-            .ThenByDescending(p => p.Geometry.WidthMm * p.Geometry.HeightMm)
+            .ThenByDescending(p => p.Geometry.WidthMm * p.Geometry.HeightMm * (1 + (_random?.NextDouble() ?? 0)))
             .ThenByDescending(p => p.Geometry.AreaMm2)
             .ToList();
         foreach (var part in parts)
@@ -83,36 +149,71 @@ internal sealed class Nester
             while (_missing[part.Id] > 0 && !Interrupted() && Place(part))
             {
                 _missing[part.Id]--;
-                Report(NestingPhase.Heuristic);
+                if (_random is null) Report(NestingPhase.Heuristic);
             }
             if (Interrupted()) break;
         }
-        Phase("Heuristic");
+    }
 
-        var stopped = _stop.IsCancellationRequested;
-        var cutShort = Interrupted();
-        var layout = Layout();
-        if (stopped && layout.PlacementCount == 0) return null;
-        Report(NestingPhase.Validating, force: true);
-        var final = _state with { Layout = layout };
-        var metrics = LayoutAnalysis.ComputeMetrics(final);
-        var violations = LayoutAnalysis.Validate(final);
-        Phase("Validating");
-        var unplaced = _state.Parts.Where(p => !p.Hidden && p.Quantity > layout.CountPlaced(p.Id))
-            .ToDictionary(p => p.Id, p => p.Quantity - layout.CountPlaced(p.Id));
-        var attempt = new NestingAttempt
+    /// <summary>
+    /// The Optimize strategy after the first attempt (the history's only entry): further attempts (RandomizedSearch),
+    /// MaxThreads at a time, each with its own seed drawn in turn from <paramref name="seed"/>, are judged in that
+    /// order by the criteria (<see cref="LayoutAnalysis.IsBetter"/>); a better one goes into the history with a
+    /// progress line. Ends at a stop or the time limit, after MaxAttempts attempts (0: DefaultMaxAttempts), or after
+    /// StagnationGenerations attempts in a row without a better one (0: no such end).
+    /// </summary>
+    private void Optimize(List<NestingAttempt> history, int seed)
+    {
+        var settings = _state.Nesting;
+        var random = new Random(seed);
+        var threads = settings.MaxThreads > 0 ? settings.MaxThreads : Environment.ProcessorCount;
+        _maxAttempts = settings.MaxAttempts > 0 ? settings.MaxAttempts : DefaultMaxAttempts;
+        _best = history[0].Layout!;
+        var bestMetrics = LayoutAnalysis.ComputeMetrics(_state with { Layout = _best });
+        var stagnant = 0;
+        bool Done() => _evaluations >= _maxAttempts
+                       || settings.StagnationGenerations > 0 && stagnant >= settings.StagnationGenerations;
+        while (!Done() && !Interrupted())
         {
-            Number = 1, Strategy = OptimizationStrategy.LargestFirst, Seed = _state.Nesting.Seed,
+            var seeds = Enumerable.Range(0, Math.Min(threads, _maxAttempts - _evaluations)).Select(_ => random.Next()).ToArray();
+            var attempts = new Nester?[seeds.Length];
+            Parallel.For(0, seeds.Length, new ParallelOptions { MaxDegreeOfParallelism = threads }, i =>
+            {
+                var attempt = new Nester(this, new Random(seeds[i]));
+                attempt.Start();
+                attempt.PlaceAll();
+                // An attempt cut short by a stop or the time limit is no whole layout.
+                if (!Interrupted()) attempts[i] = attempt;
+            });
+            _generations++;
+            foreach (var attempt in attempts)
+            {
+                if (attempt is null || Done()) break;
+                _evaluations++;
+                var layout = attempt.Layout();
+                var metrics = LayoutAnalysis.ComputeMetrics(_state with { Layout = layout });
+                if (!LayoutAnalysis.IsBetter(metrics, bestMetrics, settings))
+                {
+                    stagnant++;
+                    continue;
+                }
+                (_best, bestMetrics, stagnant) = (layout, metrics, 0);
+                history.Add(Record(_evaluations, OptimizationStrategy.RandomizedSearch, seed, layout));
+                Report(NestingPhase.Optimizing, force: true, record: history[^1]);
+            }
+            Report(NestingPhase.Optimizing);
+        }
+    }
+
+    private NestingAttempt Record(int number, OptimizationStrategy strategy, int seed, NestingLayout layout)
+    {
+        var metrics = LayoutAnalysis.ComputeMetrics(_state with { Layout = layout });
+        return new NestingAttempt
+        {
+            Number = number, Strategy = strategy, Seed = seed,
             Utilization = metrics.Utilization, Sheets = metrics.SheetCount, Placed = metrics.Placed,
             CutLengthMm = metrics.CutLengthMm, Pierces = metrics.PierceCount, Elapsed = _clock.Elapsed,
-            TimestampUtc = DateTime.UtcNow, IsRecord = true,
-        };
-        return new NestingResult
-        {
-            Layout = layout, Metrics = metrics, Unplaced = unplaced, Violations = violations,
-            WasCancelled = stopped, Evaluations = 1, History = [attempt],
-            BestStrategy = OptimizationStrategy.LargestFirst, Seed = _state.Nesting.Seed, Elapsed = _clock.Elapsed,
-            Messages = Messages(unplaced, layout, cutShort), PhaseTimes = _phases, PhaseCpuPercent = _phaseCpu,
+            TimestampUtc = DateTime.UtcNow, IsRecord = true, Layout = layout,
         };
     }
 
@@ -274,6 +375,12 @@ internal sealed class Nester
     {
         if (_orientations.TryGetValue(part.Id, out var list)) return list;
         var angles = part.Rotation.GetAllowedAngles();
+        if (_random is not null)
+        {
+            // A further attempt starts the angles at a random one: past the cap it takes others, and ties go another way.
+            var start = _random.Next(angles.Count);
+            angles = [.. angles.Skip(start), .. angles.Take(start)];
+        }
         var cap = _work.Nesting.MaxHeuristicAngles;
         if (cap > 0 && angles.Count > cap)
         {
@@ -288,12 +395,18 @@ internal sealed class Nester
         foreach (var angle in angles.OrderBy(a => a == preferred ? 0 : 1))
             foreach (var mirror in part.Mirror.GetAllowedModes())
             {
-                var shape = part.Geometry.Shape.Transformed(new Transform2D(angle, mirror));
-                var b = shape.Bounds;
-                var normal = shape.Translated(-b.MinX, -b.MinY);
-                if (!list.Any(o => Same(o.Shape, normal))) list.Add(new Orientation(normal, angle, mirror, b.MinX, b.MinY));
+                var o = _shapes.GetOrAdd((part.Id, angle, mirror), _ => Orient(part, angle, mirror));
+                if (!list.Any(x => Same(x.Shape, o.Shape))) list.Add(o);
             }
         return _orientations[part.Id] = list;
+    }
+
+    /// <summary>The part turned and mirrored, moved so its bounds start at the origin.</summary>
+    private Orientation Orient(Part part, double angle, MirrorMode mirror)
+    {
+        var shape = part.Geometry.Shape.Transformed(new Transform2D(angle, mirror));
+        var b = shape.Bounds;
+        return new Orientation(shape.Translated(-b.MinX, -b.MinY), angle, mirror, b.MinX, b.MinY);
     }
 
     private static bool Same(Shape a, Shape b)
@@ -322,18 +435,21 @@ internal sealed class Nester
         return self.TotalProcessorTime;
     }
 
-    /// <summary>A progress line, at most every 100 ms unless forced; the layouts go with it at the live-preview interval.</summary>
-    private void Report(NestingPhase phase, bool force = false)
+    /// <summary>
+    /// A progress line on the best layout so far, at most every 100 ms unless forced; the layouts go with it at the
+    /// live-preview interval. <paramref name="record"/>: the attempt that has just become the best.
+    /// </summary>
+    private void Report(NestingPhase phase, bool force = false, NestingAttempt? record = null)
     {
         var now = _clock.ElapsedMilliseconds;
         if (!force && now - _lastProgress < ProgressIntervalMs) return;
         _lastProgress = now;
-        var layout = Layout();
+        var layout = _best ?? Layout();
         var metrics = LayoutAnalysis.ComputeMetrics(_state with { Layout = layout });
         var live = _header.LivePreviewMs > 0 && now - _lastLive >= _header.LivePreviewMs;
         if (live) _lastLive = now;
-        // Every copy placed makes the layout so far the best one.
-        var newBest = metrics.Placed > _reportedPlaced;
+        // Every copy placed makes the layout so far the best one, and so does every better attempt.
+        var newBest = record is not null || metrics.Placed > _reportedPlaced;
         var improvement = newBest ? metrics.EffectiveUtilization - _reportedUtilization : 0;
         if (newBest) (_reportedPlaced, _reportedUtilization) = (metrics.Placed, metrics.EffectiveUtilization);
         var progress = new NestingProgress
@@ -341,8 +457,9 @@ internal sealed class Nester
             Phase = phase, Percent = metrics.Required > 0 ? 100.0 * metrics.Placed / metrics.Required : 100,
             SheetsUsed = metrics.SheetCount, Placed = metrics.Placed, Total = metrics.Required,
             BestUtilization = metrics.Utilization, BestEffectiveUtilization = metrics.EffectiveUtilization,
-            Attempt = 1, MaxAttempts = 1, Strategy = OptimizationStrategy.LargestFirst, Elapsed = _clock.Elapsed,
-            IsNewBest = newBest, Improvement = improvement,
+            Attempt = _evaluations, MaxAttempts = _maxAttempts, Generation = _generations, Elapsed = _clock.Elapsed,
+            Strategy = _best is null ? OptimizationStrategy.LargestFirst : OptimizationStrategy.RandomizedSearch,
+            IsNewBest = newBest, Improvement = improvement, LastAttempt = record,
             BestLayout = live ? layout : null, LiveLayout = live ? layout : null,
         };
         _send(new EngineMessage { Type = "progress", Progress = EngineCodec.ToDto(progress) });

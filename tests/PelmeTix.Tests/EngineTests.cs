@@ -91,6 +91,33 @@ public class EngineTests
     }
 
     [Fact]
+    public async Task OptimizeRepeatsThePlacementAndIsNoWorseThanFast()
+    {
+        var outline = Contour.FromPoints([new(0, 0), new(80, 0), new(80, 25), new(25, 25), new(25, 80), new(0, 80)]);
+        var state = Project(400, 250, Rectangle("A", 150, 80, 3), Rectangle("B", 110, 60, 4),
+            Part.Create("L", PartGeometry.Create(outline, null), 4), Rectangle("D", 50, 30, 6));
+        state = state with { Nesting = state.Nesting with { Seed = 7, MaxAttempts = 40, MaxThreads = 2, TimeLimitSeconds = 60 } };
+        var bests = new List<NestingProgress>();
+
+        var fast = await _service.RunAsync(state with { Nesting = state.Nesting with { Strategy = NestingStrategy.Fast } },
+            null, CancellationToken.None);
+        var optimized = await _service.RunAsync(state, new Reports(p => { if (p.LastAttempt is not null) bests.Add(p); }),
+            CancellationToken.None);
+
+        Assert.Equal(1, fast.Evaluations);
+        Assert.Empty(fast.Pool);
+        Assert.InRange(optimized.Evaluations, 2, 40);
+        Assert.Equal(7, optimized.Seed);
+        // The pool (the app's seed for a refine run) is the best layout; each better attempt came with a progress line.
+        Assert.Equal(optimized.Layout.Sheets.Select(s => s.Placements.Count), optimized.Pool.Select(s => s.Placements.Count));
+        Assert.Equal(optimized.History.Skip(1).Select(a => a.Number), bests.Select(p => p.LastAttempt!.Number));
+        // With this seed a later attempt beats the first, which is the Fast pass.
+        Assert.True(LayoutAnalysis.IsBetter(optimized.Metrics, fast.Metrics, state.Nesting));
+        Assert.False(NestingCarry.IsWorse(optimized.Metrics, fast.Metrics));
+        Assert.Empty(optimized.Violations);
+    }
+
+    [Fact]
     public async Task KeepLockedPlacementsKeepsThePlacementsOfALockedPart()
     {
         var locked = Rectangle("A", 100, 50, 1) with { Locked = true };
