@@ -370,7 +370,8 @@ internal sealed class Nester
     }
 
     /// <summary>The part's shape at each allowed angle (at most MaxHeuristicAngles of them, the preferred first) and
-    /// mirror mode, moved so its bounds start at the origin; forms a symmetric part repeats are kept once.</summary>
+    /// mirror mode (none unless AutoMirror is on), moved so its bounds start at the origin; forms a symmetric part
+    /// repeats are kept once.</summary>
     private List<Orientation> OrientationsOf(Part part)
     {
         if (_orientations.TryGetValue(part.Id, out var list)) return list;
@@ -393,7 +394,7 @@ internal sealed class Nester
         var preferred = RotationPolicy.Normalize(part.Rotation.PreferredAngle);
         list = [];
         foreach (var angle in angles.OrderBy(a => a == preferred ? 0 : 1))
-            foreach (var mirror in part.Mirror.GetAllowedModes())
+            foreach (var mirror in _work.Nesting.AutoMirror ? part.Mirror.GetAllowedModes() : [MirrorMode.None])
             {
                 var o = _shapes.GetOrAdd((part.Id, angle, mirror), _ => Orient(part, angle, mirror));
                 if (!list.Any(x => Same(x.Shape, o.Shape))) list.Add(o);
@@ -401,10 +402,16 @@ internal sealed class Nester
         return _orientations[part.Id] = list;
     }
 
-    /// <summary>The part turned and mirrored, moved so its bounds start at the origin.</summary>
+    /// <summary>
+    /// The part turned and mirrored, its outline simplified within SimplifyToleranceMm where that saves points
+    /// (outwards only, by <see cref="PolygonOps.NestingEnvelope"/>; the holes stay exact), moved so its bounds start at the origin.
+    /// </summary>
     private Orientation Orient(Part part, double angle, MirrorMode mirror)
     {
         var shape = part.Geometry.Shape.Transformed(new Transform2D(angle, mirror));
+        var tolerance = GeoUnits.ToInternal(_work.Nesting.SimplifyToleranceMm);
+        if (tolerance > 0 && PolygonOps.NestingEnvelope(shape, 0, tolerance) is var outline && outline.Count < shape.Outer.Count)
+            shape = new Shape(outline, shape.Holes);
         var b = shape.Bounds;
         return new Orientation(shape.Translated(-b.MinX, -b.MinY), angle, mirror, b.MinX, b.MinY);
     }
