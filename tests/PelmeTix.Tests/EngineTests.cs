@@ -64,11 +64,12 @@ public class EngineTests
     }
 
     [Fact]
-    public async Task RunCountsWhatDoesNotFitAsUnplaced()
+    public async Task RunCountsWhatDoesNotFitAsUnplacedAndSaysWhy()
     {
-        var steel = Rectangle("A", 90, 40, 10);
-        var aluminium = Rectangle("B", 20, 20, 2) with { Material = "Al" };
-        var state = Project(200, 100, steel, aluminium);
+        var steel = Rectangle("Plate", 90, 40, 10);
+        var aluminium = Rectangle("Washer", 20, 20, 2) with { Material = "Al" };
+        var beam = Rectangle("Beam", 300, 50, 1);
+        var state = Project(200, 100, steel, aluminium, beam);
         state = state with { SheetStocks = [state.SheetStocks[0] with { AvailableCount = 1 }] };
 
         var result = await _service.RunAsync(state, null, CancellationToken.None);
@@ -77,6 +78,59 @@ public class EngineTests
         Assert.InRange(placed, 1, 9);
         Assert.Equal(10 - placed, result.Unplaced[steel.Id]);
         Assert.Equal(2, result.Unplaced[aluminium.Id]);
+        Assert.Equal(1, result.Unplaced[beam.Id]);
+        Assert.Empty(result.Violations);
+        // The app shows these lines in the "Nesting" box: the only sheet is used up, no sheet is of aluminium,
+        // the beam is longer than the sheet.
+        Assert.Equal(
+        [
+            L.T("Díl {0}: {1} ks neumístěno – došly plechy, které ho berou.", "Plate", 10 - placed),
+            L.T("Díl {0}: {1} ks neumístěno – žádný povolený plech nemá jeho materiál a tloušťku.", "Washer", 2),
+            L.T("Díl {0}: {1} ks neumístěno – nevejde se na žádný povolený plech.", "Beam", 1),
+        ], result.Messages);
+    }
+
+    [Fact]
+    public async Task OptimizeRepeatsThePlacementAndIsNoWorseThanFast()
+    {
+        var outline = Contour.FromPoints([new(0, 0), new(80, 0), new(80, 25), new(25, 25), new(25, 80), new(0, 80)]);
+        var state = Project(400, 250, Rectangle("A", 150, 80, 3), Rectangle("B", 110, 60, 4),
+            Part.Create("L", PartGeometry.Create(outline, null), 4), Rectangle("D", 50, 30, 6));
+        state = state with { Nesting = state.Nesting with { Seed = 7, MaxAttempts = 40, MaxThreads = 2, TimeLimitSeconds = 60 } };
+        var bests = new List<NestingProgress>();
+
+        var fast = await _service.RunAsync(state with { Nesting = state.Nesting with { Strategy = NestingStrategy.Fast } },
+            null, CancellationToken.None);
+        var optimized = await _service.RunAsync(state, new Reports(p => { if (p.LastAttempt is not null) bests.Add(p); }),
+            CancellationToken.None);
+
+        Assert.Equal(1, fast.Evaluations);
+        Assert.Empty(fast.Pool);
+        Assert.InRange(optimized.Evaluations, 2, 40);
+        Assert.Equal(7, optimized.Seed);
+        // The pool (the app's seed for a refine run) is the best layout; each better attempt came with a progress line.
+        Assert.Equal(optimized.Layout.Sheets.Select(s => s.Placements.Count), optimized.Pool.Select(s => s.Placements.Count));
+        Assert.Equal(optimized.History.Skip(1).Select(a => a.Number), bests.Select(p => p.LastAttempt!.Number));
+        // With this seed a later attempt beats the first, which is the Fast pass.
+        Assert.True(LayoutAnalysis.IsBetter(optimized.Metrics, fast.Metrics, state.Nesting));
+        Assert.False(NestingCarry.IsWorse(optimized.Metrics, fast.Metrics));
+        Assert.Empty(optimized.Violations);
+    }
+
+    [Fact]
+    public async Task KeepLockedPlacementsKeepsThePlacementsOfALockedPart()
+    {
+        var locked = Rectangle("A", 100, 50, 1) with { Locked = true };
+        var free = Rectangle("B", 60, 40, 3);
+        var kept = Placement.Create(locked.Id, 300, 200);
+        var state = TestData.WithSheet(Project(500, 300, locked, free), kept);
+        state = state with { Nesting = state.Nesting with { KeepLockedPlacements = true } };
+
+        var result = await _service.RunAsync(state, null, CancellationToken.None);
+
+        var sheet = Assert.Single(result.Layout.Sheets);
+        Assert.Contains(kept, sheet.Placements);
+        Assert.Equal(4, sheet.Placements.Count);
         Assert.Empty(result.Violations);
     }
 
