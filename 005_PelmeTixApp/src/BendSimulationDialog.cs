@@ -16,12 +16,7 @@ public sealed class BendSimulationDialog : Window
         Title = L.T("Díl ve 3D – simulace ohýbání");
         Width = Math.Min(1280, SystemParameters.WorkArea.Width - 40);
         Height = Math.Min(860, SystemParameters.WorkArea.Height - 40);
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        ShowInTaskbar = false;
-        FontFamily = Theme.UiFont;
-        FontSize = 14.5;
-        SetResourceReference(BackgroundProperty, "SN.Background");
-        SetResourceReference(ForegroundProperty, "SN.Text");
+        Ui.DialogLook(this);
         var view = new Part3DView(geometry, thicknessMm);
         view.DrawingCreated += drawingCreated;
         Content = view;

@@ -47,12 +47,7 @@ public sealed class DxfBrowserDialog : Window
         Title = title;
         Width = Math.Min(1400, SystemParameters.WorkArea.Width - 40);
         Height = Math.Min(860, SystemParameters.WorkArea.Height - 40);
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        ShowInTaskbar = false;
-        FontFamily = Theme.UiFont;
-        FontSize = 14.5;
-        SetResourceReference(BackgroundProperty, "SN.Background");
-        SetResourceReference(ForegroundProperty, "SN.Text");
+        Ui.DialogLook(this);
 
         // Horní lišta: o složku výš, cesta, procházet, obnovit, podsložky.
         var up = new Button { Content = "⬆", MinWidth = 36, Margin = new Thickness(0, 0, 6, 0), ToolTip = L.T("O složku výš (Backspace)") };

@@ -29,12 +29,7 @@ public sealed class LicenseWindow : Window
         Width = 600;
         SizeToContent = SizeToContent.Height;
         ResizeMode = ResizeMode.NoResize;
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        ShowInTaskbar = false;
-        FontFamily = Theme.UiFont;
-        FontSize = 14.5;
-        SetResourceReference(BackgroundProperty, "SN.Background");
-        SetResourceReference(ForegroundProperty, "SN.Text");
+        Ui.DialogLook(this);
 
         _activate = Theme.Accented(new Button { Content = L.T("Aktivovat"), MinWidth = 110, Margin = new Thickness(0, 2, 0, 2) });
         _activate.Click += async (_, _) => await RunAsync(() => _license.ActivateAsync(_key.Text), L.T("Licence je aktivována."));

@@ -123,12 +123,7 @@ public sealed partial class SettingsWindow : Window
         Title = L.T("Nastavení");
         Width = Math.Min(1100, SystemParameters.WorkArea.Width - 40);
         Height = Math.Min(760, SystemParameters.WorkArea.Height - 40);
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        ShowInTaskbar = false;
-        FontFamily = Theme.UiFont;
-        FontSize = 14.5;
-        SetResourceReference(BackgroundProperty, "SN.Background");
-        SetResourceReference(ForegroundProperty, "SN.Text");
+        Ui.DialogLook(this);
 
         _language = Combo(L.Languages.Select(l => l.Name).ToArray());
         _autosave = Check(L.T("Průběžně zálohovat rozpracovaný projekt"));

@@ -35,12 +35,7 @@ public sealed class SheetStockDialog : Window
         Title = isNew ? L.T("Nový plech") : L.T("Upravit plech");
         SizeToContent = SizeToContent.WidthAndHeight;
         ResizeMode = ResizeMode.NoResize;
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        ShowInTaskbar = false;
-        FontFamily = Theme.UiFont;
-        FontSize = 14.5;
-        SetResourceReference(BackgroundProperty, "SN.Background");
-        SetResourceReference(ForegroundProperty, "SN.Text");
+        Ui.DialogLook(this);
 
         CultureInfo culture = CultureInfo.CurrentCulture;
         _name.Text = stock.Name;

@@ -34,12 +34,7 @@ public sealed class StandardPartDialog : Window
         Title = L.T("Standardní díl");
         Width = Math.Min(1080, SystemParameters.WorkArea.Width - 40);
         Height = Math.Min(640, SystemParameters.WorkArea.Height - 40);
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        ShowInTaskbar = false;
-        FontFamily = Theme.UiFont;
-        FontSize = 14.5;
-        SetResourceReference(BackgroundProperty, "SN.Background");
-        SetResourceReference(ForegroundProperty, "SN.Text");
+        Ui.DialogLook(this);
         _preview.Units = units;
         _quantity.Text = Math.Max(1, defaultQuantity).ToString(CultureInfo.CurrentCulture);
 
