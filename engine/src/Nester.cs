@@ -97,19 +97,18 @@ internal sealed class Nester
         var optimize = settings.Strategy == NestingStrategy.Optimize && !cutShort;
         // Seed 0: a new one for this run, reported so the run can be repeated.
         var seed = optimize && settings.Seed == 0 ? Random.Shared.Next(1, int.MaxValue) : settings.Seed;
-        List<NestingAttempt> history = [Record(1, OptimizationStrategy.LargestFirst, seed, layout)];
+        var metrics = LayoutAnalysis.ComputeMetrics(_state with { Layout = layout });
+        List<NestingAttempt> history = [Record(1, OptimizationStrategy.LargestFirst, seed, layout, metrics)];
         if (optimize)
         {
-            Optimize(history, seed);
+            metrics = Optimize(history, seed, metrics);
             Phase("Optimizing");
         }
         var stopped = _stop.IsCancellationRequested;
         var best = history[^1];
         layout = best.Layout!;
         Report(NestingPhase.Validating, force: true);
-        var final = _state with { Layout = layout };
-        var metrics = LayoutAnalysis.ComputeMetrics(final);
-        var violations = LayoutAnalysis.Validate(final);
+        var violations = LayoutAnalysis.Validate(_state with { Layout = layout });
         Phase("Validating");
         var unplaced = _state.Parts.Where(p => !p.Hidden && p.Quantity > layout.CountPlaced(p.Id))
             .ToDictionary(p => p.Id, p => p.Quantity - layout.CountPlaced(p.Id));
@@ -160,16 +159,15 @@ internal sealed class Nester
     /// MaxThreads at a time, each with its own seed drawn in turn from <paramref name="seed"/>, are judged in that
     /// order by the criteria (<see cref="LayoutAnalysis.IsBetter"/>); a better one goes into the history with a
     /// progress line. Ends at a stop or the time limit, after MaxAttempts attempts (0: DefaultMaxAttempts), or after
-    /// StagnationGenerations attempts in a row without a better one (0: no such end).
+    /// StagnationGenerations attempts in a row without a better one (0: no such end). Returns the best one's metrics.
     /// </summary>
-    private void Optimize(List<NestingAttempt> history, int seed)
+    private LayoutMetrics Optimize(List<NestingAttempt> history, int seed, LayoutMetrics bestMetrics)
     {
         var settings = _state.Nesting;
         var random = new Random(seed);
         var threads = settings.MaxThreads > 0 ? settings.MaxThreads : Environment.ProcessorCount;
         _maxAttempts = settings.MaxAttempts > 0 ? settings.MaxAttempts : DefaultMaxAttempts;
         _best = history[0].Layout!;
-        var bestMetrics = LayoutAnalysis.ComputeMetrics(_state with { Layout = _best });
         var stagnant = 0;
         bool Done() => _evaluations >= _maxAttempts
                        || settings.StagnationGenerations > 0 && stagnant >= settings.StagnationGenerations;
@@ -198,16 +196,16 @@ internal sealed class Nester
                     continue;
                 }
                 (_best, bestMetrics, stagnant) = (layout, metrics, 0);
-                history.Add(Record(_evaluations, OptimizationStrategy.RandomizedSearch, seed, layout));
+                history.Add(Record(_evaluations, OptimizationStrategy.RandomizedSearch, seed, layout, metrics));
                 Report(NestingPhase.Optimizing, force: true, record: history[^1]);
             }
             Report(NestingPhase.Optimizing);
         }
+        return bestMetrics;
     }
 
-    private NestingAttempt Record(int number, OptimizationStrategy strategy, int seed, NestingLayout layout)
+    private NestingAttempt Record(int number, OptimizationStrategy strategy, int seed, NestingLayout layout, LayoutMetrics metrics)
     {
-        var metrics = LayoutAnalysis.ComputeMetrics(_state with { Layout = layout });
         return new NestingAttempt
         {
             Number = number, Strategy = strategy, Seed = seed,
