@@ -224,6 +224,7 @@ namespace PelmeTix.Nesting {
 
             var band = new PathsD();
             foreach (var l in lines) band.Add(Band(l, width[l.Index]));
+            band = Clipper.Union(band, null, FillRule.NonZero, 4);
 
             // Cutting the bands out of the blank yields the rigid faces; the bands themselves
             // become bend strips later.

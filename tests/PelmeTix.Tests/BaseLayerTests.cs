@@ -105,4 +105,18 @@ public class BaseLayerTests
         Assert.True(result.IsFree);
         Assert.NotNull(result.Model);
     }
+
+    [Fact]
+    public void HandBendCrossingMarksCutFourFaces()
+    {
+        // Marks at the edges of a line at X 50 and of one at Y 25; the lines meet in the middle.
+        var marks = new (double, double, double, double)[] { (50, 0, 50, 5), (50, 45, 50, 50), (0, 25, 5, 25), (95, 25, 100, 25) }
+            .Select(m => new Contour([new LineSegment(new Point2D(m.Item1, m.Item2), new Point2D(m.Item3, m.Item4))], false)).ToArray();
+        var geometry = PartGeometry.Create(Contour.Rectangle(0, 0, 100, 50), null, cutLines: marks);
+
+        var result = HandBendSimulation.Run(geometry, 1);
+
+        Assert.Equal(4, result.Lines.Count);
+        Assert.Equal(4, result.FaceCount);   // no leftover square where the bands cross
+    }
 }
