@@ -183,8 +183,10 @@ public sealed partial class MainViewModel : ObservableObject
             : State.Technology;
         var preset = ThicknessPreset.FromSettings(thicknessMm, _settings, technology);
 
+        // The preset replaced is every one that ThicknessPreset.Find takes for this thickness
+        // (within 0.005 mm).
         var presets = _settings.ThicknessPresets
-            .Where(p => Math.Abs(p.ThicknessMm - thicknessMm) >= ImprovementSoundMinPoints)
+            .Where(p => Math.Abs(p.ThicknessMm - thicknessMm) >= 0.005)
             .Append(preset)
             .OrderBy(p => p.ThicknessMm)
             .ToList();
