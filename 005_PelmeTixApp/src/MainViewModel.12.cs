@@ -43,13 +43,19 @@ public sealed partial class MainViewModel : ObservableObject
         csv.AppendLine(string.Join(";", new[] { L.T("Díl"), L.T("Složka / zakázka"), L.T("Chybí ks"), L.T("Požadováno ks"), L.T("Materiál"), L.T("Tloušťka mm"), L.T("Šířka mm"), L.T("Výška mm"), L.T("Soubor DXF") }.Select(Q)));
         try
         {
+            var usedFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var u in missing)
             {
                 var p = u.Part;
                 // The file name is built with the invariant culture and passed through
-                // SafeFileName; two unplaced parts with the same name and missing count map to the
-                // same file, and the later export overwrites the earlier one.
-                var file = SafeFileName(FormattableString.Invariant($"{p.Name}_{u.Missing}ks")) + ".dxf";
+                // SafeFileName; two unplaced parts with the same name and missing count get a
+                // numeric suffix so each part keeps its own file.
+                var baseName = SafeFileName(FormattableString.Invariant($"{p.Name}_{u.Missing}ks"));
+                var file = baseName + ".dxf";
+                for (int n = 2; !usedFiles.Add(file); n++)
+                {
+                    file = FormattableString.Invariant($"{baseName}_{n}") + ".dxf";
+                }
                 DxfExporter.ExportPart(p.Geometry, Path.Combine(folder, file), _settings.ToExportOptions());
                 csv.AppendLine(string.Join(";", Q(p.Name), Q(p.Order), u.Missing.ToString(culture), u.Required.ToString(culture), Q(p.Material), p.ThicknessMm.ToString("0.##", culture), p.Geometry.WidthMm.ToString("0.##", culture), p.Geometry.HeightMm.ToString("0.##", culture), Q(file)));
             }
