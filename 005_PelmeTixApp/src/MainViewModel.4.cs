@@ -147,7 +147,7 @@ public sealed partial class MainViewModel : ObservableObject
             ProjectSerializer.Save(Session.Current, autosavePath, true);
             _log.Info("Automatická záloha: " + autosavePath);
         }
-        catch (ProjectFormatException ex)
+        catch (Exception ex) when (ex is ProjectFormatException or IOException or UnauthorizedAccessException)
         {
             _log.Warning("Automatická záloha selhala: " + ex.Message);
         }
