@@ -230,7 +230,7 @@ public sealed partial class MainWindow
         var delete = new Button { Content = L.T("🗑 Smazat vlastní profil"), MinWidth = 110, Margin = new Thickness(4), Padding = new Thickness(10, 4, 10, 4), IsEnabled = currentIsCustom };
         delete.Click += (_, _) =>
         {
-            PostCatalog.DeleteCustom(current.Name);
+            PostCatalog.DeleteCustom(post.Name);
             // After a delete, the caller gets the first catalog entry with Saved false, so
             // nothing new is saved.
             result = (PostCatalog.All[0], false);
@@ -267,8 +267,12 @@ public sealed partial class MainWindow
                 + (notes.Count == 0 ? "" : Environment.NewLine + Environment.NewLine + string.Join(Environment.NewLine, notes));
             preview.Text = text;
         }
-        // The preview is filled once before the dialog is shown.
+        // The preview is filled before the dialog is shown and rebuilt after each field edit.
         Refresh();
+        left.AddHandler(TextBoxBase.TextChangedEvent, new TextChangedEventHandler((_, _) => Refresh()));
+        left.AddHandler(ToggleButton.CheckedEvent, new RoutedEventHandler((_, _) => Refresh()));
+        left.AddHandler(ToggleButton.UncheckedEvent, new RoutedEventHandler((_, _) => Refresh()));
+        left.AddHandler(Selector.SelectionChangedEvent, new SelectionChangedEventHandler((_, _) => Refresh()));
 
         window.ShowDialog();
         return result;
