@@ -102,7 +102,7 @@ public sealed partial class MainWindow : Window, IUiServices
     internal static readonly ControlTemplate PlainBoxTemplate = CreatePlainBoxTemplate();
     static ControlTemplate CreatePlainBoxTemplate()
     {
-        var borderFactory = new FrameworkElementFactory(typeof(Border));
+        var borderFactory = new FrameworkElementFactory(typeof(Border), "Bd");
         borderFactory.SetValue(Border.CornerRadiusProperty, new CornerRadius(4));
         borderFactory.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Control.BackgroundProperty));
         borderFactory.SetValue(Border.BorderBrushProperty, new TemplateBindingExtension(Control.BorderBrushProperty));
@@ -122,8 +122,8 @@ public sealed partial class MainWindow : Window, IUiServices
         // Shows the accent border, thicker at the bottom, whenever focus is anywhere inside the
         // box.
         var accent = new Trigger { Property = UIElement.IsKeyboardFocusWithinProperty, Value = true };
-        accent.Setters.Add(new Setter(Control.BorderBrushProperty, new DynamicResourceExtension("SN.Accent")));
-        accent.Setters.Add(new Setter(Control.BorderThicknessProperty, new Thickness(1, 1, 1, 2)));
+        accent.Setters.Add(new Setter(Border.BorderBrushProperty, new DynamicResourceExtension("SN.Accent"), "Bd"));
+        accent.Setters.Add(new Setter(Border.BorderThicknessProperty, new Thickness(1, 1, 1, 2), "Bd"));
         template.Triggers.Add(accent);
         // The template is built once and shared by every stepper box, so it is sealed against
         // changes.
