@@ -748,6 +748,7 @@ public sealed partial class NestCanvas : FrameworkElement
                     else
                     {
                         _mode = Mode.None;
+                        if (IsMouseCaptured) ReleaseMouseCapture();
                     }
                 }
                 break;
