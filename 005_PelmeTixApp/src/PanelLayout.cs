@@ -210,7 +210,7 @@ public sealed class PanelColumn : Grid
         DragOver += OnDragOver;
         // DragLeave also fires when the pointer moves onto a child panel; the line is hidden only
         // when the pointer has really left the column.
-        DragLeave += (_, _) => { if (!IsMouseOver) HideInsertion(); };
+        DragLeave += (_, e) => { if (!new Rect(RenderSize).Contains(e.GetPosition(this))) HideInsertion(); };
         Drop += OnDrop;
     }
 
