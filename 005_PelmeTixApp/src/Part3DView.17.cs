@@ -161,6 +161,8 @@ public sealed partial class Part3DView : UserControl
         if (result.Lines.Count == 0)
         {
             _status.Text = "";
+            if (_active == 0) _planeZ = PlateTop();
+            RebuildSolids();
             return;
         }
         _lastIssueCount = result.Issues.Count;
