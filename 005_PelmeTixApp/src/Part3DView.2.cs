@@ -792,8 +792,14 @@ public sealed partial class Part3DView : UserControl
             statusBar.Visibility = string.IsNullOrWhiteSpace(_status.Text) ? Visibility.Collapsed : Visibility.Visible;
         }
 
-        DependencyPropertyDescriptor.FromProperty(TextBlock.TextProperty, typeof(TextBlock))
-            .AddValueChanged(_status, (_, _) => UpdateStatusBar());
+        var statusTextDescriptor = DependencyPropertyDescriptor.FromProperty(TextBlock.TextProperty, typeof(TextBlock));
+        EventHandler statusTextChanged = (_, _) => UpdateStatusBar();
+        Loaded += (_, _) =>
+        {
+            statusTextDescriptor.AddValueChanged(_status, statusTextChanged);
+            UpdateStatusBar();
+        };
+        Unloaded += (_, _) => statusTextDescriptor.RemoveValueChanged(_status, statusTextChanged);
         UpdateStatusBar();
         _status.MaxWidth = 760d;
         _status.Margin = new Thickness(0d, 2d, 0d, 0d);
@@ -878,6 +884,7 @@ public sealed partial class Part3DView : UserControl
 
         if (_editor != null)
         {
+            Window hostWindow = null;
             // Editor hooks are attached on Loaded and removed on Unloaded, so an unloaded view
             // holds no editor callbacks. Loaded can fire again after re-parenting, and the pairs
             // stay balanced.
@@ -892,8 +899,9 @@ public sealed partial class Part3DView : UserControl
                 // Passing true receives key and text input even after another control marked it
                 // handled. Removal with new delegate instances works because delegates for the
                 // same method and target compare equal.
-                Window.GetWindow(this)?.AddHandler(PreviewKeyDownEvent, new KeyEventHandler(OnWindowDelete), true);
-                Window.GetWindow(this)?.AddHandler(PreviewTextInputEvent, new TextCompositionEventHandler(OnWindowText), true);
+                hostWindow = Window.GetWindow(this);
+                hostWindow?.AddHandler(PreviewKeyDownEvent, new KeyEventHandler(OnWindowDelete), true);
+                hostWindow?.AddHandler(PreviewTextInputEvent, new TextCompositionEventHandler(OnWindowText), true);
             };
             Unloaded += (_, _) =>
             {
@@ -902,8 +910,9 @@ public sealed partial class Part3DView : UserControl
                 _editor.UndoHook = null;
                 _editor.RedoHook = null;
                 _rebuildTimer.Stop();
-                Window.GetWindow(this)?.RemoveHandler(PreviewKeyDownEvent, new KeyEventHandler(OnWindowDelete));
-                Window.GetWindow(this)?.RemoveHandler(PreviewTextInputEvent, new TextCompositionEventHandler(OnWindowText));
+                hostWindow?.RemoveHandler(PreviewKeyDownEvent, new KeyEventHandler(OnWindowDelete));
+                hostWindow?.RemoveHandler(PreviewTextInputEvent, new TextCompositionEventHandler(OnWindowText));
+                hostWindow = null;
             };
         }
 
