@@ -620,6 +620,8 @@ public sealed partial class Part3DView : UserControl
                 if (_flangeMode)
                 {
                     _editor.Tool = SketchTool.Select;
+                    _faceMode = false;
+                    _faceButton.IsChecked = false;
                 }
                 _hoverEdge = null;
                 RedrawSketch();

@@ -23,6 +23,7 @@ namespace PelmeTix.App;
 /// </summary>
 public sealed partial class Part3DView : UserControl
 {
+    private Window _keyWindow;
     private void OnFaceButtonClick(object sender, RoutedEventArgs e)
     {
         _faceMode = _faceButton.IsChecked == true;
@@ -41,7 +42,12 @@ public sealed partial class Part3DView : UserControl
     private void OnFlangeButtonClick(object sender, RoutedEventArgs e)
     {
         _flangeMode = _flangeButton.IsChecked == true;
-        if (_flangeMode) _editor.Tool = SketchTool.Select;
+        if (_flangeMode)
+        {
+            _editor.Tool = SketchTool.Select;
+            _faceMode = false; // the two modes are mutually exclusive
+            if (_faceButton != null) _faceButton.IsChecked = false;
+        }
         _hoverEdge = null;
         RedrawSketch();
     }
@@ -147,6 +153,7 @@ public sealed partial class Part3DView : UserControl
         // A state is committed on load so undo has a starting point.
         CommitState();
         var win = Window.GetWindow(this);
+        _keyWindow = win;
         // The handlers are registered with handledEventsToo so Delete and typing still reach the
         // view when a child control has already handled the key.
         win?.AddHandler(PreviewKeyDownEvent, (KeyEventHandler)OnWindowDelete, true);
@@ -160,7 +167,8 @@ public sealed partial class Part3DView : UserControl
         _editor.UndoHook = null;
         _editor.RedoHook = null;
         _rebuildTimer.Stop();
-        var win = Window.GetWindow(this);
+        var win = _keyWindow ?? Window.GetWindow(this);
+        _keyWindow = null;
         // Removal must pass the same delegate type as when added; the window may already be gone,
         // hence the null checks.
         win?.RemoveHandler(PreviewKeyDownEvent, (KeyEventHandler)OnWindowDelete);
