@@ -75,7 +75,7 @@ public sealed partial class Part3DView : UserControl
                 TopChamfer, RevolveDeg, RevolveAxisX, MoveX, MoveY, RotateDeg, ScalePercent,
                 (int)Pattern, PatternCount, PatternDx, PatternDy, PivotX, PivotY, (int)Mirror, MirrorPos, Sweep, BendRadius, ZShift,
                 string.Join(';', EdgeCuts.Select(c =>
-                    $"{c.Top}{c.Chamfer}{c.Radius}{c.Closed}{c.Path.Count}{c.Path[0].X:0.##}{c.Path[0].Y:0.##}"))]);
+                    $"{c.Top}{c.Chamfer}{c.Radius}{c.Closed}{c.Rim}{c.Weld}{c.Path.Count}{string.Join(',', c.Path.Select(p => $"{p.X:0.##}/{p.Y:0.##}"))}"))]);
         }
 
         /// <summary>
