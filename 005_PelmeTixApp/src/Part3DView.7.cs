@@ -113,8 +113,8 @@ namespace PelmeTix.App
             {
                 layer.RevolveDeg = 360;
                 layer.RevolveAxisX = c.X;
-                layer.ZShift = a / 2.0;
-                layer.Height = a;
+                layer.ZShift = Math.Max(b, 0.1) / 2.0;
+                layer.Height = Math.Max(b, 0.1);
             }
             SetTool3D(Tool3D.None);
             _editor.Tool = SketchTool.Select;
