@@ -299,7 +299,8 @@ public sealed partial class Part3DView : UserControl
             {
                 return Fail(L.T("Délka musí být kladná."));
             }
-            Vector3 hinge = Vector3.Cross(along, flange);
+            Vector3 screenRight = ScreenRight(origin, along);
+            Vector3 hinge = Vector3.Cross(screenRight, flange);
             if (hinge.LengthSquared() < 1e-9)
             {
                 return Fail(L.T("Směr leží v rovině plošky – není co ohnout."));
@@ -308,7 +309,7 @@ public sealed partial class Part3DView : UserControl
             _airN = Vector3.Normalize(hinge);
             // The air-plane axes are fixed here: right lies along the edge, oriented for the
             // screen, and away = N × right points from the edge into the flange.
-            _airU = ScreenRight(origin, along);
+            _airU = screenRight;
             _airStart = snap.Item1;
             _airPts.Clear();
             _airPts.Add(origin + flange * (float)length);
