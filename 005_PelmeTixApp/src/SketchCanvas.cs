@@ -427,6 +427,7 @@ internal sealed class SketchCanvas : FrameworkElement
             // selektirana dimenzija odmah otvara svoj dijalog
             if (!toggle && _editor.Selection.Count == 1 && _editor.Sketch.Find(_editor.Selection.First()) is SketchDimension dim)
             {
+                EndSideDrag();
                 _drag = Drag.None;
                 ReleaseMouseCapture();
                 InvalidateVisual();
@@ -549,6 +550,8 @@ internal sealed class SketchCanvas : FrameworkElement
             _staticKey = key;
             _staticView = v;
         }
+        else
+            _staticLayer.Transform = null;
 
         using (var ddc = _dynamicLayer.RenderOpen())
             RenderOverlay(ddc, sketch);
