@@ -93,7 +93,7 @@ public sealed partial class SketchWindow : Window
         // The spin step starts from the number in the box, so a box that does not parse counts as
         // 0; a result of 0 or less is ignored instead of shrinking the shape through zero.
         // Example: 5 with Shift and down gives -5, nothing happens.
-        _sizeBar.Children.Add(Spin(_sizeW, (int dir) => { var s = N(_sizeW) + dir * StepOf(_sizeW); if (s > 0) Do(() => _editor.ResizeSelectionTo(s, null, _sizeLock.IsChecked == true)); }));
+        _sizeBar.Children.Add(Spin(_sizeW, (int dir) => { var s = N(_sizeW) + dir * StepOf(_sizeW); if (s > 0) { if (_editor.ResizeSelectionTo(s, null, _sizeLock.IsChecked == true)) _sizeW.Text = s.ToString("0.###", CultureInfo.CurrentCulture); _message.Text = _editor.LastError ?? ""; } }));
         // ikonový přepínač místo zaškrtávátka
         _sizeLock.Style = _iconToggleStyle;
         AutomationProperties.SetName(_sizeLock, L.T("Zámek poměru stran"));
@@ -103,7 +103,7 @@ public sealed partial class SketchWindow : Window
         _sizeBar.Children.Add(_sizeLock);
         _sizeBar.Children.Add(Theme.Muted(new System.Windows.Controls.TextBlock { Text = "Y", VerticalAlignment = System.Windows.VerticalAlignment.Center, Margin = new Thickness(0, 0, 4, 0) }));
         _sizeH.ToolTip = Tip(L.T("Výška"), L.T("Výška výběru v mm: napište číslo a Enter – tvar se změní kolem svého středu (se zámkem i šířka, stejným poměrem)."));
-        _sizeBar.Children.Add(Spin(_sizeH, (int dir) => { var s = N(_sizeH) + dir * StepOf(_sizeH); if (s > 0) Do(() => _editor.ResizeSelectionTo(null, s, _sizeLock.IsChecked == true)); }));
+        _sizeBar.Children.Add(Spin(_sizeH, (int dir) => { var s = N(_sizeH) + dir * StepOf(_sizeH); if (s > 0) { if (_editor.ResizeSelectionTo(null, s, _sizeLock.IsChecked == true)) _sizeH.Text = s.ToString("0.###", CultureInfo.CurrentCulture); _message.Text = _editor.LastError ?? ""; } }));
         _sizeBar.Children.Add(Theme.Muted(new System.Windows.Controls.TextBlock { Text = "mm", VerticalAlignment = System.Windows.VerticalAlignment.Center, Margin = new Thickness(6, 0, 0, 0) }));
         // Only Enter applies a typed width; other keys pass through so typing works. N returns 0
         // for text that is not a number, and the check for greater than 0 drops it.
