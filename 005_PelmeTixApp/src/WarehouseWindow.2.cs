@@ -73,6 +73,7 @@ public sealed class WarehouseWindow : Window
             // Ignores selection changes caused by FillThicknessChoices itself.
             if (_fillingThickness) return;
             _thicknessFilter = (_thickness.SelectedItem as ThicknessChoice)?.Value;
+            if (!_grid.CommitEdit(DataGridEditingUnit.Row, true)) _grid.CancelEdit(DataGridEditingUnit.Row);
             _view.Refresh();
             UpdateSummary();
         };
