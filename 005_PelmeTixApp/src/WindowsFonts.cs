@@ -67,9 +67,9 @@ internal static class WindowsFonts
                     // Figures with fewer than three points enclose no area and are dropped.
                     if (ring.Count >= 3) glyphContours.Add(ring);
                 }
-                // A visible character whose glyph draws nothing adds no entry, which breaks index
+                // A visible character whose glyph draws nothing adds an empty entry, which keeps index
                 // alignment with the input string.
-                if (glyphContours.Count > 0) result.Add(glyphContours);
+                result.Add(glyphContours);
             }
             // Spacing is added after every advanced character, including spaces.
             pen += advance + spec.Spacing;
