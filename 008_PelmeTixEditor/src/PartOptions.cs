@@ -82,7 +82,7 @@ public static class PartOptions
     {
         ArgumentNullException.ThrowIfNull(rotation);
         return rotation.Mode == RotationMode.List
-            ? string.Join("; ", rotation.Angles.Select(a => a.ToString("0.##", CultureInfo.CurrentCulture)))
+            ? string.Join("; ", rotation.Angles.Select(a => a.ToString("0.##", CultureInfo.CurrentCulture))) + (rotation.Angles.Length == 1 ? ";" : "")
             : (rotation.Mode == RotationMode.None ? 90d : rotation.StepDegrees).ToString("0.##", CultureInfo.CurrentCulture);
     }
 

@@ -129,6 +129,10 @@ public class EditorTests
         session.Execute("mirror", s => ProjectOperations.MirrorPlacements(s, [first], MirrorMode.Horizontal));
         Assert.Equal(MirrorMode.Horizontal, Pl(0, 0).Mirror);
         Assert.True(session.Current.Parts[0].Mirror.AllowHorizontal);
+        // The custom rotation dialog, confirmed unchanged on a list of one angle, keeps the list.
+        var oneAngle = RotationPolicy.Default with { Mode = RotationMode.List, Angles = [45] };
+        Assert.True(PartOptions.TryParseCustom(PartOptions.CustomText(oneAngle), oneAngle, out var confirmed));
+        Assert.Equal(oneAngle, confirmed);
         session.Execute("lock", s => ProjectOperations.SetLocked(s, [first], true));
         Assert.False(session.Execute("move", s => ProjectOperations.MovePlacements(s, [first], 5, 5)));   // locked
         session.Execute("dup", s => ProjectOperations.DuplicatePlacements(s, [first], 0, 200, out _));
