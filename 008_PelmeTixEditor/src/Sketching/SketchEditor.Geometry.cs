@@ -462,7 +462,13 @@ public sealed partial class SketchEditor
         else
         {
             // Radius and diameter signs are accepted as a prefix and ignored.
-            expressionText = expressionText.TrimStart('R', 'r', 'Ø', '⌀').Trim();
+            expressionText = expressionText.TrimStart('Ø', '⌀').Trim();
+            if (expressionText.Length > 1 && (expressionText[0] == 'R' || expressionText[0] == 'r')
+                && expressionText.Skip(1).TakeWhile(ch => char.IsLetterOrDigit(ch) || ch == '_').All(char.IsDigit)
+                && DimensionVariable(new string(expressionText.TakeWhile(ch => char.IsLetterOrDigit(ch) || ch == '_').ToArray())) is null)
+            {
+                expressionText = expressionText[1..].TrimStart('Ø', '⌀').Trim();
+            }
             // Předpona D (průměr) před číslem se odstraní, pokud nejde o název kóty.
             if (expressionText.Length > 1 && (expressionText[0] == 'D' || expressionText[0] == 'd')
                 && DimensionVariable(expressionText) is null
