@@ -99,7 +99,7 @@ internal sealed record SheetLayoutDto(
         return new SheetLayoutDto(
             layout.Stock.Id,
             Array.ConvertAll(layout.Placements, placement => new PlacementDto(placement.PartId, placement.X, placement.Y, placement.AngleDegrees, placement.Mirror, placement.Locked)),
-            label switch { false => layout.Stock.Label, _ => null },
+            label switch { true => null, _ => layout.Stock.Label },
             layout.PartCount,
             layout.PartAreaMm2,
             layout.PlacedPartCount,
