@@ -33,7 +33,7 @@ public sealed record DrawingInfo(int? Quantity, string? Material, double? Thickn
     /// cut off afterwards.
     /// </summary>
     private static readonly Regex MaterialLabel =
-        new(@"(?:materi[áa]l|werkstoff|mat\.)\s*[.:=]?\s*([^\r\n;|]+)", Opt);
+        new(@"(?:(?:materi[áa]l|werkstoff)(?![\p{L}])|mat\.)\s*[.:=]?\s*([^\r\n;|]+)", Opt);
 
     private static readonly Regex MaterialGrade =
         new(@"\b(S\s?2[37]5\s?(?:JR|J0|J2|MC)?(?:G[1-4]|\+N|\+AR|\+M)?" +
