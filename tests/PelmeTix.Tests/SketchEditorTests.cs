@@ -31,8 +31,12 @@ public class SketchEditorTests
         var width = Assert.Single(editor.Sketch.Entities.OfType<SketchDimension>());
         Assert.Null(editor.SetDimensionText(width.Id, "120"));
 
+        // An engraved circle inside and a closed construction square beside it are not cut.
+        var sketch = editor.Sketch.Add(new SketchCircle(new Point2D(60, 20), 5) { Layer = SketchLayer.Marking })
+            .AddRange(Polygon(new(200, 0), new(240, 0), new(240, 40), new(200, 40)).Select(l => l with { Layer = SketchLayer.Construction }));
+
         // SketchWindow.SendToParts, then the app's AddDrawnParts.
-        var result = SketchDxf.ToParts(editor.Sketch, "Plech", null);
+        var result = SketchDxf.ToParts(sketch, "Plech", null);
         var drawn = Assert.Single(result.Parts);
         var state = ProjectOperations.AddImportedParts(new ProjectState(),
             [new ImportedPart("Plech", drawn.Geometry, [])], 3);

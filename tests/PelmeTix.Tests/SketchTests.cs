@@ -1,3 +1,8 @@
+using ACadSharp;
+using ACadSharp.Entities;
+using ACadSharp.IO;
+using ACadSharp.Tables;
+using CSMath;
 using PelmeTix.Dxf.Sketching;
 using PelmeTix.Geometry;
 
@@ -51,6 +56,24 @@ public class SketchTests
         Assert.Equal(sketch.Constraints.OrderBy(c => c.Id), loaded.Constraints.OrderBy(c => c.Id));
         var dimension = Assert.Single(loaded.Entities.OfType<SketchDimension>());
         Assert.Equal(90, dimension.Value, 6);
+    }
+
+    [Fact]
+    public void SketchDxf_AMirroredBlockKeepsTheSideItsArcBulgesTo()
+    {
+        var doc = new CadDocument(ACadVersion.AC1015);
+        var block = new BlockRecord("HALF");
+        // A half circle from (0, 0) to (40, 0), below its chord (bulge 1), inserted mirrored in X.
+        block.Entities.Add(new LwPolyline { Vertices = { new(new XY(0, 0)) { Bulge = 1 }, new(new XY(40, 0)) } });
+        doc.BlockRecords.Add(block);
+        doc.Entities.Add(new Insert { Block = block, InsertPoint = new XYZ(100, 0, 0), XScale = -1 });
+        var path = Path.Combine(TestData.TempDir(), "mirrored.dxf");
+        DxfWriter.Write(path, doc);
+
+        var arc = Assert.Single(SketchDxf.Load(path, out _).Entities.OfType<SketchArc>());
+
+        Assert.Equal(80, arc.Center.X, 6);
+        Assert.Equal(-20, arc.Midpoint.Y, 6);
     }
 
     [Fact]

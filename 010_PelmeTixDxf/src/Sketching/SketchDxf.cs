@@ -404,10 +404,10 @@ public static class SketchDxf
                     else AddPoints(Sample(arc.Center, arc.Radius, arc.StartAngle, sweep), false);
                     break;
                 case LwPolyline pl:
-                    AddPolyline(list, [.. pl.Vertices.Select(v => (m.Apply(new Point2D(v.Location.X, v.Location.Y)), v.Bulge))], pl.IsClosed, layer);
+                    AddPolyline(list, [.. pl.Vertices.Select(v => (m.Apply(new Point2D(v.Location.X, v.Location.Y)), m.Determinant < 0 ? -v.Bulge : v.Bulge))], pl.IsClosed, layer);
                     break;
                 case Polyline2D p2:
-                    AddPolyline(list, [.. p2.Vertices.Where(v => (v.Flags & VertexFlags.SplineFrameControlPoint) == 0).Select(v => (P(v.Location), v.Bulge))], p2.IsClosed, layer);
+                    AddPolyline(list, [.. p2.Vertices.Where(v => (v.Flags & VertexFlags.SplineFrameControlPoint) == 0).Select(v => (P(v.Location), m.Determinant < 0 ? -v.Bulge : v.Bulge))], p2.IsClosed, layer);
                     break;
                 case Polyline3D p3:
                     AddPoints([.. p3.Vertices.Select(v => P(v.Location))], p3.IsClosed);
@@ -695,14 +695,14 @@ public static class SketchDxf
         var enclosing = components.Where(p => p.HasCut).ToList();
         // Largest areas first, so an outer shape is accepted before the shapes inside it, which
         // are then rejected as enclosed.
-        foreach (var child in components.Where(c => !c.HasCut && c.Closed).OrderByDescending(c => c.Area))
+        foreach (var child in components.Where(c => !c.HasCut && c.Closed && c.Members.Any(e => e.Layer == SketchLayer.Marking)).OrderByDescending(c => c.Area))
         {
             // Enclosure is judged by bounding boxes only, with 0.01 mm slack; an equal-size box
             // does not enclose.
             if (enclosing.Any(p => p.MinX <= child.MinX + 0.01 && p.MinY <= child.MinY + 0.01 && p.MaxX >= child.MaxX - 0.01 && p.MaxY >= child.MaxY - 0.01
                                  && p.Area > child.Area + 0.01)) continue;
             enclosing.Add(child);
-            foreach (var m in child.Members) promoted.Add(m.Id);
+            foreach (var m in child.Members.Where(e => e.Layer != SketchLayer.Construction)) promoted.Add(m.Id);
         }
         return promoted;
     }
