@@ -37,6 +37,8 @@ public class SketchTests
         Assert.All(lines.Select(l => Math.Abs(l.B.Y - l.A.Y)).Where(dy => dy > 1), dy => Assert.Equal(45, dy, 4));
         Assert.Empty(SketchSolver.Violated(solved));
         Assert.Empty(solved.OpenEnds());
+        // Position and height stay free (3); a free line adds its 4.
+        Assert.Equal(7, SketchSolver.DegreesOfFreedom(solved.Add(new SketchLine(new Point2D(200, 0), new Point2D(230, 20)))));
     }
 
     [Fact]

@@ -1290,7 +1290,7 @@ public static partial class SketchSolver
             eqs = relevant;
         }
         var vars = eqs.SelectMany(e => e.Vars).Distinct().OrderBy(v => v).ToList();
-        if (vars.Count == 0) return (0, 0);
+        if (vars.Count == 0) return (focus == null ? x.Length : 0, 0);
         var index = vars.Select((v, i) => (v, i)).ToDictionary(t => t.v, t => t.i);
         int m = eqs.Count, n = vars.Count;
         var j = new double[m, n];
@@ -1306,7 +1306,7 @@ public static partial class SketchSolver
                 x[v] = old;
                 j[k, index[v]] = (fp - fm) / (2 * h);
             }
-        return (n, Rank(j, m, n));
+        return (focus == null ? x.Length : n, Rank(j, m, n));
     }
 
     /// <summary>Hodnost matice Gaussovou–Jordanovou eliminací s výběrem pivotu – matici změní.</summary>
