@@ -10,7 +10,7 @@ namespace PelmeTix.Dxf.Sketching;
 /// Sketch instance and cached until the instance is discarded. Snap queries visit only
 /// entities in cells overlapping the query reach instead of every entity. Each entity is
 /// indexed by its bounds plus, for circles and arcs, the cell of its center. Entities whose
-/// bounds cover more than 4096 cells are indexed only at their two corner cells.
+/// bounds cover more than 4096 cells are also kept in a list that every query returns.
 /// </summary>
 internal sealed class SnapGrid
 {
@@ -27,6 +27,7 @@ internal sealed class SnapGrid
     private static readonly ConditionalWeakTable<Sketch, SnapGrid> Cache = new();
 
     private readonly Dictionary<(int, int), List<SketchEntity>> _cells = new();
+    private readonly List<SketchEntity> _large = new();
     private readonly double _size;
 
     private SnapGrid(Sketch sketch)
@@ -50,10 +51,11 @@ internal sealed class SnapGrid
             if (double.IsFinite(eMinX + eMinY + eMaxX + eMaxY))
             {
                 int ix0 = Index(eMinX), iy0 = Index(eMinY), ix1 = Index(eMaxX), iy1 = Index(eMaxY);
-                // Long product avoids int overflow on huge spans; such entities are found only
-                // near their two corner cells.
+                // Long product avoids int overflow on huge spans; such entities are returned by
+                // every query.
                 if ((long)(ix1 - ix0 + 1) * (iy1 - iy0 + 1) > 4096)
                 {
+                    _large.Add(e);
                     Add((ix0, iy0), e);
                     Add((ix1, iy1), e);
                 }
@@ -92,6 +94,8 @@ internal sealed class SnapGrid
     {
         var seen = new HashSet<SketchEntity>(ReferenceEqualityComparer.Instance);
         int x0 = Index(p.X - reach), x1 = Index(p.X + reach), y0 = Index(p.Y - reach), y1 = Index(p.Y + reach);
+        foreach (var e in _large)
+            if (seen.Add(e)) yield return e;
         // When the query covers more cells than are occupied, scanning every stored list is
         // cheaper than probing empty cells.
         if ((long)(x1 - x0 + 1) * (y1 - y0 + 1) > _cells.Count + 16)
