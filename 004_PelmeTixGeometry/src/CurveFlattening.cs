@@ -137,14 +137,14 @@ public static class CurveFlattening
         // than the 90° used for arcs.
         int count = Math.Max(8, (int)Math.Ceiling((2 * Math.PI / Math.Min(maxStep, Math.PI / 4)) - 1e-12));
         double step = 2 * Math.PI / count;
-        // Despite its name, this is the vertex radius: r for Inside, and r / cos(step/2) for
+        // The vertex radius: r for Inside, and r / cos(step/2) for
         // Outside.
-        double apothem = side == ArcApproximation.Inside ? radius : radius / Math.Cos(step / 2);
+        double vertexRadius = side == ArcApproximation.Inside ? radius : radius / Math.Cos(step / 2);
 
         List<Point2D> points = new List<Point2D>(count);
         for (int i = 0; i < count; i++)
         {
-            points.Add(PointAt(center, apothem, step * i));
+            points.Add(PointAt(center, vertexRadius, step * i));
         }
 
         return points;

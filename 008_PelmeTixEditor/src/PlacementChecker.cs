@@ -40,9 +40,9 @@ public sealed class PlacementChecker
         // Mindestabstand) berühren sich algorithmisch — sonst meldet der Soll/Ist-Abgleich
         // praktisch jedes randnahe Teil als Überstand bzw. Abstandsverletzung.
         var tol = PelmeTix.Geometry.GeoUnits.ToInternal(LayoutAnalysis.ToleranceMm);
-        // Half-spacing in internal units, reduced by the tolerance and floored at zero; with zero
+        // Spacing in internal units, reduced by the tolerance and floored at zero; with zero
         // spacing the separation test below is skipped entirely.
-        var halfInt = Math.Max(0L, PelmeTix.Geometry.GeoUnits.ToInternal(state.Technology.NestingSpacingMm) - tol);
+        var spacingInt = Math.Max(0L, PelmeTix.Geometry.GeoUnits.ToInternal(state.Technology.NestingSpacingMm) - tol);
         var area = LayoutAnalysis.WorkingArea(stock, Math.Max(0, state.Technology.SheetMarginMm - LayoutAnalysis.ToleranceMm));
         var idSet = ids.ToHashSet();
         var all = sheet.Placements
@@ -55,7 +55,7 @@ public sealed class PlacementChecker
             if (!LayoutAnalysis.IsInside(area, shape!)) status = PlacementStatus.OutsideSheet;
             // Only neighbours whose bounds come within the spacing distance can collide or violate
             // spacing, so the rest are filtered by a cheap box test.
-            var searchBox = shape!.Bounds.Inflate(halfInt);
+            var searchBox = shape!.Bounds.Inflate(spacingInt);
             foreach (var (op, other) in all)
             {
                 if (op.Id == p.Id || !searchBox.Intersects(other!.Bounds)) continue;
@@ -64,8 +64,8 @@ public sealed class PlacementChecker
                 if (Collision.Overlaps(shape, other!)) { status = PlacementStatus.Collision; break; }
                 // Spacing is only recorded while nothing worse was found; an OutsideSheet status
                 // from the area test is kept.
-                if (halfInt > 0 && status == PlacementStatus.Ok
-                    && !Collision.IsSeparatedBy(shape, other!, halfInt))
+                if (spacingInt > 0 && status == PlacementStatus.Ok
+                    && !Collision.IsSeparatedBy(shape, other!, spacingInt))
                     status = PlacementStatus.SpacingViolation;
             }
             result[p.Id] = status;

@@ -251,12 +251,12 @@ public sealed partial class SketchEditor
                 var a = partBoxes[i]; var b = partBoxes[j];
                 double overlapY = Math.Min(a.mxy, b.mxy) - Math.Max(a.mny, b.mny);
                 double gapH = Math.Max(a.mnx, b.mnx) - Math.Min(a.mxx, b.mxx);
-                // Despite its name, minW is the smaller of the two heights.
-                double minW = Math.Min(a.mxy - a.mny, b.mxy - b.mny);
+                // The smaller of the two heights.
+                double minH = Math.Min(a.mxy - a.mny, b.mxy - b.mny);
                 // Dva díly se svislým překrytím přes polovinu výšky, podobnou výškou a malou mezerou jsou jedním dílem.
-                if (overlapY > 0.5 * minW &&
-                    Math.Max(a.mxy - a.mny, b.mxy - b.mny) < 2.5 * minW &&
-                    gapH < 0.35 * minW)
+                if (overlapY > 0.5 * minH &&
+                    Math.Max(a.mxy - a.mny, b.mxy - b.mny) < 2.5 * minH &&
+                    gapH < 0.35 * minH)
                 {
                     group[GRoot(i)] = GRoot(j);
                 }

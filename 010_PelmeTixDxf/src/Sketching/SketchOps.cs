@@ -761,7 +761,7 @@ public static class SketchOps
         // Equal factors keep circles as circles, so the uniform path is taken.
         if (Math.Abs(sx - sy) < 1e-9) return Scale(sketch, ids, anchor, sx);
         ISet<Guid> set = ids.ToHashSet();
-        Sketch result2 = sketch;
+        Sketch next = sketch;
         HashSet<Guid> scaledEntityIds = [];
         List<Guid> resultIds = [];
 
@@ -773,7 +773,7 @@ public static class SketchOps
                     anchor.X + (p.X - anchor.X) * sx, anchor.Y + (p.Y - anchor.Y) * sy), sx, sy);
                 // Curves are swapped for lines before Apply. Their ids are not in scaledEntityIds,
                 // so they are not scaled a second time.
-                result2 = result2.Remove(e.Id).AddRange(lines);
+                next = next.Remove(e.Id).AddRange(lines);
                 resultIds.AddRange(lines.Select(l => l.Id));
             }
             else
@@ -783,7 +783,7 @@ public static class SketchOps
             }
         }
         result = resultIds;
-        return Apply(result2, scaledEntityIds, copy: false, e =>
+        return Apply(next, scaledEntityIds, copy: false, e =>
         {
             if (e is SketchText t)
                 return t with { Position = new Point2D(anchor.X + (t.Position.X - anchor.X) * sx,
