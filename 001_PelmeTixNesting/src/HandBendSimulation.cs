@@ -418,7 +418,7 @@ namespace PelmeTix.Nesting {
                     double d2 = dx * dx + dy * dy;
                     if (d2 < d0) { d0 = d2; best = i; }
                 }
-                return best < 0 ? (Vector3?)null : Vector3.Transform(new Vector3((float)p.X, (float)p.Y, z), pose[best]);
+                return best < 0 ? null : Vector3.Transform(new Vector3((float)p.X, (float)p.Y, z), pose[best]);
             };
         }
 

@@ -69,7 +69,7 @@ public sealed record RotationPolicy(
         IEnumerable<double> angles = Mode switch
         {
             RotationMode.None => new[] { 0.0 },
-            RotationMode.List => Angles.IsDefaultOrEmpty ? new[] { 0.0 } : (IEnumerable<double>)Angles,
+            RotationMode.List => Angles.IsDefaultOrEmpty ? new[] { 0.0 } : Angles,
             _ => Steps(StepDegrees),
         };
         // Normalizing before Distinct merges angles like -90 and 270, or 360 and 0, into one

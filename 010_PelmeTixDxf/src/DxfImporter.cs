@@ -695,7 +695,7 @@ public static class DxfImporter
         // scaling turns circles into ellipses, so they are flattened below.
         if (m.TryGetSimilarity(out var sim))
         {
-            var t = (ArcSegment)((CurveSegment)local).Transformed(in sim);
+            var t = (ArcSegment)local.Transformed(in sim);
             if (isClosedCircle)
                 ctx.ClosedContours.Add(new Contour(new[] { t }, isClosed: true));
             else

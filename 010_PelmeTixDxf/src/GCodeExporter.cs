@@ -57,7 +57,7 @@ public static class GCodeExporter
         options ??= new GCodeExportOptions();
         var geometry = PartGeometry.Create(
             Contour.Rectangle(0, 0, 120, 80),
-            (IEnumerable<Contour>)[Contour.Circle(new Point2D(40, 40), 20), Contour.Circle(new Point2D(95, 40), 3)],
+            [Contour.Circle(new Point2D(40, 40), 20), Contour.Circle(new Point2D(95, 40), 3)],
             0.01);
         var part = Part.Create(L.T("Příruba"), geometry, quantity: 2, colorArgb: 0xFF4A90D9);
         var stock = SheetStock.Create(300, 200, 3, "S235");

@@ -110,20 +110,20 @@ public static class ModelDrawing
                 // Snapping uses the same tolerance as simplification, so a fitted radius of 4.98
                 // mm becomes 5.0 when tol is 0.06.
                 if (e is SketchCircle c)
-                    return (SketchEntity)(c with
+                    return c with
                     {
                         Center = new Point2D(Snap(c.Center.X, tol), Snap(c.Center.Y, tol)),
                         Radius = Snap(c.Radius, tol),
                         Layer = layer,
-                    });
+                    };
                 if (e is SketchArc arc)
-                    return (SketchEntity)(arc with
+                    return arc with
                     {
                         Center = new Point2D(Snap(arc.Center.X, tol), Snap(arc.Center.Y, tol)),
                         Radius = Snap(arc.Radius, tol),
                         Layer = layer,
-                    });
-                return (SketchEntity)(e with { Layer = layer });
+                    };
+                return e with { Layer = layer };
             })
             .ToList();
     }

@@ -213,7 +213,7 @@ public static class SketchDxf
         // a known role reads back as null.
         return at > 0 && Guid.TryParse(s[..at], out var eid) && Enum.TryParse<PointRole>(s[(at + 1)..], out var role) ? new SketchPointRef(eid, role) : null;
     }
-    private static Guid? ParseId(string s) => Guid.TryParse(s, out var g) ? g : (Guid?)null;
+    private static Guid? ParseId(string s) => Guid.TryParse(s, out var g) ? g : null;
     private static string PhaseData(SketchEntity e) => e.DashPhase is { } phase ? $";{phase.ToString("R", CultureInfo.InvariantCulture)};{(e.DashBackward ? "1" : "0")}" : "";
     /// <summary>
     /// The phase is applied only when exactly two fields follow the fixed ones; otherwise the

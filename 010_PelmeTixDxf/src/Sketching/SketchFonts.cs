@@ -49,7 +49,7 @@ public static class SketchFonts
                               ColorLayer = text.ColorLayer,
                               Fill = text.Fill && text.Layer == SketchLayer.Marking,
                           }).ToList();
-            return (IReadOnlyList<SketchEntity>)result;
+            return result;
         });
     }
 

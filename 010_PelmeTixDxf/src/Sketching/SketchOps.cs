@@ -452,7 +452,7 @@ public static class SketchOps
         SketchPointRef? Point(SketchPointRef? r) => r is { } p
             ? (map.ContainsKey(p.Entity)
                 ? new SketchPointRef(map[p.Entity], SlotKept(p))
-                : copy ? (SketchPointRef?)null
+                : copy ? null
                 : flipped.Contains(p.Entity) ? new SketchPointRef(p.Entity, SlotKept(p)) : p)
             : null;
 

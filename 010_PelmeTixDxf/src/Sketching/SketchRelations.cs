@@ -652,14 +652,14 @@ namespace PelmeTix.Dxf.Sketching
                 case ConstraintKind.Coincident or ConstraintKind.PointOnCurve or ConstraintKind.Midpoint:
                     // The glyph is set diagonally off the point, so it does not cover the point
                     // handle.
-                    return c.P1 is { } pr ? SketchRefs.Point(sketch, pr) is { } gp ? gp + new Point2D(offset * 0.7, offset * 0.7) : (Point2D?)null : null;
+                    return c.P1 is { } pr ? SketchRefs.Point(sketch, pr) is { } gp ? gp + new Point2D(offset * 0.7, offset * 0.7) : null : null;
                 case ConstraintKind.Symmetric:
                     return c.P1 is { } sa && c.P2 is { } sb
                         && SketchRefs.Point(sketch, sa) is { } s1
                         && SketchRefs.Point(sketch, sb) is { } s2
                         ? new Point2D((s1.X + s2.X) / 2, (s1.Y + s2.Y) / 2)
                             + new Point2D(offset, offset)
-                        : (Point2D?)null;
+                        : null;
                 case ConstraintKind.Horizontal or ConstraintKind.Vertical:
                     if (c.E1 == null && c.P1 is { } hp && c.P2 is { } hq
                         && SketchRefs.Point(sketch, hp) is { } a1

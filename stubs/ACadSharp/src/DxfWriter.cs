@@ -127,7 +127,7 @@ internal sealed class DxfOut(CadDocument doc, bool minimal)
         Table("DIMSTYLE", "AcDbDimStyleTableRecord", dimStyles, d => d.Name, (d, _) =>
         {
             W(41, d.ArrowSize); W(42, d.ExtensionLineOffset); W(44, d.ExtensionLineExtension); W(78, (int)d.ZeroHandling);
-            W(140, d.TextHeight); W(271, (int)d.DecimalPlaces); W(340, standard);
+            W(140, d.TextHeight); W(271, d.DecimalPlaces); W(340, standard);
         });
         Table("BLOCK_RECORD", "AcDbBlockTableRecord", Enumerable.Range(0, blocks.Count).ToList(), i => blockNames[i],
             (i, h) => _blocks[blocks[i]] = (blockNames[i], h));
