@@ -400,7 +400,6 @@ public sealed partial class SketchEditor
         // The picks are cleared before Create, so a failed relation still starts the next attempt
         // from an empty list.
         _relatePicks.Clear();
-        string? error = null;
-        Result(SketchRelations.Create(Sketch, RelateKind, picks, out error), error);
+        Result(SketchRelations.Create(Sketch, RelateKind, picks, out var error), error);
     }
 }

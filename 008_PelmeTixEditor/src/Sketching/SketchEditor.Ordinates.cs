@@ -56,7 +56,6 @@ public sealed partial class SketchEditor
     /// </summary>
     private static SketchEntity CurveText(SketchText t, CurveSegment seg)
     {
-        var l = new SketchLine(seg.Start, seg.End) { Layer = t.Layer, ColorLayer = t.ColorLayer };
-        return l;
+        return new SketchLine(seg.Start, seg.End) { Layer = t.Layer, ColorLayer = t.ColorLayer };
     }
 }
