@@ -580,7 +580,7 @@ namespace PelmeTix.Nesting {
                 if (strip.Count == 0) continue;
                 // The strip is sliced into at least 2 pieces across its width, about one per 5°,
                 // so the curve is faceted at roughly StepDeg.
-                int tris_n = Math.Max(2, (int)Math.Ceiling(Math.Abs(target[i]) / 5));
+                int tris_n = Math.Max(2, (int)Math.Ceiling(Math.Abs(target[i]) / StepDeg));
                 double lo = -ExtendMm - 1, hi = delta + ExtendMm + 1;
 
                 PointD At(double t, double off) =>

@@ -401,7 +401,7 @@ public sealed record AppSettings
     /// <summary>
     /// Floored at 100 mm/min on export, so 0 becomes 100.
     /// </summary>
-    public double GCodeRapidMmPerMin { get; init; } = 20000;
+    public double GCodeRapidMmPerMin { get; init; } = SpeedDefaults.RapidSpeedMmPerMin;
 
     /// <summary>Resolves the selected post: a user-defined post of the same name, else the
     /// built-in, else the default post (an unknown name never fails an export).</summary>
@@ -448,7 +448,7 @@ public sealed record AppSettings
     public IReadOnlyList<ThicknessPreset> ThicknessPresets { get; init; } = ThicknessPreset.Defaults;
 
     /// <summary>Gap kept between the laid parts and the remnant line (mm).</summary>
-    public double RemnantGapMm { get; init; } = 5;
+    public double RemnantGapMm { get; init; } = RemnantDefaults.GapMm;
 
     /// <summary>Whether remnants may follow part-based concave shapes rather than plain rectangles.</summary>
     public bool RemnantAlongParts { get; init; } = true;
@@ -482,11 +482,11 @@ public sealed record AppSettings
 
     /// <summary>Quote defaults — cutting speed, pierce time, rates and prices used by the cost
     /// report — and the grate the sheets rest on.</summary>
-    public double CutSpeedMmPerMin { get; init; } = 3000;
+    public double CutSpeedMmPerMin { get; init; } = SpeedDefaults.CutSpeedMmPerMin;
     /// <summary>
     /// Passed to the report unclamped, the same as the cutting speed.
     /// </summary>
-    public double PierceTimeSeconds { get; init; } = 0.8;
+    public double PierceTimeSeconds { get; init; } = SpeedDefaults.PierceTimeSeconds;
     /// <summary>
     /// Floored at 0 in the report options.
     /// </summary>
@@ -567,7 +567,7 @@ public sealed record AppSettings
     /// <summary>
     /// Floored at 0 in the LXDS and DXF options. The report options receive the raw value.
     /// </summary>
-    public double MinRemnantLengthMm { get; init; } = 50;
+    public double MinRemnantLengthMm { get; init; } = RemnantDefaults.MinLengthMm;
 
     /// <summary>Builds the DXF import options from these settings (tolerances, layer filters, etc.).</summary>
     public DxfImportOptions ToImportOptions() => DxfImportOptions.Default with

@@ -362,7 +362,7 @@ internal static class GCodeGeometry
         {
             // A slightly negative discriminant from rounding is treated as a tangent touch; the
             // tolerance scales with A·r².
-            if (disc > -1e-9 * double.Max(1, A * r * r))
+            if (disc > -Eps * double.Max(1, A * r * r))
                 disc = 0;
             else
                 yield break;
