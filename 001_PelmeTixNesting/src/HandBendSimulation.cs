@@ -580,7 +580,7 @@ namespace PelmeTix.Nesting {
                 if (strip.Count == 0) continue;
                 // The strip is sliced into at least 2 pieces across its width, about one per 5°,
                 // so the curve is faceted at roughly StepDeg.
-                int tris_n = Math.Max(2, (int)Math.Ceiling(Math.Abs(target[i]) / StepDeg));
+                int slices = Math.Max(2, (int)Math.Ceiling(Math.Abs(target[i]) / StepDeg));
                 double lo = -ExtendMm - 1, hi = delta + ExtendMm + 1;
 
                 PointD At(double t, double off) =>
@@ -601,8 +601,8 @@ namespace PelmeTix.Nesting {
                     return Vector3.Transform(center + Vector3.Transform(offset, rot), parentpose);
                 }
 
-                for (int k = 0; k < tris_n; ++k) {
-                    double inner = k * w / tris_n, outer = (k + 1) * w / tris_n;
+                for (int k = 0; k < slices; ++k) {
+                    double inner = k * w / slices, outer = (k + 1) * w / slices;
                     var piece = new PathD { At(lo, inner), At(hi, inner), At(hi, outer), At(lo, outer) };
                     var part = Clipper.Intersect(strip, new PathsD { piece }, FillRule.NonZero, 4);
                     if (part.Count == 0) continue;
@@ -622,8 +622,8 @@ namespace PelmeTix.Nesting {
                             bool atSep = false;
                             // Edges lying on internal slice boundaries are interior to the strip
                             // and get no wall.
-                            for (int kk = 0; kk <= tris_n && !atSep; ++kk) {
-                                double x = kk * w / tris_n;
+                            for (int kk = 0; kk <= slices && !atSep; ++kk) {
+                                double x = kk * w / slices;
                                 atSep = Math.Abs(dp - x) < 0.001 && Math.Abs(dq - x) < 0.001;
                             }
                             if (atSep) continue;

@@ -128,14 +128,14 @@ public static class SkeletonCuts
         double targetMin = Mm(alongVertical ? sheetBox.MinX : sheetBox.MinY), targetMax = Mm(alongVertical ? sheetBox.MaxX : sheetBox.MaxY);
         double alongMin = Mm(alongVertical ? sheetBox.MinY : sheetBox.MinX), alongMax = Mm(alongVertical ? sheetBox.MaxY : sheetBox.MaxX);
         // Along cuts span the used depth plus half a spacing, capped at the sheet length.
-        double used2 = Math.Min(alongMax - alongMin, used!.Value + spacingMm / 2);
-        double targetValue = reversed ? alongMax - used2 : alongMin;
+        double usedAlong = Math.Min(alongMax - alongMin, used!.Value + spacingMm / 2);
+        double targetValue = reversed ? alongMax - usedAlong : alongMin;
         double targetExtent = targetMax - targetMin;
         for (int i = 1; i <= count; i++)
         {
             // Along cuts divide the whole sheet width evenly, not just the used part.
             double a = targetMin + targetExtent * i / (count + 1);
-            var path = Best(obstacles, a, targetExtent / (count + 1), targetMin, targetMax, targetValue, reversed ? alongMax : targetValue + used2);
+            var path = Best(obstacles, a, targetExtent / (count + 1), targetMin, targetMax, targetValue, reversed ? alongMax : targetValue + usedAlong);
             if (path is not null) paths.Add(path.Select(p => alongVertical ? new Point2D(p.a, p.t) : new Point2D(p.t, p.a)).ToList());
         }
         }

@@ -53,10 +53,10 @@ public sealed record ArcSegment : CurveSegment
         Point2D start = t.Apply(Start);
         // The start angle is recomputed from the transformed start point, so rotation and
         // mirroring are absorbed into it rather than added to the old angle.
-        double start2 = Math.Atan2(start.Y - center.Y, start.X - center.X);
+        double startAngle = Math.Atan2(start.Y - center.Y, start.X - center.X);
         // A mirroring transform reverses the direction of travel.
         double sweep = t.ReversesOrientation ? -SweepAngle : SweepAngle;
-        return new ArcSegment(center, Radius * Math.Abs(t.Scale), start2, sweep);
+        return new ArcSegment(center, Radius * Math.Abs(t.Scale), startAngle, sweep);
     }
 
     /// <summary>Area contribution of the arc, `A = ½ r² Δθ + ½ r (cx (sinθ₂−sinθ₁) − cy (cosθ₂−cosθ₁))`.</summary>

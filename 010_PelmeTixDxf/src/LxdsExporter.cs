@@ -897,12 +897,12 @@ public static class LxdsExporter
             int blk = w.Next();
             int nestPart = w.Next();
             masterBlock[part.Id] = blk;
-            var master_ = "\t\t\t<InsertPoint/>\r\n" + $"\t\t\t<BlockName>{Xml(master)}</BlockName>\r\n\t\t\t<XScale>1</XScale>\r\n\t\t\t<YScale>1</YScale>\r\n";
+            var insertBody = "\t\t\t<InsertPoint/>\r\n" + $"\t\t\t<BlockName>{Xml(master)}</BlockName>\r\n\t\t\t<XScale>1</XScale>\r\n\t\t\t<YScale>1</YScale>\r\n";
             // Amount is never below AmountUsed, even when the part's quantity is smaller than the
             // number placed.
             parts.Append($"\t<NestPart Handle=\"{blk}\" Name=\"{Xml(part.Name)}\" Amount=\"{Math.Max(part.Quantity, used[part.Id])}\" AmountUsed=\"{used[part.Id]}\" ShapeCls=\"Insert\">\r\n")
-                 .Append($"\t\t<Insert Handle=\"{nestPart}\" ChannelPort=\"1\">\r\n{master_}\t\t</Insert>\r\n")
-                 .Append($"\t\t<Shape Class=\"Insert\" Handle=\"{nestPart}\" ChannelPort=\"1\">\r\n{master_}\t\t</Shape>\r\n")
+                 .Append($"\t\t<Insert Handle=\"{nestPart}\" ChannelPort=\"1\">\r\n{insertBody}\t\t</Insert>\r\n")
+                 .Append($"\t\t<Shape Class=\"Insert\" Handle=\"{nestPart}\" ChannelPort=\"1\">\r\n{insertBody}\t\t</Shape>\r\n")
                  .Append("\t\t<ExtShapes/>\r\n\t</NestPart>\r\n");
         }
 
@@ -963,8 +963,8 @@ public static class LxdsExporter
         // block of its stock.
         instances.Append($"\t\t<Shape Class=\"LwPolyline\" Handle=\"{standardOutline}\" NestPlate=\"{plates[stock.Id].Block}\"/>\r\n");
 
-        double used_ = sheet.Placements.Sum(p => state.FindPart(p.PartId)?.Geometry.AreaMm2 ?? 0);
-        double utilization = stock.AreaMm2 > 0 ? used_ / stock.AreaMm2 * 100d : 0;
+        double usedArea = sheet.Placements.Sum(p => state.FindPart(p.PartId)?.Geometry.AreaMm2 ?? 0);
+        double utilization = stock.AreaMm2 > 0 ? usedArea / stock.AreaMm2 * 100d : 0;
         string id = "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}";
         int result = w.Next();
         string materialEntry = string.IsNullOrWhiteSpace(stock.Material) ? "Material Name" : stock.Material + " " + stock.ThicknessMm.ToString("0.##", CultureInfo.InvariantCulture);

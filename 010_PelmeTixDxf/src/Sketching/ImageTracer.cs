@@ -747,30 +747,30 @@ public static class ImageTracer
             return SharpenCorners(multi, tol, true);
         }
 
-        var pts_ = pts.Count;
+        var count = pts.Count;
 
         // Jinak smyčka začne v bodě s největší změnou směru.
-        var channel = Math.Clamp(pts_ / 40, 1, 6);
-        var start_ = 0;
+        var channel = Math.Clamp(count / 40, 1, 6);
+        var loopStart = 0;
         var best = -1.0;
-        for (var i = 0; i < pts_; i++)
+        for (var i = 0; i < count; i++)
         {
-            var incoming = pts[i] - pts[(i - channel + pts_) % pts_];
-            var outgoing = pts[(i + channel) % pts_] - pts[i];
+            var incoming = pts[i] - pts[(i - channel + count) % count];
+            var outgoing = pts[(i + channel) % count] - pts[i];
             var turn = Math.Abs(Math.Atan2(
                 (incoming.X * outgoing.Y) - (incoming.Y * outgoing.X),
                 (incoming.X * outgoing.X) + (incoming.Y * outgoing.Y)));
             if (turn > best)
             {
                 best = turn;
-                start_ = i;
+                loopStart = i;
             }
         }
 
-        var loop = new List<Point2D>(pts_ + 1);
+        var loop = new List<Point2D>(count + 1);
         // The start point is repeated at the end so the fitted run closes the loop.
-        for (var i = 0; i <= pts_; i++)
-            loop.Add(pts[(start_ + i) % pts_]);
+        for (var i = 0; i <= count; i++)
+            loop.Add(pts[(loopStart + i) % count]);
         return SharpenCorners(FitRun(loop, tol), tol, true);
     }
 
@@ -837,11 +837,11 @@ public static class ImageTracer
         // middle.
         if (n - 10 >= 4 && FitsLine(piece, 5, n - 5, tol))
         {
-            var corner_ = piece[5];
+            var corner = piece[5];
             return new List<SketchEntity>
             {
-                new SketchLine(piece[0], corner_),
-                new SketchLine(corner_, piece[n - 5]),
+                new SketchLine(piece[0], corner),
+                new SketchLine(corner, piece[n - 5]),
                 new SketchLine(piece[n - 5], piece[n]),
             };
         }
@@ -959,7 +959,7 @@ public static class ImageTracer
         var radius = (pts[from] - center.Value).Length;
         // A radius within tolerance or very large behaves like a point or a line and is rejected.
         if (radius <= tol || radius > 100000) return null;
-        double sweep = 0, mid_ = 0, passing = 0;
+        double sweep = 0, firstHalf = 0, passing = 0;
 
         for (var i = from; i <= to; i++)
         {
@@ -975,7 +975,7 @@ public static class ImageTracer
 
             if (step != 0) passing = step;
             sweep += step;
-            if (i < mid) mid_ += step;
+            if (i < mid) firstHalf += step;
         }
 
         var magnitude = Math.Abs(sweep);
@@ -983,8 +983,8 @@ public static class ImageTracer
         if (magnitude < 0.15 || magnitude >= 2 * Math.PI - 1e-6) return null;
 
         // Obě poloviny oblouku musí mít podobný úhel.
-        var front = Math.Abs(mid_);
-        var back = Math.Abs(sweep - mid_);
+        var front = Math.Abs(firstHalf);
+        var back = Math.Abs(sweep - firstHalf);
         // Example: halves of 1.0 and 2.6 radians are rejected, because 2.5 times 1.0 is less than
         // 2.6.
         if (Math.Min(front, back) * 2.5 < Math.Max(front, back)) return null;

@@ -18,7 +18,7 @@ public static class SketchSnap
         SnapResult? best = null;
         // Starts at the snap radius, so Try accepts only points within it, and each accepted point
         // lowers it to its own distance.
-        var best2 = radius;                          // nejlepší vzdálenost přichytu (kandidát se musí vejít dovnitř poloměru)
+        var bestDistance = radius;                          // nejlepší vzdálenost přichytu (kandidát se musí vejít dovnitř poloměru)
 
         // Okolí kurzoru přes prostorový index skici, ne přes celý výkres. Pro výkresy do
         // SnapGrid.MinEntities entit se projdou všechny entity.
@@ -39,8 +39,8 @@ public static class SketchSnap
         {
             var d = (p - cursor).Length;
             // Ties pass this test, so among points at equal distance the last one tried wins.
-            if (d > best2) return;
-            best2 = d;                                     // bližší bod byl nalezen, vzdálenost se zpřísňuje
+            if (d > bestDistance) return;
+            bestDistance = d;                                     // bližší bod byl nalezen, vzdálenost se zpřísňuje
             best = new SnapResult(p, kind, entity);
         }
 
@@ -78,13 +78,13 @@ public static class SketchSnap
                 var mid = e is SketchLine ll ? ll.Midpoint : ((SketchArc)e).Midpoint;
                 var dm = (mid - cursor).Length;
                 if (dm > 3 * radius) continue;
-                if (best is null || dm < best2) { best2 = dm; best = new SnapResult(mid, SnapKind.Midpoint, e.Id); }
+                if (best is null || dm < bestDistance) { bestDistance = dm; best = new SnapResult(mid, SnapKind.Midpoint, e.Id); }
             }
             if (best is not null) return best.Value;
-            // The midpoint stage can accept points up to three radii away and narrows best2 as it
+            // The midpoint stage can accept points up to three radii away and narrows bestDistance as it
             // goes, so the limit is reset here or later stages would be judged against a stale
             // distance.
-            best2 = radius;                                   // ani netrefený midpoint kandidát nezužuje pole následujících metod
+            bestDistance = radius;                                   // ani netrefený midpoint kandidát nezužuje pole následujících metod
         }
 
         // body ve vztahu ke kotevnímu bodu: tečné body na kruzích a obloucích a pata kolmice na úsečce
@@ -111,8 +111,8 @@ public static class SketchSnap
                         var pt = SketchMath.Polar(o, r, ang);
                         if (e is SketchArc arcE && !arcE.Contains(ang)) continue; // tečný bod mimo oblouk
                         var dt = (pt - cursor).Length;
-                        if (dt > best2) continue;
-                        best2 = dt;
+                        if (dt > bestDistance) continue;
+                        bestDistance = dt;
                         best = new SnapResult(pt, SnapKind.Tangent, e.Id);
                     }
                 }
@@ -125,8 +125,8 @@ public static class SketchSnap
                     if ((foot - aln.B).Length < 1e-9) continue;
                     if ((foot - anchor).Length < 1e-9) continue;              // kotva leží přímo na úsečce
                     var d = (foot - cursor).Length;
-                    if (d > best2) continue;
-                    best2 = d;
+                    if (d > bestDistance) continue;
+                    bestDistance = d;
                     best = new SnapResult(foot, SnapKind.Perpendicular, e.Id);
                 }
             }
@@ -141,8 +141,8 @@ public static class SketchSnap
                 var np = SketchMath.Nearest(e, cursor);
                 if (np is null) continue;
                 var d = (np.Value - cursor).Length;
-                if (d > best2) continue;
-                best2 = d;
+                if (d > bestDistance) continue;
+                bestDistance = d;
                 best = new SnapResult(np.Value, SnapKind.Nearest, e.Id);
             }
             if (best is not null) return best.Value;
