@@ -84,7 +84,7 @@ public class SketchTests
         var dir = TestData.TempDir();
         string Write(string name, string text) { var p = Path.Combine(dir, name); File.WriteAllText(p, text); return p; }
 
-        // SketchWindow.5.cs and .6.cs catch FormatException among others.
+        // SketchWindow.Editing.cs and .Actions.cs catch FormatException among others.
         Assert.Throws<FormatException>(() => SketchDxf.Load(Write("text.dxf", "Dear customer,\nthe drawing follows.\n"), out _));
         Assert.Throws<FormatException>(() => SketchDxf.Load(Write("cut.dxf", "0\nSECTION\n2\nENTITIES\n"), out _));
     }
