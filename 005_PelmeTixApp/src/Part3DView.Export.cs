@@ -212,7 +212,7 @@ public sealed partial class Part3DView : UserControl
     }
 
     /// <summary>K výkresu připíše rozvin plochého plechu a tabulku ohybů.</summary>
-    private Sketch AddSheetSheet(Sketch drawing)
+    private Sketch AddFlatPattern(Sketch drawing)
     {
         // Returns the drawing unchanged when there is no part, no bend lines or no plate geometry
         // to lay out.
@@ -228,21 +228,21 @@ public sealed partial class Part3DView : UserControl
         List<Point2D> drawingPoints = drawing.Entities
             .SelectMany(e => e.Segments())
             .SelectMany(sg => new[] { sg.Start, sg.End }).ToList();
-        // Despite the names, these are the drawing's minimum X and Y; the flat plate is placed
-        // left-aligned below the existing views.
-        double top2 = drawingPoints.Count > 0 ? drawingPoints.Min(p => p.X) : 0;
-        double bottom2 = drawingPoints.Count > 0 ? drawingPoints.Min(p => p.Y) : 0;
+        // The drawing's minimum X and Y; the flat plate is placed left-aligned below the existing
+        // views.
+        double drawingMinX = drawingPoints.Count > 0 ? drawingPoints.Min(p => p.X) : 0;
+        double drawingMinY = drawingPoints.Count > 0 ? drawingPoints.Min(p => p.Y) : 0;
         double minX = partPoints.Min(p => p.X);
         double maxY = partPoints.Max(p => p.Y);
         double minY = partPoints.Min(p => p.Y);
         // The gap below the views is 12% of the plate width but at least 30, e.g. a 500 wide plate
         // gets a 60 gap.
-        double height = Math.Max(30, (partPoints.Max(p => p.X) - minX) * 0.12);
-        var offset = new Point2D(top2 - minX, bottom2 - height - maxY);
+        double gap = Math.Max(30, (partPoints.Max(p => p.X) - minX) * 0.12);
+        var offset = new Point2D(drawingMinX - minX, drawingMinY - gap - maxY);
         var extra = new List<SketchEntity>();
         // Text height is a sixtieth of the plate width, kept between 3.5 and 10.
-        double text = Math.Max(3.5, Math.Min(10, (partPoints.Max(p => p.X) - minX) / 60));
-        extra.Add(new SketchText(new Point2D(top2, bottom2 - height / 2), text,
+        double textHeight = Math.Max(3.5, Math.Min(10, (partPoints.Max(p => p.X) - minX) / 60));
+        extra.Add(new SketchText(new Point2D(drawingMinX, drawingMinY - gap / 2), textHeight,
             L.T("Rozvin")) { Layer = SketchLayer.Marking });
         foreach (SketchEntity e in part)
             extra.Add(e.Moved(offset));
@@ -252,18 +252,18 @@ public sealed partial class Part3DView : UserControl
             // offset used for the plate.
             var midpoint = new Point2D((_lines[i].From.X + _lines[i].To.X) / 2 + _origin.X + offset.X,
                 (_lines[i].From.Y + _lines[i].To.Y) / 2 + _origin.Y + offset.Y);
-            extra.Add(new SketchText(new Point2D(midpoint.X + text * 0.4, midpoint.Y + text * 0.4),
-                text, $"O{i + 1}") { Layer = SketchLayer.Marking });
+            extra.Add(new SketchText(new Point2D(midpoint.X + textHeight * 0.4, midpoint.Y + textHeight * 0.4),
+                textHeight, $"O{i + 1}") { Layer = SketchLayer.Marking });
         }
 
-        double y = minY + offset.Y - text * 3;
+        double y = minY + offset.Y - textHeight * 3;
         static string F(double v) => v.ToString("0.##", System.Globalization.CultureInfo.CurrentCulture);
-        extra.Add(new SketchText(new Point2D(top2, y), text,
+        extra.Add(new SketchText(new Point2D(drawingMinX, y), textHeight,
             L.T("Tabulka ohybů – síla {0} mm, R {1} mm, K {2}",
                 F(Thickness), F(Radius), KFactor.ToString("0.###", System.Globalization.CultureInfo.CurrentCulture))) { Layer = SketchLayer.Marking });
         for (int i = 0; i < _lines.Count; i++)
         {
-            y -= text * 1.8;
+            y -= textHeight * 1.8;
             string direction = BendUp(i) ? L.T("nahoru") : L.T("dolů");
             // Missing angles or empty order entries default to 90 degrees and order 1.
             string angleText = i < _bendAngles.Count
@@ -273,7 +273,7 @@ public sealed partial class Part3DView : UserControl
                 ? F(geometry.Outer) : "–";
             string order = i < _bendOrder.Count && _bendOrder[i].Text.Trim().Length > 0
                 ? _bendOrder[i].Text.Trim() : "1";
-            extra.Add(new SketchText(new Point2D(top2, y), text,
+            extra.Add(new SketchText(new Point2D(drawingMinX, y), textHeight,
                 L.T("O{0}: {1} {2}°, R {3} mm, rameno {4} mm, pořadí {5}",
                     i + 1, direction, angleText, F(BendRadiusOf(i)), leg, order)) { Layer = SketchLayer.Marking });
         }
@@ -302,7 +302,7 @@ public sealed partial class Part3DView : UserControl
 
             Sketch drawing = ModelDrawing.Create(front.Visible, top.Visible,
                 side.Visible, front.Hidden, top.Hidden, side.Hidden, 0.06);
-            drawing = AddSheetSheet(drawing);
+            drawing = AddFlatPattern(drawing);
             if (drawing.Entities.Count > 0)
                 DrawingCreated?.Invoke(drawing, L.T("Výkres z 3D"));
         }
