@@ -330,8 +330,8 @@ public sealed partial class Part3DView : UserControl
         // points are still found.
         SketchLine cut = new(new Point2D(a.X - u.X * 1e5, a.Y - u.Y * 1e5), new Point2D(a.X + u.X * 1e5, a.Y + u.Y * 1e5));
         List<SketchEntity> left = new(), right = new();
-        double Side(Point2D en) => (en.X - a.X) * n.X + (en.Y - a.Y) * n.Y;
-        double Along(Point2D hw) => (hw.X - a.X) * u.X + (hw.Y - a.Y) * u.Y;
+        double Side(Point2D p) => (p.X - a.X) * n.X + (p.Y - a.Y) * n.Y;
+        double Along(Point2D p) => (p.X - a.X) * u.X + (p.Y - a.Y) * u.Y;
         void Put(SketchEntity piece, Point2D mid)
         {
             // A piece whose midpoint lies exactly on the cut goes to the left half.
@@ -397,16 +397,16 @@ public sealed partial class Part3DView : UserControl
                 case SketchArc arc:
                     {
                         List<double> ts = xs.Select(new EntityParam { arc = arc }.ArcParam).Where(t => t > 1e-6 && t < arc.SweepAngle - 1e-6).OrderBy(t => t).ToList();
-                        List<double> an = new() { 0 };
-                        an.AddRange(ts);
-                        an.Add(arc.SweepAngle);
-                        for (int i = 0; i + 1 < an.Count; i++)
+                        List<double> angles = new() { 0 };
+                        angles.AddRange(ts);
+                        angles.Add(arc.SweepAngle);
+                        for (int i = 0; i + 1 < angles.Count; i++)
                         {
-                            SketchArc piece = an.Count == 2
+                            SketchArc piece = angles.Count == 2
                                 ? arc
-                                : new SketchArc(arc.Center, arc.Radius, arc.StartAngle + an[i], an[i + 1] - an[i])
+                                : new SketchArc(arc.Center, arc.Radius, arc.StartAngle + angles[i], angles[i + 1] - angles[i])
                                 { Layer = arc.Layer, ColorLayer = arc.ColorLayer };
-                            double mid = arc.StartAngle + (an[i] + an[i + 1]) / 2;
+                            double mid = arc.StartAngle + (angles[i] + angles[i + 1]) / 2;
                             Put(piece, new Point2D(arc.Center.X + arc.Radius * Math.Cos(mid), arc.Center.Y + arc.Radius * Math.Sin(mid)));
                         }
                         break;
@@ -422,10 +422,10 @@ public sealed partial class Part3DView : UserControl
                         // Arcs run between consecutive crossing angles. The last arc wraps to the
                         // first crossing plus 2π, so two crossings give two arcs that cover the
                         // whole circle.
-                        List<double> th = xs.Select(new EntityParam { circle = circle }.CircleParam).OrderBy(t => t).ToList();
-                        for (int i = 0; i < th.Count; i++)
+                        List<double> angles = xs.Select(new EntityParam { circle = circle }.CircleParam).OrderBy(t => t).ToList();
+                        for (int i = 0; i < angles.Count; i++)
                         {
-                            double s = th[i], e2 = i + 1 < th.Count ? th[i + 1] : th[0] + 2 * Math.PI;
+                            double s = angles[i], e2 = i + 1 < angles.Count ? angles[i + 1] : angles[0] + 2 * Math.PI;
                             SketchArc arc = new(circle.Center, circle.Radius, s, e2 - s)
                             {
                                 Layer = circle.Layer,
@@ -534,7 +534,7 @@ public sealed partial class Part3DView : UserControl
         // When a layer other than the base is active, the editor holds that layer's sketch, so the
         // saved plate sketch is used instead.
         Sketch plate = _active != 0 ? _plateSketch ?? Sketch.Empty : _editor.Sketch;
-        List<Point2D> roles = new();
+        List<Point2D> keyPoints = new();
         foreach (SketchEntity entity in plate.Entities)
         {
             if (!SketchRefs.IsGeometry(entity) || entity.IsPerforation || entity.Layer == SketchLayer.Construction)
@@ -546,7 +546,7 @@ public sealed partial class Part3DView : UserControl
                 Point2D? p = SketchRefs.Point(entity, pr.Role);
                 if (p is Point2D pp)
                 {
-                    roles.Add(pp);
+                    keyPoints.Add(pp);
                 }
             }
         }
@@ -577,7 +577,7 @@ public sealed partial class Part3DView : UserControl
             Point2D hit = new(f.Point.X + _origin.X, f.Point.Y + _origin.Y);
             // The search radius on the flat pattern is about 20 px, but never less than 0.5 mm.
             double tol = Math.Max(0.5, PixelsToMm(new Point(at.X + ox, at.Y + oy), 20));
-            foreach (Point2D pr in roles)
+            foreach (Point2D pr in keyPoints)
             {
                 if ((pr - hit).Length > tol)
                 {
@@ -589,15 +589,15 @@ public sealed partial class Part3DView : UserControl
                     continue;
                 }
                 Vector3 world = bendP.Value + new Vector3((float)_origin.X, (float)_origin.Y, 0);
-                Point? flatAt = Project(world);
+                Point? onScreen = Project(world);
                 // Candidates are ranked by the on-screen distance of their bent position. Only a
                 // corner strictly closer than 12 px, and closer than the best so far, replaces the
                 // current best.
-                if (flatAt is null || (flatAt.Value - at).Length >= bestD)
+                if (onScreen is null || (onScreen.Value - at).Length >= bestD)
                 {
                     continue;
                 }
-                bestD = (flatAt.Value - at).Length;
+                bestD = (onScreen.Value - at).Length;
                 best = pr;
             }
         }

@@ -118,9 +118,9 @@ public sealed partial class Part3DView : UserControl
             // Commit is attached before the saved values are copied in below; the angle's Commit
             // comes only after them.
             Commit(order);
-            var rPlate = PlainBox(44);
-            rPlate.ToolTip = L.T("Vlastní vnitřní poloměr tohoto ohybu v mm (prázdné = společný poloměr z pravidla plechu)");
-            Commit(rPlate);
+            var radiusBox = PlainBox(44);
+            radiusBox.ToolTip = L.T("Vlastní vnitřní poloměr tohoto ohybu v mm (prázdné = společný poloměr z pravidla plechu)");
+            Commit(radiusBox);
             // Čára, která už v rozpisu byla, si ponechá směr, úhel, poloměr i pořadí;
             // ohyb založený v 3D náhledu převezme úhel a poloměr.
             {
@@ -131,18 +131,18 @@ public sealed partial class Part3DView : UserControl
                 {
                     dir.SelectedIndex = chosen[match].Dir;
                     deg.Text = chosen[match].Deg;
-                    rPlate.Text = chosen[match].R;
+                    radiusBox.Text = chosen[match].R;
                     order.Text = chosen[match].Order;
                 }
                 var mid = new Point2D((a0.X + b0.X) / 2, (a0.Y + b0.Y) / 2);
                 // A bend created in the 3D view is matched by its midpoint within 1 mm and used
                 // once; it overrides the angle and radius restored from the old list.
-                int bme = _pendingBends.FindIndex(pb => (pb.Mid - mid).Length < 1.0);
-                if (bme >= 0)
+                int pendingIndex = _pendingBends.FindIndex(pb => (pb.Mid - mid).Length < 1.0);
+                if (pendingIndex >= 0)
                 {
-                    deg.Text = _pendingBends[bme].Deg;
-                    rPlate.Text = _pendingBends[bme].Radius;
-                    _pendingBends.RemoveAt(bme);
+                    deg.Text = _pendingBends[pendingIndex].Deg;
+                    radiusBox.Text = _pendingBends[pendingIndex].Radius;
+                    _pendingBends.RemoveAt(pendingIndex);
                 }
             }
             dir.SelectionChanged += (_, _) => Recompute();
@@ -157,8 +157,8 @@ public sealed partial class Part3DView : UserControl
             left.Children.Add(deg);
             left.Children.Add(new TextBlock { Text = "°", VerticalAlignment = VerticalAlignment.Center });
             left.Children.Add(new TextBlock { Text = "R", VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 2, 0) });
-            left.Children.Add(rPlate);
-            _bendR.Add(rPlate);
+            left.Children.Add(radiusBox);
+            _bendR.Add(radiusBox);
             int idx = ln.Index;
             // Délka ramene za ohybem; Enter ji zapíše do výkresu.
             var leg = PlainBox(72);

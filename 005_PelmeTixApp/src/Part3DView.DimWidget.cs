@@ -56,11 +56,11 @@ public sealed partial class Part3DView : UserControl
                     {
                         // Arrowheads are at most 8 px long but never longer than a third of the
                         // line, so both heads fit on short dimensions.
-                        var tip2 = from + dir * Math.Min(8, len / 3);
+                        var basePoint = from + dir * Math.Min(8, len / 3);
                         var head = new System.Windows.Shapes.Polygon { Fill = blue, IsHitTestVisible = false };
                         head.Points.Add(from);
-                        head.Points.Add(tip2 + perp * 3);
-                        head.Points.Add(tip2 - perp * 3);
+                        head.Points.Add(basePoint + perp * 3);
+                        head.Points.Add(basePoint - perp * 3);
                         _labels.Children.Add(head);
                     }
                 }
@@ -190,7 +190,7 @@ public sealed partial class Part3DView : UserControl
         // Needs at least two bend lines to find a flat face between a parallel pair.
         if (_mapPoint is null || _bendModel is null || Drawing || _lines.Count < 2)
             return;
-        var floatP = new Vector3((float)_origin.X, (float)_origin.Y, 0f);
+        var origin = new Vector3((float)_origin.X, (float)_origin.Y, 0f);
         for (int i = 0; i < _lines.Count; ++i)
         {
             var l1 = _lines[i];
@@ -259,9 +259,9 @@ public sealed partial class Part3DView : UserControl
             wb.Z = dz;
             var wc = wa + new Vector3(0, 0, side * drop);
             var wd = wb + new Vector3(0, 0, side * drop);
-            if (Project(wa + floatP) is not Point pa || Project(wb + floatP) is not Point pb)
+            if (Project(wa + origin) is not Point pa || Project(wb + origin) is not Point pb)
                 continue;
-            if (Project(wc + floatP) is not Point pc || Project(wd + floatP) is not Point pd)
+            if (Project(wc + origin) is not Point pc || Project(wd + origin) is not Point pd)
                 continue;
 
             // Copies loop values into locals so the apply lambda does not share state across
@@ -310,21 +310,21 @@ public sealed partial class Part3DView : UserControl
             var moved = entity;
             if (entity is SketchLine line)
             {
-                bool aFixed = Fixed(line.A);
-                bool bFixed = Fixed(line.B);
+                bool aBeyond = Beyond(line.A);
+                bool bBeyond = Beyond(line.B);
                 // Only the endpoints beyond the second bend line move, stretching lines that cross
                 // it instead of translating them whole.
-                if (aFixed || bFixed)
-                    moved = line with { A = aFixed ? line.A + offset : line.A, B = bFixed ? line.B + offset : line.B };
+                if (aBeyond || bBeyond)
+                    moved = line with { A = aBeyond ? line.A + offset : line.A, B = bBeyond ? line.B + offset : line.B };
             }
             else if (entity is SketchCircle circle)
             {
-                if (Fixed(circle.Center))
+                if (Beyond(circle.Center))
                     moved = entity.Moved(offset);
             }
             else if (entity is SketchArc arc)
             {
-                if (Fixed(arc.Center))
+                if (Beyond(arc.Center))
                     moved = entity.Moved(offset);
             }
             else if (entity is not (SketchLine or SketchCircle or SketchArc))
@@ -332,7 +332,7 @@ public sealed partial class Part3DView : UserControl
                 var points = entity.Segments().SelectMany(segment => new[] { segment.Start, segment.End }).ToList();
                 // Other entity types move only when every segment end lies beyond the line;
                 // entities with no segments stay put.
-                if (points.Count > 0 && points.All(Fixed))
+                if (points.Count > 0 && points.All(Beyond))
                     moved = entity.Moved(offset);
             }
             // Relies on with and Moved returning new instances, so reference inequality marks a
@@ -353,7 +353,7 @@ public sealed partial class Part3DView : UserControl
         _status.Foreground = Brushes.DimGray;
 
         // Leží bod za druhou hranou ohybu ve směru normály?
-        bool Fixed(Point2D point)
+        bool Beyond(Point2D point)
         {
             double a = (point.X - from.X) * normal.X + (point.Y - from.Y) * normal.Y;
             // The 1e-4 tolerance leaves points lying on the bend line itself in place.
@@ -394,7 +394,7 @@ public sealed partial class Part3DView : UserControl
         float floorZ = candidates.Min(v => v.Z);
         var centerAtFloor = new Vector3((float)candidates.Average(v => v.X), (float)candidates.Average(v => v.Y), 0);
         Vector3? best = null;
-        double highest = double.MinValue;
+        double bottomY = double.MinValue;
         foreach (var candidate in candidates)
         {
             // Only points on the lowest level (within 0.5) qualify, so sides raised by bends are
@@ -404,9 +404,9 @@ public sealed partial class Part3DView : UserControl
             var probe = candidate;
             probe.Z = candidate.Z - (float)(t / 2);
             // Larger screen Y is lower on screen; the lowest projected side wins.
-            if (Project(probe) is not Point screen || screen.Y <= highest)
+            if (Project(probe) is not Point screen || screen.Y <= bottomY)
                 continue;
-            highest = screen.Y;
+            bottomY = screen.Y;
             best = candidate;
         }
         if (best is not Vector3 bestPoint)

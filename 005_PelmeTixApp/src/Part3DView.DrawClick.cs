@@ -33,11 +33,11 @@ namespace PelmeTix.App
             Vector3D camUp = Vector3D.CrossProduct(right, look);
 
             double aspect = w / h;
-            double halfH = Math.Tan(_camera.FieldOfView * Math.PI / 360.0);
-            double halfW = halfH / aspect;
+            double halfWidth = Math.Tan(_camera.FieldOfView * Math.PI / 360.0);
+            double halfHeight = halfWidth / aspect;
             double nx = 2.0 * p.X / w - 1.0;
             double ny = 1.0 - 2.0 * p.Y / h;
-            Vector3D ray = look + right * (halfH * nx) + camUp * (halfW * ny);
+            Vector3D ray = look + right * (halfWidth * nx) + camUp * (halfHeight * ny);
 
             // A bent plate maps the screen ray through its fold back into flat space.
             if (!planeZ.HasValue && BentPlate && TryRay(p, out Point3D o3, out Vector3D d3))
@@ -219,16 +219,16 @@ namespace PelmeTix.App
                 if (ScreenToPlane(at) is { } raw) pos = raw;
             // A corner snap gets a very tight tolerance (0.5) so the editor keeps the exact
             // corner. A free click gets about 14 screen pixels' worth of millimetres.
-            double pixels = snapped ? 0.5 : PixelsToMm(at, 14);
+            double tolerance = snapped ? 0.5 : PixelsToMm(at, 14);
             // A vertex or outline snap drops the tolerance to 0.05 for the same reason: the chosen
             // point must not be re-snapped elsewhere.
-            if (!snapped && VertexNearScreen(at, 12) is { } v) { pos = v; pixels = 0.05; }   // endpoint magnet
+            if (!snapped && VertexNearScreen(at, 12) is { } v) { pos = v; tolerance = 0.05; }   // endpoint magnet
             // Otherwise a line on a bent plate snaps to a visible point of the part's outline.
             else if (!snapped && _editor.Tool == SketchTool.Line
                 && _active == 0 && BentPlate
                 && OutlinePointNear(at) is { } edgePoint
                 && EdgePointVisible(at, edgePoint))
-            { pos = edgePoint; pixels = 0.05; }
+            { pos = edgePoint; tolerance = 0.05; }
 
             if (_editor.Tool == SketchTool.Line && _active == 0 && BentPlate)
             {
@@ -273,8 +273,8 @@ namespace PelmeTix.App
                             // The four probes sit half a millimetre off the pending point. They
                             // sample the facet or facets around it, and only probes inside the
                             // plate ring count.
-                            var off = new[] { new Point2D(0.5, 0), new Point2D(-0.5, 0),
-                                              new Point2D(0, 0.5), new Point2D(0, -0.5) }
+                            var neighbourKeys = new[] { new Point2D(0.5, 0), new Point2D(-0.5, 0),
+                                                        new Point2D(0, 0.5), new Point2D(0, -0.5) }
                                 .Select(d => a + d)
                                 .Where(q => _plateRing is { Count: >= 3 } r && InRing(r, q.X, q.Y))
                                 .Select(q => FacetKey(q))
@@ -283,7 +283,7 @@ namespace PelmeTix.App
                             // The start seeds an edge only when the click's facet key has no '0',
                             // at least one neighbour of the pending point lies inside the plate
                             // ring, and none of those neighbours shares the click's facet.
-                            seedEdge = !k.Contains('0') && off.Count > 0 && !off.Contains(k);
+                            seedEdge = !k.Contains('0') && neighbourKeys.Count > 0 && !neighbourKeys.Contains(k);
                         }
                     }
                 }
@@ -333,8 +333,8 @@ namespace PelmeTix.App
                     {   // the horizontal input is the world axis lying most in the plane
                         // Each world axis is projected into the plane, and the longest projection
                         // becomes the horizontal input direction.
-                        var horizontal = axes.Select(closest
-                            => closest - _airN * Vector3.Dot(closest, _airN)).MaxBy(closest => closest.LengthSquared());
+                        var horizontal = axes.Select(axis
+                            => axis - _airN * Vector3.Dot(axis, _airN)).MaxBy(axis => axis.LengthSquared());
                         _airU = ScreenRight(_airO, Vector3.Normalize(horizontal));
                     }
                     // The chain is armed only if the click itself lands on the new air plane.
@@ -361,12 +361,12 @@ namespace PelmeTix.App
                 && TryCloseSide(_editor.Pending[0], pos) is { } refusal)
             { _editor.Cancel(); RedrawSketch(); _status.Text = refusal; _status.Foreground = Brushes.DimGray; return; }
 
-            _editor.MoveCursor(pos, pixels);
+            _editor.MoveCursor(pos, tolerance);
             var before = _editor.Sketch;
             // The dimension ids are captured beforehand so a dimension created by this click can
             // be told apart. Ordinate dimensions are ignored.
             var dimsBefore = _editor.Sketch.Entities.OfType<SketchDimension>().Select(d => d.Id).ToHashSet();
-            _editor.Click(pixels, (Keyboard.Modifiers & ModifierKeys.Shift) != 0,
+            _editor.Click(tolerance, (Keyboard.Modifiers & ModifierKeys.Shift) != 0,
                 (Keyboard.Modifiers & ModifierKeys.Alt) != 0);
             RedrawSketch();
             if (_editor.Sketch.Entities.OfType<SketchDimension>()
@@ -389,7 +389,7 @@ namespace PelmeTix.App
             // red.
             if ((_editor.Tool is SketchTool.Fillet or SketchTool.Chamfer)
                 && !ReferenceEquals(before, _editor.Sketch))
-                ShowCornerPill(pos, pixels, at, _editor.Tool == SketchTool.Chamfer, before);
+                ShowCornerPill(pos, tolerance, at, _editor.Tool == SketchTool.Chamfer, before);
             else if ((_editor.Tool is SketchTool.Fillet or SketchTool.Chamfer)
                      && _editor.LastError is { } explain)
             { _status.Text = explain; _status.Foreground = new SolidColorBrush(Color.FromRgb(0xC0, 0x2B, 0x2B)); }

@@ -264,7 +264,7 @@ public sealed partial class Part3DView : UserControl
         double az = _azimuth * System.Math.PI / 180.0, el = _elevation * System.Math.PI / 180.0;
         double dx = System.Math.Sin(az) * System.Math.Cos(el), dy = -System.Math.Cos(az) * System.Math.Cos(el);
         // The dimension offset is 5% of the view size, but at least 6 units.
-        double scale = System.Math.Max(6.0, _size * 0.05);
+        double offset = System.Math.Max(6.0, _size * 0.05);
 
         var sketched = new HashSet<string>();
         var stacked = new Dictionary<string, int>();
@@ -286,13 +286,13 @@ public sealed partial class Part3DView : UserControl
             double xv = dx < 0 ? minX : maxX; double sxv = dx < 0 ? -1 : 1;
             // The active sketch's own linear dimensions stand in for the body's
             // length and width.
-            bool single = i + 1 == _active && _editor != null
+            bool skipExtent = i + 1 == _active && _editor != null
                 && _editor.Sketch.Entities.OfType<SketchDimension>()
                     .Any(d => !d.Ordinate && d.Kind is DimensionKind.Horizontal or DimensionKind.Vertical or DimensionKind.Aligned);
             // A profile made of circles only gets no length and width either.
             if (_solids[i].Sketch.Entities.Any(e => e is SketchCircle)
                 && !_solids[i].Sketch.Entities.Any(e => (e is SketchLine or SketchArc) && e.Layer != SketchLayer.Construction))
-                single = true;
+                skipExtent = true;
             bool stretch = Stretchable(l);
             // The body's extent, kept for the edits of its length and width.
             var dims = new LayerDims
@@ -302,11 +302,11 @@ public sealed partial class Part3DView : UserControl
             };
             // The keys round to two decimals, so bodies with the same X or Y extent share one
             // dimension instead of drawing it over and over.
-            if (!single && sketched.Add($"x{minX:0.##}|{maxX:0.##}"))
-                DrawDimLine(V(minX, yv, bottom), V(maxX, yv, bottom), V(minX, yv + syv * scale, bottom), V(maxX, yv + syv * scale, bottom),
+            if (!skipExtent && sketched.Add($"x{minX:0.##}|{maxX:0.##}"))
+                DrawDimLine(V(minX, yv, bottom), V(maxX, yv, bottom), V(minX, yv + syv * offset, bottom), V(maxX, yv + syv * offset, bottom),
                     F(maxX - minX), stretch ? tipD : tip, stretch ? dims.EditWidth : null);
-            if (!single && sketched.Add($"y{minY:0.##}|{maxY:0.##}"))
-                DrawDimLine(V(xv, minY, bottom), V(xv, maxY, bottom), V(xv + sxv * scale, minY, bottom), V(xv + sxv * scale, maxY, bottom),
+            if (!skipExtent && sketched.Add($"y{minY:0.##}|{maxY:0.##}"))
+                DrawDimLine(V(xv, minY, bottom), V(xv, maxY, bottom), V(xv + sxv * offset, minY, bottom), V(xv + sxv * offset, maxY, bottom),
                     F(maxY - minY), stretch ? tipD : tip, stretch ? dims.EditDepth : null);
 
             // Height above ground, once per distinct value: several bodies of the
@@ -314,30 +314,30 @@ public sealed partial class Part3DView : UserControl
             if (sketched.Add($"z{top - ground:0.##}"))
             {
                 // Project the four footprint corners and pick the leftmost on screen.
-                (double x, double y, double sx, double sy)? near = null;
-                double nearest = double.MaxValue;
+                (double x, double y, double sx, double sy)? corner = null;
+                double leftmostX = double.MaxValue;
                 foreach (var (ax, ay, sgx, sgy) in new[] { (minX, minY, -1.0, -1.0), (maxX, minY, 1.0, -1.0), (minX, maxY, -1.0, 1.0), (maxX, maxY, 1.0, 1.0) })
                 {
                     // The leftmost projected corner is kept, so the height bracket stands at the
                     // left edge of the body on screen.
-                    if (Project(V(ax, ay, bottom)) is not { } q || q.X >= nearest) continue;
-                    nearest = q.X;
-                    near = (ax, ay, sgx, sgy);
+                    if (Project(V(ax, ay, bottom)) is not { } q || q.X >= leftmostX) continue;
+                    leftmostX = q.X;
+                    corner = (ax, ay, sgx, sgy);
                 }
-                if (near is { } n && Project(V(n.x, n.y, bottom)) is { } nb
+                if (corner is { } n && Project(V(n.x, n.y, bottom)) is { } nb
                     && Project(V(n.x + n.sx * 10, n.y, bottom)) is { } ex
                     && Project(V(n.x, n.y + n.sy * 10, bottom)) is { } ey)
                 {
                     // Offset along X when the X edge runs less to the right on screen than the Y edge.
-                    bool degrees = ex.X - nb.X <= ey.X - nb.X;
+                    bool alongX = ex.X - nb.X <= ey.X - nb.X;
                     // Bodies sharing a corner column stack their brackets outward.
                     string key = $"{n.x:0.#}|{n.y:0.#}";
                     int level = stacked.TryGetValue(key, out int k) ? k : 0;
                     stacked[key] = level + 1;
                     // Each further bracket at the same corner column goes out by another 0.9
                     // offsets. The first sits at one offset, the second at 1.9.
-                    double s = scale * (1.0 + level * 0.9);
-                    double ox = degrees ? n.sx * s : 0, oy = degrees ? 0 : n.sy * s;
+                    double s = offset * (1.0 + level * 0.9);
+                    double ox = alongX ? n.sx * s : 0, oy = alongX ? 0 : n.sy * s;
                     DrawDimLine(V(n.x, n.y, ground), V(n.x, n.y, top), V(n.x + ox, n.y + oy, ground), V(n.x + ox, n.y + oy, top), F(top - ground), tipZ, b => EditDrawingDim(b, top - ground, v => SetBodyHeightFromGround(l, top - ground, v)));
                 }
             }

@@ -132,13 +132,13 @@ public sealed partial class Part3DView : UserControl
                        (ring[(idx + 1) % ring.Count] - corner).Length);
         // The initial size is the user's setting limited to a quarter of the shorter adjacent
         // side, and never below 0.5; for example, sides of 10 and 6 with a setting of 3 give 1.5.
-        double rMax = Math.Max(0.5, Math.Min(chamfer ? _editor.ChamferSize : _editor.FilletRadius, room / 4));
+        double startSize = Math.Max(0.5, Math.Min(chamfer ? _editor.ChamferSize : _editor.FilletRadius, room / 4));
         // Every call starts from the sketch captured before the first cut, so changing the value
         // in the pill replaces the corner instead of stacking cuts.
         Sketch? CornerR(double rr) => chamfer
             ? SketchOps.Chamfer(before, corner, rr, 0.01, out _, SolidOps.ProfileFeatureIds(before))
             : SketchOps.Fillet(before, corner, rr, 0.01, out _, SolidOps.ProfileFeatureIds(before));
-        var cornerSketch = CornerR(rMax);
+        var cornerSketch = CornerR(startSize);
         // True is returned even when the operation fails, because the click has still been
         // consumed.
         if (cornerSketch == null) return true;
@@ -146,7 +146,7 @@ public sealed partial class Part3DView : UserControl
         _sketchChanged?.Invoke();
         RebuildSolids();
         RefreshLayerPanel();
-        ShowValuePill(at, chamfer ? L.T("sražení") : "R", rMax, v =>
+        ShowValuePill(at, chamfer ? L.T("sražení") : "R", startSize, v =>
         {
             // Values typed in the pill may reach up to half the shorter side, more than the
             // quarter used for the first cut.

@@ -42,13 +42,13 @@ public sealed partial class Part3DView : UserControl
         var group = new Model3DGroup();
         for (int level = 0; level < steps.Length; level++)
         {
-            double minor = steps[level];
+            double step = steps[level];
             // Line width scales with camera distance so lines keep roughly the same on-screen
             // thickness; _gridDistance records the distance this grid was built for.
-            double constantWidth = _distance * widthFactors[level];
+            double lineWidth = _distance * widthFactors[level];
             // Levels that would need more than 400 lines across the padded extent are skipped, so
             // a fine step on a large part never floods the mesh.
-            if (Math.Max(maxWorldX - minWorldX, maxWorldY - minWorldY) / minor > 400)
+            if (Math.Max(maxWorldX - minWorldX, maxWorldY - minWorldY) / step > 400)
                 continue;
 
             var mesh = new MeshGeometry3D();
@@ -57,19 +57,19 @@ public sealed partial class Part3DView : UserControl
             // Lines are aligned to the anchor corner rather than world zero, so a grid line always
             // passes through the chosen part edge; the 1e-9 keeps a line exactly on the margin
             // from being pushed one step outward.
-            double firstX = anchorX + Math.Ceiling((minWorldX - anchorX) / minor - 1e-9) * minor;
-            double firstY = anchorY + Math.Ceiling((minWorldY - anchorY) / minor - 1e-9) * minor;
+            double firstX = anchorX + Math.Ceiling((minWorldX - anchorX) / step - 1e-9) * step;
+            double firstY = anchorY + Math.Ceiling((minWorldY - anchorY) / step - 1e-9) * step;
             // Each finer level sits slightly lower so overlapping levels do not z-fight, and all
             // sit below the part's lowest point.
             double z = baseZ - level * 0.0001 * _size;
             // The 1e-9 tolerance keeps the last line when accumulated floating-point steps land
             // just past the margin.
-            for (double x = firstX; x <= maxWorldX + 1e-9; x += minor)
-                AddQuad(mesh, x - constantWidth / 2, minWorldY,
-                    x + constantWidth / 2, maxWorldY, z);
-            for (double y = firstY; y <= maxWorldY + 1e-9; y += minor)
-                AddQuad(mesh, minWorldX, y - constantWidth / 2,
-                    maxWorldX, y + constantWidth / 2, z);
+            for (double x = firstX; x <= maxWorldX + 1e-9; x += step)
+                AddQuad(mesh, x - lineWidth / 2, minWorldY,
+                    x + lineWidth / 2, maxWorldY, z);
+            for (double y = firstY; y <= maxWorldY + 1e-9; y += step)
+                AddQuad(mesh, minWorldX, y - lineWidth / 2,
+                    maxWorldX, y + lineWidth / 2, z);
 
             var alpha = alphas[level];
             var color = Color.FromArgb(alpha, 85, 92, 107);

@@ -59,18 +59,18 @@ public sealed partial class Part3DView : UserControl
             }
             // a region inside the part that isn't its whole outline sits on the plate's top; the
             // outline itself, or a region off the part, stands on the ground
-            var onRim = _hasPart && _plateRing is { Count: >= 3 } && InRing(_plateRing, pend.Anchor.X, pend.Anchor.Y)
+            var isWholeOutline = _hasPart && _plateRing is { Count: >= 3 } && InRing(_plateRing, pend.Anchor.X, pend.Anchor.Y)
                 && Math.Abs(RegionArea(ents) - Math.Abs(_geometry.Outer.SignedArea)) < 1;
-            // The rim test alone decides the plate-top start height; onRim then sends the whole
-            // outline back down to the ground.
-            bool dropFromRim = _plateRing is { Count: >= 3 } && InRing(_plateRing, pend.Anchor.X, pend.Anchor.Y);
-            var ridge = new SolidLayer
+            // The plate test alone decides the plate-top start height; isWholeOutline then sends
+            // the whole outline back down to the ground.
+            bool onPlate = _plateRing is { Count: >= 3 } && InRing(_plateRing, pend.Anchor.X, pend.Anchor.Y);
+            var body = new SolidLayer
             {
                 Name = L.T("Těleso {0}", _solids.Count + 1),
                 Sketch = Sketch.Empty.AddRange(ents),
                 Base = 0,
-                Z0 = dropFromRim && !onRim ? PlateTop() : -PlateTop(),
-                Ground = !dropFromRim || onRim,
+                Z0 = onPlate && !isWholeOutline ? PlateTop() : -PlateTop(),
+                Ground = !onPlate || isWholeOutline,
                 Height = Math.Max(Thickness, startHeight)
             };
             // the ring leaves the plate sketch and belongs to its own body
@@ -81,14 +81,14 @@ public sealed partial class Part3DView : UserControl
             }
             _editor.DeleteSelection();
             _plateSketch = _editor.Sketch;
-            _solids.Add(ridge);
+            _solids.Add(body);
             _pending = null;
             RebuildFromSketch();
             Restack();
             // ActivateLayer only rebuilds the panel when the index changes. The reset makes that
             // happen even if the new body's index equals the old value.
             _active = -1;   // force the switch below to re-create the extra layer's in-place panel
-            ActivateLayer(_solids.IndexOf(ridge) + 1);
+            ActivateLayer(_solids.IndexOf(body) + 1);
             return true;
         }
 
@@ -106,7 +106,7 @@ public sealed partial class Part3DView : UserControl
         // Otherwise the new body copies the under layer's base, Z0 and Below and sits beside it.
         bool underIsBody = under is { Wall: null, Cut: false, Height: > 0 } && under.TopRing.Count >= 3
             && InRing(under.TopRing, pend.Anchor.X, pend.Anchor.Y);
-        var pocket = new SolidLayer
+        var newBody = new SolidLayer
         {
             Name = L.T("Těleso {0}", _solids.Count + 1),
             Sketch = Sketch.Empty.AddRange(shape0),
@@ -123,11 +123,11 @@ public sealed partial class Part3DView : UserControl
         _editor.DeleteSelection();
         under.Sketch = _editor.Sketch;
         // the body is left with no lines, arcs or circles of its own
-        bool coneEdit = !under.Sketch.Entities.Any(x => x is PelmeTix.Dxf.Sketching.SketchLine || x is PelmeTix.Dxf.Sketching.SketchArc || x is PelmeTix.Dxf.Sketching.SketchCircle);
-        _solids.Add(pocket);
+        bool underEmptied = !under.Sketch.Entities.Any(x => x is PelmeTix.Dxf.Sketching.SketchLine || x is PelmeTix.Dxf.Sketching.SketchArc || x is PelmeTix.Dxf.Sketching.SketchCircle);
+        _solids.Add(newBody);
         _pending = null;
         // an emptied body without height is dropped; layers based on it move to its own base
-        if (coneEdit && under.Height <= 0)
+        if (underEmptied && under.Height <= 0)
         {
             // idx is the 1-based layer number of the body being dropped. Bases above it shift down
             // by one, and bases equal to it are reassigned to its own base, so no layer points at
@@ -148,7 +148,7 @@ public sealed partial class Part3DView : UserControl
         }
         Restack();
         _active = -1;   // force the switch below to re-create the extra layer's in-place panel
-        ActivateLayer(_solids.IndexOf(pocket) + 1);
+        ActivateLayer(_solids.IndexOf(newBody) + 1);
         return true;
     }
 

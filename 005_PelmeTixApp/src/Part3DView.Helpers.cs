@@ -70,10 +70,10 @@ public sealed partial class Part3DView : UserControl
                 if (_editor != null)
                 {
                     // Shift (plus Ctrl) gives finer steps.
-                    double litStep = (Keyboard.Modifiers & ModifierKeys.Shift) != 0 ? 0.1 : 1;
+                    double step = (Keyboard.Modifiers & ModifierKeys.Shift) != 0 ? 0.1 : 1;
                     // A pending region starts extruding at no less than 0.5 mm, and wheel-down
                     // also lands on 0.5, so a new body never begins with zero or negative height.
-                    if (_pending != null) BeginExtrudeFromRegion(Math.Max(0.5, e.Delta > 0 ? litStep : -0.5));
+                    if (_pending != null) BeginExtrudeFromRegion(Math.Max(0.5, e.Delta > 0 ? step : -0.5));
                     else if (_active > 0)
                     {
                         SolidLayer cur = _solids[_active - 1];
@@ -82,7 +82,7 @@ public sealed partial class Part3DView : UserControl
                             // Signed height: negative = material removed. Wheel-up grows
                             // the magnitude (deeper), wheel-down shrinks it through zero
                             // into the other sign, so cut layers can cross zero too.
-                            double signedH = (cur.Cut ? -cur.Height : cur.Height) + (e.Delta > 0 ? litStep : -litStep);
+                            double signedH = (cur.Cut ? -cur.Height : cur.Height) + (e.Delta > 0 ? step : -step);
                             // The sign of the summed height decides Cut, and the magnitude is
                             // floored at 0.1 so a layer never reaches zero thickness. Example: cut
                             // of depth 0.5, wheel-down by 1 gives signed −0.5 + (−1)? No: −0.5 − 1
@@ -104,8 +104,8 @@ public sealed partial class Part3DView : UserControl
         // Each wheel notch scales the camera distance by 0.9 (in) or 1.1 (out), clamped to
         // 5..1000000.
         double factor = e.Delta > 0 ? 0.9 : 1.1;
-        double d2 = Math.Clamp(_distance * factor, 5, 1000000);
-        double ratio = d2 / _distance;
+        double distance = Math.Clamp(_distance * factor, 5, 1000000);
+        double ratio = distance / _distance;
         // To zoom about the cursor, the orbit center is pulled toward the hit point by the same
         // ratio as the distance; with no hit point the zoom stays centered. Example: ratio 0.9,
         // hit 100 mm right of the center, center moves 10 mm toward it.
@@ -114,7 +114,7 @@ public sealed partial class Part3DView : UserControl
         {
             _center = new Point3D(ap.X + (_center.X - ap.X) * ratio, ap.Y + (_center.Y - ap.Y) * ratio, ap.Z + (_center.Z - ap.Z) * ratio);
         }
-        _distance = d2;
+        _distance = distance;
         UpdateCamera();
         // The grid is rebuilt only once the distance has drifted more than 10 % from the distance
         // it was last built for, so small wheel steps do not rebuild it every notch.
@@ -156,7 +156,7 @@ public sealed partial class Part3DView : UserControl
         _keyWindow = win;
         // The handlers are registered with handledEventsToo so Delete and typing still reach the
         // view when a child control has already handled the key.
-        win?.AddHandler(PreviewKeyDownEvent, (KeyEventHandler)OnWindowDelete, true);
+        win?.AddHandler(PreviewKeyDownEvent, (KeyEventHandler)OnWindowKey, true);
         win?.AddHandler(PreviewTextInputEvent, (TextCompositionEventHandler)OnWindowText, true);
     }
 
@@ -171,7 +171,7 @@ public sealed partial class Part3DView : UserControl
         _keyWindow = null;
         // Removal must pass the same delegate type as when added; the window may already be gone,
         // hence the null checks.
-        win?.RemoveHandler(PreviewKeyDownEvent, (KeyEventHandler)OnWindowDelete);
+        win?.RemoveHandler(PreviewKeyDownEvent, (KeyEventHandler)OnWindowKey);
         win?.RemoveHandler(PreviewTextInputEvent, (TextCompositionEventHandler)OnWindowText);
     }
 

@@ -36,7 +36,7 @@ public sealed partial class Part3DView : UserControl
         e.Handled = true;
     }
 
-    private void OnWindowDelete(object sender, KeyEventArgs e)
+    private void OnWindowKey(object sender, KeyEventArgs e)
     {
         // Typed value for the running drag or height gesture.
         if (IsVisible && _editor is not null && (_heightDrag || _gesture != Gesture.None)
@@ -260,11 +260,11 @@ public sealed partial class Part3DView : UserControl
             && _solids[_active - 1] is { } ss)
         {
             // Up to 10 is a factor, above that a percentage.
-            double pct = Math.Abs(v) <= 10 ? Math.Abs(v) : Math.Abs(v) / 100;
+            double factor = Math.Abs(v) <= 10 ? Math.Abs(v) : Math.Abs(v) / 100;
             // Factors below 0.01 are ignored and the gesture stays open, so a body never collapses
             // to zero.
-            if (pct < 0.01) return;   // no zero/negative bodies
-            ss.ScalePercent = _bsScale0 * pct;
+            if (factor < 0.01) return;   // no zero/negative bodies
+            ss.ScalePercent = _bsScale0 * factor;
             _gMoved = true;
             GestureUp(fake);
             _viewHost.ReleaseMouseCapture();
@@ -273,14 +273,14 @@ public sealed partial class Part3DView : UserControl
         if (_gesture == Gesture.Move)
         {
             Point2D off = _editor.DragOffset ?? new Point2D(1, 0);
-            Point2D info = MoveInfo(off).Item1;   // drag direction
+            Point2D direction = MoveInfo(off).Item1;   // drag direction
             if (_axisLock == 1)
-                info = new Point2D(Math.Sign(off.X == 0 ? 1 : off.X), 0);
+                direction = new Point2D(Math.Sign(off.X == 0 ? 1 : off.X), 0);
             else if (_axisLock == 2)
-                info = new Point2D(0, Math.Sign(off.Y == 0 ? 1 : off.Y));
+                direction = new Point2D(0, Math.Sign(off.Y == 0 ? 1 : off.Y));
             // The typed value sets the total drag length from the start of the gesture, not an
             // added step.
-            _editor.UpdateDrag(new Point2D(info.X * v, info.Y * v));
+            _editor.UpdateDrag(new Point2D(direction.X * v, direction.Y * v));
             _gMoved = true;
             _liveSketch = null;
             GestureUp(fake);

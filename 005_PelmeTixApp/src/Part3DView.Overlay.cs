@@ -216,8 +216,8 @@ public sealed partial class Part3DView : UserControl
             foreach (var s in ScaleMarks)
             {
                 if (ToScreen(s, vp, w, h) is not { } sp) continue;
-                var tip = new StreamGeometry();
-                using (var ctx = tip.Open())
+                var diamond = new StreamGeometry();
+                using (var ctx = diamond.Open())
                 {
                     // A closed, filled diamond with 6-pixel half-diagonals centred on the grip.
                     ctx.BeginFigure(new Point(sp.X, sp.Y - 6), true, true);
@@ -225,8 +225,8 @@ public sealed partial class Part3DView : UserControl
                     ctx.LineTo(new Point(sp.X, sp.Y + 6), true, false);
                     ctx.LineTo(new Point(sp.X - 6, sp.Y), true, false);
                 }
-                tip.Freeze();
-                dc.DrawGeometry(GripFill, GripPen, tip);
+                diamond.Freeze();
+                dc.DrawGeometry(GripFill, GripPen, diamond);
             }
             foreach (var r in RotateMarks)
             {

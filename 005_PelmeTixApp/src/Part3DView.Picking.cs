@@ -97,16 +97,16 @@ public sealed partial class Part3DView : UserControl
                     for (var s = 0; s <= steps; s++)
                     {
                         var p = line.A + ((line.B - line.A) * ((double)s / steps));
-                        if (this.Project(this.LiftPoint(p, this._planeZ)) is not { } world) { prev = null; continue; }
+                        if (this.Project(this.LiftPoint(p, this._planeZ)) is not { } screenPoint) { prev = null; continue; }
 
-                        if (prev is { } w)
+                        if (prev is { } prevPoint)
                         {
-                            var d = world - w;
+                            var d = screenPoint - prevPoint;
                             var lenSq = d.LengthSquared;
 
-                            var t = lenSq < 1e-9 ? 0 : Math.Clamp(((at.X - w.X) * d.X + (at.Y - w.Y) * d.Y) / lenSq, 0.0, 1.0);
+                            var t = lenSq < 1e-9 ? 0 : Math.Clamp(((at.X - prevPoint.X) * d.X + (at.Y - prevPoint.Y) * d.Y) / lenSq, 0.0, 1.0);
 
-                            var distance = (at - (w + (d * t))).Length;
+                            var distance = (at - (prevPoint + (d * t))).Length;
 
                             if (distance < bestD)
                             {
@@ -115,7 +115,7 @@ public sealed partial class Part3DView : UserControl
                             }
                         }
 
-                        prev = world;
+                        prev = screenPoint;
                     }
                 }
             }
@@ -428,7 +428,7 @@ public sealed partial class Part3DView : UserControl
         this._lastEdgeWorld = null;
         var bestOnRim = false;
         var bestOnWall = false;
-        System.Numerics.Vector3[] bestScreen = null;
+        System.Numerics.Vector3[] bestWorld = null;
         (List<Point2D>, bool, bool, int)? bestEdge = null;
 
         // Top and bottom edges of each filletable solid.
@@ -466,7 +466,7 @@ public sealed partial class Part3DView : UserControl
                                 bestEdge = (path, closed, top, i);
                                 bestOnRim = false;
                                 bestOnWall = false;
-                                bestScreen = path.Select(pp => new System.Numerics.Vector3(
+                                bestWorld = path.Select(pp => new System.Numerics.Vector3(
                                     (float)pp.X, (float)pp.Y, (float)z)).ToArray();
                             }
                         }
@@ -478,9 +478,9 @@ public sealed partial class Part3DView : UserControl
         }
 
         // Closed outlines of cuts into a filletable base, on that base's top.
-        for (var isBase = 1; isBase <= this._solids.Count; isBase++)
+        for (var cutIndex = 1; cutIndex <= this._solids.Count; cutIndex++)
         {
-            var ls = this._solids[isBase - 1];
+            var ls = this._solids[cutIndex - 1];
             // Only visible cuts on the plate side, whose Base is a valid index to a filletable
             // solid, are treated as rim edges.
             if (!ls.Cut || ls.Hidden || ls.Wall is not null
@@ -493,7 +493,7 @@ public sealed partial class Part3DView : UserControl
             var bl = this._solids[ls.Base - 1];
             var zb = bl.Z0 + bl.Height;
             foreach (var (path, closed) in EdgePathsOfSketch(
-                         isBase == this._active && this._editor is not null ? this._editor.Sketch : ls.Sketch))
+                         cutIndex == this._active && this._editor is not null ? this._editor.Sketch : ls.Sketch))
             {
                 // Only closed cut outlines form a rim on the base's top.
                 if (!closed) { continue; }
@@ -519,7 +519,7 @@ public sealed partial class Part3DView : UserControl
                             bestEdge = (path, true, true, ls.Base);
                             bestOnRim = true;
                             bestOnWall = false;
-                            bestScreen = path.Select(pp => new System.Numerics.Vector3(
+                            bestWorld = path.Select(pp => new System.Numerics.Vector3(
                                 (float)pp.X, (float)pp.Y, (float)zb)).ToArray();
                         }
                     }
@@ -539,15 +539,15 @@ public sealed partial class Part3DView : UserControl
             foreach (var (path, closed) in EdgePathsOfSketch(
                          i == this._active && this._editor is not null ? this._editor.Sketch : ls.Sketch))
             {
-                var screen = path.Select(p => WallWorld(w, p)).ToArray();
-                var d = this.ScreenDistance(at, screen, closed);
+                var world = path.Select(p => WallWorld(w, p)).ToArray();
+                var d = this.ScreenDistance(at, world, closed);
                 if (d < bestPx)
                 {
                     bestPx = d;
                     bestEdge = (path, closed, true, i);
                     bestOnRim = true;
                     bestOnWall = true;
-                    bestScreen = screen;
+                    bestWorld = world;
                 }
             }
         }
@@ -556,9 +556,9 @@ public sealed partial class Part3DView : UserControl
         this._lastEdgeWall = bestOnWall;
         // A closed path's world points get their first point repeated at the end, so a drawn loop
         // closes.
-        this._lastEdgeWorld = bestScreen is null ? null
-            : bestEdge is { Item2: true } ? bestScreen.Append(bestScreen[0]).ToArray()   // close the loop
-            : bestScreen;
+        this._lastEdgeWorld = bestWorld is null ? null
+            : bestEdge is { Item2: true } ? bestWorld.Append(bestWorld[0]).ToArray()   // close the loop
+            : bestWorld;
 
         // With no edge found this reports the starting 11 px, so a corner in EdgeUnder still has
         // to be nearer than the limit.

@@ -135,12 +135,12 @@ public sealed partial class Part3DView : UserControl
                     // On a body layer the probe is tested against the body's base; on the plate it
                     // is tested against the plate ring, and only when that ring has at least three
                     // points.
-                    bool onPlate = _active > 0 && _active <= _solids.Count
+                    bool inMaterial = _active > 0 && _active <= _solids.Count
                         ? _solids[_active - 1].InBase(chk.X, chk.Y)
                         : _plateRing is { Count: >= 3 } && InRing(_plateRing, chk.X, chk.Y);
                     // If the probe side is inside material, the label is flipped to the opposite
                     // normal so that it sits outside the shape.
-                    if (onPlate) loc = new Point2D(lp.X + along.Y / alen * r, lp.Y - along.X / alen * r);
+                    if (inMaterial) loc = new Point2D(lp.X + along.Y / alen * r, lp.Y - along.X / alen * r);
                     // The dimension is bound to both ends of the same line. That is the pattern
                     // the lookup above matches, so the next call finds this dimension instead of
                     // adding another one.
@@ -309,18 +309,18 @@ public sealed partial class Part3DView : UserControl
     /// </summary>
     private List<SketchEntity> InnerEntities(IReadOnlyList<SketchEntity> outline)
     {
-        var regions = new List<SketchEntity>();
-        if (_editor is null) return regions;
+        var inner = new List<SketchEntity>();
+        if (_editor is null) return inner;
         try
         {
             var part = SketchDxf.ToParts(AsProfile(Sketch.Empty.AddRange(outline)), "?", null).Parts
                 .OrderByDescending(p => p.Geometry.AreaMm2).FirstOrDefault();
-            if (part is null) return regions;
+            if (part is null) return inner;
             // The outline is flattened at a 0.1 tolerance and shifted by the part origin so that
             // the ring is in sketch coordinates, like the entities it is tested against.
             var ring = part.Geometry.Outer.Flatten(0.1, true).Select(pt => new Point2D(pt.X + part.Origin.Item1, pt.Y + part.Origin.Item2)).ToList();
             // Fewer than three points cannot enclose anything.
-            if (ring.Count < 3) return regions;
+            if (ring.Count < 3) return inner;
             var outlineIds = outline.Select(x => x.Id).ToHashSet();
             foreach (var e in _editor.Sketch.Entities)
             {
@@ -332,11 +332,11 @@ public sealed partial class Part3DView : UserControl
                     SketchArc arc => arc.Midpoint,
                     _ => null,
                 };
-                if (c is Point2D p && e is not SketchLine { IsPerforation: true } && InRing(ring, p.X, p.Y)) regions.Add(e);
+                if (c is Point2D p && e is not SketchLine { IsPerforation: true } && InRing(ring, p.X, p.Y)) inner.Add(e);
             }
         }
         catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or IOException) { }
-        return regions;
+        return inner;
     }
 
     private static double RegionArea(IReadOnlyList<SketchEntity> entities)
@@ -361,8 +361,7 @@ public sealed partial class Part3DView : UserControl
         if (orig > 0 && orig <= _solids.Count && _solids[orig - 1] is { Height: <= 0, Wall: null, Cut: false }
             && ScreenToPlane(at) is { } onPlane)
         {
-            var sketchP = onPlane;
-            if (RegionAt(sketchP) is not null) { pt = sketchP; return true; }
+            if (RegionAt(onPlane) is not null) { pt = onPlane; return true; }
         }
         // Other layers are searched from the topmost down. Only visible flat sketch layers that
         // contain at least one line, arc or circle are considered.

@@ -30,9 +30,9 @@ namespace PelmeTix.App
             // The editor sketch must be stored into the current layer before the layer list and
             // the active index change, or unsaved edits would be lost.
             SaveActiveSketch();
-            bool net = _plateRing != null && _plateRing.Count >= 3;
+            bool hasPlate = _plateRing != null && _plateRing.Count >= 3;
             Point2D c;
-            if (net)
+            if (hasPlate)
             {
                 c = new Point2D((_plateRing.Min(p => p.X) + _plateRing.Max(p => p.X)) / 2.0,
                                 (_plateRing.Min(p => p.Y) + _plateRing.Max(p => p.Y)) / 2.0);
@@ -73,7 +73,7 @@ namespace PelmeTix.App
                 },
                 _ => new SketchEntity[] { new SketchCircle(c, a / 2.0) },
             };
-            double topR = kind switch
+            double topScale = kind switch
             {
                 Primitive3D.Frustum => Math.Clamp(b / a * 100.0, 0.5, 100.0),
                 Primitive3D.Cone => 0.0,
@@ -95,10 +95,10 @@ namespace PelmeTix.App
                 Name = label + " " + (_solids.Count + 1),
                 Sketch = Sketch.Empty.AddRange(ents),
                 Base = 0,
-                Ground = !net,
-                Z0 = net ? PlateTop() : -PlateTop(),
+                Ground = !hasPlate,
+                Z0 = hasPlate ? PlateTop() : -PlateTop(),
                 Height = height,
-                TopScale = topR,
+                TopScale = topScale,
             };
             if (kind == Primitive3D.Sphere)
             {
@@ -164,19 +164,19 @@ namespace PelmeTix.App
             // Without Symmetric the depth runs from 0 to -Height along Inward, or to +Height for a
             // cut layer; with Symmetric it spans -Height/2 to +Height/2.
             double h = layer.Cut ? layer.Height : -layer.Height;
-            double vLow = layer.Symmetric ? -layer.Height / 2.0 : 0.0;
-            double vHigh = layer.Symmetric ? layer.Height / 2.0 : h;
+            double depthStart = layer.Symmetric ? -layer.Height / 2.0 : 0.0;
+            double depthEnd = layer.Symmetric ? layer.Height / 2.0 : h;
             // The eight corners combine both u ends along the wall, both v ends in height and both
             // depth ends; an empty profile yields no corners.
             foreach (double u in new[] { u0, u1 })
             {
                 foreach (double v in new[] { v0, v1 })
                 {
-                    foreach (double z2 in new[] { vLow, vHigh })
+                    foreach (double depth in new[] { depthStart, depthEnd })
                     {
                         pts.Add(new Vector3(
-                            (float)(w.A.X + w.Dir.X * u + w.Inward.X * z2),
-                            (float)(w.A.Y + w.Dir.Y * u + w.Inward.Y * z2),
+                            (float)(w.A.X + w.Dir.X * u + w.Inward.X * depth),
+                            (float)(w.A.Y + w.Dir.Y * u + w.Inward.Y * depth),
                             (float)(w.ZBase + v)));
                     }
                 }
@@ -315,7 +315,7 @@ namespace PelmeTix.App
             }
             // PlateTop is negated here, matching the ground placement used for shapes without a
             // plate.
-            double zTop = -PlateTop();
+            double zGround = -PlateTop();
             // Plane bodies are added after the first extent pass so the second pass covers them
             // too; the wall is at least 100 units long.
             foreach (SolidLayer l in _solids.Where(l => IsPlaneBody(l)))
@@ -328,8 +328,8 @@ namespace PelmeTix.App
                 yMin = pts.Min(p => p.Y); yMax = pts.Max(p => p.Y);
             }
             WallRef wall = side
-                ? new WallRef(new Point2D((xMin + xMax) / 2, 0), new Point2D(0, 1), new Point2D(-1, 0), Math.Max(100, yMax - yMin), zTop)
-                : new WallRef(new Point2D(0, (yMin + yMax) / 2), new Point2D(1, 0), new Point2D(0, 1), Math.Max(100, xMax - xMin), zTop);
+                ? new WallRef(new Point2D((xMin + xMax) / 2, 0), new Point2D(0, 1), new Point2D(-1, 0), Math.Max(100, yMax - yMin), zGround)
+                : new WallRef(new Point2D(0, (yMin + yMax) / 2), new Point2D(1, 0), new Point2D(0, 1), Math.Max(100, xMax - xMin), zGround);
             var layer = new SolidLayer
             {
                 Name = side ? L.T("Rovina zboku {0}", _solids.Count + 1) : L.T("Rovina zepředu {0}", _solids.Count + 1),
@@ -339,8 +339,8 @@ namespace PelmeTix.App
             _solids.Add(layer);
             ClearEmptyHint();
             ActivateLayer(_solids.Count);
-            FaceCameraToWall(wall, zTop + 40);
-            _center = new Point3D((xMin + xMax) / 2, (yMin + yMax) / 2, zTop + 40);
+            FaceCameraToWall(wall, zGround + 40);
+            _center = new Point3D((xMin + xMax) / 2, (yMin + yMax) / 2, zGround + 40);
             UpdateCamera();
             _bodySelected = false;
             _status.Text = L.T("Rovina: nakreslete profil (úsečka, oblouk, obdélník…, rozměry čísly jako ve 2D). Uzavřený tvar se vytáhne do hloubky " +
@@ -358,10 +358,10 @@ namespace PelmeTix.App
             if (len < 1e-6) return;
             var d = new Point2D(dir.X / len, dir.Y / len);
             var inw = new Point2D(-d.Y, d.X);
-            var body0 = _solids[body - 1].Center;
+            var bodyCenter = _solids[body - 1].Center;
             Point2D mid = new Point2D((line.A.X + line.B.X) / 2, (line.A.Y + line.B.Y) / 2);
             // The inward normal is flipped when needed so it points toward the host body's centre.
-            if ((body0.X - mid.X) * inw.X + (body0.Y - mid.Y) * inw.Y < 0) inw = new Point2D(-inw.X, -inw.Y); // dovnitř tělesa
+            if ((bodyCenter.X - mid.X) * inw.X + (bodyCenter.Y - mid.Y) * inw.Y < 0) inw = new Point2D(-inw.X, -inw.Y); // dovnitř tělesa
             SaveActiveSketch();
             // úsečka shodná s existující stěnou téhož tělesa → jen zobraz, nezdvojuj
             for (int i = 0; i < _solids.Count; i++)

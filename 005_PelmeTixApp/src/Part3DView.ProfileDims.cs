@@ -125,23 +125,23 @@ public sealed partial class Part3DView : UserControl
         // antiparallel (|dot| > 0.999). If none is found it falls back to itself.
         var host = !l.PlaneCut ? l : (_solids.FirstOrDefault(o => !ReferenceEquals(o, l) && !o.Hidden && !o.PlaneCut && IsPlaneBody(o)
             && o.Wall is { } hw && Math.Abs(hw.Inward.X * w.Inward.X + hw.Inward.Y * w.Inward.Y) > 0.999) ?? l);
-        // zLo and zHi bound the host body along the wall normal. A cut grows to +Height and a boss
-        // to -Height. A symmetric body spans -Height/2..+Height/2.
-        double zLo = host.Cut ? +host.Height : -host.Height, zHi = host.Symmetric ? -host.Height / 2 : 0, zHtop = host.Symmetric ? host.Height / 2 : zLo;
-        if (host.Wall is { } hsk && !ReferenceEquals(host, l))
+        // nearFace and farFace bound the host body along the wall normal, from 0 to farEnd: a cut
+        // grows to +Height and a boss to -Height. A symmetric body spans -Height/2..+Height/2.
+        double farEnd = host.Cut ? +host.Height : -host.Height, nearFace = host.Symmetric ? -host.Height / 2 : 0, farFace = host.Symmetric ? host.Height / 2 : farEnd;
+        if (host.Wall is { } hostWall && !ReferenceEquals(host, l))
         {
             // f is the distance between the host's wall and this wall, measured along this wall's
             // normal.
-            double f = (hsk.A.X - w.A.X) * w.Inward.X + (hsk.A.Y - w.A.Y) * w.Inward.Y;
+            double f = (hostWall.A.X - w.A.X) * w.Inward.X + (hostWall.A.Y - w.A.Y) * w.Inward.Y;
             // The host's offsets flip when its normal points against this wall's normal.
-            double sgn = hsk.Inward.X * w.Inward.X + hsk.Inward.Y * w.Inward.Y > 0 ? 1 : -1;
-            zHi = f + sgn * zHi; zHtop = f + sgn * zHtop;
+            double sgn = hostWall.Inward.X * w.Inward.X + hostWall.Inward.Y * w.Inward.Y > 0 ? 1 : -1;
+            nearFace = f + sgn * nearFace; farFace = f + sgn * farFace;
         }
-        double cv = _azimuth * Math.PI / 180, ch = _elevation * Math.PI / 180;
-        double cx = Math.Sin(cv) * Math.Cos(ch), cy = -Math.Cos(cv) * Math.Cos(ch);
+        double az = _azimuth * Math.PI / 180, el = _elevation * Math.PI / 180;
+        double cx = Math.Sin(az) * Math.Cos(el), cy = -Math.Cos(az) * Math.Cos(el);
         // The face picked is the one toward the camera: the larger offset when the normal faces
         // the camera, otherwise the smaller one.
-        return w.Inward.X * cx + w.Inward.Y * cy >= 0 ? Math.Max(zHi, zHtop) : Math.Min(zHi, zHtop);
+        return w.Inward.X * cx + w.Inward.Y * cy >= 0 ? Math.Max(nearFace, farFace) : Math.Min(nearFace, farFace);
     }
 
     /// <summary>Offset along the wall normal of the material surface facing the camera, probed just outside each edge of the profile; null when nothing is hit.</summary>
@@ -155,10 +155,10 @@ public sealed partial class Part3DView : UserControl
         // The probe points sit 0.5 outside the middle of each profile edge, so the ray hits the
         // surrounding material rather than the cut itself.
         double cy = (y0 + y1) / 2, cx = (x0 + x1) / 2, o = 0.5;
-        double cv = _azimuth * Math.PI / 180, ch = _elevation * Math.PI / 180;
+        double az = _azimuth * Math.PI / 180, el = _elevation * Math.PI / 180;
         // The sign of cam tells whether the wall normal points toward the camera. It decides
         // whether the nearest or farthest hit is kept.
-        double cam = w.Inward.X * Math.Sin(cv) * Math.Cos(ch) - w.Inward.Y * Math.Cos(cv) * Math.Cos(ch);
+        double cam = w.Inward.X * Math.Sin(az) * Math.Cos(el) - w.Inward.Y * Math.Cos(az) * Math.Cos(el);
         var bias = new Vector3((float)w.Inward.X, (float)w.Inward.Y, 0);   // ray direction: the wall normal
         foreach (var p in new[]{ new PelmeTix.Geometry.Point2D(x1 + o, cy), new PelmeTix.Geometry.Point2D(x0 - o, cy),
                                  new PelmeTix.Geometry.Point2D(cx, y1 + o), new PelmeTix.Geometry.Point2D(cx, y0 - o) })
@@ -195,19 +195,19 @@ public sealed partial class Part3DView : UserControl
     {
         // The dimension offset is at least 6 and otherwise 5 % of the model size.
         double o = Math.Max(6, _size * 0.05);                 // odsazení kótovacích čar
-        var ks = L.T("Rozměr tělesa z roviny – měnit kótou náčrtu nebo hloubkou (Výška vrstvy)");
-        var kh = L.T("Hloubka tělesa z roviny – klikněte a přepište rozměr");
-        var tp = L.T("Rozměr profilu – klikněte a přepište: profil se protáhne (vzdálenější polovina se posune, díry zůstanou stejně velké)");
+        var tipBody = L.T("Rozměr tělesa z roviny – měnit kótou náčrtu nebo hloubkou (Výška vrstvy)");
+        var tipDepth = L.T("Hloubka tělesa z roviny – klikněte a přepište rozměr");
+        var tipProfile = L.T("Rozměr profilu – klikněte a přepište: profil se protáhne (vzdálenější polovina se posune, díry zůstanou stejně velké)");
         for (int k = 1; k <= _solids.Count; k++)
         {
             var l = _solids[k - 1];
             if (l?.Wall is null || l.Base != 0 || l.Hidden || l.PlaneCut) continue;
             var c = PlaneBodyCorners(k);
             if (c.Count < 8) continue;
-            var wi = new Vector3((float)l.Wall.Dir.X, (float)l.Wall.Dir.Y, 0);
+            var along = new Vector3((float)l.Wall.Dir.X, (float)l.Wall.Dir.Y, 0);
             var up = new Vector3(0, 0, 1);
-            double cv = _azimuth * Math.PI / 180, ch = _elevation * Math.PI / 180;
-            var cam = new Vector3((float)(Math.Sin(cv) * Math.Cos(ch)), (float)(-Math.Cos(cv) * Math.Cos(ch)), (float)Math.Sin(ch));
+            double az = _azimuth * Math.PI / 180, el = _elevation * Math.PI / 180;
+            var cam = new Vector3((float)(Math.Sin(az) * Math.Cos(el)), (float)(-Math.Cos(az) * Math.Cos(el)), (float)Math.Sin(el));
             // s chooses which pair of corners carries the dimensions, so they are drawn on the
             // side facing the camera.
             int s = Vector3.Dot(c[1] - c[0], cam) > 0 ? 1 : 0;
@@ -219,12 +219,12 @@ public sealed partial class Part3DView : UserControl
             // bodies get an editable profile dimension. Depth stays editable unless the layer is
             // locked.
             bool editable = !l.Locked && l.Pattern == PelmeTix.Nesting.PatternKind.None && l.Mirror == PelmeTix.Nesting.MirrorKind.None;
-            if (wdt > 1e-6) DrawDimLine(p1, p2, p1 - up * shift, p2 - up * shift, F(wdt), editable ? tp : ks,
+            if (wdt > 1e-6) DrawDimLine(p1, p2, p1 - up * shift, p2 - up * shift, F(wdt), editable ? tipProfile : tipBody,
                 editable ? tg => EditDrawingDim(tg, wdt, v => StretchPlaneProfile(li, true, v)) : null);
-            if (hgt > 1e-6) DrawDimLine(p1, q1, p1 - wi * shift, q1 - wi * shift, F(hgt), editable ? tp : ks,
+            if (hgt > 1e-6) DrawDimLine(p1, q1, p1 - along * shift, q1 - along * shift, F(hgt), editable ? tipProfile : tipBody,
                 editable ? tg => EditDrawingDim(tg, hgt, v => StretchPlaneProfile(li, false, v)) : null);
             var body = l;
-            if (depth > 1e-6) DrawDimLine(p2, p2 + (q2 - p1), p2 + wi * shift, p2 + (q2 - p1) + wi * shift, F(depth), kh,
+            if (depth > 1e-6) DrawDimLine(p2, p2 + (q2 - p1), p2 + along * shift, p2 + (q2 - p1) + along * shift, F(depth), tipDepth,
                 l.Locked ? null : tg => EditDrawingDim(tg, depth, v => SetBodyHeightFromGround(body, depth, v)));
         }
     }
@@ -232,9 +232,9 @@ public sealed partial class Part3DView : UserControl
     /// <summary>Průměry kružnic a poloměry oblouků ve vrstvách; kótu lze kliknutím přepsat.</summary>
     private void AddCircleArcDims(Func<double, string> F)
     {
-        var kt = L.T("Rozměr tělesa (výkresová kóta) – měnit tažením plochy nebo kótou náčrtu");
-        var ko = L.T("Průměr kružnice – klikněte a přepište rozměr (střed zůstane)");
-        var kr = L.T("Poloměr oblouku – klikněte a přepište (zaoblené rohy se stejným R se změní všechny, tečnost zůstane)");
+        var tipBody = L.T("Rozměr tělesa (výkresová kóta) – měnit tažením plochy nebo kótou náčrtu");
+        var tipCircle = L.T("Průměr kružnice – klikněte a přepište rozměr (střed zůstane)");
+        var tipArc = L.T("Poloměr oblouku – klikněte a přepište (zaoblené rohy se stejným R se změní všechny, tečnost zůstane)");
         var seen = new HashSet<string>();
         for (int k = 0; k < _solids.Count; k++)
         {
@@ -264,7 +264,7 @@ public sealed partial class Part3DView : UserControl
                     var c0 = new PelmeTix.Geometry.Point2D(ci.Center.X + ci.Radius * outward, ci.Center.Y + ci.Radius * 0.7071);
                     var c1 = new PelmeTix.Geometry.Point2D(ci.Center.X + ci.Radius * outward * 2, ci.Center.Y + ci.Radius * 1.4);
                     int li = k; var circ = ci;
-                    DrawLeader(at(c0), at(c1), "Ø" + F(2 * ci.Radius), ko, l.Locked ? null : tg => EditDrawingDim(tg, 2 * circ.Radius, v => SetCircleDiameter(li + 1, circ, v)));
+                    DrawLeader(at(c0), at(c1), "Ø" + F(2 * ci.Radius), tipCircle, l.Locked ? null : tg => EditDrawingDim(tg, 2 * circ.Radius, v => SetCircleDiameter(li + 1, circ, v)));
                 }
                 else if (e is PelmeTix.Dxf.Sketching.SketchArc ar && Math.Abs(ar.SweepAngle) < 2 * Math.PI - 1e-6) // jen oblouky, ne celé kružnice
                 {
@@ -279,7 +279,7 @@ public sealed partial class Part3DView : UserControl
                     int li = k; double r0 = ar.Radius;
                     // r0 is the radius at drawing time. SetArcRadius uses it to find every arc
                     // with that same radius.
-                    DrawLeader(at(m), at(t1), "R" + F(ar.Radius), kr, l.Locked ? null : tg => EditDrawingDim(tg, r0, v => SetArcRadius(li + 1, r0, v)));
+                    DrawLeader(at(m), at(t1), "R" + F(ar.Radius), tipArc, l.Locked ? null : tg => EditDrawingDim(tg, r0, v => SetArcRadius(li + 1, r0, v)));
                 }
             }
         }

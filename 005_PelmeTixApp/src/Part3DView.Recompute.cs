@@ -135,10 +135,10 @@ public sealed partial class Part3DView : UserControl
         // A box the user is typing in is not overwritten.
         for (int i = 0; i < _legBoxes.Count; i++)
             if (!_legBoxes[i].IsKeyboardFocusWithin && BendLeg(i) is { } lg) _legBoxes[i].Text = lg.Outer.ToString("0.##", CultureInfo.CurrentCulture);
-        foreach (var (box, stroke, whole) in _baseBoxes)
+        foreach (var (box, line, along) in _baseBoxes)
         {
             if (box.IsKeyboardFocusWithin) continue;
-            double? len = whole ? BaseLength(stroke) : BaseSpan(stroke)?.Item3;
+            double? len = along ? BaseLength(line) : BaseSpan(line)?.Item3;
             if (len is { } full) box.Text = full.ToString("0.##", CultureInfo.CurrentCulture);
         }
         // The outer legs and stamp are recorded only from a real bent state. An unfolded (flat)
@@ -330,12 +330,12 @@ public sealed partial class Part3DView : UserControl
             // Brackets mark a measured (non-driving) dimension.
             string label = d.Driving ? core : "(" + core + ")"; // závorky = měřená kóta
             bool drive = d.Driving;
-            var tag = d.Id;
+            var id = d.Id;
             string hint = d.Driving
                 ? L.T("Klikněte a přepište rozměr – změní se tvar i výkres ve 2D CAD. Smazat číslo + Enter = smazat kótu.")
                 : L.T("Měřená kóta (rozměr určují jiné kóty). Přepsáním převezme řízení: tvar se změní a kóta, se kterou si odporuje, bude měřená. Smazat číslo + Enter = smazat kótu.");
             DrawSketchDimension(d, map, drive ? label : "(" + core + ")", hint,
-                tg => EditLabel(tg, tag, core));
+                tg => EditLabel(tg, id, core));
         }
     }
 

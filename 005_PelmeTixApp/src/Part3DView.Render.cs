@@ -8,7 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
-using Float32 = float;
 
 namespace PelmeTix.App;
 
@@ -119,7 +118,7 @@ public sealed partial class Part3DView : UserControl
         float limit = float.MaxValue;
         void Emit(System.Numerics.Vector3 a, System.Numerics.Vector3 na, System.Numerics.Vector3 b, System.Numerics.Vector3 nb, System.Numerics.Vector3 c, System.Numerics.Vector3 nc, int depth)
         {
-            float far = Float32.Max((a - b).Length(), Float32.Max((b - c).Length(), (c - a).Length()));
+            float far = float.Max((a - b).Length(), float.Max((b - c).Length(), (c - a).Length()));
             // Each split makes four children with normals averaged at the midpoints. Depth is
             // capped at 4, so one input triangle yields at most 4^4 = 256 output triangles.
             if (depth < 4 && far > limit)
@@ -367,26 +366,26 @@ public sealed partial class Part3DView : UserControl
         return pts;
     }
 
-    void AddEntity(PolySink sink, PelmeTix.Dxf.Sketching.SketchEntity e, double z, bool forceDashed)
+    void AddEntity(PolySink sink, PelmeTix.Dxf.Sketching.SketchEntity e, double z, bool perforationsSolid)
     {
         switch (e)
         {
             case PelmeTix.Dxf.Sketching.SketchLine l:
-                // Perforations are drawn dashed unless forceDashed is set, in which case they are
-                // drawn as solid lines.
-                if (l.IsPerforation && !forceDashed)
+                // Perforations are drawn dashed unless perforationsSolid is set, in which case they
+                // are drawn as solid lines.
+                if (l.IsPerforation && !perforationsSolid)
                     foreach (var (da, db) in l.Dashes()) sink.Add([da, db], z);
                 else
                     sink.Add([l.A, l.B], z);
                 break;
             case PelmeTix.Dxf.Sketching.SketchCircle c:
-                if (c.IsPerforation && !forceDashed)
+                if (c.IsPerforation && !perforationsSolid)
                     foreach (var d in c.DashArcs()) sink.Add(ArcPoints(d.Center, d.Radius, d.StartAngle, d.SweepAngle), z);
                 else
                     sink.Add(ArcPoints(c.Center, c.Radius, 0, 2 * Math.PI), z);
                 break;
             case PelmeTix.Dxf.Sketching.SketchArc a:
-                if (a.IsPerforation && !forceDashed)
+                if (a.IsPerforation && !perforationsSolid)
                     foreach (var d in a.DashArcs()) sink.Add(ArcPoints(d.Center, d.Radius, d.StartAngle, d.SweepAngle), z);
                 else
                     sink.Add(ArcPoints(a.Center, a.Radius, a.StartAngle, a.SweepAngle), z);

@@ -330,11 +330,11 @@ public sealed partial class Part3DView : UserControl
             for (var index = 0; index < 3; index++)
             {
                 var home = vertices[index]; var next = vertices[(index + 1) % 3];
-                float homeCost = Dist(home), nextCost = Dist(next);
-                if (homeCost <= 0) polygon.Add(home);
+                float homeDist = Dist(home), nextDist = Dist(next);
+                if (homeDist <= 0) polygon.Add(home);
                 // Where an edge crosses the plane, the cut point is at t = d0/(d0 - d1); e.g.
                 // distances -2 and 6 give t = 0.25.
-                if ((homeCost <= 0) != (nextCost <= 0)) polygon.Add(home + (next - home) * (homeCost / (homeCost - nextCost)));
+                if ((homeDist <= 0) != (nextDist <= 0)) polygon.Add(home + (next - home) * (homeDist / (homeDist - nextDist)));
             }
             // The kept part of a triangle is a triangle or a quad; a fan from its first point
             // turns it back into triangles.

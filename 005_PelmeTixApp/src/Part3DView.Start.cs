@@ -902,7 +902,7 @@ public sealed partial class Part3DView : UserControl
                 // handled. Removal with new delegate instances works because delegates for the
                 // same method and target compare equal.
                 hostWindow = Window.GetWindow(this);
-                hostWindow?.AddHandler(PreviewKeyDownEvent, new KeyEventHandler(OnWindowDelete), true);
+                hostWindow?.AddHandler(PreviewKeyDownEvent, new KeyEventHandler(OnWindowKey), true);
                 hostWindow?.AddHandler(PreviewTextInputEvent, new TextCompositionEventHandler(OnWindowText), true);
             };
             Unloaded += (_, _) =>
@@ -912,7 +912,7 @@ public sealed partial class Part3DView : UserControl
                 _editor.UndoHook = null;
                 _editor.RedoHook = null;
                 _rebuildTimer.Stop();
-                hostWindow?.RemoveHandler(PreviewKeyDownEvent, new KeyEventHandler(OnWindowDelete));
+                hostWindow?.RemoveHandler(PreviewKeyDownEvent, new KeyEventHandler(OnWindowKey));
                 hostWindow?.RemoveHandler(PreviewTextInputEvent, new TextCompositionEventHandler(OnWindowText));
                 hostWindow = null;
             };

@@ -61,14 +61,13 @@ namespace PelmeTix.App
             // Count inclusive.
             for (int w = 0; w <= _solids.Count; w++)
             {
-                Sketch sk; double zTop, zBot;
+                Sketch sk; double zLow, zHigh;
                 if (w == 0)
                 {
                     if (_plateRing == null || _plateRing.Count < 3) continue;
                     sk = _active == 0 ? _editor.Sketch : _plateSketch;
-                    // The plate's Z span runs from -Thickness/2 to +Thickness/2, so zTop is the
-                    // smaller value and the range check treats it as the lower bound.
-                    zTop = -Thickness / 2; zBot = Thickness / 2;
+                    // The plate's Z span runs from -Thickness/2 to +Thickness/2.
+                    zLow = -Thickness / 2; zHigh = Thickness / 2;
                 }
                 else
                 {
@@ -78,7 +77,7 @@ namespace PelmeTix.App
                     if (sl.Cut || sl.Hidden || !sl.HasProfile || sl.Wall != null
                         || sl.TopScale < 99.5 || sl.Height <= 0 || NotPrism(sl)) continue;
                     sk = w == _active ? _editor.Sketch : sl.Sketch;
-                    zTop = sl.Z0; zBot = sl.Z0 + sl.Height;
+                    zLow = sl.Z0; zHigh = sl.Z0 + sl.Height;
                 }
                 if (sk == null) continue;
                 foreach (var e in sk.Entities)
@@ -100,7 +99,7 @@ namespace PelmeTix.App
                     {
                         if (tq <= 0) continue;
                         double zq = rp.Z + rd.Z * tq;
-                        if (zq < zTop - 1e-6 || zq > zBot + 1e-6) continue;
+                        if (zq < zLow - 1e-6 || zq > zHigh + 1e-6) continue;
                         var pq = new Point2D(rp.X + rd.X * tq, rp.Y + rd.Y * tq);
                         if (arc != null)
                         {
