@@ -84,9 +84,9 @@ public sealed partial class Part3DView : UserControl
                             // into the other sign, so cut layers can cross zero too.
                             double signedH = (cur.Cut ? -cur.Height : cur.Height) + (e.Delta > 0 ? step : -step);
                             // The sign of the summed height decides Cut, and the magnitude is
-                            // floored at 0.1 so a layer never reaches zero thickness. Example: cut
-                            // of depth 0.5, wheel-down by 1 gives signed −0.5 + (−1)? No: −0.5 − 1
-                            // = −1.5, deeper cut; wheel-up by 1 gives +0.5, a 0.5 mm boss.
+                            // floored at 0.1 so a layer never reaches zero thickness. Example: a cut
+                            // of depth 0.5 wheeled down by 1 gives −0.5 − 1 = −1.5, a deeper cut;
+                            // wheeled up by 1 it gives +0.5, a 0.5 mm boss.
                             cur.Cut = signedH < 0;
                             cur.Height = Math.Max(0.1, Math.Abs(signedH));
                             // Restack must run before RebuildSolids so layers above pick up the

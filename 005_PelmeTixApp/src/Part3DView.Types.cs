@@ -535,7 +535,7 @@ public sealed partial class Part3DView : UserControl
     {
         public double oldRadius;
         /// <summary>
-        /// The arc radius must equal the old radius within 1e-6. Transformation-layer arcs are
+        /// The arc radius must equal the old radius within 1e-6. Construction-layer arcs are
         /// never matched.
         /// </summary>
         internal bool Matches(SketchArc a) => Math.Abs(a.Radius - oldRadius) < 1e-6 && a.Layer != SketchLayer.Construction;
