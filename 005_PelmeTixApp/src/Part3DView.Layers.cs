@@ -226,7 +226,7 @@ public sealed partial class Part3DView : UserControl
         // The panel is rebuilt after every change, so the open state is kept per layer.
         expander.Expanded += (_, _) => _expandedLayers.Add(layer);
         expander.Collapsed += (_, _) => _expandedLayers.Remove(layer);
-        var scope = new ViewHandlers { djm = this };
+        var scope = new ViewHandlers { owner = this };
 
         void Changed()
         {

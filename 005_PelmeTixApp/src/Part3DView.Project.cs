@@ -413,9 +413,9 @@ public sealed partial class Part3DView : UserControl
     bool TryEvaluateExpression(string t, out double v)
         => SketchExpression.TryEvaluate(t.Trim(), out v, _editor!.DimensionVariable) && double.IsFinite(v);
 
-    void OnRecomputeClick(object a, RoutedEventArgs b) => Recompute();
-    void OnAddSolidClick(object a, RoutedEventArgs b) => AddSolidLayer();
-    void OnAddCutClick(object a, RoutedEventArgs b)
+    void OnRecomputeClick(object sender, RoutedEventArgs e) => Recompute();
+    void OnAddSolidClick(object sender, RoutedEventArgs e) => AddSolidLayer();
+    void OnAddCutClick(object sender, RoutedEventArgs e)
     {
         // Cuts can only be added to a solid layer. With the plate active, the user is told to draw
         // holes inside the plate outline instead.
@@ -427,11 +427,11 @@ public sealed partial class Part3DView : UserControl
         }
         AddSolidLayer(_active, cut: true);
     }
-    void OnResetFixedPointClick(object a, RoutedEventArgs b) { _fixedPoint = null; Recompute(); }
-    void OnSaveStlClick(object a, RoutedEventArgs b) => SaveStl();
-    void OnSaveJpegClick(object a, RoutedEventArgs b) => SaveJpeg();
-    void OnZoomAllClick(object a, RoutedEventArgs b) => ZoomAll();
-    void OnTopViewClick(object a, RoutedEventArgs b) { _azimuth = 0; _elevation = 90; UpdateCamera(); }
+    void OnResetFixedPointClick(object sender, RoutedEventArgs e) { _fixedPoint = null; Recompute(); }
+    void OnSaveStlClick(object sender, RoutedEventArgs e) => SaveStl();
+    void OnSaveJpegClick(object sender, RoutedEventArgs e) => SaveJpeg();
+    void OnZoomAllClick(object sender, RoutedEventArgs e) => ZoomAll();
+    void OnTopViewClick(object sender, RoutedEventArgs e) { _azimuth = 0; _elevation = 90; UpdateCamera(); }
 
     internal static MenuItem MakeCheckItem(string text, bool check, Action action) { var m = new MenuItem { Header = text, IsCheckable = true, IsChecked = check }; m.Click += (_, _) => action(); return m; }
 
@@ -443,10 +443,10 @@ public sealed partial class Part3DView : UserControl
     void SelectSection1() => SetSection(1);
     void SelectSection2() => SetSection(2);
     void SelectSection3() => SetSection(3);
-    void OnMenuSaveStlClick(object a, RoutedEventArgs b) => SaveStl();
-    void OnCreateDrawingClick(object a, RoutedEventArgs b) => CreateDrawing();
-    void OnMenuSaveJpegClick(object a, RoutedEventArgs b) => SaveJpeg();
-    void OnMoveBodyToggle(object a, RoutedEventArgs b)
+    void OnMenuSaveStlClick(object sender, RoutedEventArgs e) => SaveStl();
+    void OnCreateDrawingClick(object sender, RoutedEventArgs e) => CreateDrawing();
+    void OnMenuSaveJpegClick(object sender, RoutedEventArgs e) => SaveJpeg();
+    void OnMoveBodyToggle(object sender, RoutedEventArgs e)
     {
         _moveBodyMode = _moveBodyButton.IsChecked == true;
         if (_moveBodyMode)

@@ -80,7 +80,7 @@ public sealed partial class Part3DView : UserControl
 
     private sealed partial class ViewHandlers
     {
-        public Part3DView djm = null!;
+        public Part3DView owner = null!;
         public Border viewHost = null!;
         public Border panel = null!;
         public ToggleButton panelToggle = null!;

@@ -370,7 +370,7 @@ public sealed partial class Part3DView : UserControl
 
         // Handlers of the toolbar and the view host; both reach back to this view.
         var parts = new ContentParts { owner = this };
-        var handlers = new ViewHandlers { djm = this };
+        var handlers = new ViewHandlers { owner = this };
         var views = new WrapPanel { Margin = new Thickness(0d, 0d, 0d, 6d) };
 
         void AddViewButton(string label, double azimuth, double elevation)

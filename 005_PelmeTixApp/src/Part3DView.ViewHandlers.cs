@@ -25,53 +25,53 @@ namespace PelmeTix.App
             /// </summary>
             internal void OnViewMouseUp(object sender, MouseButtonEventArgs e)
             {
-                if (djm._gesture != default && e.ChangedButton == MouseButton.Left)
+                if (owner._gesture != default && e.ChangedButton == MouseButton.Left)
                 {
-                    djm.GestureUp(e);
+                    owner.GestureUp(e);
                     viewHost.ReleaseMouseCapture();
                     return;
                 }
                 // The height drag ends on any button, not only Left. The release could come from a
                 // different button than the press, and the drag must still stop and release
                 // capture.
-                if (djm._heightDrag)
+                if (owner._heightDrag)
                 {
-                    djm._heightDrag = false;
+                    owner._heightDrag = false;
                     viewHost.ReleaseMouseCapture();
-                    djm._pillLayer.Children.Clear();
+                    owner._pillLayer.Children.Clear();
                     // Clears the typed value entered while dragging, so the next drag starts with
                     // empty input.
-                    djm._vcb = "";
+                    owner._vcb = "";
                     // When the drag is locked, the extrude tool stays open, so the locked value
                     // can still be edited after release.
-                    if (!djm._dragLocked)
-                        djm.EndExtrudeTool();
+                    if (!owner._dragLocked)
+                        owner.EndExtrudeTool();
                     // _active is one-based over _solids, and 0 means the sketch itself, so index
                     // _active - 1 is only read when _active > 0.
-                    if (djm._active > 0)
+                    if (owner._active > 0)
                     {
-                        var pushed = djm._solids[djm._active - 1];
+                        var pushed = owner._solids[owner._active - 1];
                         // Remembers the last plain push, with no wall, as a signed height: a cut
                         // layer of height 5 is stored as -5. Zero-height and wall layers leave the
                         // stored value unchanged.
                         if (pushed != null && pushed.Wall is null && pushed.Height > 0)
-                            djm._lastPushHeight = pushed.Cut ? -pushed.Height : pushed.Height;
+                            owner._lastPushHeight = pushed.Cut ? -pushed.Height : pushed.Height;
                     }
-                    djm.RefreshLayerPanel();
-                    if (djm._active > 0)
+                    owner.RefreshLayerPanel();
+                    if (owner._active > 0)
                     {
-                        var layer = djm._solids[djm._active - 1];
+                        var layer = owner._solids[owner._active - 1];
                         // A visible cut on the base level (Base == 0) changes the base profile, so
                         // the sketch-derived solid is rebuilt before the other solids are.
                         if (layer != null && layer.Cut && layer.Base == 0)
-                            djm.RebuildFromSketch();
+                            owner.RebuildFromSketch();
                     }
-                    djm.RebuildSolids();
+                    owner.RebuildSolids();
                     return;
                 }
-                if (djm._flangeEdge is not null && e.ChangedButton == MouseButton.Left)
+                if (owner._flangeEdge is not null && e.ChangedButton == MouseButton.Left)
                 {
-                    djm.FlangeUp(e);
+                    owner.FlangeUp(e);
                     viewHost.ReleaseMouseCapture();
                     return;
                 }
@@ -80,48 +80,48 @@ namespace PelmeTix.App
                     viewHost.ReleaseMouseCapture();
                     // Body window (screen coordinates): a drag selects bodies inside the
                     // rectangle, while a plain click with no drag clears the body selection.
-                    if (djm._winScreenStart is { } screenStart)
+                    if (owner._winScreenStart is { } screenStart)
                     {
-                        djm._winScreenStart = null;
-                        djm._winRect.Visibility = Visibility.Collapsed;
-                        if (djm._winMoved)
+                        owner._winScreenStart = null;
+                        owner._winRect.Visibility = Visibility.Collapsed;
+                        if (owner._winMoved)
                         {
-                            djm._winMoved = false;
-                            djm.SelectBodiesInWindow(screenStart, e.GetPosition(djm._view),
+                            owner._winMoved = false;
+                            owner.SelectBodiesInWindow(screenStart, e.GetPosition(owner._view),
                                 (Keyboard.Modifiers & (ModifierKeys.Control | ModifierKeys.Shift)) != 0);
                             return;
                         }
-                        if (djm._bodySel.Count > 0)
+                        if (owner._bodySel.Count > 0)
                         {
-                            djm._bodySel.Clear();
-                            djm.RedrawSketch();
+                            owner._bodySel.Clear();
+                            owner.RedrawSketch();
                         }
                     }
                     // Sketch window (plane coordinates): the window is only finished if the
                     // pointer moved. _winMoved is cleared only on that path, so a plain click
                     // falls through to the pick test below.
-                    if (djm._winStart.HasValue)
+                    if (owner._winStart.HasValue)
                     {
                         bool additive = (Keyboard.Modifiers & (ModifierKeys.Control | ModifierKeys.Shift)) != 0;
-                        if (djm._winMoved)
+                        if (owner._winMoved)
                         {
-                            djm._editor.FinishSelectionWindow(additive);
-                            djm.RedrawSketch();
+                            owner._editor.FinishSelectionWindow(additive);
+                            owner.RedrawSketch();
                         }
-                        djm._winStart = null;
-                        if (djm._winMoved)
+                        owner._winStart = null;
+                        if (owner._winMoved)
                         {
-                            djm._winMoved = false;
+                            owner._winMoved = false;
                             return;
                         }
                     }
                     // A pick happens only on a left click that started as an orbit press, with no
                     // sketch tool active. It also needs under 4 pixels of travel, so a short orbit
                     // drag is not read as a click.
-                    if (e.ChangedButton == MouseButton.Left && djm._downOrbit && djm._editor is not null && djm._editor.Tool == default)
+                    if (e.ChangedButton == MouseButton.Left && owner._downOrbit && owner._editor is not null && owner._editor.Tool == default)
                     {
-                        if ((e.GetPosition(viewHost) - djm._downAt).Length < 4)
-                            djm.PickClick(e);
+                        if ((e.GetPosition(viewHost) - owner._downAt).Length < 4)
+                            owner.PickClick(e);
                     }
                 }
             }
@@ -133,76 +133,76 @@ namespace PelmeTix.App
             /// </summary>
             internal void OnViewMouseMove(object sender, MouseEventArgs e)
             {
-                if (djm._gesture != default)
+                if (owner._gesture != default)
                 {
-                    if (!djm._dragLocked)
-                        djm.GestureMove(e);
+                    if (!owner._dragLocked)
+                        owner.GestureMove(e);
                     return;
                 }
-                if (djm._heightDrag)
+                if (owner._heightDrag)
                 {
-                    if (!djm._dragLocked)
-                        djm.HeightDrag(e);
+                    if (!owner._dragLocked)
+                        owner.HeightDrag(e);
                     return;
                 }
-                if (djm._flangeEdge is not null)
+                if (owner._flangeEdge is not null)
                 {
-                    djm.FlangeMove(e);
+                    owner.FlangeMove(e);
                     return;
                 }
-                if (djm.Facing)
+                if (owner.Facing)
                 {
-                    djm._hoverFace = djm.FaceUnder(e.GetPosition(djm._view));
-                    djm.RedrawLive();
+                    owner._hoverFace = owner.FaceUnder(e.GetPosition(owner._view));
+                    owner.RedrawLive();
                     return;
                 }
-                if (djm.Flanging)
+                if (owner.Flanging)
                 {
-                    djm.FlangeHover(e);
+                    owner.FlangeHover(e);
                     return;
                 }
-                if (viewHost.IsMouseCaptured && djm._winScreenStart is { } screenStart)
+                if (viewHost.IsMouseCaptured && owner._winScreenStart is { } screenStart)
                 {
-                    var at = e.GetPosition(djm._view);
+                    var at = e.GetPosition(owner._view);
                     // The same 4-pixel threshold as the click test. Below it, no window is shown
                     // and the press still counts as a click on release.
-                    if (!djm._winMoved && (e.GetPosition(viewHost) - djm._downAt).Length >= 4)
-                        djm._winMoved = true;
-                    if (djm._winMoved)
+                    if (!owner._winMoved && (e.GetPosition(viewHost) - owner._downAt).Length >= 4)
+                        owner._winMoved = true;
+                    if (owner._winMoved)
                     {
                         // Dragging leftward gives a crossing window, drawn green and dashed.
                         // Dragging rightward gives an enclosing window, drawn solid blue. The
                         // alpha of 30 keeps the fill faint.
                         bool crossing = at.X < screenStart.X;
-                        djm._winRect.Stroke = crossing
+                        owner._winRect.Stroke = crossing
                             ? new SolidColorBrush(Color.FromRgb(30, 158, 60))
                             : new SolidColorBrush(Color.FromRgb(31, 111, 208));
-                        djm._winRect.Fill = crossing
+                        owner._winRect.Fill = crossing
                             ? new SolidColorBrush(Color.FromArgb(30, 30, 158, 60))
                             : new SolidColorBrush(Color.FromArgb(30, 31, 111, 208));
-                        djm._winRect.StrokeDashArray = crossing ? new DoubleCollection { 4, 3 } : null;
+                        owner._winRect.StrokeDashArray = crossing ? new DoubleCollection { 4, 3 } : null;
                         // Left and top use the smaller coordinates, and width and height use
                         // absolute differences, so the rectangle stays valid in any drag
                         // direction.
-                        Canvas.SetLeft(djm._winRect, Math.Min(at.X, screenStart.X));
-                        Canvas.SetTop(djm._winRect, Math.Min(at.Y, screenStart.Y));
-                        djm._winRect.Width = Math.Abs(at.X - screenStart.X);
-                        djm._winRect.Height = Math.Abs(at.Y - screenStart.Y);
-                        djm._winRect.Visibility = Visibility.Visible;
+                        Canvas.SetLeft(owner._winRect, Math.Min(at.X, screenStart.X));
+                        Canvas.SetTop(owner._winRect, Math.Min(at.Y, screenStart.Y));
+                        owner._winRect.Width = Math.Abs(at.X - screenStart.X);
+                        owner._winRect.Height = Math.Abs(at.Y - screenStart.Y);
+                        owner._winRect.Visibility = Visibility.Visible;
                     }
                     return;
                 }
-                if (viewHost.IsMouseCaptured && djm._winStart is { } planeStart)
+                if (viewHost.IsMouseCaptured && owner._winStart is { } planeStart)
                 {
                     var at = e.GetPosition(viewHost);
-                    if (!djm._winMoved && (at - djm._downAt).Length >= 4)
-                        djm._winMoved = true;
+                    if (!owner._winMoved && (at - owner._downAt).Length >= 4)
+                        owner._winMoved = true;
                     // The window is only updated when the screen point projects onto the sketch
                     // plane. Otherwise the previous window is kept.
-                    if (djm._winMoved && djm.ScreenToPlane(e.GetPosition(djm._view), null) is { } planeEnd)
+                    if (owner._winMoved && owner.ScreenToPlane(e.GetPosition(owner._view), null) is { } planeEnd)
                     {
-                        djm._editor.UpdateSelectionWindow(planeStart, planeEnd);
-                        djm.RedrawLive();
+                        owner._editor.UpdateSelectionWindow(planeStart, planeEnd);
+                        owner.RedrawLive();
                     }
                     return;
                 }
@@ -211,19 +211,19 @@ namespace PelmeTix.App
                 if (viewHost.IsMouseCaptured)
                 {
                     var at = e.GetPosition(viewHost);
-                    djm._azimuth -= (at.X - djm._drag.X) * 0.5;
+                    owner._azimuth -= (at.X - owner._drag.X) * 0.5;
                     // Elevation is clamped to ±89 degrees. It never reaches ±90, where the view
                     // direction would line up with the up axis.
-                    djm._elevation = Math.Clamp(djm._elevation + (at.Y - djm._drag.Y) * 0.5, -89, 89);
-                    djm._drag = at;
-                    djm.UpdateCamera();
+                    owner._elevation = Math.Clamp(owner._elevation + (at.Y - owner._drag.Y) * 0.5, -89, 89);
+                    owner._drag = at;
+                    owner.UpdateCamera();
                     return;
                 }
-                if (djm._edgeMode != 0)
+                if (owner._edgeMode != 0)
                 {
-                    var hit = djm.EdgeUnder(e.GetPosition(djm._view));
-                    var world = hit.HasValue ? djm._lastEdgeWorld : null;
-                    var current = djm._hoverEdgeWorld;
+                    var hit = owner.EdgeUnder(e.GetPosition(owner._view));
+                    var world = hit.HasValue ? owner._lastEdgeWorld : null;
+                    var current = owner._hoverEdgeWorld;
                     bool changed;
                     // Comparing only the length and the end points avoids a redraw on every move
                     // over the same edge. Two different paths with the same count and ends would
@@ -236,25 +236,25 @@ namespace PelmeTix.App
                         changed = false;
                     if (changed)
                     {
-                        djm._hoverCut = hit;
-                        djm._hoverEdgeWorld = world;
-                        djm.RedrawLive();
+                        owner._hoverCut = hit;
+                        owner._hoverEdgeWorld = world;
+                        owner.RedrawLive();
                     }
                 }
-                else if (djm._shellMode)
+                else if (owner._shellMode)
                 {
-                    int face = djm.FaceUnder(e.GetPosition(djm._view));
-                    if (face != djm._hoverFace)
+                    int face = owner.FaceUnder(e.GetPosition(owner._view));
+                    if (face != owner._hoverFace)
                     {
                         // FaceUnder results of 0 or below are stored as -1, meaning no hovered
                         // face.
-                        djm._hoverFace = face > 0 ? face : -1;
-                        djm.RedrawLive();
+                        owner._hoverFace = face > 0 ? face : -1;
+                        owner.RedrawLive();
                     }
                 }
-                else if (djm.Drawing)
+                else if (owner.Drawing)
                 {
-                    djm.Hover(e);
+                    owner.Hover(e);
                 }
             }
 
@@ -265,7 +265,7 @@ namespace PelmeTix.App
 
             internal void UpdateStatusBar()
             {
-                statusBar.Visibility = string.IsNullOrWhiteSpace(djm._status.Text) ? Visibility.Collapsed : Visibility.Visible;
+                statusBar.Visibility = string.IsNullOrWhiteSpace(owner._status.Text) ? Visibility.Collapsed : Visibility.Visible;
             }
 
             internal void OnStatusChanged(object sender, EventArgs e)
@@ -299,7 +299,7 @@ namespace PelmeTix.App
 
             internal void OnOrthoClick(object sender, RoutedEventArgs e)
             {
-                scope.djm._editor.Ortho = orthoBox.IsChecked == true;
+                scope.owner._editor.Ortho = orthoBox.IsChecked == true;
             }
         }
 
@@ -311,9 +311,9 @@ namespace PelmeTix.App
 
             internal void OnPresetClick(object sender, RoutedEventArgs e)
             {
-                scope.djm._azimuth = az;
-                scope.djm._elevation = el;
-                scope.djm.ZoomAll();
+                scope.owner._azimuth = az;
+                scope.owner._elevation = el;
+                scope.owner.ZoomAll();
             }
         }
 
@@ -326,9 +326,9 @@ namespace PelmeTix.App
             internal void OnTransparencyChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
             {
                 // The slider runs in percent, so a value of 40 gives 0.4.
-                scope.djm._transparency = e.NewValue / 100;
+                scope.owner._transparency = e.NewValue / 100;
                 tpValue.Text = $"{e.NewValue:0} %";
-                scope.djm.ApplyTransparency();
+                scope.owner.ApplyTransparency();
             }
 
             internal void OnTransparencyReset(object sender, MouseButtonEventArgs e)
@@ -345,7 +345,7 @@ namespace PelmeTix.App
 
             internal void ApplyOffset(double distance)
             {
-                var owner = scope.djm;
+                var owner = scope.owner;
                 // Always offsets from the snapshot taken before, so repeated edits do not build up
                 // earlier offsets.
                 var offset = SketchAdvanced.Offset(before, ids, distance, out string error, out _);
@@ -375,7 +375,7 @@ namespace PelmeTix.App
                 // stays in place instead of reloading the snapshot.
                 if (Math.Abs(value) > 1e-06)
                 {
-                    scope.djm._editor.Load(before);
+                    scope.owner._editor.Load(before);
                     ApplyOffset(value);
                 }
             }
@@ -401,8 +401,8 @@ namespace PelmeTix.App
                 // The top round is clamped to the range [0, Height - 0.01], which keeps it smaller
                 // than the layer height. If Height is below 0.01, the result is 0.
                 layer.TopRound = Math.Max(0, Math.Min(value, layer.Height - 0.01));
-                scope.djm.RebuildSolids();
-                scope.djm.RefreshLayerPanel();
+                scope.owner.RebuildSolids();
+                scope.owner.RefreshLayerPanel();
             }
         }
 
@@ -414,8 +414,8 @@ namespace PelmeTix.App
             internal void SetShellWall(double value)
             {
                 layer.ShellWall = Math.Max(0, value);
-                scope.djm.RebuildSolids();
-                scope.djm.RefreshLayerPanel();
+                scope.owner.RebuildSolids();
+                scope.owner.RefreshLayerPanel();
             }
         }
 

@@ -219,9 +219,9 @@ public sealed partial class SketchWindow : Window
         {
             // If the 3D view does not exist yet or is not visible, the click turns 3D on;
             // otherwise it turns 3D off. The toolbar toggle is synced to match before Set3D.
-            bool deployed = _view3d is null || _view3d.Visibility != Visibility.Visible;
-            if (_toggle3d is not null) _toggle3d.IsChecked = deployed;
-            Set3D(deployed);
+            bool show3d = _view3d is null || _view3d.Visibility != Visibility.Visible;
+            if (_toggle3d is not null) _toggle3d.IsChecked = show3d;
+            Set3D(show3d);
         };
         part.Children.Add(toggle3d);
         panel.Children.Add(Theme.Card(L.T("Díl"), part));

@@ -346,21 +346,21 @@ public sealed partial class SketchWindow
         public void Revert() => revert();
     }
 
-    private LiveRevert? _proxyRevert;
+    private LiveRevert? _liveRevert;
     private bool _liveCached, _liveRestoring, _suppressRevert;
-    /// <summary>Checked while an entry is being closed (<see cref="OperatePower"/>); not shown.</summary>
-    private readonly ToggleButton _power = new();
+    /// <summary>Checked while an entry is being closed (<see cref="CloseLiveEntry"/>); not shown.</summary>
+    private readonly ToggleButton _closingEntry = new();
 
     /// <summary>Applies a typed option value at once (preview and display follow); the first change of an entry
     /// keeps the settings before it, so Escape can go back.</summary>
     private void LiveEdit(Action apply)
     {
-        if (!_liveCached && !_liveRestoring && _power.IsChecked != true)
+        if (!_liveCached && !_liveRestoring && _closingEntry.IsChecked != true)
         {
             var preferences = _editor.ToPreferences();
             var text = (_editor.TextHeight, _editor.TextSpacing);
             var locks = (_editor.LockLength, _editor.LockAngle, _editor.LockWidth, _editor.LockHeight, _editor.LockDiameter);
-            _proxyRevert = new LiveRevert(() =>
+            _liveRevert = new LiveRevert(() =>
             {
                 _editor.ApplyPreferences(preferences);
                 (_editor.TextHeight, _editor.TextSpacing) = text;
@@ -374,15 +374,15 @@ public sealed partial class SketchWindow
 
     /// <summary>Closes the live entry of an option box: Enter (<see cref="_suppressRevert"/>) keeps the new values,
     /// otherwise the settings from before the entry come back.</summary>
-    private void OperatePower()
+    private void CloseLiveEntry()
     {
         if (!_suppressRevert)
         {
             _liveRestoring = true;
-            _proxyRevert?.Revert();
+            _liveRevert?.Revert();
             _liveRestoring = false;
         }
-        _proxyRevert = null;
+        _liveRevert = null;
         _liveCached = false;
     }
 

@@ -148,29 +148,29 @@ namespace PelmeTix.App {
       bool applied = false;
       void Refresh() {
         double tol = WandTolerance(_wandLevel);
-        int lin = _editor.LineSimplifyVertexCount(tol);
-        label.Text = L.T("Tolerance: {0}", tol.ToString("0.##")) + (lin >= 0
-          ? $" · {L.T("z 360 bodů zbude {0}:", lin)}"
+        int vertexCount = _editor.LineSimplifyVertexCount(tol);
+        label.Text = L.T("Tolerance: {0}", tol.ToString("0.##")) + (vertexCount >= 0
+          ? $" · {L.T("z 360 bodů zbude {0}:", vertexCount)}"
           : $" · {L.T("obrys se zjednoduší do najdení nejlepšího tvaru při této toleranci")}");
-        if (lin >= 0) { applied = true; return; }
+        if (vertexCount >= 0) { applied = true; return; }
         label.Text = L.T("Tolerance: {0}", tol.ToString("0.##")) + $" · {L.T("zpracování obrysu…")}";
         applied = false;
         // A negative count from the quick call means the count was not ready at once. The full
         // count then runs off the UI thread so dragging the slider stays responsive. The label
         // shows a progress text until the dispatcher continuation below replaces it.
-        var tnew = System.Threading.Tasks.Task.Run(() => _editor.LineSimplifyVertexCount(tol));
+        var countTask = System.Threading.Tasks.Task.Run(() => _editor.LineSimplifyVertexCount(tol));
         // The continuation runs on a pool thread, but the TextBlock belongs to the UI thread. The
         // update is therefore marshalled back through Dispatcher.BeginInvoke before any control is
         // touched.
-        tnew.ContinueWith(_ => Dispatcher.BeginInvoke(new System.Action(() => {
+        countTask.ContinueWith(_ => Dispatcher.BeginInvoke(new System.Action(() => {
           // The check compares the slider with the level captured when this background count
           // started. If the slider has moved on since, this result belongs to an older tolerance
           // and is dropped, so a late task cannot overwrite the label for the current position.
           if (slider.Value != _wandLevel) return;     // Mezitím sliderem odjel dál – tento obrys už neplatí.
           // The tolerance is recomputed from the current level rather than reused from the
           // closure. Because of the guard above it equals the level the task was started for.
-          int n = tnew.Result; double etol = WandTolerance(_wandLevel);
-          label.Text = L.T("Tolerance: {0}", etol.ToString("0.##")) + $" · {L.T("z 360 bodů zbude {0}:", n)}";
+          int n = countTask.Result; double currentTol = WandTolerance(_wandLevel);
+          label.Text = L.T("Tolerance: {0}", currentTol.ToString("0.##")) + $" · {L.T("z 360 bodů zbude {0}:", n)}";
           applied = true;
         })));
       }
@@ -299,13 +299,13 @@ namespace PelmeTix.App {
       construction = new CheckBox { Content = L.T("Kreslit konstrukční čáry"), IsChecked = _editor.ConstructionMode,
         Margin = new Thickness(0, 4, 0, 2), ToolTip = L.T("Kreslit konstrukční (pomocné) čáry – neřežou se, slouží pro vazby a kóty") };
       construction.Click += (_, _) => _editor.ConstructionMode = construction.IsChecked == true;
-      var barvyTit = new TextBlock { Text = L.T("Předvolby (uloží se pro příště)"), FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 8, 0, 2) };
+      var preferencesTitle = new TextBlock { Text = L.T("Předvolby (uloží se pro příště)"), FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 8, 0, 2) };
       // The snap, ortho, intelli and polar controls are shared fields, so this panel shows the
       // same instances used elsewhere in the window. Slot, perforation, fillet and chamfer fields
       // repeat the tool panels' clamps so both places store the same limits.
       return Rows(_snap, _ortho, _intelli, construction, names, Field(L.T("Úhly:"), _polar),
         SmallButton(L.T("Konstrukční ↔ řezná"), L.T("Vybrané čáry přepne na konstrukční (neřežou se) nebo zpět"), () => Do(() => _editor.ToggleConstruction())),
-        barvyTit,
+        preferencesTitle,
         Field(L.T("Šířka čáry (px)"), LiveValue(_editor.LineWidth, v => _editor.LineWidth = v, 0.25)),
         Field(L.T("Šířka kót (px)"), LiveValue(_editor.DimensionWidth, v => _editor.DimensionWidth = v, 0.25)),
         Field(L.T("Drážka – šířka"), LiveValue(_editor.SlotWidth, v => _editor.SlotWidth = System.Math.Max(0.01, v), 0.01)),

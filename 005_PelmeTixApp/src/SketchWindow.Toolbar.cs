@@ -6,7 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using PelmeTix.Editor.Sketching;
 using SketchToolDef = PelmeTix.Editor.Sketching.SketchTool;
-using Primitive3DTool = PelmeTix.App.Part3DView.Tool3D;
+using Tool3D = PelmeTix.App.Part3DView.Tool3D;
 
 namespace PelmeTix.App;
 
@@ -33,7 +33,7 @@ public sealed partial class SketchWindow
         void AddTool(SketchToolDef tool, string icon, string name, string tip) => group.Children.Add(ToolButton(tool, icon, name, tip));
         void AddAction(string icon, string name, string tip, Action action) => group.Children.Add(ActionButton(icon, name, tip, action));
         void AddMenu(string icon, string name, string tip, Func<UIElement> content) => group.Children.Add(MenuButton(icon, name, tip, content));
-        void AddTool3D(Primitive3DTool tool, string icon, string name, string tip) => group.Children.Add(Tool3DButton(tool, icon, name, tip));
+        void AddTool3D(Tool3D tool, string icon, string name, string tip) => group.Children.Add(Tool3DButton(tool, icon, name, tip));
 
         // --- Soubor ---
         AddGroupHeading(L.T("Soubor"));
@@ -110,29 +110,29 @@ public sealed partial class SketchWindow
         _sep3d = new Border { Height = 1, Width = 36, Margin = new Thickness(2, 5, 2, 5), Visibility = Visibility.Collapsed };
         _sep3d.SetResourceReference(Border.BackgroundProperty, "SN.Border");
         _drawBar.Children.Add(_sep3d);
-        AddTool3D(Primitive3DTool.Extrude, "M4 15l8 4 8-4M4 15l8-4 8 4M12 11V3M9 6l3-3 3 3",
+        AddTool3D(Tool3D.Extrude, "M4 15l8 4 8-4M4 15l8-4 8 4M12 11V3M9 6l3-3 3 3",
             L.T("Vytáhnout (E)"), L.T("Klik dovnitř nakresleného tvaru a tažení šipky nahoru = těleso, dolů = vyříznutí; Ctrl + kolečko mění výšku, samotné kolečko přibližuje"));
-        AddTool3D(Primitive3DTool.EdgeRound, "M4 20V10a6 6 0 0 1 6-6h10M4 20h16V4",
+        AddTool3D(Tool3D.EdgeRound, "M4 20V10a6 6 0 0 1 6-6h10M4 20h16V4",
             L.T("Zaoblit hranu tělesa"), L.T("Klik na horní hranu tělesa – zaoblí se; poloměr v bublině (Enter)"));
-        AddTool3D(Primitive3DTool.EdgeChamfer, "M4 20V9l5-5h11M4 20h16V4",
+        AddTool3D(Tool3D.EdgeChamfer, "M4 20V9l5-5h11M4 20h16V4",
             L.T("Srazit hranu tělesa"), L.T("Klik na horní hranu tělesa – srazí se; velikost v bublině (Enter)"));
-        AddTool3D(Primitive3DTool.Shell, "M3 8l9-4 9 4v9l-9 4-9-4zM7 10l5 2 5-2v6l-5 2-5-2z",
+        AddTool3D(Tool3D.Shell, "M3 8l9-4 9 4v9l-9 4-9-4zM7 10l5 2 5-2v6l-5 2-5-2z",
             L.T("Skořepina (H)"), L.T("Klik na horní plochu tělesa – vydlabe se, zůstane stěna; tloušťka v bublině (Enter)"));
-        AddTool3D(Primitive3DTool.MoveBody, "M12 2v20M2 12h20M12 2l-3 3M12 2l3 3M12 22l-3-3M12 22l3-3M2 12l3-3M2 12l3 3M22 12l-3-3M22 12l-3 3",
+        AddTool3D(Tool3D.MoveBody, "M12 2v20M2 12h20M12 2l-3 3M12 2l3 3M12 22l-3-3M12 22l3-3M2 12l3-3M2 12l3 3M22 12l-3-3M22 12l-3 3",
             L.T("Přesunout těleso (M)"), L.T("Táhnout těleso po rovině; se Shiftem otáčet kolem středu"));
-        AddTool3D(Primitive3DTool.Face, "M3 17l9 4 9-4-9-4zM12 13l6-9 2 1-6 9",
+        AddTool3D(Tool3D.Face, "M3 17l9 4 9-4-9-4zM12 13l6-9 2 1-6 9",
             L.T("Kreslit na plošku"), L.T("Klik na horní plochu plechu nebo tělesa – nová vrstva, do které kreslíte"));
-        AddTool3D(Primitive3DTool.Flange, "M4 20h10l6-6V4",
+        AddTool3D(Tool3D.Flange, "M4 20h10l6-6V4",
             L.T("Příruba"), L.T("Chytit hranu plechu a táhnout ven – vznikne příruba s ohybem"));
-        AddTool3D(Primitive3DTool.Hem, "M4 20h12a4 4 0 0 0 0-8H8",
+        AddTool3D(Tool3D.Hem, "M4 20h12a4 4 0 0 0 0-8H8",
             L.T("Lem"), L.T("Chytit hranu plechu a táhnout ven – okraj se přehne o 180° (lem); číslo je délka přehnutí"));
-        AddTool3D(Primitive3DTool.Measure, "M3 16 16 3l5 5L8 21zM7 12l2 2M10 9l2 2M13 6l2 2",
+        AddTool3D(Tool3D.Measure, "M3 16 16 3l5 5L8 21zM7 12l2 2M10 9l2 2M13 6l2 2",
             L.T("Kóta (2 body)"), L.T("Klik na dva body ve 3D (přichytí se k rohu) = kóta. Rohy plechu / tělesa = kóta náčrtu (přepsáním se změní tvar i 2D), jinak 3D kóta vzdálenosti (klik na číslo ji smaže)."));
-        AddTool3D(Primitive3DTool.Offset, "M4 4h16v16H4zM8 8h8v8H8z",
+        AddTool3D(Tool3D.Offset, "M4 4h16v16H4zM8 8h8v8H8z",
             L.T("Odsazení (F)"), L.T("Klik na plochu tělesa nebo plechu – obrys se odsadí dovnitř (záporné číslo) nebo ven; vzniklý tvar jde vytáhnout"));
-        AddTool3D(Primitive3DTool.Tape, "M3 17h18M3 13h18M6 13v4M10 13v2M14 13v4M18 13v2M3 7h18",
+        AddTool3D(Tool3D.Tape, "M3 17h18M3 13h18M6 13v4M10 13v2M14 13v4M18 13v2M3 7h18",
             L.T("Pásmo – vodicí čára (T)"), L.T("Klik na plochu u hrany = vodicí čára rovnoběžně s hranou; vzdálenost v bublině (Enter). Kreslení se na ni přichytává."));
-        AddTool3D(Primitive3DTool.Split, "M3 5h8v14H3zM13 5h8v14h-8zM12 2v20",
+        AddTool3D(Tool3D.Split, "M3 5h8v14H3zM13 5h8v14h-8zM12 2v20",
             L.T("Rozdělit těleso"), L.T("Klik na horní plochu tělesa a druhý klik = čára řezu; těleso se rozdělí na dvě (Shift = vodorovně / svisle)"));
         // Hotová tělesa zadaná rozměry se volí v bublině.
         _primButton = IconToggle("M12 3l8 4.5v9L12 21l-8-4.5v-9L12 3zM4 7.5l8 4.5 8-4.5M12 12v9",
@@ -285,7 +285,7 @@ public sealed partial class SketchWindow
         // Switching to a 2D tool first clears any active 3D tool while the 3D view is shown;
         // otherwise both the 2D tool and the 3D tool would react to the same drag. SyncTools3D
         // then refreshes the 3D buttons to match.
-        button.Click += (_, _) => { if (_view3d is { } v3 && v3.Visibility == Visibility.Visible && v3.CurrentTool3D != Primitive3DTool.None) { v3.SetTool3D(Primitive3DTool.None); SyncTools3D(); }   // 2D nástroj vypne aktivní 3D nástroj, jinak by oba chytali stejný drag
+        button.Click += (_, _) => { if (_view3d is { } v3 && v3.Visibility == Visibility.Visible && v3.CurrentTool3D != Tool3D.None) { v3.SetTool3D(Tool3D.None); SyncTools3D(); }   // 2D nástroj vypne aktivní 3D nástroj, jinak by oba chytali stejný drag
             // This must be read before SetTool runs, because SetTool changes _editor.Tool. A
             // second click on the tool that is already active, whose own flyout is still open,
             // closes the flyout instead of reopening it.

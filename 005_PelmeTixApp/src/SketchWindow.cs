@@ -306,17 +306,17 @@ public sealed partial class SketchWindow : Window
                 // Escape drops the cached live state and reverts the proxy once, then clears it so
                 // a second Escape has nothing to undo.
                 _liveCached = false;
-                _proxyRevert?.Revert();
-                _proxyRevert = null;
+                _liveRevert?.Revert();
+                _liveRevert = null;
             }
-            // Enter sets the flag so the power operation keeps the live result; Escape clears it
+            // Enter sets the flag so closing the entry keeps the live result; Escape clears it
             // so the revert goes through.
             _suppressRevert = e.Key == Key.Enter;
-            // Power is shown checked only for the duration of OperatePower and is released
-            // straight after.
-            _power.IsChecked = true;
-            OperatePower();
-            _power.IsChecked = false;
+            // _closingEntry is checked only for the duration of CloseLiveEntry and is
+            // released straight after.
+            _closingEntry.IsChecked = true;
+            CloseLiveEntry();
+            _closingEntry.IsChecked = false;
             Refresh();
             // Focus goes back to the box so further edits or another Enter do not require a click.
             box.Focus();
@@ -355,13 +355,13 @@ public sealed partial class SketchWindow : Window
             if (e.Key == Key.Escape)
             {
                 _liveCached = false;
-                _proxyRevert?.Revert();
-                _proxyRevert = null;
+                _liveRevert?.Revert();
+                _liveRevert = null;
             }
             _suppressRevert = e.Key == Key.Enter;
-            _power.IsChecked = true;
-            OperatePower();
-            _power.IsChecked = false;
+            _closingEntry.IsChecked = true;
+            CloseLiveEntry();
+            _closingEntry.IsChecked = false;
             Refresh();
             box.Focus();
             e.Handled = true;
