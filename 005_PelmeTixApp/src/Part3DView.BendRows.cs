@@ -280,7 +280,7 @@ public sealed partial class Part3DView : UserControl
         Point2D d = bl.To - bl.From;
         double len = d.Length;
         Point2D u = new(d.X / len, d.Y / len);
-        Point2D n = new(-leg.Item1.X, -leg.Item1.Y); // opačně než normála ramene
+        Point2D n = new(-leg.Normal.X, -leg.Normal.Y); // opačně než normála ramene
         var span = new BendLineSpan { bl = bl, n = n, u = u, len = len };
         var pts = _geometry.Outer.Flatten(0.1, true).Select(pt => new Point2D(pt.X, pt.Y)).ToList();
         double outer = double.MaxValue;

@@ -203,7 +203,7 @@ namespace PelmeTix.App
             if (_editor.Tool is SketchTool.Fillet or SketchTool.Chamfer)
             {
                 if (FindCornerNear(at) is { } corner)
-                { if (corner.Item1 != _active) ActivateLayer(corner.Item1); pos = corner.Item2; snapped = true; }
+                { if (corner.Layer != _active) ActivateLayer(corner.Layer); pos = corner.Corner; snapped = true; }
             }
             // The steering points come off the SELECTED layer's own wall (ScreenToPlane), never
             // the shared model z; a click that hits no plane is ignored.

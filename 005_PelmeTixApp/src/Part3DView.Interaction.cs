@@ -89,7 +89,7 @@ namespace PelmeTix.App
         Point2D _gStart;
         System.Windows.Point _gestureAt;
         bool _gMoved;
-        (Point2D at, double speed)? _lastMove;
+        (Point2D Dir, double Length)? _lastMove;
         readonly Canvas _pillLayer;
         bool _bodySelected;
         Sketch _lastSketchForUndo;

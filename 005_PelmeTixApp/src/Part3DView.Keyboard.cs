@@ -273,7 +273,7 @@ public sealed partial class Part3DView : UserControl
         if (_gesture == Gesture.Move)
         {
             Point2D off = _editor.DragOffset ?? new Point2D(1, 0);
-            Point2D direction = MoveInfo(off).Item1;   // drag direction
+            Point2D direction = MoveInfo(off).Dir;   // drag direction
             if (_axisLock == 1)
                 direction = new Point2D(Math.Sign(off.X == 0 ? 1 : off.X), 0);
             else if (_axisLock == 2)
@@ -415,7 +415,7 @@ public sealed partial class Part3DView : UserControl
             if (_bodySelected && (Keyboard.Modifiers & ModifierKeys.Control) == 0)
                 TryDropBody();
             // The edit pill is offered only after a real move; a near-zero drag shows nothing.
-            if (info.Item2 > 1e-6)
+            if (info.Length > 1e-6)
             {
                 _lastMove = info;
                 ShowEditPill(at);
@@ -598,7 +598,7 @@ public sealed partial class Part3DView : UserControl
     private void ShowEditPill(Point at)
     {
         if (_lastMove is not { } last) return;
-        double cur = last.Item2;
+        double cur = last.Length;
         var box = PlainBox(70);
         box.Text = cur.ToString("0.##", CultureInfo.CurrentCulture);
         box.ToolTip = L.T("Přesný posun v mm – přepište a stiskněte Enter");
@@ -637,7 +637,7 @@ public sealed partial class Part3DView : UserControl
         {
             if (k.Key == Key.Enter && _lastMove is { } current)
             {
-                ApplyMoveValue(ParseNumber(box.Text, current.Item2, 0));
+                ApplyMoveValue(ParseNumber(box.Text, current.Length, 0));
                 k.Handled = true;
                 box.SelectAll();
                 return;

@@ -330,17 +330,17 @@ public sealed partial class Part3DView : UserControl
         {
             if (BendLeg(i) is not { } leg) continue;
             var origin = new Vector3((float)_origin.X, (float)_origin.Y, 0f);
-            var bendNormal = leg.Item1;
+            var bendNormal = leg.Normal;
             // clear is the distance kept free around the bend: twice the radius plus the
             // thickness, at least 1, and at most half the leg. For radius 2, thickness 1 and leg
             // 40, it is min(20, 5) = 5.
-            var clear = Math.Min(leg.Item2 * 0.5, Math.Max(1.0, BendRadiusOf(i) * 2 + Thickness));
-            var label = new BendLegLabel { leg = leg, nn = leg.Item1, li = i, owner = this };
+            var clear = Math.Min(leg.Len * 0.5, Math.Max(1.0, BendRadiusOf(i) * 2 + Thickness));
+            var label = new BendLegLabel { leg = leg, nn = leg.Normal, li = i, owner = this };
 
             // Points sampled along the leg and just across the bend give the screen-independent
             // directions "along" and "side" after mapping to 3D.
-            if (_mapPoint(label.OffsetPoint(leg.Item2)) is not { } tip
-                || _mapPoint(label.OffsetPoint(Math.Min(leg.Item2 * 0.9, clear + 1))) is not { } inner
+            if (_mapPoint(label.OffsetPoint(leg.Len)) is not { } tip
+                || _mapPoint(label.OffsetPoint(Math.Min(leg.Len * 0.9, clear + 1))) is not { } inner
                 || _mapPoint(label.OffsetPoint(-Math.Max(5.0, clear + 5))) is not { } across
                 || _mapPoint(label.OffsetPoint(-clear - 1)) is not { } acrossInner) continue;
 
@@ -351,8 +351,8 @@ public sealed partial class Part3DView : UserControl
             if (side.LengthSquared() < 1e-9) continue;
             side = Vector3.Normalize(side);
 
-            // leg.Item3 is the displayed leg length, measured back from the tip.
-            var legStart = tip - along * (float)leg.Item3;
+            // leg.Outer is the displayed leg length, measured back from the tip.
+            var legStart = tip - along * (float)leg.Outer;
             // The side direction is made orthogonal to the leg. If it is parallel, it falls back
             // to the bend normal rotated in the XY plane.
             var offsetDir = side - along * Vector3.Dot(side, along);
@@ -361,7 +361,7 @@ public sealed partial class Part3DView : UserControl
             offsetDir = Vector3.Normalize(offsetDir);
             // The dimension line sits at least 6, or 18% of the leg, beyond the leg, plus the
             // thickness so that it clears the outer surface.
-            var offset = (float)Math.Max(6.0, leg.Item3 * 0.18) + (float)Thickness;
+            var offset = (float)Math.Max(6.0, leg.Outer * 0.18) + (float)Thickness;
             var dimStart = legStart + offsetDir * offset;
             var dimEnd = tip + offsetDir * offset;
 
@@ -411,7 +411,7 @@ public sealed partial class Part3DView : UserControl
                 }
             }
 
-            var text = leg.Item3.ToString("0.##", CultureInfo.CurrentCulture);
+            var text = leg.Outer.ToString("0.##", CultureInfo.CurrentCulture);
             var tag = new Border
             {
                 Background = new SolidColorBrush(Color.FromArgb(230, 214, 230, 250)),

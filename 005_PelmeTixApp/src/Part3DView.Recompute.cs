@@ -138,7 +138,7 @@ public sealed partial class Part3DView : UserControl
         foreach (var (box, line, along) in _baseBoxes)
         {
             if (box.IsKeyboardFocusWithin) continue;
-            double? len = along ? BaseLength(line) : BaseSpan(line)?.Item3;
+            double? len = along ? BaseLength(line) : BaseSpan(line)?.Outer;
             if (len is { } full) box.Text = full.ToString("0.##", CultureInfo.CurrentCulture);
         }
         // The outer legs and stamp are recorded only from a real bent state. An unfolded (flat)

@@ -73,13 +73,13 @@ namespace PelmeTix.App
                 Item(L.T("Kopie vedle (+10 mm)"), null, () => Do(() => _editor.MoveSelection(new Point2D(10, 0), copy: true)), enabled: true);
                 Item(L.T("Zaoblit všechny rohy"), null, () => Corners(_editor.FilletRadius, false), enabled: true);
                 var perforation = _editor.SelectionPerforationState();
-                // Item1 means the selection contains at least one line that can become a
-                // perforation; Item2 means every line is already dashed. Both items can appear at
-                // once.
-                bool anyLine = perforation.Item1, allDashed = perforation.Item2;
+                // plain means the selection contains at least one line that can become a
+                // perforation; perforated means at least one line is already dashed. Both items can
+                // appear at once.
+                bool anyLine = perforation.plain, anyDashed = perforation.perforated;
                 if (anyLine)
                     Item(L.T("Změnit na perforaci (ohyb)"), null, () => { _editor.SetSelectionPerforation(true); });
-                if (allDashed)
+                if (anyDashed)
                     Item(L.T("Změnit na plnou čáru"), null, () => { _editor.SetSelectionPerforation(false); });
                 if (_editor.CanGroupSelection)
                     Item(L.T("Sloučit do jednoho kusu"), "Ctrl+G", () => { if (_editor.GroupSelection()) Refresh(); });

@@ -279,9 +279,9 @@ public sealed partial class SketchWindow
     ToggleButton ToolButton(SketchToolDef tool, string icon, string name, string tip)
     {
         var button = IconToggle(icon, name, tip);
-        // If the tool has a shortcut, the tooltip heading also shows its key, taken from Item2 of
-        // the ToolShortcuts entry.
-        if (ToolShortcuts.TryGetValue(tool, out var shortcut)) button.ToolTip = Tip(name + " (" + shortcut.Item2 + ")", tip);
+        // If the tool has a shortcut, the tooltip heading also shows its key, taken from the Hint
+        // of the ToolShortcuts entry.
+        if (ToolShortcuts.TryGetValue(tool, out var shortcut)) button.ToolTip = Tip(name + " (" + shortcut.Hint + ")", tip);
         // Switching to a 2D tool first clears any active 3D tool while the 3D view is shown;
         // otherwise both the 2D tool and the 3D tool would react to the same drag. SyncTools3D
         // then refreshes the 3D buttons to match.
