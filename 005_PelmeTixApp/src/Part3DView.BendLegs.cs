@@ -282,11 +282,9 @@ public sealed partial class Part3DView : UserControl
         _editor.Apply(updated);
         _sketchChanged?.Invoke();
         RebuildFromSketch();
-        _status.Text = L.T("Ohyb {0}: délka ramene {1} mm.", new object[]
-        {
+        _status.Text = L.T("Ohyb {0}: délka ramene {1} mm.",
             BendNo(line),
-            outer.ToString("0.##", CultureInfo.CurrentCulture),
-        });
+            outer.ToString("0.##", CultureInfo.CurrentCulture));
         _status.Foreground = System.Windows.Media.Brushes.DimGray;
     }
 

@@ -459,7 +459,7 @@ public sealed partial class Part3DView : UserControl
                             owner.RebuildSolids();
                             owner.RefreshLayerPanel();
                             owner._status.Text = L.T("Zopakováno vytažení {0} mm.",
-                                new object[] { owner._lastPushHeight.ToString("0.##", CultureInfo.CurrentCulture) });
+                                owner._lastPushHeight.ToString("0.##", CultureInfo.CurrentCulture));
                             owner._status.Foreground = Brushes.DimGray;
                             e.Handled = true;
                             return;

@@ -57,7 +57,7 @@ public sealed partial class Part3DView : UserControl
             ShowModel(null, resetView: true);
             DrawPlan();
             UpdateLabels();
-            _status.Text = ((IEnumerable<SolidLayer>)_solids).Any(l => l.HasProfile || l.Sketch.Entities.Count > 0) ? ""
+            _status.Text = _solids.Any(l => l.HasProfile || l.Sketch.Entities.Count > 0) ? ""
                 : L.T("Nakreslete uzavřený obrys dílu – hned se zobrazí jako plech.");
             _status.Foreground = Brushes.Gray;
             RebuildSolids();
@@ -329,12 +329,11 @@ public sealed partial class Part3DView : UserControl
             string core = pre + d.Value.ToString("0.##", CultureInfo.CurrentCulture);
             // Brackets mark a measured (non-driving) dimension.
             string label = d.Driving ? core : "(" + core + ")"; // závorky = měřená kóta
-            bool drive = d.Driving;
             var id = d.Id;
             string hint = d.Driving
                 ? L.T("Klikněte a přepište rozměr – změní se tvar i výkres ve 2D CAD. Smazat číslo + Enter = smazat kótu.")
                 : L.T("Měřená kóta (rozměr určují jiné kóty). Přepsáním převezme řízení: tvar se změní a kóta, se kterou si odporuje, bude měřená. Smazat číslo + Enter = smazat kótu.");
-            DrawSketchDimension(d, map, drive ? label : "(" + core + ")", hint,
+            DrawSketchDimension(d, map, label, hint,
                 tg => EditLabel(tg, id, core));
         }
     }

@@ -443,18 +443,18 @@ public sealed partial class Part3DView : UserControl
         public Action<double> depthSetter;
         public Action<double> heightSetter;
 
-        internal void EditWidth(Border tg) => lookup.owner.EditDrawingDim(tg, maxX - minX, new Action<double>(SetWidth));
+        internal void EditWidth(Border tg) => lookup.owner.EditDrawingDim(tg, maxX - minX, SetWidth);
 
         internal void SetWidth(double v) => lookup.owner.StretchLayer(li, true, minX, maxX, v);
 
-        internal void EditDepth(Border tg) => lookup.owner.EditDrawingDim(tg, maxY - minY, new Action<double>(SetDepth));
+        internal void EditDepth(Border tg) => lookup.owner.EditDrawingDim(tg, maxY - minY, SetDepth);
 
         internal void SetDepth(double v) => lookup.owner.StretchLayer(li, false, minY, maxY, v);
 
         /// <summary>
         /// Height is measured from the ground level, not from the layer's own base Z0.
         /// </summary>
-        internal void EditHeight(Border tg) => lookup.owner.EditDrawingDim(tg, z1 - lookup.ground, new Action<double>(SetHeight));
+        internal void EditHeight(Border tg) => lookup.owner.EditDrawingDim(tg, z1 - lookup.ground, SetHeight);
 
         internal void SetHeight(double v) => lookup.owner.SetBodyHeightFromGround(l, z1 - lookup.ground, v);
     }
@@ -466,7 +466,7 @@ public sealed partial class Part3DView : UserControl
         public LayerDims dims;
         public Action<double> radiusSetter;
 
-        internal void EditRadius(Border tg) => dims.lookup.owner.EditDrawingDim(tg, cut0.Radius, new Action<double>(SetRadius));
+        internal void EditRadius(Border tg) => dims.lookup.owner.EditDrawingDim(tg, cut0.Radius, SetRadius);
 
         internal void SetRadius(double v) => dims.lookup.owner.SetEdgeCutRadius(layer0, cut0, v);
     }

@@ -23,7 +23,7 @@ namespace PelmeTix.App
         {
             // The popup anchors to the 3D view while it is visible, otherwise to the 2D canvas,
             // and opens at the mouse.
-            var menu = new ContextMenu { PlacementTarget = _view3d is { Visibility: Visibility.Visible } ? (UIElement)_view3d : _canvas, Placement = PlacementMode.MousePoint };
+            var menu = new ContextMenu { PlacementTarget = _view3d is { Visibility: Visibility.Visible } ? _view3d : _canvas, Placement = PlacementMode.MousePoint };
 
             void Item(string header, string? gesture, Action action, bool enabled = true)
             {
@@ -227,7 +227,7 @@ namespace PelmeTix.App
             // moves as one piece. Any group ids set during import are overwritten; other entities
             // keep theirs. The constraints are carried over unchanged.
             other = Sketch.Empty.AddRange(other.Entities.Select(e =>
-                (SketchRefs.IsGeometry(e) || e is SketchText) ? (SketchEntity)(e with { Group = importGroup }) : e))
+                (SketchRefs.IsGeometry(e) || e is SketchText) ? e with { Group = importGroup } : e))
                 .AddConstraints(other.Constraints);
             // Leaving the active tool before merging keeps an in-progress chain from mixing with
             // the inserted entities.
@@ -392,12 +392,11 @@ namespace PelmeTix.App
             bool gridSnap = _gridSnapOn?.IsChecked == true;
             // Grid snapping and grid display are set separately: the grid can be shown without
             // snapping to it, and snapping works with the grid hidden.
-            double stepValue = gridSnap ? soft : 0;
             _editor.Snap = new SnapSettings
             {
                 Endpoint = on, Midpoint = on, Center = on, Quadrant = on, Intersection = on,
                 Nearest = on, Tangent = on, Perpendicular = on, Alignment = on,
-                Grid = stepValue,
+                Grid = gridSnap ? soft : 0,
             };
             _canvas.GridStep = gridVisible ? soft : 0; // show the grid in the canvas
             _canvas.InvalidateVisual();

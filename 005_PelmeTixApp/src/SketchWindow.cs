@@ -345,7 +345,7 @@ public sealed partial class SketchWindow : Window
             // Text was already validated above, so Parse here cannot fail. Empty text passes null,
             // which frees the parameter.
             if (ok) LiveEdit(() => set(text.Length == 0
-                ? (double?)null
+                ? null
                 : double.Parse(text, System.Globalization.CultureInfo.CurrentCulture)));
         };
         // Enter accepts the value; Escape discards the typed entry in this box only.
