@@ -919,22 +919,22 @@ internal sealed class SketchCanvas : FrameworkElement
         // becomes 10.
         while (step * _view.Scale < 10 && step < 1e7)
             step *= step * 5 * _view.Scale < 10 ? 10 : 5;
-        var a = World(new Point(0, 0));
-        var ka = World(new Point(ActualWidth, ActualHeight));
+        var topLeft = World(new Point(0, 0));
+        var bottomRight = World(new Point(ActualWidth, ActualHeight));
         var fine = new StreamGeometry();
         var medium = new StreamGeometry();
         var major = new StreamGeometry();
-        int columns = (int)((ka.X - a.X) / step) + 2;
-        int rows = (int)((a.Y - ka.Y) / step) + 2;
+        int columns = (int)((bottomRight.X - topLeft.X) / step) + 2;
+        int rows = (int)((topLeft.Y - bottomRight.Y) / step) + 2;
         // Draws nothing when more than 400 lines would be needed in either direction.
         if (columns > 400 || rows > 400)
             return;
-        using (var fc = fine.Open())
-        using (var mc = medium.Open())
-        using (var jc = major.Open())
+        using (var fineCtx = fine.Open())
+        using (var mediumCtx = medium.Open())
+        using (var majorCtx = major.Open())
         {
-            long x0 = (long)Math.Floor(a.X / step), x1 = (long)Math.Ceiling(ka.X / step);
-            long y0 = (long)Math.Floor(ka.Y / step), y1 = (long)Math.Ceiling(a.Y / step);
+            long x0 = (long)Math.Floor(topLeft.X / step), x1 = (long)Math.Ceiling(bottomRight.X / step);
+            long y0 = (long)Math.Floor(bottomRight.Y / step), y1 = (long)Math.Ceiling(topLeft.Y / step);
             for (long x = x0; x <= x1; x++)
             {
                 // Rounding plus 0.5 puts a 1 px line in the middle of a device pixel so it stays
@@ -942,16 +942,16 @@ internal sealed class SketchCanvas : FrameworkElement
                 double px = Math.Round(Screen(new Point2D(x * step, 0)).X) + 0.5;
                 // Every 25th line counts as major and every 5th as medium, measured from the world
                 // origin, so the pattern stays fixed while panning.
-                var cx = x % 25 == 0 ? jc : x % 5 == 0 ? mc : fc;
-                cx.BeginFigure(new Point(px, 0), false, false);
-                cx.LineTo(new Point(px, ActualHeight), true, false);
+                var ctx = x % 25 == 0 ? majorCtx : x % 5 == 0 ? mediumCtx : fineCtx;
+                ctx.BeginFigure(new Point(px, 0), false, false);
+                ctx.LineTo(new Point(px, ActualHeight), true, false);
             }
             for (long y = y0; y <= y1; y++)
             {
                 double py = Math.Round(Screen(new Point2D(0, y * step)).Y) + 0.5;
-                var cy = y % 25 == 0 ? jc : y % 5 == 0 ? mc : fc;
-                cy.BeginFigure(new Point(0, py), false, false);
-                cy.LineTo(new Point(ActualWidth, py), true, false);
+                var ctx = y % 25 == 0 ? majorCtx : y % 5 == 0 ? mediumCtx : fineCtx;
+                ctx.BeginFigure(new Point(0, py), false, false);
+                ctx.LineTo(new Point(ActualWidth, py), true, false);
             }
         }
         fine.Freeze();

@@ -387,7 +387,7 @@ namespace PelmeTix.App
         {
             bool on = _snap.IsChecked == true;
             // the step comes from the grid field, capped at 10 000
-            double soft = N(_gridSize) is double gs && gs >= 0.01 ? Math.Min(gs, 10000) : 0;
+            double gridStep = N(_gridSize) is double gs && gs >= 0.01 ? Math.Min(gs, 10000) : 0;
             bool gridVisible = _gridVisible?.IsChecked == true;
             bool gridSnap = _gridSnapOn?.IsChecked == true;
             // Grid snapping and grid display are set separately: the grid can be shown without
@@ -396,9 +396,9 @@ namespace PelmeTix.App
             {
                 Endpoint = on, Midpoint = on, Center = on, Quadrant = on, Intersection = on,
                 Nearest = on, Tangent = on, Perpendicular = on, Alignment = on,
-                Grid = gridSnap ? soft : 0,
+                Grid = gridSnap ? gridStep : 0,
             };
-            _canvas.GridStep = gridVisible ? soft : 0; // show the grid in the canvas
+            _canvas.GridStep = gridVisible ? gridStep : 0; // show the grid in the canvas
             _canvas.InvalidateVisual();
         }
 
