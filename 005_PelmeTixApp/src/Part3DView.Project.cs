@@ -152,7 +152,7 @@ public sealed partial class Part3DView : UserControl
             Radius = Radius,
             Engrave = EngraveDepth,
         };
-        // Rest packs every scalar setting into one string, which is presumably compared in SameAs.
+        // Rest packs every scalar setting into one string, which SameAs compares.
         // Thickness and the other numbers are written in the current culture, so the string only
         // needs to match within one session.
         s.Rest = string.Join('|',

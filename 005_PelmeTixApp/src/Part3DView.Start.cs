@@ -41,8 +41,8 @@ public sealed partial class Part3DView : UserControl
         _sinkAxisY = new PolySink { Pen = MakePen(Color.FromRgb(30, 158, 60), 1d, true) };
         _solids = new List<SolidLayer>();
         _solidVisual = new ModelVisual3D();
-        // This head light points along -Z; it is stored in a field, presumably so it can be turned
-        // with the camera.
+        // This head light points along -Z; it is stored in a field so UpdateCamera can turn it with
+        // the camera.
         _headLight = new DirectionalLight(Color.FromRgb(88, 88, 88), new Vector3D(0d, 0d, -1d));
         _shaded = new List<(GeometryModel3D, Color, bool)>();
         _shine = new List<(MeshGeometry3D, float[], float[], bool)>();
