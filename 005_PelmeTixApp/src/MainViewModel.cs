@@ -104,7 +104,7 @@ public sealed partial class MainViewModel : ObservableObject
     public const double ImprovementFlashSeconds = 3.0;
     private const double ImprovementSoundMinPoints = 0.005;
     private TimeSpan _lastDingAt;
-#if DUPLICATE_MEMBERS // built once, in MainViewModel.8.cs beside RunDotOpacity
+#if DUPLICATE_MEMBERS // built once, in MainViewModel.SheetJobs.cs beside RunDotOpacity
     private double _runDotOpacity;
 #endif
     private TimeSpan _progressTextAt;         // kdy naposled dolétla průběžná zpráva
