@@ -165,12 +165,12 @@ public sealed partial class MainViewModel : ObservableObject
 
     public ICommand DeductWarehouseCommand => _deductWarehouse ??= new RelayCommand(DeductWarehouse, () => !IsBusy && State.Layout.Sheets.Count > 0);
 
-    /// <summary>Uloží neumístěné díly do nového projektu (chyba 3.8).</summary>
+    /// <summary>Uloží neumístěné díly do nového projektu.</summary>
     public ICommand SaveUnplacedProjectCommand => _saveUnplaced ??= new RelayCommand(
         () => Fire(SaveUnplacedProjectAsync),
         () => !IsBusy && Unplaced.Count > 0);
 
-    /// <summary>Exportuje neumístěné díly do DXF (chyba 3.11).</summary>
+    /// <summary>Exportuje neumístěné díly do DXF.</summary>
     public ICommand ExportUnplacedCommand => _exportUnplaced ??= new RelayCommand(
         ExportUnplaced,
         () => !IsBusy && Unplaced.Count > 0);

@@ -67,10 +67,10 @@ public sealed partial class MainViewModel : ObservableObject
     private double _bestSoFar;
     private int _bestSheets;
     private ICommand _showHistoryCommand;
-    private bool _separateOrders;             // hromadné proložení více zakázek: každá zakázka má vlastní plech (#33)
-    private ICommand _importFolders;          // hromadný import adresářů → jedna zakázka na adresář (#33)
-    private ICommand _applyBulkOrder;         // hromadné přiřazení zakázky k zaškrtnutým dílům (#36)
-    private ICommand _exportByOrders;         // hromadný výstup: jeden DXF/CSV na zakázku (#36)
+    private bool _separateOrders;             // hromadné proložení více zakázek: každá zakázka má vlastní plech
+    private ICommand _importFolders;          // hromadný import adresářů → jedna zakázka na adresář
+    private ICommand _applyBulkOrder;         // hromadné přiřazení zakázky k zaškrtnutým dílům
+    private ICommand _exportByOrders;         // hromadný výstup: jeden DXF/CSV na zakázku
     private bool _refreshingProperties; // true během syncu – změny se pak nezapisují zpět
     private bool _hasPlacement;
     private bool _hasPart;
@@ -80,7 +80,7 @@ public sealed partial class MainViewModel : ObservableObject
     private int _propRotationIndex;       // 0–7 preset, 8 = vlastní (jen zobrazení)
     private bool _propRotationIsCustom;
     private bool _propMirror;
-    private int _propColorIndex;          // barva dílu pro blízkost (#35)
+    private int _propColorIndex;          // barva dílu pro blízkost
     private int _directionIndex;
     private ICommand? _propQuantityUp;
     private ICommand? _propQuantityDown;
