@@ -307,10 +307,9 @@ public sealed class WarehouseWindow : Window
     private void AddSheet()
     {
         // Default thickness for a new sheet: the active filter first, then the project thickness,
-        // else 2 mm. Despite its name this value is passed as the thickness argument, so a new
-        // sheet lands in the gauge being viewed.
-        double width = _thicknessFilter ?? (_projectThicknessMm > 0 ? _projectThicknessMm : 2.0);
-        var stock = EditStock(SheetStock.Create(3000, 1500, width, "Mild Steel", 1), isNew: true);
+        // else 2 mm, so a new sheet lands in the gauge being viewed.
+        double thicknessMm = _thicknessFilter ?? (_projectThicknessMm > 0 ? _projectThicknessMm : 2.0);
+        var stock = EditStock(SheetStock.Create(3000, 1500, thicknessMm, "Mild Steel", 1), isNew: true);
         if (stock is null) return;
 
         // A new item always starts with at least one piece, even if the dialog returned a count of
