@@ -561,13 +561,13 @@ public sealed partial class MainViewModel
     private void OpenSettings()
     {
         if (Ui.EditSettings(_settings, State.Nesting) is not { } result) return;
-        bool language = !string.Equals(result.Settings.Language, _settings.Language, StringComparison.OrdinalIgnoreCase);
+        bool languageChanged = !string.Equals(result.Settings.Language, _settings.Language, StringComparison.OrdinalIgnoreCase);
         UpdateSettings(_ => result.Settings, redraw: true);
         if (IsEditable && result.ProjectNesting != State.Nesting)
             Session.Execute(L.T("Nastavení nestingu"), s => ProjectOperations.SetNesting(s, result.ProjectNesting));
         RefreshGCodeProperties();
         OnPropertyChanged(string.Empty);
-        if (language && Ui.Confirm(L.T("Jazyk"), L.T("Jazyk se projeví po restartu programu. Restartovat teď?")) && ConfirmDiscardChanges())
+        if (languageChanged && Ui.Confirm(L.T("Jazyk"), L.T("Jazyk se projeví po restartu programu. Restartovat teď?")) && ConfirmDiscardChanges())
             Ui.Restart(Session.FilePath);
     }
 

@@ -367,17 +367,17 @@ public sealed partial class MainViewModel : ObservableObject
             .Where(i => i >= 0 && i < snapshot.Layout.Sheets.Count).Sum(i => snapshot.Layout.Sheets[i].Placements.Count);
         IsBusy = true;
         StatusText = L.T("Exportuji G-kód ({0} ks)…", programmed);
-        GCodeExportResult r;
+        GCodeExportResult result;
         try
         {
             // Read before Task.Run so the background work gets a fixed value rather than reading
             // the property off the UI thread.
             var orientation = ExportOrientation;
-            r = await Task.Run(() => SheetRotation.ExportGCode(snapshot, path, gcopt, orientation));
-            _log.Info($"Export G-kódu ({gcopt.Post.Name}): " + string.Join(", ", r.Files));
+            result = await Task.Run(() => SheetRotation.ExportGCode(snapshot, path, gcopt, orientation));
+            _log.Info($"Export G-kódu ({gcopt.Post.Name}): " + string.Join(", ", result.Files));
             // With several programs the status shows their count and the folder of the first file.
-            var shown = r.Files.Count == 1 ? r.Files[0] : L.T("{0} programů do {1}", r.Files.Count, Path.GetDirectoryName(r.Files[0]));
-            StatusText = L.T("Exportováno: {0} · {1}", shown, GCodeSummary(r));
+            var shown = result.Files.Count == 1 ? result.Files[0] : L.T("{0} programů do {1}", result.Files.Count, Path.GetDirectoryName(result.Files[0]));
+            StatusText = L.T("Exportováno: {0} · {1}", shown, GCodeSummary(result));
             NoteExport(StatusText);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or ArgumentException)
@@ -390,8 +390,8 @@ public sealed partial class MainViewModel : ObservableObject
         finally { IsBusy = false; CommandManager.InvalidateRequerySuggested(); }
 
         // Repeated warnings are shown once, and at most 20 of them are listed.
-        if (r.Warnings.Count > 0)
-            Ui.ShowInfo(L.T("Export G-kódu"), L.T("Program je zapsaný, ale zkontrolujte:") + "\n\n" + string.Join("\n", r.Warnings.Distinct().Take(20)));
+        if (result.Warnings.Count > 0)
+            Ui.ShowInfo(L.T("Export G-kódu"), L.T("Program je zapsaný, ale zkontrolujte:") + "\n\n" + string.Join("\n", result.Warnings.Distinct().Take(20)));
 
         // The export summary is kept so the status line can be restored after the temporary
         // "checking" suffix.

@@ -216,12 +216,12 @@ public sealed partial class MainViewModel : ObservableObject
         TimeSpan cpu = CurrentCpuTime();
         // CPU share of the whole machine: CPU seconds used since the last sample over wall seconds
         // times core count; e.g. 4 CPU seconds in 1 s on 8 cores gives 0.5.
-        double percent = (cpu - _lastCpuTime).TotalSeconds / ((now - _lastCpuAt) * Environment.ProcessorCount);
+        double share = (cpu - _lastCpuTime).TotalSeconds / ((now - _lastCpuAt) * Environment.ProcessorCount);
         _lastCpuTime = cpu;
         _lastCpuAt = now;
         // Clamped to 0..1 because the app and engine times are read separately and the sum can
         // overshoot or drop.
-        CpuSamples.Add((now, Math.Clamp(percent, 0, 1)));
+        CpuSamples.Add((now, Math.Clamp(share, 0, 1)));
         ProgressGraphChanged?.Invoke(this, EventArgs.Empty);
     }
 

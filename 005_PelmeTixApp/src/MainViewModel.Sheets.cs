@@ -50,10 +50,10 @@ public sealed partial class MainViewModel : ObservableObject
     private string FormatName(SheetStock stock)
     {
         var size = _units.FormatValue(stock.WidthMm) + " × " + _units.FormatValue(stock.HeightMm);
-        var meta = FormattableString.Invariant($"{stock.WidthMm:0.##} × {stock.HeightMm:0.##}");
+        var invariantSize = FormattableString.Invariant($"{stock.WidthMm:0.##} × {stock.HeightMm:0.##}");
         // A name that is only the raw invariant size in mm (e.g. "1500 × 3000") is replaced by the
         // unit-formatted size so it is not shown twice; any other name keeps the size in brackets.
-        return string.IsNullOrWhiteSpace(stock.Name) || stock.Name.Trim() == meta ? size : $"{stock.Name} ({size})";
+        return string.IsNullOrWhiteSpace(stock.Name) || stock.Name.Trim() == invariantSize ? size : $"{stock.Name} ({size})";
     }
 
     /// <summary>

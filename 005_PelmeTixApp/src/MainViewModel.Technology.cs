@@ -410,12 +410,12 @@ public sealed partial class MainViewModel : ObservableObject
 
     private void OnOptimizationProgress(NestingProgress p)
     {
-        var inv = CultureInfo.CurrentCulture;
+        var culture = CultureInfo.CurrentCulture;
         if (p.Attempt > 0 || p.MaxAttempts > 0)
         {
             OptAttemptText = p.MaxAttempts > 0
-                ? L.T("Pokus: {0} / {1}", p.Attempt.ToString("N0", inv), p.MaxAttempts.ToString("N0", inv))
-                : L.T("Pokus: {0}", p.Attempt.ToString("N0", inv));
+                ? L.T("Pokus: {0} / {1}", p.Attempt.ToString("N0", culture), p.MaxAttempts.ToString("N0", culture))
+                : L.T("Pokus: {0}", p.Attempt.ToString("N0", culture));
         }
         if (p.Strategy is { } s)
         {
@@ -428,14 +428,14 @@ public sealed partial class MainViewModel : ObservableObject
         if (p.IsNewBest)
         {
             var u = p.BestEffectiveUtilization;
-            OptBestText = L.T("Nejlepší využití*: {0}", u.ToString("P2", inv));
-            OptWasteText = L.T("Odpad: {0}", (1 - u).ToString("P2", inv));
+            OptBestText = L.T("Nejlepší využití*: {0}", u.ToString("P2", culture));
+            OptWasteText = L.T("Odpad: {0}", (1 - u).ToString("P2", culture));
             // The delta is shown only when an earlier best exists. On the first best of a run
             // _bestSoFar is 0, so any improvement figure would be meaningless. Improvement is a
             // fraction, so 0.0123 is shown as +1.23 %.
             NewBestText = _bestSoFar > 0 && p.Improvement != 0
-                ? L.T("★ Nový nejlepší výsledek: {0} ({1} {2:+0.00;-0.00} %)", u.ToString("P2", inv), p.Improvement >= 0 ? "↑" : "↓", p.Improvement * 100)
-                : L.T("★ Nový nejlepší výsledek: {0}", u.ToString("P2", inv));
+                ? L.T("★ Nový nejlepší výsledek: {0} ({1} {2:+0.00;-0.00} %)", u.ToString("P2", culture), p.Improvement >= 0 ? "↑" : "↓", p.Improvement * 100)
+                : L.T("★ Nový nejlepší výsledek: {0}", u.ToString("P2", culture));
             _bestSoFar = u;
             _bestSheets = p.SheetsUsed;
             AddProgressPoint(u);
@@ -465,9 +465,9 @@ public sealed partial class MainViewModel : ObservableObject
             AttemptHistory.Add(new AttemptRowViewModel(attempt, _units));
         }
         OnPropertyChanged(nameof(HasAttemptHistory));
-        var inv = CultureInfo.CurrentCulture;
+        var culture = CultureInfo.CurrentCulture;
         var strategy = (result.BestStrategy is { } s ? OptimizationChoices.DisplayName(s) : null) ?? "–";
-        ResultSummary = L.T("Pokusů {0} · čas {1} · nejlepší: {2}", result.Evaluations.ToString("N0", inv), FormatClock(result.Elapsed), strategy);
+        ResultSummary = L.T("Pokusů {0} · čas {1} · nejlepší: {2}", result.Evaluations.ToString("N0", culture), FormatClock(result.Elapsed), strategy);
         // Command availability depends on IsNesting and on the history count, which WPF does not
         // watch. Forcing a requery here enables the history button once the run ends.
         CommandManager.InvalidateRequerySuggested();

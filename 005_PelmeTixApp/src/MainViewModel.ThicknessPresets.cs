@@ -243,15 +243,15 @@ public sealed partial class MainViewModel : ObservableObject
         // Fields are quoted CSV-style with inner quotes doubled and separated by semicolons.
         // Numbers use the current culture, so a decimal comma cannot clash with the separator.
         static string Q(string s) => "\"" + s.Replace("\"", "\"\"", StringComparison.Ordinal) + "\"";
-        var c = CultureInfo.CurrentCulture;
+        var culture = CultureInfo.CurrentCulture;
         var metrics = LayoutAnalysis.ComputeMetrics(state);
 
         var sb = new System.Text.StringBuilder();
         sb.AppendLine($"{Q(L.T("Projekt"))};{Q(state.Name)}");
         sb.AppendLine($"{Q(L.T("Plechů"))};{metrics.SheetCount}");
         sb.AppendLine($"{Q(L.T("Umístěno kusů"))};{metrics.Placed};{Q("z")};{metrics.Required}");
-        sb.AppendLine($"{Q(L.T("Využití"))};{metrics.Utilization.ToString("P1", c)}");
-        sb.AppendLine($"{Q(L.T("Mezera mm"))};{state.Technology.PartSpacingMm.ToString(c)};{Q(L.T("Okraj mm"))};{state.Technology.SheetMarginMm.ToString(c)}");
+        sb.AppendLine($"{Q(L.T("Využití"))};{metrics.Utilization.ToString("P1", culture)}");
+        sb.AppendLine($"{Q(L.T("Mezera mm"))};{state.Technology.PartSpacingMm.ToString(culture)};{Q(L.T("Okraj mm"))};{state.Technology.SheetMarginMm.ToString(culture)}");
         sb.AppendLine();
 
         sb.AppendLine(string.Join(";", new[] { L.T("Plech"), L.T("Formát"), L.T("Šířka mm"), L.T("Výška mm"), L.T("Tloušťka mm"), L.T("Materiál"), L.T("Kusů"), L.T("Využití"), L.T("Délka řezu mm"), L.T("Využitá délka mm") }.Select(Q)));
@@ -263,16 +263,16 @@ public sealed partial class MainViewModel : ObservableObject
             // stay in the same order.
             var sm = metrics.Sheets[si];
             sb.AppendLine(string.Join(";",
-                (si + 1).ToString(c),
+                (si + 1).ToString(culture),
                 Q(stock?.Name ?? "?"),
-                (stock?.WidthMm ?? 0).ToString("0.##", c),
-                (stock?.HeightMm ?? 0).ToString("0.##", c),
-                (stock?.ThicknessMm ?? 0).ToString("0.##", c),
+                (stock?.WidthMm ?? 0).ToString("0.##", culture),
+                (stock?.HeightMm ?? 0).ToString("0.##", culture),
+                (stock?.ThicknessMm ?? 0).ToString("0.##", culture),
                 Q(stock?.Material ?? ""),
-                sm.PartCount.ToString(c),
-                sm.Utilization.ToString("P1", c),
-                sm.CutLengthMm.ToString("0.#", c),
-                sm.UsedLengthMm.ToString("0.#", c)));
+                sm.PartCount.ToString(culture),
+                sm.Utilization.ToString("P1", culture),
+                sm.CutLengthMm.ToString("0.#", culture),
+                sm.UsedLengthMm.ToString("0.#", culture)));
         }
 
         // The job section is written only when at least one part has a non-blank order.
@@ -300,15 +300,15 @@ public sealed partial class MainViewModel : ObservableObject
                 var row = new List<string>
                 {
                     Q(o.Order.Length == 0 ? L.T("(bez zakázky)") : o.Order),
-                    o.PartTypes.ToString(c), o.Required.ToString(c), o.Placed.ToString(c),
-                    o.PartAreaM2.ToString("0.000", c), o.SheetShareM2.ToString("0.000", c),
-                    o.CutLengthM.ToString("0.00", c), o.Time.TotalMinutes.ToString("0.0", c),
-                    JobReport.HasBurnPrice(state, report) ? o.Cost.ToString("0.00", c) : "",
+                    o.PartTypes.ToString(culture), o.Required.ToString(culture), o.Placed.ToString(culture),
+                    o.PartAreaM2.ToString("0.000", culture), o.SheetShareM2.ToString("0.000", culture),
+                    o.CutLengthM.ToString("0.00", culture), o.Time.TotalMinutes.ToString("0.0", culture),
+                    JobReport.HasBurnPrice(state, report) ? o.Cost.ToString("0.00", culture) : "",
                 };
                 if (hasMaterial)
                 {
-                    row.Add(o.MaterialKg.ToString("0.00", c));
-                    row.Add(o.MaterialPrice.ToString("0.00", c));
+                    row.Add(o.MaterialKg.ToString("0.00", culture));
+                    row.Add(o.MaterialPrice.ToString("0.00", culture));
                 }
                 row.Add(Q(o.Sheets));
                 sb.AppendLine(string.Join(";", row));
@@ -326,7 +326,7 @@ public sealed partial class MainViewModel : ObservableObject
                 L.T("Materiál / kus") + " " + partReportOptions.Currency, L.T("Cena / kus") + " " + partReportOptions.Currency,
             }.Select(Q)));
             foreach (var p in JobReport.PartSummaries(state, partReportOptions))
-                sb.AppendLine($"{Q(p.Name)};{Q(p.Order)};{p.Placed.ToString(c)};{p.MaterialKg.ToString("0.000", c)};{p.Time.TotalMinutes.ToString("0.00", c)};{p.MaterialPricePerPiece.ToString("0.00", c)};{p.PricePerPiece.ToString("0.00", c)}");
+                sb.AppendLine($"{Q(p.Name)};{Q(p.Order)};{p.Placed.ToString(culture)};{p.MaterialKg.ToString("0.000", culture)};{p.Time.TotalMinutes.ToString("0.00", culture)};{p.MaterialPricePerPiece.ToString("0.00", culture)};{p.PricePerPiece.ToString("0.00", culture)}");
         }
 
         sb.AppendLine();
@@ -340,7 +340,7 @@ public sealed partial class MainViewModel : ObservableObject
             {
                 var part = state.FindPart(g.Key);
                 var areaM2 = (part?.Geometry.AreaMm2 ?? 0) * g.Count() / 1e6;
-                sb.AppendLine($"{(si + 1).ToString(c)};{Q(part?.Name ?? "?")};{Q(part?.Order ?? "")};{g.Count().ToString(c)};{areaM2.ToString("0.000", c)}");
+                sb.AppendLine($"{(si + 1).ToString(culture)};{Q(part?.Name ?? "?")};{Q(part?.Order ?? "")};{g.Count().ToString(culture)};{areaM2.ToString("0.000", culture)}");
             }
         }
 
@@ -353,8 +353,8 @@ public sealed partial class MainViewModel : ObservableObject
         // "(3000x1500)2x". Invariant formatting keeps the decimal point the same in file names
         // across cultures.
         var sheets = State.Layout.Sheets.Select(sh => State.FindSheetStock(sh.SheetStockId))
-            .Where(st => st is not null).Select(st => (K: Math.Max(st!.WidthMm, st.HeightMm), V: Math.Min(st.WidthMm, st.HeightMm)))
-            .GroupBy(t => FormattableString.Invariant($"{t.K:0.#}x{t.V:0.#}"))
+            .Where(st => st is not null).Select(st => (Long: Math.Max(st!.WidthMm, st.HeightMm), Short: Math.Min(st.WidthMm, st.HeightMm)))
+            .GroupBy(t => FormattableString.Invariant($"{t.Long:0.#}x{t.Short:0.#}"))
             .Select(g => FormattableString.Invariant($"({g.Key}){g.Count()}x")).ToList();
         var projectName = State.Name.Trim();
         return SafeFileName(sheets.Count == 0 ? projectName : projectName + " " + string.Join(" ", sheets));

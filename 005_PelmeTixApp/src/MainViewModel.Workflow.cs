@@ -55,39 +55,39 @@ public sealed partial class MainViewModel : ObservableObject
 
     private void RefreshWorkflow()
     {
-        var p = State;
-        var co = CultureInfo.CurrentCulture;
-        var active = p.Parts.Where(q => !q.Hidden).ToList();
+        var state = State;
+        var culture = CultureInfo.CurrentCulture;
+        var active = state.Parts.Where(q => !q.Hidden).ToList();
         int totalActive = active.Sum(q => q.Quantity);
-        HasParts = p.Parts.Count > 0;
+        HasParts = state.Parts.Count > 0;
         // Step 1 needs at least one visible part and a positive total quantity. Hidden parts are
         // counted in HasParts but not here.
         Step1Done = active.Count > 0 && totalActive > 0;
-        Step1Summary = p.Parts.Count == 0 ? L.T("zatím žádné díly") : L.T("{0} dílů · {1} ks", active.Count, totalActive);
+        Step1Summary = state.Parts.Count == 0 ? L.T("zatím žádné díly") : L.T("{0} dílů · {1} ks", active.Count, totalActive);
         if (active.Count > 0) { Step1Summary += " · " + L.T("otáčení {0}/{1}", active.Count(q => q.Rotation.IsRotationAllowed), active.Count); }
         if (active.Count == 0) { Step2Summary = "–"; }
         else
         {
-            int rotableparts = active.Count(q => q.Rotation.IsRotationAllowed);
-            int mirrorableparts = active.Count(q => q.Mirror.IsAnyAllowed);
-            Step2Summary = L.T("rotace {0}/{1} · zrcadlení {2}/{3}", rotableparts, active.Count, mirrorableparts, active.Count);
+            int rotatableParts = active.Count(q => q.Rotation.IsRotationAllowed);
+            int mirrorableParts = active.Count(q => q.Mirror.IsAnyAllowed);
+            Step2Summary = L.T("rotace {0}/{1} · zrcadlení {2}/{3}", rotatableParts, active.Count, mirrorableParts, active.Count);
         }
-        var stocks = p.SheetStocks;
+        var stocks = state.SheetStocks;
         Step3Done = stocks.Count > 0;
-        Step3Summary = stocks.Count == 0 ? L.T("chybí formát plechu") : L.T("{0} {1}{2} · mezera {3}", stocks.Count, stocks.Count == 1 ? L.T("formát") : stocks.Count < 5 ? L.T("formáty") : L.T("formátů"), stocks.Any(x => x.IsRemnant) ? L.T(" ({0} zbyt.)", stocks.Count(x => x.IsRemnant)) : "", _units.Format(p.Technology.NestingSpacingMm)) + (p.Technology.CommonLineCutting ? L.T(" · společný řez") : "");
-        var metrics = LayoutAnalysis.ComputeMetrics(p);
+        Step3Summary = stocks.Count == 0 ? L.T("chybí formát plechu") : L.T("{0} {1}{2} · mezera {3}", stocks.Count, stocks.Count == 1 ? L.T("formát") : stocks.Count < 5 ? L.T("formáty") : L.T("formátů"), stocks.Any(x => x.IsRemnant) ? L.T(" ({0} zbyt.)", stocks.Count(x => x.IsRemnant)) : "", _units.Format(state.Technology.NestingSpacingMm)) + (state.Technology.CommonLineCutting ? L.T(" · společný řez") : "");
+        var metrics = LayoutAnalysis.ComputeMetrics(state);
         // Step 4 counts as done only when something is required and every required piece is placed
         // on at least one sheet. Zero required pieces never counts as done.
         Step4Done = metrics.SheetCount > 0 && metrics.Placed >= metrics.Required && metrics.Required > 0;
         // While nesting runs, the running text takes precedence over the metrics, which may
         // reflect a partial layout.
-        Step4Summary = IsNesting ? L.T("probíhá výpočet…") : metrics.SheetCount == 0 ? L.T("nespuštěno") : L.T("{0} pl. · {1}/{2} ks · {3}", metrics.SheetCount, metrics.Placed, metrics.Required, metrics.Utilization.ToString("P0", co));
+        Step4Summary = IsNesting ? L.T("probíhá výpočet…") : metrics.SheetCount == 0 ? L.T("nespuštěno") : L.T("{0} pl. · {1}/{2} ks · {3}", metrics.SheetCount, metrics.Placed, metrics.Required, metrics.Utilization.ToString("P0", culture));
         // Export progress is tracked only through _lastExportText. NoteExport sets it and then
         // calls this method so the summary and Step5Done follow.
         Step5Summary = string.IsNullOrEmpty(_lastExportText) ? ((metrics.SheetCount > 0) ? L.T("připraveno k exportu") : "–") : L.T("exportováno");
-        RefreshJobEstimate(p, metrics);
+        RefreshJobEstimate(state, metrics);
         Step5Done = !string.IsNullOrEmpty(_lastExportText);
-        MarginMm = p.Technology.SheetMarginMm;
+        MarginMm = state.Technology.SheetMarginMm;
         OnPropertyChanged(nameof(IsFast));
         var partArea = active.Sum(q => q.Geometry.AreaMm2 * q.Quantity);
         // The estimate uses only the stock with the highest Priority and ignores the other formats
@@ -99,7 +99,7 @@ public sealed partial class MainViewModel : ObservableObject
         { SheetEstimateText = ""; }
         else
         {
-            var margin = p.Technology.SheetMarginMm;
+            var margin = state.Technology.SheetMarginMm;
             // Each side loses the margin twice and is clamped at zero. For example, a 3000 × 1500
             // sheet with a 10 mm margin gives 2980 × 1480 = 4 410 400 mm².
             var usableArea = Math.Max(0, firstSheet.WidthMm - 2*margin) * Math.Max(0, firstSheet.HeightMm - 2*margin);
@@ -111,7 +111,7 @@ public sealed partial class MainViewModel : ObservableObject
             // the same rule for the number of formats.
             var plural = estimatedSheets == 1 ? L.T("plech") : estimatedSheets < 5 ? L.T("plechy") : L.T("plechů");
             SheetEstimateText = estimatedSheets > 0 ? L.T("Odhad: asi {0} {1}.", estimatedSheets, plural) : L.T("Okraj je větší než plech!");
-            SheetEstimateDetail = L.T("Plocha všech kusů: {0} m²\n", (partArea/1e6).ToString("0.###", co)) + L.T("Využitelná plocha formátu {0}: {1} m²\n", firstSheet.Name, (usableArea/1e6).ToString("0.###", co)) + (estimatedSheets > 0 ? L.T("Teoretické minimum: {0} {1} (skutečný počet určí nesting)", estimatedSheets, plural) : L.T("Okraj je větší než plech!"));
+            SheetEstimateDetail = L.T("Plocha všech kusů: {0} m²\n", (partArea/1e6).ToString("0.###", culture)) + L.T("Využitelná plocha formátu {0}: {1} m²\n", firstSheet.Name, (usableArea/1e6).ToString("0.###", culture)) + (estimatedSheets > 0 ? L.T("Teoretické minimum: {0} {1} (skutečný počet určí nesting)", estimatedSheets, plural) : L.T("Okraj je větší než plech!"));
         }
         var issues = new List<string>();
         // The collision warning is checked only when sheets exist, so an empty layout shows just
@@ -121,11 +121,11 @@ public sealed partial class MainViewModel : ObservableObject
         ExportWarning = string.Join("\n", issues);
         OnPropertyChanged(nameof(UnplacedText));
         // Steps outside 0–3 give an empty hint, and the detail below becomes null.
-        var stepHint = _currentStep switch { 0 => p.Parts.Count == 0 ? L.T("Klikněte na „Vybrat soubory…“ a vyberte výkresy dílů.") : L.T("Napište, kolik kusů chcete. Červený díl má chybu."), 1 => L.T("Vyberte plechy, ze kterých se bude řezat."), 2 => IsNesting ? L.T("Počítám… Tlačítko „Stop“ výpočet ukončí.") : L.T("Klikněte na „Spustit nesting“."), 3 => L.T("Vyberte formát a klikněte na „Exportovat“."), _ => "" };
+        var stepHint = _currentStep switch { 0 => state.Parts.Count == 0 ? L.T("Klikněte na „Vybrat soubory…“ a vyberte výkresy dílů.") : L.T("Napište, kolik kusů chcete. Červený díl má chybu."), 1 => L.T("Vyberte plechy, ze kterých se bude řezat."), 2 => IsNesting ? L.T("Počítám… Tlačítko „Stop“ výpočet ukončí.") : L.T("Klikněte na „Spustit nesting“."), 3 => L.T("Vyberte formát a klikněte na „Exportovat“."), _ => "" };
         StepHint = stepHint;
         string? stepHintDetail = _currentStep switch
         {
-            0 => p.Parts.Count == 0 ? L.T("Importujte díly ze souborů DXF, SVG nebo LightBurn (tlačítko „Vybrat soubory…“ nebo přetažením souborů do okna). U každého dílu nastavte počet kusů.") : L.T("Zkontrolujte díly, počty kusů a otáčení. Díl s chybou importu je červeně – vyberte ho a podívejte se na náhled."),
+            0 => state.Parts.Count == 0 ? L.T("Importujte díly ze souborů DXF, SVG nebo LightBurn (tlačítko „Vybrat soubory…“ nebo přetažením souborů do okna). U každého dílu nastavte počet kusů.") : L.T("Zkontrolujte díly, počty kusů a otáčení. Díl s chybou importu je červeně – vyberte ho a podívejte se na náhled."),
             1 => L.T("Zaškrtněte plechy, které máte, a nastavte jejich počet. Zbytky plechu načtěte z DXF. Vpravo nastavte mezeru mezi díly a okraj plechu."),
             2 => IsNesting ? L.T("Probíhá výpočet. „Stop“ ponechá nejlepší dosavadní řešení.") : L.T("Spusťte nesting. Výsledek můžete upravit myší: tažení, R otočit, M zrcadlit, Delete odebrat, díl ze seznamu přetáhnout na plech."),
             3 => L.T("Zaškrtněte plechy a exportujte je hromadně do DXF. Zbytky plechu můžete uložit do skladu, projekt pro pozdější úpravy."),
@@ -161,13 +161,13 @@ public sealed partial class MainViewModel : ObservableObject
         var mirrors = new List<MirrorMode> { MirrorMode.None };
         if (part.Mirror.AllowHorizontal) { mirrors.Add(MirrorMode.Horizontal); }
         if (part.Mirror.AllowVertical) { mirrors.Add(MirrorMode.Vertical); }
-        var co = CultureInfo.CurrentCulture;
+        var culture = CultureInfo.CurrentCulture;
         foreach (var m in mirrors)
         {
             foreach (var a in allowed)
             {
                 string suffix = m == MirrorMode.Horizontal ? " ⇋" : m == MirrorMode.Vertical ? " ⇵" : "";
-                string label = a.ToString("0.#", co) + "°" + suffix;
+                string label = a.ToString("0.#", culture) + "°" + suffix;
                 // Only the unmirrored tile whose angle matches the normalized preferred angle
                 // within 1e-6 is marked as current. This way mirrored variants at the same angle
                 // are never marked.
