@@ -89,11 +89,11 @@ public sealed partial class MainWindow
 
         // Profiles are matched by name only, so a custom profile with a built-in's name counts as
         // custom here.
-        bool CustomSelected(IReadOnlyList<GCodePost> list) => list.Any(p => p.Name == post.Name);
+        bool ContainsPost(IReadOnlyList<GCodePost> list) => list.Any(p => p.Name == post.Name);
 
-        var currentIsCustom = CustomSelected(customPosts);
+        var currentIsCustom = ContainsPost(customPosts);
         // Vestavěný profil se upravuje pod vlastním jménem, aby se s ním nepletl.
-        var currentIsBuiltIn = CustomSelected(GCodePost.BuiltIn);
+        var currentIsBuiltIn = ContainsPost(GCodePost.BuiltIn);
         // A built-in profile that has no custom copy of the same name is edited under a suffixed
         // name, so saving creates a new custom profile instead of shadowing the built-in. If a
         // custom profile already has that name, it is edited as is.

@@ -14,7 +14,7 @@ namespace PelmeTix.App
         private void OnQuickMenuOpened(object sender, RoutedEventArgs e)
         {
             RebuildQuickMenu();
-            quickMenu.PlacementTarget = quick;
+            quickMenu.PlacementTarget = quickButton;
             quickMenu.Placement = PlacementMode.Bottom;
             quickMenu.IsOpen = true;
         }
@@ -57,10 +57,10 @@ namespace PelmeTix.App
 
         private void OnThicknessKey(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.Enter) { _vm.ApplyCustomThickness(thickness.Text); e.Handled = true; }
+            if (e.Key == Key.Enter) { _vm.ApplyCustomThickness(thicknessCombo.Text); e.Handled = true; }
         }
 
-        private void OnThicknessLostFocus(object sender, KeyboardFocusChangedEventArgs e) => _vm.ApplyCustomThickness(thickness.Text);
+        private void OnThicknessLostFocus(object sender, KeyboardFocusChangedEventArgs e) => _vm.ApplyCustomThickness(thicknessCombo.Text);
 
         // ---------- zaškrtávací položky ----------
 

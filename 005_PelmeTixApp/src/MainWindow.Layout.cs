@@ -458,30 +458,30 @@ public sealed partial class MainWindow : Window, IUiServices
         _navStatus.Visibility = width < 760 ? Visibility.Collapsed : Visibility.Visible;
 
         // The parts and sheets pages stack their panels when the window is narrow or upright.
-        var wideParts = tall || narrow;
-        if (wideParts != _stackedParts)
+        var stackPartPages = tall || narrow;
+        if (stackPartPages != _stackedParts)
         {
-            _stackedParts = wideParts;
-            _panels.SetStacked("parts", wideParts);
-            _panels.SetStacked("sheets", wideParts);
+            _stackedParts = stackPartPages;
+            _panels.SetStacked("parts", stackPartPages);
+            _panels.SetStacked("sheets", stackPartPages);
         }
 
         // The nesting and export pages stack only when narrow, since the canvas needs width more
         // than height.
-        var stackCanvasPages = false;
+        var canvasStackingChanged = false;
         if (narrow != _stackedCanvasPages)
         {
             _stackedCanvasPages = narrow;
             _panels.SetStacked("nesting", narrow);
             _panels.SetStacked("export", narrow);
-            stackCanvasPages = true;
+            canvasStackingChanged = true;
         }
 
         var orientationChanged = tall != _tallWindow;
         _tallWindow = tall;
         // Fitting waits until Loaded priority so the canvas is refitted after the new panel layout
         // has been measured; fitting straight away would use the old size.
-        if (orientationChanged || stackCanvasPages)
+        if (orientationChanged || canvasStackingChanged)
             Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded, new Action(() => _canvas.FitToSheet()));
     }
 

@@ -29,8 +29,8 @@ public sealed partial class MainWindow
 
     // Stránka plechů: rychlá nabídka typů plechu a pole tloušťky.
     ContextMenu quickMenu = null!;
-    Button quick = null!;
-    ComboBox thickness = null!;
+    Button quickButton = null!;
+    ComboBox thicknessCombo = null!;
 
     /// <summary>Vzhled tabulek podle motivu: barvy z prostředků vzhledu, jen vodorovné čáry, bez záhlaví řádků.</summary>
     static void StyleGrid(DataGrid grid)

@@ -394,7 +394,7 @@ namespace PelmeTix.App
             border.SetValue(Border.BorderBrushProperty, Brushes.Gray);
             border.SetValue(Border.CornerRadiusProperty, new CornerRadius(4));
 
-            var stack = new FrameworkElementFactory(typeof(DockPanel));
+            var dock = new FrameworkElementFactory(typeof(DockPanel));
             var label = new FrameworkElementFactory(typeof(TextBlock));
             label.SetBinding(TextBlock.TextProperty, new Binding(nameof(OrientationPreview.Label)));
             // The label is docked to the bottom before the preview is appended, so the preview
@@ -402,7 +402,7 @@ namespace PelmeTix.App
             label.SetValue(DockPanel.DockProperty, Dock.Bottom);
             label.SetValue(TextBlock.TextAlignmentProperty, System.Windows.TextAlignment.Center);
             label.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 0, 0, 3));
-            stack.AppendChild(label);
+            dock.AppendChild(label);
 
             var preview = new FrameworkElementFactory(typeof(PartPreview));
             preview.SetBinding(PartPreview.PartProperty, new Binding(nameof(OrientationPreview.Part)));
@@ -411,9 +411,9 @@ namespace PelmeTix.App
             // IsPreferred drives the highlight, so after a click the chosen tile shows as marked
             // once the view model updates.
             preview.SetBinding(PartPreview.HighlightProperty, new Binding(nameof(OrientationPreview.IsPreferred)));
-            stack.AppendChild(preview);
+            dock.AppendChild(preview);
 
-            border.AppendChild(stack);
+            border.AppendChild(dock);
             var template = new DataTemplate();
             template.VisualTree = border;
             return template;

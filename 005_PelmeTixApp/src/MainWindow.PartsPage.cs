@@ -16,12 +16,12 @@ public sealed partial class MainWindow : Window, IUiServices
 {
     private Grid BuildPartsPage()
     {
-        var g = new Grid();
+        var page = new Grid();
         // The list column takes the remaining width but never goes below 520; the right column
         // starts at 380 and can shrink to 320.
-        g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star), MinWidth = 520 });
-        g.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(380), MinWidth = 320 });
+        page.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star), MinWidth = 520 });
+        page.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        page.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(380), MinWidth = 320 });
 
         // --- levý sloupec: hlavička + lišta + seznam dílů ---
         var left = new DockPanel { Margin = new Thickness(8, 4, 4, 8) };
@@ -159,11 +159,11 @@ public sealed partial class MainWindow : Window, IUiServices
         host.Children.Add(empty);
         left.Children.Add(host);
 
-        Place(g, Theme.Card(null, left, new Thickness(6, 6, 2, 6)), 0);
+        Place(page, Theme.Card(null, left, new Thickness(6, 6, 2, 6)), 0);
 
         // Column 1 is the Auto-width column between the list and the right panel; the splitter
         // there lets the user move the border between them.
-        AddSplitter(g, 1);
+        AddSplitter(page, 1);
 
         // --- pravý sloupec: rychlý náhled, vlastnosti a problémy importu ---
         var preview = CreatePartPreview(showDimensions: true, emptyText: L.T("Vyberte díl v seznamu."));
@@ -196,10 +196,10 @@ public sealed partial class MainWindow : Window, IUiServices
         // block below uses the opposite visibility, so exactly one of the two is shown.
         Ui.Bind(hint, VisibilityProperty, nameof(MainViewModel.HasPart), converter: Ui.BoolToVisibility.Inverted);
         right.Children.Add(hint);
-        var dtContent = new StackPanel();
-        dtContent.Children.Add(preview);
-        dtContent.Children.Add(rotBar);
-        dtContent.Children.Add(props);
+        var detailContent = new StackPanel();
+        detailContent.Children.Add(preview);
+        detailContent.Children.Add(rotBar);
+        detailContent.Children.Add(props);
         // úprava dílu v 2D CAD editoru – pod hintem/náhledem; při zdvojkliknutí náhledu
         // se otevře tentýž editor
         var editBtn = Icons.With(Ui.Button(L.T("Upravit ve 2D CAD…"), _vm.EditPartInDrawingCommand, L.T("Otevřít díl v kreslení (2D CAD), upravit tvar, otvory, text… a uložit zpět do dílu")),
@@ -208,7 +208,7 @@ public sealed partial class MainWindow : Window, IUiServices
         editBtn.Margin = new Thickness(0, 8, 0, 2);
         editBtn.Padding = new Thickness(14, 5, 14, 5);
         ApplyAccent(editBtn);                                                   // hlavní akce – výrazněji
-        dtContent.Children.Add(editBtn);
+        detailContent.Children.Add(editBtn);
         preview.MouseLeftButtonDown += (_, e) =>                                // dvojklik na náhled = úprava
         {
             // Only a double click opens the editor, and only when the command can run, so a single
@@ -216,23 +216,23 @@ public sealed partial class MainWindow : Window, IUiServices
             if (e.ClickCount == 2 && _vm.EditPartInDrawingCommand.CanExecute(null))
                 _vm.EditPartInDrawingCommand.Execute(null);
         };
-        Ui.Bind(dtContent, VisibilityProperty, nameof(MainViewModel.HasPart), converter: Ui.BoolToVisibility.Instance);
-        right.Children.Add(dtContent);
+        Ui.Bind(detailContent, VisibilityProperty, nameof(MainViewModel.HasPart), converter: Ui.BoolToVisibility.Instance);
+        right.Children.Add(detailContent);
         var detail = Ui.Group(L.T("Vybraný díl"), right);
 
         // vybraný díl – podrobné vlastnosti (viditelné až při označení dílu)
-        var fp = Ui.FormGrid(130);
-        Ui.AddRow(fp, L.T("Název:"), Ui.Field(nameof(MainViewModel.PropName)));
-        Ui.AddRow(fp, L.T("Počet kusů:"), Stepper(nameof(MainViewModel.PropQuantity), _vm.PropQuantityDownCommand, _vm.PropQuantityUpCommand,
+        var propertyForm = Ui.FormGrid(130);
+        Ui.AddRow(propertyForm, L.T("Název:"), Ui.Field(nameof(MainViewModel.PropName)));
+        Ui.AddRow(propertyForm, L.T("Počet kusů:"), Stepper(nameof(MainViewModel.PropQuantity), _vm.PropQuantityDownCommand, _vm.PropQuantityUpCommand,
             L.T("Počet kusů (0 = díl se nenestuje). Šipky ↑ ↓ přidají / uberou kus."), width: 60));
         var prioCombo = new ComboBox { ItemsSource = PartOptions.PriorityChoices, Margin = new Thickness(0, 2, 0, 2), ToolTip = L.T("Vysoká = díl se skládá dříve a na první plechy; nízká = až nakonec.") };
         // Priority, rotation and color are bound by index, so the order of the choice lists has to
         // match the indexes the view model expects.
         prioCombo.SetBinding(Selector.SelectedIndexProperty, new Binding(nameof(MainViewModel.PropPriorityIndex)) { Mode = BindingMode.TwoWay });
-        Ui.AddRow(fp, L.T("Priorita:"), prioCombo);
+        Ui.AddRow(propertyForm, L.T("Priorita:"), prioCombo);
         var rotCombo = new ComboBox { ItemsSource = PartOptions.RotationChoices, Margin = new Thickness(0, 2, 0, 2), ToolTip = L.T("O kolik stupňů smí nesting díl otáčet. Jemnější krok = lepší využití, ale delší výpočet.") };
         rotCombo.SetBinding(Selector.SelectedIndexProperty, new Binding(nameof(MainViewModel.PropRotationIndex)) { Mode = BindingMode.TwoWay });
-        Ui.AddRow(fp, L.T("Otáčení:"), rotCombo);
+        Ui.AddRow(propertyForm, L.T("Otáčení:"), rotCombo);
         // vlastní úhly – krok (např. 7.5) nebo konkrétní úhly oddělené středníkem (např. 0; 90; 180; 270);
         // viditelné jen když je zvoleno „Vlastní…“
         var custom = Ui.Field(nameof(MainViewModel.PropRotationCustom), tooltip: L.T("Krok ve stupních (např. 7,5), nebo úhly oddělené středníkem (např. 0; 90; 180; 270). Enter = potvrdit."));
@@ -246,19 +246,19 @@ public sealed partial class MainWindow : Window, IUiServices
         // The custom step or angle field is shown only while the custom rotation choice is
         // selected.
         Ui.Bind(customPanel, VisibilityProperty, nameof(MainViewModel.PropRotationIsCustom), converter: Ui.BoolToVisibility.Instance);
-        Ui.AddFull(fp, customPanel);
-        Ui.AddRow(fp, L.T("Zrcadlení:"), Ui.Check(L.T("Smí se zrcadlit (převrátit)"), nameof(MainViewModel.PropMirror),
+        Ui.AddFull(propertyForm, customPanel);
+        Ui.AddRow(propertyForm, L.T("Zrcadlení:"), Ui.Check(L.T("Smí se zrcadlit (převrátit)"), nameof(MainViewModel.PropMirror),
             L.T("Nesting smí díl převrátit. Nepovolujte u dílů, kde záleží na líci a rubu (fólie, broušený povrch).")));
-        Ui.AddRow(fp, L.T("Materiál:"), Ui.Field(nameof(MainViewModel.PropMaterial)));
+        Ui.AddRow(propertyForm, L.T("Materiál:"), Ui.Field(nameof(MainViewModel.PropMaterial)));
         // Thickness steps by 0.5 within 0–1000; per the tooltip, an empty value means any
         // thickness.
-        Ui.AddRow(fp, L.T("Tloušťka:"), Ui.Spin(nameof(MainViewModel.PropThickness), step: 0.5, min: 0, max: 1000, boxWidth: 80,
+        Ui.AddRow(propertyForm, L.T("Tloušťka:"), Ui.Spin(nameof(MainViewModel.PropThickness), step: 0.5, min: 0, max: 1000, boxWidth: 80,
             tooltip: L.T("Tloušťka materiálu dílu v mm (prázdné = libovolná)")));
         var colorCombo = new ComboBox { ItemsSource = MainViewModel.ColorChoices, Margin = new Thickness(0, 2, 0, 2),
             ItemTemplate = ColorChoiceTemplate() };
         colorCombo.SetBinding(Selector.SelectedIndexProperty,
             new Binding(nameof(MainViewModel.PropColorIndex)) { Mode = BindingMode.TwoWay });
-        Ui.AddRow(fp, L.T("Barva:"), colorCombo);
+        Ui.AddRow(propertyForm, L.T("Barva:"), colorCombo);
         // zrcadlení TVARU dílu (natrvalo; texty zůstanou čitelné) a vytvoření zrcadlového protějšku
         var geomBar = new WrapPanel { Margin = new Thickness(0, 4, 0, 0) };
         geomBar.Children.Add(Ui.Also(new Button { Content = L.T("⇋ Zrcadlit tvar dílu"), Margin = new Thickness(2), Padding = new Thickness(10, 3, 10, 3),
@@ -267,12 +267,12 @@ public sealed partial class MainWindow : Window, IUiServices
         geomBar.Children.Add(Ui.Also(new Button { Content = L.T("+ Zrcadlová kopie"), Margin = new Thickness(2), Padding = new Thickness(10, 3, 10, 3),
             ToolTip = L.T("Přidá k vybraným dílům jejich zrcadlový protějšek (pravý k levému) se stejným počtem kusů") },
             b => { b.Click += (_, _) => ExecuteForParts(_vm.AddMirroredCopyCommand, EditTargets()); }));
-        Ui.AddFull(fp, geomBar);
+        Ui.AddFull(propertyForm, geomBar);
         // The whole property form, including the geometry buttons, is enabled only while
         // IsEditable is true.
-        Ui.Bind(fp, IsEnabledProperty, nameof(MainViewModel.IsEditable));
-        var props2 = Ui.Group(L.T("Vlastnosti vybraného dílu"), fp);
-        Ui.Bind(props2, VisibilityProperty, nameof(MainViewModel.HasPart), converter: Ui.BoolToVisibility.Instance);
+        Ui.Bind(propertyForm, IsEnabledProperty, nameof(MainViewModel.IsEditable));
+        var propertyGroup = Ui.Group(L.T("Vlastnosti vybraného dílu"), propertyForm);
+        Ui.Bind(propertyGroup, VisibilityProperty, nameof(MainViewModel.HasPart), converter: Ui.BoolToVisibility.Instance);
 
         // problémy importu dílů
         var issues = BuildIssuesList();
@@ -282,18 +282,18 @@ public sealed partial class MainWindow : Window, IUiServices
         var issuesCard = Ui.Group(L.T("Problémy importu"), issues);
 
         // tři panely pravého sloupce (Výběr dílu, Vlastnosti, Problémy importu)
-        var col = _panels.Column("parts", ("preview", detail, 0), ("properties", props2, 0), ("issues", issuesCard, 0));
+        var col = _panels.Column("parts", ("preview", detail, 0), ("properties", propertyGroup, 0), ("issues", issuesCard, 0));
         // The right column scrolls as a whole when the expanded panels are taller than the window.
         var scroller = new ScrollViewer
         {
             Content = col, VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
             Margin = new Thickness(0, 4, 4, 8)
         };
-        Place(g, scroller, 2);
+        Place(page, scroller, 2);
         // The page is registered for panel handling with index 2, the column that holds the
         // scroller.
-        _panels.SetupPage("parts", g, 2);
+        _panels.SetupPage("parts", page, 2);
 
-        return g;
+        return page;
     }
 }

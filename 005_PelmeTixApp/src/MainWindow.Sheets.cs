@@ -26,11 +26,11 @@ public sealed partial class MainWindow
         bar.Children.Add(add);
         // Rychlé přidání z typů plechu; nabídka se sestaví při každém otevření (také pravým tlačítkem).
         quickMenu = new ContextMenu();
-        quick = new Button { Content = L.T("Rychle přidat ▾"), Margin = new Thickness(3), ToolTip = L.T("Přidat tabuli jednoho z uložených rozměrů, nebo zadat nový typ plechu") };
-        quick.Click += OnQuickMenuOpened;
-        quick.ContextMenu = quickMenu;
-        quick.ContextMenuOpening += OnQuickMenuOpening;
-        bar.Children.Add(quick);
+        quickButton = new Button { Content = L.T("Rychle přidat ▾"), Margin = new Thickness(3), ToolTip = L.T("Přidat tabuli jednoho z uložených rozměrů, nebo zadat nový typ plechu") };
+        quickButton.Click += OnQuickMenuOpened;
+        quickButton.ContextMenu = quickMenu;
+        quickButton.ContextMenuOpening += OnQuickMenuOpening;
+        bar.Children.Add(quickButton);
         bar.Children.Add(Icons.With(Ui.Button(L.T("Sklad plechů…"), _vm.OpenWarehouseCommand, L.T("Převzít tabule nebo zbytky ze skladu plechů")), "M3 5.5h18v4H3zM3 11.5h14v4H3zM3 17.5h9v3H3z"));
         bar.Children.Add(Ui.Button(L.T("Importovat zbytek…"), _vm.ImportRemnantCommand, L.T("Zbytek plechu z DXF (obrys) do plechů projektu")));
         bar.Children.Add(Ui.Button(L.T("Porovnat formáty…"), _vm.CompareFormatsCommand, L.T("Naskládá díly na každý povolený formát zvlášť a ukáže spotřebu, využití a cenu")));
@@ -43,19 +43,19 @@ public sealed partial class MainWindow
         var thicknessLabel = new TextBlock { Text = L.T("Tloušťka plechu:"), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) };
         DockPanel.SetDock(thicknessLabel, Dock.Left);
         thicknessRow.Children.Add(thicknessLabel);
-        thickness = new ComboBox
+        thicknessCombo = new ComboBox
         {
             IsEditable = true, Width = 120, Margin = new Thickness(0, 2, 10, 2),
             ToolTip = L.T("Vyberte předvolbu tloušťky, nebo napište vlastní (Enter) – nastaví tloušťku všem plechům projektu a technologii"),
         };
-        thickness.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(nameof(MainViewModel.ThicknessPresets)));
-        thickness.SetBinding(System.Windows.Controls.Primitives.Selector.SelectedItemProperty,
+        thicknessCombo.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(nameof(MainViewModel.ThicknessPresets)));
+        thicknessCombo.SetBinding(System.Windows.Controls.Primitives.Selector.SelectedItemProperty,
             new Binding(nameof(MainViewModel.SelectedThicknessPreset)) { Mode = BindingMode.TwoWay });
-        thickness.KeyDown += OnThicknessKey;
-        thickness.LostKeyboardFocus += OnThicknessLostFocus;
-        Ui.Bind(thickness, IsEnabledProperty, nameof(MainViewModel.IsEditable));
-        DockPanel.SetDock(thickness, Dock.Left);
-        thicknessRow.Children.Add(thickness);
+        thicknessCombo.KeyDown += OnThicknessKey;
+        thicknessCombo.LostKeyboardFocus += OnThicknessLostFocus;
+        Ui.Bind(thicknessCombo, IsEnabledProperty, nameof(MainViewModel.IsEditable));
+        DockPanel.SetDock(thicknessCombo, Dock.Left);
+        thicknessRow.Children.Add(thicknessCombo);
         var thicknessInfo = Theme.Muted(Ui.BoundText(nameof(MainViewModel.ThicknessInfoText)));
         Ui.Bind(thicknessInfo, ToolTipProperty, nameof(MainViewModel.ThicknessInfoDetail));
         thicknessRow.Children.Add(thicknessInfo);

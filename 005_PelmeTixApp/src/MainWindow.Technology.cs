@@ -299,14 +299,14 @@ public sealed partial class MainWindow : Window, IUiServices
             Cell(new TextBlock { Text = headers[c], ToolTip = tips[c], FontWeight = System.Windows.FontWeights.SemiBold,
                 Margin = new Thickness(4, 0, 4, 2), HorizontalAlignment = HorizontalAlignment.Center }, 0, c + 1);
         }
-        var r = 1;
+        var rowIndex = 1;
         // The rows are read once when the table is built; rows added to GCodeTechRows later get no
         // grid row until the table is built again.
         foreach (var row in _vm.GCodeTechRows)
         {
             grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            Cell(new TextBlock { Text = row.Label, ToolTip = row.Tooltip, VerticalAlignment = VerticalAlignment.Center }, r, 0);
-            // The local function captures the loop variables row and r; it is called inside the
+            Cell(new TextBlock { Text = row.Label, ToolTip = row.Tooltip, VerticalAlignment = VerticalAlignment.Center }, rowIndex, 0);
+            // The local function captures the loop variables row and rowIndex; it is called inside the
             // same iteration, so each field lands in the row being built.
             FrameworkElement Field(string path, double step, double min, double max, int col, double width)
             {
@@ -316,7 +316,7 @@ public sealed partial class MainWindow : Window, IUiServices
                 // The spin's DataContext is set to the row, so its binding path resolves against
                 // that GCodeTechRow and not against the main view model inherited from the window.
                 spin.DataContext = row;   // pole jednoho řádku
-                Cell(spin, r, col);
+                Cell(spin, rowIndex, col);
                 return spin;
             }
             // The arguments are path, step, minimum, maximum, column and width; feed starts at 1,
@@ -327,7 +327,7 @@ public sealed partial class MainWindow : Window, IUiServices
             // Technology number 0 is allowed, as with power and pierce, while feed is the only
             // field with a nonzero minimum.
             Field(nameof(GCodeTechRow.NumberText), 1, 0, 99999, 4, 44);          // číslo technologie
-            r++;
+            rowIndex++;
         }
         var panel = new StackPanel();
         panel.Children.Add(grid);
