@@ -354,90 +354,90 @@ public sealed partial class SettingsWindow : Window
 
     void Load()
     {
-        AppSettings s = _input; NestingSettings n = _nestingInput;
-        CultureInfo inv = CultureInfo.CurrentCulture;
+        AppSettings settings = _input; NestingSettings nesting = _nestingInput;
+        CultureInfo culture = CultureInfo.CurrentCulture;
         // A language code not in the list gives -1 from FindIndex, which is raised to the first
         // entry.
-        _language.SelectedIndex = Math.Max(0, L.Languages.ToList().FindIndex(l => l.Code == L.Normalize(s.Language)));
+        _language.SelectedIndex = Math.Max(0, L.Languages.ToList().FindIndex(l => l.Code == L.Normalize(settings.Language)));
 
-        _autosave.IsChecked = s.AutosaveEnabled;
-        _autosaveMinutes.Text = s.AutosaveMinutes.ToString(inv);
+        _autosave.IsChecked = settings.AutosaveEnabled;
+        _autosaveMinutes.Text = settings.AutosaveMinutes.ToString(culture);
 
-        _confirmExit.IsChecked = s.ConfirmOnExit;
-        _autoUpdates.IsChecked = s.AutoUpdates;
+        _confirmExit.IsChecked = settings.ConfirmOnExit;
+        _autoUpdates.IsChecked = settings.AutoUpdates;
 
         // Index 1 is millimetres; anything else shows as index 0, which Accept reads back as inches.
-        _units.SelectedIndex = s.Units == UnitSystem.Millimeters ? 1 : 0;
-        _decimals.Text = s.DecimalPlaces.ToString(inv);
+        _units.SelectedIndex = settings.Units == UnitSystem.Millimeters ? 1 : 0;
+        _decimals.Text = settings.DecimalPlaces.ToString(culture);
 
-        _gravity.SelectedIndex = NestingDirections.IndexOf(n);
-        _timeLimit.Text = n.TimeLimitSeconds.ToString(inv);
-        _keepLocked.IsChecked = n.KeepLockedPlacements;
-        _defaultSpacing.Text = s.DefaultSpacingMm.ToString(inv);
-        _defaultMargin.Text = s.DefaultMarginMm.ToString(inv);
-        _defaultSheetW.Text = s.DefaultSheetWidthMm.ToString(inv);
-        _defaultSheetH.Text = s.DefaultSheetHeightMm.ToString(inv);
-        _defaultThickness.Text = s.DefaultSheetThicknessMm.ToString(inv);
-        _defaultMaterial.Text = s.DefaultMaterial;
+        _gravity.SelectedIndex = NestingDirections.IndexOf(nesting);
+        _timeLimit.Text = nesting.TimeLimitSeconds.ToString(culture);
+        _keepLocked.IsChecked = nesting.KeepLockedPlacements;
+        _defaultSpacing.Text = settings.DefaultSpacingMm.ToString(culture);
+        _defaultMargin.Text = settings.DefaultMarginMm.ToString(culture);
+        _defaultSheetW.Text = settings.DefaultSheetWidthMm.ToString(culture);
+        _defaultSheetH.Text = settings.DefaultSheetHeightMm.ToString(culture);
+        _defaultThickness.Text = settings.DefaultSheetThicknessMm.ToString(culture);
+        _defaultMaterial.Text = settings.DefaultMaterial;
 
-        _snapOnDrop.IsChecked = s.SnapToFreePositionOnDrop;
-        // These indexes must follow the combo's item order; the same mapping in reverse is in
+        _snapOnDrop.IsChecked = settings.SnapToFreePositionOnDrop;
+        // These indexes must follow the combo'settings item order; the same mapping in reverse is in
         // Accept. Any other value shows as the first item.
-        _importUnits.SelectedIndex = s.ImportUnits switch
+        _importUnits.SelectedIndex = settings.ImportUnits switch
         { DrawingUnits.Millimetres => 1, DrawingUnits.Centimeters => 2, DrawingUnits.Meters => 3,
           DrawingUnits.Inches => 4, DrawingUnits.Feet => 5, _ => 0 };
         // The fallback list has no automatic entry, so its indexes are one lower than the import
         // list. Unlisted values show as index 0, read back as millimetres.
-        _fallbackUnits.SelectedIndex = s.FallbackUnits switch
+        _fallbackUnits.SelectedIndex = settings.FallbackUnits switch
         { DrawingUnits.Centimeters => 1, DrawingUnits.Meters => 2, DrawingUnits.Inches => 3, DrawingUnits.Feet => 4, _ => 0 };
-        _closeTol.Text = s.CloseToleranceMm.ToString(inv);
-        _includeLayers.Text = s.IncludeLayers;
-        _excludeLayers.Text = s.ExcludeLayers;
+        _closeTol.Text = settings.CloseToleranceMm.ToString(culture);
+        _includeLayers.Text = settings.IncludeLayers;
+        _excludeLayers.Text = settings.ExcludeLayers;
 
-        _defaultQty.Text = s.DefaultQuantity.ToString(inv);
-        _defaultRotation.SelectedIndex = PartOptions.RotationIndexForStep(s.DefaultRotationStepDegrees);
-        _defaultMirror.IsChecked = s.DefaultAllowMirror;
-        _defaultPriority.SelectedIndex = PartOptions.PriorityIndex(s.DefaultPartPriority);
-        _cutSpeed.Text = s.CutSpeedMmPerMin.ToString(inv);
-        _pierceTime.Text = s.PierceTimeSeconds.ToString(inv);
-        _hourlyRate.Text = s.HourlyRate.ToString(inv);
-        _materialPrice.Text = s.MaterialPricePerKg.ToString(inv);
-        _markup.Text = s.QuoteMarkupPercent.ToString(inv);
-        _smallPart.Text = s.SmallPartMm.ToString(inv);
-        _gratePitch.Text = s.GratePitchMm.ToString(inv);
-        _grateThickness.Text = s.GrateThicknessMm.ToString(inv);
-        _grateOffset.Text = s.GrateOffsetMm.ToString(inv);
-        _grateBeamOffset.Text = s.GrateBeamOffsetMm.ToString(inv);
-        _grateBeamThickness.Text = s.GrateBeamThicknessMm.ToString(inv);
-        _grateAlong.IsChecked = s.GrateAlongLength;
-        _currency.Text = s.Currency;
+        _defaultQty.Text = settings.DefaultQuantity.ToString(culture);
+        _defaultRotation.SelectedIndex = PartOptions.RotationIndexForStep(settings.DefaultRotationStepDegrees);
+        _defaultMirror.IsChecked = settings.DefaultAllowMirror;
+        _defaultPriority.SelectedIndex = PartOptions.PriorityIndex(settings.DefaultPartPriority);
+        _cutSpeed.Text = settings.CutSpeedMmPerMin.ToString(culture);
+        _pierceTime.Text = settings.PierceTimeSeconds.ToString(culture);
+        _hourlyRate.Text = settings.HourlyRate.ToString(culture);
+        _materialPrice.Text = settings.MaterialPricePerKg.ToString(culture);
+        _markup.Text = settings.QuoteMarkupPercent.ToString(culture);
+        _smallPart.Text = settings.SmallPartMm.ToString(culture);
+        _gratePitch.Text = settings.GratePitchMm.ToString(culture);
+        _grateThickness.Text = settings.GrateThicknessMm.ToString(culture);
+        _grateOffset.Text = settings.GrateOffsetMm.ToString(culture);
+        _grateBeamOffset.Text = settings.GrateBeamOffsetMm.ToString(culture);
+        _grateBeamThickness.Text = settings.GrateBeamThicknessMm.ToString(culture);
+        _grateAlong.IsChecked = settings.GrateAlongLength;
+        _currency.Text = settings.Currency;
 
-        _theme.SelectedIndex = s.Theme == ColorTheme.Light ? 1 : 0;
-        _partFill.SelectedIndex = (int)s.PartFill;
-        _grid.IsChecked = s.ShowGrid;
-        _gridStep.Text = s.GridStepMm.ToString(inv);
-        _snapGrid.IsChecked = s.SnapToGrid;
-        _nudge.Text = s.NudgeStepMm.ToString(inv);
-        _labels.IsChecked = s.ShowLabels;
-        _dims.IsChecked = s.ShowDimensions;
-        _margin.IsChecked = s.ShowMargin;
+        _theme.SelectedIndex = settings.Theme == ColorTheme.Light ? 1 : 0;
+        _partFill.SelectedIndex = (int)settings.PartFill;
+        _grid.IsChecked = settings.ShowGrid;
+        _gridStep.Text = settings.GridStepMm.ToString(culture);
+        _snapGrid.IsChecked = settings.SnapToGrid;
+        _nudge.Text = settings.NudgeStepMm.ToString(culture);
+        _labels.IsChecked = settings.ShowLabels;
+        _dims.IsChecked = settings.ShowDimensions;
+        _margin.IsChecked = settings.ShowMargin;
 
         // An export version not in ExportVersions shows as the first entry.
-        _exportVersion.SelectedIndex = Math.Max(0, Array.IndexOf(ExportVersions, s.ExportVersion));
-        _exportUnits.SelectedIndex = s.ExportUnits == DxfUnits.Millimeters ? 1 : 0;
-        _exportUsing.SelectedIndex = s.ExportLinesAndArcs != false ? 1 : 0;
-        _exportOuterDir.SelectedIndex = s.ExportOuterClockwise != false ? 1 : 0;
+        _exportVersion.SelectedIndex = Math.Max(0, Array.IndexOf(ExportVersions, settings.ExportVersion));
+        _exportUnits.SelectedIndex = settings.ExportUnits == DxfUnits.Millimeters ? 1 : 0;
+        _exportUsing.SelectedIndex = settings.ExportLinesAndArcs != false ? 1 : 0;
+        _exportOuterDir.SelectedIndex = settings.ExportOuterClockwise != false ? 1 : 0;
         // The order of the choices is inverted here: clockwise is index 0, matching the != 1 test
         // in Accept.
-        _exportHolesDir.SelectedIndex = s.ExportHolesClockwise ? 0 : 1;
+        _exportHolesDir.SelectedIndex = settings.ExportHolesClockwise ? 0 : 1;
         // The check box means "one layer", the inverse of the stored flag; Accept inverts it
         // back.
-        _exportSingleLayer.IsChecked = !s.ExportSeparateHolesLayer;
-        _exportPartsLayer.Text = s.ExportPartsLayer;
-        _exportHolesLayer.Text = s.ExportHolesLayer;
-        _exportSheetLayer.Text = s.ExportSheetLayer;
-        _exportStatistics.IsChecked = s.ExportStatistics;
-        _exportBlocks.IsChecked = s.ExportPartsAsBlocks;
+        _exportSingleLayer.IsChecked = !settings.ExportSeparateHolesLayer;
+        _exportPartsLayer.Text = settings.ExportPartsLayer;
+        _exportHolesLayer.Text = settings.ExportHolesLayer;
+        _exportSheetLayer.Text = settings.ExportSheetLayer;
+        _exportStatistics.IsChecked = settings.ExportStatistics;
+        _exportBlocks.IsChecked = settings.ExportPartsAsBlocks;
     }
 
     // -------------------------------------------------------------- accept --

@@ -54,7 +54,7 @@ public sealed class SheetStockDialog : Window
         // A remnant's size comes from its outline, so it is shown but not edited.
         _width.IsEnabled = _height.IsEnabled = !stock.IsRemnant;
 
-        string u = units.Symbol;
+        string unitSymbol = units.Symbol;
         var size = new StackPanel { Orientation = Orientation.Horizontal };
         size.Children.Add(_width);
         size.Children.Add(new TextBlock { Text = " × ", VerticalAlignment = VerticalAlignment.Center });
@@ -70,13 +70,13 @@ public sealed class SheetStockDialog : Window
         var form = Ui.FormGrid(200);
         form.Margin = new Thickness(12);
         form.AddRow(L.T("Název:"), _name);
-        form.AddRow(L.T("Rozměr [{0}]:", u), size);
+        form.AddRow(L.T("Rozměr [{0}]:", unitSymbol), size);
         form.AddRow(L.T("Tloušťka [mm]:"), _thickness);
         form.AddRow(L.T("Materiál:"), _material);
         form.AddRow(L.T("Počet kusů (0 = neomezeně):"), _count);
         form.AddRow(L.T("Priorita:"), _priority);
         form.AddRow(L.T("Cena za kg (0 = neuvedeno):"), _price);
-        form.AddRow(L.T("Okraje vlevo, vpravo, dole, nahoře [{0}]:", u), edges);
+        form.AddRow(L.T("Okraje vlevo, vpravo, dole, nahoře [{0}]:", unitSymbol), edges);
         form.AddFull(_enabled);
 
         var ok = Theme.Accented(new Button { Content = L.T("OK"), IsDefault = true, MinWidth = 100, Margin = new Thickness(4) });
