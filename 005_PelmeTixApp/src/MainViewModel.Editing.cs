@@ -66,7 +66,7 @@ public sealed partial class MainViewModel : ObservableObject
                     var files = SheetRotation.ExportDxf(snapshot, path, options, rotate).ToList();
                     if (lxdsOptions is not null)
                         files.AddRange(SheetRotation.ExportLxds(snapshot, path, lxdsOptions, rotate));
-                    return (IReadOnlyList<string>)files;
+                    return files;
                 });
                 _log.Info($"Export {(asSvg ? "SVG" : asLightBurn ? "LightBurn" : "DXF")}: {string.Join(", ", exported)}");
                 // With one file, the full path is shown. With several files, only the directory of

@@ -316,8 +316,7 @@ public sealed partial class MainViewModel : ObservableObject
         // result's name.
         foreach (var group in results.GroupBy(r => r.Quantity))
         {
-            var single = group.ToArray();
-            var imported = single.Select(r => new ImportedPart(r.Name, r.Geometry, Array.Empty<ImportIssue>())).ToArray();
+            var imported = group.Select(r => new ImportedPart(r.Name, r.Geometry, Array.Empty<ImportIssue>())).ToArray();
             Session.Execute(L.T("Přidat nakreslený díl {0}", results[0].Name), s => ProjectOperations.AddImportedParts(s, imported,
                                                                                            group.Key, null, defaults: _settings.ApplyPartDefaults));
         }

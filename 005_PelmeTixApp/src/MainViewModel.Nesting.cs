@@ -102,8 +102,7 @@ public sealed partial class MainViewModel : ObservableObject
                 ApplyAbandoned();
                 return;
             }
-            NestingResult outcome = await task;
-            result = outcome;
+            result = await task;
             Session.ClearPreview();
             // A cancel that asks to discard still lets the search finish, but its result is thrown
             // away and the layout stays unchanged.

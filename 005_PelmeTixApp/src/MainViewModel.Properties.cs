@@ -370,8 +370,7 @@ public sealed partial class MainViewModel
             PropMirror = PartOptions.IsMirrorAllowed(part.Mirror);
             // IndexOf returns −1 when the colour is not in the palette. The PropColorIndex setter
             // ignores negative values, so this does not recolour the part.
-            int colorIndex = ProjectOperations.Palette.ToList().IndexOf(part.ColorArgb);
-            PropColorIndex = colorIndex;
+            PropColorIndex = ProjectOperations.Palette.ToList().IndexOf(part.ColorArgb);
             int placed = state.PlacedCount(part.Id);
             PropInfo = L.T("{0} × {1} {2}, plocha {3}, ", _units.FormatValue(part.Geometry.WidthMm),
                     _units.FormatValue(part.Geometry.HeightMm), _units.Symbol, _units.FormatArea(part.Geometry.AreaMm2))

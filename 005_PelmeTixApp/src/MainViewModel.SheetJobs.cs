@@ -633,7 +633,7 @@ public sealed partial class MainViewModel : ObservableObject
         }
 
         // A copy of the selection, since Selection is cleared below.
-        var selected = all ? new HashSet<Guid>() : Selection.Where(_ => true).ToHashSet();
+        var selected = all ? new HashSet<Guid>() : Selection.ToHashSet();
         int total = Math.Max(1, start.Nesting.TimeLimitSeconds <= 0 ? 60 : start.Nesting.TimeLimitSeconds);
         // All sheets: a third of the limit each, 5..30 s; one sheet: the whole limit.
         int perSheet = all ? Math.Clamp(total / 3, 5, 30) : total;

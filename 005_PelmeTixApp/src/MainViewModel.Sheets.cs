@@ -431,11 +431,10 @@ public sealed partial class MainViewModel : ObservableObject
         var added = ProjectOperations.AddPlacement(state, sheetIndex, partId, drop.X, drop.Y, template.AngleDegrees);
         // AddPlacement is taken to append, so the new placement is the last one on that sheet.
         var placed = added.Layout.Sheets[sheetIndex].Placements.Last();
-        var target = sheetIndex;
         // Díl se vybere jen tehdy, je-li umístění přijato.
         if (ApplyChecked(L.T("Umístit {0}", part.Name), _ => added, [placed.Id]))
         {
-            if (_currentSheetIndex != target) { CurrentSheetIndex = target; }
+            if (_currentSheetIndex != sheetIndex) { CurrentSheetIndex = sheetIndex; }
             SetSelection([placed.Id], false);
         }
     }

@@ -263,9 +263,8 @@ public sealed partial class MainWindow
             // This uses the same post processor as the export, with the current export options.
             // Any notes it returns are shown after a blank line below the program.
             var (rows, notes) = GCodePostProcessor.PreviewExample(current, options);
-            var text = string.Join(Environment.NewLine, rows)
+            preview.Text = string.Join(Environment.NewLine, rows)
                 + (notes.Count == 0 ? "" : Environment.NewLine + Environment.NewLine + string.Join(Environment.NewLine, notes));
-            preview.Text = text;
         }
         // The preview is filled before the dialog is shown and rebuilt after each field edit.
         Refresh();

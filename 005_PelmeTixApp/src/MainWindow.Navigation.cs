@@ -157,10 +157,10 @@ public sealed partial class MainWindow : Window, IUiServices
         bar.Children.Add(back);
 
         var next = new Button { Command = _vm.NextStepCommand, MinWidth = 190, MinHeight = 28, Margin = new Thickness(2) };
-        var nextStyled = Theme.Green(next);
-        Ui.Bind(nextStyled, ContentControl.ContentProperty, "NextStepText", BindingMode.OneWay);
-        DockPanel.SetDock(nextStyled, Dock.Right);
-        bar.Children.Add(nextStyled);
+        Theme.Green(next);
+        Ui.Bind(next, ContentControl.ContentProperty, "NextStepText", BindingMode.OneWay);
+        DockPanel.SetDock(next, Dock.Right);
+        bar.Children.Add(next);
 
         var status = Theme.Muted(Ui.BoundText(nameof(MainViewModel.StatusText)));
         status.TextWrapping = TextWrapping.NoWrap;
@@ -180,7 +180,7 @@ public sealed partial class MainWindow : Window, IUiServices
 
         // The next button, status and cursor are kept in fields so other code can change them
         // later.
-        _navNext = nextStyled;
+        _navNext = next;
         _navStatus = status;
         _navCursor = cursor;
 
