@@ -516,9 +516,9 @@ public sealed partial class NestCanvas : FrameworkElement
                 });
             if (placed is not { } label) continue;
             drawn++;
-            var ft2 = new FormattedText(label.Text, CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
+            var labelText = new FormattedText(label.Text, CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
                 typeface, label.Size, _palette.Text, dpi);
-            dc.DrawText(ft2, new Point(label.X, label.Y));
+            dc.DrawText(labelText, new Point(label.X, label.Y));
         }
     }
 

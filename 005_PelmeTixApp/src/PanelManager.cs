@@ -253,9 +253,9 @@ public sealed class PanelManager
             yield return swap;
         }
 
-        var reset2 = new MenuItem { Header = L.T("Výchozí rozložení této stránky") };
-        reset2.Click += (_, _) => ResetPage(page);
-        yield return reset2;
+        var resetPage = new MenuItem { Header = L.T("Výchozí rozložení této stránky") };
+        resetPage.Click += (_, _) => ResetPage(page);
+        yield return resetPage;
     }
 
     /// <summary>

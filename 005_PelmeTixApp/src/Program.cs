@@ -115,11 +115,11 @@ public static class Program
         // drawing starts after opening.
         var openCad = args.Any(a => a.Equals("/cad", StringComparison.OrdinalIgnoreCase)
                                     || a.Equals("--cad", StringComparison.OrdinalIgnoreCase));
-        var args2 = args.Where(a => !a.Equals("/cad", StringComparison.OrdinalIgnoreCase)
-                                    && !a.Equals("--cad", StringComparison.OrdinalIgnoreCase)).ToArray();
+        var fileArgs = args.Where(a => !a.Equals("/cad", StringComparison.OrdinalIgnoreCase)
+                                       && !a.Equals("--cad", StringComparison.OrdinalIgnoreCase)).ToArray();
         window.Loaded += async (_, _) =>
         {
-            await _viewModel.OpenFilesAsync(args2);
+            await _viewModel.OpenFilesAsync(fileArgs);
             // Runs after the files are opened, and only if the command is currently allowed.
             if (openCad && _viewModel.DrawPartCommand.CanExecute(null))
             {
