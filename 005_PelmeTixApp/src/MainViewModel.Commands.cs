@@ -454,7 +454,7 @@ public sealed partial class MainViewModel : ObservableObject
         // The new project comes from the settings and has no file path, so the first save asks for
         // one.
         Session.Reset(_settings.CreateNewProject(), null);
-        CurrentStep = 0;
+        CurrentStep = StepParts;
         StatusText = L.T("Nový projekt.");
         FitRequested?.Invoke(this, EventArgs.Empty);
     }

@@ -105,8 +105,8 @@ public sealed partial class MainViewModel : ObservableObject
     {
         // Steps run 0–3; the setter also clamps, the predicates just disable the buttons at the
         // ends.
-        NextStepCommand = new RelayCommand(() => CurrentStep++, () => _currentStep < 3);
-        PrevStepCommand = new RelayCommand(() => CurrentStep--, () => _currentStep > 0);
+        NextStepCommand = new RelayCommand(() => CurrentStep++, () => _currentStep < StepExport);
+        PrevStepCommand = new RelayCommand(() => CurrentStep--, () => _currentStep > StepParts);
         ApplyOrientationToPartsCommand = new RelayCommand<IReadOnlyList<Guid>>(ApplyOrientationToParts,
             ids => IsEditable && PropertiesPart is not null && ids is { Count: > 0 });
         ApplyQuantityToPartsCommand = new RelayCommand<IReadOnlyList<Guid>>(ApplyQuantityToParts,
@@ -312,18 +312,18 @@ public sealed partial class MainViewModel : ObservableObject
         {
             // Out-of-range values are clamped rather than rejected, and the side effects below run
             // only when the step actually changes.
-            int clamped = Math.Clamp(value, 0, 3);
+            int clamped = Math.Clamp(value, StepParts, StepExport);
             if (!Set(ref _currentStep, clamped))
             {
                 return;
             }
             // Returning to the first step selects the first part if nothing is selected, so the
             // properties panel is not empty.
-            if (clamped == 0 && PropertiesPart == null && State.Parts.Count > 0)
+            if (clamped == StepParts && PropertiesPart == null && State.Parts.Count > 0)
             {
                 SelectPart(State.Parts[0].Id);
             }
-            if (clamped is 2 or 3)
+            if (clamped is StepNesting or StepExport)
             {
                 FitRequested?.Invoke(this, EventArgs.Empty);
             }

@@ -121,18 +121,18 @@ public sealed partial class MainViewModel : ObservableObject
         ExportWarning = string.Join("\n", issues);
         OnPropertyChanged(nameof(UnplacedText));
         // Steps outside 0–3 give an empty hint, and the detail below becomes null.
-        StepHint = _currentStep switch { 0 => state.Parts.Count == 0 ? L.T("Klikněte na „Vybrat soubory…“ a vyberte výkresy dílů.") : L.T("Napište, kolik kusů chcete. Červený díl má chybu."), 1 => L.T("Vyberte plechy, ze kterých se bude řezat."), 2 => IsNesting ? L.T("Počítám… Tlačítko „Stop“ výpočet ukončí.") : L.T("Klikněte na „Spustit nesting“."), 3 => L.T("Vyberte formát a klikněte na „Exportovat“."), _ => "" };
+        StepHint = _currentStep switch { StepParts => state.Parts.Count == 0 ? L.T("Klikněte na „Vybrat soubory…“ a vyberte výkresy dílů.") : L.T("Napište, kolik kusů chcete. Červený díl má chybu."), StepSheets => L.T("Vyberte plechy, ze kterých se bude řezat."), StepNesting => IsNesting ? L.T("Počítám… Tlačítko „Stop“ výpočet ukončí.") : L.T("Klikněte na „Spustit nesting“."), StepExport => L.T("Vyberte formát a klikněte na „Exportovat“."), _ => "" };
         StepHintDetail = _currentStep switch
         {
-            0 => state.Parts.Count == 0 ? L.T("Importujte díly ze souborů DXF, SVG nebo LightBurn (tlačítko „Vybrat soubory…“ nebo přetažením souborů do okna). U každého dílu nastavte počet kusů.") : L.T("Zkontrolujte díly, počty kusů a otáčení. Díl s chybou importu je červeně – vyberte ho a podívejte se na náhled."),
-            1 => L.T("Zaškrtněte plechy, které máte, a nastavte jejich počet. Zbytky plechu načtěte z DXF. Vpravo nastavte mezeru mezi díly a okraj plechu."),
-            2 => IsNesting ? L.T("Probíhá výpočet. „Stop“ ponechá nejlepší dosavadní řešení.") : L.T("Spusťte nesting. Výsledek můžete upravit myší: tažení, R otočit, M zrcadlit, Delete odebrat, díl ze seznamu přetáhnout na plech."),
-            3 => L.T("Zaškrtněte plechy a exportujte je hromadně do DXF. Zbytky plechu můžete uložit do skladu, projekt pro pozdější úpravy."),
+            StepParts => state.Parts.Count == 0 ? L.T("Importujte díly ze souborů DXF, SVG nebo LightBurn (tlačítko „Vybrat soubory…“ nebo přetažením souborů do okna). U každého dílu nastavte počet kusů.") : L.T("Zkontrolujte díly, počty kusů a otáčení. Díl s chybou importu je červeně – vyberte ho a podívejte se na náhled."),
+            StepSheets => L.T("Zaškrtněte plechy, které máte, a nastavte jejich počet. Zbytky plechu načtěte z DXF. Vpravo nastavte mezeru mezi díly a okraj plechu."),
+            StepNesting => IsNesting ? L.T("Probíhá výpočet. „Stop“ ponechá nejlepší dosavadní řešení.") : L.T("Spusťte nesting. Výsledek můžete upravit myší: tažení, R otočit, M zrcadlit, Delete odebrat, díl ze seznamu přetáhnout na plech."),
+            StepExport => L.T("Zaškrtněte plechy a exportujte je hromadně do DXF. Zbytky plechu můžete uložit do skladu, projekt pro pozdější úpravy."),
             _ => null
         };
         // _currentStep below 3 guarantees that StepTitles[_currentStep + 1] stays within the four
         // titles.
-        NextStepText = _currentStep < 3 ? L.T("Další: {0} ›", StepTitles[_currentStep + 1]) : L.T("Hotovo");
+        NextStepText = _currentStep < StepExport ? L.T("Další: {0} ›", StepTitles[_currentStep + 1]) : L.T("Hotovo");
     }
 
     private void RefreshPreview()

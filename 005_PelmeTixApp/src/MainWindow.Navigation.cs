@@ -257,11 +257,11 @@ public sealed partial class MainWindow : Window, IUiServices
         }
 
         // Plná obrazovka se týká pouze kroků s plátnem (index 2 a 3).
-        if (_vm.CurrentStep is not (2 or 3))
+        if (_vm.CurrentStep is not (MainViewModel.StepNesting or MainViewModel.StepExport))
         {
             // Any step without a canvas is switched to step 2, so the canvas panel has a valid
             // step to return to when full screen ends.
-            _vm.CurrentStep = 2;
+            _vm.CurrentStep = MainViewModel.StepNesting;
         }
 
         // Přehled celého kusu se před přenosem plátna vypne.

@@ -189,7 +189,7 @@ public sealed partial class MainWindow : Window, IUiServices
             _dragFromRow = false;
             // The part is carried only as its Id string under the "PelmeTix.PartId" format. Drop
             // targets must read that format and parse it back.
-            DragDrop.DoDragDrop(grid, new DataObject("PelmeTix.PartId", row.Id.ToString()), DragDropEffects.Copy);
+            DragDrop.DoDragDrop(grid, new DataObject(NestCanvas.PartDragFormat, row.Id.ToString()), DragDropEffects.Copy);
         };
     }
     static DataGridTemplateColumn TemplateColumn(string header, double width, DataTemplate template) =>

@@ -36,8 +36,8 @@ public sealed partial class MainWindow : Window, IUiServices
             // handler and reaches ShowStep through the CurrentStep case.
             case nameof(MainViewModel.IsNesting):
                 // Nesting se rozběhl na jiné stránce než Rozmístění → přepnout na Rozmístění.
-                if (_vm.IsNesting && _vm.CurrentStep != 2)
-                    _vm.CurrentStep = 2;
+                if (_vm.IsNesting && _vm.CurrentStep != MainViewModel.StepNesting)
+                    _vm.CurrentStep = MainViewModel.StepNesting;
                 break;
             case nameof(MainViewModel.Settings):
                 RefreshRecentMenu();
@@ -70,7 +70,7 @@ public sealed partial class MainWindow : Window, IUiServices
             g.CommitEdit(DataGridEditingUnit.Row, exitEditingMode: true);
 
         // přemístění canvasu podle kroku: Rozmístění a Export sdílejí ten samý canvas
-        if (step == 2)
+        if (step == MainViewModel.StepNesting)
         {
             // A WPF element can have only one logical parent, so the canvas is cleared out of the
             // other slot before it is assigned; setting it into the second slot while the first
@@ -78,7 +78,7 @@ public sealed partial class MainWindow : Window, IUiServices
             _canvasSlotExport.Content = null;
             _canvasSlotNesting.Content = _canvasPanel;
         }
-        else if (step == 3)
+        else if (step == MainViewModel.StepExport)
         {
             _canvasSlotNesting.Content = null;
             _canvasSlotExport.Content = _canvasPanel;
@@ -89,11 +89,11 @@ public sealed partial class MainWindow : Window, IUiServices
         _stepHost.Content = _pages[step];
 
         // ve skladu vybrat první plech, pokud není vybrán žádný
-        if (step == 1 && _stocksList.SelectedIndex < 0 && _stocksList.Items.Count > 0)
+        if (step == MainViewModel.StepSheets && _stocksList.SelectedIndex < 0 && _stocksList.Items.Count > 0)
             _stocksList.SelectedIndex = 0;
         // The fit is deferred to Loaded priority so it runs after the new page has been laid out;
         // fitting immediately would measure the canvas at its old or zero size.
-        if (step is 2 or 3)
+        if (step is MainViewModel.StepNesting or MainViewModel.StepExport)
             Dispatcher.BeginInvoke(new System.Action(() => { _canvas.FitToSheet(); _canvas.Focus(); }),
                 System.Windows.Threading.DispatcherPriority.Loaded);
     }
@@ -145,10 +145,10 @@ public sealed partial class MainWindow : Window, IUiServices
             Ui.Item(L.T("Sloučit shodné díly"), vm.MergeIdenticalCommand)));
 
         menu.Items.Add(Ui.Menu(L.T("_Zobrazení"),
-            StepItem(0, "Ctrl+1"),
-            StepItem(1, "Ctrl+2"),
-            StepItem(2, "Ctrl+3"),
-            StepItem(3, "Ctrl+4"),
+            StepItem(MainViewModel.StepParts, "Ctrl+1"),
+            StepItem(MainViewModel.StepSheets, "Ctrl+2"),
+            StepItem(MainViewModel.StepNesting, "Ctrl+3"),
+            StepItem(MainViewModel.StepExport, "Ctrl+4"),
             new Separator(),
             Ui.Item(L.T("_Přizpůsobit plech oknu"), vm.FitCommand, "F"),
             SheetViewMenu(),
