@@ -11,8 +11,8 @@ public sealed partial class MainWindow
 {
     private Grid BuildSheetsPage()
     {
-        var g = ThreeColumns(new GridLength(1, GridUnitType.Star), new GridLength(380));
-        g.ColumnDefinitions[0].MinWidth = 520;
+        var page = ThreeColumns(new GridLength(1, GridUnitType.Star), new GridLength(380));
+        page.ColumnDefinitions[0].MinWidth = 520;
 
         // --- levý sloupec: lišta, tloušťka, nabídka skladu a seznam plechů ---
         var left = new DockPanel { Margin = new Thickness(8, 4, 4, 8) };
@@ -104,7 +104,7 @@ public sealed partial class MainWindow
         listMenu.Items.Add(Icons.Decorate(removeItem));
         _stocksList.ContextMenu = listMenu;
         left.Children.Add(_stocksList);
-        Place(g, Theme.Card(null, left, new Thickness(6, 6, 2, 6)), 0);
+        Place(page, Theme.Card(null, left, new Thickness(6, 6, 2, 6)), 0);
 
         // --- pravý sloupec: vybraný plech, technologie, souhrn ---
         var preview = new SheetPreview { Height = 220, Margin = new Thickness(0, 0, 0, 6) };
@@ -141,9 +141,9 @@ public sealed partial class MainWindow
             ("detail", Ui.Group(L.T("Vybraný plech"), detail), 0),
             ("technology", Ui.Group(L.T("Mezery a okraj"), technology), 0),
             ("summary", Ui.Group(L.T("Plechy pro nesting"), summary), 0));
-        Place(g, new ScrollViewer { Content = col, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Margin = new Thickness(0, 4, 4, 8) }, 2);
-        _panels.SetupPage("sheets", g, 2);
-        return g;
+        Place(page, new ScrollViewer { Content = col, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Margin = new Thickness(0, 4, 4, 8) }, 2);
+        _panels.SetupPage("sheets", page, 2);
+        return page;
     }
 
     private static void ExecuteRow(ICommand command, SheetStockRowViewModel row)

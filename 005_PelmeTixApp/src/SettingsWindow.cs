@@ -459,7 +459,7 @@ public sealed partial class SettingsWindow : Window
         int I(TextBox tb, string name, int min, int max) => (int)Math.Round(D(tb, name, min, max));
 
         // Edits a copy, so the caller's settings object is not written to by this method.
-        AppSettings s = _input with
+        AppSettings settings = _input with
         {
             // A combo with no selection (-1) falls back to the first language.
             Language = L.Languages[Math.Max(0, _language.SelectedIndex)].Code,
@@ -481,7 +481,7 @@ public sealed partial class SettingsWindow : Window
 
             SnapToFreePositionOnDrop = _snapOnDrop.IsChecked == true,
         };
-        s = s with
+        settings = settings with
         {
             ImportUnits = _importUnits.SelectedIndex switch
             { 1 => DrawingUnits.Millimetres, 2 => DrawingUnits.Centimeters, 3 => DrawingUnits.Meters,
@@ -490,7 +490,7 @@ public sealed partial class SettingsWindow : Window
             { 1 => DrawingUnits.Centimeters, 2 => DrawingUnits.Meters, 3 => DrawingUnits.Inches,
               4 => DrawingUnits.Feet, _ => DrawingUnits.Millimetres },
         };
-        s = s with
+        settings = settings with
         {
             CloseToleranceMm = D(_closeTol, L.T("Uzavření mezer"), 0, 100),
             IncludeLayers = _includeLayers.Text.Trim(),
@@ -544,11 +544,11 @@ public sealed partial class SettingsWindow : Window
 
         // The Steps page edits the stored layout; the visibility lives only in the
         // window until here so a cancelled dialog leaks nothing.
-        if (_steps.Count > 0) s = s with { PanelLayout = PanelLayoutFromSteps() };
+        if (_steps.Count > 0) settings = settings with { PanelLayout = PanelLayoutFromSteps() };
 
         // Presets and rates are parsed before the error check, so their errors join the same
         // message as the fields above.
-        s = s with
+        settings = settings with
         {
             ThicknessPresets = PresetsFromRows(errors),
             CuttingRates = RatesFromRows(errors),
@@ -574,10 +574,10 @@ public sealed partial class SettingsWindow : Window
 
         // "As a default" also stores the edited nesting settings in the application settings.
         if (_nestingAsDefault.IsChecked == true)
-            s = s with { Nesting = nesting };
+            settings = settings with { Nesting = nesting };
 
         // ResultSettings and ResultNesting are set only after validation has passed.
-        ResultSettings = HiddenOptions.Reset(s);
+        ResultSettings = HiddenOptions.Reset(settings);
         ResultNesting = nesting;
         DialogResult = true;
     }
