@@ -463,9 +463,10 @@ public sealed partial class SketchEditor
         {
             // Radius and diameter signs are accepted as a prefix and ignored.
             expressionText = expressionText.TrimStart('Ø', '⌀').Trim();
-            if (expressionText.Length > 1 && (expressionText[0] == 'R' || expressionText[0] == 'r')
-                && expressionText.Skip(1).TakeWhile(ch => char.IsLetterOrDigit(ch) || ch == '_').All(char.IsDigit)
-                && DimensionVariable(new string(expressionText.TakeWhile(ch => char.IsLetterOrDigit(ch) || ch == '_').ToArray())) is null)
+            // An R before a number is the radius sign, unless the word it starts names a dimension.
+            var word = new string(expressionText.TakeWhile(ch => char.IsLetterOrDigit(ch) || ch == '_').ToArray());
+            if (expressionText.Length > 1 && expressionText[0] is 'R' or 'r'
+                && word[1..].All(char.IsDigit) && DimensionVariable(word) is null)
             {
                 expressionText = expressionText[1..].TrimStart('Ø', '⌀').Trim();
             }
