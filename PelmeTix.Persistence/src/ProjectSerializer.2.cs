@@ -41,14 +41,14 @@ public static class ProjectSerializer
         ArgumentNullException.ThrowIfNull(path);
 
         var dto = ProjectMapper.ToDto(project);
+        // Serialisation finishes before File.Create truncates the target, so a failure here leaves
+        // the previous file as it was.
+        var json = JsonSerializer.Serialize(dto, PretOptions);
         // Disposal runs in reverse order: the writer flushes into gzip, gzip writes its trailer,
         // then the file closes.
         using var file = File.Create(path);
         using var gzip = new GZipStream(file, CompressionLevel.Optimal);
         using var writer = new StreamWriter(gzip);
-        // Serialisation finishes before anything is written, but File.Create has already truncated
-        // the target, so a failure here leaves an empty or partial file behind.
-        var json = JsonSerializer.Serialize(dto, PretOptions);
         writer.Write(json);
     }
 
