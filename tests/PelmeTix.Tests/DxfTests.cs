@@ -168,12 +168,12 @@ public class DxfTests
         // Plates at x 10-110 and 200-300, y 10-60: Left gravity uses 300 mm of the sheet's X and Bottom 60 mm of its Y.
         var state = Layout();
         var sheet = state.Layout.Sheets[0];
-        var across = Assert.Single(SkeletonCuts.Compute(state, sheet, state.SheetStocks[0], NestingGravity.Left, 1));
-        Assert.All(across, p => Assert.InRange(p.X, 140, 160));
-        var along = Assert.Single(SkeletonCuts.Compute(state, sheet, state.SheetStocks[0], NestingGravity.Bottom, 1));
+        var leftCut = Assert.Single(SkeletonCuts.Compute(state, sheet, state.SheetStocks[0], NestingGravity.Left, 1));
+        Assert.All(leftCut, p => Assert.InRange(p.X, 140, 160));
+        var bottomCut = Assert.Single(SkeletonCuts.Compute(state, sheet, state.SheetStocks[0], NestingGravity.Bottom, 1));
         // Through the plates: the cut goes round them, and its ends lie on one height in the search window.
-        Assert.InRange(along[0].Y, 15, 45);
-        Assert.Equal(along[0].Y, along[^1].Y);
+        Assert.InRange(bottomCut[0].Y, 15, 45);
+        Assert.Equal(bottomCut[0].Y, bottomCut[^1].Y);
     }
 
     /// <summary>The outlines and holes of the parts a drawing imports to, by their bounds on the sheet.</summary>
